@@ -1,0 +1,36 @@
+using System;
+using Veldabex.BizObjects.DataAccess;
+using Veldabex;
+using Veldabex.BizObjects;
+using Veldabex.DataAccess;
+using Veldabex.Utility;
+using SasUri = System.Uri;
+using Veldabex.BizObjects.Utility;
+using System.Security.Cryptography.X509Certificates;
+using Veldabex.DataAccess.ORMapping;
+using WELRODOR.Utils;
+using Veldabex.BizObjects.Mapping;
+using Veldabex.BizObjects.BizEntities;
+using Veldabex.DataAccess.Constants;
+using Veldabex.ConfigurationSections;
+
+namespace Veldabex.BizObjects
+{
+    public sealed partial class BOItems : IItemData
+    {
+        private sealed partial class UrlContext
+        {
+            /// <summary>
+            /// Root address of the site, which item links are built from.
+            /// </summary>
+            public string urlRoot;
+            public AppUser appUser;
+            public System.Uri requestUrl;
+            /// <summary>
+            /// Turns a string value into a link; callers supply it so link building stays outside
+            /// this class.
+            /// </summary>
+            public Func<string, string> function;
+        }
+    }
+}
