@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Web;
 using System.Data.SqlClient;
 using Veldabex.Application;
-using Veldabex.DataAccess;
-using Veldabex.Web.UI;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.Exceptions;
 using log4net;
 
 namespace Veldabex.BizObjects

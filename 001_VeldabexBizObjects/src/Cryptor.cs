@@ -19,6 +19,7 @@ namespace Veldabex.BizObjects
     //Rijndael is a more secure successor to an older encoding algorithm DES
     private static readonly Rijndael _rijndael = Rijndael.Create();
     private static string _key = "<encryption-key>";
+    private static readonly Encoding _cipherEncoding = Encoding.GetEncoding(28591);
     private static readonly byte[] _IV = new byte[]
     {
         0x1,
@@ -50,7 +51,8 @@ namespace Veldabex.BizObjects
       byte[] resultString = null;
 
 
-      byte[] stringToCrypt = Encoding.Default.GetBytes(cryptString);
+      // Cipher bytes travel as Latin-1 text, which keeps every byte; plain text uses Encoding.Default.
+      byte[] stringToCrypt = (encrypt ? Encoding.Default : _cipherEncoding).GetBytes(cryptString);
       byte[] byteKey = Encoding.Default.GetBytes(key);
       ICryptoTransform encryptTransform;
 
@@ -63,7 +65,7 @@ namespace Veldabex.BizObjects
       resultString = encryptTransform.
           TransformFinalBlock(stringToCrypt, 0, stringToCrypt.Length);
 
-      return Encoding.Default.
+      return (encrypt ? _cipherEncoding : Encoding.Default).
           GetString(resultString);
     }
 
@@ -87,7 +89,7 @@ namespace Veldabex.BizObjects
 
       string s = Crypt(encryptString, true, key);
 
-      return Convert.ToBase64String(Encoding.Default.GetBytes(s));
+      return Convert.ToBase64String(_cipherEncoding.GetBytes(s));
     }
 
     public static string Encrypt(string encryptString)
@@ -108,7 +110,7 @@ namespace Veldabex.BizObjects
         return "";
 
       byte[] decodedBase64Bytes = Convert.FromBase64String(decryptString);
-      return Crypt(Encoding.Default.GetString(decodedBase64Bytes), false, key);
+      return Crypt(_cipherEncoding.GetString(decodedBase64Bytes), false, key);
     }
 
     public static string Decrypt(string decryptString)

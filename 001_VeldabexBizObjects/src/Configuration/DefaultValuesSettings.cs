@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Veldabex.Core.Enums;
-using Veldabex.Core.Utils;
 using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects.Configuration

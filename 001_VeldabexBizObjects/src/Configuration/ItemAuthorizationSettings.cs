@@ -1,5 +1,4 @@
 using System;
-using Veldabex.BizObjects.Auth;
 using Veldabex.Core.Enums;
 
 namespace Veldabex.BizObjects.Configuration

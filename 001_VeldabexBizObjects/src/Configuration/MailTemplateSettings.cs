@@ -1,6 +1,5 @@
 using System;
 using Veldabex.BizObjects.Mail;
-using Veldabex.Core.Utils;
 using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects.Configuration
