@@ -17,7 +17,6 @@ using Veldabex.Onboarding.Core;
 using Veldabex.Core.Enums.Sql.SqlParameterProperties;
 using Veldabex.Log4Net;
 using WELRODOR.Utils;
-using Veldabex.ConfigurationSections.Web;
 using Veldabex.BizObjects.DataAccess;
 using Dapper;
 using Veldabex.Web.ViewModel.ListEntries.CrudItems;

@@ -9,7 +9,6 @@ using Veldabex.DataAccess;
 using System.Data;
 using System.Data.SqlClient;
 using Dapper;
-using Veldabex.DataAccess.Dapper;
 using Veldabex.BizObjects.StatusDeletion;
 using System.Transactions;
 using Veldabex.Ims.Models.Sp;

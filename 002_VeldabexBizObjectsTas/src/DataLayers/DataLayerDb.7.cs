@@ -5,7 +5,6 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 	using System.Data.SqlClient;
 	using Veldabex.DataAccess;
 	using WELRODOR.Utils;
-	using Veldabex.ConfigurationSections.SectionHandlers;
 	using Veldabex.ConfigurationSections;
 	using Veldabex.BizObjects.Tas.Activities;
 	using Veldabex.BizObjects.Tas.DataLayers;
