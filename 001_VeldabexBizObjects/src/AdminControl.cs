@@ -3,7 +3,6 @@ using System.Xml.Linq;
 using System.Collections.Generic;
 
 
-using Veldabex.Web.UI;
 using Veldabex.Core.Enums;
 
 namespace Veldabex.BizObjects

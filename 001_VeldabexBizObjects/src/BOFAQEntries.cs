@@ -6,11 +6,8 @@ using System.Data.SqlClient;
 
 using Veldabex.Application;
 using Veldabex.DataAccess;
-using Veldabex.Web.UI;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.Interfaces;
 using Veldabex.BizObjects.Exceptions;
-using Veldabex.BizObjects.Sorting;
 using log4net;
 
 namespace Veldabex.BizObjects

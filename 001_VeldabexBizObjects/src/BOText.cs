@@ -7,7 +7,6 @@ using System.Net;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
-using Veldabex.Core.Constants;
 
 namespace Veldabex.BizObjects
 {

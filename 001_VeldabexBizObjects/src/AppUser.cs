@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using log4net;
+using Veldabex.BizObjects.Exceptions;
+using Veldabex.Core.Enums;
+using Veldabex.DataAccess;
+using WELRODOR.Utils;
+
+namespace Veldabex.BizObjects
+{
+    /// <summary>
+    /// A signed-in user with the mandator, the language and the functions granted by the user's roles.
+    /// </summary>
+    public class AppUser
+    {
+        private static readonly ILog log = LogManager.GetLogger(typeof(AppUser));
+
+        private static readonly ConcurrentDictionary<int, AppUser> _cache = new ConcurrentDictionary<int, AppUser>();
+
+        private readonly HashSet<Function> _functions;
+
+        public enum UserStatus
+        {
+            active = 0,
+            inactive = 1,
+            locked = 2,
+            resign = 3,
+            unknown = 4
+        }
+
+        /// <summary>
+        /// Builds a user from the user row of sp_GetAppUser (user_id, mandator_id, language_id,
+        /// firstname, lastname, title, gender, status) and the functions the user's roles grant.
+        /// </summary>
+        internal AppUser(DataRow userRow, Mandator mandator, IEnumerable<Function> functions)
+        {
+            UserId = (int)userRow["user_id"];
+            MandantId = CommonHelper.GetGuid(userRow["mandator_id"]);
+            Mandator = mandator;
+            LanguageId = CommonHelper.GetInt(userRow["language_id"], mandator.DefaultLanguageId);
+            Surname = userRow["firstname"].ToString();
+            Lastname = userRow["lastname"].ToString();
+            Title = userRow["title"].ToString();
+            UserSex = (Gender)CommonHelper.GetInt(userRow["gender"], (int)Gender.Undefined);
+            Status = (UserStatus)CommonHelper.GetInt(userRow["status"], (int)UserStatus.unknown);
+            _functions = new HashSet<Function>(functions);
+        }
+
+        public int UserId { get; }
+
+        public Guid MandantId { get; }
+
+        public Mandator Mandator { get; }
+
+        public int LanguageId { get; }
+
+        /// <summary>The first name.</summary>
+        public string Surname { get; }
+
+        public string Lastname { get; }
+
+        public string Title { get; }
+
+        public string FullName => (Surname + " " + Lastname).Trim();
+
+        public Gender UserSex { get; }
+
+        public UserStatus Status { get; }
+
+        public bool HasFunction(Function function)
+        {
+            return _functions.Contains(function);
+        }
+
+        public string ResourceString(string key)
+        {
+            return Mandator.ResourceString(key, LanguageId);
+        }
+
+        /// <summary>
+        /// A label's text followed by a colon, as before a value.
+        /// </summary>
+        public string ResourceStringWithSeparator(string key)
+        {
+            return ResourceString(key) + ":";
+        }
+
+        /// <summary>
+        /// Writes an entry of the action log and returns its id.
+        /// </summary>
+        public Guid LogAction(EnumAction action, string description, int duration = 0, Guid? objPK = null, Guid? objPK2 = null, int? affectedUserId = null, int? dailyLogId = null)
+        {
+            var parms = new List<SqlParameter>
+            {
+                new SqlParameter("@mandator_id", MandantId),
+                new SqlParameter("@user_id", UserId),
+                new SqlParameter("@action_id", (int)action),
+                new SqlParameter("@description", description ?? string.Empty),
+                new SqlParameter("@duration", duration),
+                new SqlParameter("@obj_pk", (object)objPK ?? DBNull.Value),
+                new SqlParameter("@obj_pk2", (object)objPK2 ?? DBNull.Value),
+                new SqlParameter("@affected_user_id", (object)affectedUserId ?? DBNull.Value),
+                new SqlParameter("@daily_log_id", (object)dailyLogId ?? DBNull.Value),
+                new SqlParameter("@id", SqlDbType.UniqueIdentifier) { Direction = ParameterDirection.Output }
+            };
+            DbAccess db = new DbAccess();
+            try
+            {
+                int res = db.Execute("sp_InsertActionLog", parms);
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("Error writing the action log", "sp_InsertActionLog", res);
+                return CommonHelper.GetGuid(parms.Last().Value);
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+        }
+
+        /// <summary>
+        /// Loads a user with its mandator and functions; with fromCache a user loaded before is
+        /// returned again.
+        /// </summary>
+        public static AppUser Get(int userId, bool fromCache = true)
+        {
+            AppUser user;
+            if (fromCache && _cache.TryGetValue(userId, out user))
+            {
+                return user;
+            }
+            DataSet ds;
+            DbAccess db = new DbAccess();
+            try
+            {
+                int res = db.GetDataSetRows(out ds, "sp_GetAppUser", new List<SqlParameter> { new SqlParameter("@user_id", userId) });
+                if (res != (int)DbAccess.ReturnCode.Success || ds.Tables[0].Rows.Count == 0)
+                    throw new DatabaseException("Error reading user " + userId, "sp_GetAppUser", res);
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+            var row = ds.Tables[0].Rows[0];
+            var functions = ds.Tables[1].Rows.Cast<DataRow>()
+                .Select(r => CommonHelper.ParseEnum(r["fun_shortcut"], (Function)(-1), false))
+                .Where(f => (int)f != -1);
+            user = new AppUser(row, BOMandator.GetMandator(CommonHelper.GetGuid(row["mandator_id"])), functions);
+            _cache[userId] = user;
+            log.DebugFormat("User {0} loaded", userId);
+            return user;
+        }
+    }
+}

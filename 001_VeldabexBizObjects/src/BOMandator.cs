@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Xml.Linq;
+using log4net;
+using Veldabex.BizObjects.Exceptions;
+using Veldabex.Core.Configuration;
+using Veldabex.DataAccess;
+
+namespace Veldabex.BizObjects
+{
+    /// <summary>
+    /// Loads mandators from the database and keeps them for the life of the application.
+    /// </summary>
+    public class BOMandator
+    {
+        private static readonly ILog log = LogManager.GetLogger(typeof(BOMandator));
+
+        private static readonly ConcurrentDictionary<Guid, Mandator> _mandators = new ConcurrentDictionary<Guid, Mandator>();
+
+        /// <summary>
+        /// The mandator named "default", whose settings and texts the others fall back to.
+        /// </summary>
+        public static Mandator DefaultMandator => GetMandator(MandantId(Mandator.DefaultMandatorName));
+
+        /// <summary>
+        /// The configured WBT web players that the mandators choose from; none where the host
+        /// configures no player file.
+        /// </summary>
+        public static IWbtWebPlayerConfig WbtPlayerConfig { get; set; } = new Configuration.WbtWebPlayerEmptyConfigProvider();
+
+        /// <summary>
+        /// The id of the mandator with the given name.
+        /// </summary>
+        public static Guid MandantId(string name)
+        {
+            var parms = new List<SqlParameter> { new SqlParameter("@name", name) };
+            DbAccess db = new DbAccess();
+            try
+            {
+                object id = db.ExecuteScalar("sp_GetMandatorIdByName", parms);
+                if (id == null || id == DBNull.Value)
+                    throw new DatabaseException("Mandator '" + name + "' not found", "sp_GetMandatorIdByName", (int)DbAccess.ReturnCode.Success);
+                return (Guid)id;
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+        }
+
+        public static Mandator GetMandator(Guid mandatorId)
+        {
+            return _mandators.GetOrAdd(mandatorId, Load);
+        }
+
+        private static Mandator Load(Guid mandatorId)
+        {
+            DataSet ds;
+            DbAccess db = new DbAccess();
+            try
+            {
+                int res = db.GetDataSetRows(out ds, "sp_GetMandator", new List<SqlParameter> { new SqlParameter("@mandator_id", mandatorId) });
+                if (res != (int)DbAccess.ReturnCode.Success || ds.Tables[0].Rows.Count == 0)
+                    throw new DatabaseException("Error reading mandator " + mandatorId, "sp_GetMandator", res);
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+            var row = ds.Tables[0].Rows[0];
+            var isDefault = string.Equals(row["name"].ToString(), Mandator.DefaultMandatorName, StringComparison.OrdinalIgnoreCase);
+            var mandator = new Mandator(row, ds.Tables[1], ds.Tables[2], ds.Tables[3], isDefault ? null : DefaultMandator, WbtPlayerConfig);
+            var menuFile = mandator.GetSetting("AdminControlsFile");
+            if (!string.IsNullOrEmpty(menuFile) && File.Exists(menuFile))
+            {
+                mandator.LoadAdminControls(XElement.Load(menuFile));
+            }
+            log.InfoFormat("Mandator '{0}' loaded", mandator.Name);
+            return mandator;
+        }
+    }
+}

@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Xml.Linq;
+using log4net;
+using Veldabex.BizObjects.Configuration;
+using Veldabex.Core.Configuration;
+using WELRODOR.Utils;
+
+namespace Veldabex.BizObjects
+{
+    /// <summary>
+    /// A tenant of the platform with its languages, settings and resource strings. A setting or
+    /// resource string that the mandator does not define is taken from the default mandator.
+    /// </summary>
+    public class Mandator
+    {
+        private static readonly ILog log = LogManager.GetLogger(typeof(Mandator));
+
+        public const string DefaultMandatorName = "default";
+
+        private readonly Dictionary<string, string> _settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<int, Dictionary<string, string>> _resources = new Dictionary<int, Dictionary<string, string>>();
+        private readonly Mandator _defaultMandator;
+        private readonly IWbtWebPlayerConfig _wbtPlayerConfig;
+        private readonly Guid _rootOrganisationUnit;
+        private readonly Guid _notAssignedOrganisationUnit;
+        private Dictionary<string, AdminControl> _adminControls = new Dictionary<string, AdminControl>();
+
+        /// <summary>
+        /// Builds a mandator from the tables of sp_GetMandator: the mandator (id, name,
+        /// root_ou_id, notassigned_ou_id), its languages (language_id, in order, the first being
+        /// the default), its settings (codekey, value) and its resource strings (language_id,
+        /// codekey, text).
+        /// </summary>
+        public Mandator(DataRow mandatorRow, DataTable languages, DataTable settings, DataTable resources, Mandator defaultMandator, IWbtWebPlayerConfig wbtPlayerConfig)
+        {
+            Id = CommonHelper.GetGuid(mandatorRow["id"]);
+            Name = mandatorRow["name"].ToString();
+            _rootOrganisationUnit = CommonHelper.GetGuid(mandatorRow["root_ou_id"]);
+            _notAssignedOrganisationUnit = CommonHelper.GetGuid(mandatorRow["notassigned_ou_id"]);
+            _defaultMandator = defaultMandator;
+            _wbtPlayerConfig = wbtPlayerConfig ?? new WbtWebPlayerEmptyConfigProvider();
+            Languages = languages.Rows.Cast<DataRow>().Select(row => (int)row["language_id"]).ToArray();
+            foreach (DataRow row in settings.Rows)
+            {
+                _settings[row["codekey"].ToString()] = row["value"] == DBNull.Value ? null : row["value"].ToString();
+            }
+            foreach (DataRow row in resources.Rows)
+            {
+                var languageId = (int)row["language_id"];
+                if (!_resources.ContainsKey(languageId))
+                {
+                    _resources[languageId] = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                }
+                _resources[languageId][row["codekey"].ToString()] = row["text"].ToString();
+            }
+        }
+
+        public Guid Id { get; }
+
+        public string Name { get; }
+
+        public bool IsDefault => string.Equals(Name, DefaultMandatorName, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>The mandator's language ids; the first one is its default language.</summary>
+        public int[] Languages { get; }
+
+        public int DefaultLanguageId => Languages.Length > 0 ? Languages[0] : _defaultMandator?.DefaultLanguageId ?? 0;
+
+        /// <summary>
+        /// The mandator's value of a setting, else the default mandator's; null where neither has one.
+        /// </summary>
+        public string GetSetting(string key)
+        {
+            string value;
+            if (_settings.TryGetValue(key, out value) && !string.IsNullOrEmpty(value))
+            {
+                return value;
+            }
+            return _defaultMandator?.GetSetting(key);
+        }
+
+        public VeldabexSettings VeldabexSettings => new VeldabexSettings(GetSetting);
+
+        public string ResourceString(string key)
+        {
+            return ResourceString(key, DefaultLanguageId);
+        }
+
+        /// <summary>
+        /// The text of a resource key in a language, else in the mandator's default language, else
+        /// the default mandator's; the key itself where none has a text.
+        /// </summary>
+        public string ResourceString(string key, int languageId)
+        {
+            var text = FindResource(key, languageId) ?? FindResource(key, DefaultLanguageId) ?? _defaultMandator?.FindResource(key, languageId) ?? _defaultMandator?.FindResource(key, _defaultMandator.DefaultLanguageId);
+            if (text == null)
+            {
+                log.DebugFormat("Resource '{0}' not found for mandator '{1}' and language {2}", key, Name, languageId);
+                return key;
+            }
+            return text;
+        }
+
+        private string FindResource(string key, int languageId)
+        {
+            Dictionary<string, string> texts;
+            string text;
+            return _resources.TryGetValue(languageId, out texts) && texts.TryGetValue(key, out text) ? text : null;
+        }
+
+        public string BaseVeldabexUrl => GetSetting("BaseVeldabexUrl");
+
+        public string CssStyle => GetSetting("CssStyle");
+
+        public int DeleteStatusPhysicalAfterDays => CommonHelper.GetInt(GetSetting("DeleteStatusPhysicalAfterDays"), 0);
+
+        public int DeleteAfterYearsDefault => CommonHelper.GetInt(GetSetting("DeleteAfterYearsDefault"), 0);
+
+        /// <summary>
+        /// The organisation unit of new users: the setting "DefaultOrganisationUnit" names either
+        /// the mandator's "root" or its "notassigned" unit; any other value gives Guid.Empty.
+        /// </summary>
+        public Guid DefaultOrganisationUnit
+        {
+            get
+            {
+                switch ((GetSetting("DefaultOrganisationUnit") ?? string.Empty).Trim().ToLowerInvariant())
+                {
+                    case "root":
+                        return _rootOrganisationUnit;
+                    case "notassigned":
+                        return _notAssignedOrganisationUnit;
+                    default:
+                        return Guid.Empty;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The configured players whose ids the setting "WbtPlayers" lists; all players where the
+        /// setting is empty.
+        /// </summary>
+        public List<WbtPlayer> WbtPlayers
+        {
+            get
+            {
+                var ids = CommonHelper.GetSettingStringList("WbtPlayers", GetSetting);
+                return _wbtPlayerConfig.WbtPlayers.Where(player => ids.Count == 0 || ids.Contains(player.Id, StringComparer.OrdinalIgnoreCase)).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The administration menu's controls by name.
+        /// </summary>
+        public Dictionary<string, AdminControl> AdminControls => _adminControls;
+
+        /// <summary>
+        /// Reads the administration menu: every AdminControl element below the root.
+        /// </summary>
+        public void LoadAdminControls(XElement menu)
+        {
+            var controls = new Dictionary<string, AdminControl>();
+            foreach (var element in menu.Descendants("AdminControl"))
+            {
+                var control = new AdminControl(element);
+                controls[control.Name] = control;
+            }
+            _adminControls = controls;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Veldabex.Core.Enums
+{
+    /// <summary>
+    /// Actions written to the action log.
+    /// </summary>
+    public enum EnumAction
+    {
+        ActRestorePreDeletedStatuses
+    }
+}
