@@ -140,6 +140,14 @@ namespace WELRODOR.Utils
             return GetGuidNullable(value) ?? defaultValue;
         }
 
+        /// <summary>
+        /// Guid.Empty stands for "no id": it becomes null, so a new record is created.
+        /// </summary>
+        public static Guid? MakeNullable(this Guid? value)
+        {
+            return value == Guid.Empty ? null : value;
+        }
+
         public static decimal? GetDecimal(this object value)
         {
             if (value is decimal d)
