@@ -10,7 +10,6 @@ using Veldabex.Web.UI;
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.Interfaces;
 using Veldabex.BizObjects.Exceptions;
-using Veldabex.BizObjects.Sorting;
 using log4net;
 
 namespace Veldabex.BizObjects
