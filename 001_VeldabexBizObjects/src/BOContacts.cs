@@ -7,7 +7,6 @@ using Dapper;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.Core;
 using Veldabex.DataAccess;
-using Veldabex.Web.ViewModel.ListEntries;
 
 namespace Veldabex.BizObjects
 {
