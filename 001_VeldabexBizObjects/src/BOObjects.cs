@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using Dapper;
 using log4net;
-using Veldabex.BizObjects.Administration;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core;
@@ -13,7 +12,6 @@ using Veldabex.Core.DTO;
 using Veldabex.DataAccess;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.Core.Constants.Database;
-using Veldabex.Web.Model.AdminTool.ContentManagement;
 using Object = Veldabex.Core.DTO.Object;
 
 namespace Veldabex.BizObjects
