@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -27,10 +28,12 @@ namespace Veldabex.BizObjects
         public static Mandator DefaultMandator => GetMandator(MandantId(Mandator.DefaultMandatorName));
 
         /// <summary>
-        /// The configured WBT web players that the mandators choose from; none where the host
-        /// configures no player file.
+        /// The configured WBT web players that the mandators choose from: the XML file that the
+        /// host's appSettings name as "WbtWebPlayersFile", else none.
         /// </summary>
-        public static IWbtWebPlayerConfig WbtPlayerConfig { get; set; } = new Configuration.WbtWebPlayerEmptyConfigProvider();
+        public static IWbtWebPlayerConfig WbtPlayerConfig { get; set; } = string.IsNullOrEmpty(ConfigurationManager.AppSettings["WbtWebPlayersFile"])
+            ? (IWbtWebPlayerConfig)new Configuration.WbtWebPlayerEmptyConfigProvider()
+            : new Configuration.WbtWebPlayerXmlConfigProvider(ConfigurationManager.AppSettings["WbtWebPlayersFile"]);
 
         /// <summary>
         /// The id of the mandator with the given name.
