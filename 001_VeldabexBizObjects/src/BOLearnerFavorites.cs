@@ -104,7 +104,7 @@ namespace Veldabex.BizObjects
                 conn.Open();
                 return conn.Query("sp_GetLearnerFavoriteItems", parameters, null, true, Database.CommandTimeout, 
                     CommandType.StoredProcedure)
-                .Select(item => ItemTileFactory.CreateFavoriteTile(item, function, urlRoot, requestUrl.Scheme))
+                .Select(item => (FavoriteItemTileEntry)ItemTileFactory.CreateFavoriteTile(item, function, urlRoot, requestUrl.Scheme))
                 .ToList();
             }
         }

@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 using Veldabex.DataAccess;
 using Veldabex.BizObjects.Exceptions;
 using log4net;
-using VIWIS.Utils;
+using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects
 {

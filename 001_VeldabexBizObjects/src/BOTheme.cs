@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using log4net;
+using Veldabex.BizObjects.Exceptions;
+using Veldabex.ConfigurationSections;
+using Veldabex.DataAccess;
+using WELRODOR.Utils;
+
+namespace Veldabex.BizObjects
+{
+    /// <summary>
+    /// Learning programs (themes): their database row and the files of their content folder. A
+    /// theme's files lie in the Themes content folder, below the mandator's folder (named by its
+    /// id), in the theme's folder (column "folderName").
+    /// </summary>
+    public class BOTheme
+    {
+        private static readonly ILog log = LogManager.GetLogger(typeof(BOTheme));
+
+        /// <summary>
+        /// Start files by which a theme brings its own viewer instead of being played by a WBT
+        /// player, looked for in this order in the theme's folder.
+        /// </summary>
+        internal static readonly string[] ViewerFileNames = { "viewer.html", "viewer.htm" };
+
+        /// <summary>
+        /// The theme's row (folderName, player_id, themeWidth, themeHeight, ...), or null where
+        /// there is none.
+        /// </summary>
+        public static DataRow SelectByID(Guid themeId, int current_user_id)
+        {
+            DataSet ds;
+            DbAccess db = new DbAccess();
+            try
+            {
+                int res = db.GetDataSetRows(out ds, "sp_GetTheme", new List<SqlParameter>
+                {
+                    new SqlParameter("@theme_id", themeId),
+                    new SqlParameter("@current_user_id", SqlDbType.Int) { Value = current_user_id }
+                });
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_GetTheme", res);
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+            return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+        }
+
+        /// <summary>
+        /// The address of the theme's own viewer when its folder holds one (see ViewerFileNames);
+        /// false when the theme folders are not configured, the theme has no folder or no viewer.
+        /// </summary>
+        public static bool TryGetThemeViewerPathFromFile(Guid themeId, Uri requestUrl, string applicationPath, Mandator mandator, int current_user_id, out string themeUrl)
+        {
+            themeUrl = null;
+            var themes = VeldabexConfiguration.ContentFolders == null ? null : VeldabexConfiguration.ContentFolders.Themes;
+            if (themes == null || string.IsNullOrEmpty(themes.FilePath))
+            {
+                return false;
+            }
+            var folderName = DbUtil.GetColumnValue<string>(SelectByID(themeId, current_user_id), "folderName");
+            if (string.IsNullOrWhiteSpace(folderName))
+            {
+                return false;
+            }
+            return TryGetViewerPath(themes.FilePath, themes.WebFolder, mandator.Id.ToString(), folderName, requestUrl, applicationPath, out themeUrl);
+        }
+
+        /// <summary>
+        /// Looks for a viewer file in filePath\mandatorFolder\folderName and gives its address
+        /// below webFolder: "//host/..." gets the request's scheme, "~/..." and relative folders
+        /// are mapped below the application path, "/..." and full addresses stay as they are.
+        /// </summary>
+        internal static bool TryGetViewerPath(string filePath, string webFolder, string mandatorFolder, string folderName, Uri requestUrl, string applicationPath, out string themeUrl)
+        {
+            themeUrl = null;
+            var parts = folderName.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            var folder = Path.Combine(new[] { filePath, mandatorFolder }.Concat(parts).ToArray());
+            var viewerFile = Directory.Exists(folder) ? ViewerFileNames.FirstOrDefault(name => File.Exists(Path.Combine(folder, name))) : null;
+            if (viewerFile == null)
+            {
+                return false;
+            }
+
+            var address = new[] { mandatorFolder }.Concat(parts).Concat(new[] { viewerFile })
+                .Aggregate(webFolder ?? string.Empty, (path, part) => LinkBuilder.JoinPath(path, Uri.EscapeDataString(part)));
+            if (address.StartsWith("//"))
+            {
+                themeUrl = requestUrl.Scheme + ":" + address;
+            }
+            else if (address.StartsWith("/") || address.Contains("://"))
+            {
+                themeUrl = address;
+            }
+            else
+            {
+                themeUrl = LinkBuilder.JoinPath(string.IsNullOrEmpty(applicationPath) ? "/" : applicationPath, address.TrimStart('~'));
+            }
+            log.DebugFormat("Theme folder '{0}' has its own viewer '{1}'", folder, themeUrl);
+            return true;
+        }
+    }
+}
