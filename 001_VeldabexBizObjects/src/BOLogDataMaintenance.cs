@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using Veldabex.BizObjects.Configuration;
 using Veldabex.BizObjects.Deletion;
-using Veldabex.BizObjects.Deletion.Database;
 using Veldabex.BizObjects.Deletion.EntryActions;
 using Veldabex.BizObjects.Deletion.Interfaces;
 using Veldabex.Core;

@@ -20,6 +20,11 @@ namespace Veldabex.Core.Enums
         /// <summary>Key for a setting that applies to every item type.</summary>
         AllItemTypes = 98,
         /// <summary>Number of item types; stands for "no specific type" in setting keys.</summary>
-        SI_ItemTypeCount = 99
+        SI_ItemTypeCount = 99,
+        Course = 150,
+        CreditPoint = 151,
+        Recertification = 152,
+        DocumentAcknowledgement = 153,
+        TCT = 154
     }
 }

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using log4net;
+using Veldabex.DataAccess;
+
+namespace Veldabex.BizObjects
+{
+    public class BOModules
+    {
+        private static readonly ILog log = LogManager.GetLogger(typeof(BOModules));
+
+        public static BOModules Instance { get; } = new BOModules();
+
+        private BOModules()
+        {
+        }
+
+        /// <summary>
+        /// Drops the cached module progress of the user (of every user when user_id is null) for
+        /// the modules that are or contain the item, so that it is computed again on next use.
+        /// </summary>
+        public void InvalidateModuleCache(int? user_id, Guid item_id)
+        {
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@user_id", SqlDbType.Int) { Value = (object)user_id ?? DBNull.Value },
+                new SqlParameter("@item_id", SqlDbType.UniqueIdentifier) { Value = item_id }
+            };
+
+            using (var dbAccess = new DbAccess())
+            {
+                int res = dbAccess.Execute("sp_DeleteModuleCache", parameters);
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    log.WarnFormat("sp_DeleteModuleCache returned {0} for user {1} and item {2}", res, user_id, item_id);
+            }
+        }
+    }
+}
