@@ -16,7 +16,6 @@ using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
 using Veldabex.Core.Interfaces;
 using Veldabex.DataAccess;
-using Veldabex.DataAccess.DbFunctions;
 using Veldabex.DataAccess.DataSourceSpecifications;
 using Veldabex.ExceptionManagement.Log4Net;
 using Veldabex.ExceptionManagement.Log4Net.Wrappers;

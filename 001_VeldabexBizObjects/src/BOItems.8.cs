@@ -7,11 +7,9 @@ using Veldabex.Utility;
 using SasUri = System.Uri;
 using Veldabex.BizObjects.Utility;
 using System.Security.Cryptography.X509Certificates;
-using Veldabex.DataAccess.ORMapping;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Mapping;
 using Veldabex.BizObjects.BizEntities;
-using Veldabex.DataAccess.Constants;
 using Veldabex.ConfigurationSections;
 
 namespace Veldabex.BizObjects

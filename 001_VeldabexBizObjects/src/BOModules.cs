@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using log4net;
+using Veldabex.BizObjects.Exceptions;
 using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects
@@ -35,6 +36,32 @@ namespace Veldabex.BizObjects
                 if (res != (int)DbAccess.ReturnCode.Success)
                     log.WarnFormat("sp_DeleteModuleCache returned {0} for user {1} and item {2}", res, user_id, item_id);
             }
+        }
+
+        /// <summary>
+        /// The module's row (title, titleForLearners, SeminarDescription, availableFrom, ...) in
+        /// its current version, or null where there is none.
+        /// </summary>
+        public DataRow GetModule(string module_id)
+        {
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@module_id", SqlDbType.UniqueIdentifier) { Value = new Guid(module_id) }
+            };
+
+            DataSet ds;
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                int res = dbAccess.GetDataSetRows(out ds, "sp_GetModule", parameters);
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_GetModule", res);
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+            return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
         }
     }
 }

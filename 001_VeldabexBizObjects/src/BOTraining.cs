@@ -7,7 +7,6 @@ using Veldabex.BizObjects.Exceptions;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
-using Veldabex.DataAccess.Enums;
 using Veldabex.Web.Model;
 using Veldabex.Web.Model.AdminTool.ContentManagement;
 using Veldabex.Web.Model.AdminTool.Statistics;

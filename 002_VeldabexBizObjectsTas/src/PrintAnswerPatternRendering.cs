@@ -16,7 +16,6 @@ using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.Core;
 using Veldabex.ConfigurationSections;
-using Veldabex.DataAccess.SelectSetParameters;
 using Veldabex.Web.UI;
 using Veldabex.Web.UI.Controls;
 using Veldabex.Web.UI.CustomControlAutoDataBindings;

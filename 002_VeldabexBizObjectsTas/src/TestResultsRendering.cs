@@ -15,7 +15,6 @@ using Veldabex.BizObjects.Tas.Items;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.BizObjects.Tas.Training;
 using Veldabex.Core.Interfaces;
-using Veldabex.DataAccess.SqlClient;
 
 namespace Veldabex.BizObjects.Tas
 {

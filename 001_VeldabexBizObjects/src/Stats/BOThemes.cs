@@ -7,7 +7,6 @@ using Veldabex.DataAccess;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.ConfigurationSections;
 
-using Veldabex.Core.Helper;
 
 namespace Veldabex.BizObjects.Stats
 {

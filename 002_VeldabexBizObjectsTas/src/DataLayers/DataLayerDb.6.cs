@@ -19,7 +19,6 @@ using Veldabex.BizObjects.Tas.Questions.FillOut;
 using Veldabex.BizObjects.Tas.Questions.Cloze;
 using Veldabex.BizObjects.RTE.Functions;
 using Veldabex.BizObjects.RTE.Styles;
-using Veldabex.DataAccess.Results;
 using Veldabex.DataAccess;
 using System;
 using System.Xml;

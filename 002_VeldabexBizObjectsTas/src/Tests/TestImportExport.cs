@@ -19,7 +19,6 @@ using Veldabex.BizObjects.Web;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
 using Veldabex.Core.Interfaces;
-using Veldabex.DataAccess.SqlCommandFactory;
 using Veldabex.Export;
 using Veldabex.Utils;
 using Veldabex.IO;
