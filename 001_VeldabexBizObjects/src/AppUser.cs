@@ -3,10 +3,12 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 using log4net;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.Core.Enums;
+using Veldabex.Core.Interfaces;
 using Veldabex.DataAccess;
 using WELRODOR.Utils;
 
@@ -15,13 +17,17 @@ namespace Veldabex.BizObjects
     /// <summary>
     /// A signed-in user with the mandator, the language and the functions granted by the user's roles.
     /// </summary>
-    public class AppUser
+    public class AppUser : IAppUser
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(AppUser));
 
         private static readonly ConcurrentDictionary<int, AppUser> _cache = new ConcurrentDictionary<int, AppUser>();
 
+        private const string LogonSeparator = "\\";
+
         private readonly HashSet<Function> _functions;
+
+        private readonly HashSet<Guid> _organisationUnits;
 
         public enum UserStatus
         {
@@ -34,20 +40,23 @@ namespace Veldabex.BizObjects
 
         /// <summary>
         /// Builds a user from the user row of sp_GetAppUser (user_id, mandator_id, language_id,
-        /// firstname, lastname, title, gender, status) and the functions the user's roles grant.
+        /// login, firstname, lastname, title, gender, status), the functions the user's roles grant
+        /// and the organisation units the user belongs to.
         /// </summary>
-        internal AppUser(DataRow userRow, Mandator mandator, IEnumerable<Function> functions)
+        internal AppUser(DataRow userRow, Mandator mandator, IEnumerable<Function> functions, IEnumerable<Guid> organisationUnits = null)
         {
             UserId = (int)userRow["user_id"];
             MandantId = CommonHelper.GetGuid(userRow["mandator_id"]);
             Mandator = mandator;
             LanguageId = CommonHelper.GetInt(userRow["language_id"], mandator.DefaultLanguageId);
+            UserName = userRow["login"].ToString();
             Surname = userRow["firstname"].ToString();
             Lastname = userRow["lastname"].ToString();
             Title = userRow["title"].ToString();
             UserSex = (Gender)CommonHelper.GetInt(userRow["gender"], (int)Gender.Undefined);
             Status = (UserStatus)CommonHelper.GetInt(userRow["status"], (int)UserStatus.unknown);
             _functions = new HashSet<Function>(functions);
+            _organisationUnits = new HashSet<Guid>(organisationUnits ?? Enumerable.Empty<Guid>());
         }
 
         public int UserId { get; }
@@ -58,6 +67,33 @@ namespace Veldabex.BizObjects
 
         public int LanguageId { get; }
 
+        /// <summary>The login within the mandator.</summary>
+        public string UserName { get; }
+
+        /// <summary>The login qualified by the mandator's name, as <see cref="Get(string, bool)"/> takes it.</summary>
+        public string LogonName => Mandator.Name + LogonSeparator + UserName;
+
+        /// <summary>
+        /// The culture of the user's language; language ids are Windows locale ids (1031 German).
+        /// An id that names no culture gives the invariant culture.
+        /// </summary>
+        public CultureInfo CultureInfo
+        {
+            get
+            {
+                try
+                {
+                    return CultureInfo.GetCultureInfo(LanguageId);
+                }
+                catch (ArgumentException)
+                {
+                    return CultureInfo.InvariantCulture;
+                }
+            }
+        }
+
+        public IReadOnlyCollection<Guid> OrganisationUnits => _organisationUnits;
+
         /// <summary>The first name.</summary>
         public string Surname { get; }
 
@@ -67,6 +103,8 @@ namespace Veldabex.BizObjects
 
         public string FullName => (Surname + " " + Lastname).Trim();
 
+        public string Name => FullName;
+
         public Gender UserSex { get; }
 
         public UserStatus Status { get; }
@@ -75,6 +113,9 @@ namespace Veldabex.BizObjects
         {
             return _functions.Contains(function);
         }
+
+        /// <summary>The functions the user's roles grant.</summary>
+        internal IReadOnlyCollection<Function> Functions => _functions;
 
         public string ResourceString(string key)
         {
@@ -122,7 +163,7 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
-        /// Loads a user with its mandator and functions; with fromCache a user loaded before is
+        /// Loads a user with its mandator, functions and organisation units; with fromCache a user loaded before is
         /// returned again.
         /// </summary>
         public static AppUser Get(int userId, bool fromCache = true)
@@ -148,10 +189,39 @@ namespace Veldabex.BizObjects
             var functions = ds.Tables[1].Rows.Cast<DataRow>()
                 .Select(r => CommonHelper.ParseEnum(r["fun_shortcut"], (Function)(-1), false))
                 .Where(f => (int)f != -1);
-            user = new AppUser(row, BOMandator.GetMandator(CommonHelper.GetGuid(row["mandator_id"])), functions);
+            var organisationUnits = ds.Tables[2].Rows.Cast<DataRow>().Select(r => CommonHelper.GetGuid(r["organisationUnit_id"]));
+            user = new AppUser(row, BOMandator.GetMandator(CommonHelper.GetGuid(row["mandator_id"])), functions, organisationUnits);
             _cache[userId] = user;
             log.DebugFormat("User {0} loaded", userId);
             return user;
+        }
+
+        /// <summary>
+        /// Loads the user of a logon of the form "mandator\login", as <see cref="LogonName"/> gives it.
+        /// </summary>
+        public static AppUser Get(string logon, bool fromCache = true)
+        {
+            int separator = logon == null ? -1 : logon.IndexOf(LogonSeparator, StringComparison.Ordinal);
+            if (separator <= 0)
+                throw new ArgumentException("Logon '" + logon + "' is not of the form mandator\\login", nameof(logon));
+            var parms = new List<SqlParameter>
+            {
+                new SqlParameter("@mandator_id", BOMandator.MandantId(logon.Substring(0, separator))),
+                new SqlParameter("@login", logon.Substring(separator + LogonSeparator.Length))
+            };
+            object id;
+            DbAccess db = new DbAccess();
+            try
+            {
+                id = db.ExecuteScalar("sp_GetUserIdByLogin", parms);
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+            if (id == null || id == DBNull.Value)
+                throw new DatabaseException("User '" + logon + "' not found", "sp_GetUserIdByLogin", (int)DbAccess.ReturnCode.Success);
+            return Get((int)id, fromCache);
         }
     }
 }

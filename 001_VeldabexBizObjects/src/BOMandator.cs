@@ -60,6 +60,11 @@ namespace Veldabex.BizObjects
             return _mandators.GetOrAdd(mandatorId, Load);
         }
 
+        public static string MandantName(Guid mandatorId)
+        {
+            return GetMandator(mandatorId).Name;
+        }
+
         private static Mandator Load(Guid mandatorId)
         {
             DataSet ds;

@@ -1,17 +1,9 @@
 using System;
 using System.Data.SqlClient;
 using Veldabex.BizObjects.DataAccess;
-using Veldabex.BizObjects.UserManagement;
-using com.veldabex.root.mediator;
-using Veldabex.BizObjects.Licensing;
-using Veldabex.BizObjects.BackgroundTaskManagement;
-using Veldabex.BizObjects.ScormImport.CallInterface;
 using Veldabex.ConfigurationSections;
-using Veldabex.BizObjects.RegNumberRelations;
 using static Veldabex.BizObjects.BOTraining;
 using Microsoft.Graph;
-using Microsoft.Graph.Models;
-using static Veldabex.BizObjects.UserManagement.BOTrainer;
 
 
 namespace Veldabex.BizObjects

@@ -5,7 +5,6 @@ using System.Web.UI.WebControls;
 using Microsoft.Graph;
 using log4net;
 using Veldabex.DataAccess;
-using Veldabex.ImsEntity;
 using WELRODOR.Utils;
 using Veldabex.Core;
 using System.Data.SqlClient;
@@ -623,7 +622,7 @@ namespace Veldabex.BizObjects
             {
                 // Only a result of 1 counts as logged in; errors give Unknown rather than logged
                 // out.
-                return (UserLoginStatus)((int)access.Execute("sp_IsUserOnline", parameters) == 1 ? UserLoginStatus.IsLoggedIn : UserLoginStatus.IsLoggedOut);
+                return (UserLoginStatus)((int)access.Execute("sp_IsUserOnline", parameters) == 1 ? UserLoginStatus.Online : UserLoginStatus.Offline);
             }
             catch (Exception e)
             {

@@ -27,6 +27,7 @@ namespace Veldabex.BizObjects
         private readonly Guid _rootOrganisationUnit;
         private readonly Guid _notAssignedOrganisationUnit;
         private Dictionary<string, AdminControl> _adminControls = new Dictionary<string, AdminControl>();
+        private RoleFunctionGrid _roleFunctionGrid;
 
         /// <summary>
         /// Builds a mandator from the tables of sp_GetMandator: the mandator (id, name,
@@ -118,6 +119,32 @@ namespace Veldabex.BizObjects
         public int DeleteStatusPhysicalAfterDays => CommonHelper.GetInt(GetSetting("DeleteStatusPhysicalAfterDays"), 0);
 
         public int DeleteAfterYearsDefault => CommonHelper.GetInt(GetSetting("DeleteAfterYearsDefault"), 0);
+
+        /// <summary>Whether imported users see the door page on their first login.</summary>
+        public bool ViewDoorpage => CommonHelper.GetBool(GetSetting("ViewDoorpage"), false);
+
+        /// <summary>
+        /// Days a password stays valid: 0 never checks expiry, -1 expires only a password that was
+        /// never changed.
+        /// </summary>
+        public int PasswordExpiryDays => CommonHelper.GetInt(GetSetting("PasswordExpiryDays"), 0);
+
+        /// <summary>
+        /// The user that the mandator's automatic jobs act as; null where the mandator has none.
+        /// </summary>
+        public AppUser ScriptUser
+        {
+            get
+            {
+                int? userId = BOUser.GetAutoScriptUser(Id);
+                return userId.HasValue ? AppUser.Get(userId.Value) : null;
+            }
+        }
+
+        /// <summary>
+        /// Which of the mandator's roles are granted which functions; read on first use.
+        /// </summary>
+        public RoleFunctionGrid RoleFunctionGrid => _roleFunctionGrid ?? (_roleFunctionGrid = BORole.GetRoleFunctionGrid(Id));
 
         /// <summary>
         /// The organisation unit of new users: the setting "DefaultOrganisationUnit" names either
