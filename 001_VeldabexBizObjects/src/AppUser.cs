@@ -131,14 +131,40 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// A resource text with the arguments put in, formatted in the user's culture.
+        /// </summary>
+        public string ResourceStringFormat(string key, params object[] args)
+        {
+            return string.Format(CultureInfo, ResourceString(key), args);
+        }
+
+        /// <summary>
+        /// A date column of a row as the user's culture writes date and time; empty where the
+        /// column holds no date.
+        /// </summary>
+        public string GetDateTimeString(DataRow row, string column)
+        {
+            DateTime? value = CommonHelper.GetDate(row, column);
+            return value.HasValue ? value.Value.ToString("g", CultureInfo) : string.Empty;
+        }
+
+        /// <summary>
         /// Writes an entry of the action log and returns its id.
         /// </summary>
         public Guid LogAction(EnumAction action, string description, int duration = 0, Guid? objPK = null, Guid? objPK2 = null, int? affectedUserId = null, int? dailyLogId = null)
         {
+            return LogAction(MandantId, UserId, action, description, duration, objPK, objPK2, affectedUserId, dailyLogId);
+        }
+
+        /// <summary>
+        /// Writes an entry of the action log for a user of a mandator and returns its id.
+        /// </summary>
+        public static Guid LogAction(Guid mandatorId, int userId, EnumAction action, string description, int duration = 0, Guid? objPK = null, Guid? objPK2 = null, int? affectedUserId = null, int? dailyLogId = null)
+        {
             var parms = new List<SqlParameter>
             {
-                new SqlParameter("@mandator_id", MandantId),
-                new SqlParameter("@user_id", UserId),
+                new SqlParameter("@mandator_id", mandatorId),
+                new SqlParameter("@user_id", userId),
                 new SqlParameter("@action_id", (int)action),
                 new SqlParameter("@description", description ?? string.Empty),
                 new SqlParameter("@duration", duration),
@@ -163,8 +189,8 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
-        /// Loads a user with its mandator, functions and organisation units; with fromCache a user loaded before is
-        /// returned again.
+        /// Loads a user with its mandator, functions and organisation units (the third table of
+        /// sp_GetAppUser); with fromCache a user loaded before is returned again.
         /// </summary>
         public static AppUser Get(int userId, bool fromCache = true)
         {

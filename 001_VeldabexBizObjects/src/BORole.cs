@@ -62,7 +62,7 @@ namespace Veldabex.BizObjects
                 || IsAnyAdminRole(roleIds, BOMandator.GetMandator(mandatorId).RoleFunctionGrid);
         }
 
-        internal static bool IsAnyAdminRole(IEnumerable<int> roleIds, RoleFunctionGrid grid)
+        private static bool IsAnyAdminRole(IEnumerable<int> roleIds, RoleFunctionGrid grid)
         {
             return roleIds.Any(roleId => grid.GetRightByRoleIDAndFunctionShortcut(roleId, Function.SysAdminFunctions.ToString()));
         }

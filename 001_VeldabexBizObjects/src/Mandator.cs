@@ -105,6 +105,11 @@ namespace Veldabex.BizObjects
             return text;
         }
 
+        public string ResourceString(int languageId, string key)
+        {
+            return ResourceString(key, languageId);
+        }
+
         private string FindResource(string key, int languageId)
         {
             Dictionary<string, string> texts;

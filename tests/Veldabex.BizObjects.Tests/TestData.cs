@@ -21,8 +21,8 @@ namespace Veldabex.BizObjects.Tests
 
             var languages = new DataTable();
             languages.Columns.Add("language_id", typeof(int));
-            languages.Rows.Add(1);
-            languages.Rows.Add(2);
+            languages.Rows.Add(1031);
+            languages.Rows.Add(1033);
 
             var settingRows = new DataTable();
             settingRows.Columns.Add("codekey");
@@ -35,20 +35,25 @@ namespace Veldabex.BizObjects.Tests
             resourceRows.Columns.Add("codekey");
             resourceRows.Columns.Add("text");
             foreach (var resource in resources ?? new Dictionary<string, string>())
-                resourceRows.Rows.Add(1, resource.Key, resource.Value);
+                resourceRows.Rows.Add(1031, resource.Key, resource.Value);
 
             return new Mandator(mandatorRow, languages, settingRows, resourceRows, defaultMandator, players);
         }
 
         public static AppUser User(Mandator mandator, Gender gender = Gender.Female, params Function[] functions)
         {
+            return User(mandator, new Guid[0], gender, functions);
+        }
+
+        public static AppUser User(Mandator mandator, Guid[] organisationUnits, Gender gender = Gender.Female, params Function[] functions)
+        {
             var users = new DataTable();
             users.Columns.Add("user_id", typeof(int));
             users.Columns.Add("mandator_id", typeof(Guid));
-            foreach (var column in new[] { "language_id", "firstname", "lastname", "title", "gender", "status" })
+            foreach (var column in new[] { "language_id", "login", "firstname", "lastname", "title", "gender", "status" })
                 users.Columns.Add(column);
-            var row = users.Rows.Add(7, mandator.Id, "1", "Ada", "Lovelace", "Dr.", ((int)gender).ToString(), "0");
-            return new AppUser(row, mandator, functions);
+            var row = users.Rows.Add(7, mandator.Id, "1031", "ada", "Ada", "Lovelace", "Dr.", ((int)gender).ToString(), "0");
+            return new AppUser(row, mandator, functions, organisationUnits);
         }
     }
 }
