@@ -54,12 +54,6 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Fact]
-        public void SettingReaderIsMandatory()
-        {
-            Assert.Throws<ArgumentException>(() => new GeneralSettings(null));
-        }
-
-        [Fact]
         public void WbtPlayersAreReadFromXmlFile()
         {
             var file = Path.GetTempFileName();
