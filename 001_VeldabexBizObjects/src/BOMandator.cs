@@ -25,7 +25,9 @@ namespace Veldabex.BizObjects
         /// <summary>
         /// The mandator named "default", whose settings and texts the others fall back to.
         /// </summary>
-        public static Mandator DefaultMandator => GetMandator(MandantId(Mandator.DefaultMandatorName));
+        public static Mandator DefaultMandator => GetMandator(_defaultMandatorId.Value);
+
+        private static readonly Lazy<Guid> _defaultMandatorId = new Lazy<Guid>(() => MandantId(Mandator.DefaultMandatorName), System.Threading.LazyThreadSafetyMode.PublicationOnly);
 
         /// <summary>
         /// The configured WBT web players that the mandators choose from: the XML file that the
@@ -80,8 +82,7 @@ namespace Veldabex.BizObjects
                 db.CloseConnection();
             }
             var row = ds.Tables[0].Rows[0];
-            var isDefault = string.Equals(row["name"].ToString(), Mandator.DefaultMandatorName, StringComparison.OrdinalIgnoreCase);
-            var mandator = new Mandator(row, ds.Tables[1], ds.Tables[2], ds.Tables[3], isDefault ? null : DefaultMandator, WbtPlayerConfig);
+            var mandator = new Mandator(row, ds.Tables[1], ds.Tables[2], ds.Tables[3], Mandator.IsDefaultName(row["name"].ToString()) ? null : DefaultMandator, WbtPlayerConfig);
             var menuFile = mandator.GetSetting("AdminControlsFile");
             if (!string.IsNullOrEmpty(menuFile) && File.Exists(menuFile))
             {

@@ -63,7 +63,12 @@ namespace Veldabex.BizObjects
 
         public string Name { get; }
 
-        public bool IsDefault => string.Equals(Name, DefaultMandatorName, StringComparison.OrdinalIgnoreCase);
+        public bool IsDefault => IsDefaultName(Name);
+
+        internal static bool IsDefaultName(string name)
+        {
+            return string.Equals(name, DefaultMandatorName, StringComparison.OrdinalIgnoreCase);
+        }
 
         /// <summary>The mandator's language ids; the first one is its default language.</summary>
         public int[] Languages { get; }
