@@ -1,0 +1,10 @@
+namespace Veldabex.BizObjects.ItemBooking
+{
+    /// <summary>
+    /// What a booking or training action reports when it has run.
+    /// </summary>
+    public class ItemBookingActionResult
+    {
+        public string Description { get; set; }
+    }
+}

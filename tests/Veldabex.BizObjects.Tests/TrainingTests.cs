@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using Veldabex.BizObjects.ItemBooking;
+using Veldabex.BizObjects.ItemBooking.Actions;
+using Veldabex.Core.Enums;
+using Xunit;
+
+namespace Veldabex.BizObjects.Tests
+{
+    public class TrainingTests
+    {
+        /// <summary>Keeps what the actions register instead of writing it to the database.</summary>
+        private class RecordingBookingRegistrar : IItemBookingActionRegistrar
+        {
+            public readonly List<(string, int, BookingState, int)> Registered = new List<(string, int, BookingState, int)>();
+
+            public bool RegisterUserItemRequest(IItemBookingContext bookingContext, BookingState state, int executingUserId)
+            {
+                Registered.Add(("request", bookingContext.UserId, state, executingUserId));
+                return true;
+            }
+
+            public bool RegisterUserItemBookingStatus(IItemBookingContext bookingContext, BookingState state, int executingUserId)
+            {
+                Registered.Add(("status", bookingContext.UserId, state, executingUserId));
+                return true;
+            }
+
+            public bool RegisterDirectAssignment(IItemBookingContext bookingContext)
+            {
+                Registered.Add(("assignment", bookingContext.UserId, BookingState.Undefined, 0));
+                return true;
+            }
+
+            public bool UnregisterDirectAssignment(int userId, Guid itemId)
+            {
+                Registered.Add(("unassignment", userId, BookingState.Undefined, 0));
+                return true;
+            }
+        }
+
+        /// <summary>The executing user known by logon, with the functions the test grants.</summary>
+        private class FixedExecutingUser : IActionExecutingUser
+        {
+            private readonly AppUser _user;
+
+            public FixedExecutingUser(AppUser user)
+            {
+                _user = user;
+            }
+
+            public bool UserHasFunction(string userLogon, Function functionToCheck) => _user.HasFunction(functionToCheck);
+            public Mandator ActionMandator(Guid mandatorId) => _user.Mandator;
+            public AppUser ExecutingUser(string userLogon) => _user;
+            public Func<string, string> UserResourceLookup(string userLogon) => _user.ResourceString;
+            public Func<string, object[], string> UserResourceLookupFormat(string userLogon) => _user.ResourceStringFormat;
+            public int UserId(string userLogon) => _user.UserId;
+            public void LogAction(Guid mandatorId, string userLogon, EnumAction action, string description, int executionTimeMs = 0,
+                Guid? effectedObjectId = null, Guid? effectedObjectId2 = null, int? effectedObjectIntId = null, int? effectedObjectIntId2 = null)
+            {
+            }
+        }
+
+        private static ItemBookingContext BookingContext(BookingState state)
+        {
+            return new ItemBookingContext(12, 1031, Guid.NewGuid(), state, Guid.NewGuid(), 7, "acme\\ada");
+        }
+
+        [Theory]
+        [InlineData(BookingState.InProgress, true)]
+        [InlineData(BookingState.Denied, true)]
+        [InlineData(BookingState.Restart, true)]
+        [InlineData(BookingState.Request, false)]
+        [InlineData(BookingState.Booked, false)]
+        public void RemoveActionRunsOnOpenRequestsAndRegistersTheRemoval(BookingState state, bool allowed)
+        {
+            var registrar = new RecordingBookingRegistrar();
+            var action = new ItemBookingRemoveAction(BookingContext(state), registrar, new FixedExecutingUser(TestData.User(TestData.Mandator())));
+
+            Assert.Equal(allowed, action.CanExecute);
+            var result = action.Execute();
+
+            Assert.Equal(allowed, result.Success);
+            Assert.Equal(allowed ? new[] { ("request", 12, BookingState.Removed, 7), ("status", 12, BookingState.Removed, 7) } : new (string, int, BookingState, int)[0], registrar.Registered);
+        }
+    }
+}
