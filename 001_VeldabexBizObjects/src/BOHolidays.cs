@@ -18,6 +18,35 @@ namespace Veldabex.BizObjects
             Initialize(liInitializer);
         }
 
+        /// <summary>
+        /// The public holidays of the German federal states.
+        /// </summary>
+        public static BOHolidays GermanPublicHolidays()
+        {
+            FederalState[] all = (FederalState[])Enum.GetValues(typeof(FederalState));
+            return new BOHolidays(new List<HoliDay>
+            {
+                new HoliDay("Neujahr", "1.1", HolidayType.Fixed, all),
+                new HoliDay("Heilige Drei Könige", "6.1", HolidayType.Fixed, new[] { FederalState.BadenWuerttemberg, FederalState.Bavaria, FederalState.SaxonyAnhalt }),
+                new HoliDay("Internationaler Frauentag", "8.3", HolidayType.Fixed, new[] { FederalState.Berlin, FederalState.MecklenburgWesternPomerania }),
+                new HoliDay("Karfreitag", -2, HolidayType.EasterBased, all),
+                new HoliDay("Ostersonntag", 0, HolidayType.EasterBased, new[] { FederalState.Brandenburg }),
+                new HoliDay("Ostermontag", 1, HolidayType.EasterBased, all),
+                new HoliDay("Tag der Arbeit", "1.5", HolidayType.Fixed, all),
+                new HoliDay("Christi Himmelfahrt", 39, HolidayType.EasterBased, all),
+                new HoliDay("Pfingstsonntag", 49, HolidayType.EasterBased, new[] { FederalState.Brandenburg }),
+                new HoliDay("Pfingstmontag", 50, HolidayType.EasterBased, all),
+                new HoliDay("Fronleichnam", 60, HolidayType.EasterBased, new[] { FederalState.BadenWuerttemberg, FederalState.Bavaria, FederalState.Hesse, FederalState.NorthRhineWestphalia, FederalState.RhinelandPalatinate, FederalState.Saarland }),
+                new HoliDay("Mariä Himmelfahrt", "15.8", HolidayType.Fixed, new[] { FederalState.Saarland }),
+                new HoliDay("Weltkindertag", "20.9", HolidayType.Fixed, new[] { FederalState.Thuringia }),
+                new HoliDay("Tag der Deutschen Einheit", "3.10", HolidayType.Fixed, all),
+                new HoliDay("Reformationstag", "31.10", HolidayType.Fixed, new[] { FederalState.Brandenburg, FederalState.Bremen, FederalState.Hamburg, FederalState.MecklenburgWesternPomerania, FederalState.LowerSaxony, FederalState.Saxony, FederalState.SaxonyAnhalt, FederalState.SchleswigHolstein, FederalState.Thuringia }),
+                new HoliDay("Allerheiligen", "1.11", HolidayType.Fixed, new[] { FederalState.BadenWuerttemberg, FederalState.Bavaria, FederalState.NorthRhineWestphalia, FederalState.RhinelandPalatinate, FederalState.Saarland }),
+                new HoliDay("1. Weihnachtsfeiertag", "25.12", HolidayType.Fixed, all),
+                new HoliDay("2. Weihnachtsfeiertag", "26.12", HolidayType.Fixed, all)
+            });
+        }
+
         public string GetHoliday(DateTime date, FederalState land)
         {
             foreach (HoliDay holiday in holidays)
