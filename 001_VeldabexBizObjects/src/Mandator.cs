@@ -126,6 +126,9 @@ namespace Veldabex.BizObjects
 
         public string CssStyle => GetSetting("CssStyle");
 
+        /// <summary>Where a user goes after signing out; empty: the sign-in page.</summary>
+        public string LogoutRedirectLink => GetSetting("LogoutRedirectLink");
+
         public int DeleteStatusPhysicalAfterDays => CommonHelper.GetInt(GetSetting("DeleteStatusPhysicalAfterDays"), 0);
 
         public int DeleteAfterYearsDefault => CommonHelper.GetInt(GetSetting("DeleteAfterYearsDefault"), 0);

@@ -2,7 +2,6 @@ using System.Security.Principal;
 using System.Web;
 using Microsoft.Owin;
 using Microsoft.Owin.Security;
-using Microsoft.Owin.Security.WsFederation;
 using Veldabex.BizObjects.Configuration;
 using Veldabex.Core.Enums;
 
