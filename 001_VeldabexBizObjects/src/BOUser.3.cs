@@ -37,6 +37,30 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// The user's row in the user table's own columns (intUserCn, descUserCn, Vorname,
+        /// Nachname, email, Language_ID, gender, SecurityID, mandator_id), or null where there is none.
+        /// </summary>
+        public static DataRow Select(int userId)
+        {
+            DataSet ds;
+            DbAccess access = new DbAccess();
+            try
+            {
+                int res = access.GetDataSetRows(out ds, "sp_SelectUser", new List<SqlParameter>
+                {
+                    new SqlParameter("@user_id", SqlDbType.Int) { Value = userId }
+                });
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_SelectUser", res);
+            }
+            finally
+            {
+                access.CloseConnection();
+            }
+            return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+        }
+
+        /// <summary>
         /// The id of the user that the mandator's automatic jobs act as; null where the mandator
         /// has none.
         /// </summary>

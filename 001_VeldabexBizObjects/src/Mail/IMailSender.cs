@@ -1,0 +1,14 @@
+using System.Net.Mail;
+using Veldabex.BizObjects.Mail.AttachmentGenerators;
+
+namespace Veldabex.BizObjects.Mail
+{
+    /// <summary>
+    /// Sends one template mail. userId is the affected user; contentType and attachment give an
+    /// alternate view of the body (for instance a calendar item).
+    /// </summary>
+    public interface IMailSender
+    {
+        void SendEmail(MailRecipient recipient, LinkedResource logo = null, int? userId = null, string contentType = null, string attachment = null, IAttachmentGenerator attachmentGenerator = null);
+    }
+}
