@@ -1,20 +1,48 @@
+using System;
+
 namespace Veldabex.BizObjects
 {
-    public class BOUserItemBookings
+    /// <summary>
+    /// Bookings of users on items: the booking actions and what a booking check reports back.
+    /// </summary>
+    public static class BOUserItemBookings
     {
-        /// <summary>
-        /// The booking actions on an item request.
-        /// </summary>
         public enum ActionType
         {
-            REQUEST,
-            APPROVE,
-            DENY,
-            REMOVE,
-            DIRECT_ASSIGNMENT,
-            CURRICULUM_BOOKING,
-            CURRICULUM_CANCEL_BOOKING,
-            CURRICULUM_RESTART_BOOKING
+            REQUEST = 1,
+            APPROVE = 2,
+            DENY = 3,
+            REMOVE = 4,
+            DIRECT_ASSIGNMENT = 5,
+            CURRICULUM_BOOKING = 6,
+            CURRICULUM_CANCEL_BOOKING = 7,
+            CURRICULUM_RESTART_BOOKING = 8
+        }
+
+        /// <summary>
+        /// The seats an item has left for a booking request of RequestsCount users.
+        /// </summary>
+        public class ParticipantsLimitInfo
+        {
+            public Guid ItemId { get; set; }
+
+            public string ItemTitle { get; set; }
+
+            public int RequestsCount { get; set; }
+
+            public int PlacesLeft { get; set; }
+
+            public int PlacesLeftOnWaitlist { get; set; }
+
+            public bool WaitlistPossible { get; set; }
+        }
+
+        /// <summary>
+        /// An item whose booking period has expired (a row of sp_CheckTrainingsExpirationPeriods).
+        /// </summary>
+        public class ExpiredPeriodInfo
+        {
+            public Guid ItemId { get; set; }
         }
     }
 }
