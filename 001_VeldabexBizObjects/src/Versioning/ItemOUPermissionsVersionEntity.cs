@@ -8,6 +8,7 @@ using Veldabex.Core;
 using log4net;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.Core.DTO;
+using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects.Versioning
 {

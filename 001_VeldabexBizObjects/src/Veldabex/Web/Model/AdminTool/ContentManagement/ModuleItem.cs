@@ -1,5 +1,4 @@
 using System;
-using Veldabex.BizObjects.Models;
 using Veldabex.BizObjects;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Comparers;

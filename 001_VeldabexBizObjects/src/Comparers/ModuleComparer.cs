@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace Veldabex.BizObjects.Comparers
+{
+    /// <summary>
+    /// Decides whether an edit changed a module: its versioned row, or the module as the editor shows it.
+    /// </summary>
+    public static class ModuleComparer
+    {
+        public static IEqualityComparer<Veldabex.Core.DTO.Module> DataComparer => ModelComparer<Veldabex.Core.DTO.Module>.Data;
+    }
+}

@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Veldabex.BizObjects.DataAccess;
+using Veldabex.BizObjects.Versioning;
+using Veldabex.Core;
+using Veldabex.Core.DTO;
+using Veldabex.Core.Enums;
+using Xunit;
+
+namespace Veldabex.BizObjects.Tests
+{
+    public class VersioningTests
+    {
+        private static readonly Guid ItemId = new Guid("3b1f8a52-6c0e-4d7a-9f43-2a5e1c7d8b90");
+        private static readonly Guid UnitA = new Guid("a1000000-0000-0000-0000-00000000000a");
+        private static readonly Guid UnitB = new Guid("b2000000-0000-0000-0000-00000000000b");
+
+        /// <summary>
+        /// Keeps staged versions in memory the way the temp-version procedures do: each create
+        /// hands out the next version number, each remove drops it again.
+        /// </summary>
+        private sealed class VersionStore : IVersionData, IItemOUPermissionsData, IRecertificationExcludedTargetGroupsData
+        {
+            public readonly List<string> Staged = new List<string>();
+            public readonly List<VersionCommitInfo> Committed = new List<VersionCommitInfo>();
+            public bool FailCommit;
+            private int _nextVersion = 7;
+
+            public Result CommitVersion(Guid id, List<VersionCommitInfo> commitInfo)
+            {
+                if (FailCommit)
+                    return Result.Fail("commit refused");
+                Committed.AddRange(commitInfo);
+                return Result.Ok();
+            }
+
+            public Result<ItemOUPermissions> CreateOUPermissionsTempVersion(ItemOUPermissions permissions)
+            {
+                permissions.Version = _nextVersion++;
+                Staged.Add("permissions:" + permissions.Version);
+                return Result.Ok(permissions);
+            }
+
+            public bool RemoveOUPermissionsTempVersion(Guid itemId, int version)
+            {
+                return Staged.Remove("permissions:" + version);
+            }
+
+            public Result<RecertificationExcludedTargetGroups> CreateTempVersion(RecertificationExcludedTargetGroups excluded)
+            {
+                excluded.Version = _nextVersion++;
+                Staged.Add("excluded:" + excluded.Version);
+                return Result.Ok(excluded);
+            }
+
+            public bool RemoveTempVersion(Guid itemId, int version)
+            {
+                return Staged.Remove("excluded:" + version);
+            }
+        }
+
+        private static Dictionary<Guid, Right> Permissions(params (Guid unit, Right right)[] entries)
+        {
+            return entries.ToDictionary(e => e.unit, e => e.right);
+        }
+
+        private static List<IVersionEntity> TwoChangedEntities(VersionStore store, VersionCommitManager manager)
+        {
+            return new List<IVersionEntity>
+            {
+                new ItemOUPermissionsVersionEntity(store, manager, ItemId, Permissions((UnitA, Right.View)), Permissions((UnitA, Right.Edit))),
+                new RecertificationExcludedTargetGroupsVersionEntity(store, manager, ItemId, new List<int> { 3 }, new List<int> { 3, 5 })
+            };
+        }
+
+        [Fact]
+        public void CommitManagerCommitsTheStagedVersionsOfTwoEntities()
+        {
+            var store = new VersionStore();
+            var manager = new VersionCommitManager(store);
+            var entities = TwoChangedEntities(store, manager);
+
+            Assert.All(entities, e => Assert.True(e.SaveVersionIfModified().Value));
+            var result = manager.CommitVersion(ItemId, entities.Select(e => e.CommitInfo).ToList());
+
+            Assert.True(result.Success);
+            Assert.Equal(new[] { "tblItemsOUPermissions", "tblRecertificationExcludedTargetGroups" }, store.Committed.Select(c => c.TableName));
+            Assert.All(store.Committed, c => Assert.True(c.HasTempVersions && c.IsRelationTable && c.HasRelations));
+            // Committed versions stay: a later rollback has nothing left to undo.
+            Assert.True(manager.Rollback());
+            Assert.Equal(2, store.Staged.Count);
+        }
+
+        [Fact]
+        public void FailingPostCommitStepRollsTheStagedVersionsBack()
+        {
+            var store = new VersionStore();
+            var manager = new VersionCommitManager(store);
+            var entities = TwoChangedEntities(store, manager);
+            entities.ForEach(e => e.SaveVersionIfModified());
+            manager.AddPostCommitAction(() => Result.Fail("requalification reset failed"));
+
+            var result = manager.CommitVersion(ItemId, entities.Select(e => e.CommitInfo).ToList());
+
+            Assert.True(result.Failure);
+            Assert.Contains("rollback was successful", result.Error);
+            Assert.Contains("requalification reset failed", result.Error);
+            Assert.Empty(store.Staged);
+        }
+
+        [Fact]
+        public void FailingCommitRollsTheStagedVersionsBack()
+        {
+            var store = new VersionStore { FailCommit = true };
+            var manager = new VersionCommitManager(store);
+            var entities = TwoChangedEntities(store, manager);
+            entities.ForEach(e => e.SaveVersionIfModified());
+
+            var result = manager.CommitVersion(ItemId, entities.Select(e => e.CommitInfo).ToList());
+
+            Assert.Equal("Version creation failed, but rollback was successful.", result.Error);
+            Assert.Empty(store.Staged);
+        }
+
+        public static IEnumerable<object[]> PermissionChanges()
+        {
+            // original (null: new item), modified, whether a version is staged
+            yield return new object[] { null, Permissions(), false };
+            yield return new object[] { null, Permissions((UnitA, Right.View)), true };
+            yield return new object[] { Permissions((UnitA, Right.View), (UnitB, Right.Edit)), Permissions((UnitB, Right.Edit), (UnitA, Right.View)), false };
+            yield return new object[] { Permissions((UnitA, Right.View)), Permissions((UnitA, Right.FullAccess)), true };
+            yield return new object[] { Permissions((UnitA, Right.View)), Permissions((UnitB, Right.View)), true };
+            yield return new object[] { Permissions((UnitA, Right.View)), Permissions(), true };
+        }
+
+        [Theory]
+        [MemberData(nameof(PermissionChanges))]
+        public void OrganisationUnitPermissionsAreVersionedOnlyWhenChanged(Dictionary<Guid, Right> original, Dictionary<Guid, Right> modified, bool staged)
+        {
+            var store = new VersionStore();
+            var entity = new ItemOUPermissionsVersionEntity(store, new VersionCommitManager(store), ItemId, original, modified);
+
+            var result = entity.SaveVersionIfModified();
+
+            Assert.Equal(staged, result.Value);
+            Assert.Equal(staged ? 1 : 0, store.Staged.Count);
+            Assert.Equal(staged, entity.CommitInfo.HasTempVersions);
+            Assert.Equal(modified.Count > 0, entity.CommitInfo.HasRelations);
+        }
+
+        [Fact]
+        public void OrganisationUnitPermissionsOfAnItemWithoutIdAreRefused()
+        {
+            var store = new VersionStore();
+            var entity = new ItemOUPermissionsVersionEntity(store, new VersionCommitManager(store), Guid.Empty, null, Permissions((UnitA, Right.View)));
+
+            Assert.Throws<Exception>(() => entity.SaveVersionIfModified());
+        }
+    }
+}
