@@ -4,8 +4,8 @@ using Veldabex.Core;
 namespace Veldabex.BizObjects.DataAccess
 {
     /// <summary>
-    /// Versioning access to tblItems, with the resets that follow a committed item change: stages a temporary version and removes it again when the edit is
-    /// rolled back.
+    /// Versioning access to tblItems: stages a temporary version of an item, removes it again on
+    /// rollback, and runs the steps that follow a committed change of its certification.
     /// </summary>
     public interface IItemData
     {

@@ -1,10 +1,11 @@
 using System;
+using Veldabex.Core.Enums;
 
 namespace Veldabex.Core.DTO
 {
     /// <summary>
-    /// One row of tblItems as it is versioned: the fields every item type shares. Flags the
-    /// procedures keep as tinyint are bytes (1 = true).
+    /// One row of tblItems as it is saved and versioned (sp_SaveItem, sp_CreateItemTempVersion).
+    /// The byte and int flags hold 1 for true and 0 for false, as the table stores them.
     /// </summary>
     public class Item
     {
@@ -16,77 +17,67 @@ namespace Veldabex.Core.DTO
 
         public int ItemTypeId { get; set; }
 
-        public int LanguageId { get; set; }
+        public byte IsExternal { get; set; }
+
+        public int? LearningTypeId { get; set; }
+
+        public string LearningContent { get; set; }
+
+        public Guid? CertificateId { get; set; }
+
+        public byte IsAvailableForLearners { get; set; }
+
+        public int IsVisibleInEducationCard { get; set; }
 
         public string Title { get; set; }
 
         public string TitleForLearners { get; set; }
 
-        public string Description { get; set; }
-
         public string Tag { get; set; }
 
         public string Tag2 { get; set; }
 
-        public string LearningContent { get; set; }
+        public string Description { get; set; }
 
-        public int? LearningTypeId { get; set; }
-
-        public Guid? CertificateId { get; set; }
+        public int? LanguageId { get; set; }
 
         public int EducationTime { get; set; }
-
-        public byte HasEducationTimePrecondition { get; set; }
 
         public byte CanRescore { get; set; }
 
         public byte CanRescoreAfterExpiration { get; set; }
 
-        public byte IsAvailableForLearners { get; set; }
+        public byte HasEducationTimePrecondition { get; set; }
 
-        public byte IsExternal { get; set; }
+        public int? OverrideInitialMonths { get; set; }
 
-        public byte IsVisibleInEducationCard { get; set; }
+        public int? OverrideSpanMonths { get; set; }
+
+        public int? OverrideAlertSpanMonths { get; set; }
+
+        public int? Override2ndAlertSpanWeeks { get; set; }
+
+        public int? RequalificationPeriodType { get; set; }
+
+        public int? RequalificationSpanMonths { get; set; }
+
+        public Guid FirstReminderVariantTemplateId { get; set; }
+
+        public Guid SecondReminderVariantTemplateId { get; set; }
+
+        public Guid ExpirationReminderVariantTemplateId { get; set; }
+
+        public Guid? BeginReminderVariantTemplateId { get; set; }
+
+        public int? RightGlobal { get; set; }
+
+        public int OwnerId { get; set; }
 
         public int IsReadonly { get; set; }
 
         public bool IsLinkGenerated { get; set; }
 
         public bool IsInfoLinkGenerated { get; set; }
-
-        public Guid? FirstReminderVariantTemplateId { get; set; }
-
-        public Guid? SecondReminderVariantTemplateId { get; set; }
-
-        public Guid? ExpirationReminderVariantTemplateId { get; set; }
-
-        public Guid? BeginReminderVariantTemplateId { get; set; }
-
-        public DateTime? Created { get; set; }
-
-        public string CreatedBy { get; set; }
-
-        public int? CreatedByUserId { get; set; }
-
-        public DateTime? Modified { get; set; }
-
-        public string ModifiedBy { get; set; }
-
-        public int? RequalificationPeriodType { get; set; }
-
-        public int? RequalificationSpanMonths { get; set; }
-
-        public int? OverrideAlertSpanMonths { get; set; }
-
-        public int? Override2ndAlertSpanWeeks { get; set; }
-
-        public int? OverrideSpanMonths { get; set; }
-
-        public int? OverrideInitialMonths { get; set; }
-
-        public int OwnerId { get; set; }
-
-        public int? RightGlobal { get; set; }
 
         public Guid? ImageFileId { get; set; }
 
@@ -112,11 +103,11 @@ namespace Veldabex.Core.DTO
 
         public int? MaximumParticipants { get; set; }
 
-        public int? DeleteAfterYears { get; set; }
-
         public int? RatingReminderWeeks { get; set; }
 
-        public Enums.CertificationType CertificationType { get; set; }
+        public int? DeleteAfterYears { get; set; }
+
+        public CertificationType CertificationType { get; set; }
 
         public byte? CertYearlyInterval { get; set; }
 
@@ -133,5 +124,15 @@ namespace Veldabex.Core.DTO
         public string ContentOwner { get; set; }
 
         public string InfoUrl { get; set; }
+
+        public DateTime? Created { get; set; }
+
+        public string CreatedBy { get; set; }
+
+        public int? CreatedByUserId { get; set; }
+
+        public DateTime? Modified { get; set; }
+
+        public string ModifiedBy { get; set; }
     }
 }
