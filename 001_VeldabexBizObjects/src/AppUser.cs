@@ -70,6 +70,9 @@ namespace Veldabex.BizObjects
         /// <summary>The login within the mandator.</summary>
         public string UserName { get; }
 
+        /// <summary>The login, as the user table's column descUserCn holds it.</summary>
+        public string DescUserCn => UserName;
+
         /// <summary>The login qualified by the mandator's name, as <see cref="Get(string, bool)"/> takes it.</summary>
         public string LogonName => Mandator.Name + LogonSeparator + UserName;
 

@@ -1,6 +1,7 @@
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.DataAccess;
 using WELRODOR.Utils;
+using Veldabex.Core.Enums;
 using System;
 using System.Data;
 using System.Data.SqlClient;

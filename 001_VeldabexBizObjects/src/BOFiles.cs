@@ -13,6 +13,53 @@ namespace Veldabex.BizObjects
     public class BOFiles
     {
         /// <summary>
+        /// What a stored file is kept for; stored as tblFiles.fileClass.
+        /// </summary>
+        public enum FileClasses
+        {
+            Temporary = 0,
+            DataExchangeDocument = 1
+        }
+
+        /// <summary>
+        /// Stores a new file of the mandator and returns its id.
+        /// </summary>
+        public static Guid UploadNewFile(Guid mandatorId, string fileName, string name, string description, string mimeType, FileClasses fileClass, byte[] data, string links, int creatorUserId)
+        {
+            return UploadNewFile(mandatorId, null, fileName, name, description, mimeType, fileClass, data, links, creatorUserId);
+        }
+
+        /// <summary>
+        /// Stores a new file of the mandator, in a data exchange area where one is given, and
+        /// returns its id.
+        /// </summary>
+        public static Guid UploadNewFile(Guid mandatorId, Guid? areaId, string fileName, string name, string description, string mimeType, FileClasses fileClass, byte[] data, string links, int creatorUserId)
+        {
+            Guid fileId = Guid.NewGuid();
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@id", fileId),
+                new SqlParameter("@mandator_id", mandatorId),
+                new SqlParameter("@area_id", SqlDbType.UniqueIdentifier) { Value = (object)areaId ?? DBNull.Value },
+                new SqlParameter("@filename", fileName),
+                new SqlParameter("@name", (object)name ?? DBNull.Value),
+                new SqlParameter("@description", (object)description ?? DBNull.Value),
+                new SqlParameter("@mimetype", mimeType),
+                new SqlParameter("@fileClass", (int)fileClass),
+                new SqlParameter("@filedata", SqlDbType.VarBinary, -1) { Value = data },
+                new SqlParameter("@links", (object)links ?? DBNull.Value),
+                new SqlParameter("@user_id", creatorUserId)
+            };
+            using (var db = new DbAccess())
+            {
+                int res = db.Execute("sp_SaveFile", parameters);
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_SaveFile", res);
+            }
+            return fileId;
+        }
+
+        /// <summary>
         /// The file's row, or null where there is none.
         /// </summary>
         public static DataRow SelectFile(Guid fileId)

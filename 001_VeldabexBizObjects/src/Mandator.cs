@@ -143,6 +143,32 @@ namespace Veldabex.BizObjects
         public int PasswordExpiryDays => CommonHelper.GetInt(GetSetting("PasswordExpiryDays"), 0);
 
         /// <summary>
+        /// Base URL of the external test system for a page requested on host: the setting
+        /// "TestsystemUrl" may name the host as {0}.
+        /// </summary>
+        public string TestsystemUrl(string host) => string.Format(GetSetting("TestsystemUrl") ?? string.Empty, host);
+
+        /// <summary>The test installation of the external test system, as <see cref="TestsystemUrl"/>.</summary>
+        public string TestTestsystemUrl(string host) => string.Format(GetSetting("TestTestsystemUrl") ?? string.Empty, host);
+
+        /// <summary>Base URL of the external test system as this server reaches it.</summary>
+        public string TestsystemUrlInternal => GetSetting("TestsystemUrlInternal");
+
+        /// <summary>Path templates of the external test system's pages; {0} is the user's login.</summary>
+        public string TestsystemWiederholungsliste => GetSetting("TestsystemWiederholungsliste");
+        public string TestsystemTestausfuehrung => GetSetting("TestsystemTestausfuehrung");
+        public string TestsystemTestergebnis => GetSetting("TestsystemTestergebnis");
+        public string TestsystemAdministration => GetSetting("TestsystemAdministration");
+
+        public bool TestsystemWiederholungslisteShowTitleFromTAS => CommonHelper.GetBool(GetSetting("TestsystemWiederholungslisteShowTitleFromTAS"), false);
+        public string TestsystemCredentialsUser => GetSetting("TestsystemCredentialsUser");
+        public string TestsystemCredentialsPassword => GetSetting("TestsystemCredentialsPassword");
+        public string TestsystemCredentialsDomain => GetSetting("TestsystemCredentialsDomain");
+
+        /// <summary>The program that imports the users into the external test system.</summary>
+        public string TestsystemUserImport => GetSetting("TestsystemUserImport");
+
+        /// <summary>
         /// The user that the mandator's automatic jobs act as; null where the mandator has none.
         /// </summary>
         public AppUser ScriptUser

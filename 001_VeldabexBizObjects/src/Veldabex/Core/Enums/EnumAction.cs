@@ -5,6 +5,7 @@ namespace Veldabex.Core.Enums
     /// </summary>
     public enum EnumAction
     {
-        ActRestorePreDeletedStatuses
+        ActRestorePreDeletedStatuses,
+        ActNewCertificate
     }
 }
