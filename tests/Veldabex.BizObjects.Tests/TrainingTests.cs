@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.ItemBooking.Actions;
+using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core.Enums;
 using Xunit;
 
@@ -83,5 +84,23 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(allowed, result.Success);
             Assert.Equal(allowed ? new[] { ("request", 12, BookingState.Removed, 7), ("status", 12, BookingState.Removed, 7) } : new (string, int, BookingState, int)[0], registrar.Registered);
         }
-    }
+
+        [Fact]
+        public void AgendaPlanningComparesLearningTargetsByDescriptionAndSubjectsByTitle()
+        {
+            var target = new ObjectModel { Title = "Target", Description = "Reads a balance sheet" };
+            var sameDescription = new ObjectModel { Title = "Other title", Description = "Reads a balance sheet" };
+            var protocolType = new ProtocolTypeModel { Title = "Target", Description = "Reads a balance sheet" };
+
+            Assert.True(BOTrainingAgendaPlanning.LearningTargetAndSkillViewComparer.Equals(target, sameDescription));
+            Assert.Equal(BOTrainingAgendaPlanning.LearningTargetAndSkillViewComparer.GetHashCode(target),
+                BOTrainingAgendaPlanning.LearningTargetAndSkillViewComparer.GetHashCode(sameDescription));
+            // Another kind of object with the same description stays distinct.
+            Assert.False(BOTrainingAgendaPlanning.LearningTargetAndSkillViewComparer.Equals(target, protocolType));
+            Assert.False(BOTrainingAgendaPlanning.LearningTargetAndSkillViewComparer.Equals(target, new ObjectModel { Description = "Writes one" }));
+
+            Assert.False(BOTrainingAgendaPlanning.SubjectViewComparer.Equals(target, sameDescription));
+            Assert.True(BOTrainingAgendaPlanning.SubjectViewComparer.Equals(target, new ObjectModel { Title = "Target", Description = "else" }));
+        }
+}
 }
