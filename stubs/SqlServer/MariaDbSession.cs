@@ -1,0 +1,375 @@
+// Stand-in for SQL Server: runs each request of one client connection on its own MariaDB connection and writes
+// the answer as SQL Server gives it (result sets, return status, output parameters, errors).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MySqlConnector;
+
+namespace SqlServerStandIn
+{
+    /// <summary>A parameter of an RPC request.</summary>
+    internal sealed class RpcParameter
+    {
+        public string Name;
+        public bool IsOutput;
+        public TdsType Type;
+        public object Value;
+
+        public string PlainName { get { return Name.TrimStart('@'); } }
+    }
+
+    internal sealed class MariaDbSession : IDisposable
+    {
+        private const int ErrorNumberOther = 50000;
+        private readonly MySqlConnection connection;
+
+        public MariaDbSession(string connectionString)
+        {
+            var builder = new MySqlConnectionStringBuilder(connectionString) { AllowUserVariables = true, IgnoreCommandTransaction = true };
+            connection = new MySqlConnection(builder.ConnectionString);
+            connection.Open();
+        }
+
+        public bool InTransaction { get; private set; }
+
+        public void Dispose()
+        {
+            connection.Dispose();
+        }
+
+        public void Begin()
+        {
+            NonQuery("START TRANSACTION");
+            InTransaction = true;
+        }
+
+        public void Commit()
+        {
+            NonQuery("COMMIT");
+            InTransaction = false;
+        }
+
+        public void Rollback()
+        {
+            NonQuery("ROLLBACK");
+            InTransaction = false;
+        }
+
+        private void NonQuery(string sql, IEnumerable<MySqlParameter> parameters = null)
+        {
+            using (var command = new MySqlCommand(sql, connection))
+            {
+                if (parameters != null)
+                    command.Parameters.AddRange(parameters.ToArray());
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>A SQL batch: its result sets, each closed by DONE, and a final DONE.</summary>
+        public void Batch(string sql, TokenWriter w)
+        {
+            try
+            {
+                using (var command = new MySqlCommand(SqlDialect.Translate(sql), connection))
+                using (var reader = command.ExecuteReader())
+                {
+                    WriteResults(reader, w, TokenWriter.Done);
+                    reader.Close();
+                    w.WriteDone(TokenWriter.Done, TokenWriter.DoneCount, Math.Max(reader.RecordsAffected, 0));
+                }
+                TrackTransaction(sql);
+            }
+            catch (Exception e)
+            {
+                WriteError(w, e, null);
+                w.WriteDone(TokenWriter.Done, TokenWriter.DoneErrorStatus, 0);
+            }
+        }
+
+        private void TrackTransaction(string sql)
+        {
+            string text = SqlDialect.Translate(sql).Trim().TrimEnd(';').ToUpperInvariant();
+            if (text == "START TRANSACTION")
+                InTransaction = true;
+            else if (text == "COMMIT" || text == "ROLLBACK")
+                InTransaction = false;
+        }
+
+        /// <summary>An RPC: a procedure call, a scalar function call or sp_executesql; closed by DONEPROC.</summary>
+        public void Rpc(string procedure, List<RpcParameter> parameters, TokenWriter w, bool more)
+        {
+            string name = PlainName(procedure);
+            var tables = new List<string>();
+            ushort status = more ? TokenWriter.DoneMore : TokenWriter.DoneFinal;
+            try
+            {
+                if (string.Equals(name, "sp_executesql", StringComparison.OrdinalIgnoreCase))
+                    ExecuteSql(parameters, tables, w);
+                else
+                    Call(name, parameters, tables, w);
+            }
+            catch (Exception e)
+            {
+                WriteError(w, e, name);
+                status |= TokenWriter.DoneErrorStatus;
+            }
+            finally
+            {
+                foreach (var table in tables)
+                    NonQuery("DROP TEMPORARY TABLE IF EXISTS `" + table + "`");
+            }
+            w.WriteDone(TokenWriter.DoneProc, status, 0);
+        }
+
+        private static string PlainName(string name)
+        {
+            name = name.Replace("[", "").Replace("]", "");
+            int dot = name.LastIndexOf('.');
+            return dot >= 0 ? name.Substring(dot + 1) : name;
+        }
+
+        private void ExecuteSql(List<RpcParameter> parameters, List<string> tables, TokenWriter w)
+        {
+            string sql = SqlDialect.Translate(Convert.ToString(parameters[0].Value));
+            var values = new List<MySqlParameter>();
+            foreach (var p in parameters.Skip(2))
+            {
+                var tvp = p.Value as TvpValue;
+                if (tvp != null)
+                {
+                    FillTable(p.PlainName, tvp, tables);
+                    sql = System.Text.RegularExpressions.Regex.Replace(sql, "@" + p.PlainName + @"\b", "`" + p.PlainName + "`");
+                }
+                else
+                    values.Add(new MySqlParameter("@" + p.PlainName, p.Value));
+            }
+            using (var command = new MySqlCommand(sql, connection))
+            {
+                command.Parameters.AddRange(values.ToArray());
+                using (var reader = command.ExecuteReader())
+                    WriteResults(reader, w, TokenWriter.DoneInProc);
+            }
+            w.Byte(TokenWriter.ReturnStatus);
+            w.Int(0);
+        }
+
+        private sealed class RoutineParameter
+        {
+            public string Name;
+            public string Mode;
+        }
+
+        private void Call(string name, List<RpcParameter> parameters, List<string> tables, TokenWriter w)
+        {
+            string routineType = null;
+            var routineParameters = new List<RoutineParameter>();
+            using (var command = new MySqlCommand(
+                "SELECT r.ROUTINE_TYPE, p.PARAMETER_NAME, p.PARAMETER_MODE FROM information_schema.ROUTINES r " +
+                "LEFT JOIN information_schema.PARAMETERS p ON p.SPECIFIC_SCHEMA = r.ROUTINE_SCHEMA AND p.SPECIFIC_NAME = r.SPECIFIC_NAME " +
+                "AND p.ROUTINE_TYPE = r.ROUTINE_TYPE AND p.ORDINAL_POSITION > 0 " +
+                "WHERE r.ROUTINE_SCHEMA = DATABASE() AND r.ROUTINE_NAME = @name ORDER BY r.ROUTINE_TYPE DESC, p.ORDINAL_POSITION", connection))
+            {
+                command.Parameters.AddWithValue("@name", name);
+                using (var reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        if (routineType != null && routineType != reader.GetString(0))
+                            break;
+                        routineType = reader.GetString(0);
+                        if (!reader.IsDBNull(1))
+                            routineParameters.Add(new RoutineParameter { Name = reader.GetString(1), Mode = reader.IsDBNull(2) ? "IN" : reader.GetString(2) });
+                    }
+                }
+            }
+            if (routineType == null)
+                throw new StandInException(2812, string.Format("Could not find stored procedure '{0}'.", name));
+
+            var used = new HashSet<RpcParameter>();
+            foreach (var p in parameters.Where(p => p.Value is TvpValue))
+            {
+                FillTable(p.PlainName, (TvpValue)p.Value, tables);
+                used.Add(p);
+            }
+
+            var arguments = new List<string>();
+            var values = new List<MySqlParameter>();
+            var setup = new List<string>();
+            var outputs = new List<KeyValuePair<RpcParameter, string>>();
+            string returnVariable = null;
+            for (int i = 0; i < routineParameters.Count; i++)
+            {
+                var rp = routineParameters[i];
+                var caller = parameters.FirstOrDefault(p => !used.Contains(p) && Matches(p.PlainName, rp.Name));
+                if (caller != null)
+                    used.Add(caller);
+                if (rp.Mode == "IN")
+                {
+                    if (caller == null)
+                        arguments.Add("NULL");
+                    else
+                    {
+                        arguments.Add("@__p" + i);
+                        values.Add(new MySqlParameter("@__p" + i, caller.Value));
+                    }
+                    continue;
+                }
+                string variable = "@__o" + i;
+                arguments.Add(variable);
+                if (caller != null && rp.Mode == "INOUT")
+                {
+                    setup.Add(string.Format("SET {0} = @__p{1}", variable, i));
+                    values.Add(new MySqlParameter("@__p" + i, caller.Value));
+                }
+                else
+                    setup.Add(string.Format("SET {0} = NULL", variable));
+                if (caller != null)
+                {
+                    if (caller.IsOutput)
+                        outputs.Add(new KeyValuePair<RpcParameter, string>(caller, variable));
+                }
+                else if (string.Equals(rp.Name, "RETURN_VALUE", StringComparison.OrdinalIgnoreCase))
+                    returnVariable = variable;
+            }
+            var unknown = parameters.FirstOrDefault(p => !used.Contains(p));
+            if (unknown != null)
+                throw new StandInException(8145, string.Format("{0} is not a parameter for procedure {1}.", unknown.Name, name));
+
+            if (routineType == "FUNCTION")
+            {
+                CallFunction(name, arguments, values, w);
+                return;
+            }
+
+            if (setup.Count > 0)
+                NonQuery(string.Join("; ", setup), values);
+            using (var command = new MySqlCommand(string.Format("CALL `{0}`({1})", name, string.Join(", ", arguments)), connection))
+            {
+                command.Parameters.AddRange(values.Select(v => v.Clone()).ToArray());
+                using (var reader = command.ExecuteReader())
+                    WriteResults(reader, w, TokenWriter.DoneInProc);
+            }
+
+            var variables = outputs.Select(o => o.Value).ToList();
+            if (returnVariable != null)
+                variables.Add(returnVariable);
+            object[] results = new object[variables.Count];
+            if (variables.Count > 0)
+            {
+                using (var command = new MySqlCommand("SELECT " + string.Join(", ", variables), connection))
+                using (var reader = command.ExecuteReader())
+                {
+                    reader.Read();
+                    reader.GetValues(results);
+                }
+            }
+            object returnValue = returnVariable == null ? null : results[results.Length - 1];
+            w.Byte(TokenWriter.ReturnStatus);
+            w.Int(returnValue == null || returnValue is DBNull ? 0 : Convert.ToInt32(returnValue));
+            for (int i = 0; i < outputs.Count; i++)
+                WriteReturnValue(w, parameters.IndexOf(outputs[i].Key), outputs[i].Key.Name, 0x01, outputs[i].Key.Type.ForReply(), results[i]);
+        }
+
+        private void CallFunction(string name, List<string> arguments, List<MySqlParameter> values, TokenWriter w)
+        {
+            using (var command = new MySqlCommand(string.Format("SELECT `{0}`({1})", name, string.Join(", ", arguments)), connection))
+            {
+                command.Parameters.AddRange(values.ToArray());
+                using (var reader = command.ExecuteReader())
+                {
+                    var rows = new List<object[]>();
+                    while (reader.Read())
+                        rows.Add(new[] { reader.GetValue(0) });
+                    var type = ResultTypes.Of((MySqlDbColumn)reader.GetColumnSchema()[0], rows, 0);
+                    WriteReturnValue(w, 0, "", 0x02, type, rows.Count == 0 ? DBNull.Value : rows[0][0]);
+                }
+            }
+        }
+
+        private static void WriteReturnValue(TokenWriter w, int ordinal, string name, byte status, TdsType type, object value)
+        {
+            w.Byte(TokenWriter.ReturnValue);
+            w.UShort(ordinal);
+            w.BVarChar(name);
+            w.Byte(status);
+            w.Int(0);
+            w.UShort(0x01);
+            type.Write(w);
+            type.WriteValue(w, value);
+        }
+
+        private static bool Matches(string callerName, string procedureName)
+        {
+            return string.Equals(callerName, procedureName, StringComparison.OrdinalIgnoreCase)
+                || string.Equals("p_" + callerName, procedureName, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>A table-valued parameter becomes a temporary table of the parameter's name, shaped like its type's table.</summary>
+        private void FillTable(string table, TvpValue tvp, List<string> tables)
+        {
+            NonQuery("DROP TEMPORARY TABLE IF EXISTS `" + table + "`");
+            NonQuery(string.Format("CREATE TEMPORARY TABLE `{0}` LIKE `{1}`", table, PlainName(tvp.TypeName)));
+            tables.Add(table);
+            foreach (var row in tvp.Rows)
+            {
+                var values = row.Select((v, i) => new MySqlParameter("@v" + i, v)).ToList();
+                NonQuery(string.Format("INSERT INTO `{0}` VALUES ({1})", table, string.Join(", ", values.Select(v => v.ParameterName))), values);
+            }
+        }
+
+        /// <summary>Every result set of the reader as COLMETADATA, ROWs and a done token with its row count.</summary>
+        private static void WriteResults(MySqlDataReader reader, TokenWriter w, byte doneToken)
+        {
+            do
+            {
+                if (reader.FieldCount == 0)
+                    continue;
+                var columns = reader.GetColumnSchema().Cast<MySqlDbColumn>().ToList();
+                var rows = new List<object[]>();
+                while (reader.Read())
+                {
+                    var row = new object[reader.FieldCount];
+                    reader.GetValues(row);
+                    rows.Add(row);
+                }
+                var types = columns.Select((c, i) => ResultTypes.Of(c, rows, i)).ToList();
+
+                w.Byte(TokenWriter.ColMetadata);
+                w.UShort(columns.Count);
+                for (int i = 0; i < columns.Count; i++)
+                {
+                    w.Int(0);
+                    w.UShort(0x01);
+                    types[i].Write(w);
+                    w.BVarChar(columns[i].ColumnName);
+                }
+                foreach (var row in rows)
+                {
+                    w.Byte(TokenWriter.Row);
+                    for (int i = 0; i < row.Length; i++)
+                        types[i].WriteValue(w, row[i]);
+                }
+                w.WriteDone(doneToken, (ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount), rows.Count);
+            } while (reader.NextResult());
+        }
+
+        private static void WriteError(TokenWriter w, Exception e, string procedure)
+        {
+            var mysql = e as MySqlException;
+            var standIn = e as StandInException;
+            int number = mysql != null ? mysql.Number : standIn != null ? standIn.Number : ErrorNumberOther;
+            w.WriteError(number, e.Message, procedure);
+        }
+    }
+
+    /// <summary>An error the stand-in itself raises, with SQL Server's number for it.</summary>
+    internal sealed class StandInException : Exception
+    {
+        public StandInException(int number, string message) : base(message)
+        {
+            Number = number;
+        }
+
+        public int Number { get; private set; }
+    }
+}
