@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 
-using Veldabex.BizObjects.Xml;
-using Veldabex.BizObjects.Tas.Questions.QuestionParts;
 using Veldabex.BizObjects.Tas.Questions;
-using Veldabex.BizObjects.Tas.Questions.Answers;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.DataAccess;
 using WELRODOR.Utils;
@@ -14,18 +11,10 @@ using Veldabex.Core.Enums;
 using Veldabex.BizObjects.Authorization;
 using Veldabex.Web.Model.AdminTool;
 using Veldabex.Core;
-using Veldabex.BizObjects.LearnerCourses;
-using Veldabex.Web.UI;
-using Veldabex.BizObjects.Reporting;
-using Veldabex.BizObjects.Tas.ProfileEvents;
 using Veldabex.Web.Model;
-using Export.Questions;
 using System.Xml;
 using System.Linq;
-using ExportMapping;
-using Export;
 using System.Web;
-using Veldabex.Core.Enums.CoursePlayer;
 
 namespace Veldabex.BizObjects.Tas.DataLayers
 {

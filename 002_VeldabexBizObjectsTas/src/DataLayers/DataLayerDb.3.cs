@@ -4,18 +4,10 @@ using System.Data.SqlClient;
 using System.Web;
 using System.Collections.Generic;
 using WELRODOR.Utils;
-using FlexCel.Core;
-using FlexCel.Report;
 using System.Linq;
 
 using Veldabex.DataAccess;
-using Veldabex.BizObjects.Tas.Players;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.Certificates;
-using Veldabex.BizObjects.Tas.Media;
-using Veldabex.BizObjects.Tas.UserLearning;
-using Veldabex.BizObjects.Tas.Pages;
-using Veldabex.BizObjects.Tas.SCORM;
 using log4net;
 
 namespace Veldabex.BizObjects.Tas.DataLayers

@@ -9,8 +9,6 @@ using WELRODOR.Utils;
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.BizObjects.Tas.Questions;
-using Veldabex.BizObjects.Tas.TestProcesses;
-using Veldabex.Core.LogException;
 using Veldabex.Core.Enums;
 using System.Xml;
 using System.IO;

@@ -6,16 +6,10 @@ using System.Xml.XPath;
 using System.Drawing.Imaging;
 using Veldabex.DataAccess;
 using Veldabex.Core;
-using Veldabex.Core.Bases;
 using WELRODOR.Utils;
-using Veldabex.BizObjects.Tas.Bases;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.Values;
-using Veldabex.BizObjects.Tas.ValueFields;
-using Veldabex.BizObjects.Tas.Media;
-using Veldabex.BizObjects.Tas.Common;
 using System.Data.SqlClient;
 using log4net;
 using log4net.Config;
@@ -97,7 +91,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
         /// Looks up a question by session and question id only. If the procedure fails, null is
         /// returned and the error is logged, not thrown.
         /// </summary>
-        public TestSessionQuestion GetTestSessionQuestion(Guid testsession_id, Guid question_id, SerializeOptions options)
+        public override TestSessionQuestion GetTestSessionQuestion(Guid testsession_id, Guid question_id, SerializeOptions options)
         {
 
             DataLayerDb.log.Debug("DataLayerDb.GetTestSessionQuestion(" + testsession_id.ToString() + ", " + question_id.ToString() + ") started...");
@@ -223,7 +217,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
         /// throws, the topic and subject-group links are checked. When one of them was changed, the
         /// save is tried once more; otherwise it returns false.
         /// </summary>
-        public bool SaveTestSessionQuestion(Veldabex.BizObjects.Tas.Tests.TestSessionQuestion tsq, Guid tsId, Guid tspId, Core.SerializeOptions options = null)
+        public bool SaveTestSessionQuestion(Veldabex.BizObjects.Tas.Tests.TestSessionQuestion tsq, Guid tsId, Guid tspId, SerializeOptions options = null)
         {
             if (tsq == null)
                 return false;

@@ -6,14 +6,10 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 	using Veldabex.DataAccess;
 	using WELRODOR.Utils;
 	using Veldabex.ConfigurationSections;
-	using Veldabex.BizObjects.Tas.Activities;
 	using Veldabex.BizObjects.Tas.DataLayers;
 	using Veldabex.BizObjects.Tas.Questions;
 	using Veldabex.BizObjects.Tas.Categories;
-	using Veldabex.BizObjects.Tas.Reports.Statistics;
 	using System.Data;
-    using ICSharpCode.SharpZipLib.Zip;
-    using Veldabex.BizObjects.Tos.ExternP;
 
     public partial class DataLayerDb : DataLayer
 	{

@@ -4,16 +4,10 @@ using System.Data;
 using System.Data.SqlClient;
 
 using WELRODOR.Utils;
-using WELRODOR.Utils.DataAccess;
-using WELRODOR.Utils.Collections;
 using Veldabex.DataAccess;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.BizObjects.Tas.Questions;
-using Veldabex.BizObjects.Tas.ExternalSystems;
 using Veldabex.BizObjects.Tas.Categories;
-using Veldabex.BizObjects.Tas.Learners;
-using Veldabex.BizObjects.Site;
-using Export;
 using Veldabex.ConfigurationSections;
 using log4net;
 

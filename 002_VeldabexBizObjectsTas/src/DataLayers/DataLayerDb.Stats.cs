@@ -5,19 +5,13 @@ using System.Data.SqlClient;
 using log4net;
 using System.Data;
 
-using Veldabex.BizObjects.Tas.Results;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.Questions;
-using Veldabex.BizObjects.Tas.Schedules;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.Tests.Printing;
 
 using Veldabex.DataAccess;
-using Veldabex.ModelA.Utils;
-using Veldabex.BizObjects.Utils;
 
 using WELRODOR.Utils;
-using Export;
 
 namespace Veldabex.BizObjects.Tas.DataLayers {
     public partial class DataLayerDb {

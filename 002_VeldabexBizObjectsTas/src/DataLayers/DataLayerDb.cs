@@ -8,7 +8,6 @@ using System.Xml;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.Users;
 using Veldabex.DataAccess;
 using Veldabex.Web.Model.AdminTool;
 using WELRODOR.Utils;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
-using Veldabex.Core.GlobalConstants;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.Core;

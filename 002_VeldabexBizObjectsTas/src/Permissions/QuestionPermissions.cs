@@ -1,6 +1,5 @@
 using System;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.Core.GlobalConstants;
 
 namespace Veldabex.BizObjects.Tas.Permissions
 {

@@ -42,7 +42,7 @@ namespace Veldabex.BizObjects.Tas.ReactRendering
         /// </summary>
         public string StartTestText(TestSessionContext context)
         {
-            if (context.State.StateType == TestSessionState.EState.Created)
+            if (context.State.StateType == TestSessionState.EState.Preparing)
             {
                 if (context.TestInfo.Mode == Test.TestMode.Exercise)
                 {

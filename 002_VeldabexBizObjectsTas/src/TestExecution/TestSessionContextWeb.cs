@@ -4,12 +4,7 @@ using System.Web;
 using Veldabex.DataAccess;
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.Web.UI;
 using Veldabex.BizObjects.Tas;
-using Veldabex.BizObjects.Tas.Grids;
-using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
-using ICSharpCode.SharpZipLib.Core;
 using Veldabex.BizObjects.Tas.DataLayers;
 
 namespace Veldabex.BizObjects.Tas.TestExecution

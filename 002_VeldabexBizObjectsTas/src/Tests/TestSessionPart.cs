@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 using System.Web.UI;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.DataAccess;
-using Veldabex.BizObjects.Tas.QuestionTypes;
 using vListItem = System.Web.UI.WebControls.ListItem;
 
 namespace Veldabex.BizObjects.Tas.Tests

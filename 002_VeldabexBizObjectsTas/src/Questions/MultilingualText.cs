@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+
+namespace Veldabex.BizObjects.Tas.Questions
+{
+    /// <summary>
+    /// A rich (HTML) text of a question in several languages, placed like any layoutable element.
+    /// </summary>
+    [Serializable]
+    public class MultilingualText : LayoutableElement
+    {
+        private const string XML_TAG_ROOT = "MultilingualText";
+
+        private PlainMultilingualText _texts = new PlainMultilingualText();
+
+        public MultilingualText()
+        {
+        }
+
+        protected MultilingualText(MultilingualText that) : base(that)
+        {
+            _texts = (PlainMultilingualText)that._texts.Clone();
+        }
+
+        public static MultilingualText NewFromXml(XmlReader reader, SerializeOptions options)
+        {
+            MultilingualText result = new MultilingualText();
+            result.FromXml(reader, options);
+            return result;
+        }
+
+        public void AddText(string text, int languageId)
+        {
+            _texts.AddText(text, languageId);
+        }
+
+        public IEnumerable<int> GetLanguages()
+        {
+            return _texts.GetLanguages();
+        }
+
+        public string GetText(int languageId)
+        {
+            return _texts.GetText(languageId);
+        }
+
+        public string GetText(int languageId, bool fallback)
+        {
+            return _texts.GetText(languageId, fallback);
+        }
+
+        public override void FromXml(XmlReader reader, SerializeOptions options)
+        {
+            reader.MoveToContent();
+            if (reader.Name != XML_TAG_ROOT || reader.NodeType != XmlNodeType.Element)
+            {
+                throw new ArgumentException("MultilingualText.FromXml: Couldn't find root tag (MultilingualText), read " + reader.Name);
+            }
+            reader.Read();
+            base.FromXml(reader, options);
+            while (!(reader.Name == XML_TAG_ROOT && reader.NodeType == XmlNodeType.EndElement))
+            {
+                if (reader.Name == "PlainMultilingualText" && reader.NodeType == XmlNodeType.Element)
+                {
+                    _texts = PlainMultilingualText.NewFromXml(reader, options);
+                }
+                reader.Read();
+            }
+        }
+
+        public override void ToXml(XmlWriter writer, SerializeOptions options)
+        {
+            writer.WriteStartElement(XML_TAG_ROOT);
+            base.ToXml(writer, options);
+            _texts.ToXml(writer, options);
+            writer.WriteEndElement();
+        }
+
+        public override object Clone()
+        {
+            return new MultilingualText(this);
+        }
+    }
+}

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+
+namespace Veldabex.BizObjects.Tas.Tests
+{
+    /// <summary>
+    /// A node of a test's tree of question pools: the questions assigned to it directly
+    /// (LocalQuestionIds, each with its assignment mode) and its sub-pools.
+    /// </summary>
+    [Serializable]
+    public class QuestionPool
+    {
+        public enum AssignmentMode
+        {
+            Directly = 0,
+            Randomly = 1,
+            Locked = 2,
+            Deleted = 3
+        }
+
+        public Guid Id = Guid.NewGuid();
+        public QuestionPool Parent;
+        public bool Locked;
+
+        /// <summary>
+        /// Only the directly assigned questions are asked.
+        /// </summary>
+        public bool Assigned;
+        public int? PercentageEasy;
+        public int? PercentageMiddle;
+        public int? PercentageHard;
+        public Guid QuestionCategoryId = Guid.Empty;
+        public int? UserMin;
+        public int? UserMax;
+
+        private readonly List<Guid> _localQuestionIds = new List<Guid>();
+        private readonly Dictionary<Guid, AssignmentMode> _questionAssignmentModes = new Dictionary<Guid, AssignmentMode>();
+        private readonly List<QuestionPool> _questionPools = new List<QuestionPool>();
+
+        private QuestionPool()
+        {
+        }
+
+        public static QuestionPool New()
+        {
+            return new QuestionPool();
+        }
+
+        /// <summary>
+        /// The most questions this pool itself gives to a test: UserMax, unlimited when not set.
+        /// </summary>
+        public int Max
+        {
+            get { return UserMax ?? int.MaxValue; }
+        }
+
+        public List<Guid> LocalQuestionIds
+        {
+            get { return _localQuestionIds; }
+        }
+
+        public Dictionary<Guid, AssignmentMode> QuestionAssigmentModes
+        {
+            get { return _questionAssignmentModes; }
+        }
+
+        public List<QuestionPool> QuestionPools
+        {
+            get { return _questionPools; }
+        }
+
+        public void AddChildPool(QuestionPool pool)
+        {
+            pool.Parent = this;
+            _questionPools.Add(pool);
+        }
+
+        public void InsertChildPool(int index, QuestionPool pool)
+        {
+            pool.Parent = this;
+            _questionPools.Insert(index, pool);
+        }
+
+        public void RemoveChild(QuestionPool pool)
+        {
+            if (_questionPools.Remove(pool))
+            {
+                pool.Parent = null;
+            }
+        }
+
+        /// <summary>
+        /// Assigns a question to this pool; assigning it again changes its mode.
+        /// </summary>
+        public void AddQuestion(Guid questionId, AssignmentMode mode)
+        {
+            if (!_questionAssignmentModes.ContainsKey(questionId))
+            {
+                _localQuestionIds.Add(questionId);
+            }
+            _questionAssignmentModes[questionId] = mode;
+        }
+
+        /// <summary>
+        /// The ids of the questions with that mode in this pool and its sub-pools.
+        /// </summary>
+        public List<Guid> GetQuestionIdsByMode(AssignmentMode mode)
+        {
+            List<Guid> result = new List<Guid>();
+            foreach (Guid id in _localQuestionIds)
+            {
+                if (_questionAssignmentModes[id] == mode)
+                {
+                    result.Add(id);
+                }
+            }
+            foreach (QuestionPool pool in _questionPools)
+            {
+                result.AddRange(pool.GetQuestionIdsByMode(mode));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The number of questions in this pool and its sub-pools that can be asked (neither
+        /// locked nor deleted); a locked pool has none.
+        /// </summary>
+        public int GetQuestionCount()
+        {
+            if (Locked)
+            {
+                return 0;
+            }
+            int count = GetQuestionIdsByMode(AssignmentMode.Directly).Count + GetQuestionIdsByMode(AssignmentMode.Randomly).Count;
+            return count;
+        }
+
+        /// <summary>
+        /// The difficulty distribution of this pool in percent; all 0 when none is set.
+        /// </summary>
+        public Dictionary<Questions.Question.QuestionDifficulty, int> GetDifficultyDistribution()
+        {
+            return new Dictionary<Questions.Question.QuestionDifficulty, int>
+            {
+                { Questions.Question.QuestionDifficulty.Easy, PercentageEasy ?? 0 },
+                { Questions.Question.QuestionDifficulty.Middle, PercentageMiddle ?? 0 },
+                { Questions.Question.QuestionDifficulty.Hard, PercentageHard ?? 0 }
+            };
+        }
+    }
+}
