@@ -15,7 +15,8 @@ CREATE TABLE tblItems (
   deleted DATETIME(3) NULL
 );
 
--- A user's status in an item (progressState: ProgressState).
+-- A user's status in an item (progressState: ProgressState). A pre-deleted status belongs to the
+-- archive user of its original user until it is restored or deleted.
 CREATE TABLE tblUserItemStatus (
   id CHAR(36) NOT NULL PRIMARY KEY,
   user_id INT NOT NULL,
@@ -30,7 +31,7 @@ CREATE TABLE tblUserItemStatus (
   educationTime_id CHAR(36) NULL,
   preDeleted DATETIME(3) NULL,
   dailyLog_id INT NULL,
-  archivedUser_id INT NULL
+  originalUser_id INT NULL
 );
 
 CREATE TABLE tblFAQEntries (
