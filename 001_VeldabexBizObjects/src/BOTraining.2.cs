@@ -5,11 +5,8 @@ using System.ComponentModel.DataAnnotations;
 using Veldabex.DataAccess;
 using Veldabex.BizObjects.Linker;
 using Veldabex.Web.ViewModel.ListEntries;
-using Veldabex.BizObjects.SFI;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
-using Veldabex.Web.Model.AdminTool.Reporting;
-using Veldabex.Web.Configuration;
 using WELRODOR.Utils.DateFormatting;
 
 namespace Veldabex.BizObjects

@@ -6,6 +6,8 @@ namespace Veldabex.Core.Enums
     public enum EnumAction
     {
         ActRestorePreDeletedStatuses,
-        ActNewCertificate
+        ActNewCertificate,
+        ActNewMainFocus,
+        ActEditMainFocus
     }
 }

@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using log4net;
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
+using Veldabex.Core.Enums;
 
 namespace Veldabex.Web.Model.AdminTool.ContentManagement
 {
