@@ -13,7 +13,7 @@ using Veldabex.Core;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
-using VIWIS.Utils;
+using WELRODOR.Utils;
 #endregion
 namespace Veldabex.BizObjects
 {
@@ -622,7 +622,7 @@ namespace Veldabex.BizObjects
                 {
                     throw new DatabaseException("sp_CreateMailTemplateVariant", code);
                 }
-                return VIWIS.Utils.CommonHelper.GetGuid(variantIdParameter.Value);
+                return WELRODOR.Utils.CommonHelper.GetGuid(variantIdParameter.Value);
             }
         }
 
@@ -637,7 +637,7 @@ namespace Veldabex.BizObjects
                     commandTimeout: Database.CommandTimeout);
 
                 // Duplicate organisation unit ids in the result make ToDictionary throw.
-                return pairs.ToDictionary(pair => (Guid)VIWIS.Utils.CommonHelper.GetGuid(pair.organisationUnit_id), pair => (string)pair.title);
+                return pairs.ToDictionary(pair => (Guid)WELRODOR.Utils.CommonHelper.GetGuid(pair.organisationUnit_id), pair => (string)pair.title);
             }
         }
 
@@ -683,7 +683,7 @@ namespace Veldabex.BizObjects
             // ".OU".
             var codekeyTemplate = variantType == MailTemplateVariantType.StandardVariant ? $"{appUser.Mandator.ResourceString(parent[Columns.Codekey] + ".VariantCodeKeyTemplate")}" : $"{parent[Columns.Codekey]}.{appUser.ResourceString("OU.VariantCodeKeyTemplate")}";
 
-            return CreateMailTemplateVariant(VIWIS.Utils.CommonHelper.GetGuid(parent[Columns.Id]), appUser.UserId, codekeyTemplate, variantType);
+            return CreateMailTemplateVariant(WELRODOR.Utils.CommonHelper.GetGuid(parent[Columns.Id]), appUser.UserId, codekeyTemplate, variantType);
         }
 
         public static DataTable GetCategories()
@@ -789,7 +789,7 @@ namespace Veldabex.BizObjects
                     throw new DatabaseException("sp_IsVariantCodekeyUnique", code);
                 }
                 // A null or unparsable output value counts as not unique.
-                return VIWIS.Utils.CommonHelper.SafeParse(isUniqueParameter.Value, false);
+                return WELRODOR.Utils.CommonHelper.SafeParse(isUniqueParameter.Value, false);
             }
         }
 
@@ -828,7 +828,7 @@ namespace Veldabex.BizObjects
             var result = new List<KeyValuePair<Guid, string>>();
             foreach (DataRow row in dataset.Tables[0].Rows)
             {
-                Guid id = VIWIS.Utils.CommonHelper.GetGuid(row[Columns.Id]);
+                Guid id = WELRODOR.Utils.CommonHelper.GetGuid(row[Columns.Id]);
                 string codeKey = row[Columns.Codekey].ToString();
                 // The parent row is shown under the localised "Standard" label; variants show
                 // their own codekey.
@@ -859,7 +859,7 @@ namespace Veldabex.BizObjects
             var result = new List<Veldabex.Core.DTO.MailTemplatelnfo>();
             foreach (DataRow row in dataset.Tables[0].Rows)
             {
-                Guid id = VIWIS.Utils.CommonHelper.GetGuid(row[Columns.Id]);
+                Guid id = WELRODOR.Utils.CommonHelper.GetGuid(row[Columns.Id]);
                 string codeKey = row[Columns.Codekey].ToString();
                 result.Add(new Veldabex.Core.DTO.MailTemplatelnfo
                 {
@@ -867,8 +867,8 @@ namespace Veldabex.BizObjects
                     CodeKey = codeKey,
                     Name = codeKey.Equals(parentCodekey) ? GetTemplateNameForCodekey(mandator, languageId, codeKey) : string.Empty,
                     NameOrCodeKey = codeKey.Equals(parentCodekey) ? GetTemplateNameForCodekey(mandator, languageId, codeKey) : codeKey,
-                    IsVariantTemplate = VIWIS.Utils.CommonHelper.GetBool(row[Columns.IsVariantTemplate], false),
-                    VariantType = row[Columns.VariantType] != DBNull.Value ? (MailTemplateVariantType?)VIWIS.Utils.CommonHelper.ParseEnum<Veldabex.Core.Enums.MailTemplateVariantType>(row[Columns.VariantType].ToString(), true) : null
+                    IsVariantTemplate = WELRODOR.Utils.CommonHelper.GetBool(row[Columns.IsVariantTemplate], false),
+                    VariantType = row[Columns.VariantType] != DBNull.Value ? (MailTemplateVariantType?)WELRODOR.Utils.CommonHelper.ParseEnum<Veldabex.Core.Enums.MailTemplateVariantType>(row[Columns.VariantType].ToString(), true) : null
                 });
             }
 

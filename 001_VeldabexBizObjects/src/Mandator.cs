@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Xml.Linq;
 using log4net;
 using Veldabex.BizObjects.Configuration;
 using Veldabex.Core.Configuration;
+using Veldabex.DataAccess;
 using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects
@@ -141,6 +143,66 @@ namespace Veldabex.BizObjects
         /// never changed.
         /// </summary>
         public int PasswordExpiryDays => CommonHelper.GetInt(GetSetting("PasswordExpiryDays"), 0);
+
+        /// <summary>
+        /// Whether the managers of the next higher organisation unit are notified too where the
+        /// affected user is a manager.
+        /// </summary>
+        public bool MailNotificationManagersOfHigherOu => CommonHelper.GetBool(GetSetting("MailNotificationManagersOfHigherOu"), false);
+
+        /// <summary>
+        /// The names of the mail templates in a language (default: the mandator's), by code key,
+        /// from the resources "MailTemplate.{codekey}.Name".
+        /// </summary>
+        public Dictionary<string, string> MailTemplateCodeKeys(int? languageId)
+        {
+            const string prefix = "MailTemplate.", suffix = ".Name";
+            var result = new Dictionary<string, string>();
+            foreach (var key in ResourceKeys().Where(k => k.StartsWith(prefix) && k.EndsWith(suffix) && k.Length > prefix.Length + suffix.Length))
+            {
+                result[key.Substring(prefix.Length, key.Length - prefix.Length - suffix.Length)] = ResourceString(key, languageId ?? DefaultLanguageId);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The subjects of the mail templates in a language, by code key, from the resources
+        /// "{codekey}.Subject"; templates without a subject are left out.
+        /// </summary>
+        public Dictionary<string, string> MailTemplateSubjects(int? languageId)
+        {
+            var keys = new HashSet<string>(ResourceKeys());
+            return MailTemplateCodeKeys(languageId).Keys.Where(codekey => keys.Contains(codekey + ".Subject"))
+                .ToDictionary(codekey => codekey, codekey => ResourceString(codekey + ".Subject", languageId ?? DefaultLanguageId));
+        }
+
+        private IEnumerable<string> ResourceKeys()
+        {
+            var own = _resources.Values.SelectMany(texts => texts.Keys);
+            return (_defaultMandator == null ? own : own.Concat(_defaultMandator.ResourceKeys())).Distinct();
+        }
+
+        /// <summary>
+        /// The e-mail address of one of the mandator's training organizers; null where there is none.
+        /// </summary>
+        public string GetOrganizerEmail(Guid organizerId)
+        {
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@mandator_id", Id),
+                new SqlParameter("@organizer_id", organizerId)
+            };
+            DbAccess db = new DbAccess();
+            try
+            {
+                object email = db.ExecuteScalar("sp_GetOrganizerEmail", parameters);
+                return email == null || email == DBNull.Value ? null : email.ToString();
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+        }
 
         /// <summary>
         /// Base URL of the external test system for a page requested on host: the setting

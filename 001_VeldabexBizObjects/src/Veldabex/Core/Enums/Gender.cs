@@ -7,6 +7,7 @@ namespace Veldabex.Core.Enums
     public enum Gender
     {
         Undefined = 0,
+        None = Undefined,
         Male = 1,
         Female = 2
     }
