@@ -10,6 +10,18 @@ namespace Veldabex.BizObjects
     [Serializable]
     public class ModifiedData
     {
+        public ModifiedData()
+        {
+        }
+
+        /// <summary>
+        /// No creation or modification known.
+        /// </summary>
+        public static ModifiedData EmptyData
+        {
+            get { return new ModifiedData(); }
+        }
+
         /// <summary>
         /// Reads the created and modified columns of the row; a result set that carries the
         /// lastModified columns instead of the modified ones is read from those.

@@ -63,6 +63,36 @@ namespace Veldabex.BizObjects.DataAccess
         }
 
         /// <summary>
+        /// Runs a procedure that stages a temporary version: the caller's version goes in, the
+        /// number of the staged version comes back (the caller's one when the procedure sets none).
+        /// </summary>
+        public static Result<int> CreateTempVersion(string spName, List<SqlParameter> parameters, int version)
+        {
+            var versionParameter = new SqlParameter("@version", SqlDbType.Int) { Value = version, Direction = ParameterDirection.InputOutput };
+            parameters.Add(versionParameter);
+            using (var dbAccess = new DbAccess())
+            {
+                int retVal;
+                try
+                {
+                    retVal = dbAccess.Execute(spName, parameters);
+                }
+                catch (SqlException e)
+                {
+                    log.Error("Exception executing " + spName + " " + e);
+                    return Result.Fail<int>(string.Format("SqlException occurred calling {0}, check the log for details.", spName));
+                }
+
+                if (retVal != 0)
+                {
+                    return Result.Fail<int>(string.Format("Call to {0} failed with return value {1}", spName, retVal));
+                }
+            }
+
+            return Result.Ok(versionParameter.Value == null || versionParameter.Value == DBNull.Value ? version : Convert.ToInt32(versionParameter.Value));
+        }
+
+        /// <summary>
         /// Deletes the temporary version of the row whose tableIdentifier column holds id.
         /// </summary>
         public static Result DeleteTempVersion(Guid id, int version, string tableName, string tableIdentifier)

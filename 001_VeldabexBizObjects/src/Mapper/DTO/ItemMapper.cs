@@ -1,6 +1,4 @@
 using System;
-using BOItems;
-using BOUsers;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Authorization;
 using Veldabex.Core;

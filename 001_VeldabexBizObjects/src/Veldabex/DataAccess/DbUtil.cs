@@ -44,6 +44,12 @@ namespace Veldabex.DataAccess
             return PairsParam(name, "dbo.typeGuidGuidPairs", pairs);
         }
 
+        /// <summary>A dbo.typeGuidIntPairs parameter (key, value); null is sent as an empty list.</summary>
+        public static SqlParameter Param(string name, IEnumerable<KeyValuePair<Guid, int>> pairs)
+        {
+            return PairsParam(name, "dbo.typeGuidIntPairs", pairs);
+        }
+
         private static SqlParameter TableParam<T>(string name, string typeName, IEnumerable<T> values)
         {
             return new SqlParameter(name, SqlDbType.Structured)

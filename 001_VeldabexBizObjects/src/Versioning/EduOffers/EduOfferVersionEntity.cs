@@ -6,7 +6,6 @@ using Veldabex.Core;
 using Veldabex.Core.Constants.Database;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
-using Veldabex.Core.Models;
 using Veldabex.Web.Model.AdminTool.ContentManagement;
 
 namespace Veldabex.BizObjects.Versioning.EduOffers

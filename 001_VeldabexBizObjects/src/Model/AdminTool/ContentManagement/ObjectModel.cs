@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 using log4net;
 using Veldabex.Web.Model.AdminTool;
 
@@ -93,6 +95,19 @@ namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement
             BOObjects.ChangeObject(Type, ref id, currentUser.MandantId, Title, TitleForLearners, Description, currentUser, out version);
             Id = id;
             Version = version;
+        }
+    
+        /// <summary>
+        /// The title must not be empty.
+        /// </summary>
+        public virtual List<ValidationResult> Validate(ValidationContext validationContext, Mandator mandator)
+        {
+            var results = new List<ValidationResult>();
+            if (string.IsNullOrEmpty(Title))
+            {
+                results.Add(new ValidationResult(mandator.ResourceString("AdminTool.General.Error.TitleNotEmptyMessage"), new[] { mandator.ResourceString("AdminTool.General.Caption.Title") }));
+            }
+            return results;
         }
     }
 }

@@ -5,11 +5,9 @@ using System.Linq;
 using Veldabex.BizObjects.Comparers;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Mapper.DTO;
-using Veldabex.BizObjects.Share;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
-using Veldabex.Core.Extensions;
 using Veldabex.Web.Model.AdminTool;
 
 namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement

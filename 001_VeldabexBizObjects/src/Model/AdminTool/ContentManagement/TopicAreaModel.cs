@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using Veldabex.BizObjects.DataAccess;
-using Veldabex.BizObjects.Share;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
-using BOContacts = Veldabex.BizObjects.CrmContact;
+using BOContacts = Veldabex.BizObjects.BOContacts;
 using Veldabex.BizObjects.Comparers;
 using Veldabex.BizObjects.Mapper.DTO;
-using Veldabex.Core.Extensions;
 using Veldabex.Web.Model.AdminTool;
 
 namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.DataAccess;
-using Veldabex.BizObjects.Import;
 
 namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement
 {

@@ -274,14 +274,14 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
         protected override void SaveDataToDatabase(AppUser currentUser)
         {
             String oMessage = "Document '{0}' updated.";
-            Veldabex.BizObjects.EnumAction action = Veldabex.BizObjects.EnumAction.ActEditDocument;
+            VeldabexEnums.EnumAction action = VeldabexEnums.EnumAction.ActEditDocument;
 
             // A missing Id means a new document: it gets a fresh Guid and is logged as an import
             // instead of an edit.
             if (!Id.HasValue)
             {
                 oMessage = "Document '{0}' created.";
-                action = Veldabex.BizObjects.EnumAction.ActImportDocument;
+                action = VeldabexEnums.EnumAction.ActImportDocument;
                 Id = Guid.NewGuid();
             }
 
