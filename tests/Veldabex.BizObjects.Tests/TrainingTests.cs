@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Reflection;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.ItemBooking.Actions;
+using Veldabex.BizObjects.Mapper.PrintTemplates;
+using Veldabex.BizObjects.Model.AdminTool;
+using Veldabex.BizObjects.Model.PrintModels;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core.Enums;
 using Xunit;
@@ -101,6 +106,52 @@ namespace Veldabex.BizObjects.Tests
 
             Assert.False(BOTrainingAgendaPlanning.SubjectViewComparer.Equals(target, sameDescription));
             Assert.True(BOTrainingAgendaPlanning.SubjectViewComparer.Equals(target, new ObjectModel { Title = "Target", Description = "else" }));
+        }
+
+        /// <summary>Makes the mandator known to BOMandator.GetMandator without reading the database.</summary>
+        private static Mandator KnownMandator(Dictionary<string, string> resources, string name = "acme")
+        {
+            var mandator = TestData.Mandator(resources: resources, name: name);
+            var cache = (ConcurrentDictionary<Guid, Mandator>)typeof(BOMandator).GetField("_mandators", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            cache[mandator.Id] = mandator;
+            return mandator;
+        }
+
+        [Fact]
+        public void PersonalDataPrintFillsTheDescriptionPlaceholdersAndContacts()
+        {
+            var mandator = KnownMandator(new Dictionary<string, string>
+            {
+                { "UserPersonalData.PrintDate", "Printed" },
+                { "ShortDateFormatString", "yyyy-MM-dd" },
+                { "UserPersonalData.Description", "Data of {firstname} {lastname} ({username}) at {mandatorname}" },
+                { "AdminTool.Teilnehmer.Geschlecht.Male", "male" }
+            }, "northwind");
+            var printingUser = TestData.User(mandator);
+            var source = new UserModel
+            {
+                UserID = 42, Mandator_Id = mandator.Id, Logon = "jdoe", FirstName = "John", LastName = "Doe", Gender = Gender.Male,
+                InternalID = "E-17", ExternalID = "R-9", Birthday = null,
+                BusinessContact = new BOUser.ContactData { Street = "Main St", Number = "5", ZipCode = "10115", Town = "Berlin", CountryValue = BOUser.ContactData.Country.DE, EMail = "john@northwind.test" },
+                PrivateContact = new BOUser.ContactData { Street = "Elm Rd", Number = "2b", Town = "Potsdam", Phone = "0331 1" }
+            };
+
+            var mapper = new UserPersonalDataPrintMapper(printingUser);
+            var model = (UserPersonalDataPrintModel)mapper.Map(source);
+
+            Assert.Equal("UserPersonalData", mapper.TemplateCodeName);
+            Assert.Equal("Printed: " + DateTime.Now.ToString("yyyy-MM-dd"), model.PrintDate);
+            Assert.Equal("Data of John Doe (jdoe) at northwind", model.Description);
+            Assert.Equal("male", model.Gender);
+            Assert.Equal(("E-17", "R-9", ""), (model.EmployeeID, model.RegisterNumber, model.Birthday));
+            Assert.Equal(("Main St 5", "10115", "Berlin", "DE", "john@northwind.test"), (model.BussinessContacts[0].StreetAndNumber, model.BussinessContacts[0].ZipCode,
+                model.BussinessContacts[0].Town, model.BussinessContacts[0].Country, model.BussinessContacts[0].Email));
+            Assert.Equal(("Elm Rd 2b", "Potsdam", "", "0331 1"), (model.PrivateContacts[0].StreetAndNumber, model.PrivateContacts[0].Town, model.PrivateContacts[0].Country, model.PrivateContacts[0].Phone));
+
+            // Another source type is not mapped, and an unspecified gender prints nothing.
+            Assert.Null(mapper.Map("not a user"));
+            source.Gender = Gender.not_specified;
+            Assert.Equal(string.Empty, ((UserPersonalDataPrintModel)mapper.Map(source)).Gender);
         }
 }
 }
