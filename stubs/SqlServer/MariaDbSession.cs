@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MySqlConnector;
 
 namespace SqlServerStandIn
@@ -49,9 +50,10 @@ namespace SqlServerStandIn
             InTransaction = false;
         }
 
+        /// <summary>Rolls back; foreign keys switched off in the transaction (NOCHECK CONSTRAINT) are on again.</summary>
         public void Rollback()
         {
-            NonQuery("ROLLBACK");
+            NonQuery("ROLLBACK; SET FOREIGN_KEY_CHECKS = 1");
             InTransaction = false;
         }
 
@@ -68,31 +70,17 @@ namespace SqlServerStandIn
         /// <summary>A SQL batch: its result sets, each closed by DONE, and a final DONE.</summary>
         public void Batch(string sql, TokenWriter w)
         {
+            var tables = new List<string>();
             try
             {
-                using (var command = new MySqlCommand(SqlDialect.Translate(sql), connection))
-                using (var reader = command.ExecuteReader())
-                {
-                    WriteResults(reader, w, TokenWriter.Done);
-                    reader.Close();
-                    w.WriteDone(TokenWriter.Done, TokenWriter.DoneCount, Math.Max(reader.RecordsAffected, 0));
-                }
-                TrackTransaction(sql);
+                long count = RunText(sql, new List<RpcParameter>(), tables, w, TokenWriter.Done);
+                w.WriteDone(TokenWriter.Done, TokenWriter.DoneCount, count);
             }
             catch (Exception e)
             {
                 WriteError(w, e, null);
                 w.WriteDone(TokenWriter.Done, TokenWriter.DoneErrorStatus, 0);
             }
-        }
-
-        private void TrackTransaction(string sql)
-        {
-            string text = SqlDialect.Translate(sql).Trim().TrimEnd(';').ToUpperInvariant();
-            if (text == "START TRANSACTION")
-                InTransaction = true;
-            else if (text == "COMMIT" || text == "ROLLBACK")
-                InTransaction = false;
         }
 
         /// <summary>An RPC: a procedure call, a scalar function call or sp_executesql; closed by DONEPROC.</summary>
@@ -106,7 +94,18 @@ namespace SqlServerStandIn
                 if (string.Equals(name, "sp_executesql", StringComparison.OrdinalIgnoreCase))
                     ExecuteSql(parameters, tables, w);
                 else
-                    Call(name, parameters, tables, w);
+                {
+                    var result = Call(name, parameters, tables, w);
+                    if (result.IsFunction)
+                        WriteReturnValue(w, 0, "", 0x02, result.FunctionType, result.FunctionValue);
+                    else
+                    {
+                        w.Byte(TokenWriter.ReturnStatus);
+                        w.Int(result.ReturnValue);
+                        foreach (var output in result.Outputs)
+                            WriteReturnValue(w, parameters.IndexOf(output.Key), output.Key.Name, 0x01, output.Key.Type.ForReply(), output.Value);
+                    }
+                }
             }
             catch (Exception e)
             {
@@ -130,27 +129,160 @@ namespace SqlServerStandIn
 
         private void ExecuteSql(List<RpcParameter> parameters, List<string> tables, TokenWriter w)
         {
-            string sql = SqlDialect.Translate(Convert.ToString(parameters[0].Value));
-            var values = new List<MySqlParameter>();
-            foreach (var p in parameters.Skip(2))
+            RunText(Convert.ToString(parameters[0].Value), parameters.Skip(2).ToList(), tables, w, TokenWriter.DoneInProc);
+            w.Byte(TokenWriter.ReturnStatus);
+            w.Int(0);
+        }
+
+        /// <summary>
+        /// Runs T-SQL text with its parameters and returns the rows it affected. Table-valued parameters become
+        /// temporary tables. Text holding forms MariaDB lacks (DECLARE, EXEC, IF ... RAISERROR, ALTER TABLE ...
+        /// CHECK CONSTRAINT) runs statement by statement; other text goes to MariaDB as one command.
+        /// </summary>
+        private long RunText(string sql, List<RpcParameter> parameters, List<string> tables, TokenWriter w, byte doneToken)
+        {
+            var values = new List<RpcParameter>();
+            foreach (var p in parameters)
             {
                 var tvp = p.Value as TvpValue;
                 if (tvp != null)
                 {
                     FillTable(p.PlainName, tvp, tables);
-                    sql = System.Text.RegularExpressions.Regex.Replace(sql, "@" + p.PlainName + @"\b", "`" + p.PlainName + "`");
+                    sql = Regex.Replace(sql, "@" + p.PlainName + @"\b", "[" + p.PlainName + "]");
                 }
                 else
-                    values.Add(new MySqlParameter("@" + p.PlainName, p.Value));
+                    values.Add(p);
             }
+            var statements = SqlDialect.Split(sql);
+            if (!statements.Any(SqlDialect.IsScript))
+                return Run(SqlDialect.Translate(sql), values, w, doneToken);
+
+            var variables = values.ToDictionary(p => p.PlainName, p => p.Value, StringComparer.OrdinalIgnoreCase);
+            long count = 0;
+            foreach (var statement in statements)
+                count += RunStatement(statement, values, variables, tables, w, doneToken);
+            return count;
+        }
+
+        private long Run(string sql, List<RpcParameter> parameters, TokenWriter w, byte doneToken)
+        {
             using (var command = new MySqlCommand(sql, connection))
             {
-                command.Parameters.AddRange(values.ToArray());
+                foreach (var p in parameters)
+                    command.Parameters.AddWithValue("@" + p.PlainName, p.Value);
                 using (var reader = command.ExecuteReader())
-                    WriteResults(reader, w, TokenWriter.DoneInProc);
+                {
+                    WriteResults(reader, w, doneToken);
+                    reader.Close();
+                    TrackTransaction(sql);
+                    return Math.Max(reader.RecordsAffected, 0);
+                }
             }
-            w.Byte(TokenWriter.ReturnStatus);
-            w.Int(0);
+        }
+
+        private void TrackTransaction(string sql)
+        {
+            string text = sql.Trim().TrimEnd(';').ToUpperInvariant();
+            if (text == "START TRANSACTION")
+                InTransaction = true;
+            else if (text == "COMMIT" || text == "ROLLBACK")
+                InTransaction = false;
+        }
+
+        private long RunStatement(string statement, List<RpcParameter> parameters, Dictionary<string, object> variables,
+            List<string> tables, TokenWriter w, byte doneToken)
+        {
+            Match m;
+            if ((m = SqlDialect.Declare.Match(statement)).Success)
+            {
+                variables[m.Groups[1].Value] = DBNull.Value;
+                return 0;
+            }
+            if ((m = SqlDialect.If.Match(statement)).Success)
+            {
+                object left;
+                variables.TryGetValue(m.Groups[1].Value, out left);
+                if (!SqlDialect.Compare(left, m.Groups[2].Value, m.Groups[3].Value))
+                    return 0;
+                return RunStatement(m.Groups[4].Value, parameters, variables, tables, w, doneToken);
+            }
+            if ((m = SqlDialect.RaisError.Match(statement)).Success)
+            {
+                var arguments = SqlDialect.Arguments(m.Groups[4].Value).Select(a => Convert.ToString(Value(a, variables))).ToArray();
+                throw new StandInException(50000, SqlDialect.FormatMessage(m.Groups[1].Value.Replace("''", "'"), arguments));
+            }
+            if ((m = SqlDialect.Exec.Match(statement)).Success)
+            {
+                var callParameters = new List<RpcParameter>();
+                foreach (string argument in SqlDialect.Arguments(m.Groups[3].Value))
+                {
+                    var named = SqlDialect.NamedArgument.Match(argument);
+                    callParameters.Add(named.Success
+                        ? new RpcParameter { Name = named.Groups[1].Value, Value = Value(named.Groups[2].Value, variables) }
+                        : new RpcParameter { Value = Value(argument, variables) });
+                }
+                var result = Call(PlainName(m.Groups[2].Value), callParameters, tables, w);
+                w.Byte(TokenWriter.ReturnStatus);
+                w.Int(result.ReturnValue);
+                if (m.Groups[1].Success)
+                    variables[m.Groups[1].Value] = result.ReturnValue;
+                return 0;
+            }
+            string sql = SqlDialect.Translate(statement);
+            if ((m = SqlDialect.NoCheckConstraint.Match(sql)).Success)
+            {
+                NonQuery("SET FOREIGN_KEY_CHECKS = 0");
+                return 0;
+            }
+            if ((m = SqlDialect.CheckConstraint.Match(sql)).Success)
+            {
+                CheckForeignKey(m.Groups[1].Value, m.Groups[2].Value);
+                NonQuery("SET FOREIGN_KEY_CHECKS = 1");
+                return 0;
+            }
+            return Run(sql, parameters, w, doneToken);
+        }
+
+        private static object Value(string expression, Dictionary<string, object> variables)
+        {
+            expression = expression.Trim();
+            if (expression.StartsWith("@"))
+            {
+                object value;
+                if (!variables.TryGetValue(expression.Substring(1), out value))
+                    throw new StandInException(137, string.Format("Must declare the scalar variable \"{0}\".", expression));
+                return value;
+            }
+            return SqlDialect.Literal(expression);
+        }
+
+        /// <summary>WITH CHECK CHECK CONSTRAINT: every row of the table must have its referenced row (error 547 otherwise).</summary>
+        private void CheckForeignKey(string table, string constraint)
+        {
+            var columns = new List<string[]>();
+            using (var command = new MySqlCommand(
+                "SELECT COLUMN_NAME, REFERENCED_TABLE_NAME, REFERENCED_COLUMN_NAME FROM information_schema.KEY_COLUMN_USAGE " +
+                "WHERE CONSTRAINT_SCHEMA = DATABASE() AND TABLE_NAME = @table AND CONSTRAINT_NAME = @constraint AND REFERENCED_TABLE_NAME IS NOT NULL " +
+                "ORDER BY ORDINAL_POSITION", connection))
+            {
+                command.Parameters.AddWithValue("@table", table);
+                command.Parameters.AddWithValue("@constraint", constraint);
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read())
+                        columns.Add(new[] { reader.GetString(0), reader.GetString(1), reader.GetString(2) });
+            }
+            if (columns.Count == 0)
+                throw new StandInException(4917, string.Format("Constraint '{0}' does not exist.", constraint));
+            string sql = string.Format("SELECT COUNT(*) FROM `{0}` c WHERE {1} AND NOT EXISTS (SELECT 1 FROM `{2}` p WHERE {3})", table,
+                string.Join(" AND ", columns.Select(c => string.Format("c.`{0}` IS NOT NULL", c[0]))), columns[0][1],
+                string.Join(" AND ", columns.Select(c => string.Format("p.`{0}` = c.`{1}`", c[2], c[0]))));
+            using (var command = new MySqlCommand(sql, connection))
+            {
+                if (Convert.ToInt64(command.ExecuteScalar()) > 0)
+                    throw new StandInException(547, string.Format(
+                        "The ALTER TABLE statement conflicted with the FOREIGN KEY constraint \"{0}\". The conflict occurred in database \"{1}\", table \"dbo.{2}\", column '{3}'.",
+                        constraint, connection.Database, columns[0][1], columns[0][2]));
+            }
         }
 
         private sealed class RoutineParameter
@@ -159,7 +291,20 @@ namespace SqlServerStandIn
             public string Mode;
         }
 
-        private void Call(string name, List<RpcParameter> parameters, List<string> tables, TokenWriter w)
+        private sealed class CallResult
+        {
+            public int ReturnValue;
+            public readonly List<KeyValuePair<RpcParameter, object>> Outputs = new List<KeyValuePair<RpcParameter, object>>();
+            public bool IsFunction;
+            public TdsType FunctionType;
+            public object FunctionValue;
+        }
+
+        /// <summary>
+        /// Calls the procedure (or scalar function) with the caller's parameters, matched by name (unnamed ones in
+        /// order); writes its result sets and returns its return value and output values.
+        /// </summary>
+        private CallResult Call(string name, List<RpcParameter> parameters, List<string> tables, TokenWriter w)
         {
             string routineType = null;
             var routineParameters = new List<RoutineParameter>();
@@ -186,6 +331,9 @@ namespace SqlServerStandIn
                 throw new StandInException(2812, string.Format("Could not find stored procedure '{0}'.", name));
 
             var used = new HashSet<RpcParameter>();
+            var positional = parameters.Where(p => string.IsNullOrEmpty(p.Name)).ToList();
+            foreach (var p in positional)
+                p.Name = "@" + (positional.IndexOf(p) < routineParameters.Count ? routineParameters[positional.IndexOf(p)].Name : "?");
             foreach (var p in parameters.Where(p => p.Value is TvpValue))
             {
                 FillTable(p.PlainName, (TvpValue)p.Value, tables);
@@ -236,10 +384,7 @@ namespace SqlServerStandIn
                 throw new StandInException(8145, string.Format("{0} is not a parameter for procedure {1}.", unknown.Name, name));
 
             if (routineType == "FUNCTION")
-            {
-                CallFunction(name, arguments, values, w);
-                return;
-            }
+                return CallFunction(name, arguments, values);
 
             if (setup.Count > 0)
                 NonQuery(string.Join("; ", setup), values);
@@ -263,14 +408,15 @@ namespace SqlServerStandIn
                     reader.GetValues(results);
                 }
             }
+            var result = new CallResult();
             object returnValue = returnVariable == null ? null : results[results.Length - 1];
-            w.Byte(TokenWriter.ReturnStatus);
-            w.Int(returnValue == null || returnValue is DBNull ? 0 : Convert.ToInt32(returnValue));
+            result.ReturnValue = returnValue == null || returnValue is DBNull ? 0 : Convert.ToInt32(returnValue);
             for (int i = 0; i < outputs.Count; i++)
-                WriteReturnValue(w, parameters.IndexOf(outputs[i].Key), outputs[i].Key.Name, 0x01, outputs[i].Key.Type.ForReply(), results[i]);
+                result.Outputs.Add(new KeyValuePair<RpcParameter, object>(outputs[i].Key, results[i]));
+            return result;
         }
 
-        private void CallFunction(string name, List<string> arguments, List<MySqlParameter> values, TokenWriter w)
+        private CallResult CallFunction(string name, List<string> arguments, List<MySqlParameter> values)
         {
             using (var command = new MySqlCommand(string.Format("SELECT `{0}`({1})", name, string.Join(", ", arguments)), connection))
             {
@@ -280,8 +426,12 @@ namespace SqlServerStandIn
                     var rows = new List<object[]>();
                     while (reader.Read())
                         rows.Add(new[] { reader.GetValue(0) });
-                    var type = ResultTypes.Of((MySqlDbColumn)reader.GetColumnSchema()[0], rows, 0);
-                    WriteReturnValue(w, 0, "", 0x02, type, rows.Count == 0 ? DBNull.Value : rows[0][0]);
+                    return new CallResult
+                    {
+                        IsFunction = true,
+                        FunctionType = ResultTypes.Of((MySqlDbColumn)reader.GetColumnSchema()[0], rows, 0),
+                        FunctionValue = rows.Count == 0 ? DBNull.Value : rows[0][0]
+                    };
                 }
             }
         }

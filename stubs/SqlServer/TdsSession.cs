@@ -159,10 +159,10 @@ namespace SqlServerStandIn
             return Encoding.Unicode.GetString(login, offset, chars * 2);
         }
 
-        /// <summary>A pooled connection handed to a new user: its open transaction is rolled back.</summary>
+        /// <summary>A pooled connection handed to a new user: its open transaction is rolled back, its foreign keys checked again.</summary>
         private void Reset(TdsMessage message)
         {
-            if ((message.Status & PacketType.StatusResetConnection) != 0 && db.InTransaction)
+            if ((message.Status & PacketType.StatusResetConnection) != 0)
                 db.Rollback();
         }
 
