@@ -28,6 +28,10 @@ namespace Veldabex.BizObjects.Configuration
         public string ClientId() => _settingReader("AdminTool.MSTeams.ClientId");
         public string ClientSecret() => _settingReader("AdminTool.MSTeams.ClientSecret");
         public string Thumbprint() => _settingReader("AdminTool.MSTeams.Thumbprint");
+        /// <summary>
+        /// The Graph service the mandator's clients talk to; unset, Microsoft's own.
+        /// </summary>
+        public string GraphBaseUrl() => _settingReader("AdminTool.MSTeams.GraphBaseUrl") is string url && url.Length > 0 ? url : "https://graph.microsoft.com/v1.0";
 
 
         ///  <summary>

@@ -1,20 +1,14 @@
 using Dapper;
 using Microsoft.Graph;
-using Microsoft.Identity.Client;
-using Microsoft.Owin;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using Veldabex.BizObjects.Common;
 using Veldabex.BizObjects.Comparers;
 using Veldabex.BizObjects.Configuration;
-using Veldabex.BizObjects.Extensions;
-using Veldabex.BizObjects.ExtensionsClasses;
 using Veldabex.BizObjects.MsTeams.Chat;
-using Veldabex.BizObjects.Tests;
 using Veldabex.Core;
 using Veldabex.DataAccess;
 

@@ -10,7 +10,6 @@ using System.Collections.Specialized;
 using System.Xml.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
-using Microsoft.Identity.Client;
 using System.Data;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Model.AdminTool;
