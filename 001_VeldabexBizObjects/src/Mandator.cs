@@ -126,6 +126,12 @@ namespace Veldabex.BizObjects
 
         public string BaseVeldabexUrl => GetSetting("BaseVeldabexUrl");
 
+        /// <summary>
+        /// The Azure AD sync's mappings (RoleMapping, ClaimMapping and CountryMapping elements under
+        /// the root), from the XML of the setting "AzureSync"; without it, no mappings.
+        /// </summary>
+        public XDocument AzureSync => XDocument.Parse(string.IsNullOrWhiteSpace(GetSetting("AzureSync")) ? "<AzureSync />" : GetSetting("AzureSync"));
+
         public string CssStyle => GetSetting("CssStyle");
 
         /// <summary>Where a user goes after signing out; empty: the sign-in page.</summary>

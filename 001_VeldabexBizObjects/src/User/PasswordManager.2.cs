@@ -1,5 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Net.Mail;
+using Veldabex.BizObjects.Exceptions;
+using Veldabex.BizObjects.Mail;
+using Veldabex.BizObjects.Model.AdminTool;
 using Veldabex.Core.Enums;
+using Veldabex.DataAccess;
+using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects.User
 {
@@ -30,6 +38,44 @@ namespace Veldabex.BizObjects.User
                 return string.Empty;
             }
             return string.Format(resourceProvider(GetPasswordErrorResourceKey(checkResult)), passwordSettings.PasswordMinLength, passwordSettings.PasswordHistoryLength);
+        }
+
+        /// <summary>
+        /// Mails the user a link to set a password: a new reset code is stored for the user and
+        /// the mandator's login page is linked with it. Subject and body are the mandator's texts
+        /// "{resourceKey}.Subject" and "{resourceKey}.Body" (the body names the link as {0}, first
+        /// and last name as {1} and {2}). False where the user has no business e-mail.
+        /// </summary>
+        public bool SendUserPasswordResetLink(UserModel user, Mandator mandator, string resourceKey)
+        {
+            if (string.IsNullOrEmpty(user.BusinessContact?.EMail))
+            {
+                return false;
+            }
+            Guid resetCode = Guid.NewGuid();
+            DbAccess access = new DbAccess();
+            try
+            {
+                int res = access.Execute("sp_CreatePasswordResetCode", new List<SqlParameter>
+                {
+                    new SqlParameter("@user_id", user.UserID),
+                    new SqlParameter("@resetCode", resetCode)
+                });
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_CreatePasswordResetCode", res);
+            }
+            finally
+            {
+                access.CloseConnection();
+            }
+
+            string link = (mandator.BaseVeldabexUrl ?? string.Empty) + "Login/Login.aspx"
+                .AddQueryParam(UrlParams.MandatorId, mandator.Id, true)
+                .AddQueryParam("resetCode", resetCode, true);
+            var mail = new AddressedMail();
+            mail.To.Add(new MailAddress(user.BusinessContact.EMail));
+            return Mailer.Send(mandator, mail, mandator.ResourceString(resourceKey + ".Subject"),
+                string.Format(mandator.ResourceString(resourceKey + ".Body"), link, user.FirstName, user.LastName));
         }
     }
 }

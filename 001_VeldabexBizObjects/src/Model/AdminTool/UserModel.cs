@@ -35,6 +35,11 @@ namespace Veldabex.BizObjects.Model.AdminTool
         public DateTime? Birthday { get; set; }
         public BOUser.ContactData BusinessContact { get; set; } = new BOUser.ContactData();
         public BOUser.ContactData PrivateContact { get; set; } = new BOUser.ContactData();
+        public Guid? AzureId { get; set; }
+        public AppUser.UserStatus UserStatus { get; set; }
+        public DateTime? UserStatusStart { get; set; }
+        public TgAssignmentType TgAssignmentType { get; set; }
+        public Dictionary<Guid, OrganisationUnitPosition> OrganisationUnits { get; set; } = new Dictionary<Guid, OrganisationUnitPosition>();
 
         /// <summary>
         /// Reads the user's row and contacts (sp_GetUserModel: the user, then one row per contact
@@ -69,6 +74,10 @@ namespace Veldabex.BizObjects.Model.AdminTool
             InternalID = row["internalID"].ToString();
             ExternalID = row["externalID"].ToString();
             Birthday = row.IsNull("birthday") ? (DateTime?)null : (DateTime)row["birthday"];
+            AzureId = row.IsNull("azureAD_id") ? (Guid?)null : CommonHelper.GetGuid(row["azureAD_id"]);
+            UserStatus = (AppUser.UserStatus)CommonHelper.GetInt(row["status"], 0);
+            UserStatusStart = row.IsNull("statusStart") ? (DateTime?)null : (DateTime)row["statusStart"];
+            TgAssignmentType = (TgAssignmentType)CommonHelper.GetInt(row["tgAssignmentType"], 0);
 
             if (ds.Tables.Count > 1)
             {
@@ -92,15 +101,30 @@ namespace Veldabex.BizObjects.Model.AdminTool
                         BusinessContact = contact;
                 }
             }
+
+            OrganisationUnits = new Dictionary<Guid, OrganisationUnitPosition>();
+            if (ds.Tables.Count > 2)
+            {
+                foreach (DataRow ouRow in ds.Tables[2].Rows)
+                    OrganisationUnits[CommonHelper.GetGuid(ouRow["organisationUnit_id"])] = (OrganisationUnitPosition)CommonHelper.GetInt(ouRow["position"], 0);
+            }
         }
 
         protected override void SaveDataToDatabase(AppUser currentUser)
         {
             using (var db = new DbAccess())
             {
+                // A new user (UserID 0) is created in Mandator_Id under Logon; its id comes back in @user_id.
+                var userId = new SqlParameter("@user_id", SqlDbType.Int) { Direction = ParameterDirection.InputOutput, Value = UserID };
                 int res = db.Execute("sp_SaveUserModel", new List<SqlParameter>
                 {
-                    new SqlParameter("@user_id", UserID),
+                    userId,
+                    new SqlParameter("@mandator_id", Mandator_Id == Guid.Empty ? currentUser.MandantId : Mandator_Id),
+                    new SqlParameter("@descUserCn", (object)Logon ?? DBNull.Value),
+                    new SqlParameter("@status", (int)UserStatus),
+                    new SqlParameter("@statusStart", (object)UserStatusStart ?? DBNull.Value),
+                    new SqlParameter("@tgAssignmentType", (int)TgAssignmentType),
+                    new SqlParameter("@azureAD_id", (object)AzureId ?? DBNull.Value),
                     new SqlParameter("@firstname", (object)FirstName ?? DBNull.Value),
                     new SqlParameter("@lastname", (object)LastName ?? DBNull.Value),
                     new SqlParameter("@gender", (int)Gender),
@@ -111,6 +135,14 @@ namespace Veldabex.BizObjects.Model.AdminTool
                 });
                 if (res != (int)DbAccess.ReturnCode.Success)
                     throw new DatabaseException("sp_SaveUserModel", res);
+                UserID = Convert.ToInt32(userId.Value);
+                res = db.Execute("sp_SaveUserOrganisationUnits", new List<SqlParameter>
+                {
+                    new SqlParameter("@user_id", UserID),
+                    DbUtil.Param("@organisationUnits", OrganisationUnits.Keys)
+                });
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_SaveUserOrganisationUnits", res);
                 SaveContact(db, BusinessContactType, BusinessContact);
                 SaveContact(db, PrivateContactType, PrivateContact);
             }
