@@ -6,6 +6,7 @@ using System.Xml;
 using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
+using Veldabex.BizObjects.Tas.Permissions;
 using Veldabex.BizObjects.Tas.Questions;
 using Xunit;
 using QuestionPool = Veldabex.BizObjects.Tas.Tests.QuestionPool;
@@ -54,6 +55,7 @@ namespace Veldabex.BizObjects.Tests
             public override void DeleteTasTestSessionPhysical(Guid testsession_id) => throw new NotSupportedException();
             public override TestSessionQuestion GetTestSessionQuestion(Guid testsession_id, Guid question_id, SerializeOptions options) => throw new NotSupportedException();
             public override DataTable GetStatsTestSessions(Guid? testSession_id) => throw new NotSupportedException();
+            public override Dictionary<Guid, List<string>> GetLearningRecommendations(Guid testSession_id, int? user_id) => throw new NotSupportedException();
             public override void SaveQuestionCategory(QuestionCategory c, SerializeOptions options, int? userId) => throw new NotSupportedException();
             public override void DeleteTasQuestionCategoryPhysical(Guid category_id, int currentUserId) => throw new NotSupportedException();
             public override Guid GetSpecialQuestionCategoryId(Guid mandator_id, QuestionCategory.QuestionCategorySpecialPurpose specialPurpose, int userId) => throw new NotSupportedException();
@@ -94,7 +96,7 @@ namespace Veldabex.BizObjects.Tests
         {
             QuestionPool pool = QuestionPool.New();
             foreach (Question q in questions)
-                pool.AddQuestion(q.Id, QuestionPool.AssignmentMode.Randomly);
+                pool.AddQuestionId(q.Id, QuestionPool.AssignmentMode.Randomly);
             return pool;
         }
 
@@ -157,7 +159,7 @@ namespace Veldabex.BizObjects.Tests
             Guid excluded = Guid.NewGuid();
             q2.ExcludingQuestions.Add(excluded);
             var root = Pool(q1, locked, q2, deleted);
-            root.AddQuestion(deleted.Id, QuestionPool.AssignmentMode.Deleted);
+            root.AddQuestionId(deleted.Id, QuestionPool.AssignmentMode.Deleted);
             var lockedPool = Pool(inLockedPool);
             lockedPool.Locked = true;
             root.AddChildPool(lockedPool);
@@ -267,6 +269,29 @@ namespace Veldabex.BizObjects.Tests
             read.Evaluate();
             Assert.Equal(1, read.GetScoring());
             Assert.Equal(new List<bool?> { true, false }, read.SessionQuestions.ConvertAll(q => q.IsCorrectlyAnswered));
+        }
+
+        [Fact]
+        public void CategoryPermissionIsInheritedFromTheNearestAncestorWithAnEntry()
+        {
+            var dl = new MemoryDataLayer();
+            QuestionCategory root = QuestionCategory.New(Guid.NewGuid());
+            QuestionCategory middle = QuestionCategory.New(Guid.NewGuid());
+            QuestionCategory leaf = QuestionCategory.New(Guid.NewGuid());
+            middle.ParentId = root.Id;
+            leaf.ParentId = middle.Id;
+            foreach (var c in new[] { root, middle, leaf })
+                dl.Categories[c.Id] = c;
+            dl.Permissions[root.Id] = new List<DataLayer.PermissionInfo> { new DataLayer.PermissionInfo(7, true, false), new DataLayer.PermissionInfo(8, true, false) };
+            dl.Permissions[middle.Id] = new List<DataLayer.PermissionInfo> { new DataLayer.PermissionInfo(8, false, true) };
+
+            var permissions = new QuestionCategoryPermissions(dl, leaf, false);
+
+            Assert.True(permissions.HasPermission(7, true, false));
+            Assert.False(permissions.HasPermission(8, true, false));
+            Assert.False(permissions.HasPermission(7, false, false));
+            Assert.False(permissions.HasPermission(9, true, true));
+            Assert.True(new QuestionCategoryPermissions(dl, middle, false).HasPermission(8, false, true));
         }
     }
 }
