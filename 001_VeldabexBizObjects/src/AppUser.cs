@@ -149,6 +149,30 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// The name shown in place of a user whose personal data has been removed, in this user's
+        /// language.
+        /// </summary>
+        public string AnonymisedUserName()
+        {
+            return ResourceString("General.AnonymisedUserName");
+        }
+
+        /// <summary>
+        /// The value of one of this user's yes/no attributes; false where the user does not have it.
+        /// </summary>
+        public bool GetValueFromAttribute(UserAttributes attribute)
+        {
+            using (var db = new DbAccess())
+            {
+                return CommonHelper.GetBool(db.ExecuteScalar("sp_GetUserAttributeValue", new List<SqlParameter>
+                {
+                    new SqlParameter("@user_id", UserId),
+                    new SqlParameter("@attribute", attribute.ToString())
+                }), false);
+            }
+        }
+
+        /// <summary>
         /// Writes an entry of the action log and returns its id.
         /// </summary>
         public Guid LogAction(EnumAction action, string description, int duration = 0, Guid? objPK = null, Guid? objPK2 = null, int? affectedUserId = null, int? dailyLogId = null)

@@ -5,12 +5,12 @@ using System.Data.SqlClient;
 using Veldabex.DataAccess;
 using WELRODOR.Utils.DateFormatting;
 using WELRODOR.Utils;
-using Veldabex.BizObjects.DTO;
 using log4net;
-using Veldabex.Core.DTO.Filters;
-using Veldabex.Core.Enums.Filtering;
 using Veldabex.Core.Enums;
 using Veldabex.Core.Enums.Sorting;
+using Veldabex.Core.Enums.Filtering;
+using Veldabex.Core.DTO.Filters;
+using Veldabex.BizObjects.DTO;
 
 namespace Veldabex.BizObjects
 {
@@ -219,7 +219,7 @@ namespace Veldabex.BizObjects
             // The mandator's list of display types replaces the filter only when no single type
             // was requested; otherwise exactly one type value is sent. If the list is given but
             // empty, the type filter sent is empty.
-            if (search.Types == ItemType.None && mandatorEducationCardDisplayTypes != null)
+            if (search.Types == ItemType.Unknown && mandatorEducationCardDisplayTypes != null)
             {
                 types.AddRange(mandatorEducationCardDisplayTypes);
             }

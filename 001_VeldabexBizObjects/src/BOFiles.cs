@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.DataAccess;
+using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects
 {
@@ -30,6 +31,15 @@ namespace Veldabex.BizObjects
                 db.CloseConnection();
             }
             return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+        }
+
+        /// <summary>
+        /// The address at which the application hands out a stored file; inline files (images)
+        /// are shown in the page rather than downloaded.
+        /// </summary>
+        public static string GetFileURL(string urlRoot, string fileId, bool inline)
+        {
+            return CommonHelper.GetFullAppUrl("/File/Get", new { id = fileId, inline }, urlRoot);
         }
     }
 }

@@ -1,36 +1,14 @@
 using System;
 using System.Data.SqlClient;
 using Veldabex.BizObjects.DataAccess;
-using Veldabex.BizObjects.Libs;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
-using Veldabex.Core.Extensions;
-using Veldabex.Core.Localization;
-using Veldabex.Core.Utils;
 using Veldabex.DataAccess;
-using Veldabex.Scorm;
-using Veldabex.Web.Learner.ViewModel;
-using Veldabex.Web.Localization;
 using Veldabex.Web.Model;
 using Veldabex.Web.Model.AdminTool;
-using Veldabex.Web.Model.AdminTool.CourseManagement.CourseItem;
-using Veldabex.Web.Model.AdminTool.Exam.Exam;
-using Veldabex.Web.Model.AdminTool.Questionnaire.QuestionEditor.QuestionEdits;
-using Veldabex.Web.Model.AdminTool.Questionnaire.QuestionEditor.QuestionEditWrappers;
-using Veldabex.Web.Model.AdminTool.Questionnaire.Questionnaire;
-using Veldabex.Web.Model.AdminTool.SCORM;
-using Veldabex.Web.Model.AdminTool.SeminarFacility;
-using Veldabex.Web.Model.AdminTool.SeminarPlanning;
-using Veldabex.Web.Model.AdminTool.SeminarPlanning.Appointment;
-using Veldabex.Web.Model.AdminTool.SeminarPlanning.AppointmentAssignment;
 using Veldabex.Web.ViewModel;
 using Veldabex.Web.ViewModel.ListEntries;
-using Veldabex.Web.ViewModel.Learner;
-using Veldabex.Web.ViewModel.Learner.LearningModuleView;
-using Veldabex.Web.ViewModel.MyItems;
-using Veldabex.Web.ViewModel.ViewItem;
-using Veldabex.Web.ViewModel.ViewItem.SCORM20044;
 
 namespace Veldabex.BizObjects
 {

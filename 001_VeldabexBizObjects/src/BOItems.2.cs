@@ -4,13 +4,10 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using Dapper;
-using Veldabex.BizObjects.Cache;
-using Veldabex.BizObjects.CertificateCriterias;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.ItemBooking.Actions;
 using Veldabex.BizObjects.Mail;
-using Veldabex.BizObjects.MediaFiles;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
@@ -254,9 +251,9 @@ namespace Veldabex.BizObjects
             if (item_id.Equals(Guid.Empty))
                 return GetItemData(item_id).GetColumnValue<string>(Columns.TitleForLearners);
             var item = GetItemData(item_id);
-            // A missing or unreadable itemType_id falls back to ItemType.none, so such items get
+            // A missing or unreadable itemType_id falls back to ItemType.Unknown, so such items get
             // no date.
-            if (CommonHelper.GetInt(item["itemType_id"], (int)ItemType.none) != (int)ItemType.APPOINTMENT)
+            if (CommonHelper.GetInt(item["itemType_id"], (int)ItemType.Unknown) != (int)ItemType.APPOINTMENT)
                 return item.GetColumnValue<string>(Columns.TitleForLearners);
 
             // Appointments yield "Title (date range)", with the range built from startDate and
@@ -424,7 +421,7 @@ namespace Veldabex.BizObjects
             parameters.Add(new SqlParameter("@pattern1", seachPattern.Item1));
             parameters.Add(new SqlParameter("@pattern2", seachPattern.Item2));
   
-            if (itemType != ItemType.none)
+            if (itemType != ItemType.Unknown)
             {
                 parameters.Add(new SqlParameter("@itemType_id", (int)itemType));
             }

@@ -6,7 +6,6 @@ using log4net;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
-using Veldabex.Core.DTO.Requests;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
 using Newtonsoft.Json;
@@ -17,7 +16,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Web;
-using Veldabex.BizObjects.Content.Models;
 
 #endregion
 

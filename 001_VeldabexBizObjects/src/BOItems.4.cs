@@ -5,28 +5,17 @@ using System.Data.SqlClient;
 using System.Linq;
 
 using Dapper;
-using ABCpdf;
 
 using WELRODOR.Utils;
 using Veldabex.Core.Enums;
-using Veldabex.Core.Settings;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.DataAccess;
 using Veldabex.Ims;
-using Veldabex.Ims.Models.Item;
-using Veldabex.Scorm;
-using Veldabex.Scorm.BO;
-using Veldabex.Scorm.DataAccess;
-using Veldabex.Web.JSON;
-using Veldabex.Web.UI;
 using Veldabex.Web.ViewModel.ListEntries;
-using Veldabex.Web.ViewModel.Common;
-using Veldabex.Web.ViewModel.Learner;
-using Veldabex.Web.ViewModel.MyPage;
 
 namespace Veldabex.BizObjects
 {
-    public sealed class BOItems : IItemData
+    public sealed partial class BOItems : IItemData
     {
         /// <summary>
         /// Returns at most one page of recordsPerPage entries.

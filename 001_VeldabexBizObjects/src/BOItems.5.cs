@@ -7,28 +7,16 @@ using Dapper;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.Linker;
-using Veldabex.BizObjects.Logging;
 using Veldabex.BizObjects.Mail;
-using Veldabex.BizObjects.Mail.SearchHelper;
-using Veldabex.BizObjects.Mail.SearchHelper.Filters.Specifications;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
 using Veldabex.Core.Interfaces;
 using Veldabex.DataAccess;
 using Veldabex.DataAccess.DataSourceSpecifications;
-using Veldabex.ExceptionManagement.Log4Net;
-using Veldabex.ExceptionManagement.Log4Net.Wrappers;
-using Veldabex.Utils;
-using Veldabex.Web.UI.ViewModel.Tabs;
 using Veldabex.Web.ViewModel;
-using Veldabex.Web.ViewModel.DTO;
 using Veldabex.Web.ViewModel.ListEntries;
-using AssignmentEntry = Veldabex.Web.ViewModel.DTO.AssignmentEntry;
 using WELRODOR.Utils;
-using Veldabex.Web.UI;
-using Veldabex.BizObjects.Logging.VolatileContext;
-using Veldabex.Scorm;
 
 namespace Veldabex.BizObjects {
     /// <summary>
@@ -53,7 +41,7 @@ namespace Veldabex.BizObjects {
         public static List<DirectAssignedTileEntry> GetAssignedItemTileEntries(int userId,
             Guid? mandatorId, int pageIndex, int recordsPerPage, string urlRoot, Uri requestUrl,
              Guid? topicAreaId = null,
-             ItemType? itemType = ItemType.Undefined,
+             ItemType? itemType = ItemType.Unknown,
             List<ProgressState> statusFilter = null) {
 
             // Undefined maps to null so the procedure applies no item type filter, and a null
@@ -65,7 +53,7 @@ namespace Veldabex.BizObjects {
                 PageIndex = pageIndex,
                 PageSize = recordsPerPage,
                 TopicAreaId = topicAreaId,
-                ItemType = (itemType == ItemType.Undefined) ? null : itemType,
+                ItemType = (itemType == ItemType.Unknown) ? null : itemType,
                 ProgressStateFilterList = statusFilter == null ? null : statusFilter.Cast<int>().ToList().ConvertToDataTable("value").
                                                  AsTableValuedParameter("dbo.typeIntList")
             });

@@ -9,8 +9,8 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using WELRODOR.Utils;
+using DateFormatting = WELRODOR.Utils.DateFormatting;
 using Veldabex.BizObjects.DataAccess;
-using Veldabex.BizObjects.Models.Constants;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
@@ -110,9 +110,9 @@ namespace Veldabex.BizObjects
             var dbAccess = new DbAccess();
             var parameters = new List<SqlParameter>();
 
-            // With ItemType.None no @itemType parameter is sent, so the procedure's own default
+            // With ItemType.Unknown no @itemType parameter is sent, so the procedure's own default
             // applies.
-            if (itemType != ItemType.None)
+            if (itemType != ItemType.Unknown)
             {
                 parameters.Add(new SqlParameter("@itemType", itemType));
             }

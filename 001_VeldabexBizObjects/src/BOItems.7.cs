@@ -3,13 +3,9 @@ using Veldabex.Core;
 using Veldabex.DataAccess;
 using Veldabex.BizObjects.DataAccess;
 using System.Data.SqlClient;
-using Veldabex.Web.UI;
 using Veldabex.Web.ViewModel;
 using Veldabex.Core.Enums;
 using Veldabex.Web.ViewModel.ListEntries;
-using Veldabex.BizObjects.General;
-using Veldabex.Web.ViewModel.ListResults;
-using Veldabex.Core.Application;
 using Veldabex.BizObjects.Linker;
 using WELRODOR.Utils;
 

@@ -3,13 +3,9 @@ using Veldabex.BizObjects.DataAccess;
 using Veldabex;
 using Veldabex.BizObjects;
 using Veldabex.DataAccess;
-using Veldabex.Utility;
 using SasUri = System.Uri;
-using Veldabex.BizObjects.Utility;
 using System.Security.Cryptography.X509Certificates;
 using WELRODOR.Utils;
-using Veldabex.BizObjects.Mapping;
-using Veldabex.BizObjects.BizEntities;
 using Veldabex.ConfigurationSections;
 
 namespace Veldabex.BizObjects

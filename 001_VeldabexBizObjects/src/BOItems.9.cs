@@ -7,8 +7,6 @@ using System.Data.SqlClient;
 using System.Data;
 using WELRODOR.Utils;
 using Veldabex.Core.Enums;
-using Veldabex.Core.Users;
-using Veldabex.Web.Serialisation;
 using Veldabex.Web.ViewModel;
 using Veldabex.BizObjects.Users;
 using Veldabex.DataAccess;

@@ -7,19 +7,11 @@ using System.Linq;
 
 using Veldabex.Core.Enums;
 using Veldabex.Web.ViewModel.ListEntries;
-using Veldabex.Web.ViewModel.ListEntries.CrudItems.Item;
-using Veldabex.Web.ViewModel.ListEntries.CrudItems.ItemEvaluation;
-using Veldabex.Web.ViewModel.ListEntries.CrudItems.ItemVersions;
 using Veldabex.Core;
-using Veldabex.Core.Items.Scorm;
 using Veldabex.DataAccess;
-using Veldabex.Onboarding.Core;
-using Veldabex.Core.Enums.Sql.SqlParameterProperties;
-using Veldabex.Log4Net;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.DataAccess;
 using Dapper;
-using Veldabex.Web.ViewModel.ListEntries.CrudItems;
 
 namespace Veldabex.BizObjects
 {

@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using log4net;
 using Veldabex.BizObjects.Configuration;
 using Veldabex.Core.Configuration;
+using Veldabex.Core.Enums;
 using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects
@@ -210,5 +211,37 @@ namespace Veldabex.BizObjects
             }
             _adminControls = controls;
         }
+
+        /// <summary>
+        /// Whether trainings of other mandators are shared with this one.
+        /// </summary>
+        public bool TrainingsMultiMandator => CommonHelper.GetBool(GetSetting("TrainingsMultiMandator"), false);
+
+        /// <summary>
+        /// Whether the learner's education history shows dates without their time.
+        /// </summary>
+        public bool RemoveTimeFromDatesInEducationHistory => CommonHelper.GetBool(GetSetting("RemoveTimeFromDatesInEducationHistory"), false);
+
+        /// <summary>
+        /// How the administration's education card shows a result: 0 shows passed, not passed and
+        /// not processed.
+        /// </summary>
+        public int AdminToolEducationCardMode => CommonHelper.GetInt(GetSetting("AdminToolEducationCardMode"), 0);
+
+        public bool EducationCardDisplayHistoryOfLearningPrograms => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfLearningPrograms"), true);
+
+        public bool EducationCardDisplayHistoryOfTest => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfTest"), true);
+
+        public bool EducationCardDisplayHistoryOfTrainings => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfTrainings"), true);
+
+        public bool EducationCardDisplayHistoryOfDocuments => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfDocuments"), true);
+
+        public bool EducationCardDisplayHistoryOfModules => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfModules"), true);
+
+        /// <summary>
+        /// The item types that can be part of a qualification (a list of item type ids).
+        /// </summary>
+        public List<ItemType> AvailableItemTypesForQualifications =>
+            CommonHelper.GetSettingIntList("AvailableItemTypesForQualifications", new List<int>(), GetSetting).Select(t => (ItemType)t).ToList();
     }
 }

@@ -53,12 +53,12 @@ namespace Veldabex.BizObjects
         {
             switch (itemType)
             {
-                case (ItemType.TRAINING):
+                case (ItemType.Training):
                 case (ItemType.E_LEARNING):
                 case (ItemType.INTERACTIVE_STUDY):
                 case (ItemType.QUESTIONNAIRE):
                 case (ItemType.EXAM):
-                case (ItemType.COURSE):
+                case (ItemType.Course):
                 case (ItemType.SURVEY):
                     return true;
                 default:
@@ -73,12 +73,12 @@ namespace Veldabex.BizObjects
         {
             switch (itemType)
             {
-                case (ItemType.TRAINING):
+                case (ItemType.Training):
                 case (ItemType.E_LEARNING):
                 case (ItemType.INTERACTIVE_STUDY):
                 case (ItemType.QUESTIONNAIRE):
                 case (ItemType.EXAM):
-                case (ItemType.COURSE):
+                case (ItemType.Course):
                 case (ItemType.SURVEY):
                     return true;
                 default:
@@ -480,7 +480,7 @@ namespace Veldabex.BizObjects
             {
                 list_sqlParams.Add(new SqlParameter("@owner_id", (int)item.OwnerId));
             }
-            list_sqlParams.Add(new SqlParameter("@isReadonly", (bool)item.IsReadonly));
+            list_sqlParams.Add(new SqlParameter("@isReadonly", item.IsReadonly == 1));
             list_sqlParams.Add(new SqlParameter("@isLinkGenerated", (bool)item.IsLinkGenerated));
             list_sqlParams.Add(new SqlParameter("@isInfoLinkGenerated", (bool)item.IsInfoLinkGenerated));
             list_sqlParams.Add(new SqlParameter("@contentOwner", item.ContentOwner));
@@ -495,8 +495,8 @@ namespace Veldabex.BizObjects
             {
                 list_sqlParams.Add(new SqlParameter("@deleteAfterYears", item.DeleteAfterYears.Value));
             }
-            // An Undefined certification type is left out rather than sent as its numeric value.
-            if (item.CertificationType != CertificationType.Undefined)
+            // An Unknown certification type is left out rather than sent as its numeric value.
+            if (item.CertificationType != CertificationType.Unknown)
             {
                 list_sqlParams.Add(new SqlParameter("@certificationType", (int)item.CertificationType));
             }
