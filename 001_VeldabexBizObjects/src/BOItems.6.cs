@@ -372,7 +372,7 @@ namespace Veldabex.BizObjects
                 if (userId > 0)
                 {
                     _userId = userId;
-                    FillUserData(BOUser.Select(null, userId, true));
+                    FillUserData(BOUser.Select(userId));
                 }
             }
 

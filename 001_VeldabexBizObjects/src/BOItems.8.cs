@@ -12,7 +12,7 @@ namespace Veldabex.BizObjects
 {
     public sealed partial class BOItems : IItemData
     {
-        private sealed partial class UrlContext
+        private sealed partial class EducationTimeTileEntryFactory
         {
             /// <summary>
             /// Root address of the site, which item links are built from.
@@ -21,10 +21,9 @@ namespace Veldabex.BizObjects
             public AppUser appUser;
             public System.Uri requestUrl;
             /// <summary>
-            /// Turns a string value into a link; callers supply it so link building stays outside
-            /// this class.
+            /// Looks up a text of the user's language by its key.
             /// </summary>
-            public Func<string, string> function;
+            public Func<string, string> resourceString;
         }
     }
 }
