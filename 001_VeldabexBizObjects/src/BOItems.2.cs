@@ -79,7 +79,7 @@ namespace Veldabex.BizObjects
                 {
                     // One entry per row of the first table, in the order the procedure returns
                     // them.
-                    return dsResult.Tables[0].AsEnumerable().Select(row => row["targetGroup_id"].GetInt()).ToList();
+                    return dsResult.Tables[0].AsEnumerable().Select(row => row["targetGroup_id"].GetInt().Value).ToList();
                 }
 
                 // An empty list, never null, when no table comes back.
@@ -209,7 +209,7 @@ namespace Veldabex.BizObjects
                 {
                     foreach (DataRow row in dsResult.Tables[0].Rows)
                     {
-                        var actor_id = row["user_id"].GetInt();
+                        var actor_id = row["user_id"].GetInt().Value;
                         // The mandator's default language is passed as the fallback for rows
                         // without a usable Language_ID.
                         var language_id = row["Language_ID"].GetInt(mandator.DefaultLanguageId);
@@ -491,7 +491,7 @@ namespace Veldabex.BizObjects
                         // The total is read from the first row only, so every row is expected to
                         // carry TotalCount. For example, a page of 20 rows with TotalCount 137
                         // yields 137.
-                        maxRecordsInDatabase = CommonHelper.GetInt(dsResult.Tables[0].Rows[0]["TotalCount"]);
+                        maxRecordsInDatabase = CommonHelper.GetInt(dsResult.Tables[0].Rows[0]["TotalCount"], 0);
                     }
 
                     return dsResult.Tables[0];
@@ -570,7 +570,7 @@ namespace Veldabex.BizObjects
                 {
                     if (dsResult.Tables[0].Rows.Count > 0)
                     {
-                        maxRecordsInDatabase = CommonHelper.GetInt(dsResult.Tables[0].Rows[0]["TotalCount"]);
+                        maxRecordsInDatabase = CommonHelper.GetInt(dsResult.Tables[0].Rows[0]["TotalCount"], 0);
                     }
 
                     return dsResult.Tables[0];

@@ -25,14 +25,14 @@ namespace Veldabex.BizObjects
         private static readonly ILog log = LogManager.GetLogger(typeof (BOItems));
 
         /// <summary>
-        /// Built once on first access from SelectItemTypes(true), and every row id must parse as an
+        /// Built once on first access from SelectItemTypes(true, null, null), and every row id must parse as an
         /// ItemType, ignoring case. If the factory throws, Lazy caches the exception and rethrows
         /// it on every later access.
         /// </summary>
         private static readonly Lazy<List<ItemType>> _scoreableItemTypes =
             new Lazy<List<ItemType>>(
                 () =>
-                    (SelectItemTypes(true).AsEnumerable()
+                    (SelectItemTypes(true, null, null).AsEnumerable()
                         .Select(row => CommonHelper.ParseEnum<ItemType>(row["id"].ToString(), true))).ToList());
 
         /// <summary>
