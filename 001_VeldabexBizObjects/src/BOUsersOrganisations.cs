@@ -1,37 +1,42 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.Linq;
+using Dapper;
+using Veldabex.Core.DTO;
 using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects
 {
     /// <summary>
-    /// The organisation units users belong to.
+    /// The organisation units users are assigned to.
     /// </summary>
     public class BOUsersOrganisations
     {
+        public static List<Guid> GetUserAssignedOrgUnits(int userId)
+        {
+            return GetUserAssignedOrgUnitsPositions(userId).Select(p => p.OrganisationUnitId).ToList();
+        }
+
+        public static List<UserOrgUnitPosition> GetUserAssignedOrgUnitsPositions(int userId)
+        {
+            using (var conn = Database.CreateConnection())
+            {
+                conn.Open();
+                return conn.Query<UserOrgUnitPosition>("sp_GetUserAssignedOrgUnits", new { user_id = userId }, commandType: CommandType.StoredProcedure, commandTimeout: Database.CommandTimeout).ToList();
+            }
+        }
+
         /// <summary>
         /// The titles of the organisation units of a user that the current user may see; with
         /// report functions the current user sees all of them.
         /// </summary>
         public List<string> GetUserVisibleOrgUnitsTitles(int userId, int currentUserId, bool hasReportFunctions)
         {
-            using (var db = new DbAccess())
+            using (var conn = Database.CreateConnection())
             {
-                DataSet ds = db.GetDataSetRows("sp_GetUserVisibleOrgUnitsTitles", new List<SqlParameter>
-                {
-                    new SqlParameter("@user_id", userId),
-                    new SqlParameter("@currentUser_id", currentUserId),
-                    new SqlParameter("@hasReportFunctions", hasReportFunctions)
-                });
-
-                if (ds == null || ds.Tables.Count == 0)
-                {
-                    return new List<string>();
-                }
-
-                return ds.Tables[0].Rows.Cast<DataRow>().Select(r => r["title"].ToString()).ToList();
+                conn.Open();
+                return conn.Query<string>("sp_GetUserVisibleOrgUnitsTitles", new { user_id = userId, currentUser_id = currentUserId, hasReportFunctions }, commandType: CommandType.StoredProcedure, commandTimeout: Database.CommandTimeout).ToList();
             }
         }
     }
