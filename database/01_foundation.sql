@@ -44,13 +44,20 @@ CREATE TABLE tblConfiguration (
   UNIQUE KEY (mandator_id, codekey)
 );
 
+-- Stored files (fileClass: BOFiles.FileClasses), in a data exchange area where area_id is set.
 CREATE TABLE tblFiles (
   id CHAR(36) NOT NULL PRIMARY KEY,
   mandator_id CHAR(36) NULL,
-  fileName VARCHAR(400) NULL,
-  contentType VARCHAR(200) NULL,
-  size INT NULL,
-  data LONGBLOB NULL,
+  area_id CHAR(36) NULL,
+  filename VARCHAR(400) NULL,
+  name VARCHAR(400) NULL,
+  description TEXT NULL,
+  mimeType VARCHAR(200) NULL,
+  fileClass INT NOT NULL DEFAULT 0,
+  filesize INT NULL,
+  filedata LONGBLOB NULL,
+  links TEXT NULL,
+  createdBy_user_id INT NULL,
   created DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3)
 );
 
@@ -154,7 +161,16 @@ END //
 
 CREATE PROCEDURE sp_GetFile(IN id CHAR(36))
 BEGIN
-  SELECT f.id, f.mandator_id, f.fileName, f.contentType, f.size, f.data, f.created FROM tblFiles f WHERE f.id = id;
+  SELECT f.id, f.mandator_id, f.area_id, f.filename, f.name, f.description, f.mimeType, f.fileClass,
+    IFNULL(f.filesize, LENGTH(f.filedata)) AS filesize, f.filedata, f.links, f.createdBy_user_id, f.created
+  FROM tblFiles f WHERE f.id = id;
+END //
+
+CREATE PROCEDURE sp_SaveFile(IN id CHAR(36), IN mandator_id CHAR(36), IN area_id CHAR(36), IN filename VARCHAR(400), IN name VARCHAR(400),
+  IN description TEXT, IN mimetype VARCHAR(200), IN fileClass INT, IN filedata LONGBLOB, IN links TEXT, IN user_id INT)
+BEGIN
+  INSERT INTO tblFiles (id, mandator_id, area_id, filename, name, description, mimeType, fileClass, filesize, filedata, links, createdBy_user_id)
+  VALUES (id, mandator_id, area_id, filename, name, description, mimetype, IFNULL(fileClass, 0), LENGTH(filedata), filedata, links, user_id);
 END //
 
 CREATE PROCEDURE sp_GetModule(IN module_id CHAR(36))

@@ -137,6 +137,14 @@ BEGIN
   WHERE u.user_id = user_id;
 END //
 
+-- The user's row in the user table's own columns; SecurityID is the user's highest role.
+CREATE PROCEDURE sp_SelectUser(IN user_id INT)
+BEGIN
+  SELECT u.user_id AS intUserCn, u.descUserCn, u.firstname AS Vorname, u.lastname AS Nachname, u.email, u.Language_ID, u.gender,
+    (SELECT MAX(ur.role_id) FROM tblUserRoles ur WHERE ur.user_id = u.user_id) AS SecurityID, u.mandator_id
+  FROM tblUsers u WHERE u.user_id = user_id;
+END //
+
 CREATE PROCEDURE sp_GetAutoScriptUser(IN mandator_id CHAR(36))
 BEGIN
   SELECT u.user_id FROM tblUsers u

@@ -1,0 +1,116 @@
+-- Items: direct assignments to users, users' booking requests and booking states, the catalog
+-- entries that themes cover, and the commit of temporary versions.
+
+CREATE TABLE tblUserItemAssignments (
+  user_id INT NOT NULL,
+  item_id CHAR(36) NOT NULL,
+  created DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3),
+  PRIMARY KEY (user_id, item_id)
+);
+
+-- A user's requests to book an item (bookingState: BookingState).
+CREATE TABLE tblUserItemRequests (
+  id CHAR(36) NOT NULL PRIMARY KEY,
+  user_id INT NOT NULL,
+  item_id CHAR(36) NOT NULL,
+  mandator_id CHAR(36) NOT NULL,
+  bookingState INT NOT NULL,
+  actionBy_user_id INT NULL,
+  reason TEXT NULL,
+  expectations TEXT NULL,
+  alternateManager_id INT NULL,
+  created DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3)
+);
+
+-- The booking state of a user in an item.
+CREATE TABLE tblUserItemBookingStatus (
+  user_id INT NOT NULL,
+  item_id CHAR(36) NOT NULL,
+  mandator_id CHAR(36) NOT NULL,
+  bookingState INT NOT NULL,
+  actionBy_user_id INT NULL,
+  reason TEXT NULL,
+  expectations TEXT NULL,
+  alternateManager_id INT NULL,
+  modified DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3),
+  PRIMARY KEY (user_id, item_id)
+);
+
+-- The entries of test catalogs (catalog, ref_id) that a part (subTitle) of a theme covers.
+CREATE TABLE tblThemeCatalogEntries (
+  theme_id CHAR(36) NOT NULL,
+  catalog VARCHAR(100) NOT NULL,
+  ref_id VARCHAR(200) NOT NULL,
+  subTitle VARCHAR(1000) NULL
+);
+
+DELIMITER //
+
+CREATE PROCEDURE sp_SaveDirectAssignment(IN user_id INT, IN item_id CHAR(36))
+BEGIN
+  INSERT IGNORE INTO tblUserItemAssignments (user_id, item_id) VALUES (user_id, item_id);
+END //
+
+-- 1: the user had no such assignment.
+CREATE PROCEDURE sp_DeleteDirectAssignment(IN user_id INT, IN item_id CHAR(36), OUT RETURN_VALUE INT)
+BEGIN
+  DELETE a FROM tblUserItemAssignments a WHERE a.user_id = user_id AND a.item_id = item_id;
+  SET RETURN_VALUE = IF(ROW_COUNT() > 0, 0, 1);
+END //
+
+CREATE PROCEDURE sp_RegisterUserItemRequest(IN user_id INT, IN item_id CHAR(36), IN mandator_id CHAR(36), IN bookingState INT,
+  IN actionBy_user_id INT, IN reason TEXT, IN expectations TEXT, IN alternateManager_id INT)
+BEGIN
+  INSERT INTO tblUserItemRequests (id, user_id, item_id, mandator_id, bookingState, actionBy_user_id, reason, expectations, alternateManager_id)
+  VALUES (UUID(), user_id, item_id, mandator_id, bookingState, actionBy_user_id, reason, expectations, alternateManager_id);
+END //
+
+CREATE PROCEDURE sp_RegisterUserItemBookingStatus(IN user_id INT, IN item_id CHAR(36), IN mandator_id CHAR(36), IN bookingState INT,
+  IN actionBy_user_id INT, IN reason TEXT, IN expectations TEXT, IN alternateManager_id INT)
+BEGIN
+  INSERT INTO tblUserItemBookingStatus (user_id, item_id, mandator_id, bookingState, actionBy_user_id, reason, expectations, alternateManager_id)
+  VALUES (user_id, item_id, mandator_id, bookingState, actionBy_user_id, reason, expectations, alternateManager_id)
+  ON DUPLICATE KEY UPDATE bookingState = VALUES(bookingState), actionBy_user_id = VALUES(actionBy_user_id), reason = VALUES(reason),
+    expectations = VALUES(expectations), alternateManager_id = VALUES(alternateManager_id), modified = NOW(3);
+END //
+
+-- The theme parts that cover the catalog entries (catalogEntries: "catalog:ref_id;catalog:ref_id..."),
+-- of a theme and a mandator where given.
+CREATE PROCEDURE sp_GetItemsForCatalogEntries(IN catalogEntries TEXT, IN intUserCn INT, IN theme_id CHAR(36), IN mandator_id CHAR(36))
+BEGIN
+  SELECT CONCAT(e.catalog, ':', e.ref_id) AS CatalogEntry, e.ref_id, e.subTitle, t.title AS themeTitle, e.theme_id
+  FROM JSON_TABLE(CONCAT('["', REPLACE(REPLACE(REPLACE(IFNULL(catalogEntries, ''), '\\', '\\\\'), '"', '\\"'), ';', '","'), '"]'),
+      '$[*]' COLUMNS (entry VARCHAR(400) PATH '$')) l
+    JOIN tblThemeCatalogEntries e ON CONCAT(e.catalog, ':', e.ref_id) = l.entry
+    JOIN tblThemes t ON t.id = e.theme_id
+  WHERE (theme_id IS NULL OR e.theme_id = theme_id) AND (mandator_id IS NULL OR t.mandator_id = mandator_id)
+  ORDER BY t.title, e.subTitle;
+END //
+
+-- Makes the temporary version of the rows of a versioned table whose column tableIdentifier is id
+-- their main version. 1: the table has no such columns.
+CREATE PROCEDURE sp_CommitVersion(IN id CHAR(36), IN tableName VARCHAR(128), IN tableIdentifier VARCHAR(128), IN isRelationTable BOOLEAN,
+  IN hasRelations BOOLEAN, IN hasTempVersions BOOLEAN, OUT RETURN_VALUE INT)
+proc: BEGIN
+  SET RETURN_VALUE = 0;
+  IF NOT IFNULL(hasTempVersions, 0) THEN
+    LEAVE proc;
+  END IF;
+  IF (SELECT COUNT(*) FROM information_schema.COLUMNS c WHERE c.TABLE_SCHEMA = DATABASE() AND c.TABLE_NAME = tableName
+      AND c.COLUMN_NAME IN (tableIdentifier, 'isTempVersion')) < 2 THEN
+    SET RETURN_VALUE = 1;
+    LEAVE proc;
+  END IF;
+  SET @commitId = id;
+  SET @commitTable = CONCAT('`', REPLACE(tableName, '`', '``'), '`'), @commitColumn = CONCAT('`', REPLACE(tableIdentifier, '`', '``'), '`');
+  SET @commitSql = CONCAT('DELETE m FROM ', @commitTable, ' m WHERE m.', @commitColumn, ' = ? AND m.isTempVersion = 0 AND EXISTS(SELECT 1 FROM ',
+    @commitTable, ' t WHERE t.', @commitColumn, ' = m.', @commitColumn, ' AND t.isTempVersion = 1)');
+  PREPARE commitStatement FROM @commitSql;
+  EXECUTE commitStatement USING @commitId;
+  SET @commitSql = CONCAT('UPDATE ', @commitTable, ' SET isTempVersion = 0 WHERE ', @commitColumn, ' = ? AND isTempVersion = 1');
+  PREPARE commitStatement FROM @commitSql;
+  EXECUTE commitStatement USING @commitId;
+  DEALLOCATE PREPARE commitStatement;
+END //
+
+DELIMITER ;
