@@ -190,9 +190,10 @@ END //
 
 CREATE PROCEDURE sp_CreateBookmark(IN uidTheme CHAR(36), IN sGUID_LU VARCHAR(400), IN intUserCn INT, IN FriendlyName VARCHAR(400))
 BEGIN
+  DECLARE place INT;
+  SELECT IFNULL(MAX(b.sortOrder), 0) + 1 INTO place FROM tblBookmarks b WHERE b.user_id = intUserCn;
   INSERT INTO tblBookmarks (id, user_id, theme_id, manifest_ref_id, title, sortOrder)
-  SELECT UUID(), intUserCn, uidTheme, sGUID_LU, FriendlyName, IFNULL(MAX(b.sortOrder), 0) + 1
-  FROM tblBookmarks b WHERE b.user_id = intUserCn;
+  VALUES (UUID(), intUserCn, uidTheme, sGUID_LU, FriendlyName, place);
 END //
 
 CREATE PROCEDURE sp_DeleteBookmarkPhysical(IN GUID_Bookmark CHAR(36))
