@@ -24,7 +24,8 @@
 -- * Every result set of the procedure goes back, in order.
 -- * Table-valued parameters (dbo.typeIntList): a table type is an empty table of the type's name (below). For each
 --   such parameter @ids the stand-in creates a TEMPORARY TABLE ids LIKE typeIntList, fills it with the rows, runs the
---   call and drops it; the procedure reads the rows from that table and declares no parameter for it.
+--   call and drops it; the procedure reads the rows from that table and declares no parameter for it. So does a
+--   function called in SQL text with such an argument (SELECT dbo.fn_X(@a, @ids) calls fn_X(a), which reads ids).
 -- * Table-valued functions (SELECT * FROM fn_X(@a, @b)): a PROCEDURE fn_X with those parameters in that order
 --   whose result set is the table. Scalar functions (SELECT dbo.fn_X(@a), DbAccess.ExecuteScalarFunction and
 --   ExecuteNullableResult): a FUNCTION fn_X.

@@ -148,7 +148,10 @@ namespace SqlServerStandIn
                 if (tvp != null)
                 {
                     FillTable(p.PlainName, tvp, tables);
-                    sql = Regex.Replace(sql, "@" + p.PlainName + @"\b", "[" + p.PlainName + "]");
+                    // As an argument of a function (fn(@a, @ids)) it is left out: the function reads the table.
+                    string name = "@" + p.PlainName + @"\b";
+                    sql = Regex.Replace(sql, @"\s*,\s*" + name + @"(?=\s*[,)])|(?<=\()\s*" + name + @"\s*(,\s*)?(?=[^)]*\))", "");
+                    sql = Regex.Replace(sql, name, "[" + p.PlainName + "]");
                 }
                 else
                     values.Add(p);
