@@ -379,6 +379,55 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Fact]
+        public void OldStatusesArePreDeletedRestoredAndDeletedAndOldLogsAndResignedUsersGo()
+        {
+            var mandator = NewMandator("DeleteAfterYearsDefault", "2", "Jobs.Deletion.Logs.All.TimeFrame", "6", "Jobs.Deletion.Users.Retired.TimeFrame", "12");
+            int userId = NewUser(mandator, "learner");
+            int resigned = NewUser(mandator, "resigned", (int)AppUser.UserStatus.resign);
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            var item = NewItem(mandator, "Fire safety");
+            var old = NewStatus(userId, item, DateTime.Now.AddYears(-3));
+            var recent = NewStatus(userId, item, DateTime.Now.AddMonths(-3));
+            Guid oldSession = Guid.NewGuid(), newSession = Guid.NewGuid();
+            Sql("INSERT INTO tblStatsPlatformSessions (id, mandator_id, user_id, loginTime) VALUES (@oldSession, @m, @userId, @old), (@newSession, @m, @userId, @now)",
+                new { oldSession, newSession, m = mandator.Id, userId, old = DateTime.Now.AddYears(-1), now = DateTime.Now });
+
+            // Under Mono a TransactionScope around SqlClient connections throws after its commit
+            // (mono/mono#16440), so the connections of this job do not enlist in it here.
+            string connectionString = Database.SqlConnString;
+            Database.SetSqlConnectionStringForTesting(connectionString + ";Enlist=false");
+            try
+            {
+                RunRetentionJobs(mandator, admin, userId, resigned, item, old, oldSession);
+            }
+            finally
+            {
+                Database.SetSqlConnectionStringForTesting(connectionString);
+            }
+        }
+
+        private static void RunRetentionJobs(Mandator mandator, AppUser admin, int userId, int resigned, Guid item, Guid old, Guid oldSession)
+        {
+            Assert.Equal(new[] { old }, BOStatusMaintenance.PreDeleteStatuses(mandator));
+            int archiveUser = Scalar<int>("SELECT user_id FROM tblUserItemStatus WHERE id = @old", new { old });
+            Assert.NotEqual(userId, archiveUser);
+
+            int dailyLog = Scalar<int>("SELECT MAX(id) FROM tblDailyDeletionLog WHERE mandator_id = @m", new { m = mandator.Id });
+            var restored = BOStatusMaintenance.RestoreStatuses(admin, dailyLog, new List<Guid> { old });
+            Assert.Equal(new[] { old }, restored.RestoredStatusIds);
+            Assert.Equal(userId, Scalar<int>("SELECT user_id FROM tblUserItemStatus WHERE id = @old", new { old }));
+
+            BOStatusMaintenance.PreDeleteStatuses(mandator);
+            Sql("UPDATE tblUserItemStatus SET preDeleted = @past WHERE id = @old", new { past = DateTime.Now.AddDays(-1), old });
+            BOStatusMaintenance.PhysicallyDeleteStatuses(mandator);
+            Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM tblUserItemStatus WHERE item_id = @item", new { item }));
+
+            Assert.Equal(new[] { oldSession }, BOLogDataMaintenance.DeleteLoginData(mandator));
+            Assert.Equal(new[] { resigned }, BOResignedUsersMaintenance.DeleteResignedUsers(mandator));
+            Assert.Throws<DatabaseException>(() => AppUser.Get(resigned, false));
+        }
+
+        [Fact]
         public void YearEndResetFindsPassedStatusesOfYearlyItemsWhenNotificationsAreDue()
         {
             var mandator = NewMandator();
