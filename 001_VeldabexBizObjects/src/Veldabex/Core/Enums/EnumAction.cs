@@ -8,6 +8,9 @@ namespace Veldabex.Core.Enums
         ActRestorePreDeletedStatuses,
         ActNewCertificate,
         ActNewMainFocus,
-        ActEditMainFocus
+        ActEditMainFocus,
+        TestCreated,
+        TestUpdated,
+        DLDBQuestionCategoryDeleted
     }
 }
