@@ -91,3 +91,92 @@ namespace Veldabex.BizObjects.Tests
         }
     }
 }
+
+namespace Veldabex.BizObjects.Tests
+{
+    using Dapper;
+    using Veldabex.BizObjects.Model.AdminTool;
+    using Veldabex.BizObjects.MsTeams.SyncUsers;
+    using Veldabex.DataAccess;
+    using User = Microsoft.Graph.User;
+
+    /// <summary>
+    /// The Azure AD sync from an in-memory tenant into the database.
+    /// </summary>
+    [Collection("Database")]
+    public class AzureSyncTests
+    {
+        private const string SyncConfig = @"<AzureSync>
+  <RoleMapping azureGroup=""Trainers"" veldabexRoleId=""3"" />
+  <ClaimMapping veldabexClaim=""Logon"" azureClaim=""UserPrincipalName"" />
+  <ClaimMapping veldabexClaim=""FirstName"" azureClaim=""GivenName"" />
+  <ClaimMapping veldabexClaim=""LastName"" azureClaim=""Surname"" />
+  <ClaimMapping veldabexClaim=""BusinessContact.Town"" azureClaim=""City"" />
+  <ClaimMapping veldabexClaim=""BusinessContact.CountryValue"" azureClaim=""Country"" />
+  <CountryMapping azureCountry=""Germany"" veldabexCountryCode=""DE"" />
+</AzureSync>";
+
+        private static void Sql(string sql, object parameters = null)
+        {
+            using (var connection = Database.CreateConnection())
+            {
+                connection.Open();
+                connection.Execute(sql, parameters);
+            }
+        }
+
+        [Fact]
+        public void TenantUsersAndTheirGroupsAreMappedOntoUserRecords()
+        {
+            var tenant = new InMemoryTenant($"https://graph.test/{Guid.NewGuid():N}/v1.0");
+            var technical = tenant.AddUser(new User { DisplayName = "Sync", UserPrincipalName = "sync@acme.test" });
+            var ada = tenant.AddUser(new User { GivenName = "Ada", Surname = "Lovelace", UserPrincipalName = "ada@acme.test", City = "Bonn", Country = "Germany", JobTitle = "Engineer" });
+            var bob = tenant.AddUser(new User { GivenName = "Bob", Surname = "Baker", UserPrincipalName = "bob@acme.test" });
+            var trainers = tenant.AddGroup(new Group { DisplayName = "Trainers" }, ada.Id);
+            tenant.AddGroup(new Group { DisplayName = "Visitors" }, bob.Id);
+
+            var mandatorId = Guid.NewGuid();
+            var rootOu = Guid.NewGuid();
+            Sql("INSERT INTO tblMandators (id, name, root_ou_id) VALUES (@mandatorId, @name, @rootOu)", new { mandatorId, name = "az" + mandatorId.ToString("N").Substring(0, 12), rootOu });
+            Sql("INSERT INTO tblMandatorLanguages (mandator_id, language_id, sortOrder) VALUES (@mandatorId, 1031, 0)", new { mandatorId });
+            var settings = new Dictionary<string, string>
+            {
+                ["AzureSync"] = SyncConfig,
+                ["DefaultOrganisationUnit"] = "root",
+                ["AdminTool.MSTeams.GraphBaseUrl"] = tenant.BaseUrl,
+                ["AdminTool.MSTeams.TenantId"] = tenant.TenantId,
+                ["AdminTool.MSTeams.ClientId"] = "veldabex-sync",
+                ["AdminTool.MSTeams.TechnicalUserId"] = technical.Id
+            };
+            foreach (var setting in settings)
+                Sql("INSERT INTO tblMandatorSettings (mandator_id, codekey, value) VALUES (@mandatorId, @key, @value)", new { mandatorId, key = setting.Key, value = setting.Value });
+            Sql("INSERT INTO tblUsers (mandator_id, descUserCn, Language_ID, isAutoScriptUser) VALUES (@mandatorId, 'script', 1031, 1)", new { mandatorId });
+
+            AzureManager.SyncUsers(mandatorId, "veldabex-sync");
+
+            int? adaId = BOUser.GetUserIdByExternalId(Guid.Parse(ada.Id));
+            Assert.True(adaId.HasValue);
+            var user = new UserModel { UserID = adaId.Value };
+            user.InitPageData(BOMandator.GetMandator(mandatorId).ScriptUser, true);
+            Assert.Equal("ada@acme.test", user.Logon);
+            Assert.Equal("Ada", user.FirstName);
+            Assert.Equal("Lovelace", user.LastName);
+            Assert.Equal("Bonn", user.BusinessContact.Town);
+            Assert.Equal(BOUser.ContactData.Country.DE, user.BusinessContact.CountryValue);
+            Assert.Equal(new[] { rootOu }, user.OrganisationUnits.Keys);
+            Assert.Equal(Veldabex.Core.Enums.TgAssignmentType.AzureSync, user.TgAssignmentType);
+            Assert.Equal(3, Convert.ToInt32(BOUser.Select(adaId.Value)["SecurityID"]));
+            int? bobId = BOUser.GetUserIdByExternalId(Guid.Parse(bob.Id));
+            Assert.Equal(0, Convert.ToInt32(BOUser.Select(bobId.Value)["SecurityID"]));
+
+            // The next run reads only what changed: Ada left her only mapped group.
+            tenant.RemoveGroupMember(trainers.Id, ada.Id);
+            AzureManager.SyncUsers(mandatorId, "veldabex-sync");
+
+            user = new UserModel { UserID = adaId.Value };
+            user.InitPageData(BOMandator.GetMandator(mandatorId).ScriptUser, true);
+            Assert.Equal(AppUser.UserStatus.resign, user.UserStatus);
+            Assert.NotNull(user.UserStatusStart);
+        }
+    }
+}

@@ -42,6 +42,13 @@ namespace Veldabex.BizObjects.Model.AdminTool
         public Dictionary<Guid, OrganisationUnitPosition> OrganisationUnits { get; set; } = new Dictionary<Guid, OrganisationUnitPosition>();
 
         /// <summary>
+        /// Changed from the loaded user in what the administration shows; a user that was not
+        /// loaded is new and so changed.
+        /// </summary>
+        [NotViewEquatable]
+        public override bool HasChanged => base.HasChanged || !(_originalModel is UserModel original) || !BOUser.UserViewComparer.Equals(original, this);
+
+        /// <summary>
         /// Reads the user's row and contacts (sp_GetUserModel: the user, then one row per contact
         /// with its contactType, 1 business and 2 private).
         /// </summary>
