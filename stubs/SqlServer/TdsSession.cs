@@ -116,7 +116,6 @@ namespace SqlServerStandIn
 
         private void Login(byte[] login, TokenWriter w)
         {
-            var r = new TdsReader(login);
             int packetSize = BitConverter.ToInt32(login, 8);
             string database = String(login, 68);
 

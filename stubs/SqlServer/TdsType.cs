@@ -143,7 +143,7 @@ namespace SqlServerStandIn
                     break;
                 case Tvp:
                     r.BVarChar();
-                    string schema = r.BVarChar();
+                    r.BVarChar();
                     t.TypeName = r.BVarChar();
                     break;
                 default:
