@@ -85,6 +85,17 @@ CREATE TABLE tblThemes (
   folderName VARCHAR(400) NULL
 );
 
+-- The entries of a theme's course structure in their order; isSco: the entry can be started.
+CREATE TABLE tblThemeStructure (
+  theme_id CHAR(36) NOT NULL,
+  identifier VARCHAR(400) NOT NULL,
+  parentIdentifier VARCHAR(400) NULL,
+  title VARCHAR(1000) NULL,
+  isSco BOOLEAN NOT NULL DEFAULT 0,
+  sortOrder INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (theme_id, identifier)
+);
+
 CREATE TABLE tblThemeImports (
   id CHAR(36) NOT NULL PRIMARY KEY,
   theme_id CHAR(36) NOT NULL,
@@ -161,9 +172,15 @@ END //
 
 CREATE PROCEDURE sp_GetFile(IN id CHAR(36))
 BEGIN
-  SELECT f.id, f.mandator_id, f.area_id, f.filename, f.name, f.description, f.mimeType, f.fileClass,
-    IFNULL(f.filesize, LENGTH(f.filedata)) AS filesize, f.filedata, f.links, f.createdBy_user_id, f.created
+  SELECT f.id, f.mandator_id, f.area_id, f.filename, f.name, f.description, f.mimeType, f.mimeType AS contentType, f.fileClass,
+    IFNULL(f.filesize, LENGTH(f.filedata)) AS filesize, IFNULL(f.filesize, LENGTH(f.filedata)) AS size, f.filedata, f.filedata AS data,
+    f.links, f.createdBy_user_id, f.created
   FROM tblFiles f WHERE f.id = id;
+END //
+
+CREATE PROCEDURE sp_DeleteFilePhysical(IN id CHAR(36))
+BEGIN
+  DELETE f FROM tblFiles f WHERE f.id = id;
 END //
 
 CREATE PROCEDURE sp_SaveFile(IN id CHAR(36), IN mandator_id CHAR(36), IN area_id CHAR(36), IN filename VARCHAR(400), IN name VARCHAR(400),
@@ -191,6 +208,13 @@ BEGIN
     t.title AS ThemeTitle, m.title AS SeminarTitle
   FROM tblThemes t LEFT JOIN tblModules m ON m.id = t.module_id
   WHERE t.id = theme_id;
+END //
+
+CREATE PROCEDURE sp_GetThemeStructure(IN theme_id CHAR(36), IN onlyScos BOOLEAN)
+BEGIN
+  SELECT s.identifier, s.parentIdentifier, s.title, s.isSco, s.sortOrder FROM tblThemeStructure s
+  WHERE s.theme_id = theme_id AND (IFNULL(onlyScos, 0) = 0 OR s.isSco = 1)
+  ORDER BY s.sortOrder;
 END //
 
 DELIMITER ;

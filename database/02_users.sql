@@ -36,6 +36,9 @@ CREATE TABLE tblUsers (
   hasExchanger BOOLEAN NOT NULL DEFAULT 0,
   viewDoorpage BOOLEAN NOT NULL DEFAULT 0,
   importer_id INT NULL,
+  internalID VARCHAR(200) NULL,
+  externalID VARCHAR(200) NULL,
+  isInternalVeldabexUser BOOLEAN NOT NULL DEFAULT 0,
   created DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3),
   createdBy_user_id INT NULL,
   modified DATETIME(3) NULL,
@@ -91,10 +94,27 @@ CREATE TABLE tblOrganisationUnits (
   manager_user_id INT NULL
 );
 
+-- A user's organisation units (position: OrganisationUnitPosition).
 CREATE TABLE tblUserOrganisationUnits (
   user_id INT NOT NULL,
   organisationUnit_id CHAR(36) NOT NULL,
+  position INT NOT NULL DEFAULT 0,
   PRIMARY KEY (user_id, organisationUnit_id)
+);
+
+-- A user's private (contactType 1) and business (2) contact data.
+CREATE TABLE tblUserContactData (
+  user_id INT NOT NULL,
+  contactType INT NOT NULL,
+  streetname VARCHAR(400) NULL,
+  streetnumber VARCHAR(50) NULL,
+  zipcode VARCHAR(50) NULL,
+  town VARCHAR(400) NULL,
+  country VARCHAR(100) NULL,
+  phone VARCHAR(100) NULL,
+  mobile VARCHAR(100) NULL,
+  email VARCHAR(400) NULL,
+  PRIMARY KEY (user_id, contactType)
 );
 
 -- Platform sessions: a user's logins, with the time of the last request and of the logout.
@@ -352,6 +372,7 @@ BEGIN
   DELETE p FROM tblUserProperties p WHERE p.user_id = user_id;
   DELETE b FROM tblUserBudgets b WHERE b.user_id = user_id;
   DELETE c FROM tblModuleCache c WHERE c.user_id = user_id;
+  DELETE c FROM tblUserContactData c WHERE c.user_id = user_id;
 END //
 
 -- Deletes a user and what belongs to it; the user's row stays, marked deleted. 1: no such user.
@@ -452,6 +473,95 @@ BEGIN
     INSERT INTO tblArchivedUsers (user_id, archivedUser_id) VALUES (userId, LAST_INSERT_ID());
   END LOOP;
   CLOSE userCursor;
+END //
+
+-- The value (0 or 1) of one of a user's yes/no attributes (UserAttributes).
+CREATE PROCEDURE sp_GetUserAttributeValue(IN user_id INT, IN attribute VARCHAR(100))
+BEGIN
+  SELECT CASE attribute WHEN 'IsInternalVeldabexUser' THEN u.isInternalVeldabexUser END AS value
+  FROM tblUsers u WHERE u.user_id = user_id;
+END //
+
+-- A page of the mandator's users, filtered by names (LIKE patterns), role and target group;
+-- sort: BOUser.SortSpec; the number of matching users goes to numRowsTotal.
+CREATE PROCEDURE sp_GetUsers(IN mandator_id CHAR(36), IN current_user_id INT, IN sort INT, IN page INT, IN pageSize INT,
+  IN lastName VARCHAR(200), IN firstName VARCHAR(200), IN role_id INT, IN targetGroup_id INT, OUT numRowsTotal INT)
+BEGIN
+  DECLARE takeRows INT DEFAULT IF(IFNULL(pageSize, 0) <= 0, 2147483647, pageSize);
+  DECLARE skipRows INT DEFAULT IF(IFNULL(pageSize, 0) <= 0, 0, GREATEST(IFNULL(page, 0), 0) * pageSize);
+  DROP TEMPORARY TABLE IF EXISTS userList;
+  CREATE TEMPORARY TABLE userList AS
+    SELECT u.user_id, u.descUserCn, u.firstname, u.lastname, u.email, u.status, u.division, u.area, u.isBlocked, u.accountExpires,
+      (SELECT MAX(ur.role_id) FROM tblUserRoles ur WHERE ur.user_id = u.user_id) AS role_id,
+      (SELECT c.phone FROM tblUserContactData c WHERE c.user_id = u.user_id AND c.contactType = 2) AS telephoneNumber
+    FROM tblUsers u
+    WHERE u.mandator_id = mandator_id AND u.deleted IS NULL AND u.isArchiveUser = 0
+      AND (lastName IS NULL OR u.lastname LIKE lastName) AND (firstName IS NULL OR u.firstname LIKE firstName)
+      AND (role_id IS NULL OR EXISTS(SELECT 1 FROM tblUserRoles ur WHERE ur.user_id = u.user_id AND ur.role_id = role_id))
+      AND (targetGroup_id IS NULL OR EXISTS(SELECT 1 FROM tblTargetGroupUsers g WHERE g.user_id = u.user_id AND g.targetGroup_id = targetGroup_id));
+  SELECT COUNT(*) INTO numRowsTotal FROM userList;
+  SELECT l.* FROM userList l
+  ORDER BY
+    CASE sort WHEN 0 THEN l.lastname WHEN 2 THEN l.firstname WHEN 4 THEN l.descUserCn WHEN 6 THEN l.email WHEN 14 THEN l.division
+      WHEN 16 THEN l.area WHEN 18 THEN l.telephoneNumber END ASC,
+    CASE sort WHEN 1 THEN l.lastname WHEN 3 THEN l.firstname WHEN 5 THEN l.descUserCn WHEN 7 THEN l.email WHEN 15 THEN l.division
+      WHEN 17 THEN l.area WHEN 19 THEN l.telephoneNumber END DESC,
+    CASE sort WHEN 8 THEN l.status WHEN 10 THEN l.role_id WHEN 12 THEN l.isBlocked END ASC,
+    CASE sort WHEN 9 THEN l.status WHEN 11 THEN l.role_id WHEN 13 THEN l.isBlocked END DESC,
+    CASE sort WHEN 20 THEN l.accountExpires END ASC,
+    CASE sort WHEN 21 THEN l.accountExpires END DESC,
+    l.lastname, l.firstname
+  LIMIT skipRows, takeRows;
+  DROP TEMPORARY TABLE userList;
+END //
+
+CREATE PROCEDURE sp_GetOrganisationUnit(IN mandator_id CHAR(36), IN organisationUnit_id CHAR(36))
+BEGIN
+  SELECT o.id, o.mandator_id, o.parent_id, o.name, o.manager_user_id FROM tblOrganisationUnits o
+  WHERE o.id = organisationUnit_id AND o.mandator_id = mandator_id;
+END //
+
+CREATE PROCEDURE sp_GetUserAssignedOrgUnits(IN user_id INT)
+BEGIN
+  SELECT uo.organisationUnit_id AS OrganisationUnitId, uo.position AS Position FROM tblUserOrganisationUnits uo WHERE uo.user_id = user_id;
+END //
+
+-- The names of a user's organisation units that the current user may see: all with report
+-- functions, else those the current user belongs to as well.
+CREATE PROCEDURE sp_GetUserVisibleOrgUnitsTitles(IN user_id INT, IN currentUser_id INT, IN hasReportFunctions BOOLEAN)
+BEGIN
+  SELECT o.name FROM tblUserOrganisationUnits uo JOIN tblOrganisationUnits o ON o.id = uo.organisationUnit_id
+  WHERE uo.user_id = user_id AND (hasReportFunctions OR EXISTS(SELECT 1 FROM tblUserOrganisationUnits c
+    WHERE c.user_id = currentUser_id AND c.organisationUnit_id = uo.organisationUnit_id))
+  ORDER BY o.name;
+END //
+
+-- A user's data as the administration's user model shows it, and its contact data.
+CREATE PROCEDURE sp_GetUserModel(IN user_id INT)
+BEGIN
+  SELECT u.user_id, u.mandator_id, u.descUserCn, u.firstname, u.lastname, u.gender, u.internalID, u.externalID, u.birthday
+  FROM tblUsers u WHERE u.user_id = user_id;
+  SELECT c.contactType, c.streetname, c.streetnumber, c.zipcode, c.town, c.country, c.phone, c.mobile, c.email
+  FROM tblUserContactData c WHERE c.user_id = user_id;
+END //
+
+-- 1: no such user.
+CREATE PROCEDURE sp_SaveUserModel(IN user_id INT, IN firstname VARCHAR(200), IN lastname VARCHAR(200), IN gender INT, IN internalID VARCHAR(200),
+  IN externalID VARCHAR(200), IN birthday DATETIME(3), IN changedBy_user_id INT, OUT RETURN_VALUE INT)
+BEGIN
+  UPDATE tblUsers u SET u.firstname = firstname, u.lastname = lastname, u.gender = IFNULL(gender, 0), u.internalID = internalID,
+    u.externalID = externalID, u.birthday = birthday, u.modified = NOW(3)
+  WHERE u.user_id = user_id;
+  SET RETURN_VALUE = IF(EXISTS(SELECT 1 FROM tblUsers u WHERE u.user_id = user_id), 0, 1);
+END //
+
+CREATE PROCEDURE sp_SaveUserContactData(IN user_id INT, IN contactType INT, IN streetname VARCHAR(400), IN streetnumber VARCHAR(50),
+  IN zipcode VARCHAR(50), IN town VARCHAR(400), IN country VARCHAR(100), IN phone VARCHAR(100), IN mobile VARCHAR(100), IN email VARCHAR(400))
+BEGIN
+  INSERT INTO tblUserContactData (user_id, contactType, streetname, streetnumber, zipcode, town, country, phone, mobile, email)
+  VALUES (user_id, contactType, streetname, streetnumber, zipcode, town, country, phone, mobile, email)
+  ON DUPLICATE KEY UPDATE streetname = VALUES(streetname), streetnumber = VALUES(streetnumber), zipcode = VALUES(zipcode),
+    town = VALUES(town), country = VALUES(country), phone = VALUES(phone), mobile = VALUES(mobile), email = VALUES(email);
 END //
 
 DELIMITER ;

@@ -93,6 +93,14 @@ CREATE TABLE tblContacts (
   sortOrder INT NOT NULL DEFAULT 0
 );
 
+-- Stored results of learners' searches: the items a search (search_id) found.
+CREATE TABLE tblSearchResults (
+  search_id CHAR(36) NOT NULL,
+  user_id INT NOT NULL,
+  item_id CHAR(36) NOT NULL,
+  created DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3)
+);
+
 CREATE TABLE tblTexts (
   mandator_id CHAR(36) NOT NULL,
   language_id INT NOT NULL,
@@ -437,6 +445,12 @@ CREATE PROCEDURE sp_GetPrintTemplate(IN mandator_id CHAR(36), IN printTemplate_i
 BEGIN
   SELECT p.id, p.mandator_id, p.code, p.html FROM tblPrintTemplates p
   WHERE p.mandator_id = mandator_id AND (p.id = printTemplate_id OR (printTemplate_id IS NULL AND p.code = code));
+END //
+
+-- Deletes the stored searches that found the item.
+CREATE PROCEDURE sp_DeleteSearchResultsPhysical(IN item_id CHAR(36))
+BEGIN
+  DELETE r FROM tblSearchResults r WHERE r.search_id IN (SELECT f.search_id FROM (SELECT x.search_id FROM tblSearchResults x WHERE x.item_id = item_id) f);
 END //
 
 DELIMITER ;

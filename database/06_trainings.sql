@@ -55,6 +55,14 @@ CREATE TABLE tblDepartmentBudgets (
   PRIMARY KEY (mandator_id, department, year)
 );
 
+-- The mandator's training organizers.
+CREATE TABLE tblTrainingOrganizers (
+  id CHAR(36) NOT NULL PRIMARY KEY,
+  mandator_id CHAR(36) NOT NULL,
+  name VARCHAR(400) NULL,
+  email VARCHAR(400) NULL
+);
+
 -- The users of a target group, from validFrom until validTo where set.
 CREATE TABLE tblTargetGroupUsers (
   targetGroup_id INT NOT NULL,
@@ -262,6 +270,11 @@ BEGIN
       AND n.preDeleted IS NULL AND n.startDate > s.startDate)
     AND today >= MAKEDATE(YEAR(s.endDate) + 1, 1) - INTERVAL GREATEST(IFNULL(firstNotificationWeeks, 0), IFNULL(secondNotificationWeeks, 0)) WEEK
   ORDER BY s.user_id, i.title;
+END //
+
+CREATE PROCEDURE sp_GetOrganizerEmail(IN mandator_id CHAR(36), IN organizer_id CHAR(36))
+BEGIN
+  SELECT o.email FROM tblTrainingOrganizers o WHERE o.id = organizer_id AND o.mandator_id = mandator_id;
 END //
 
 DELIMITER ;
