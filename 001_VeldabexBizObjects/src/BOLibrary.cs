@@ -1,3 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using Veldabex.BizObjects.Exceptions;
+using Veldabex.ConfigurationSections;
+using Veldabex.DataAccess;
+
 namespace Veldabex.BizObjects
 {
     /// <summary>
@@ -12,6 +21,64 @@ namespace Veldabex.BizObjects
         {
             Library = 1,
             Documents = 2
+        }
+
+        /// <summary>
+        /// Where a library entry's file lies below the library folder: its directories and its
+        /// file name, read from the entry's href ("dir/sub/file.pdf").
+        /// </summary>
+        public class LocationInfo
+        {
+            public LocationInfo(string href)
+            {
+                var parts = (href ?? string.Empty).Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                Directory = parts.Take(Math.Max(parts.Length - 1, 0)).ToArray();
+                File = parts.LastOrDefault() ?? string.Empty;
+            }
+
+            public string[] Directory { get; }
+
+            public string File { get; }
+        }
+
+        /// <summary>
+        /// The web folder of the library (ContentFolders in the configuration), ending with '/';
+        /// "%hostname%" in it becomes the request's host.
+        /// </summary>
+        public static string GetMaterialFolderAsUrl(LibraryType libraryType, AppUser user, string host)
+        {
+            var folder = libraryType == LibraryType.Library
+                ? VeldabexConfiguration.ContentFolders.Library.WebFolder
+                : VeldabexConfiguration.ContentFolders.Documents.WebFolder;
+            folder = (folder ?? string.Empty).Replace("%hostname%", host);
+            return folder.EndsWith("/") ? folder : folder + "/";
+        }
+
+        /// <summary>
+        /// The library entry (title, href ...) as the user may see it, in the given language or the
+        /// user's; null where there is none.
+        /// </summary>
+        public static DataRow SelectSingle(Guid library_id, AppUser user, int? language_id)
+        {
+            DataSet ds;
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@library_id", SqlDbType.UniqueIdentifier) { Value = library_id },
+                new SqlParameter("@user_id", SqlDbType.Int) { Value = user.UserId },
+                new SqlParameter("@language_id", SqlDbType.Int) { Value = language_id ?? user.LanguageId }
+            };
+            DbAccess db = new DbAccess();
+            try
+            {
+                int res = db.GetDataSetRows(out ds, "sp_GetLibraryEntry", parameters);
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_GetLibraryEntry", res);
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+            return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
         }
     }
 }

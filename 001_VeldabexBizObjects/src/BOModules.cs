@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using log4net;
 using Veldabex.BizObjects.Exceptions;
+using Veldabex.Core;
 using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects
@@ -62,6 +63,31 @@ namespace Veldabex.BizObjects
                 dbAccess.CloseConnection();
             }
             return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+        }
+
+        /// <summary>
+        /// How the module shows its items (ModuleViewMode: 0 list, 1 groupings, 2 learning path);
+        /// a failure where the module is unknown.
+        /// </summary>
+        public static Result<int> GetViewMode(Guid module_id)
+        {
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@module_id", SqlDbType.UniqueIdentifier) { Value = module_id }
+            };
+
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                object viewMode = dbAccess.ExecuteScalar("sp_GetModuleViewMode", parameters);
+                if (viewMode == null || viewMode == DBNull.Value)
+                    return Result.Fail<int>("Module {0} not found", module_id);
+                return Result.Ok(Convert.ToInt32(viewMode));
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
         }
     }
 }

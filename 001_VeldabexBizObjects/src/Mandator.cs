@@ -6,6 +6,7 @@ using System.Linq;
 using System.Xml.Linq;
 using log4net;
 using Veldabex.BizObjects.Configuration;
+using Veldabex.BizObjects.LearnerDesktop.Navigation;
 using Veldabex.Core.Configuration;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
@@ -298,6 +299,16 @@ namespace Veldabex.BizObjects
                 return _wbtPlayerConfig.WbtPlayers.Where(player => ids.Count == 0 || ids.Contains(player.Id, StringComparer.OrdinalIgnoreCase)).ToList();
             }
         }
+
+        /// <summary>
+        /// The learner desktop's menu (the XML file the setting "LearnerDesktopMenuFile" names).
+        /// </summary>
+        public MenuManager MenuManager { get; set; } = new MenuManager(new MenuEntry[0]);
+
+        /// <summary>
+        /// The window options (window.open features) the test player opens with.
+        /// </summary>
+        public string TestStartOptions => GetSetting("TestStartOptions");
 
         /// <summary>
         /// The administration menu's controls by name.

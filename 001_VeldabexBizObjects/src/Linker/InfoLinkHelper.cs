@@ -18,5 +18,19 @@ namespace Veldabex.BizObjects.Linker
             }
             return LinkBuilder.JoinPath(requestUrl.GetLeftPart(UriPartial.Authority), LinkBuilder.JoinPath(applicationPath, relative));
         }
+
+        /// <summary>
+        /// The absolute link of a desktop page: the page's URL carrying the mandator, so that the
+        /// link also opens for a user who has to sign in first.
+        /// </summary>
+        public static string GetLink(string url, Uri requestUrl, string applicationPath, Guid mandatorId)
+        {
+            return MapPathToRootAbsolute(url.AddQueryParam(UrlParams.MandatorId, mandatorId, true), requestUrl, applicationPath, mandatorId);
+        }
+
+        public static string GetLink(Mandator mandator, string url, Uri requestUrl, string applicationPath)
+        {
+            return GetLink(url, requestUrl, applicationPath, mandator.Id);
+        }
     }
 }

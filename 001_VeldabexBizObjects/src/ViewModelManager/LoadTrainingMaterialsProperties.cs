@@ -4,8 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Web;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.Admin;
-using Veldabex.Core.Values;
 using Veldabex.Web.UI.ViewModel.Tabs;
 using WELRODOR.Utils;
 using Veldabex.Core.Enums;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Web;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.Admin;
-using Veldabex.Core.Values;
 using Veldabex.Web.UI.ViewModel.Tabs;
 using WELRODOR.Utils;
 using Veldabex.Core.Enums;

@@ -17,6 +17,10 @@ namespace Veldabex.Core.Enums
         TrainingEvent = 8,
         EduOffer = 9,
         WBT = 10,
+        /// <summary>A learning program (theme), as the desktop's links name it.</summary>
+        ContentTheme = Theme,
+        /// <summary>A training title, as the desktop's links name it.</summary>
+        Product = Training,
         /// <summary>Key for a setting that applies to every item type.</summary>
         AllItemTypes = 98,
         /// <summary>Number of item types; stands for "no specific type" in setting keys.</summary>

@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.Web;
+using Veldabex.BizObjects.LearnerDesktop.Navigation;
+using Veldabex.BizObjects.Linker;
+using Veldabex.BizObjects.Linker.Generators;
+using Veldabex.Core.Enums;
+using Xunit;
+
+namespace Veldabex.BizObjects.Tests
+{
+    public class LinkerTests
+    {
+        private static readonly Guid ItemId = Guid.NewGuid();
+        private static readonly Guid ModuleId = Guid.NewGuid();
+        private static readonly Uri Request = new Uri($"http://lms.example/app/Desktop.aspx?module_id={ModuleId}&Room=Old");
+
+        private static Mandator MandatorWithMenu()
+        {
+            var mandator = TestData.Mandator();
+            mandator.MenuManager = new MenuManager(new[] { new MenuEntry(5, "Curriculum"), new MenuEntry(6, "News"), new MenuEntry(8, "EduOffers") });
+            return mandator;
+        }
+
+        private static ILinkGenerator Generator(LinkedObjectType type, Mandator mandator, ItemLinkType linkType)
+        {
+            var spec = new LinkSpecification(linkType) { LinkedObjectId = ItemId.ToString(), LinkedObjectType = type };
+            switch (type)
+            {
+                case LinkedObjectType.Test: return new TestLinkGenerator(spec, mandator, Request, "/app", ItemType.Test);
+                case LinkedObjectType.LearningProgram: return new ThemeLinkGenerator(spec, mandator, Request, "/app", 7);
+                case LinkedObjectType.Video: return new VideoLinkGenerator(spec, mandator, Request, "/app");
+                case LinkedObjectType.Training: return new TrainingEventLinkGenerator(spec, mandator, Request, "/app");
+                case LinkedObjectType.TrainingTitle: return new TrainingTitleLinkGenerator(spec, mandator, Request, "/app");
+                case LinkedObjectType.EduOffer: return new EduOfferLinkGenerator(spec, mandator, Request, "/app");
+                case LinkedObjectType.Forum: return new ForumLinkGenerator(spec, mandator, Request, "/app");
+                case LinkedObjectType.DataExchangeArea: return new DataExchangeLinkGenerator(spec, mandator, Request, "/app");
+                case LinkedObjectType.News: return new NewsLinkGenerator(spec, mandator, 7, Request, "/app");
+                default: return new TopicAreaLinkGenerator(spec, mandator, Request, "/app");
+            }
+        }
+
+        [Theory]
+        [InlineData(LinkedObjectType.Test, "/app/Desktop.aspx", "TestInfo", "item_id", "5", true)]
+        [InlineData(LinkedObjectType.LearningProgram, "/app/default.aspx", "LearningProgramInfo", "item_id", "5", true)]
+        [InlineData(LinkedObjectType.Video, "/app/Desktop.aspx", "VideoInfo", "item_id", "5", true)]
+        [InlineData(LinkedObjectType.Training, "/app/Desktop.aspx", "TrainingInfo", "item_id", "5", false)]
+        [InlineData(LinkedObjectType.TrainingTitle, "/app/Desktop.aspx", "TrainingTitleInfo", "item_id", "5", false)]
+        [InlineData(LinkedObjectType.EduOffer, "/app/Default.aspx", "EduOfferInfo", "eduOffer_id", "5", false)]
+        [InlineData(LinkedObjectType.Forum, "/app/Desktop.aspx", "Forum", "id", "41", false)]
+        [InlineData(LinkedObjectType.News, "/app/Desktop.aspx", "NewsDetails", "message_id", "6", false)]
+        public void InfoAndDirectLinksOpenTheItemsPageForTheMandator(LinkedObjectType type, string page, string subRoom, string idParam, string menu, bool directStarts)
+        {
+            var mandator = MandatorWithMenu();
+
+            var info = new Uri(Generator(type, mandator, ItemLinkType.Info).GenerateLink());
+            var direct = new Uri(Generator(type, mandator, ItemLinkType.Direct).GenerateLink());
+
+            var query = HttpUtility.ParseQueryString(info.Query);
+            Assert.Equal("lms.example", info.Host);
+            Assert.Equal(page, info.AbsolutePath);
+            Assert.Equal(subRoom, query["SubRoom"]);
+            Assert.Equal(ItemId.ToString(), query[idParam]);
+            Assert.Equal(menu, query["Menu"]);
+            Assert.Equal(mandator.Id.ToString(), query["mandator_id"]);
+            Assert.Null(query["AutoStart"]);
+            if (type != LinkedObjectType.TrainingTitle && type != LinkedObjectType.EduOffer && type != LinkedObjectType.News)
+                Assert.Equal(ModuleId.ToString(), query["module_id"]);
+            Assert.Equal(directStarts ? "1" : null, HttpUtility.ParseQueryString(direct.Query)["AutoStart"]);
+        }
+
+        [Fact]
+        public void TopicAreaOffersOnlyTheDirectLinkInTheCatalogue()
+        {
+            var mandator = MandatorWithMenu();
+
+            var link = new Uri(Generator(LinkedObjectType.TopicArea, mandator, ItemLinkType.Direct).GenerateLink());
+
+            Assert.Equal("EduOffers", HttpUtility.ParseQueryString(link.Query)["Room"]);
+            Assert.Equal("8", HttpUtility.ParseQueryString(link.Query)["Menu"]);
+            Assert.Throws<NotImplementedException>(() => Generator(LinkedObjectType.TopicArea, mandator, ItemLinkType.Info).GenerateLink());
+        }
+
+        [Fact]
+        public void TestLinkTakesTheRequestsIdsBeforeTheOptionalOnes()
+        {
+            var offerInRequest = Guid.NewGuid();
+            var request = new Uri($"http://lms.example/app/Desktop.aspx?eduOffer_id={offerInRequest}");
+            var optional = new Dictionary<string, string> { ["eduOffer_id"] = Guid.NewGuid().ToString(), ["module_id"] = ModuleId.ToString() };
+            var spec = new LinkSpecification(ItemLinkType.Info) { LinkedObjectId = ItemId, LinkedObjectType = LinkedObjectType.Poll };
+
+            var link = new Uri(new TestLinkGenerator(spec, MandatorWithMenu(), request, "/app", ItemType.Poll, optional).GenerateLink());
+
+            var query = HttpUtility.ParseQueryString(link.Query);
+            Assert.Equal("PollInfo", query["SubRoom"]);
+            Assert.Equal(offerInRequest.ToString(), query["eduOffer_id"]);
+            Assert.Equal(ModuleId.ToString(), query["module_id"]);
+            Assert.True(optional.ContainsKey("eduOffer_id"));
+            Assert.False(optional.ContainsKey("module_id"));
+        }
+
+        [Fact]
+        public void CustomRoomLinkKeepsTheRequestsOtherParametersButNotItsRoomOrModule()
+        {
+            var mandatorId = Guid.NewGuid();
+            var request = new Uri($"http://lms.example/app/Desktop.aspx?Room=Old&SubRoom=OldSub&Menu=3&module_id={ModuleId}&keep=1");
+            var generator = new CustomRoomLinkGenerator(request, mandatorId, "/app") { Room = "News" };
+            generator.Parameters[UrlParams.Menu] = 7;
+
+            Assert.Equal($"http://lms.example/app/Desktop.aspx?Room=News&Menu=7&keep=1&mandator_id={mandatorId}", generator.GenerateLink());
+            Assert.Throws<ArgumentNullException>(() => new CustomRoomLinkGenerator(request, mandatorId, ""));
+        }
+
+        [Theory]
+        [InlineData("13", ActionLink.LinkType.News)]
+        [InlineData("AdminLink", ActionLink.LinkType.AdminLink)]
+        [InlineData("5", (ActionLink.LinkType)5)]
+        public void ActionLinkTypeIsReadAsNumberOrName(string text, ActionLink.LinkType expected)
+        {
+            Assert.Equal(expected, ActionLink.ParseLinkType(text));
+        }
+
+        [Fact]
+        public void ActionLinkTypeOfUnknownNameIsRefused()
+        {
+            Assert.Throws<ArgumentOutOfRangeException>(() => ActionLink.ParseLinkType("Bogus"));
+        }
+
+        [Theory]
+        [InlineData(null, ActionLink.Action.Result, "LD_Sprite_Button_TestResults")]
+        [InlineData("  ", ActionLink.Action.UserProfile, "LD_Sprite_Button_Tutor")]
+        [InlineData(null, ActionLink.Action.Create, "LD_Icon_Go")]
+        [InlineData("Own", ActionLink.Action.Delete, "Own")]
+        public void ActionLinkDisplayClassFallsBackToTheActionsIcon(string displayClass, ActionLink.Action action, string expected)
+        {
+            var link = new ActionLink { ActionType = action, DisplayClass = displayClass };
+
+            Assert.Equal(expected, link.DisplayClass);
+            Assert.Equal("_self", link.Target);
+        }
+    }
+}
