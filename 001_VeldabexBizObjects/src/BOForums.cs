@@ -12,7 +12,6 @@ using Veldabex.Core.Enums.Communication;
 using Veldabex.Core.DTO;
 using Veldabex.BizObjects.Mail;
 using Veldabex.BizObjects.Mail.ContextData;
-using Veldabex.Core.DTO.Messages;
 using Veldabex.Web.UI;
 using WELRODOR.Utils;
 using WELRODOR.Utils.DateFormatting;
@@ -1590,7 +1589,7 @@ namespace Veldabex.BizObjects
                 MailRecipient forumRecipient = new MailRecipient { LanguageId = recipient.LanguageId };
                 ForumMailFactory forumMailFactory = new ForumMailFactory();
                 IMailSender forumMailSender = forumMailFactory.GetMailSender(codekey, context);
-                forumMailSender.SendEmail(forumRecipient, logo: null, userID: userID);
+                forumMailSender.SendEmail(forumRecipient, logo: null, userId: userID);
             }
             catch (Exception ex)
             {
@@ -1708,7 +1707,7 @@ namespace Veldabex.BizObjects
                 MailRecipient forumRecipient = new MailRecipient { LanguageId = recipient.LanguageId, UserId = userID ?? 0 };
                 ForumMailFactory forumMailFactory = new ForumMailFactory();
                 IMailSender forumMailSender = forumMailFactory.GetMailSender(codekey, context);
-                forumMailSender.SendEmail(forumRecipient, logo: null, userID: userID);
+                forumMailSender.SendEmail(forumRecipient, logo: null, userId: userID);
             }
             catch (Exception ex)
             {

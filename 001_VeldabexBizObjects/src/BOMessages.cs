@@ -15,7 +15,6 @@ namespace Veldabex.BizObjects
 		using WELRODOR.Utils;
 		using WELRODOR.Utils.DateFormatting;
 		
-		using Veldabex.BizObjects.DataInterfaces;
 		using Veldabex.BizObjects.Exceptions;
 		using Veldabex.Core.DTO;
 		using Veldabex.BizObjects.Linker;

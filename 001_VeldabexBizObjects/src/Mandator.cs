@@ -126,6 +126,9 @@ namespace Veldabex.BizObjects
 
         public string BaseVeldabexUrl => GetSetting("BaseVeldabexUrl");
 
+        /// <summary>The application's base URL as seen from outside the company network; empty: none.</summary>
+        public string BaseExternalUrl => GetSetting("BaseExternalUrl");
+
         public string CssStyle => GetSetting("CssStyle");
 
         /// <summary>Where a user goes after signing out; empty: the sign-in page.</summary>

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Configuration;
+using System.Net.Configuration;
 using System.Net.Mail;
 using log4net;
 using WELRODOR.Utils;
@@ -30,6 +32,13 @@ namespace Veldabex.BizObjects.Mail
         public static SmtpClient CreateClient(Mandator mandator)
         {
             var client = new SmtpClient();
+            // Not every runtime's SmtpClient applies a configured pickup directory by itself.
+            var section = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
+            if (section != null && section.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+            {
+                client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+                client.PickupDirectoryLocation = section.SpecifiedPickupDirectory.PickupDirectoryLocation;
+            }
             if (client.DeliveryMethod == SmtpDeliveryMethod.Network)
             {
                 client.Host = mandator.GetSetting(SmtpServerSetting);
@@ -43,7 +52,7 @@ namespace Veldabex.BizObjects.Mail
         /// </summary>
         public static bool Send(Mandator mandator, AddressedMail mail, string subject, string body,
             MessageHeader.MessageSensitivityLevel sensitivity = MessageHeader.MessageSensitivityLevel.Normal,
-            IEnumerable<Attachment> attachments = null, AlternateView alternateView = null)
+            IEnumerable<Attachment> attachments = null, IEnumerable<AlternateView> alternateViews = null)
         {
             if (mail.To.Count + mail.CC.Count + mail.Bcc.Count == 0)
                 return false;
@@ -65,9 +74,10 @@ namespace Veldabex.BizObjects.Mail
                     foreach (var attachment in attachments)
                         message.Attachments.Add(attachment);
                 }
-                if (alternateView != null)
+                if (alternateViews != null)
                 {
-                    message.AlternateViews.Add(alternateView);
+                    foreach (var view in alternateViews)
+                        message.AlternateViews.Add(view);
                 }
                 using (var client = CreateClient(mandator))
                 {

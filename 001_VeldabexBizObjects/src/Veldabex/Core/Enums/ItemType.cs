@@ -17,6 +17,7 @@ namespace Veldabex.Core.Enums
         TrainingEvent = 8,
         EduOffer = 9,
         WBT = 10,
+        DataExchange = 11,
         /// <summary>Key for a setting that applies to every item type.</summary>
         AllItemTypes = 98,
         /// <summary>Number of item types; stands for "no specific type" in setting keys.</summary>

@@ -1,0 +1,10 @@
+namespace Veldabex.BizObjects.Mail.Placeholders
+{
+    /// <summary>
+    /// Fills the placeholders ("{name}") of a mail text.
+    /// </summary>
+    public interface IMessagePlaceholderCombiner
+    {
+        string Combine(string text, int languageId);
+    }
+}
