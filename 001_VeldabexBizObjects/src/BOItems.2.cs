@@ -4,13 +4,10 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using Dapper;
-using Veldabex.BizObjects.Cache;
-using Veldabex.BizObjects.CertificateCriterias;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.ItemBooking.Actions;
 using Veldabex.BizObjects.Mail;
-using Veldabex.BizObjects.MediaFiles;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
@@ -82,7 +79,7 @@ namespace Veldabex.BizObjects
                 {
                     // One entry per row of the first table, in the order the procedure returns
                     // them.
-                    return dsResult.Tables[0].AsEnumerable().Select(row => row["targetGroup_id"].GetInt()).ToList();
+                    return dsResult.Tables[0].AsEnumerable().Select(row => row["targetGroup_id"].GetInt().Value).ToList();
                 }
 
                 // An empty list, never null, when no table comes back.
@@ -212,7 +209,7 @@ namespace Veldabex.BizObjects
                 {
                     foreach (DataRow row in dsResult.Tables[0].Rows)
                     {
-                        var actor_id = row["user_id"].GetInt();
+                        var actor_id = row["user_id"].GetInt().Value;
                         // The mandator's default language is passed as the fallback for rows
                         // without a usable Language_ID.
                         var language_id = row["Language_ID"].GetInt(mandator.DefaultLanguageId);
@@ -254,9 +251,9 @@ namespace Veldabex.BizObjects
             if (item_id.Equals(Guid.Empty))
                 return GetItemData(item_id).GetColumnValue<string>(Columns.TitleForLearners);
             var item = GetItemData(item_id);
-            // A missing or unreadable itemType_id falls back to ItemType.none, so such items get
+            // A missing or unreadable itemType_id falls back to ItemType.Unknown, so such items get
             // no date.
-            if (CommonHelper.GetInt(item["itemType_id"], (int)ItemType.none) != (int)ItemType.APPOINTMENT)
+            if (CommonHelper.GetInt(item["itemType_id"], (int)ItemType.Unknown) != (int)ItemType.APPOINTMENT)
                 return item.GetColumnValue<string>(Columns.TitleForLearners);
 
             // Appointments yield "Title (date range)", with the range built from startDate and
@@ -424,7 +421,7 @@ namespace Veldabex.BizObjects
             parameters.Add(new SqlParameter("@pattern1", seachPattern.Item1));
             parameters.Add(new SqlParameter("@pattern2", seachPattern.Item2));
   
-            if (itemType != ItemType.none)
+            if (itemType != ItemType.Unknown)
             {
                 parameters.Add(new SqlParameter("@itemType_id", (int)itemType));
             }
@@ -494,7 +491,7 @@ namespace Veldabex.BizObjects
                         // The total is read from the first row only, so every row is expected to
                         // carry TotalCount. For example, a page of 20 rows with TotalCount 137
                         // yields 137.
-                        maxRecordsInDatabase = CommonHelper.GetInt(dsResult.Tables[0].Rows[0]["TotalCount"]);
+                        maxRecordsInDatabase = CommonHelper.GetInt(dsResult.Tables[0].Rows[0]["TotalCount"], 0);
                     }
 
                     return dsResult.Tables[0];
@@ -573,7 +570,7 @@ namespace Veldabex.BizObjects
                 {
                     if (dsResult.Tables[0].Rows.Count > 0)
                     {
-                        maxRecordsInDatabase = CommonHelper.GetInt(dsResult.Tables[0].Rows[0]["TotalCount"]);
+                        maxRecordsInDatabase = CommonHelper.GetInt(dsResult.Tables[0].Rows[0]["TotalCount"], 0);
                     }
 
                     return dsResult.Tables[0];

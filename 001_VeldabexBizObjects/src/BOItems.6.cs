@@ -9,8 +9,8 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using WELRODOR.Utils;
+using DateFormatting = WELRODOR.Utils.DateFormatting;
 using Veldabex.BizObjects.DataAccess;
-using Veldabex.BizObjects.Models.Constants;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
@@ -25,14 +25,14 @@ namespace Veldabex.BizObjects
         private static readonly ILog log = LogManager.GetLogger(typeof (BOItems));
 
         /// <summary>
-        /// Built once on first access from SelectItemTypes(true), and every row id must parse as an
+        /// Built once on first access from SelectItemTypes(true, null, null), and every row id must parse as an
         /// ItemType, ignoring case. If the factory throws, Lazy caches the exception and rethrows
         /// it on every later access.
         /// </summary>
         private static readonly Lazy<List<ItemType>> _scoreableItemTypes =
             new Lazy<List<ItemType>>(
                 () =>
-                    (SelectItemTypes(true).AsEnumerable()
+                    (SelectItemTypes(true, null, null).AsEnumerable()
                         .Select(row => CommonHelper.ParseEnum<ItemType>(row["id"].ToString(), true))).ToList());
 
         /// <summary>
@@ -110,9 +110,9 @@ namespace Veldabex.BizObjects
             var dbAccess = new DbAccess();
             var parameters = new List<SqlParameter>();
 
-            // With ItemType.None no @itemType parameter is sent, so the procedure's own default
+            // With ItemType.Unknown no @itemType parameter is sent, so the procedure's own default
             // applies.
-            if (itemType != ItemType.None)
+            if (itemType != ItemType.Unknown)
             {
                 parameters.Add(new SqlParameter("@itemType", itemType));
             }
@@ -372,7 +372,7 @@ namespace Veldabex.BizObjects
                 if (userId > 0)
                 {
                     _userId = userId;
-                    FillUserData(BOUser.Select(null, userId, true));
+                    FillUserData(BOUser.Select(userId));
                 }
             }
 

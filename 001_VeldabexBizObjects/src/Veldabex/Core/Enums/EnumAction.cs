@@ -6,6 +6,11 @@ namespace Veldabex.Core.Enums
     public enum EnumAction
     {
         ActRestorePreDeletedStatuses,
-        ActNewCertificate
+        ActNewCertificate,
+        ActNewMainFocus,
+        ActEditMainFocus,
+        TestCreated,
+        TestUpdated,
+        DLDBQuestionCategoryDeleted
     }
 }
