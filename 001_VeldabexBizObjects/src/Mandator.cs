@@ -130,6 +130,12 @@ namespace Veldabex.BizObjects
         /// <summary>The application's base URL as seen from outside the company network; empty: none.</summary>
         public string BaseExternalUrl => GetSetting("BaseExternalUrl");
 
+        /// <summary>
+        /// The Azure AD sync's mappings (RoleMapping, ClaimMapping and CountryMapping elements under
+        /// the root), from the XML of the setting "AzureSync"; without it, no mappings.
+        /// </summary>
+        public XDocument AzureSync => XDocument.Parse(string.IsNullOrWhiteSpace(GetSetting("AzureSync")) ? "<AzureSync />" : GetSetting("AzureSync"));
+
         public string CssStyle => GetSetting("CssStyle");
 
         /// <summary>Where a user goes after signing out; empty: the sign-in page.</summary>
