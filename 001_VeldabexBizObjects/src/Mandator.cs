@@ -128,6 +128,9 @@ namespace Veldabex.BizObjects
 
         public string BaseVeldabexUrl => GetSetting("BaseVeldabexUrl");
 
+        /// <summary>The application's base URL as seen from outside the company network; empty: none.</summary>
+        public string BaseExternalUrl => GetSetting("BaseExternalUrl");
+
         /// <summary>
         /// The Azure AD sync's mappings (RoleMapping, ClaimMapping and CountryMapping elements under
         /// the root), from the XML of the setting "AzureSync"; without it, no mappings.

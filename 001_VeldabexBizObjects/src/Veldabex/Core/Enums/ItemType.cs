@@ -17,6 +17,7 @@ namespace Veldabex.Core.Enums
         TrainingEvent = 8,
         EduOffer = 9,
         WBT = 10,
+        DataExchange = 11,
         /// <summary>A learning program (theme), as the desktop's links name it.</summary>
         ContentTheme = Theme,
         /// <summary>A training title, as the desktop's links name it.</summary>
