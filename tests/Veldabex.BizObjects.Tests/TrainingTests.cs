@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Reflection;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.ItemBooking.Actions;
+using Veldabex.BizObjects.Mail;
+using Veldabex.BizObjects.Mail.AttachmentGenerators;
 using Veldabex.BizObjects.Mapper.PrintTemplates;
 using Veldabex.BizObjects.Model.AdminTool;
 using Veldabex.BizObjects.Model.PrintModels;
@@ -64,6 +66,29 @@ namespace Veldabex.BizObjects.Tests
             public void LogAction(Guid mandatorId, string userLogon, EnumAction action, string description, int executionTimeMs = 0,
                 Guid? effectedObjectId = null, Guid? effectedObjectId2 = null, int? effectedObjectIntId = null, int? effectedObjectIntId2 = null)
             {
+            }
+        }
+
+        /// <summary>Hands out senders that note the template and recipient of each mail.</summary>
+        private class RecordingMailFactory<TContext> : IMailSenderFactory<TContext>
+        {
+            public readonly List<(string, int)> Sent = new List<(string, int)>();
+
+            public IMailSender GetMailSender(string codeKey, TContext context) => new Sender(this, codeKey);
+
+            private class Sender : IMailSender
+            {
+                private readonly RecordingMailFactory<TContext> _factory;
+                private readonly string _codeKey;
+
+                public Sender(RecordingMailFactory<TContext> factory, string codeKey)
+                {
+                    _factory = factory;
+                    _codeKey = codeKey;
+                }
+
+                public void SendEmail(MailRecipient recipient, System.Net.Mail.LinkedResource logo = null, int? userId = null, string contentType = null,
+                    string attachment = null, IAttachmentGenerator attachmentGenerator = null) => _factory.Sent.Add((_codeKey, recipient.UserId));
             }
         }
 
@@ -152,6 +177,29 @@ namespace Veldabex.BizObjects.Tests
             Assert.Null(mapper.Map("not a user"));
             source.Gender = Gender.not_specified;
             Assert.Equal(string.Empty, ((UserPersonalDataPrintModel)mapper.Map(source)).Gender);
+        }
+
+        [Theory]
+        [InlineData(BookingState.Request, true)]
+        [InlineData(BookingState.Denied, true)]
+        [InlineData(BookingState.Booked, false)]
+        [InlineData(BookingState.Removed, false)]
+        public void ApproveActionBooksOpenOrDeniedRequestsAndMailsTheLearner(BookingState state, bool allowed)
+        {
+            var registrar = new RecordingBookingRegistrar();
+            var mails = new RecordingMailFactory<IItemActionContext>();
+            var context = BookingContext(state);
+            context.MailRecipient = new MailRecipient { UserId = 12 };
+            var action = new ItemBookingApproveAction(context, registrar, new FixedExecutingUser(TestData.User(TestData.Mandator())), mails);
+
+            Assert.Equal(BOUserItemBookings.ActionType.APPROVE, action.ActionType);
+            Assert.Equal(allowed, action.CanExecute);
+            Assert.Equal(allowed, action.Execute().Success);
+
+            Assert.Equal(allowed
+                ? new[] { ("request", 12, BookingState.Booked, 7), ("status", 12, BookingState.Booked, 7), ("assignment", 12, BookingState.Undefined, 0) }
+                : new (string, int, BookingState, int)[0], registrar.Registered);
+            Assert.Equal(allowed ? new[] { ("Learner.EduCatalog.Main.Admin.Command.APPROVE", 12) } : new (string, int)[0], mails.Sent);
         }
 }
 }
