@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using Dapper;
 using log4net;
+using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
@@ -17,7 +18,7 @@ namespace Veldabex.BizObjects
     /// Target groups: their managers, organisation unit permissions, curricula and the assignment
     /// rules that fill them.
     /// </summary>
-    public class BOTargetGroup
+    public class BOTargetGroup : ITargetGroupData
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(BOTargetGroup));
 
@@ -274,6 +275,61 @@ namespace Veldabex.BizObjects
                 recordsInDatabase = CommonHelper.GetInt(total.Value, 0);
                 return ds != null && ds.Tables.Count > 0 ? ds.Tables[0] : null;
             }
+        }
+
+        /// <summary>
+        /// Stages a temporary version of the target group; a new group gets its versioning id from
+        /// the procedure.
+        /// </summary>
+        public Result<Core.DTO.TargetGroup> CreateTempVersion(Core.DTO.TargetGroup targetGroup)
+        {
+            var versioningId = new SqlParameter("@versioning_id", SqlDbType.UniqueIdentifier) { Direction = ParameterDirection.InputOutput, Value = (object)targetGroup.VersioningId ?? DBNull.Value };
+            var result = DbVersionData.CreateTempVersion("sp_CreateTargetGroupTempVersion", new List<SqlParameter>
+            {
+                versioningId,
+                new SqlParameter("@id", (object)targetGroup.Id ?? DBNull.Value),
+                new SqlParameter("@mandator_id", targetGroup.MandatorId),
+                new SqlParameter("@title", targetGroup.Title),
+                new SqlParameter("@titleForLearnersAdmin", (object)targetGroup.TitleForLearnersAdmin ?? DBNull.Value),
+                new SqlParameter("@description", (object)targetGroup.Description ?? DBNull.Value),
+                new SqlParameter("@noTestExpirationAlert", targetGroup.NoTestExpirationAlert),
+                new SqlParameter("@visibleOnStartPage", targetGroup.VisibleOnStartPage),
+                new SqlParameter("@owner_id", targetGroup.OwnerId),
+                new SqlParameter("@globalRight", (int)targetGroup.RightGlobal),
+                new SqlParameter("@currentUser_id", targetGroup.CurrentUserId)
+            }, targetGroup.Version);
+            if (result.Failure)
+            {
+                return Result.Fail<Core.DTO.TargetGroup>(result.Error);
+            }
+            targetGroup.Version = result.Value;
+            targetGroup.VersioningId = (Guid)versioningId.Value;
+            return Result.Ok(targetGroup);
+        }
+
+        public bool RemoveTempVersion(Guid versioningId, int version)
+        {
+            return DbVersionData.DeleteTempVersion(versioningId, version, Core.Constants.Database.TableConstants.TargetGroup, "versioning_id").Success;
+        }
+
+        public Result<Core.DTO.TargetGroupOUPermission> CreateOUPermissionsTempVersion(Core.DTO.TargetGroupOUPermission permission)
+        {
+            var result = DbVersionData.CreateTempVersion("sp_CreateTargetGroupOUPermissionsTempVersion", new List<SqlParameter>
+            {
+                new SqlParameter("@targetGroupVersioning_id", permission.TargetGroupVersioningId),
+                DbUtil.Param("@permissions", permission.Permissions)
+            }, permission.Version);
+            if (result.Failure)
+            {
+                return Result.Fail<Core.DTO.TargetGroupOUPermission>(result.Error);
+            }
+            permission.Version = result.Value;
+            return Result.Ok(permission);
+        }
+
+        public bool RemoveOUPermissionsTempVersion(Guid targetGroupVersioningId, int version)
+        {
+            return DbVersionData.DeleteTempVersion(targetGroupVersioningId, version, Core.Constants.Database.TableConstants.TargetGroupsOUPermissions, "targetGroupVersioning_id").Success;
         }
     }
 }
