@@ -130,5 +130,32 @@ namespace Veldabex.BizObjects
         {
             return CommonHelper.GetFullAppUrl("/File/Get", new { id = fileId, inline }, urlRoot);
         }
+
+        /// <summary>
+        /// One page of the mandator's files; null search text and order give all files in the
+        /// procedure's order.
+        /// </summary>
+        public static DataTable GetFilesForMandator(Guid mandatorId, int cursorPosition, int? pageSize, ref int maxRecordsInDatabase, string searchText, string orderExpression)
+        {
+            var recordsInDatabase = new SqlParameter("@recordsInDatabase", SqlDbType.Int) { Direction = ParameterDirection.Output };
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@mandator_id", mandatorId),
+                new SqlParameter("@cursorPos", cursorPosition),
+                new SqlParameter("@recordsPerPage", SqlDbType.Int) { Value = (object)pageSize ?? DBNull.Value },
+                new SqlParameter("@search_text", SqlDbType.NVarChar, 255) { Value = (object)searchText ?? DBNull.Value },
+                new SqlParameter("@order_expression", SqlDbType.NVarChar, 255) { Value = (object)orderExpression ?? DBNull.Value },
+                recordsInDatabase
+            };
+            DataSet ds;
+            using (var db = new DbAccess())
+            {
+                int res = db.GetDataSetRows(out ds, "sp_GetFilesForMandator", parameters);
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_GetFilesForMandator", res);
+            }
+            maxRecordsInDatabase = CommonHelper.GetInt(recordsInDatabase.Value, 0);
+            return ds.Tables.Count > 0 ? ds.Tables[0] : null;
+        }
     }
 }
