@@ -140,6 +140,7 @@ namespace SqlServerStandIn
                 w.WriteEnvChange(EnvPacketSize, packetSize.ToString(), stream.PacketSize.ToString());
                 stream.PacketSize = packetSize;
             }
+            // SqlClient (also Mono's) logs in with TDS 7.4 (LOGIN7 version 0x74000004): the answer is 7.4 as well.
             var ack = new TokenWriter();
             ack.Byte(1);
             ack.Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 });
