@@ -9,6 +9,7 @@ using Veldabex.BizObjects.Mail.AttachmentGenerators;
 using Veldabex.BizObjects.Mapper.PrintTemplates;
 using Veldabex.BizObjects.Model.AdminTool;
 using Veldabex.BizObjects.Model.PrintModels;
+using Veldabex.BizObjects.TrainingActions;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core.Enums;
 using Xunit;
@@ -51,15 +52,18 @@ namespace Veldabex.BizObjects.Tests
         private class FixedExecutingUser : IActionExecutingUser
         {
             private readonly AppUser _user;
+            private readonly bool _resolvesLogon;
 
-            public FixedExecutingUser(AppUser user)
+            /// <param name="resolvesLogon">false: the logon names no user, so nothing is written to the action log.</param>
+            public FixedExecutingUser(AppUser user, bool resolvesLogon = true)
             {
                 _user = user;
+                _resolvesLogon = resolvesLogon;
             }
 
             public bool UserHasFunction(string userLogon, Function functionToCheck) => _user.HasFunction(functionToCheck);
             public Mandator ActionMandator(Guid mandatorId) => _user.Mandator;
-            public AppUser ExecutingUser(string userLogon) => _user;
+            public AppUser ExecutingUser(string userLogon) => _resolvesLogon ? _user : null;
             public Func<string, string> UserResourceLookup(string userLogon) => _user.ResourceString;
             public Func<string, object[], string> UserResourceLookupFormat(string userLogon) => _user.ResourceStringFormat;
             public int UserId(string userLogon) => _user.UserId;
@@ -200,6 +204,30 @@ namespace Veldabex.BizObjects.Tests
                 ? new[] { ("request", 12, BookingState.Booked, 7), ("status", 12, BookingState.Booked, 7), ("assignment", 12, BookingState.Undefined, 0) }
                 : new (string, int, BookingState, int)[0], registrar.Registered);
             Assert.Equal(allowed ? new[] { ("Learner.EduCatalog.Main.Admin.Command.APPROVE", 12) } : new (string, int)[0], mails.Sent);
+        }
+
+        [Theory]
+        [InlineData(BookingState.Request, "no seats left", ItemType.Training, "Learner.Trainings.Main.User.Command.REJECT")]
+        [InlineData(BookingState.Request, "no seats left", ItemType.Document, "Learner.EducationCatalog.Main.User.Command.REJECT")]
+        [InlineData(BookingState.Request, "", ItemType.Document, null)]
+        [InlineData(BookingState.Booked, "no seats left", ItemType.Document, null)]
+        public void DenyActionNeedsAnOpenRequestAndAReasonAndSendsTheRejectMailOfTheItemType(BookingState state, string reason, ItemType itemType, string mail)
+        {
+            var registrar = new RecordingBookingRegistrar();
+            var itemMails = new RecordingMailFactory<IItemActionContext>();
+            var trainingMails = new RecordingMailFactory<ITrainingActionContext>();
+            var context = BookingContext(state);
+            context.Reason = reason;
+            context.MailRecipient = new MailRecipient { UserId = 12 };
+            var action = new ItemBookingDenyAction(context, registrar, new FixedExecutingUser(TestData.User(TestData.Mandator()), false), itemMails, trainingMails, itemType);
+
+            Assert.Equal(mail != null, action.CanExecute);
+            Assert.Equal(mail != null, action.Execute().Success);
+
+            Assert.Equal(mail != null ? new[] { ("request", 12, BookingState.Denied, 7), ("status", 12, BookingState.Denied, 7) } : new (string, int, BookingState, int)[0], registrar.Registered);
+            var sent = new List<(string, int)>(itemMails.Sent);
+            sent.AddRange(trainingMails.Sent);
+            Assert.Equal(mail != null ? new[] { (mail, 12) } : new (string, int)[0], sent);
         }
 }
 }

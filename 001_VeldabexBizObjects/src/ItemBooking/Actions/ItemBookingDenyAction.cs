@@ -117,8 +117,8 @@ namespace Veldabex.BizObjects.ItemBooking.Actions
                            EnumAction.ActDenyItemBookingRequest,
                            $"Booking request for item '{BookingContext.ItemId}' by the user {BookingContext.UserId} is denied",
                            (int)stopwatch.ElapsedMilliseconds,
-                           itemId: BookingContext.ItemId,
-                           uId: BookingContext.UserId);
+                           objPK: BookingContext.ItemId,
+                           affectedUserId: BookingContext.UserId);
                     }
 
                     /// In case user and executingUser is null we dont care about log.

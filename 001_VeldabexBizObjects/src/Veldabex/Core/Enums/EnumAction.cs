@@ -11,6 +11,7 @@ namespace Veldabex.Core.Enums
         ActEditMainFocus,
         TestCreated,
         TestUpdated,
-        DLDBQuestionCategoryDeleted
+        DLDBQuestionCategoryDeleted,
+        ActDenyItemBookingRequest
     }
 }
