@@ -6,6 +6,7 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using log4net;
+using Veldabex.BizObjects.Configuration;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.Core.Enums;
 using Veldabex.Core.Interfaces;
@@ -66,6 +67,8 @@ namespace Veldabex.BizObjects
         public Mandator Mandator { get; }
 
         public int LanguageId { get; }
+
+        public VeldabexSettings VeldabexSettings => Mandator.VeldabexSettings;
 
         /// <summary>The login within the mandator.</summary>
         public string UserName { get; }

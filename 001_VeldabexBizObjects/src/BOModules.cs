@@ -4,6 +4,8 @@ using System.Data;
 using System.Data.SqlClient;
 using log4net;
 using Veldabex.BizObjects.Exceptions;
+using Veldabex.Core.Enums;
+using Veldabex.Core.Interfaces;
 using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects
@@ -16,6 +18,71 @@ namespace Veldabex.BizObjects
 
         private BOModules()
         {
+        }
+
+        /// <summary>
+        /// The order in which SelectByModule lists a module's items.
+        /// </summary>
+        public enum ItemSortSpec
+        {
+            SortOrder_Asc = 0
+        }
+
+        /// <summary>
+        /// Whether any item of the module depends on preconditions of other items.
+        /// </summary>
+        public static bool ModuleHasDependency(Guid moduleId)
+        {
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                object result = dbAccess.ExecuteScalar("sp_ModuleHasDependency", new List<SqlParameter>
+                {
+                    new SqlParameter("@module_id", SqlDbType.UniqueIdentifier) { Value = moduleId }
+                });
+                return result != null && result != DBNull.Value && Convert.ToBoolean(result);
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+        }
+
+        /// <summary>
+        /// One page (1-based) of the items assigned to the module (id, module_id, item_id, version,
+        /// hidden, manualStart, availableFrom, availableTo, showInAppointments, sortOrder,
+        /// isPrecondition, dependsOnPreconditions, isOptional ...), of the given type or of all
+        /// types; totalRecords receives the number of all matching items.
+        /// </summary>
+        public DataTable SelectByModule(Guid moduleId, ItemType itemType, int pageIndex, int recordsPerPage, ref int totalRecords, ItemSortSpec sortSpec, IAppUser currentUser)
+        {
+            var total = new SqlParameter("@totalRecords", SqlDbType.Int) { Direction = ParameterDirection.Output };
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@module_id", SqlDbType.UniqueIdentifier) { Value = moduleId },
+                new SqlParameter("@itemType_id", SqlDbType.Int) { Value = (int)itemType },
+                new SqlParameter("@pageIndex", SqlDbType.Int) { Value = pageIndex },
+                new SqlParameter("@recordsPerPage", SqlDbType.Int) { Value = recordsPerPage },
+                new SqlParameter("@sortSpec", SqlDbType.Int) { Value = (int)sortSpec },
+                new SqlParameter("@current_user_id", SqlDbType.Int) { Value = currentUser.UserId },
+                total
+            };
+
+            DataSet ds;
+            DbAccess dbAccess = new DbAccess();
+            try
+            {
+                int res = dbAccess.GetDataSetRows(out ds, "sp_GetModuleItems", parameters);
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_GetModuleItems", res);
+                object count = dbAccess.GetOutParam("@totalRecords");
+                totalRecords = count == null || count == DBNull.Value ? 0 : Convert.ToInt32(count);
+            }
+            finally
+            {
+                dbAccess.CloseConnection();
+            }
+            return ds.Tables.Count > 0 ? ds.Tables[0] : null;
         }
 
         /// <summary>

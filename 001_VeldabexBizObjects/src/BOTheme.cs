@@ -5,7 +5,11 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using log4net;
+using Dapper;
+using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Exceptions;
+using Veldabex.Core;
+using Veldabex.Core.Constants.Database;
 using Veldabex.ConfigurationSections;
 using Veldabex.DataAccess;
 using WELRODOR.Utils;
@@ -17,7 +21,7 @@ namespace Veldabex.BizObjects
     /// theme's files lie in the Themes content folder, below the mandator's folder (named by its
     /// id), in the theme's folder (column "folderName").
     /// </summary>
-    public class BOTheme
+    public class BOTheme : IThemeData, IThemeStructureData
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(BOTheme));
 
@@ -104,6 +108,78 @@ namespace Veldabex.BizObjects
             }
             log.DebugFormat("Theme folder '{0}' has its own viewer '{1}'", folder, themeUrl);
             return true;
+        }
+
+        /// <summary>
+        /// The mandator's folder of the themes on disk: the Themes content folder's file path and
+        /// the mandator's id below it.
+        /// </summary>
+        public static string GetMaterialFolderAsUnc(Guid mandatorId)
+        {
+            var themes = VeldabexConfiguration.ContentFolders == null ? null : VeldabexConfiguration.ContentFolders.Themes;
+            return Path.Combine(themes == null ? string.Empty : themes.FilePath ?? string.Empty, mandatorId.ToString());
+        }
+
+        public Veldabex.Core.Result<Veldabex.Core.DTO.Theme> CreateTempVersion(Veldabex.Core.DTO.Theme theme)
+        {
+            var result = DbVersionData.CreateTempVersion("sp_CreateThemeTempVersion", new List<SqlParameter>
+            {
+                new SqlParameter("@id", SqlDbType.UniqueIdentifier) { Value = theme.Id },
+                new SqlParameter("@mandator_id", SqlDbType.UniqueIdentifier) { Value = theme.MandatorId },
+                new SqlParameter("@folderName", SqlDbType.NVarChar) { Value = (object)theme.FolderName ?? DBNull.Value },
+                new SqlParameter("@player_id", SqlDbType.NVarChar) { Value = (object)theme.PlayerId ?? DBNull.Value },
+                new SqlParameter("@themeWidth", SqlDbType.Int) { Value = (object)theme.ThemeWidth ?? DBNull.Value },
+                new SqlParameter("@themeHeight", SqlDbType.Int) { Value = (object)theme.ThemeHeight ?? DBNull.Value }
+            }, theme.Version);
+            if (result.Failure)
+            {
+                return Veldabex.Core.Result.Fail<Veldabex.Core.DTO.Theme>(result.Error);
+            }
+            theme.Version = result.Value;
+            return Veldabex.Core.Result.Ok(theme);
+        }
+
+        bool IThemeData.RemoveTempVersion(Guid id, int version)
+        {
+            return DbVersionData.DeleteTempVersion(id, version, TableConstants.Themes, "id").Success;
+        }
+
+        /// <summary>
+        /// The theme's item structure in the given version (the current one when version is null).
+        /// </summary>
+        public Veldabex.Core.DTO.ThemeStructure GetThemeStructure(Guid themeId, int? version)
+        {
+            using (IDbConnection connection = Database.CreateConnection())
+            {
+                connection.Open();
+                var rows = connection.Query<Veldabex.Core.DTO.ThemeStructureRow>("sp_GetThemeStructure", new { theme_id = themeId, version },
+                    null, true, Database.CommandTimeout, CommandType.StoredProcedure).ToList();
+                var structureVersion = connection.ExecuteScalar<int?>("sp_GetThemeStructureVersion", new { theme_id = themeId, version },
+                    null, Database.CommandTimeout, CommandType.StoredProcedure);
+                return new Veldabex.Core.DTO.ThemeStructure { Theme_id = themeId, Version = structureVersion ?? 0, Rows = rows };
+            }
+        }
+
+        /// <summary>
+        /// Stages the structure of the given version as the theme's next structure version.
+        /// </summary>
+        public Veldabex.Core.Result<Veldabex.Core.DTO.ThemeStructure> CreateTempVersion(Veldabex.Core.DTO.ThemeStructure structure)
+        {
+            var result = DbVersionData.CreateTempVersion("sp_CreateThemeStructureTempVersion", new List<SqlParameter>
+            {
+                new SqlParameter("@theme_id", SqlDbType.UniqueIdentifier) { Value = structure.Theme_id }
+            }, structure.Version);
+            if (result.Failure)
+            {
+                return Veldabex.Core.Result.Fail<Veldabex.Core.DTO.ThemeStructure>(result.Error);
+            }
+            structure.Version = result.Value;
+            return Veldabex.Core.Result.Ok(structure);
+        }
+
+        bool IThemeStructureData.RemoveTempVersion(Guid themeId, int version)
+        {
+            return DbVersionData.DeleteTempVersion(themeId, version, TableConstants.ThemeStructures, "theme_id").Success;
         }
     }
 }

@@ -90,6 +90,41 @@ namespace Veldabex.BizObjects
 
         public VeldabexSettings VeldabexSettings => new VeldabexSettings(GetSetting);
 
+        /// <summary>
+        /// Whether a new module is visible in the education card unless the editor says otherwise.
+        /// </summary>
+        public bool IsModuleVisibleInEducationCardDefault => CommonHelper.GetBool(GetSetting("IsModuleVisibleInEducationCardDefault"), false);
+
+        /// <summary>
+        /// Whether a module's status counts all training titles of its trainings.
+        /// </summary>
+        public bool CountAllTrainingTitlesForStatus => CommonHelper.GetBool(GetSetting("CountAllTrainingTitlesForStatus"), false);
+
+        /// <summary>
+        /// Whether education offers may be optional for their learners.
+        /// </summary>
+        public bool FeatureOptionalEduOffers => CommonHelper.GetBool(GetSetting("FeatureOptionalEduOffers"), false);
+
+        /// <summary>
+        /// Per custom user attribute (in order, "1" or "0"): whether it holds a yes/no value.
+        /// </summary>
+        public List<string> CustomExtendedUserDataIsBoolean => CommonHelper.GetSettingStringList("CustomExtendedUserDataIsBoolean", GetSetting);
+
+        /// <summary>
+        /// Per custom user attribute (in order, "1" or "0"): whether it holds a date.
+        /// </summary>
+        public List<string> CustomExtendedUserDataIsDate => CommonHelper.GetSettingStringList("CustomExtendedUserDataIsDate", GetSetting);
+
+        /// <summary>
+        /// Per custom user attribute (in order, "1" or "0"): whether it holds a number.
+        /// </summary>
+        public List<string> CustomExtendedUserDataIsNumeric => CommonHelper.GetSettingStringList("CustomExtendedUserDataIsNumeric", GetSetting);
+
+        /// <summary>
+        /// Per custom user attribute (in order, "1" or "0"): whether it is shown.
+        /// </summary>
+        public List<string> CustomExtendedUserDataIsVisible => CommonHelper.GetSettingStringList("CustomExtendedUserDataIsVisible", GetSetting);
+
         public string ResourceString(string key)
         {
             return ResourceString(key, DefaultLanguageId);

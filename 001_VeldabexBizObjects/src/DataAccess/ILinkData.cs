@@ -9,6 +9,10 @@ namespace Veldabex.BizObjects.DataAccess
     /// </summary>
     public interface ILinkData
     {
+        Web.Model.AdminTool.ContentManagement.LinkModel GetLink(Guid id, Core.Interfaces.IAppUser appUser);
+
+        Web.Model.AdminTool.ContentManagement.LinkModel GetLinkWithoutPermissionCheck(Guid id, Core.Interfaces.IAppUser appUser);
+
         Result<Core.DTO.Link> CreateTempVersion(Core.DTO.Link link);
 
         bool RemoveTempVersion(Guid id, int version);

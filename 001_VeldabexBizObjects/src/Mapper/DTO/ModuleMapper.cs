@@ -1,6 +1,7 @@
 using WELRODOR.Utils;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
+using Veldabex.Core.Extensions;
 using Veldabex.Web.Model.AdminTool.ContentManagement;
 
 namespace Veldabex.BizObjects.Mapper.DTO
@@ -93,11 +94,11 @@ namespace Veldabex.BizObjects.Mapper.DTO
                 model.Target = dto.Target;
                 model.IsCurriculum = dto.IsCurriculum;
                 model.ShowInAppointments = dto.ShowInAppointments;
-                model.NotificationEnabled = dto.NotificationEnabled;
+                model.NotificationEnabled = dto.NotificationEnabled.GetBool();
                 model.NotificationStartWeeks = dto.NotificationStartWeeks;
                 model.NotificationEndWeeks = dto.NotificationEndWeeks;
                 model.RepeatNotificationInWeeks = dto.RepeatNotificationInWeeks;
-                model.AvailabilityNotificationEnabled = dto.AvailabilityNotificationEnabled;
+                model.AvailabilityNotificationEnabled = dto.AvailabilityNotificationEnabled.GetBool();
                 model.ViewMode = dto.ViewMode;
                 model.LearningPathBackgroundType = dto.LearningPathBackgroundType;
                 model.ChatId = dto.ChatId;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using log4net;
+using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
 using Veldabex.Web.Model.AdminTool;
 using WELRODOR.Utils;

@@ -41,7 +41,7 @@ namespace Veldabex.Core.DTO
 
         public bool ShowInAppointments { get; set; }
 
-        public bool NotificationEnabled { get; set; }
+        public bool? NotificationEnabled { get; set; }
 
         public int? NotificationStartWeeks { get; set; }
 
@@ -49,7 +49,7 @@ namespace Veldabex.Core.DTO
 
         public int? RepeatNotificationInWeeks { get; set; }
 
-        public bool AvailabilityNotificationEnabled { get; set; }
+        public bool? AvailabilityNotificationEnabled { get; set; }
 
         public bool CountAllTrainingTitlesForStatus { get; set; }
 

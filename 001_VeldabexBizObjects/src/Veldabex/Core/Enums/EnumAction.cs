@@ -6,6 +6,27 @@ namespace Veldabex.Core.Enums
     public enum EnumAction
     {
         ActRestorePreDeletedStatuses,
-        ActNewCertificate
+        ActNewCertificate,
+        ActAssignEduOfferToTargetGroup,
+        ActAssignItemToModule,
+        ActAssignModuleToEduOffers,
+        ActEditDocument,
+        ActEditEduOffer,
+        ActEditLink,
+        ActEditRatingCategory,
+        ActEditTargetGroup,
+        ActEditTargetGroupAssignmentRule,
+        ActEditTopicArea,
+        ActImportDocument,
+        ActInsertModule,
+        ActNewEduOffer,
+        ActNewLink,
+        ActNewRatingCategory,
+        ActNewTargetGroup,
+        ActNewTargetGroupAssignmentRule,
+        ActNewTopicArea,
+        ActRemoveItemFromModule,
+        ActSetModuleItemAssignmentMode,
+        ActUpdateModule
     }
 }

@@ -11,6 +11,7 @@ using Veldabex.BizObjects.Versioning.EduOffers;
 using Veldabex.BizObjects.Comparers;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
+using Veldabex.Core.Enums;
 using WELRODOR.Utils;
 
 namespace Veldabex.Web.Model.AdminTool.ContentManagement

@@ -12,6 +12,7 @@ using Veldabex.BizObjects.Versioning.Modules;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
+using Veldabex.Core.Extensions;
 using Veldabex.Core.Interfaces;
 using WELRODOR.Utils;
 using static Veldabex.BizObjects.BOItems;
