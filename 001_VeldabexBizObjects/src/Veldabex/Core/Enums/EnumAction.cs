@@ -27,6 +27,8 @@ namespace Veldabex.Core.Enums
         ActNewTopicArea,
         ActRemoveItemFromModule,
         ActSetModuleItemAssignmentMode,
-        ActUpdateModule
+        ActUpdateModule,
+        ActNewMainFocus,
+        ActEditMainFocus
     }
 }
