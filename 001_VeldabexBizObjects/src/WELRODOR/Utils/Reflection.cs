@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Reflection;
 
 namespace WELRODOR.Utils
 {
@@ -18,7 +20,7 @@ namespace WELRODOR.Utils
             var targetType = target.GetType();
             foreach (var property in source.GetType().GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0))
             {
-                var targetProperty = targetType.GetProperty(property.Name);
+                var targetProperty = FindProperty(targetType, property.Name);
                 if (targetProperty != null && targetProperty.CanWrite && targetProperty.GetSetMethod() != null
                     && targetProperty.GetIndexParameters().Length == 0
                     && targetProperty.PropertyType.IsAssignableFrom(property.PropertyType))
@@ -26,6 +28,23 @@ namespace WELRODOR.Utils
                     targetProperty.SetValue(target, property.GetValue(source, null), null);
                 }
             }
+        }
+
+        /// <summary>
+        /// The public instance property of that name declared closest to the type, so a property
+        /// hidden with "new" is found once, in its most derived form.
+        /// </summary>
+        private static PropertyInfo FindProperty(Type type, string name)
+        {
+            for (var current = type; current != null; current = current.BaseType)
+            {
+                var property = current.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                if (property != null)
+                {
+                    return property;
+                }
+            }
+            return null;
         }
     }
 }
