@@ -26,5 +26,18 @@ namespace Veldabex.BizObjects
                 return conn.Query<UserOrgUnitPosition>("sp_GetUserAssignedOrgUnits", new { user_id = userId }, commandType: CommandType.StoredProcedure, commandTimeout: Database.CommandTimeout).ToList();
             }
         }
+
+        /// <summary>
+        /// The titles of the organisation units of a user that the current user may see; with
+        /// report functions the current user sees all of them.
+        /// </summary>
+        public List<string> GetUserVisibleOrgUnitsTitles(int userId, int currentUserId, bool hasReportFunctions)
+        {
+            using (var conn = Database.CreateConnection())
+            {
+                conn.Open();
+                return conn.Query<string>("sp_GetUserVisibleOrgUnitsTitles", new { user_id = userId, currentUser_id = currentUserId, hasReportFunctions }, commandType: CommandType.StoredProcedure, commandTimeout: Database.CommandTimeout).ToList();
+            }
+        }
     }
 }

@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using log4net;
 using Veldabex.BizObjects.Configuration;
 using Veldabex.Core.Configuration;
+using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
 using WELRODOR.Utils;
 
@@ -179,6 +180,18 @@ namespace Veldabex.BizObjects
         /// </summary>
         public int PasswordExpiryDays => CommonHelper.GetInt(GetSetting("PasswordExpiryDays"), 0);
 
+        /// <summary>The mandator uses the test engine only (no WBT content).</summary>
+        public bool TasOnly => CommonHelper.GetBool(GetSetting("TasOnly"), false);
+
+        /// <summary>Learning recommendations leave out tests the learner has passed.</summary>
+        public bool ExcludePassedTests => CommonHelper.GetBool(GetSetting("ExcludePassedTests"), false);
+
+        /// <summary>How often a poll may be taken at most; null when the mandator sets no limit.</summary>
+        public int? MaximumPollExecutions => string.IsNullOrEmpty(GetSetting("MaximumPollExecutions")) ? (int?)null : CommonHelper.GetInt(GetSetting("MaximumPollExecutions"), 0);
+
+        /// <summary>The question numbers kept free of new questions, the setting written as "100-199;500-599".</summary>
+        public List<IntRange> ReservedRanges => IntRange.ParseList(GetSetting("ReservedRanges"));
+
         /// <summary>
         /// Whether the managers of the next higher organisation unit are notified too where the
         /// affected user is a manager.
@@ -333,5 +346,42 @@ namespace Veldabex.BizObjects
             }
             _adminControls = controls;
         }
+
+        /// <summary>
+        /// Whether trainings of other mandators are shared with this one.
+        /// </summary>
+        public bool TrainingsMultiMandator => CommonHelper.GetBool(GetSetting("TrainingsMultiMandator"), false);
+
+        /// <summary>
+        /// Whether the learner's education history shows dates without their time.
+        /// </summary>
+        public bool RemoveTimeFromDatesInEducationHistory => CommonHelper.GetBool(GetSetting("RemoveTimeFromDatesInEducationHistory"), false);
+
+        /// <summary>
+        /// How the administration's education card shows a result: 0 shows passed, not passed and
+        /// not processed.
+        /// </summary>
+        public int AdminToolEducationCardMode => CommonHelper.GetInt(GetSetting("AdminToolEducationCardMode"), 0);
+
+        /// <summary>
+        /// Whether modules are combined into one curriculum; an item is then deleted from all of them.
+        /// </summary>
+        public bool CombineModules => CommonHelper.GetBool(GetSetting("CombineModules"), false);
+
+        public bool EducationCardDisplayHistoryOfLearningPrograms => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfLearningPrograms"), true);
+
+        public bool EducationCardDisplayHistoryOfTest => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfTest"), true);
+
+        public bool EducationCardDisplayHistoryOfTrainings => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfTrainings"), true);
+
+        public bool EducationCardDisplayHistoryOfDocuments => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfDocuments"), true);
+
+        public bool EducationCardDisplayHistoryOfModules => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfModules"), true);
+
+        /// <summary>
+        /// The item types that can be part of a qualification (a list of item type ids).
+        /// </summary>
+        public List<ItemType> AvailableItemTypesForQualifications =>
+            CommonHelper.GetSettingIntList("AvailableItemTypesForQualifications", new List<int>(), GetSetting).Select(t => (ItemType)t).ToList();
     }
 }

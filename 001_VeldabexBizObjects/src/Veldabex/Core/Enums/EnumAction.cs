@@ -29,6 +29,9 @@ namespace Veldabex.Core.Enums
         ActSetModuleItemAssignmentMode,
         ActUpdateModule,
         ActNewMainFocus,
-        ActEditMainFocus
+        ActEditMainFocus,
+        TestCreated,
+        TestUpdated,
+        DLDBQuestionCategoryDeleted
     }
 }

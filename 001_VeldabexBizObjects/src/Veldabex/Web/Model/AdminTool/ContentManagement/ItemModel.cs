@@ -154,7 +154,7 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
         }
         private Guid? _certificateId;
 
-        public int EducationTime
+        public virtual int EducationTime
         {
             get { return _educationTime; }
             set { DetectChangeAndSet(ref _educationTime, value); }
