@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Veldabex.BizObjects.DataAccess;
+using Veldabex.BizObjects.Mapper.DTO;
 using Veldabex.BizObjects.Versioning;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
+using Veldabex.Web.Model.AdminTool.ContentManagement;
 using Xunit;
 
 namespace Veldabex.BizObjects.Tests
@@ -14,6 +16,7 @@ namespace Veldabex.BizObjects.Tests
     {
         private static readonly Guid ItemId = new Guid("3b1f8a52-6c0e-4d7a-9f43-2a5e1c7d8b90");
         private static readonly Guid UnitA = new Guid("a1000000-0000-0000-0000-00000000000a");
+        private static readonly Guid MandatorId = new Guid("7c9e6679-7425-40de-944b-e07fc1f90ae7");
         private static readonly Guid UnitB = new Guid("b2000000-0000-0000-0000-00000000000b");
 
         /// <summary>
@@ -156,6 +159,61 @@ namespace Veldabex.BizObjects.Tests
             var entity = new ItemOUPermissionsVersionEntity(store, new VersionCommitManager(store), Guid.Empty, null, Permissions((UnitA, Right.View)));
 
             Assert.Throws<Exception>(() => entity.SaveVersionIfModified());
+        }
+
+        [Fact]
+        public void ItemModelMapsToTheItemDtoAndBack()
+        {
+            var model = new LinkModel
+            {
+                Id = ItemId,
+                Title = "Safety rules",
+                Tag = "safety",
+                CanRescore = true,
+                IsAvailableForLearners = true,
+                IsVisibleInEducationCard = false,
+                RequalificationPeriodType = 2,
+                StatusOverrideSpanMonths = 12,
+                CertificationType = CertificationType.CalendarYearly,
+                CertYearlyInterval = 2,
+                Url = "https://intranet.example/safety"
+            };
+            model.Authorization.OwnerId = 5;
+            model.Authorization.NewOwnerId = 9;
+            model.Authorization.Global = Right.Edit;
+
+            var dto = ItemMapper.MapViewToDto(model, MandatorId).Value;
+
+            Assert.Equal((int)ItemType.Link, dto.ItemTypeId);
+            Assert.Equal(MandatorId, dto.MandatorId);
+            Assert.Equal(1, dto.Version);
+            Assert.Equal((byte)1, dto.CanRescore);
+            Assert.Equal((byte)1, dto.IsAvailableForLearners);
+            Assert.Equal(0, dto.IsVisibleInEducationCard);
+            Assert.Equal(12, dto.OverrideSpanMonths);
+            Assert.Equal(9, dto.OwnerId);
+            Assert.Equal((int)Right.Edit, dto.RightGlobal);
+
+            dto.IsVisibleInEducationCard = 2;
+            var back = LinkMapper.MapDtoToView(new Link { Id = ItemId, Url = "https://intranet.example/rules" }, dto).Value;
+
+            Assert.Equal(ItemId, back.Id);
+            Assert.Equal("Safety rules", back.Title);
+            Assert.Equal(ItemType.Link, back.ItemType);
+            Assert.True(back.CanRescore);
+            Assert.False(back.IsVisibleInEducationCard);
+            Assert.Equal(12, back.StatusOverrideSpanMonths);
+            Assert.Equal(CertificationType.CalendarYearly, back.CertificationType);
+            Assert.Equal(9, back.Authorization.OwnerId);
+            Assert.Equal(Right.Edit, back.Authorization.Global);
+            Assert.Equal("https://intranet.example/rules", back.Url);
+        }
+
+        [Fact]
+        public void MappingNeedsAModel()
+        {
+            Assert.True(ItemMapper.MapViewToDto(null, MandatorId).Failure);
+            Assert.True(LinkMapper.MapDtoToView(null, null).Failure);
         }
     }
 }

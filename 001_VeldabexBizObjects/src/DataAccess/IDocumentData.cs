@@ -9,12 +9,6 @@ namespace Veldabex.BizObjects.DataAccess
     /// </summary>
     public interface IDocumentData
     {
-        Web.Model.AdminTool.ContentManagement.DocumentModel GetDocument(string folderName, Guid mandator_id, int user_id);
-
-        Web.Model.AdminTool.ContentManagement.DocumentModel GetDocument(Guid? id, Guid mandator_id, int user_id);
-
-        Web.Model.AdminTool.ContentManagement.DocumentModel GetDocument(Guid? id, string folderName, Guid mandator_id, int current_user_id, int? version = null);
-
         Result<Core.DTO.Document> CreateTempVersion(Core.DTO.Document document);
 
         bool RemoveTempVersion(Guid id, int version);
