@@ -32,6 +32,7 @@ namespace Veldabex.Core.Enums
         ActEditMainFocus,
         TestCreated,
         TestUpdated,
-        DLDBQuestionCategoryDeleted
+        DLDBQuestionCategoryDeleted,
+        ActDenyItemBookingRequest
     }
 }
