@@ -6,6 +6,8 @@ using System.Linq;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.ConfigurationSections;
 using Veldabex.DataAccess;
+using WELRODOR.Utils;
+using System.IO;
 
 namespace Veldabex.BizObjects
 {
@@ -42,8 +44,8 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
-        /// The web folder of the library (ContentFolders in the configuration), ending with '/';
-        /// "%hostname%" in it becomes the request's host.
+        /// The web folder of the user's mandator's library (as GetMaterialFolderAsUnc on disk),
+        /// ending with '/'; "%hostname%" in it becomes the request's host.
         /// </summary>
         public static string GetMaterialFolderAsUrl(LibraryType libraryType, AppUser user, string host)
         {
@@ -51,7 +53,7 @@ namespace Veldabex.BizObjects
                 ? VeldabexConfiguration.ContentFolders.Library.WebFolder
                 : VeldabexConfiguration.ContentFolders.Documents.WebFolder;
             folder = (folder ?? string.Empty).Replace("%hostname%", host);
-            return folder.EndsWith("/") ? folder : folder + "/";
+            return LinkBuilder.JoinPath(folder, user.MandantId.ToString()) + "/";
         }
 
         /// <summary>
@@ -79,6 +81,17 @@ namespace Veldabex.BizObjects
                 db.CloseConnection();
             }
             return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+        }
+
+        /// <summary>
+        /// The mandator's folder of the library on disk: the content folder's file path and the
+        /// mandator's id below it (Guid.Empty: the master mandator's folder).
+        /// </summary>
+        public static string GetMaterialFolderAsUnc(LibraryType libraryType, Guid mandatorId)
+        {
+            var folders = VeldabexConfiguration.ContentFolders;
+            var folder = folders == null ? null : (libraryType == LibraryType.Documents ? folders.Documents : folders.Library);
+            return Path.Combine(folder == null ? string.Empty : folder.FilePath ?? string.Empty, mandatorId.ToString());
         }
     }
 }
