@@ -41,3 +41,7 @@
 CREATE TABLE typeIntList (value INT NULL);
 CREATE TABLE typeGuidList (value CHAR(36) NULL);
 CREATE TABLE typeIntStringPairs (`key` INT NULL, value LONGTEXT NULL);
+CREATE TABLE typeStringList (value VARCHAR(4000) NULL);
+CREATE TABLE typeStringStringPairs (`key` VARCHAR(4000) NULL, value LONGTEXT NULL);
+CREATE TABLE typeGuidGuidPairs (`key` CHAR(36) NULL, value CHAR(36) NULL);
+CREATE TABLE typeGuidIntPairs (`key` CHAR(36) NULL, value INT NULL);
