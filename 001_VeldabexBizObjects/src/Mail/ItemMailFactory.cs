@@ -1,12 +1,7 @@
-using System.Collections.Generic;
-using System.Data;
-using System.Data.SqlClient;
-using System.Linq;
 using System.Net.Mail;
 using log4net;
 using Veldabex.BizObjects.ItemBooking.Actions;
 using Veldabex.BizObjects.Mail.AttachmentGenerators;
-using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects.Mail
 {
@@ -42,27 +37,7 @@ namespace Veldabex.BizObjects.Mail
                     return;
                 }
 
-                DataRow template;
-                using (var db = new DbAccess())
-                {
-                    DataSet ds = db.GetDataSetRows("sp_GetMailTemplateText", new List<SqlParameter>
-                    {
-                        new SqlParameter("@mandator_id", _context.Mandator.Id),
-                        new SqlParameter("@codekey", _codeKey),
-                        new SqlParameter("@language_id", _context.MailLanguageId)
-                    });
-                    template = ds != null && ds.Tables.Count > 0 ? ds.Tables[0].Rows.Cast<DataRow>().FirstOrDefault() : null;
-                }
-
-                if (template == null || !WELRODOR.Utils.CommonHelper.GetBool(template["activated"], false))
-                {
-                    log.InfoFormat("Mail template '{0}' is missing or not activated", _codeKey);
-                    return;
-                }
-
-                var mail = new AddressedMail();
-                mail.To.Add(new MailAddress(recipient.Email));
-                Mailer.Send(_context.Mandator, mail, Fill(template["subject"].ToString(), recipient), Fill(template["body"].ToString(), recipient));
+                TemplateMail.Send(_context.Mandator, _codeKey, _context.MailLanguageId, recipient, text => Fill(text, recipient));
             }
 
             private string Fill(string text, MailRecipient recipient)

@@ -1,12 +1,7 @@
-using System.Collections.Generic;
-using System.Data;
-using System.Data.SqlClient;
-using System.Linq;
 using System.Net.Mail;
 using log4net;
 using Veldabex.BizObjects.Mail.AttachmentGenerators;
 using Veldabex.BizObjects.TrainingActions;
-using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects.Mail
 {
@@ -43,27 +38,7 @@ namespace Veldabex.BizObjects.Mail
                 }
 
                 Mandator mandator = BOMandator.GetMandator(_context.MandatorId);
-                DataRow template;
-                using (var db = new DbAccess())
-                {
-                    DataSet ds = db.GetDataSetRows("sp_GetMailTemplateText", new List<SqlParameter>
-                    {
-                        new SqlParameter("@mandator_id", mandator.Id),
-                        new SqlParameter("@codekey", _codeKey),
-                        new SqlParameter("@language_id", recipient.LanguageId != 0 ? recipient.LanguageId : mandator.DefaultLanguageId)
-                    });
-                    template = ds != null && ds.Tables.Count > 0 ? ds.Tables[0].Rows.Cast<DataRow>().FirstOrDefault() : null;
-                }
-
-                if (template == null || !WELRODOR.Utils.CommonHelper.GetBool(template["activated"], false))
-                {
-                    log.InfoFormat("Mail template '{0}' is missing or not activated", _codeKey);
-                    return;
-                }
-
-                var mail = new AddressedMail();
-                mail.To.Add(new MailAddress(recipient.Email));
-                Mailer.Send(mandator, mail, Fill(template["subject"].ToString(), recipient), Fill(template["body"].ToString(), recipient));
+                TemplateMail.Send(mandator, _codeKey, recipient.LanguageId != 0 ? recipient.LanguageId : mandator.DefaultLanguageId, recipient, text => Fill(text, recipient));
             }
 
             private string Fill(string text, MailRecipient recipient)
