@@ -8,7 +8,6 @@ using System.IO;
 using System.Xml.Linq;
 using log4net;
 using Veldabex.BizObjects.Exceptions;
-using Veldabex.BizObjects.LearnerDesktop.Navigation;
 using Veldabex.Core.Configuration;
 using Veldabex.DataAccess;
 
@@ -88,11 +87,6 @@ namespace Veldabex.BizObjects
             if (!string.IsNullOrEmpty(menuFile) && File.Exists(menuFile))
             {
                 mandator.LoadAdminControls(XElement.Load(menuFile));
-            }
-            var desktopMenuFile = mandator.GetSetting("LearnerDesktopMenuFile");
-            if (!string.IsNullOrEmpty(desktopMenuFile) && File.Exists(desktopMenuFile))
-            {
-                mandator.MenuManager = MenuManager.Load(XElement.Load(desktopMenuFile));
             }
             log.InfoFormat("Mandator '{0}' loaded", mandator.Name);
             return mandator;

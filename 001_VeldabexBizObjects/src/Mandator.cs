@@ -338,10 +338,13 @@ namespace Veldabex.BizObjects
             }
         }
 
-        /// <summary>
-        /// The learner desktop's menu (the XML file the setting "LearnerDesktopMenuFile" names).
-        /// </summary>
-        public MenuManager MenuManager { get; set; } = new MenuManager(new MenuEntry[0]);
+        /// <summary>The mandator's learner desktop menu.</summary>
+        public MenuManager MenuManager
+        {
+            get { return _menuManager ?? (_menuManager = new MenuManager(Id)); }
+            set { _menuManager = value; }
+        }
+        private MenuManager _menuManager;
 
         /// <summary>
         /// The window options (window.open features) the test player opens with.

@@ -18,7 +18,7 @@ namespace Veldabex.BizObjects.Tests
         private static Mandator MandatorWithMenu()
         {
             var mandator = TestData.Mandator();
-            mandator.MenuManager = new MenuManager(new[] { new MenuEntry(5, "Curriculum"), new MenuEntry(6, "News"), new MenuEntry(8, "EduOffers") });
+            mandator.MenuManager = new MenuManager(new[] { new MenuEntry { Id = 5, RoomCodeKey = "Curriculum" }, new MenuEntry { Id = 6, RoomCodeKey = "News" }, new MenuEntry { Id = 8, RoomCodeKey = "EduOffers" } });
             return mandator;
         }
 

@@ -12,8 +12,6 @@ namespace Veldabex.BizObjects.Linker
     /// </summary>
     public abstract class BaseLinkGenerator : ILinkGenerator
     {
-        private readonly LinkSpecification _linkSpec;
-
         protected bool _isEduHistoryRoom;
 
         protected BaseLinkGenerator()
@@ -22,9 +20,11 @@ namespace Veldabex.BizObjects.Linker
 
         protected BaseLinkGenerator(LinkSpecification linkSpec)
         {
-            _linkSpec = linkSpec;
+            LinkSpecification = linkSpec;
             _isEduHistoryRoom = linkSpec is LinkRoomDetails details && details.IsEduHistory;
         }
+
+        protected LinkSpecification LinkSpecification { get; }
 
         /// <summary>Query parameters the caller adds to the link; an explicit Menu wins over the generator's.</summary>
         public Dictionary<string, object> Parameters { get; } = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -43,7 +43,7 @@ namespace Veldabex.BizObjects.Linker
         /// </summary>
         protected string GetRoom()
         {
-            if (_linkSpec != null && _linkSpec.IsEduCatalogRoom)
+            if (LinkSpecification != null && LinkSpecification.IsEduCatalogRoom)
             {
                 return "EduOffers";
             }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Veldabex.Core.Enums;
 
 namespace Veldabex.BizObjects.Linker
 {

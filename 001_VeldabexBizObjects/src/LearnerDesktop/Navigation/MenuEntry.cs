@@ -1,18 +1,11 @@
 namespace Veldabex.BizObjects.LearnerDesktop.Navigation
 {
     /// <summary>
-    /// One entry of the learner desktop's menu and the room it opens.
+    /// One entry of the learner desktop menu and the room it opens.
     /// </summary>
     public class MenuEntry
     {
-        public MenuEntry(int id, string roomCodeKey)
-        {
-            Id = id;
-            RoomCodeKey = roomCodeKey;
-        }
-
-        public int Id { get; }
-
-        public string RoomCodeKey { get; }
+        public int Id { get; set; }
+        public string RoomCodeKey { get; set; }
     }
 }

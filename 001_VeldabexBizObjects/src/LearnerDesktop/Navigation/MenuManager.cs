@@ -1,31 +1,47 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
-using System.Xml.Linq;
-using WELRODOR.Utils;
+using Dapper;
+using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects.LearnerDesktop.Navigation
 {
     /// <summary>
-    /// The learner desktop's menu of a mandator: its entries and the rooms they open.
+    /// The entries of a mandator's learner desktop menu, each opening a room; read once.
     /// </summary>
     public class MenuManager
     {
-        private readonly List<MenuEntry> _entries;
+        private readonly Guid _mandatorId;
+        private List<MenuEntry> _entries;
 
+        public MenuManager(Guid mandatorId)
+        {
+            _mandatorId = mandatorId;
+        }
+
+        /// <summary>
+        /// A menu of the given entries.
+        /// </summary>
         public MenuManager(IEnumerable<MenuEntry> entries)
         {
             _entries = entries.ToList();
         }
 
-        /// <summary>
-        /// Reads the menu: every MenuEntry element below the root, as
-        /// &lt;MenuEntry id="41" room="Forums" /&gt;.
-        /// </summary>
-        public static MenuManager Load(XElement menu)
+        public IReadOnlyList<MenuEntry> Entries
         {
-            return new MenuManager(menu.Descendants("MenuEntry").Select(element => new MenuEntry(
-                CommonHelper.GetInt((string)element.Attribute("id"), 0), (string)element.Attribute("room"))));
+            get
+            {
+                if (_entries == null)
+                {
+                    using (var conn = Database.CreateConnection())
+                    {
+                        conn.Open();
+                        _entries = conn.Query<MenuEntry>("sp_GetMenuEntries", new { mandator_id = _mandatorId }, commandType: CommandType.StoredProcedure, commandTimeout: Database.CommandTimeout).ToList();
+                    }
+                }
+                return _entries;
+            }
         }
 
         /// <summary>
@@ -33,7 +49,7 @@ namespace Veldabex.BizObjects.LearnerDesktop.Navigation
         /// </summary>
         public MenuEntry GetMenuEntryByRoomCodeKey(string roomCodeKey)
         {
-            return _entries.FirstOrDefault(entry => string.Equals(entry.RoomCodeKey, roomCodeKey, StringComparison.OrdinalIgnoreCase));
+            return Entries.FirstOrDefault(e => string.Equals(e.RoomCodeKey, roomCodeKey, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

@@ -1,4 +1,4 @@
-namespace Veldabex.BizObjects.Linker
+namespace Veldabex.Core.Enums
 {
     /// <summary>
     /// The kind of object a link points to. Where an object is a learning item, the number is its
