@@ -69,6 +69,29 @@ CREATE TABLE tblModules (
   description TEXT NULL
 );
 
+-- The items of a module in their order, and which of them a learner must finish before another.
+CREATE TABLE tblModuleItems (
+  module_id CHAR(36) NOT NULL,
+  item_id CHAR(36) NOT NULL,
+  sortOrder INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (module_id, item_id)
+);
+
+CREATE TABLE tblModuleItemDependencies (
+  module_id CHAR(36) NOT NULL,
+  item_id CHAR(36) NOT NULL,
+  requiredItem_id CHAR(36) NOT NULL,
+  PRIMARY KEY (module_id, item_id, requiredItem_id)
+);
+
+-- Texts of a resource (resource_id) per language.
+CREATE TABLE tblResourceTexts (
+  resource_id CHAR(36) NOT NULL,
+  language_id INT NOT NULL,
+  text LONGTEXT NULL,
+  PRIMARY KEY (resource_id, language_id)
+);
+
 CREATE TABLE tblModuleCache (
   user_id INT NOT NULL,
   item_id CHAR(36) NOT NULL,
@@ -215,6 +238,61 @@ BEGIN
   SELECT s.identifier, s.parentIdentifier, s.title, s.isSco, s.sortOrder FROM tblThemeStructure s
   WHERE s.theme_id = theme_id AND (IFNULL(onlyScos, 0) = 0 OR s.isSco = 1)
   ORDER BY s.sortOrder;
+END //
+
+CREATE PROCEDURE sp_ModuleHasDependency(IN module_id CHAR(36))
+BEGIN
+  SELECT EXISTS(SELECT 1 FROM tblModuleItemDependencies d WHERE d.module_id = module_id) AS hasDependency;
+END //
+
+-- A page of a module's items of a type (all types for 0) in the module's order.
+CREATE PROCEDURE sp_GetModuleItems(IN module_id CHAR(36), IN itemType_id INT, IN pageIndex INT, IN recordsPerPage INT, IN sortSpec INT,
+  IN current_user_id INT, OUT totalRecords INT)
+BEGIN
+  DECLARE takeRows INT DEFAULT IF(IFNULL(recordsPerPage, 0) <= 0, 2147483647, recordsPerPage);
+  DECLARE skipRows INT DEFAULT IF(IFNULL(recordsPerPage, 0) <= 0, 0, GREATEST(IFNULL(pageIndex, 0), 0) * recordsPerPage);
+  SELECT COUNT(*) INTO totalRecords FROM tblModuleItems mi JOIN tblItems i ON i.id = mi.item_id
+  WHERE mi.module_id = module_id AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id);
+  SELECT i.id AS item_id, i.id, i.itemType_id, i.title, i.description, i.version, mi.sortOrder
+  FROM tblModuleItems mi JOIN tblItems i ON i.id = mi.item_id
+  WHERE mi.module_id = module_id AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id)
+  ORDER BY mi.sortOrder, i.title
+  LIMIT skipRows, takeRows;
+END //
+
+-- A page of the mandator's files whose name holds the search text, ordered by order_expression
+-- ("column" or "column DESC" of filename, name, mimeType, filesize, created).
+CREATE PROCEDURE sp_GetFilesForMandator(IN mandator_id CHAR(36), IN cursorPos INT, IN recordsPerPage INT, IN search_text VARCHAR(255),
+  IN order_expression VARCHAR(255), OUT recordsInDatabase INT)
+BEGIN
+  DECLARE skipRows INT DEFAULT GREATEST(IFNULL(cursorPos, 0), 0);
+  DECLARE takeRows INT DEFAULT IFNULL(recordsPerPage, 2147483647);
+  DECLARE orderColumn VARCHAR(255) DEFAULT LOWER(SUBSTRING_INDEX(TRIM(IFNULL(order_expression, 'created DESC')), ' ', 1));
+  DECLARE descending BOOLEAN DEFAULT UPPER(TRIM(IFNULL(order_expression, 'created DESC'))) LIKE '% DESC';
+  SELECT COUNT(*) INTO recordsInDatabase FROM tblFiles f
+  WHERE f.mandator_id = mandator_id AND (search_text IS NULL OR f.filename LIKE CONCAT('%', search_text, '%') OR f.name LIKE CONCAT('%', search_text, '%'));
+  SELECT f.id, f.filename, f.name, f.description, f.mimeType, IFNULL(f.filesize, LENGTH(f.filedata)) AS filesize, f.fileClass, f.created,
+    fn_UserName(f.createdBy_user_id) AS createdBy
+  FROM tblFiles f
+  WHERE f.mandator_id = mandator_id AND (search_text IS NULL OR f.filename LIKE CONCAT('%', search_text, '%') OR f.name LIKE CONCAT('%', search_text, '%'))
+  ORDER BY
+    CASE WHEN NOT descending THEN CASE orderColumn WHEN 'filename' THEN f.filename WHEN 'name' THEN f.name WHEN 'mimetype' THEN f.mimeType END END ASC,
+    CASE WHEN descending THEN CASE orderColumn WHEN 'filename' THEN f.filename WHEN 'name' THEN f.name WHEN 'mimetype' THEN f.mimeType END END DESC,
+    CASE WHEN NOT descending AND orderColumn = 'filesize' THEN f.filesize END ASC,
+    CASE WHEN descending AND orderColumn = 'filesize' THEN f.filesize END DESC,
+    CASE WHEN NOT descending THEN f.created END ASC,
+    CASE WHEN descending THEN f.created END DESC
+  LIMIT skipRows, takeRows;
+END //
+
+CREATE PROCEDURE sp_GetResourceTexts(IN resource_id CHAR(36))
+BEGIN
+  SELECT r.resource_id AS Id, r.language_id AS Language_id, r.text AS Text FROM tblResourceTexts r WHERE r.resource_id = resource_id ORDER BY r.language_id;
+END //
+
+CREATE PROCEDURE sp_SaveResourceText(IN resource_id CHAR(36), IN language_id INT, IN text LONGTEXT)
+BEGIN
+  INSERT INTO tblResourceTexts (resource_id, language_id, text) VALUES (resource_id, language_id, text) ON DUPLICATE KEY UPDATE text = VALUES(text);
 END //
 
 DELIMITER ;
