@@ -5,8 +5,11 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using log4net;
+using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.ConfigurationSections;
+using Veldabex.Core;
+using Veldabex.Core.DTO;
 using Veldabex.DataAccess;
 using WELRODOR.Utils;
 
@@ -17,7 +20,7 @@ namespace Veldabex.BizObjects
     /// theme's files lie in the Themes content folder, below the mandator's folder (named by its
     /// id), in the theme's folder (column "folderName").
     /// </summary>
-    public class BOTheme
+    public class BOTheme : IThemeData, IThemeStructureData
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(BOTheme));
 
@@ -146,6 +149,98 @@ namespace Veldabex.BizObjects
             }
             log.DebugFormat("Theme folder '{0}' has its own viewer '{1}'", folder, themeUrl);
             return true;
+        }
+
+        /// <summary>
+        /// Stages a temporary version of the theme's row; the procedure hands the version's number
+        /// back.
+        /// </summary>
+        public Result<Theme> CreateTempVersion(Theme theme)
+        {
+            var result = DbVersionData.CreateTempVersion("sp_CreateThemeTempVersion", new List<SqlParameter>
+            {
+                new SqlParameter("@id", theme.Id),
+                new SqlParameter("@mandator_id", theme.MandatorId),
+                new SqlParameter("@folderName", (object)theme.FolderName ?? DBNull.Value),
+                new SqlParameter("@player_id", (object)theme.PlayerId ?? DBNull.Value),
+                new SqlParameter("@themeWidth", (object)theme.ThemeWidth ?? DBNull.Value),
+                new SqlParameter("@themeHeight", (object)theme.ThemeHeight ?? DBNull.Value)
+            }, theme.Version);
+            if (result.Failure)
+            {
+                return Result.Fail<Theme>(result.Error);
+            }
+            theme.Version = result.Value;
+            return Result.Ok(theme);
+        }
+
+        public bool RemoveTempVersion(Guid id, int version)
+        {
+            return DbVersionData.DeleteTempVersion(id, version, Core.Constants.Database.TableConstants.Themes, "id").Success;
+        }
+
+        /// <summary>
+        /// The theme's course structure in a version (the current one where none is given).
+        /// </summary>
+        public ThemeStructure GetThemeStructure(Guid themeId, int? version)
+        {
+            using (var db = new DbAccess())
+            {
+                DataSet ds = db.GetDataSetRows("sp_GetThemeStructure", new List<SqlParameter>
+                {
+                    new SqlParameter("@theme_id", themeId),
+                    new SqlParameter("@onlyScos", false),
+                    new SqlParameter("@version", (object)version ?? DBNull.Value)
+                });
+                var rows = ds != null && ds.Tables.Count > 0 ? ds.Tables[0].Rows.Cast<DataRow>() : Enumerable.Empty<DataRow>();
+                return new ThemeStructure
+                {
+                    Theme_id = themeId,
+                    Version = version ?? 0,
+                    Rows = rows.Select(row => new ThemeStructureRow
+                    {
+                        Identifier = row["identifier"].ToString(),
+                        ParentIdentifier = row.Table.Columns.Contains("parentIdentifier") && row["parentIdentifier"] != DBNull.Value ? row["parentIdentifier"].ToString() : null,
+                        Title = row["title"].ToString(),
+                        Href = row.Table.Columns.Contains("href") && row["href"] != DBNull.Value ? row["href"].ToString() : null,
+                        SortOrder = row.Table.Columns.Contains("sortOrder") ? CommonHelper.GetInt(row["sortOrder"], 0) : 0
+                    }).ToList()
+                };
+            }
+        }
+
+        /// <summary>
+        /// Stages a temporary version of the theme's course structure; the rows go to the
+        /// procedure as one table-valued parameter.
+        /// </summary>
+        public Result<ThemeStructure> CreateTempVersion(ThemeStructure structure)
+        {
+            var rows = new DataTable();
+            rows.Columns.Add("identifier", typeof(string));
+            rows.Columns.Add("parentIdentifier", typeof(string));
+            rows.Columns.Add("title", typeof(string));
+            rows.Columns.Add("href", typeof(string));
+            rows.Columns.Add("sortOrder", typeof(int));
+            foreach (var row in structure.Rows ?? new List<ThemeStructureRow>())
+            {
+                rows.Rows.Add(row.Identifier, row.ParentIdentifier, row.Title, row.Href, row.SortOrder);
+            }
+            var result = DbVersionData.CreateTempVersion("sp_CreateThemeStructureTempVersion", new List<SqlParameter>
+            {
+                new SqlParameter("@theme_id", structure.Theme_id),
+                new SqlParameter("@rows", SqlDbType.Structured) { TypeName = "dbo.typeThemeStructure", Value = rows }
+            }, structure.Version);
+            if (result.Failure)
+            {
+                return Result.Fail<ThemeStructure>(result.Error);
+            }
+            structure.Version = result.Value;
+            return Result.Ok(structure);
+        }
+
+        bool IThemeStructureData.RemoveTempVersion(Guid themeId, int version)
+        {
+            return DbVersionData.DeleteTempVersion(themeId, version, Core.Constants.Database.TableConstants.ThemeStructures, "theme_id").Success;
         }
     }
 }
