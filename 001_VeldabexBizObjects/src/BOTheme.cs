@@ -5,11 +5,12 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using log4net;
+using Dapper;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Exceptions;
-using Veldabex.ConfigurationSections;
 using Veldabex.Core;
-using Veldabex.Core.DTO;
+using Veldabex.Core.Constants.Database;
+using Veldabex.ConfigurationSections;
 using Veldabex.DataAccess;
 using WELRODOR.Utils;
 
@@ -152,95 +153,75 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
-        /// Stages a temporary version of the theme's row; the procedure hands the version's number
-        /// back.
+        /// The mandator's folder of the themes on disk: the Themes content folder's file path and
+        /// the mandator's id below it.
         /// </summary>
-        public Result<Theme> CreateTempVersion(Theme theme)
+        public static string GetMaterialFolderAsUnc(Guid mandatorId)
+        {
+            var themes = VeldabexConfiguration.ContentFolders == null ? null : VeldabexConfiguration.ContentFolders.Themes;
+            return Path.Combine(themes == null ? string.Empty : themes.FilePath ?? string.Empty, mandatorId.ToString());
+        }
+
+        public Veldabex.Core.Result<Veldabex.Core.DTO.Theme> CreateTempVersion(Veldabex.Core.DTO.Theme theme)
         {
             var result = DbVersionData.CreateTempVersion("sp_CreateThemeTempVersion", new List<SqlParameter>
             {
-                new SqlParameter("@id", theme.Id),
-                new SqlParameter("@mandator_id", theme.MandatorId),
-                new SqlParameter("@folderName", (object)theme.FolderName ?? DBNull.Value),
-                new SqlParameter("@player_id", (object)theme.PlayerId ?? DBNull.Value),
-                new SqlParameter("@themeWidth", (object)theme.ThemeWidth ?? DBNull.Value),
-                new SqlParameter("@themeHeight", (object)theme.ThemeHeight ?? DBNull.Value)
+                new SqlParameter("@id", SqlDbType.UniqueIdentifier) { Value = theme.Id },
+                new SqlParameter("@mandator_id", SqlDbType.UniqueIdentifier) { Value = theme.MandatorId },
+                new SqlParameter("@folderName", SqlDbType.NVarChar) { Value = (object)theme.FolderName ?? DBNull.Value },
+                new SqlParameter("@player_id", SqlDbType.NVarChar) { Value = (object)theme.PlayerId ?? DBNull.Value },
+                new SqlParameter("@themeWidth", SqlDbType.Int) { Value = (object)theme.ThemeWidth ?? DBNull.Value },
+                new SqlParameter("@themeHeight", SqlDbType.Int) { Value = (object)theme.ThemeHeight ?? DBNull.Value }
             }, theme.Version);
             if (result.Failure)
             {
-                return Result.Fail<Theme>(result.Error);
+                return Veldabex.Core.Result.Fail<Veldabex.Core.DTO.Theme>(result.Error);
             }
             theme.Version = result.Value;
-            return Result.Ok(theme);
+            return Veldabex.Core.Result.Ok(theme);
         }
 
-        public bool RemoveTempVersion(Guid id, int version)
+        bool IThemeData.RemoveTempVersion(Guid id, int version)
         {
-            return DbVersionData.DeleteTempVersion(id, version, Core.Constants.Database.TableConstants.Themes, "id").Success;
+            return DbVersionData.DeleteTempVersion(id, version, TableConstants.Themes, "id").Success;
         }
 
         /// <summary>
-        /// The theme's course structure in a version (the current one where none is given).
+        /// The theme's item structure in the given version (the current one when version is null).
         /// </summary>
-        public ThemeStructure GetThemeStructure(Guid themeId, int? version)
+        public Veldabex.Core.DTO.ThemeStructure GetThemeStructure(Guid themeId, int? version)
         {
-            using (var db = new DbAccess())
+            using (IDbConnection connection = Database.CreateConnection())
             {
-                DataSet ds = db.GetDataSetRows("sp_GetThemeStructure", new List<SqlParameter>
-                {
-                    new SqlParameter("@theme_id", themeId),
-                    new SqlParameter("@onlyScos", false),
-                    new SqlParameter("@version", (object)version ?? DBNull.Value)
-                });
-                var rows = ds != null && ds.Tables.Count > 0 ? ds.Tables[0].Rows.Cast<DataRow>() : Enumerable.Empty<DataRow>();
-                return new ThemeStructure
-                {
-                    Theme_id = themeId,
-                    Version = version ?? 0,
-                    Rows = rows.Select(row => new ThemeStructureRow
-                    {
-                        Identifier = row["identifier"].ToString(),
-                        ParentIdentifier = row.Table.Columns.Contains("parentIdentifier") && row["parentIdentifier"] != DBNull.Value ? row["parentIdentifier"].ToString() : null,
-                        Title = row["title"].ToString(),
-                        Href = row.Table.Columns.Contains("href") && row["href"] != DBNull.Value ? row["href"].ToString() : null,
-                        SortOrder = row.Table.Columns.Contains("sortOrder") ? CommonHelper.GetInt(row["sortOrder"], 0) : 0
-                    }).ToList()
-                };
+                connection.Open();
+                var rows = connection.Query<Veldabex.Core.DTO.ThemeStructureRow>("sp_GetThemeStructure", new { theme_id = themeId, version },
+                    null, true, Database.CommandTimeout, CommandType.StoredProcedure).ToList();
+                var structureVersion = connection.ExecuteScalar<int?>("sp_GetThemeStructureVersion", new { theme_id = themeId, version },
+                    null, Database.CommandTimeout, CommandType.StoredProcedure);
+                return new Veldabex.Core.DTO.ThemeStructure { Theme_id = themeId, Version = structureVersion ?? 0, Rows = rows };
             }
         }
 
         /// <summary>
-        /// Stages a temporary version of the theme's course structure; the rows go to the
-        /// procedure as one table-valued parameter.
+        /// Stages the structure of the given version as the theme's next structure version.
         /// </summary>
-        public Result<ThemeStructure> CreateTempVersion(ThemeStructure structure)
+        public Veldabex.Core.Result<Veldabex.Core.DTO.ThemeStructure> CreateTempVersion(Veldabex.Core.DTO.ThemeStructure structure)
         {
-            var rows = new DataTable();
-            rows.Columns.Add("identifier", typeof(string));
-            rows.Columns.Add("parentIdentifier", typeof(string));
-            rows.Columns.Add("title", typeof(string));
-            rows.Columns.Add("href", typeof(string));
-            rows.Columns.Add("sortOrder", typeof(int));
-            foreach (var row in structure.Rows ?? new List<ThemeStructureRow>())
-            {
-                rows.Rows.Add(row.Identifier, row.ParentIdentifier, row.Title, row.Href, row.SortOrder);
-            }
             var result = DbVersionData.CreateTempVersion("sp_CreateThemeStructureTempVersion", new List<SqlParameter>
             {
-                new SqlParameter("@theme_id", structure.Theme_id),
-                new SqlParameter("@rows", SqlDbType.Structured) { TypeName = "dbo.typeThemeStructure", Value = rows }
+                new SqlParameter("@theme_id", SqlDbType.UniqueIdentifier) { Value = structure.Theme_id }
             }, structure.Version);
             if (result.Failure)
             {
-                return Result.Fail<ThemeStructure>(result.Error);
+                return Veldabex.Core.Result.Fail<Veldabex.Core.DTO.ThemeStructure>(result.Error);
             }
             structure.Version = result.Value;
-            return Result.Ok(structure);
+            return Veldabex.Core.Result.Ok(structure);
         }
 
         bool IThemeStructureData.RemoveTempVersion(Guid themeId, int version)
         {
-            return DbVersionData.DeleteTempVersion(themeId, version, Core.Constants.Database.TableConstants.ThemeStructures, "theme_id").Success;
+            return DbVersionData.DeleteTempVersion(themeId, version, TableConstants.ThemeStructures, "theme_id").Success;
         }
     }
 }
