@@ -16,6 +16,7 @@ using Veldabex.DataAccess;
 using Veldabex.DataAccess.DataSourceSpecifications;
 using Veldabex.Web.ViewModel;
 using Veldabex.Web.ViewModel.ListEntries;
+using Veldabex.Web.UI.ViewModel.Tabs;
 using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects {
@@ -451,7 +452,7 @@ namespace Veldabex.BizObjects {
 
             // The info link is built once, up front. It is used only for icons shown inside a
             // module, where the module id and a tab name are appended.
-            var link = LinkerFactory.CreateGenerator(new LinkSpecification(ItemLinkType.Info, ItemLinkType.Direct) { LinkedObjectId = itemId, LinkedObjectType = blockingReasons.ItemType }, BOMandator.GetMandator(user.MandantId), user, requestUrl, urlRoot)
+            var link = LinkerFactory.CreateGenerator(new LinkSpecification(ItemLinkType.Info, ItemLinkType.Direct) { LinkedObjectId = itemId, LinkedObjectType = (LinkedObjectType)blockingReasons.ItemType }, BOMandator.GetMandator(user.MandantId), user, requestUrl, urlRoot)
                 .GenerateLink();
 
             // The values 1, 2 and 3 are mutually exclusive, so at most one of these three icons is

@@ -166,6 +166,21 @@ namespace Veldabex.BizObjects
         /// <summary>The application's base URL as seen from outside the company network; empty: none.</summary>
         public string BaseExternalUrl => GetSetting("BaseExternalUrl");
 
+        /// <summary>The host name the mandator's links are built with.</summary>
+        public string Host => GetSetting("Host");
+
+        /// <summary>The protocol ("https") of the mandator's links, over the one the base URL names.</summary>
+        public string ProtocolAfterLogin => GetSetting("ProtocolAfterLogin");
+
+        /// <summary>Links are built without a host (root-relative) where no external base URL is set.</summary>
+        public bool IgnoreLinkHost => CommonHelper.GetBool(GetSetting("IgnoreLinkHost"), false);
+
+        /// <summary>
+        /// The pattern of the tags given to new items ({currentYear}, {itemType}, {itemTitleMax24},
+        /// {nnnn}); none where empty.
+        /// </summary>
+        public string ItemAutoTagPattern => GetSetting("ItemAutoTagPattern");
+
         /// <summary>
         /// The Azure AD sync's mappings (RoleMapping, ClaimMapping and CountryMapping elements under
         /// the root), from the XML of the setting "AzureSync"; without it, no mappings.

@@ -112,6 +112,19 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Theory]
+        [InlineData("https://lms.example/app", null, "https://lms.example/app/")]
+        [InlineData("https://lms.example/app", "http://other.example/inst/", "http://other.example/inst/")]
+        public void ResetPasswordLinkOpensTheLoginPageWithTheCode(string baseExternalUrl, string instanceLink, string expectedBase)
+        {
+            var mandator = TestData.Mandator(new Dictionary<string, string> { ["BaseExternalUrl"] = baseExternalUrl });
+            var code = Guid.NewGuid();
+
+            var link = new ResetPasswordLinkGenerator(new LinkSpecification(), mandator, code, instanceLink).GenerateLink();
+
+            Assert.Equal($"{expectedBase}Login/Login.aspx?mandator_id={mandator.Id}&resetCode={code}", link);
+        }
+
+        [Theory]
         [InlineData("13", ActionLink.LinkType.News)]
         [InlineData("AdminLink", ActionLink.LinkType.AdminLink)]
         [InlineData("5", (ActionLink.LinkType)5)]
