@@ -34,7 +34,6 @@ using Microsoft.Owin;
 using System.Data.SqlClient;
 using Veldabex.Scorm.General;
 using Veldabex.Core.Extensions;
-using Microsoft.Identity.Client;
 using Veldabex.BizObjects.Mail.Placeholders;
 using Veldabex.BizObjects.Mail;
 
