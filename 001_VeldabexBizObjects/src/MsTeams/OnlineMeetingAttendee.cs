@@ -13,6 +13,14 @@ namespace Veldabex.BizObjects.MsTeams
     /// </summary>
     public class OnlineMeetingAttendee
     {
+        /// <summary>The business e-mail (uc) and Azure AD id (er) of the user whose id is {0}.</summary>
+        private const string ContactAndAzureIdOfUser = @"
+    LEFT JOIN tblUsersContacts uc
+        ON  uc.user_id = {0}
+        AND uc.contactType_id = 1
+    LEFT JOIN tblUserExternalReferences er
+        ON  er.user_id = {0}";
+
         public Guid? TrainerId { get; set; }
         public int? VeldabexId { get; set; }
         public string UserPrincipalName { get; set; }
@@ -41,7 +49,7 @@ namespace Veldabex.BizObjects.MsTeams
                 return new Dictionary<Guid, MeetingParticipantInfo>();
             }
 
-            const string sql = @"
+            string sql = @"
 SELECT
     t.id AS TrainerId,
     t.user_id AS VeldabexId,
@@ -49,12 +57,7 @@ SELECT
     er.azureAD_id AS AzureAdId,
     CAST(1 AS BIT) AS IsTrainer
 FROM
-    tblTrainers t
-    LEFT JOIN tblUsersContacts uc
-        ON  uc.user_id = t.user_id
-        AND uc.contactType_id = 1
-    LEFT JOIN tblUserExternalReferences er
-        ON  er.user_id = t.user_id
+    tblTrainers t" + string.Format(ContactAndAzureIdOfUser, "t.user_id") + @"
 WHERE
     t.id IN (SELECT value FROM @trainerIds)";
 
@@ -65,6 +68,35 @@ WHERE
                         new { trainerIds = DbUtil.ConvertToDataTable(trainerIds, "value").AsTableValuedParameter("dbo.typeGuidList") },
                         commandTimeout: Database.CommandTimeout)
                     .ToDictionary(a => a.TrainerId.Value, a => a.GetMeetingParticipantInfo());
+            }
+        }
+
+        /// <summary>
+        /// The given users as attendees, by user id; users with neither e-mail nor Azure AD id are
+        /// left out.
+        /// </summary>
+        public static Dictionary<int, MeetingParticipantInfo> GetUserParticipants(IEnumerable<int> userIds)
+        {
+            string sql = @"
+SELECT
+    u.intUserCn AS VeldabexId,
+    uc.email AS UserPrincipalName,
+    er.azureAD_id AS AzureAdId,
+    CAST(0 AS BIT) AS IsTrainer
+FROM
+    v_Users u" + string.Format(ContactAndAzureIdOfUser, "u.intUserCn") + @"
+WHERE
+    u.intUserCn IN (SELECT * FROM @userIds)";
+
+            using (var connection = Database.CreateConnection())
+            {
+                connection.Open();
+                return connection.Query<OnlineMeetingAttendee>(sql,
+                        new { userIds = DbUtil.ConvertToDataTable(userIds.ToList(), "id").AsTableValuedParameter("dbo.typeIntList") },
+                        commandTimeout: Database.CommandTimeout)
+                    .Where(a => !string.IsNullOrEmpty(a.UserPrincipalName) || a.AzureAdId.HasValue)
+                    .GroupBy(a => a.VeldabexId.Value)
+                    .ToDictionary(g => g.Key, g => g.First().GetMeetingParticipantInfo());
             }
         }
     }
