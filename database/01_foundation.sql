@@ -99,24 +99,34 @@ CREATE TABLE tblModuleCache (
   PRIMARY KEY (user_id, item_id)
 );
 
+-- Themes (course packages) in their main version and a temporary version being edited.
 CREATE TABLE tblThemes (
-  id CHAR(36) NOT NULL PRIMARY KEY,
+  id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
   mandator_id CHAR(36) NULL,
   module_id CHAR(36) NULL,
   title VARCHAR(400) NULL,
   titleForLearners VARCHAR(400) NULL,
-  folderName VARCHAR(400) NULL
+  folderName VARCHAR(400) NULL,
+  player_id VARCHAR(100) NULL,
+  themeWidth INT NULL,
+  themeHeight INT NULL,
+  PRIMARY KEY (id, version)
 );
 
--- The entries of a theme's course structure in their order; isSco: the entry can be started.
-CREATE TABLE tblThemeStructure (
+-- The entries of a theme's course structure in their order, in versions; isSco: the entry can be started.
+CREATE TABLE tblThemeStructures (
   theme_id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
   identifier VARCHAR(400) NOT NULL,
   parentIdentifier VARCHAR(400) NULL,
   title VARCHAR(1000) NULL,
+  href VARCHAR(1000) NULL,
   isSco BOOLEAN NOT NULL DEFAULT 0,
   sortOrder INT NOT NULL DEFAULT 0,
-  PRIMARY KEY (theme_id, identifier)
+  PRIMARY KEY (theme_id, version, identifier)
 );
 
 CREATE TABLE tblThemeImports (
@@ -227,17 +237,55 @@ END //
 
 CREATE PROCEDURE sp_GetTheme(IN theme_id CHAR(36), IN current_user_id INT)
 BEGIN
-  SELECT t.id AS GUID_Thema, t.id, t.mandator_id, t.module_id, t.title, t.titleForLearners, t.folderName,
+  SELECT t.id AS GUID_Thema, t.id, t.version, t.mandator_id, t.module_id, t.title, t.titleForLearners, t.folderName, t.player_id, t.themeWidth, t.themeHeight,
     t.title AS ThemeTitle, m.title AS SeminarTitle
   FROM tblThemes t LEFT JOIN tblModules m ON m.id = t.module_id
-  WHERE t.id = theme_id;
+  WHERE t.id = theme_id AND t.isTempVersion = 0;
 END //
 
-CREATE PROCEDURE sp_GetThemeStructure(IN theme_id CHAR(36), IN onlyScos BOOLEAN)
+-- The version of a theme's structure: the given one where it exists, else the main one.
+CREATE FUNCTION fn_ThemeStructureVersion(theme_id CHAR(36), version INT) RETURNS INT
+READS SQL DATA
 BEGIN
-  SELECT s.identifier, s.parentIdentifier, s.title, s.isSco, s.sortOrder FROM tblThemeStructure s
-  WHERE s.theme_id = theme_id AND (IFNULL(onlyScos, 0) = 0 OR s.isSco = 1)
+  RETURN IFNULL((SELECT MAX(s.version) FROM tblThemeStructures s WHERE s.theme_id = theme_id AND s.version = version),
+    (SELECT MAX(s.version) FROM tblThemeStructures s WHERE s.theme_id = theme_id AND s.isTempVersion = 0));
+END //
+
+-- The entries of a theme's structure in a version (the main one without), only the startable ones with onlyScos.
+CREATE PROCEDURE sp_GetThemeStructure(IN theme_id CHAR(36), IN onlyScos BOOLEAN, IN version INT)
+BEGIN
+  SELECT s.identifier, s.parentIdentifier, s.title, s.href, s.isSco, s.sortOrder FROM tblThemeStructures s
+  WHERE s.theme_id = theme_id AND s.version = fn_ThemeStructureVersion(theme_id, version) AND (IFNULL(onlyScos, 0) = 0 OR s.isSco = 1)
   ORDER BY s.sortOrder;
+END //
+
+CREATE PROCEDURE sp_GetThemeStructureVersion(IN theme_id CHAR(36), IN version INT)
+BEGIN
+  SELECT fn_ThemeStructureVersion(theme_id, version) AS version;
+END //
+
+-- Copies the structure of a version (the main one without) as the theme's temporary version, whose number goes back in version.
+CREATE PROCEDURE sp_CreateThemeStructureTempVersion(IN theme_id CHAR(36), INOUT version INT)
+BEGIN
+  DECLARE fromVersion INT DEFAULT fn_ThemeStructureVersion(theme_id, version);
+  DECLARE newVersion INT;
+  SELECT IFNULL(MAX(s.version), 0) + 1 INTO newVersion FROM tblThemeStructures s WHERE s.theme_id = theme_id AND s.isTempVersion = 0;
+  DELETE s FROM tblThemeStructures s WHERE s.theme_id = theme_id AND s.isTempVersion = 1;
+  INSERT INTO tblThemeStructures (theme_id, version, isTempVersion, identifier, parentIdentifier, title, href, isSco, sortOrder)
+  SELECT s.theme_id, newVersion, 1, s.identifier, s.parentIdentifier, s.title, s.href, s.isSco, s.sortOrder
+  FROM tblThemeStructures s WHERE s.theme_id = theme_id AND s.version = fromVersion;
+  SET version = newVersion;
+END //
+
+-- Saves the theme's temporary version (the version after its main version), whose number goes back in version.
+CREATE PROCEDURE sp_CreateThemeTempVersion(IN id CHAR(36), IN mandator_id CHAR(36), IN folderName VARCHAR(400), IN player_id VARCHAR(100),
+  IN themeWidth INT, IN themeHeight INT, INOUT version INT)
+BEGIN
+  SELECT IFNULL(MAX(t.version), 0) + 1 INTO version FROM tblThemes t WHERE t.id = id AND t.isTempVersion = 0;
+  DELETE t FROM tblThemes t WHERE t.id = id AND t.isTempVersion = 1;
+  INSERT INTO tblThemes (id, version, isTempVersion, mandator_id, module_id, title, titleForLearners, folderName, player_id, themeWidth, themeHeight)
+  SELECT id, version, 1, mandator_id, m.module_id, m.title, m.titleForLearners, folderName, player_id, themeWidth, themeHeight
+  FROM (SELECT 1) one LEFT JOIN tblThemes m ON m.id = id AND m.isTempVersion = 0;
 END //
 
 CREATE PROCEDURE sp_ModuleHasDependency(IN module_id CHAR(36))

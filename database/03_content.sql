@@ -219,7 +219,7 @@ CREATE PROCEDURE sp_GetBookmarks(IN intUserCn INT)
 BEGIN
   SELECT b.id AS GUID_Bookmark, b.id, b.user_id, b.theme_id, b.manifest_ref_id AS GUID_LU, b.title AS BookmarkTitel,
     b.sortOrder, b.created, t.title AS ThemeTitle
-  FROM tblBookmarks b LEFT JOIN tblThemes t ON t.id = b.theme_id
+  FROM tblBookmarks b LEFT JOIN tblThemes t ON t.id = b.theme_id AND t.isTempVersion = 0
   WHERE intUserCn IS NULL OR b.user_id = intUserCn
   ORDER BY b.user_id, b.sortOrder;
 END //
@@ -252,7 +252,7 @@ CREATE PROCEDURE sp_GetBookmarksByTheme(IN mandator_id CHAR(36), IN user_id INT,
 BEGIN
   SELECT b.id AS GUID_Bookmark, b.id, b.user_id, b.theme_id, b.manifest_ref_id AS GUID_LU, b.title AS BookmarkTitel,
     b.sortOrder, b.created, t.title AS ThemeTitle
-  FROM tblBookmarks b JOIN tblUsers u ON u.user_id = b.user_id LEFT JOIN tblThemes t ON t.id = b.theme_id
+  FROM tblBookmarks b JOIN tblUsers u ON u.user_id = b.user_id LEFT JOIN tblThemes t ON t.id = b.theme_id AND t.isTempVersion = 0
   WHERE u.mandator_id = mandator_id AND b.user_id = user_id AND (theme_id IS NULL OR b.theme_id = theme_id)
   ORDER BY b.sortOrder;
 END //

@@ -82,7 +82,7 @@ BEGIN
   FROM JSON_TABLE(CONCAT('["', REPLACE(REPLACE(REPLACE(IFNULL(catalogEntries, ''), '\\', '\\\\'), '"', '\\"'), ';', '","'), '"]'),
       '$[*]' COLUMNS (entry VARCHAR(400) PATH '$')) l
     JOIN tblThemeCatalogEntries e ON CONCAT(e.catalog, ':', e.ref_id) = l.entry
-    JOIN tblThemes t ON t.id = e.theme_id
+    JOIN tblThemes t ON t.id = e.theme_id AND t.isTempVersion = 0
   WHERE (theme_id IS NULL OR e.theme_id = theme_id) AND (mandator_id IS NULL OR t.mandator_id = mandator_id)
   ORDER BY t.title, e.subTitle;
 END //
@@ -103,8 +103,14 @@ proc: BEGIN
   END IF;
   SET @commitId = id;
   SET @commitTable = CONCAT('`', REPLACE(tableName, '`', '``'), '`'), @commitColumn = CONCAT('`', REPLACE(tableIdentifier, '`', '``'), '`');
-  SET @commitSql = CONCAT('DELETE m FROM ', @commitTable, ' m WHERE m.', @commitColumn, ' = ? AND m.isTempVersion = 0 AND EXISTS(SELECT 1 FROM ',
-    @commitTable, ' t WHERE t.', @commitColumn, ' = m.', @commitColumn, ' AND t.isTempVersion = 1)');
+  SET @commitSql = CONCAT('SELECT COUNT(*) INTO @commitTempRows FROM ', @commitTable, ' WHERE ', @commitColumn, ' = ? AND isTempVersion = 1');
+  PREPARE commitStatement FROM @commitSql;
+  EXECUTE commitStatement USING @commitId;
+  IF @commitTempRows = 0 THEN
+    DEALLOCATE PREPARE commitStatement;
+    LEAVE proc;
+  END IF;
+  SET @commitSql = CONCAT('DELETE FROM ', @commitTable, ' WHERE ', @commitColumn, ' = ? AND isTempVersion = 0');
   PREPARE commitStatement FROM @commitSql;
   EXECUTE commitStatement USING @commitId;
   SET @commitSql = CONCAT('UPDATE ', @commitTable, ' SET isTempVersion = 0 WHERE ', @commitColumn, ' = ? AND isTempVersion = 1');
