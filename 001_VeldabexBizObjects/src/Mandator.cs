@@ -174,6 +174,19 @@ namespace Veldabex.BizObjects
 
         public string CssStyle => GetSetting("CssStyle");
 
+        /// <summary>The SOAP address of the virtual classroom service; empty: the mandator has none.</summary>
+        public string NetucateAPIUrl => GetSetting("NetucateAPIUrl");
+
+        public string NetucateRegistrarName => GetSetting("NetucateRegistrarName");
+
+        public string NetucateRegistrarPassword => GetSetting("NetucateRegistrarPassword");
+
+        /// <summary>The mandator's customer on the virtual classroom service.</summary>
+        public string NetucateCustomerId => GetSetting("NetucateCustomerId");
+
+        /// <summary>The virtual classroom's client page that session links open; empty: the service's own.</summary>
+        public string VirtualSessionUrlClient => GetSetting("VirtualSessionUrlClient");
+
         /// <summary>Where a user goes after signing out; empty: the sign-in page.</summary>
         public string LogoutRedirectLink => GetSetting("LogoutRedirectLink");
 
