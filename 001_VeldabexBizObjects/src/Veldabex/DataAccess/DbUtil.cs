@@ -90,6 +90,43 @@ namespace Veldabex.DataAccess
         }
 
         /// <summary>
+        /// Runs the procedure and returns its first table; a return code other than Success
+        /// throws a DatabaseException.
+        /// </summary>
+        public static DataTable SelectTable(string procedureName, params SqlParameter[] parameters)
+        {
+            DataSet ds;
+            DbAccess db = new DbAccess();
+            try
+            {
+                int res = db.GetDataSetRows(out ds, procedureName, parameters);
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new Veldabex.BizObjects.Exceptions.DatabaseException(procedureName, res);
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+            return ds.Tables[0];
+        }
+
+        /// <summary>
+        /// Runs the procedure and tells whether it returned Success.
+        /// </summary>
+        public static bool ExecuteProcedure(string procedureName, params SqlParameter[] parameters)
+        {
+            DbAccess db = new DbAccess();
+            try
+            {
+                return db.Execute(procedureName, parameters) == (int)DbAccess.ReturnCode.Success;
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+        }
+
+        /// <summary>
         /// The rows of the first table, or null when the return code is not 0 or there is no
         /// table.
         /// </summary>

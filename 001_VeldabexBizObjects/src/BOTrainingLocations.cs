@@ -1,0 +1,91 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using log4net;
+using Veldabex.DataAccess;
+
+namespace Veldabex.BizObjects
+{
+    /// <summary>
+    /// Training locations with their rooms and media, and their bookings for training events.
+    /// </summary>
+    public class BOTrainingLocations
+    {
+        private static readonly ILog log = LogManager.GetLogger(typeof(BOTrainingLocations));
+
+        /// <summary>
+        /// The location's row; where there is none, an empty row of the result (its id is null).
+        /// </summary>
+        public static DataRow GetTrainingLocation(Guid trainingLocation_id)
+        {
+            DataTable table = DbUtil.SelectTable("sp_GetTrainingLocation", new SqlParameter("@id", trainingLocation_id));
+            return table.Rows.Count > 0 ? table.Rows[0] : table.NewRow();
+        }
+
+        public static DataRow GetTrainingLocationRoom(Guid room_id)
+        {
+            DataTable table = DbUtil.SelectTable("sp_GetTrainingLocationRoom", new SqlParameter("@id", room_id));
+            return table.Rows.Count > 0 ? table.Rows[0] : null;
+        }
+
+        public static DataRow GetTrainingLocationMedia(Guid media_id)
+        {
+            DataTable table = DbUtil.SelectTable("sp_GetTrainingLocationMedia", new SqlParameter("@id", media_id));
+            return table.Rows.Count > 0 ? table.Rows[0] : null;
+        }
+
+        public static DataTable GetTrainingLocationsForTrainingEvent(Guid training_id)
+        {
+            return DbUtil.SelectTable("sp_GetTrainingLocationsForTrainingEvent", new SqlParameter("@training_id", training_id));
+        }
+
+        public static DataTable GetRoomsForTraining(Guid training_id)
+        {
+            return DbUtil.SelectTable("sp_GetRoomsForTraining", new SqlParameter("@training_id", training_id));
+        }
+
+        /// <summary>
+        /// The media booked for an item (media_id, title, quantity ...).
+        /// </summary>
+        public static DataTable GetMediaForItem(Guid item_id)
+        {
+            return DbUtil.SelectTable("sp_GetMediaForItem", new SqlParameter("@item_id", item_id));
+        }
+
+        /// <summary>
+        /// Books the room for the training and returns the booking's id, null when the room is
+        /// already booked at that time.
+        /// </summary>
+        public static Guid? BookLocationRoomForTraining(Guid room_id, Guid training_id)
+        {
+            DataTable table = DbUtil.SelectTable("sp_BookLocationRoomForTraining", new SqlParameter("@room_id", room_id), new SqlParameter("@training_id", training_id));
+            return table.Rows.Count > 0 && !table.Rows[0].IsNull("id") ? (Guid?)table.Rows[0]["id"] : null;
+        }
+
+        /// <summary>
+        /// Removes the training's booking of one room, or of all its rooms when room_id is null.
+        /// </summary>
+        public static void RemoveLocationRoomsFromTrainingEvent(Guid training_id, Guid? room_id)
+        {
+            Run("sp_DeleteLocationRoomsFromTrainingEvent", new SqlParameter("@training_id", training_id),
+                new SqlParameter("@room_id", (object)room_id ?? DBNull.Value));
+        }
+
+        public static void BookMediaForItem(Guid media_id, Guid item_id, int quantity)
+        {
+            Run("sp_BookMediaForItem", new SqlParameter("@media_id", media_id), new SqlParameter("@item_id", item_id),
+                new SqlParameter("@quantity", quantity));
+        }
+
+        public static void RemoveMediaFromItem(Guid item_id, Guid media_id)
+        {
+            Run("sp_DeleteMediaFromItem", new SqlParameter("@item_id", item_id), new SqlParameter("@media_id", media_id));
+        }
+
+        private static void Run(string procedureName, params SqlParameter[] parameters)
+        {
+            if (!DbUtil.ExecuteProcedure(procedureName, parameters))
+                log.ErrorFormat("{0} failed", procedureName);
+        }
+    }
+}
