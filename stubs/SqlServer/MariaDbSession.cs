@@ -1,6 +1,7 @@
 // Stand-in for SQL Server: runs each request of one client connection on its own MariaDB connection and writes
 // the answer as SQL Server gives it (result sets, return status, output parameters, errors).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -294,6 +295,32 @@ namespace SqlServerStandIn
             public string Mode;
         }
 
+        // The parameters of each routine (database, name, type, creation and change time), read once:
+        // information_schema.PARAMETERS is slow to ask.
+        private static readonly ConcurrentDictionary<string, List<RoutineParameter>> Parameters =
+            new ConcurrentDictionary<string, List<RoutineParameter>>();
+
+        private List<RoutineParameter> RoutineParameters(string name, string routineType, string version)
+        {
+            string key = string.Join("\n", connection.Database, name, routineType, version);
+            return Parameters.GetOrAdd(key, _ =>
+            {
+                var list = new List<RoutineParameter>();
+                using (var command = new MySqlCommand(
+                    "SELECT PARAMETER_NAME, PARAMETER_MODE FROM information_schema.PARAMETERS WHERE SPECIFIC_SCHEMA = @schema " +
+                    "AND SPECIFIC_NAME = @name AND ROUTINE_TYPE = @type AND ORDINAL_POSITION > 0 ORDER BY ORDINAL_POSITION", connection))
+                {
+                    command.Parameters.AddWithValue("@schema", connection.Database);
+                    command.Parameters.AddWithValue("@name", name);
+                    command.Parameters.AddWithValue("@type", routineType);
+                    using (var reader = command.ExecuteReader())
+                        while (reader.Read())
+                            list.Add(new RoutineParameter { Name = reader.GetString(0), Mode = reader.IsDBNull(1) ? "IN" : reader.GetString(1) });
+                }
+                return list;
+            });
+        }
+
         private sealed class CallResult
         {
             public int ReturnValue;
@@ -310,28 +337,25 @@ namespace SqlServerStandIn
         private CallResult Call(string name, List<RpcParameter> parameters, List<string> tables, TokenWriter w)
         {
             string routineType = null;
-            var routineParameters = new List<RoutineParameter>();
+            string version = null;
             using (var command = new MySqlCommand(
-                "SELECT r.ROUTINE_TYPE, p.PARAMETER_NAME, p.PARAMETER_MODE FROM information_schema.ROUTINES r " +
-                "LEFT JOIN information_schema.PARAMETERS p ON p.SPECIFIC_SCHEMA = r.ROUTINE_SCHEMA AND p.SPECIFIC_NAME = r.SPECIFIC_NAME " +
-                "AND p.ROUTINE_TYPE = r.ROUTINE_TYPE AND p.ORDINAL_POSITION > 0 " +
-                "WHERE r.ROUTINE_SCHEMA = DATABASE() AND r.ROUTINE_NAME = @name ORDER BY r.ROUTINE_TYPE DESC, p.ORDINAL_POSITION", connection))
+                "SELECT ROUTINE_TYPE, CONCAT(CREATED, '/', LAST_ALTERED) FROM information_schema.ROUTINES " +
+                "WHERE ROUTINE_SCHEMA = @schema AND ROUTINE_NAME = @name ORDER BY ROUTINE_TYPE DESC LIMIT 1", connection))
             {
+                command.Parameters.AddWithValue("@schema", connection.Database);
                 command.Parameters.AddWithValue("@name", name);
                 using (var reader = command.ExecuteReader())
                 {
-                    while (reader.Read())
+                    if (reader.Read())
                     {
-                        if (routineType != null && routineType != reader.GetString(0))
-                            break;
                         routineType = reader.GetString(0);
-                        if (!reader.IsDBNull(1))
-                            routineParameters.Add(new RoutineParameter { Name = reader.GetString(1), Mode = reader.IsDBNull(2) ? "IN" : reader.GetString(2) });
+                        version = reader.GetString(1);
                     }
                 }
             }
             if (routineType == null)
                 throw new StandInException(2812, string.Format("Could not find stored procedure '{0}'.", name));
+            var routineParameters = RoutineParameters(name, routineType, version);
 
             var used = new HashSet<RpcParameter>();
             var positional = parameters.Where(p => string.IsNullOrEmpty(p.Name)).ToList();

@@ -23,6 +23,13 @@ namespace Veldabex.BizObjects.Tests
         public DatabaseFixture()
         {
             DatabaseName = "veldabex_test_" + Process.GetCurrentProcess().Id;
+            // Databases of earlier runs whose process is gone (a run that was stopped) are dropped too.
+            foreach (var name in Mysql(null, "SHOW DATABASES LIKE 'veldabex\\_test\\_%'").Split('\n').Select(n => n.Trim()))
+            {
+                int pid;
+                if (int.TryParse(name.Substring(Math.Min(name.Length, "veldabex_test_".Length)), out pid) && !ProcessRuns(pid))
+                    Mysql(null, "DROP DATABASE IF EXISTS " + name);
+            }
             Mysql(null, string.Format("DROP DATABASE IF EXISTS {0}; CREATE DATABASE {0} CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;", DatabaseName));
             foreach (var script in Directory.GetFiles(Path.Combine(RepositoryRoot(), "database"), "*.sql").OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal))
                 Mysql(DatabaseName, File.ReadAllText(script), Path.GetFileName(script));
@@ -43,9 +50,21 @@ namespace Veldabex.BizObjects.Tests
             Mysql(null, "DROP DATABASE IF EXISTS " + DatabaseName);
         }
 
-        private static void Mysql(string database, string sql, string source = null)
+        private static bool ProcessRuns(int pid)
         {
-            var start = new ProcessStartInfo("mysql", database == null ? "--batch" : "--batch " + database)
+            try
+            {
+                return !Process.GetProcessById(pid).HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        private static string Mysql(string database, string sql, string source = null)
+        {
+            var start = new ProcessStartInfo("mysql", database == null ? "--batch --skip-column-names" : "--batch --skip-column-names " + database)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -61,6 +80,7 @@ namespace Veldabex.BizObjects.Tests
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                     throw new InvalidOperationException(string.Format("mysql failed on {0}: {1}", source ?? sql, error));
+                return output.Result;
             }
         }
 
