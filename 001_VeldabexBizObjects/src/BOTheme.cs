@@ -26,6 +26,36 @@ namespace Veldabex.BizObjects
         private static readonly ILog log = LogManager.GetLogger(typeof(BOTheme));
 
         /// <summary>
+        /// Which entries of an imported course structure count for the learner's progress: the
+        /// top-level entries too (All), or only the entries below them (ChildrenOnly).
+        /// </summary>
+        public enum TrackableHandling
+        {
+            None = 0,
+            All = 1,
+            ChildrenOnly = 2
+        }
+
+        /// <summary>
+        /// A metadata value that an import stored for the theme: the value of the LOM element
+        /// <paramref name="lomName"/> in the section <paramref name="section"/> of the manifest part
+        /// <paramref name="manifestTag"/>; null where there is none.
+        /// </summary>
+        public static string GetLomMetadataByTheme(Guid themeId, string lomName, string manifestTag, string section)
+        {
+            using (var db = new DbAccess())
+            {
+                return db.ExecuteScalar("sp_GetLomMetadataByTheme", new List<SqlParameter>
+                {
+                    new SqlParameter("@theme_id", themeId),
+                    new SqlParameter("@lomName", lomName),
+                    new SqlParameter("@manifestTag", manifestTag),
+                    new SqlParameter("@section", section)
+                }) as string;
+            }
+        }
+
+        /// <summary>
         /// Start files by which a theme brings its own viewer instead of being played by a WBT
         /// player, looked for in this order in the theme's folder.
         /// </summary>

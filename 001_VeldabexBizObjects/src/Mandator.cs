@@ -187,6 +187,26 @@ namespace Veldabex.BizObjects
         /// <summary>The virtual classroom's client page that session links open; empty: the service's own.</summary>
         public string VirtualSessionUrlClient => GetSetting("VirtualSessionUrlClient");
 
+        /// <summary>
+        /// The learning contents that course packages name, each to the learning content of the
+        /// mandator's list it stands for: the setting "LearningContentMapping" holds the pairs
+        /// "listKey=packageValue", separated by ";".
+        /// </summary>
+        public Dictionary<string, string> ReverseLearningContentMapping
+        {
+            get
+            {
+                var mapping = new Dictionary<string, string>();
+                foreach (var pair in (GetSetting("LearningContentMapping") ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var parts = pair.Split(new[] { '=' }, 2);
+                    if (parts.Length == 2)
+                        mapping[parts[1].Trim()] = parts[0].Trim();
+                }
+                return mapping;
+            }
+        }
+
         /// <summary>Where a user goes after signing out; empty: the sign-in page.</summary>
         public string LogoutRedirectLink => GetSetting("LogoutRedirectLink");
 

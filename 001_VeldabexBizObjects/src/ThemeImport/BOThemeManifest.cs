@@ -10,6 +10,8 @@ using System.Xml.XPath;
 
 namespace Veldabex.BizObjects.ThemeImport
 {
+    using DataAccess = Veldabex.DataAccess;
+
     public class BOThemeManifest
     {
         /// <summary>
@@ -47,7 +49,7 @@ namespace Veldabex.BizObjects.ThemeImport
             var manifestType = GetManifestType(fileSystemManifestPath);
 
             var langStringParser =
-                    new LangStringParser(appUser.Language, appUser.LanguageCulture, appUser.ResourceString("ThemaImportUnknownEntry"));
+                    new LangStringParser(appUser.CultureInfo.TwoLetterISOLanguageName, appUser.CultureInfo, appUser.ResourceString("ThemaImportUnknownEntry"));
 
             // Manifest types are tried in the enum's preference order. NONE, and any value not
             // handled here, falls through to the exception.
@@ -411,7 +413,7 @@ namespace Veldabex.BizObjects.ThemeImport
         /// </summary>
         /// <param name="themeID"></param>
         /// <param name="manifestIdentifier"></param>
-        public static void UpdateCourseStructure(Guid themeID, string manifestIdentifier, int? masteryscore, bool? isExercise, bool? isExam)
+        public static void UpdateCourseStructure(Guid themeID, string manifestIdentifier, int? masteryscore, bool? isExercise = null, bool? isExam = null)
         {
             Log.DebugFormat("UpdateCourseStructure({0}, {1}, {2}, {3}, {4})", themeID, manifestIdentifier, masteryscore, isExercise, isExam);
             List<SqlParameter> parameters = new List<SqlParameter>

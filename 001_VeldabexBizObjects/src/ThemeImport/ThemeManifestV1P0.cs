@@ -3,7 +3,6 @@
 using System;
 using System.Collections;
 using System.Reflection;
-using BizObjects.ThemeImport;
 using log4net;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.Ims.ContentPackaging.Welrodor;
@@ -16,7 +15,7 @@ using Veldabex.Web.Model.AdminTool.ContentManagement;
 namespace Veldabex.BizObjects.ThemeImport
 {
     /// <summary>
-    /// Manifest reader for the V1P0_WELRODOR package type. Parse must succeed before SaveMetaData
+    /// Manifest reader for the V1P0_VIWIS package type. Parse must succeed before SaveMetaData
     /// or PopulateModel can use the deserialized manifest; SaveMetaData runs Parse itself when it
     /// has not run yet.
     /// </summary>
@@ -46,7 +45,7 @@ namespace Veldabex.BizObjects.ThemeImport
         /// The manifest type is fixed for this class. The nullable members below always return null
         /// because this reader never fills them.
         /// </summary>
-        public BOThemeManifest.ManifestType ManifestType => BOThemeManifest.ManifestType.V1P0_WELRODOR;
+        public BOThemeManifest.ManifestType ManifestType => BOThemeManifest.ManifestType.V1P0_VIWIS;
 
         public int? CreditPoints => null;
 

@@ -1912,7 +1912,7 @@ namespace Veldabex.BizObjects.ThemeImport
                     }
                     else if (metadataNode.GetType() == v1P2Lom.GetType())
                     {
-                        metadata.lom_v1p2 = (lomType)metadataNode;
+                        metadata.lom = (lomType)metadataNode;
                     }
                 }
                 catch (Exception e)

@@ -55,6 +55,23 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
             set { Track(ref _themeHeight, value); }
         }
 
+        /// <summary>The identifier of the course package's manifest the theme was imported from.</summary>
+        public string ManifestId { get; set; }
+
+        public string WbtVersion { get; set; }
+
+        public string Author { get; set; }
+
+        /// <summary>The learning time the package's metadata gives, in minutes.</summary>
+        public double? LearningDuration { get; set; }
+
+        public string LearningObjective { get; set; }
+
+        public string SaveVersion { get; set; }
+
+        /// <summary>What the import found in the package's manifest.</summary>
+        public ThemeManifestInformation ManifestInformation { get; set; }
+
         /// <summary>
         /// The content row of this theme: its folder below the content type's folder.
         /// </summary>

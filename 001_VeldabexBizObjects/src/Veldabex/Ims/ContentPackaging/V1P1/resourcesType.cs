@@ -1,0 +1,13 @@
+using System;
+using System.Xml.Serialization;
+
+namespace Veldabex.Ims.ContentPackaging.V1P1
+{
+    [Serializable]
+    [XmlType(Namespace = ImsNamespaces.ContentPackaging)]
+    public class resourcesType
+    {
+        [XmlElement("resource")]
+        public resourceType[] resource;
+    }
+}

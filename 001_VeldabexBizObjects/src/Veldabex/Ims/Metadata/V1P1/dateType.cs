@@ -1,0 +1,19 @@
+using System;
+using System.Xml.Serialization;
+
+namespace Veldabex.Ims.Metadata.V1P1
+{
+    [Serializable]
+    [XmlType(Namespace = ImsNamespaces.Metadata1p1)]
+    public class dateType
+    {
+        [XmlElement("datetime")]
+        public DateTime datetime;
+
+        [XmlIgnore]
+        public bool datetimeSpecified;
+
+        [XmlElement("description")]
+        public langstringsType description;
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Xml.Serialization;
+
+namespace Veldabex.Ims.Metadata.V1P2
+{
+    [Serializable]
+    [XmlType(Namespace = ImsNamespaces.Metadata1p2)]
+    public class contributeType
+    {
+        [XmlElement("role")]
+        public roleType role;
+
+        [XmlElement("centity")]
+        public centityType[] centity;
+
+        [XmlElement("date")]
+        public dateType date;
+    }
+}

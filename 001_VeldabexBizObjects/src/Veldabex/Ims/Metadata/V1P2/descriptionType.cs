@@ -1,0 +1,13 @@
+using System;
+using System.Xml.Serialization;
+
+namespace Veldabex.Ims.Metadata.V1P2
+{
+    [Serializable]
+    [XmlType(Namespace = ImsNamespaces.Metadata1p2)]
+    public class descriptionType
+    {
+        [XmlElement("langstring")]
+        public langstringType[] langstring;
+    }
+}

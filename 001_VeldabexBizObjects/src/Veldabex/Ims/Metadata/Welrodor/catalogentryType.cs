@@ -1,0 +1,15 @@
+using System;
+using System.Xml.Serialization;
+
+namespace Veldabex.Ims.Metadata.Welrodor
+{
+    [Serializable]
+    public class catalogentryType
+    {
+        [XmlElement("catalog")]
+        public string catalog;
+
+        [XmlElement("entry")]
+        public entryType[] entry;
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Xml.Serialization;
+
+namespace Veldabex.Ims.Metadata.Welrodor
+{
+    [Serializable]
+    public class langstringType : ILangString
+    {
+        [XmlAttribute("lang", Namespace = "http://www.w3.org/XML/1998/namespace")]
+        public string lang;
+
+        [XmlText]
+        public string Value;
+
+        string ILangString.Lang => lang;
+
+        string ILangString.Text => Value;
+    }
+}
