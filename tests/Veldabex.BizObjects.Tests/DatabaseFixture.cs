@@ -36,8 +36,10 @@ namespace Veldabex.BizObjects.Tests
 
             server = new TdsServer(0, MariaDb);
             server.Start();
+            // Enlist=false: under Mono a TransactionScope around SqlClient connections throws when it ends (its
+            // System.Transactions rolls back a transaction clone after the commit), so connections stay out of it.
             Database.SetSqlConnectionStringForTesting(string.Format(
-                "Data Source=127.0.0.1,{0};Initial Catalog={1};User ID=veldabex;Password=veldabex;Encrypt=false", server.Port, DatabaseName));
+                "Data Source=127.0.0.1,{0};Initial Catalog={1};User ID=veldabex;Password=veldabex;Encrypt=false;Enlist=false", server.Port, DatabaseName));
         }
 
         public string DatabaseName { get; private set; }
