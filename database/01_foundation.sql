@@ -61,20 +61,57 @@ CREATE TABLE tblFiles (
   created DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3)
 );
 
+-- Modules (seminars, curricula) in their main version and a temporary version being edited.
 CREATE TABLE tblModules (
-  id CHAR(36) NOT NULL PRIMARY KEY,
+  id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
   mandator_id CHAR(36) NULL,
   title VARCHAR(400) NULL,
   titleForLearners VARCHAR(400) NULL,
-  description TEXT NULL
+  description TEXT NULL,
+  sortOrder INT NOT NULL DEFAULT 0,
+  timeRestrictionType INT NOT NULL DEFAULT 0,
+  availableFromWeeks INT NULL,
+  availableToWeeks INT NULL,
+  availableFrom DATETIME(3) NULL,
+  availableTo DATETIME(3) NULL,
+  scoringMode INT NULL,
+  addItemScoreToModuleScore BOOLEAN NOT NULL DEFAULT 0,
+  participants TEXT NULL,
+  courseUnits TEXT NULL,
+  trainers TEXT NULL,
+  isCurriculum BOOLEAN NOT NULL DEFAULT 0,
+  target TEXT NULL,
+  showInAppointments BOOLEAN NOT NULL DEFAULT 0,
+  notificationEnabled BOOLEAN NULL,
+  notificationStartWeeks INT NULL,
+  notificationEndWeeks INT NULL,
+  repeatNotificationInWeeks INT NULL,
+  availabilityNotificationEnabled BOOLEAN NULL,
+  countAllTrainingTitlesForStatus BOOLEAN NOT NULL DEFAULT 0,
+  viewMode INT NOT NULL DEFAULT 0,
+  learningPathBackgroundType INT NOT NULL DEFAULT 0,
+  chat_id CHAR(36) NULL,
+  PRIMARY KEY (id, version)
 );
 
 -- The items of a module in their order, and which of them a learner must finish before another.
 CREATE TABLE tblModuleItems (
   module_id CHAR(36) NOT NULL,
   item_id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
   sortOrder INT NOT NULL DEFAULT 0,
-  PRIMARY KEY (module_id, item_id)
+  hidden INT NOT NULL DEFAULT 0,
+  manualStart INT NOT NULL DEFAULT 0,
+  availableFrom DATETIME(3) NULL,
+  availableTo DATETIME(3) NULL,
+  showInAppointments INT NOT NULL DEFAULT 0,
+  isPrecondition INT NULL,
+  dependsOnPreconditions INT NULL,
+  isOptional INT NULL,
+  PRIMARY KEY (module_id, item_id, version)
 );
 
 CREATE TABLE tblModuleItemDependencies (
@@ -226,7 +263,68 @@ END //
 CREATE PROCEDURE sp_GetModule(IN module_id CHAR(36))
 BEGIN
   SELECT m.id, m.mandator_id, m.title, m.titleForLearners, m.description AS SeminarDescription
-  FROM tblModules m WHERE m.id = module_id;
+  FROM tblModules m WHERE m.id = module_id AND m.isTempVersion = 0;
+END //
+
+-- A module in a version (its main version where version is NULL) as the Module class reads it.
+CREATE PROCEDURE sp_GetModuleVersion(IN id CHAR(36), IN current_user_id INT, IN version INT)
+BEGIN
+  SELECT m.id AS Id, m.mandator_id AS MandatorId, m.version AS Version, m.sortOrder AS SortOrder, m.timeRestrictionType AS TimeRestrictionType,
+    m.availableFromWeeks AS AvailableFromWeeks, m.availableToWeeks AS AvailableToWeeks, m.availableFrom AS AvailableFrom, m.availableTo AS AvailableTo,
+    m.scoringMode AS ScoringMode, m.addItemScoreToModuleScore AS AddItemScoreToModuleScore, m.participants AS Participants,
+    m.courseUnits AS CourseUnits, m.trainers AS Trainers, m.isCurriculum AS IsCurriculum, m.target AS Target,
+    m.showInAppointments AS ShowInAppointments, m.notificationEnabled AS NotificationEnabled, m.notificationStartWeeks AS NotificationStartWeeks,
+    m.notificationEndWeeks AS NotificationEndWeeks, m.repeatNotificationInWeeks AS RepeatNotificationInWeeks,
+    m.availabilityNotificationEnabled AS AvailabilityNotificationEnabled, m.countAllTrainingTitlesForStatus AS CountAllTrainingTitlesForStatus,
+    m.viewMode AS ViewMode, m.learningPathBackgroundType AS LearningPathBackgroundType, m.chat_id AS ChatId
+  FROM tblModules m WHERE m.id = id AND ((version IS NULL AND m.isTempVersion = 0) OR m.version = version);
+END //
+
+-- Saves the module's temporary version (the version after its main version), whose number goes back in version.
+CREATE PROCEDURE sp_CreateModuleTempVersion(IN id CHAR(36), IN mandator_id CHAR(36), IN sortOrder INT, IN timeRestrictionType INT,
+  IN availableFromWeeks INT, IN availableToWeeks INT, IN availableFrom DATETIME(3), IN availableTo DATETIME(3), IN scoringMode INT,
+  IN addItemScoreToModuleScore BOOLEAN, IN participants TEXT, IN courseUnits TEXT, IN trainers TEXT, IN isCurriculum BOOLEAN, IN target TEXT,
+  IN showInAppointments BOOLEAN, IN notificationEnabled BOOLEAN, IN notificationStartWeeks INT, IN notificationEndWeeks INT,
+  IN repeatNotificationInWeeks INT, IN availabilityNotificationEnabled BOOLEAN, IN countAllTrainingTitlesForStatus BOOLEAN, IN viewMode INT,
+  IN learningPathBackgroundType INT, IN chat_id CHAR(36), INOUT version INT)
+BEGIN
+  SELECT IFNULL(MAX(m.version), 0) + 1 INTO version FROM tblModules m WHERE m.id = id AND m.isTempVersion = 0;
+  DELETE m FROM tblModules m WHERE m.id = id AND m.isTempVersion = 1;
+  INSERT INTO tblModules (id, version, isTempVersion, mandator_id, title, titleForLearners, description, sortOrder, timeRestrictionType,
+    availableFromWeeks, availableToWeeks, availableFrom, availableTo, scoringMode, addItemScoreToModuleScore, participants, courseUnits, trainers,
+    isCurriculum, target, showInAppointments, notificationEnabled, notificationStartWeeks, notificationEndWeeks, repeatNotificationInWeeks,
+    availabilityNotificationEnabled, countAllTrainingTitlesForStatus, viewMode, learningPathBackgroundType, chat_id)
+  SELECT id, version, 1, mandator_id, m.title, m.titleForLearners, m.description, IFNULL(sortOrder, 0), IFNULL(timeRestrictionType, 0),
+    availableFromWeeks, availableToWeeks, availableFrom, availableTo, scoringMode, IFNULL(addItemScoreToModuleScore, 0), participants, courseUnits,
+    trainers, IFNULL(isCurriculum, 0), target, IFNULL(showInAppointments, 0), notificationEnabled, notificationStartWeeks, notificationEndWeeks,
+    repeatNotificationInWeeks, availabilityNotificationEnabled, IFNULL(countAllTrainingTitlesForStatus, 0), IFNULL(viewMode, 0),
+    IFNULL(learningPathBackgroundType, 0), chat_id
+  FROM (SELECT 1) one LEFT JOIN tblModules m ON m.id = id AND m.isTempVersion = 0;
+END //
+
+-- Saves an item's place in the module's temporary version of its items, whose number goes back in version; the
+-- module's other items come into that version the first time.
+CREATE PROCEDURE sp_CreateModuleItemTempVersion(IN module_id CHAR(36), IN item_id CHAR(36), IN hidden INT, IN manualStart INT,
+  IN availableFrom DATETIME(3), IN availableTo DATETIME(3), IN showInAppointments INT, IN sortOrder INT, IN isPrecondition INT,
+  IN dependsOnPreconditions INT, IN isOptional INT, INOUT version INT)
+BEGIN
+  DECLARE mainVersion INT;
+  SELECT MAX(mi.version) INTO mainVersion FROM tblModuleItems mi WHERE mi.module_id = module_id AND mi.isTempVersion = 0;
+  SET version = IFNULL(mainVersion, 0) + 1;
+  IF NOT EXISTS(SELECT 1 FROM tblModuleItems mi WHERE mi.module_id = module_id AND mi.isTempVersion = 1) THEN
+    INSERT INTO tblModuleItems (module_id, item_id, version, isTempVersion, sortOrder, hidden, manualStart, availableFrom, availableTo,
+      showInAppointments, isPrecondition, dependsOnPreconditions, isOptional)
+    SELECT mi.module_id, mi.item_id, version, 1, mi.sortOrder, mi.hidden, mi.manualStart, mi.availableFrom, mi.availableTo,
+      mi.showInAppointments, mi.isPrecondition, mi.dependsOnPreconditions, mi.isOptional
+    FROM tblModuleItems mi WHERE mi.module_id = module_id AND mi.version = mainVersion;
+  END IF;
+  INSERT INTO tblModuleItems (module_id, item_id, version, isTempVersion, sortOrder, hidden, manualStart, availableFrom, availableTo,
+    showInAppointments, isPrecondition, dependsOnPreconditions, isOptional)
+  VALUES (module_id, item_id, version, 1, IFNULL(sortOrder, 0), IFNULL(hidden, 0), IFNULL(manualStart, 0), availableFrom, availableTo,
+    IFNULL(showInAppointments, 0), isPrecondition, dependsOnPreconditions, isOptional)
+  ON DUPLICATE KEY UPDATE sortOrder = VALUES(sortOrder), hidden = VALUES(hidden), manualStart = VALUES(manualStart),
+    availableFrom = VALUES(availableFrom), availableTo = VALUES(availableTo), showInAppointments = VALUES(showInAppointments),
+    isPrecondition = VALUES(isPrecondition), dependsOnPreconditions = VALUES(dependsOnPreconditions), isOptional = VALUES(isOptional);
 END //
 
 -- Drops what is cached for an item: for one user, or for all where user_id is NULL.
@@ -239,7 +337,7 @@ CREATE PROCEDURE sp_GetTheme(IN theme_id CHAR(36), IN current_user_id INT)
 BEGIN
   SELECT t.id AS GUID_Thema, t.id, t.version, t.mandator_id, t.module_id, t.title, t.titleForLearners, t.folderName, t.player_id, t.themeWidth, t.themeHeight,
     t.title AS ThemeTitle, m.title AS SeminarTitle
-  FROM tblThemes t LEFT JOIN tblModules m ON m.id = t.module_id
+  FROM tblThemes t LEFT JOIN tblModules m ON m.id = t.module_id AND m.isTempVersion = 0
   WHERE t.id = theme_id AND t.isTempVersion = 0;
 END //
 
@@ -300,10 +398,11 @@ BEGIN
   DECLARE takeRows INT DEFAULT IF(IFNULL(recordsPerPage, 0) <= 0, 2147483647, recordsPerPage);
   DECLARE skipRows INT DEFAULT IF(IFNULL(recordsPerPage, 0) <= 0, 0, GREATEST(IFNULL(pageIndex, 0), 0) * recordsPerPage);
   SELECT COUNT(*) INTO totalRecords FROM tblModuleItems mi JOIN tblItems i ON i.id = mi.item_id
-  WHERE mi.module_id = module_id AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id);
-  SELECT i.id AS item_id, i.id, i.itemType_id, i.title, i.description, i.version, mi.sortOrder
+  WHERE mi.module_id = module_id AND mi.isTempVersion = 0 AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id);
+  SELECT i.id AS item_id, i.id, i.itemType_id, i.title, i.description, i.version, mi.sortOrder, mi.hidden, mi.manualStart, mi.availableFrom,
+    mi.availableTo, mi.showInAppointments, mi.isPrecondition, mi.dependsOnPreconditions, mi.isOptional
   FROM tblModuleItems mi JOIN tblItems i ON i.id = mi.item_id
-  WHERE mi.module_id = module_id AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id)
+  WHERE mi.module_id = module_id AND mi.isTempVersion = 0 AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id)
   ORDER BY mi.sortOrder, i.title
   LIMIT skipRows, takeRows;
 END //
