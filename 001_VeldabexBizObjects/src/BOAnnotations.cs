@@ -40,6 +40,20 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// The annotations of a training that its learner may see (Title, File_Id,
+        /// AnnotationType_id ...).
+        /// </summary>
+        public static DataTable GetTrainingAnnotationsForLearner(Mandator mandator, Guid trainingId, int userId)
+        {
+            return Select("sp_GetTrainingAnnotationsForLearner", new List<SqlParameter>
+            {
+                new SqlParameter("@mandator_id", SqlDbType.UniqueIdentifier) { Value = mandator.Id },
+                new SqlParameter("@training_id", SqlDbType.UniqueIdentifier) { Value = trainingId },
+                new SqlParameter("@user_id", SqlDbType.Int) { Value = userId }
+            });
+        }
+
+        /// <summary>
         /// One annotation's row, null when there is none.
         /// </summary>
         public static DataRow GetAnnotation(Guid id)

@@ -1,3 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using Veldabex.BizObjects.Exceptions;
+using Veldabex.DataAccess;
+
 namespace Veldabex.BizObjects
 {
     public partial class BOCreditPoints
@@ -10,6 +17,33 @@ namespace Veldabex.BizObjects
         {
             None = 0,
             Yearly = 1
+        }
+
+        /// <summary>
+        /// The user's requalification state in the item (requalificationPeriodType,
+        /// newcreditPointsSpanMonths, readyForNewScoreDate, lastScoreDate, educationTime ...) in the
+        /// given version or the current one; null where there is none.
+        /// </summary>
+        public static DataRow GetUserItemRequalificationInfo(int user_id, Guid item_id, int? version)
+        {
+            DataSet ds;
+            DbAccess db = new DbAccess();
+            try
+            {
+                int res = db.GetDataSetRows(out ds, "sp_GetUserItemRequalificationInfo", new List<SqlParameter>
+                {
+                    new SqlParameter("@user_id", SqlDbType.Int) { Value = user_id },
+                    new SqlParameter("@item_id", SqlDbType.UniqueIdentifier) { Value = item_id },
+                    new SqlParameter("@version", SqlDbType.Int) { Value = (object)version ?? DBNull.Value }
+                });
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_GetUserItemRequalificationInfo", res);
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+            return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
         }
     }
 }

@@ -108,14 +108,18 @@ namespace Veldabex.BizObjects
 
         /// <summary>
         /// The module's row (title, titleForLearners, SeminarDescription, availableFrom, ...) in
-        /// its current version, or null where there is none.
+        /// the given version or its current one, as the user sees it, or null where there is none.
         /// </summary>
-        public DataRow GetModule(string module_id)
+        public DataRow GetModule(string module_id, IAppUser appUser = null, int? version = null)
         {
             var parameters = new List<SqlParameter>
             {
                 new SqlParameter("@module_id", SqlDbType.UniqueIdentifier) { Value = new Guid(module_id) }
             };
+            if (appUser != null)
+                parameters.Add(new SqlParameter("@current_user_id", SqlDbType.Int) { Value = appUser.UserId });
+            if (version.HasValue)
+                parameters.Add(new SqlParameter("@version", SqlDbType.Int) { Value = version.Value });
 
             DataSet ds;
             DbAccess dbAccess = new DbAccess();

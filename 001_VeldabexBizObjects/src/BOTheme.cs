@@ -62,20 +62,23 @@ namespace Veldabex.BizObjects
         internal static readonly string[] ViewerFileNames = { "viewer.html", "viewer.htm" };
 
         /// <summary>
-        /// The theme's row (folderName, player_id, themeWidth, themeHeight, ...), or null where
-        /// there is none.
+        /// The theme's row (folderName, player_id, themeWidth, themeHeight, ...), in the given
+        /// version or the current one, or null where there is none.
         /// </summary>
-        public static DataRow SelectByID(Guid themeId, int current_user_id)
+        public static DataRow SelectByID(Guid themeId, int current_user_id, int? version = null)
         {
             DataSet ds;
             DbAccess db = new DbAccess();
             try
             {
-                int res = db.GetDataSetRows(out ds, "sp_GetTheme", new List<SqlParameter>
+                var parameters = new List<SqlParameter>
                 {
                     new SqlParameter("@theme_id", themeId),
                     new SqlParameter("@current_user_id", SqlDbType.Int) { Value = current_user_id }
-                });
+                };
+                if (version.HasValue)
+                    parameters.Add(new SqlParameter("@version", SqlDbType.Int) { Value = version.Value });
+                int res = db.GetDataSetRows(out ds, "sp_GetTheme", parameters);
                 if (res != (int)DbAccess.ReturnCode.Success)
                     throw new DatabaseException("sp_GetTheme", res);
             }
