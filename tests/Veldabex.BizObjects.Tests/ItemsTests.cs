@@ -207,5 +207,40 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(DBNull.Value, video["Certificate"]);
             Assert.Equal("AdminTool.Stats.EducationCard.User.List.CertificateFilter.Received", video["CertificatePrintText"]);
         }
+
+        [Theory]
+        [InlineData(ItemType.Html, 2, "AdminTool.State.Correct")]
+        [InlineData(ItemType.Html, 1, "")]
+        [InlineData(ItemType.MultimediaObject, 7, "AdminTool.State.Incomplete")]
+        [InlineData(ItemType.Task, 0, "AdminTool.State.NotCalled")]
+        [InlineData(ItemType.SCORM, 0, "AdminTool.State.NotAttempted")]
+        [InlineData(ItemType.DynamicTest, 0, "AdminTool.State.Incomplete")]
+        [InlineData(ItemType.Training, 1, "")]
+        [InlineData(ItemType.Link, 2, "")]
+        public void StatusMessageDependsOnTheItemType(ItemType type, int status, string expected)
+        {
+            Assert.Equal(expected, BOItems.GetStatusMessage(status, type, key => key));
+        }
+
+        [Theory]
+        [InlineData(true, false, true, true, VoluntaryOverrideTrigger.OverrideEmailInPast_And_ReadyForNewScore)]
+        [InlineData(true, false, true, false, VoluntaryOverrideTrigger.OverrideEmailInPast)]
+        [InlineData(true, false, false, true, VoluntaryOverrideTrigger.ReadyForNewScore)]
+        [InlineData(true, true, true, true, VoluntaryOverrideTrigger.None)]
+        [InlineData(false, false, true, true, VoluntaryOverrideTrigger.None)]
+        public void VoluntaryOverrideNeedsAPassedItemWithoutOverride(bool passed, bool overridden, bool alertSent, bool ready, VoluntaryOverrideTrigger expected)
+        {
+            Assert.Equal(expected, BOExpiredItems.GetOverrideTriggerForItemState(passed, overridden, alertSent, ready));
+        }
+
+        [Theory]
+        [InlineData(null, null, Veldabex.Core.Enums.Sorting.EducationCard.ByTitle)]
+        [InlineData("title", "desc", Veldabex.Core.Enums.Sorting.EducationCard.ByTitleDesc)]
+        [InlineData("fulldate", "asc", Veldabex.Core.Enums.Sorting.EducationCard.ByDate)]
+        [InlineData("fulldate", "desc", Veldabex.Core.Enums.Sorting.EducationCard.ByDateDesc)]
+        public void EducationCardSortFollowsFieldAndDirection(string field, string direction, Veldabex.Core.Enums.Sorting.EducationCard expected)
+        {
+            Assert.Equal(expected, BOEducationCard.DetermineSortSpec(field, direction));
+        }
     }
 }
