@@ -12,7 +12,7 @@ namespace Veldabex.BizObjects.Tests
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "veldabex-package-" + Guid.NewGuid().ToString("N"));
 
-        private const string LomManifest = @"<?xml version=""1.0"" encoding=""utf-8""?>
+        internal const string LomManifest = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <manifest identifier=""MANIFEST-1"" xmlns=""http://www.imsproject.org/xsd/imscp_rootv1p1p2"" xmlns:imsmd=""http://www.imsglobal.org/xsd/imsmd_rootv1p2p1""
     xmlns:adlcp=""http://www.adlnet.org/xsd/adlcp_rootv1p2"" xmlns:ins=""http://www.e-learning-versicherungswirtschaft.de/xsd/ins_v1"">
   <metadata>

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Dapper;
+using Veldabex.BizObjects.ThemeImport;
+using Veldabex.BizObjects.VirtualClassRoom;
+using Veldabex.DataAccess;
+using ViteroServerStandIn;
+using Xunit;
+
+namespace Veldabex.BizObjects.Tests
+{
+    [Collection("Database")]
+    public class CourseImportAndClassroomDatabaseTests
+    {
+        [Fact]
+        public void CoursePackageIsImportedAsATheme()
+        {
+            var themeId = Guid.NewGuid();
+            using (var connection = Database.CreateConnection())
+            {
+                connection.Open();
+                connection.Execute("INSERT INTO tblThemes (id, mandator_id, title) VALUES (@themeId, @mandator, 'Fire safety')",
+                    new { themeId, mandator = BOMandator.DefaultMandator.Id });
+            }
+            var folder = Path.Combine(Path.GetTempPath(), "veldabex-import-" + themeId.ToString("N"));
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, "imsmanifest.xml");
+            File.WriteAllText(path, ThemeImportTests.LomManifest);
+            var parser = new LangStringParser("de", CultureInfo.GetCultureInfo("de-DE"), "unknown");
+            try
+            {
+                var import = new ThemeManifestV1P1(new ImsManifestValidator(null), path, parser, key => key, new Dictionary<string, string>());
+                var saved = import.SaveMetaData(themeId, "Fire safety", BOTheme.TrackableHandling.All);
+                Assert.True(saved.Successful, saved.GetAllMessages("; "));
+
+                var structure = new BOTheme().GetThemeStructure(themeId, null);
+                Assert.Equal(new[] { "ORG-1", "ITEM-1" }, structure.Rows.Select(r => r.Identifier));
+                Assert.Equal("ORG-1", structure.Rows[1].ParentIdentifier);
+                Assert.Equal("lesson1/index.html", structure.Rows[1].Href);
+
+                var loaded = new ThemeManifestV1P1(new ImsManifestValidator(null), path, parser, key => key, new Dictionary<string, string>());
+                Assert.True(loaded.LoadMetaData(themeId).Successful);
+                Assert.Equal("Fire safety", loaded.Title);
+                Assert.Equal("Verhalten im Brandfall", loaded.Description);
+                Assert.Equal("2.1", loaded.WbtVersion);
+                Assert.Equal(90, loaded.LearningDuration);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void ClassroomUserSyncCreatesTheMandatorsUsersThere()
+        {
+            using (var server = new ViteroServer("registrar", "secret", new[] { 7 }, new[] { 10 }))
+            {
+                server.Start();
+                var mandatorId = Guid.NewGuid();
+                string name = "m" + mandatorId.ToString("N").Substring(0, 12);
+                using (var connection = Database.CreateConnection())
+                {
+                    connection.Open();
+                    connection.Execute("INSERT INTO tblMandators (id, name) VALUES (@mandatorId, @name)", new { mandatorId, name });
+                    foreach (var setting in new Dictionary<string, string> { { "NetucateAPIUrl", server.Url }, { "NetucateRegistrarName", "registrar" },
+                        { "NetucateRegistrarPassword", "secret" }, { "NetucateCustomerId", "7" } })
+                        connection.Execute("INSERT INTO tblMandatorSettings (mandator_id, codekey, value) VALUES (@mandatorId, @key, @value)", new { mandatorId, key = setting.Key, value = setting.Value });
+                    connection.Execute("INSERT INTO tblUsers (mandator_id, descUserCn, firstname, lastname, email, Language_ID) VALUES (@mandatorId, 'ada', 'Ada', 'Lovelace', 'ada@example.org', 1031), (@mandatorId, 'nameless', NULL, NULL, NULL, 1033)", new { mandatorId });
+                }
+
+                var api = VirtualClassRoomAPIFactory.CreateAPI(BOMandator.GetMandator(mandatorId));
+                api.SyncUsers();
+
+                var user = api.GetUsersList().Single();
+                Assert.Equal(name + "_ada", user.UserName);
+                Assert.Equal("ada@example.org", user.Email);
+                Assert.Equal("de", user.Locale);
+            }
+        }
+    }
+}
