@@ -95,6 +95,17 @@ namespace Veldabex.BizObjects
             }
         }
 
+        /// <summary>
+        /// A date in the user's long date format without the weekday ("14. Dezember 2026"), with
+        /// the short time where asked.
+        /// </summary>
+        public string GetDateTimeNoWeekLongString(DateTime value, bool withTime)
+        {
+            var format = CultureInfo.DateTimeFormat;
+            string pattern = format.LongDatePattern.Replace("dddd", string.Empty).Trim(' ', ',');
+            return value.ToString(withTime ? pattern + " " + format.ShortTimePattern : pattern, CultureInfo);
+        }
+
         public IReadOnlyCollection<Guid> OrganisationUnits => _organisationUnits;
 
         /// <summary>The first name.</summary>

@@ -132,6 +132,14 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// As above, with the name the file is handed out under; an empty name keeps the stored one.
+        /// </summary>
+        public static string GetFileURL(string urlRoot, string fileId, string fileName, bool inline)
+        {
+            return CommonHelper.GetFullAppUrl("/File/Get", new { id = fileId, name = string.IsNullOrEmpty(fileName) ? null : fileName, inline }, urlRoot);
+        }
+
+        /// <summary>
         /// One page of the mandator's files; null search text and order give all files in the
         /// procedure's order.
         /// </summary>

@@ -1274,7 +1274,7 @@ namespace Veldabex.BizObjects
                     var combiner = new MessagePlaceholderCombiner<INewsContext>(context, new NewsMailFactory(), new Veldabex.BizObjects.ItemBooking.ActionExecutingUser());
 
                     var sender = new CoordinatedMailSender(subject, context, combiner, messageId);
-                    sender.SendEmail(recipient, executingUserId: affectedUser.UserId);
+                    sender.SendEmail(recipient, userId: affectedUser.UserId);
                     // The user is flagged only after SendEmail returns. If sending throws, the
                     // user is not marked, and the loop stops for the remaining rows of this group.
                     lookupUsers[userId] = true;

@@ -127,6 +127,10 @@ namespace Veldabex.BizObjects
 
         public string BaseVeldabexUrl => GetSetting("BaseVeldabexUrl");
 
+        /// <summary>The mandator's learner desktop menu.</summary>
+        public LearnerDesktop.Navigation.MenuManager MenuManager => _menuManager ?? (_menuManager = new LearnerDesktop.Navigation.MenuManager(Id));
+        private LearnerDesktop.Navigation.MenuManager _menuManager;
+
         /// <summary>The application's base URL as seen from outside the company network; empty: none.</summary>
         public string BaseExternalUrl => GetSetting("BaseExternalUrl");
 

@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.Mail;
+using Veldabex.BizObjects.Mail;
+using Veldabex.Core.DTO;
 using Xunit;
 
 namespace Veldabex.BizObjects.Tests
@@ -74,6 +79,115 @@ namespace Veldabex.BizObjects.Tests
             Assert.False(pdf.Available);
             Assert.Null(pdf.PdfDoc);
             Assert.Null(pdf.GetFileId(TestData.User(TestData.Mandator()), "report.pdf"));
+        }
+
+        private const string PickupDirectory = "/tmp/veldabex-tests-mail";
+
+        private static readonly UserBasicDetails Ada = new UserBasicDetails
+        {
+            FirstName = "Ada",
+            LastName = "Lovelace",
+            BusinessEmail = "ada@acme.invalid",
+            LanguageId = 1031
+        };
+
+        private static MailTemplate NotificationTemplate()
+        {
+            return new MailTemplate
+            {
+                CodeKey = "AdminTool.Test.Notification",
+                Activated = true,
+                SupportsRecipientAssignment = true,
+                IsMessageForAffectedUser = true,
+                AffectedUserReceive = MailRecipientType.To,
+                NotificationMailAddressesReceive = MailRecipientType.CC,
+                NotificationMailAddresses = "boss@acme.invalid; BOSS@acme.invalid;ada@acme.invalid; hr@acme.invalid; no address"
+            };
+        }
+
+        /// <summary>
+        /// Sends the mail to the configured pickup directory and returns the mail's file.
+        /// </summary>
+        private static string[] Deliver(Mandator mandator, AddressedMail mail)
+        {
+            Directory.CreateDirectory(PickupDirectory);
+            string subject = "Notification " + Guid.NewGuid();
+            Assert.True(Mailer.Send(mandator, mail, subject, "<p>Hello</p>"));
+            string file = Directory.GetFiles(PickupDirectory).Single(f => File.ReadAllText(f).Contains(subject));
+            string[] lines = File.ReadAllLines(file);
+            File.Delete(file);
+            return lines;
+        }
+
+        private static string[] Header(string[] lines, string name)
+        {
+            var line = lines.TakeWhile(l => l.Length > 0).FirstOrDefault(l => l.StartsWith(name + ": ", StringComparison.OrdinalIgnoreCase));
+            return line == null ? new string[0] : line.Substring(name.Length + 2).Split(',').Select(a => a.Trim().ToLowerInvariant()).ToArray();
+        }
+
+        [Fact]
+        public void TemplateMailGoesOnceToEachRecipientThroughThePickupDirectory()
+        {
+            var mandator = TestData.Mandator();
+            var generator = new StandardRecipientGenerator(NotificationTemplate(), "AdminTool.Test.Notification", key => mandator.ResourceString(key),
+                mandator, new MailAddress("lms@acme.invalid"), affectedUserDetails: Ada);
+
+            var mail = Assert.Single(generator.GenerateAddressedMails());
+            var lines = Deliver(mandator, mail);
+
+            Assert.Equal(new[] { "lms@acme.invalid" }, Header(lines, "From"));
+            Assert.Equal(new[] { "ada@acme.invalid" }, Header(lines, "To"));
+            Assert.Equal(new[] { "boss@acme.invalid", "hr@acme.invalid" }, Header(lines, "Cc").OrderBy(a => a));
+            Assert.Equal("Ada", mail.RecipientDetails["ADA@acme.invalid"].FirstName);
+        }
+
+        [Fact]
+        public void SoleRecipientMailGoesToTheAffectedUserOnly()
+        {
+            var mandator = TestData.Mandator();
+            var generator = new StandardRecipientGenerator(NotificationTemplate(), "AdminTool.Test.Notification", key => mandator.ResourceString(key),
+                mandator, new MailAddress("lms@acme.invalid"), affectedUserDetails: new UserBasicDetails { BusinessEmail = "nobody" });
+            generator.SetAffectedUserAsSoleMailRecipient(Ada);
+
+            var lines = Deliver(mandator, Assert.Single(generator.GenerateAddressedMails()));
+
+            Assert.Equal(new[] { "ada@acme.invalid" }, Header(lines, "To"));
+            Assert.Empty(Header(lines, "Cc"));
+            Assert.Equal(string.Empty, generator.GetNotificationUserList());
+        }
+
+        [Fact]
+        public void MailWithoutRecipientsIsNotSent()
+        {
+            var mandator = TestData.Mandator();
+            var template = NotificationTemplate();
+            template.NotificationMailAddressesReceive = MailRecipientType.Nothing;
+            var generator = new StandardRecipientGenerator(template, "AdminTool.Test.Notification", key => mandator.ResourceString(key),
+                mandator, new MailAddress("lms@acme.invalid"), affectedUserDetails: new UserBasicDetails { BusinessEmail = "no address" });
+
+            Assert.Empty(generator.GenerateAddressedMails());
+        }
+
+        [Fact]
+        public void DataExchangeLinksPointToTheAreaAndPostingOnTheDesktop()
+        {
+            Guid area = Guid.NewGuid(), entry = Guid.NewGuid(), mandator = Guid.NewGuid();
+
+            Assert.Equal($"<a href=\"https://lms.example/Desktop.aspx?id={area}&targetGroup=-1&Menu=42&it=1&Room=DataExchangeContent&mandator_id={mandator}&Mode=List\">R&amp;D</a>",
+                BODataExchangeAreas.BuildAreaLink(area, mandator, "https://lms.example", "R&D"));
+            Assert.Equal($"<a href=\"https://ext.example/Desktop.aspx?id={area}&targetGroup=-1&Menu=42&it=1&Room=DataExchangeContent&mandator_id={mandator}\">R&amp;D</a>",
+                BODataExchangeAreas.BuildAreaLinkForExternalUrl(area, mandator, "https://ext.example", "R&D"));
+            Assert.Equal($"<a href=\"https://lms.example/Desktop.aspx?fileId={entry}&id={area}&targetGroup=-1&Menu=42&it=1&Room=DataExchangeContent&mandator_id={mandator}\">Plan</a>",
+                BODataExchangeAreas.BuildEntryLink(entry, area, mandator, "https://lms.example", "Plan"));
+            Assert.Equal($"<a href=\"https://ext.example/Desktop.aspx?fileId={entry}&id={area}&targetGroup=-1&Menu=42&it=1&Room=DataExchangeContent&mandator_id={mandator}\">Plan</a>",
+                BODataExchangeAreas.BuildEntryLinkExternal(entry, area, mandator, "https://ext.example", "Plan"));
+        }
+
+        [Fact]
+        public void DataExchangeExternalLinksAreEmptyWithoutAnExternalUrl()
+        {
+            Assert.Equal(string.Empty, BODataExchangeAreas.BuildAreaLinkForExternalUrl(Guid.NewGuid(), Guid.NewGuid(), "", "Area"));
+            Assert.Equal(string.Empty, BODataExchangeAreas.BuildEntryLinkExternal(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), null, "Plan"));
         }
     }
 }

@@ -18,5 +18,14 @@ namespace Veldabex.BizObjects.Linker
             }
             return LinkBuilder.JoinPath(requestUrl.GetLeftPart(UriPartial.Authority), LinkBuilder.JoinPath(applicationPath, relative));
         }
+
+        /// <summary>
+        /// The absolute link of an application-relative page of the mandator, as it is handed out
+        /// (in mails, tiles): the page under the request's host, with the mandator's id.
+        /// </summary>
+        public static string GetLink(Mandator mandator, string url, Uri requestUrl, string applicationPath)
+        {
+            return LinkBuilder.AddQueryParam(MapPathToRootAbsolute(url, requestUrl, applicationPath, mandator.Id), UrlParams.MandatorId, mandator.Id, true);
+        }
     }
 }

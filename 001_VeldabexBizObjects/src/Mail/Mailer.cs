@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Net.Configuration;
@@ -32,8 +33,11 @@ namespace Veldabex.BizObjects.Mail
         public static SmtpClient CreateClient(Mandator mandator)
         {
             var client = new SmtpClient();
-            // Not every runtime's SmtpClient applies a configured pickup directory by itself.
-            var section = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
+            // Not every runtime's SmtpClient applies a configured pickup directory by itself, so the
+            // host's configuration file is read here.
+            var configuration = ConfigurationManager.OpenMappedExeConfiguration(
+                new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None);
+            var section = configuration.GetSection("system.net/mailSettings/smtp") as SmtpSection;
             if (section != null && section.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
             {
                 client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;

@@ -1,0 +1,27 @@
+using System;
+using Veldabex.BizObjects.Mail.ContextData;
+using Veldabex.BizObjects.Mail.Placeholders;
+
+namespace Veldabex.BizObjects.Mail
+{
+    /// <summary>
+    /// A template mail whose placeholders a placeholder combiner fills from its context.
+    /// trainingID is the item whose recipient sources (trainers, venue ...) apply; contextId is
+    /// handed to the recipient sources that take one.
+    /// </summary>
+    public class CoordinatedMailSender : BaseMail
+    {
+        private readonly IMessagePlaceholderCombiner _combiner;
+
+        public CoordinatedMailSender(string codeKey, ICoordinatedMailContext context, IMessagePlaceholderCombiner combiner, Guid? contextId = null, Guid? trainingID = null)
+            : base(codeKey, context, trainingID, contextId)
+        {
+            _combiner = combiner;
+        }
+
+        protected override string ReplacePlaceholders(string text, int languageId)
+        {
+            return _combiner.Combine(text, languageId);
+        }
+    }
+}
