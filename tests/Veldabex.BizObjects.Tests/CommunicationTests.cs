@@ -189,5 +189,25 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(string.Empty, BODataExchangeAreas.BuildAreaLinkForExternalUrl(Guid.NewGuid(), Guid.NewGuid(), "", "Area"));
             Assert.Equal(string.Empty, BODataExchangeAreas.BuildEntryLinkExternal(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), null, "Plan"));
         }
+
+        [Fact]
+        public void LocalisedTextIsTheDesiredLanguageThenTheFallbackThenAnyText()
+        {
+            var texts = new Dictionary<int, string> { [1036] = "", [1031] = "Hallo", [1033] = "Hello" };
+
+            Assert.Equal("Hallo", BOMessages.GetLocalisedString(texts, 1031, 1033).Value);
+            Assert.Equal("Hello", BOMessages.GetLocalisedString(texts, 1040, 1033).Value);
+            Assert.Equal("", BOMessages.GetLocalisedString(texts, 1036, 1033).Value);
+            Assert.Equal("Hallo", BOMessages.GetLocalisedString(texts, 1040, 1034).Value);
+        }
+
+        [Fact]
+        public void LocalisedTextFailsWithoutAMatchingOrAnyText()
+        {
+            Assert.True(BOMessages.GetLocalisedString(new Dictionary<int, string>(), 1031).Failure);
+            Assert.True(BOMessages.GetLocalisedString(null, 1031).Failure);
+            Assert.True(BOMessages.GetLocalisedString(new Dictionary<int, string> { [1033] = "Hello" }, 1031, 1036, false).Failure);
+            Assert.True(BOMessages.GetLocalisedString(new Dictionary<int, string> { [1033] = "" }, 1031).Failure);
+        }
     }
 }
