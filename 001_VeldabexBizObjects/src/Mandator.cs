@@ -6,6 +6,7 @@ using System.Linq;
 using System.Xml.Linq;
 using log4net;
 using Veldabex.BizObjects.Configuration;
+using Veldabex.BizObjects.LearnerDesktop.Navigation;
 using Veldabex.Core.Configuration;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
@@ -161,10 +162,6 @@ namespace Veldabex.BizObjects
         }
 
         public string BaseVeldabexUrl => GetSetting("BaseVeldabexUrl");
-
-        /// <summary>The mandator's learner desktop menu.</summary>
-        public LearnerDesktop.Navigation.MenuManager MenuManager => _menuManager ?? (_menuManager = new LearnerDesktop.Navigation.MenuManager(Id));
-        private LearnerDesktop.Navigation.MenuManager _menuManager;
 
         /// <summary>The application's base URL as seen from outside the company network; empty: none.</summary>
         public string BaseExternalUrl => GetSetting("BaseExternalUrl");
@@ -340,6 +337,16 @@ namespace Veldabex.BizObjects
                 return _wbtPlayerConfig.WbtPlayers.Where(player => ids.Count == 0 || ids.Contains(player.Id, StringComparer.OrdinalIgnoreCase)).ToList();
             }
         }
+
+        /// <summary>
+        /// The learner desktop's menu (the XML file the setting "LearnerDesktopMenuFile" names).
+        /// </summary>
+        public MenuManager MenuManager { get; set; } = new MenuManager(new MenuEntry[0]);
+
+        /// <summary>
+        /// The window options (window.open features) the test player opens with.
+        /// </summary>
+        public string TestStartOptions => GetSetting("TestStartOptions");
 
         /// <summary>
         /// The administration menu's controls by name.

@@ -20,12 +20,17 @@ namespace Veldabex.BizObjects.Linker
         }
 
         /// <summary>
-        /// The absolute link of an application-relative page of the mandator, as it is handed out
-        /// (in mails, tiles): the page under the request's host, with the mandator's id.
+        /// The absolute link of a desktop page: the page's URL carrying the mandator, so that the
+        /// link also opens for a user who has to sign in first.
         /// </summary>
+        public static string GetLink(string url, Uri requestUrl, string applicationPath, Guid mandatorId)
+        {
+            return MapPathToRootAbsolute(url.AddQueryParam(UrlParams.MandatorId, mandatorId, true), requestUrl, applicationPath, mandatorId);
+        }
+
         public static string GetLink(Mandator mandator, string url, Uri requestUrl, string applicationPath)
         {
-            return LinkBuilder.AddQueryParam(MapPathToRootAbsolute(url, requestUrl, applicationPath, mandator.Id), UrlParams.MandatorId, mandator.Id, true);
+            return GetLink(url, requestUrl, applicationPath, mandator.Id);
         }
     }
 }
