@@ -9,6 +9,7 @@ using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Mail;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
+using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
 using Veldabex.Web.Model.AdminTool.ContentManagement;
 using WELRODOR.Utils;

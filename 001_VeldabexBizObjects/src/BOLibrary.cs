@@ -93,5 +93,88 @@ namespace Veldabex.BizObjects
             var folder = folders == null ? null : (libraryType == LibraryType.Documents ? folders.Documents : folders.Library);
             return Path.Combine(folder == null ? string.Empty : folder.FilePath ?? string.Empty, mandatorId.ToString());
         }
+
+        /// <summary>
+        /// Sort order of a library list, sent to the procedures as its number.
+        /// </summary>
+        public enum SortSpec
+        {
+            TitleAsc = 0,
+            TitleDesc,
+            FolderNameAsc,
+            FolderNameDesc,
+            ImportedByAsc,
+            ImportedByDesc,
+            ImportedDateAsc,
+            ImportedDateDesc
+        }
+
+        /// <summary>
+        /// Compares the library's folders on disk (one folder an entry) with the entries the
+        /// database knows (column "folderName"): for import, the folders the database lacks; with
+        /// slideOut (removal), the entries whose folder is gone. The list is filtered (global
+        /// filter on title and folder, importer, import day), sorted and paged; total gets the
+        /// count before paging.
+        /// </summary>
+        public static DataTable SelectFromFileSystem(AppUser appUser, DataTable databaseEntries, LibraryType libraryType, SortSpec sortOrder, int cursorPos, int maxRecords,
+            out int total, string filterGlobal, string filterImportedBy, DateTime? filterImportedDate, Guid mandatorId, bool slideOut)
+        {
+            var result = databaseEntries != null ? databaseEntries.Clone() : new DataTable();
+            foreach (var column in new[] { "folderName", "title" })
+            {
+                if (!result.Columns.Contains(column))
+                    result.Columns.Add(column, typeof(string));
+            }
+            string folder = GetMaterialFolderAsUnc(libraryType, mandatorId);
+            var onDisk = new HashSet<string>(Directory.Exists(folder) ? Directory.GetDirectories(folder).Select(Path.GetFileName) : Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+            var known = databaseEntries == null ? new List<DataRow>() : databaseEntries.Rows.Cast<DataRow>().ToList();
+            var knownFolders = new HashSet<string>(known.Where(r => databaseEntries.Columns.Contains("folderName")).Select(r => r["folderName"].ToString()), StringComparer.OrdinalIgnoreCase);
+
+            var rows = new List<DataRow>();
+            if (slideOut)
+            {
+                rows.AddRange(known.Where(r => !onDisk.Contains(r.Table.Columns.Contains("folderName") ? r["folderName"].ToString() : string.Empty)).Select(r => { var row = result.NewRow(); row.ItemArray = r.ItemArray; return row; }));
+            }
+            else
+            {
+                foreach (var name in onDisk.Where(n => !knownFolders.Contains(n)))
+                {
+                    var row = result.NewRow();
+                    row["folderName"] = name;
+                    row["title"] = name;
+                    rows.Add(row);
+                }
+            }
+
+            string global = (filterGlobal ?? string.Empty).Trim('*', '%', ' ');
+            string importer = (filterImportedBy ?? string.Empty).Trim('*', '%', ' ');
+            rows = rows.Where(r => global.Length == 0 || Text(r, "title").IndexOf(global, StringComparison.OrdinalIgnoreCase) >= 0 || Text(r, "folderName").IndexOf(global, StringComparison.OrdinalIgnoreCase) >= 0)
+                .Where(r => importer.Length == 0 || Text(r, "importedBy").IndexOf(importer, StringComparison.OrdinalIgnoreCase) >= 0)
+                .Where(r => !filterImportedDate.HasValue || (r.Table.Columns.Contains("importedDate") && !r.IsNull("importedDate") && ((DateTime)r["importedDate"]).Date == filterImportedDate.Value.Date))
+                .ToList();
+
+            string sortColumn = sortOrder <= SortSpec.TitleDesc ? "title" : sortOrder <= SortSpec.FolderNameDesc ? "folderName" : sortOrder <= SortSpec.ImportedByDesc ? "importedBy" : "importedDate";
+            bool descending = ((int)sortOrder) % 2 == 1;
+            rows = (descending ? rows.OrderByDescending(r => SortKey(r, sortColumn)) : rows.OrderBy(r => SortKey(r, sortColumn))).ToList();
+
+            total = rows.Count;
+            foreach (var row in rows.Skip(Math.Max(cursorPos, 0)).Take(maxRecords > 0 ? maxRecords : int.MaxValue))
+            {
+                result.Rows.Add(row);
+            }
+            return result;
+        }
+
+        private static string Text(DataRow row, string column)
+        {
+            return row.Table.Columns.Contains(column) && !row.IsNull(column) ? row[column].ToString() : string.Empty;
+        }
+
+        private static IComparable SortKey(DataRow row, string column)
+        {
+            if (!row.Table.Columns.Contains(column) || row.IsNull(column))
+                return string.Empty;
+            return row[column] as IComparable ?? row[column].ToString();
+        }
     }
 }

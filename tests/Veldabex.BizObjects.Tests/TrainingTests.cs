@@ -91,8 +91,12 @@ namespace Veldabex.BizObjects.Tests
                     _codeKey = codeKey;
                 }
 
-                public void SendEmail(MailRecipient recipient, System.Net.Mail.LinkedResource logo = null, int? userId = null, string contentType = null,
-                    string attachment = null, IAttachmentGenerator attachmentGenerator = null) => _factory.Sent.Add((_codeKey, recipient.UserId));
+                public Veldabex.Core.Result<bool> SendEmail(MailRecipient recipient, System.Net.Mail.LinkedResource logo = null, int? userId = null, string contentType = null,
+                    string attachment = null, IAttachmentGenerator attachmentGenerator = null)
+                {
+                    _factory.Sent.Add((_codeKey, recipient.UserId));
+                    return Veldabex.Core.Result.Ok(true);
+                }
             }
         }
 

@@ -12,5 +12,11 @@ namespace Veldabex.BizObjects.DataAccess
         Result<Core.DTO.Document> CreateTempVersion(Core.DTO.Document document);
 
         bool RemoveTempVersion(Guid id, int version);
+
+        Veldabex.Web.Model.AdminTool.ContentManagement.DocumentModel GetDocument(string folderName, Guid mandator_id, int user_id);
+
+        Veldabex.Web.Model.AdminTool.ContentManagement.DocumentModel GetDocument(Guid? id, Guid mandator_id, int user_id);
+
+        Veldabex.Web.Model.AdminTool.ContentManagement.DocumentModel GetDocument(Guid? id, string folderName, Guid mandator_id, int current_user_id, int? version = null);
     }
 }

@@ -7,6 +7,7 @@ using System.Net.Mime;
 using log4net;
 using Veldabex.BizObjects.Mail.AttachmentGenerators;
 using Veldabex.BizObjects.Mail.ContextData;
+using Veldabex.Core;
 using Veldabex.Core.DTO;
 
 namespace Veldabex.BizObjects.Mail
@@ -53,14 +54,14 @@ namespace Veldabex.BizObjects.Mail
             return ReplacePlaceholders(GetTemplateText(CodeKey, "body", LanguageOf(recipient)), LanguageOf(recipient));
         }
 
-        public virtual void SendEmail(MailRecipient recipient, LinkedResource logo = null, int? userId = null, string contentType = null, string attachment = null, IAttachmentGenerator attachmentGenerator = null)
+        public virtual Result<bool> SendEmail(MailRecipient recipient, LinkedResource logo = null, int? userId = null, string contentType = null, string attachment = null, IAttachmentGenerator attachmentGenerator = null)
         {
             MailTemplate template = (userId.HasValue ? BOMailTemplates.GetMailTemplateOUVariantForUser(userId.Value, CodeKey) : null)
                 ?? BOMailTemplates.GetMailTemplate(Context.MandatorId, CodeKey);
             if (!template.Activated)
             {
                 log.InfoFormat("Mail template {0} of mandator {1} is not active; no mail sent", template.CodeKey, Mandator.Name);
-                return;
+                return Result.Ok(false, "mail template not activated");
             }
 
             int languageId = LanguageOf(recipient);
@@ -84,6 +85,7 @@ namespace Veldabex.BizObjects.Mail
 
             string subject = ReplacePlaceholders(GetTemplateText(template.CodeKey, "subject", languageId), languageId);
             string body = ReplacePlaceholders(GetTemplateText(template.CodeKey, "body", languageId), languageId);
+            bool sent = false;
             foreach (var mail in mails)
             {
                 var views = new List<AlternateView>();
@@ -97,8 +99,9 @@ namespace Veldabex.BizObjects.Mail
                 {
                     views.Add(AlternateView.CreateAlternateViewFromString(attachment, new ContentType(contentType)));
                 }
-                Mailer.Send(Mandator, mail, subject, body, template.MessageSensitivityHeader, attachmentGenerator?.GetAttachments(), views);
+                sent |= Mailer.Send(Mandator, mail, subject, body, template.MessageSensitivityHeader, attachmentGenerator?.GetAttachments(), views);
             }
+            return sent ? Result.Ok(true) : Result.Ok(false, "no recipients");
         }
 
         private int LanguageOf(MailRecipient recipient)

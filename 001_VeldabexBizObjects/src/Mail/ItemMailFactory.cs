@@ -3,6 +3,8 @@ using log4net;
 using Veldabex.BizObjects.ItemBooking.Actions;
 using Veldabex.BizObjects.Mail.AttachmentGenerators;
 
+using Veldabex.Core;
+
 namespace Veldabex.BizObjects.Mail
 {
     /// <summary>
@@ -29,15 +31,15 @@ namespace Veldabex.BizObjects.Mail
                 _context = context;
             }
 
-            public void SendEmail(MailRecipient recipient, LinkedResource logo = null, int? userId = null, string contentType = null, string attachment = null, IAttachmentGenerator attachmentGenerator = null)
+            public Result<bool> SendEmail(MailRecipient recipient, LinkedResource logo = null, int? userId = null, string contentType = null, string attachment = null, IAttachmentGenerator attachmentGenerator = null)
             {
                 if (recipient == null || string.IsNullOrWhiteSpace(recipient.Email))
                 {
                     log.WarnFormat("Mail '{0}' for item {1} has no recipient address", _codeKey, _context.ItemId);
-                    return;
+                    return Result.Ok(false, "no recipient address");
                 }
 
-                TemplateMail.Send(_context.Mandator, _codeKey, _context.MailLanguageId, recipient, text => Fill(text, recipient));
+                return TemplateMail.Send(_context.Mandator, _codeKey, _context.MailLanguageId, recipient, text => Fill(text, recipient));
             }
 
             private string Fill(string text, MailRecipient recipient)

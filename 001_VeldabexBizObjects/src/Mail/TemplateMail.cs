@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Net.Mail;
 using log4net;
+using Veldabex.Core;
 using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects.Mail
@@ -17,7 +18,7 @@ namespace Veldabex.BizObjects.Mail
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(TemplateMail));
 
-        public static void Send(Mandator mandator, string codeKey, int languageId, MailRecipient recipient, Func<string, string> fill)
+        public static Result<bool> Send(Mandator mandator, string codeKey, int languageId, MailRecipient recipient, Func<string, string> fill)
         {
             DataRow template;
             using (var db = new DbAccess())
@@ -34,12 +35,12 @@ namespace Veldabex.BizObjects.Mail
             if (template == null || !WELRODOR.Utils.CommonHelper.GetBool(template["activated"], false))
             {
                 log.InfoFormat("Mail template '{0}' is missing or not activated", codeKey);
-                return;
+                return Result.Ok(false, "mail template missing or not activated");
             }
 
             var mail = new AddressedMail();
             mail.To.Add(new MailAddress(recipient.Email));
-            Mailer.Send(mandator, mail, fill(template["subject"].ToString()), fill(template["body"].ToString()));
+            return Result.Ok(Mailer.Send(mandator, mail, fill(template["subject"].ToString()), fill(template["body"].ToString())));
         }
     }
 }

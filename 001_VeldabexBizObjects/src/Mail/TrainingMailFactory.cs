@@ -3,6 +3,8 @@ using log4net;
 using Veldabex.BizObjects.Mail.AttachmentGenerators;
 using Veldabex.BizObjects.TrainingActions;
 
+using Veldabex.Core;
+
 namespace Veldabex.BizObjects.Mail
 {
     /// <summary>
@@ -29,16 +31,16 @@ namespace Veldabex.BizObjects.Mail
                 _context = context;
             }
 
-            public void SendEmail(MailRecipient recipient, LinkedResource logo = null, int? userId = null, string contentType = null, string attachment = null, IAttachmentGenerator attachmentGenerator = null)
+            public Result<bool> SendEmail(MailRecipient recipient, LinkedResource logo = null, int? userId = null, string contentType = null, string attachment = null, IAttachmentGenerator attachmentGenerator = null)
             {
                 if (_context == null || recipient == null || string.IsNullOrWhiteSpace(recipient.Email))
                 {
                     log.WarnFormat("Mail '{0}' has no training context or no recipient address", _codeKey);
-                    return;
+                    return Result.Ok(false, "no recipient address");
                 }
 
                 Mandator mandator = BOMandator.GetMandator(_context.MandatorId);
-                TemplateMail.Send(mandator, _codeKey, recipient.LanguageId != 0 ? recipient.LanguageId : mandator.DefaultLanguageId, recipient, text => Fill(text, recipient));
+                return TemplateMail.Send(mandator, _codeKey, recipient.LanguageId != 0 ? recipient.LanguageId : mandator.DefaultLanguageId, recipient, text => Fill(text, recipient));
             }
 
             private string Fill(string text, MailRecipient recipient)

@@ -1,6 +1,6 @@
 using System;
 
-namespace Veldabex.BizObjects.Mail.ContextData
+namespace Veldabex.BizObjects.Mail
 {
     /// <summary>
     /// The user who caused a mail (the author of a posting), as far as the mail names them.
