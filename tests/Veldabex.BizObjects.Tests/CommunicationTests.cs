@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Mail;
 using Veldabex.BizObjects.Mail;
+using Veldabex.BizObjects.Mail.ContextData;
+using Veldabex.BizObjects.Mail.Placeholders;
 using Veldabex.Core.DTO;
 using Xunit;
 
@@ -208,6 +210,19 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(BOMessages.GetLocalisedString(null, 1031).Failure);
             Assert.True(BOMessages.GetLocalisedString(new Dictionary<int, string> { [1033] = "Hello" }, 1031, 1036, false).Failure);
             Assert.True(BOMessages.GetLocalisedString(new Dictionary<int, string> { [1033] = "" }, 1031).Failure);
+        }
+
+        [Fact]
+        public void ForumMailTextGetsTheContextsPlaceholdersWhateverTheirCase()
+        {
+            var mandator = TestData.Mandator();
+            var context = new ForumContext(new AffectedUser(7, "ada", "Lovelace", "Ada", 1031, "ada@acme.invalid", mandator.Id),
+                new ExecutingUser("Bob Byte", "555", "bob@acme.invalid", mandator.Id), new ForumData("<a>Forum</a>", string.Empty),
+                new EntryData("<a>Entry</a>", string.Empty, "Text", "01.02.2026"), DateTime.Now, mandator.Id);
+            var combiner = new MessagePlaceholderCombiner<ForumContext>(context, new ForumMailFactory(), new TrainingTests.FixedExecutingUser(TestData.User(mandator)));
+
+            Assert.Equal("Hi Ada Lovelace, Bob Byte (555) wrote <a>Entry</a> in <a>Forum</a> on 01.02.2026: Text {unknown}",
+                combiner.Combine("Hi {firstname} {LASTNAME}, {author} ({authorphone}) wrote {entrylink} in {forumlink} on {entrydate}: {entrytext} {unknown}", 1031));
         }
     }
 }

@@ -49,7 +49,7 @@ namespace Veldabex.BizObjects.Tests
         }
 
         /// <summary>The executing user known by logon, with the functions the test grants.</summary>
-        private class FixedExecutingUser : IActionExecutingUser
+        internal class FixedExecutingUser : IActionExecutingUser
         {
             private readonly AppUser _user;
             private readonly bool _resolvesLogon;
