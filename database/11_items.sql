@@ -44,7 +44,68 @@ CREATE TABLE tblThemeCatalogEntries (
   subTitle VARCHAR(1000) NULL
 );
 
+-- Videos, in their main version and a temporary version being edited.
+CREATE TABLE tblVideos (
+  id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
+  mandator_id CHAR(36) NOT NULL,
+  folderName VARCHAR(400) NULL,
+  fileName VARCHAR(400) NULL,
+  PRIMARY KEY (id, version)
+);
+
+-- The folder (below the content type's folder) that holds an item's content, in versions.
+CREATE TABLE tblItemContents (
+  item_id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
+  mandator_id CHAR(36) NOT NULL,
+  name VARCHAR(400) NULL,
+  contentTypeFolder VARCHAR(400) NULL,
+  PRIMARY KEY (item_id, version)
+);
+
+-- The rights (value) that organisation units have on an item, in versions.
+CREATE TABLE tblItemsOUPermissions (
+  item_id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
+  organisationUnit_id CHAR(36) NOT NULL,
+  permission INT NOT NULL,
+  PRIMARY KEY (item_id, version, organisationUnit_id)
+);
+
 DELIMITER //
+
+-- Saves the video's temporary version (the version after its main version), whose number goes back in version.
+CREATE PROCEDURE sp_CreateVideoTempVersion(IN id CHAR(36), IN mandator_id CHAR(36), IN folderName VARCHAR(400), IN fileName VARCHAR(400), INOUT version INT)
+BEGIN
+  SELECT IFNULL(MAX(v.version), 0) + 1 INTO version FROM tblVideos v WHERE v.id = id AND v.isTempVersion = 0;
+  DELETE v FROM tblVideos v WHERE v.id = id AND v.isTempVersion = 1;
+  INSERT INTO tblVideos (id, version, isTempVersion, mandator_id, folderName, fileName) VALUES (id, version, 1, mandator_id, folderName, fileName);
+END //
+
+-- Saves the temporary version of an item's content folder (the content type's folder and its name;
+-- currentContentFolder is where the files are now), whose number goes back in version.
+CREATE PROCEDURE sp_CreateItemContentTempVersion(IN item_id CHAR(36), IN mandator_id CHAR(36), IN name VARCHAR(400), IN contentTypeFolder VARCHAR(400),
+  IN currentContentFolder VARCHAR(400), OUT version INT)
+BEGIN
+  SELECT IFNULL(MAX(c.version), 0) + 1 INTO version FROM tblItemContents c WHERE c.item_id = item_id AND c.isTempVersion = 0;
+  DELETE c FROM tblItemContents c WHERE c.item_id = item_id AND c.isTempVersion = 1;
+  INSERT INTO tblItemContents (item_id, version, isTempVersion, mandator_id, name, contentTypeFolder)
+  VALUES (item_id, version, 1, mandator_id, name, contentTypeFolder);
+END //
+
+-- Saves the organisation units' rights on an item (temporary table permissions, typeGuidIntPairs:
+-- unit, right) as its temporary version, whose number goes back in version.
+CREATE PROCEDURE sp_CreateItemOUPermissionsTempVersion(IN item_id CHAR(36), INOUT version INT)
+BEGIN
+  SELECT IFNULL(MAX(p.version), 0) + 1 INTO version FROM tblItemsOUPermissions p WHERE p.item_id = item_id AND p.isTempVersion = 0;
+  DELETE p FROM tblItemsOUPermissions p WHERE p.item_id = item_id AND p.isTempVersion = 1;
+  INSERT INTO tblItemsOUPermissions (item_id, version, isTempVersion, organisationUnit_id, permission)
+  SELECT item_id, version, 1, l.`key`, l.value FROM permissions l WHERE l.`key` IS NOT NULL;
+END //
 
 CREATE PROCEDURE sp_SaveDirectAssignment(IN user_id INT, IN item_id CHAR(36))
 BEGIN
