@@ -121,6 +121,14 @@ CREATE TABLE tblModuleItemDependencies (
   PRIMARY KEY (module_id, item_id, requiredItem_id)
 );
 
+-- The entries of a mandator's learner menu (the room each opens), in their order.
+CREATE TABLE tblMenuEntries (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  mandator_id CHAR(36) NOT NULL,
+  roomCodeKey VARCHAR(200) NOT NULL,
+  sortOrder INT NOT NULL DEFAULT 0
+);
+
 -- Texts of a resource (resource_id) per language.
 CREATE TABLE tblResourceTexts (
   resource_id CHAR(36) NOT NULL,
@@ -440,6 +448,16 @@ END //
 CREATE PROCEDURE sp_SaveResourceText(IN resource_id CHAR(36), IN language_id INT, IN text LONGTEXT)
 BEGIN
   INSERT INTO tblResourceTexts (resource_id, language_id, text) VALUES (resource_id, language_id, text) ON DUPLICATE KEY UPDATE text = VALUES(text);
+END //
+
+CREATE PROCEDURE sp_GetModuleViewMode(IN module_id CHAR(36))
+BEGIN
+  SELECT m.viewMode FROM tblModules m WHERE m.id = module_id AND m.isTempVersion = 0;
+END //
+
+CREATE PROCEDURE sp_GetMenuEntries(IN mandator_id CHAR(36))
+BEGIN
+  SELECT e.id AS Id, e.roomCodeKey AS RoomCodeKey FROM tblMenuEntries e WHERE e.mandator_id = mandator_id ORDER BY e.sortOrder, e.id;
 END //
 
 DELIMITER ;
