@@ -26,22 +26,6 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
-        /// Sort orders of a library list (the procedures' @sortOrder); each descending order
-        /// follows its ascending one.
-        /// </summary>
-        public enum SortSpec
-        {
-            FolderName_Asc,
-            FolderName_Desc,
-            Title_Asc,
-            Title_Desc,
-            ImportedBy_Asc,
-            ImportedBy_Desc,
-            ImportedDate_Asc,
-            ImportedDate_Desc
-        }
-
-        /// <summary>
         /// Where a library entry's file lies below the library folder: its directories and its
         /// file name, read from the entry's href ("dir/sub/file.pdf").
         /// </summary>
@@ -111,99 +95,86 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
-        /// Compares the folders of the mandator's library folder on disk with the library's
-        /// database records (column folderName): without slideOut the folders that have no record
-        /// yet (to be imported, titled by their folder and dated by their last change), with
-        /// slideOut the records whose folder is gone (to be removed). The result is filtered,
-        /// sorted and paged like the database list; recordsInDatabase is the count before paging.
+        /// Sort order of a library list, sent to the procedures as its number.
         /// </summary>
-        public static DataTable SelectFromFileSystem(AppUser appUser, DataTable databaseRecords, LibraryType libraryType, SortSpec sortOrder,
-            int cursorPos, int maxRecords, out int recordsInDatabase, string filterGlobal, string filterImportedBy, DateTime? filterImportedDate,
-            Guid mandatorId, bool slideOut)
+        public enum SortSpec
         {
-            var records = databaseRecords ?? new DataTable();
-            if (!records.Columns.Contains("folderName"))
-                records.Columns.Add("folderName", typeof(string));
-
-            var directory = new DirectoryInfo(GetMaterialFolderAsUnc(libraryType, mandatorId));
-            var folders = directory.Exists ? directory.GetDirectories() : new DirectoryInfo[0];
-            var known = new HashSet<string>(records.Rows.Cast<DataRow>().Select(r => r["folderName"].ToString()), StringComparer.OrdinalIgnoreCase);
-            var result = records.Clone();
-
-            if (slideOut)
-            {
-                var existing = new HashSet<string>(folders.Select(f => f.Name), StringComparer.OrdinalIgnoreCase);
-                foreach (DataRow row in records.Rows)
-                {
-                    if (!existing.Contains(row["folderName"].ToString()))
-                        result.ImportRow(row);
-                }
-            }
-            else
-            {
-                foreach (var folder in folders.Where(f => !known.Contains(f.Name)))
-                {
-                    var row = result.NewRow();
-                    row["folderName"] = folder.Name;
-                    if (result.Columns.Contains("title"))
-                        row["title"] = folder.Name;
-                    if (result.Columns.Contains("importedDate"))
-                        row["importedDate"] = folder.LastWriteTime;
-                    result.Rows.Add(row);
-                }
-            }
-
-            var matches = result.Rows.Cast<DataRow>().Where(row =>
-                MatchesPattern(row, filterGlobal, "folderName", "title")
-                && MatchesPattern(row, filterImportedBy, "importedBy")
-                && (!filterImportedDate.HasValue || (result.Columns.Contains("importedDate") && CommonHelper.GetDate(row["importedDate"])?.Date == filterImportedDate.Value.Date)))
-                .ToList();
-            recordsInDatabase = matches.Count;
-
-            var sorted = result.Clone();
-            foreach (var row in Sort(matches, sortOrder).Skip(Math.Max(cursorPos, 0)).Take(maxRecords < 0 ? int.MaxValue : maxRecords))
-                sorted.ImportRow(row);
-            return sorted;
+            TitleAsc = 0,
+            TitleDesc,
+            FolderNameAsc,
+            FolderNameDesc,
+            ImportedByAsc,
+            ImportedByDesc,
+            ImportedDateAsc,
+            ImportedDateDesc
         }
 
         /// <summary>
-        /// Whether one of the columns matches the filter, case-insensitively, '*' standing for any
-        /// text; an empty filter matches every row, a missing column none.
+        /// Compares the library's folders on disk (one folder an entry) with the entries the
+        /// database knows (column "folderName"): for import, the folders the database lacks; with
+        /// slideOut (removal), the entries whose folder is gone. The list is filtered (global
+        /// filter on title and folder, importer, import day), sorted and paged; total gets the
+        /// count before paging.
         /// </summary>
-        private static bool MatchesPattern(DataRow row, string filter, params string[] columns)
+        public static DataTable SelectFromFileSystem(AppUser appUser, DataTable databaseEntries, LibraryType libraryType, SortSpec sortOrder, int cursorPos, int maxRecords,
+            out int total, string filterGlobal, string filterImportedBy, DateTime? filterImportedDate, Guid mandatorId, bool slideOut)
         {
-            if (string.IsNullOrWhiteSpace(filter))
-                return true;
-            var pattern = "^" + System.Text.RegularExpressions.Regex.Escape(filter.Trim()).Replace("\\*", ".*") + "$";
-            return columns.Any(c => row.Table.Columns.Contains(c) && row[c] != DBNull.Value
-                && System.Text.RegularExpressions.Regex.IsMatch(row[c].ToString(), pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase));
+            var result = databaseEntries != null ? databaseEntries.Clone() : new DataTable();
+            foreach (var column in new[] { "folderName", "title" })
+            {
+                if (!result.Columns.Contains(column))
+                    result.Columns.Add(column, typeof(string));
+            }
+            string folder = GetMaterialFolderAsUnc(libraryType, mandatorId);
+            var onDisk = new HashSet<string>(Directory.Exists(folder) ? Directory.GetDirectories(folder).Select(Path.GetFileName) : Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+            var known = databaseEntries == null ? new List<DataRow>() : databaseEntries.Rows.Cast<DataRow>().ToList();
+            var knownFolders = new HashSet<string>(known.Where(r => databaseEntries.Columns.Contains("folderName")).Select(r => r["folderName"].ToString()), StringComparer.OrdinalIgnoreCase);
+
+            var rows = new List<DataRow>();
+            if (slideOut)
+            {
+                rows.AddRange(known.Where(r => !onDisk.Contains(r.Table.Columns.Contains("folderName") ? r["folderName"].ToString() : string.Empty)).Select(r => { var row = result.NewRow(); row.ItemArray = r.ItemArray; return row; }));
+            }
+            else
+            {
+                foreach (var name in onDisk.Where(n => !knownFolders.Contains(n)))
+                {
+                    var row = result.NewRow();
+                    row["folderName"] = name;
+                    row["title"] = name;
+                    rows.Add(row);
+                }
+            }
+
+            string global = (filterGlobal ?? string.Empty).Trim('*', '%', ' ');
+            string importer = (filterImportedBy ?? string.Empty).Trim('*', '%', ' ');
+            rows = rows.Where(r => global.Length == 0 || Text(r, "title").IndexOf(global, StringComparison.OrdinalIgnoreCase) >= 0 || Text(r, "folderName").IndexOf(global, StringComparison.OrdinalIgnoreCase) >= 0)
+                .Where(r => importer.Length == 0 || Text(r, "importedBy").IndexOf(importer, StringComparison.OrdinalIgnoreCase) >= 0)
+                .Where(r => !filterImportedDate.HasValue || (r.Table.Columns.Contains("importedDate") && !r.IsNull("importedDate") && ((DateTime)r["importedDate"]).Date == filterImportedDate.Value.Date))
+                .ToList();
+
+            string sortColumn = sortOrder <= SortSpec.TitleDesc ? "title" : sortOrder <= SortSpec.FolderNameDesc ? "folderName" : sortOrder <= SortSpec.ImportedByDesc ? "importedBy" : "importedDate";
+            bool descending = ((int)sortOrder) % 2 == 1;
+            rows = (descending ? rows.OrderByDescending(r => SortKey(r, sortColumn)) : rows.OrderBy(r => SortKey(r, sortColumn))).ToList();
+
+            total = rows.Count;
+            foreach (var row in rows.Skip(Math.Max(cursorPos, 0)).Take(maxRecords > 0 ? maxRecords : int.MaxValue))
+            {
+                result.Rows.Add(row);
+            }
+            return result;
         }
 
-        private static IEnumerable<DataRow> Sort(IEnumerable<DataRow> rows, SortSpec sortOrder)
+        private static string Text(DataRow row, string column)
         {
-            string column;
-            switch (sortOrder)
-            {
-                case SortSpec.Title_Asc:
-                case SortSpec.Title_Desc:
-                    column = "title";
-                    break;
-                case SortSpec.ImportedBy_Asc:
-                case SortSpec.ImportedBy_Desc:
-                    column = "importedBy";
-                    break;
-                case SortSpec.ImportedDate_Asc:
-                case SortSpec.ImportedDate_Desc:
-                    column = "importedDate";
-                    break;
-                default:
-                    column = "folderName";
-                    break;
-            }
-            Func<DataRow, object> key = row => row.Table.Columns.Contains(column) && row[column] != DBNull.Value ? row[column] : null;
-            return ((int)sortOrder % 2 == 1)
-                ? rows.OrderByDescending(key, Comparer<object>.Default)
-                : rows.OrderBy(key, Comparer<object>.Default);
+            return row.Table.Columns.Contains(column) && !row.IsNull(column) ? row[column].ToString() : string.Empty;
+        }
+
+        private static IComparable SortKey(DataRow row, string column)
+        {
+            if (!row.Table.Columns.Contains(column) || row.IsNull(column))
+                return string.Empty;
+            return row[column] as IComparable ?? row[column].ToString();
         }
     }
 }

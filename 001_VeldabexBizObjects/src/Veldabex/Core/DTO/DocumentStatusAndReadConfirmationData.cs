@@ -1,13 +1,11 @@
 namespace Veldabex.Core.DTO
 {
     /// <summary>
-    /// A user's state on a document (a row of sp_GetDocumentStatusAndReadConfirmation): the
-    /// user's status of the item and whether the user has to confirm having read it.
+    /// A user's status of a document and whether the document asks for a read confirmation.
     /// </summary>
     public class DocumentStatusAndReadConfirmationData
     {
+        public bool ReadConfirmation { get; set; }
         public int ItemStatus { get; set; }
-
-        public int ReadConfirmation { get; set; }
     }
 }
