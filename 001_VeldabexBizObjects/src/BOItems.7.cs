@@ -39,7 +39,7 @@ namespace Veldabex.BizObjects
 
                 LinkSpecification linkSpecification = new LinkSpecification();
                 linkSpecification.LinkedObjectId = id;
-                linkSpecification.LinkedObjectType = itemType;
+                linkSpecification.LinkedObjectType = (LinkedObjectType)itemType;
                 linkSpecification.LinkType = ItemLinkType.Info;
                 // The info link targets this item's id and type for the current user's mandator.
                 ILinkGenerator linkGenerator = LinkerFactory.CreateGenerator(linkSpecification, appUser.Mandator, appUser, requestUrl, urlRoot, false, null);

@@ -31,7 +31,7 @@ namespace Veldabex.BizObjects
                 // no date.
                 DateTime? startDate = (x.startDate != null) ? CommonHelper.GetDate(x.startDate.ToString()) : null;
                 DateTime? endDate = (x.endDate != null) ? CommonHelper.GetDate(x.endDate.ToString()) : null;
-                Veldabex.BizObjects.Linker.ILinkGenerator linkGenerator = Veldabex.BizObjects.Linker.LinkerFactory.CreateGenerator(new Veldabex.BizObjects.Linker.LinkSpecification { LinkedObjectId = id, LinkedObjectType = itemType, LinkType = Linker.ItemLinkType.Info }, appUser.Mandator, appUser, requestUrl, urlRoot);
+                Veldabex.BizObjects.Linker.ILinkGenerator linkGenerator = Veldabex.BizObjects.Linker.LinkerFactory.CreateGenerator(new Veldabex.BizObjects.Linker.LinkSpecification { LinkedObjectId = id, LinkedObjectType = (LinkedObjectType)itemType, LinkType = Linker.ItemLinkType.Info }, appUser.Mandator, appUser, new Uri(requestUrl), urlRoot);
                 return new Veldabex.Web.ViewModel.ListEntries.DirectAssignedTileEntry(
                     id,
                     itemType,
