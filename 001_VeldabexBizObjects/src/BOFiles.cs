@@ -18,7 +18,8 @@ namespace Veldabex.BizObjects
         public enum FileClasses
         {
             Temporary = 0,
-            DataExchangeDocument = 1
+            DataExchangeDocument = 1,
+            QuestionImage = 2
         }
 
         /// <summary>
@@ -36,6 +37,20 @@ namespace Veldabex.BizObjects
         public static Guid UploadNewFile(Guid mandatorId, Guid? areaId, string fileName, string name, string description, string mimeType, FileClasses fileClass, byte[] data, string links, int creatorUserId)
         {
             Guid fileId = Guid.NewGuid();
+            SaveFile(fileId, mandatorId, areaId, fileName, name, description, mimeType, fileClass, data, links, creatorUserId);
+            return fileId;
+        }
+
+        /// <summary>
+        /// Stores the file under the id it has, replacing what was stored there before.
+        /// </summary>
+        public static void UpdateExistingFile(Guid mandatorId, Guid fileId, string fileName, string name, string description, string mimeType, FileClasses fileClass, byte[] data, string links, int userId)
+        {
+            SaveFile(fileId, mandatorId, null, fileName, name, description, mimeType, fileClass, data, links, userId);
+        }
+
+        private static void SaveFile(Guid fileId, Guid mandatorId, Guid? areaId, string fileName, string name, string description, string mimeType, FileClasses fileClass, byte[] data, string links, int creatorUserId)
+        {
             var parameters = new List<SqlParameter>
             {
                 new SqlParameter("@id", fileId),
@@ -56,7 +71,34 @@ namespace Veldabex.BizObjects
                 if (res != (int)DbAccess.ReturnCode.Success)
                     throw new DatabaseException("sp_SaveFile", res);
             }
-            return fileId;
+        }
+
+        /// <summary>
+        /// Removes the file from the database.
+        /// </summary>
+        public static void DeleteFilePhysical(Guid fileId)
+        {
+            using (var db = new DbAccess())
+            {
+                int res = db.Execute("sp_DeleteFilePhysical", new List<SqlParameter> { new SqlParameter("@id", fileId) });
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_DeleteFilePhysical", res);
+            }
+        }
+
+        /// <summary>
+        /// The file's name, MIME type, content and size; the values stay as they are when there is
+        /// no such file.
+        /// </summary>
+        public static void SelectFile(Guid fileId, ref string fileName, ref string mimeType, ref byte[] content, ref int fileSize)
+        {
+            DataRow row = SelectFile(fileId);
+            if (row == null)
+                return;
+            fileName = row["fileName"] as string ?? string.Empty;
+            mimeType = row["contentType"] as string ?? string.Empty;
+            content = row["data"] as byte[];
+            fileSize = row["size"] is int ? (int)row["size"] : (content != null ? content.Length : 0);
         }
 
         /// <summary>

@@ -53,6 +53,48 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// The entries of the theme's course structure (identifier, title, ...), in their order;
+        /// with onlyScos, only the entries that can be started.
+        /// </summary>
+        public static DataTable SelectStructure(Guid themeId, bool onlyScos)
+        {
+            DataSet ds;
+            DbAccess db = new DbAccess();
+            try
+            {
+                int res = db.GetDataSetRows(out ds, "sp_GetThemeStructure", new List<SqlParameter>
+                {
+                    new SqlParameter("@theme_id", themeId),
+                    new SqlParameter("@onlyScos", onlyScos)
+                });
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_GetThemeStructure", res);
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+        }
+
+        /// <summary>
+        /// "theme title / entry title" for an entry of a theme; empty when the theme or the entry
+        /// does not exist.
+        /// </summary>
+        public static string GetEntryDisplayPath(Guid themeId, string identifier, int current_user_id)
+        {
+            DataRow theme = SelectByID(themeId, current_user_id);
+            if (theme == null)
+                return string.Empty;
+            foreach (DataRow entry in SelectStructure(themeId, false).Rows)
+            {
+                if (entry["identifier"].ToString() == identifier)
+                    return theme["titleForLearners"] + " / " + entry["title"];
+            }
+            return string.Empty;
+        }
+
+        /// <summary>
         /// The address of the theme's own viewer when its folder holds one (see ViewerFileNames);
         /// false when the theme folders are not configured, the theme has no folder or no viewer.
         /// </summary>

@@ -142,6 +142,18 @@ namespace Veldabex.BizObjects
         /// </summary>
         public int PasswordExpiryDays => CommonHelper.GetInt(GetSetting("PasswordExpiryDays"), 0);
 
+        /// <summary>The mandator uses the test engine only (no WBT content).</summary>
+        public bool TasOnly => CommonHelper.GetBool(GetSetting("TasOnly"), false);
+
+        /// <summary>Learning recommendations leave out tests the learner has passed.</summary>
+        public bool ExcludePassedTests => CommonHelper.GetBool(GetSetting("ExcludePassedTests"), false);
+
+        /// <summary>How often a poll may be taken at most; null when the mandator sets no limit.</summary>
+        public int? MaximumPollExecutions => string.IsNullOrEmpty(GetSetting("MaximumPollExecutions")) ? (int?)null : CommonHelper.GetInt(GetSetting("MaximumPollExecutions"), 0);
+
+        /// <summary>The question numbers kept free of new questions, the setting written as "100-199;500-599".</summary>
+        public List<IntRange> ReservedRanges => IntRange.ParseList(GetSetting("ReservedRanges"));
+
         /// <summary>
         /// Base URL of the external test system for a page requested on host: the setting
         /// "TestsystemUrl" may name the host as {0}.

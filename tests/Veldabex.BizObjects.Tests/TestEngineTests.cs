@@ -1,19 +1,22 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Xml;
 using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
+using Veldabex.BizObjects.Tas.Permissions;
 using Veldabex.BizObjects.Tas.Questions;
+using Veldabex.BizObjects.Tas.TestExecution;
 using Xunit;
+using QuestionBlock = Veldabex.BizObjects.Tas.Tests.QuestionBlock;
 using QuestionPool = Veldabex.BizObjects.Tas.Tests.QuestionPool;
 using QuestionSelectorOrderedTest = Veldabex.BizObjects.Tas.Tests.QuestionSelectorOrderedTest;
 using QuestionSelectorPoll = Veldabex.BizObjects.Tas.Tests.QuestionSelectorPoll;
 using TasTest = Veldabex.BizObjects.Tas.Tests.Test;
 using TestSession = Veldabex.BizObjects.Tas.Tests.TestSession;
 using TestSessionPart = Veldabex.BizObjects.Tas.Tests.TestSessionPart;
+using TestPart = Veldabex.BizObjects.Tas.Tests.TestPart;
 using TestSessionQuestion = Veldabex.BizObjects.Tas.Tests.TestSessionQuestion;
 
 namespace Veldabex.BizObjects.Tests
@@ -21,45 +24,23 @@ namespace Veldabex.BizObjects.Tests
     public class TestEngineTests
     {
         /// <summary>
-        /// A data layer in memory: questions and categories by id, saved sessions and permissions.
+        /// The database data layer with what these tests read and write held in memory.
         /// </summary>
-        internal class MemoryDataLayer : DataLayer
+        internal class MemoryDataLayer : DataLayerDb
         {
             public readonly Dictionary<Guid, Question> Questions = new Dictionary<Guid, Question>();
             public readonly Dictionary<Guid, QuestionCategory> Categories = new Dictionary<Guid, QuestionCategory>();
             public readonly Dictionary<Guid, List<PermissionInfo>> Permissions = new Dictionary<Guid, List<PermissionInfo>>();
             public readonly List<TestSession> SavedSessions = new List<TestSession>();
+            public TasTest Test;
 
             public override Question GetQuestion(Guid questionId, SerializeOptions options) => Questions.TryGetValue(questionId, out var q) ? q : null;
             public override QuestionCategory GetQuestionCategory(Guid categoryId, SerializeOptions options) => Categories.TryGetValue(categoryId, out var c) ? c : null;
-            public override QuestionCategory GetSingleQuestionCategory(Guid categoryId) => GetQuestionCategory(categoryId, null);
             public override List<PermissionInfo> GetPermissions(Guid objectId) => Permissions.TryGetValue(objectId, out var p) ? p : new List<PermissionInfo>();
-            public override PermissionInfo GetPermission(Guid objectId, int userId) => GetPermissions(objectId).Find(p => p.UserId == userId);
             public override void SaveTestSession(TestSession ts, SerializeOptions options) => SavedSessions.Add(ts);
-
-            public override void SaveQuestion(Question q, SerializeOptions options, int? currentUserId) => throw new NotSupportedException();
-            public override void DeleteQuestion(Guid question_id) => throw new NotSupportedException();
-            public override List<Guid> GetLockedQuestionIds(Guid mandator_id) => throw new NotSupportedException();
-            public override void GetQuestionStatistics(Guid questionId, out int correctAnswers, out int wrongAnswers) => throw new NotSupportedException();
-            public override QuestionCategory GetQuestionParentCategory(Guid question_id) => throw new NotSupportedException();
-            public override TasTest GetTest(Guid test_id, SerializeOptions options) => null;
-            public override TasTest GetTest(TestSession testSession, SerializeOptions options) => null;
-            public override TasTest GetTestForPlayer(int user_id, Guid test_id, SerializeOptions options) => throw new NotSupportedException();
-            public override TasTest GetTestByUser(Guid test_id, int version, SerializeOptions options, AppUser currentUser) => throw new NotSupportedException();
-            public override void SaveTest(TasTest t, SerializeOptions options, int? currentUserId) => throw new NotSupportedException();
-            public override void DeleteTest(Guid test_id, int currentUserId) => throw new NotSupportedException();
-            public override Tas.Tests.DataTableTests GetTestsByLearner(int user_id) => throw new NotSupportedException();
-            public override Tas.Tests.DataTableTests GetTestsByLearner(int user_id, bool ignoreMaximumTestExecutions) => throw new NotSupportedException();
             public override TestSession GetTestSession(Guid testsession_id, SerializeOptions options) => SavedSessions.FindLast(s => s.Id == testsession_id);
-            public override void DeleteTasTestSessionPhysical(Guid testsession_id) => throw new NotSupportedException();
-            public override TestSessionQuestion GetTestSessionQuestion(Guid testsession_id, Guid question_id, SerializeOptions options) => throw new NotSupportedException();
-            public override DataTable GetStatsTestSessions(Guid? testSession_id) => throw new NotSupportedException();
-            public override void SaveQuestionCategory(QuestionCategory c, SerializeOptions options, int? userId) => throw new NotSupportedException();
-            public override void DeleteTasQuestionCategoryPhysical(Guid category_id, int currentUserId) => throw new NotSupportedException();
-            public override Guid GetSpecialQuestionCategoryId(Guid mandator_id, QuestionCategory.QuestionCategorySpecialPurpose specialPurpose, int userId) => throw new NotSupportedException();
-            public override QuestionCategory GetSpecialQuestionCategory(Guid mandator_id, QuestionCategory.QuestionCategorySpecialPurpose specialPurpose, int userId) => throw new NotSupportedException();
-            public override void SavePermission(Guid objectId, int userId, bool permitted, bool permittedAtChildren) => throw new NotSupportedException();
-            public override bool DeleteTasPermissionPhysical(Guid objectId, int userId) => throw new NotSupportedException();
+            public override TasTest GetTest(Guid test_id, SerializeOptions options) => Test;
+            public override TasTest GetTest(TestSession testSession, SerializeOptions options) => Test;
 
             public Question Add(Question.QuestionDifficulty difficulty, bool locked = false)
             {
@@ -94,7 +75,7 @@ namespace Veldabex.BizObjects.Tests
         {
             QuestionPool pool = QuestionPool.New();
             foreach (Question q in questions)
-                pool.AddQuestion(q.Id, QuestionPool.AssignmentMode.Randomly);
+                pool.AddQuestionId(q.Id, QuestionPool.AssignmentMode.Randomly);
             return pool;
         }
 
@@ -157,7 +138,7 @@ namespace Veldabex.BizObjects.Tests
             Guid excluded = Guid.NewGuid();
             q2.ExcludingQuestions.Add(excluded);
             var root = Pool(q1, locked, q2, deleted);
-            root.AddQuestion(deleted.Id, QuestionPool.AssignmentMode.Deleted);
+            root.AddQuestionId(deleted.Id, QuestionPool.AssignmentMode.Deleted);
             var lockedPool = Pool(inLockedPool);
             lockedPool.Locked = true;
             root.AddChildPool(lockedPool);
@@ -267,6 +248,158 @@ namespace Veldabex.BizObjects.Tests
             read.Evaluate();
             Assert.Equal(1, read.GetScoring());
             Assert.Equal(new List<bool?> { true, false }, read.SessionQuestions.ConvertAll(q => q.IsCorrectlyAnswered));
+        }
+
+        /// <summary>
+        /// A running session of an exam with three parts of two questions each, the middle one
+        /// with a pause, taken up by a new context.
+        /// </summary>
+        private static TestSessionContext RunningSession(out MemoryDataLayer dl)
+        {
+            dl = new MemoryDataLayer();
+            TasTest test = TasTest.New(Guid.NewGuid());
+            test.MixQuestions = TasTest.MixQuestionsMode.OrderQuestions;
+            for (int p = 0; p < 3; p++)
+            {
+                TestPart part = TestPart.New();
+                part.HasPause = p == 1;
+                QuestionBlock block = QuestionBlock.New();
+                block.BasePool = Pool(dl.Add(Question.QuestionDifficulty.Easy), dl.Add(Question.QuestionDifficulty.Hard));
+                part.QuestionBlocks.Add(block);
+                test.TestParts.Add(part);
+            }
+            dl.Test = test;
+            TestSession session = TestSession.New(test, dl, true);
+            session.State = TestSession.TestSessionState.Active;
+            dl.SaveTestSession(session, SerializeOptions.Default);
+            return new TestSessionContext(dl, session.Id);
+        }
+
+        [Theory]
+        [InlineData(2, TestSessionState.EState.Finished, 2, 1, TestSession.TestSessionState.Finished)]
+        [InlineData(1, TestSessionState.EState.Paused, 1, 1, TestSession.TestSessionState.Paused)]
+        [InlineData(0, TestSessionState.EState.Executing, 1, 0, TestSession.TestSessionState.Active)]
+        public void FinishingAPartEndsTheTestPausesOrMovesOn(int partIndex, TestSessionState.EState state, int partAfter, int questionAfter, TestSession.TestSessionState sessionState)
+        {
+            var context = RunningSession(out var dl);
+            context.TestSession.CurrentPartIndex = partIndex;
+            context.TestSession.CurrentPart.CurrentQuestionIndex = 1;
+
+            Assert.Equal(TestSessionState.EState.Executing, context.State.StateType);
+            Assert.True(((TestSessionStateExecuting)context.State).FinishTest(false, false));
+
+            Assert.Equal(state, context.State.StateType);
+            Assert.Equal(partAfter, context.TestSession.CurrentPartIndex);
+            Assert.Equal(questionAfter, context.TestSession.CurrentPart.CurrentQuestionIndex);
+            Assert.Equal(sessionState, context.TestSession.State);
+        }
+
+        [Fact]
+        public void FinishingWithFeedbackOnlyOrByTheUserKeepsThePart()
+        {
+            var context = RunningSession(out _);
+            var executing = (TestSessionStateExecuting)context.State;
+
+            Assert.False(executing.FinishTest(false, true));
+            Assert.Equal(TestSessionState.EState.Executing, context.State.StateType);
+
+            Assert.True(executing.FinishTestPartByUser(false, false));
+            Assert.Equal(TestSessionState.EState.UserFinishedPart, context.State.StateType);
+            Assert.Equal(0, context.TestSession.CurrentPartIndex);
+            Assert.Equal(TestSession.TestSessionState.UserFinishedPart, context.TestSession.State);
+        }
+
+        [Fact]
+        public void ContinuingAfterAPauseStartsTheNextPartAndAfterTheLastFinishes()
+        {
+            var context = RunningSession(out var dl);
+            context.TestSession.CurrentPartIndex = 1;
+            ((TestSessionStateExecuting)context.State).FinishTest(false, false);
+            var paused = (TestSessionStatePaused)context.State;
+
+            Assert.True(paused.ContinueTest());
+
+            Assert.Equal(TestSessionState.EState.Executing, context.State.StateType);
+            Assert.Equal(2, context.TestSession.CurrentPartIndex);
+            Assert.NotNull(context.TestSession.CurrentPart.StartDate);
+            Assert.Equal(TestSession.TestSessionState.Active, context.TestSession.State);
+            Assert.Same(context.TestSession, dl.SavedSessions[dl.SavedSessions.Count - 1]);
+
+            context.ChangeState(TestSessionState.EState.Paused);
+            Assert.True(((TestSessionStatePaused)context.State).ContinueTest());
+            Assert.Equal(TestSessionState.EState.Finished, context.State.StateType);
+            Assert.NotNull(context.TestSession.EndDate);
+        }
+
+        [Fact]
+        public void CorrectionViewOpensAtTheFirstQuestionAndLeavesBackToFinished()
+        {
+            var context = RunningSession(out _);
+            context.TestSession.CurrentPartIndex = 2;
+            context.OverviewMode = true;
+            ((TestSessionStateExecuting)context.State).FinishTest(false, false);
+
+            ((TestSessionStateFinished)context.State).MoveToCorrectionView();
+
+            Assert.Equal(TestSessionState.EState.CorrectionView, context.State.StateType);
+            Assert.Equal(0, context.TestSession.CurrentPartIndex);
+            Assert.Equal(0, context.TestSession.CurrentPart.CurrentQuestionIndex);
+            Assert.False(context.OverviewMode);
+            Assert.True(context.CorrectionView);
+
+            Assert.False(((TestSessionStateCorrectionView)context.State).FinishTest(false, false));
+            Assert.Equal(TestSessionState.EState.Finished, context.State.StateType);
+            Assert.False(context.CorrectionView);
+        }
+
+        [Fact]
+        public void NavigationStopsAtTheFirstAndLastQuestionAndCrossesParts()
+        {
+            var context = RunningSession(out _);
+            var questions = (TestSessionStateQuestions)context.State;
+            var session = context.TestSession;
+
+            Assert.False(questions.MoveToPrevQuestion());
+            Assert.False(questions.MoveToPrevPart());
+            Assert.True(questions.MoveToNextQuestion());
+            Assert.Equal(1, session.CurrentPart.CurrentQuestionIndex);
+            Assert.False(questions.MoveToNextQuestion());
+
+            Assert.True(questions.MoveToNextPart());
+            Assert.Equal(1, session.CurrentPartIndex);
+            Assert.Equal(0, session.CurrentPart.CurrentQuestionIndex);
+            Assert.True(questions.MoveToPrevPart());
+            Assert.Equal(0, session.CurrentPartIndex);
+            Assert.Equal(1, session.CurrentPart.CurrentQuestionIndex);
+
+            session.CurrentPartIndex = 2;
+            Assert.False(questions.MoveToNextPart());
+
+            questions.ToggleMark();
+            Assert.True(session.CurrentPart.CurrentQuestion.Marked);
+        }
+
+        [Fact]
+        public void CategoryPermissionIsInheritedFromTheNearestAncestorWithAnEntry()
+        {
+            var dl = new MemoryDataLayer();
+            QuestionCategory root = QuestionCategory.New(Guid.NewGuid());
+            QuestionCategory middle = QuestionCategory.New(Guid.NewGuid());
+            QuestionCategory leaf = QuestionCategory.New(Guid.NewGuid());
+            middle.ParentId = root.Id;
+            leaf.ParentId = middle.Id;
+            foreach (var c in new[] { root, middle, leaf })
+                dl.Categories[c.Id] = c;
+            dl.Permissions[root.Id] = new List<DataLayer.PermissionInfo> { new DataLayer.PermissionInfo(7, true, false), new DataLayer.PermissionInfo(8, true, false) };
+            dl.Permissions[middle.Id] = new List<DataLayer.PermissionInfo> { new DataLayer.PermissionInfo(8, false, true) };
+
+            var permissions = new QuestionCategoryPermissions(dl, leaf, false);
+
+            Assert.True(permissions.HasPermission(7, true, false));
+            Assert.False(permissions.HasPermission(8, true, false));
+            Assert.False(permissions.HasPermission(7, false, false));
+            Assert.False(permissions.HasPermission(9, true, true));
+            Assert.True(new QuestionCategoryPermissions(dl, middle, false).HasPermission(8, false, true));
         }
     }
 }

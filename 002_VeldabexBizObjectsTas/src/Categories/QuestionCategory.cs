@@ -49,9 +49,106 @@ namespace Veldabex.BizObjects.Tas.Categories
         {
         }
 
+        public static QuestionCategory New()
+        {
+            return new QuestionCategory();
+        }
+
         public static QuestionCategory New(Guid creationId)
         {
             return new QuestionCategory() { CreationId = creationId };
+        }
+
+        /// <summary>
+        /// The kind of the category as it is stored.
+        /// </summary>
+        public static int GetQuestionCategoryType(QuestionCategory category)
+        {
+            return (int)category.CategoryType;
+        }
+
+        /// <summary>
+        /// The questions filed under this category: the real ones, then the poll-only ones.
+        /// </summary>
+        public List<Guid> QuestionIds
+        {
+            get
+            {
+                List<Guid> ids = new List<Guid>(RealQuestionIds);
+                ids.AddRange(PollIds);
+                return ids;
+            }
+        }
+
+        /// <summary>
+        /// Files the question under this category, a poll-only question among the polls.
+        /// </summary>
+        public void AddQuestion(Question question)
+        {
+            List<Guid> ids = question.PollOnly ? PollIds : RealQuestionIds;
+            if (!ids.Contains(question.Id))
+            {
+                ids.Add(question.Id);
+            }
+        }
+
+        public int RealQuestionCountRecursively()
+        {
+            int count = RealQuestionIds.Count;
+            foreach (QuestionCategory child in _children)
+            {
+                count += child.RealQuestionCountRecursively();
+            }
+            return count;
+        }
+
+        /// <summary>
+        /// The category (this one or, with recursive, one below) the question is filed under;
+        /// null when there is none.
+        /// </summary>
+        public QuestionCategory ContainsQuestionId(Guid questionId, bool recursive)
+        {
+            if (RealQuestionIds.Contains(questionId) || PollIds.Contains(questionId))
+            {
+                return this;
+            }
+            if (recursive)
+            {
+                foreach (QuestionCategory child in _children)
+                {
+                    QuestionCategory found = child.ContainsQuestionId(questionId, true);
+                    if (found != null)
+                    {
+                        return found;
+                    }
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The categories from this one down to the one the question is filed under; empty when
+        /// it is filed nowhere below.
+        /// </summary>
+        public List<QuestionCategory> GetPathToQuestion(Guid questionId)
+        {
+            List<QuestionCategory> path = new List<QuestionCategory>();
+            if (RealQuestionIds.Contains(questionId) || PollIds.Contains(questionId))
+            {
+                path.Add(this);
+                return path;
+            }
+            foreach (QuestionCategory child in _children)
+            {
+                List<QuestionCategory> below = child.GetPathToQuestion(questionId);
+                if (below.Count > 0)
+                {
+                    path.Add(this);
+                    path.AddRange(below);
+                    return path;
+                }
+            }
+            return path;
         }
 
         public virtual QuestionCategoryTypes CategoryType

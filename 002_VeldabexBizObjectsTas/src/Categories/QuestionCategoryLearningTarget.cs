@@ -22,6 +22,22 @@ namespace Veldabex.BizObjects.Tas.Categories
             return new QuestionCategoryLearningTarget() { CreationId = creationId };
         }
 
+        /// <summary>
+        /// Recommends the SCO of the WBT unless it is recommended already; true when it was added.
+        /// </summary>
+        public bool AddNewRecommendation(Guid wbtId, string scoId)
+        {
+            if (LearningRecommendations.Exists(r => r.WbtId == wbtId && r.ScoId == scoId))
+            {
+                return false;
+            }
+            LearningRecommendation recommendation = LearningRecommendation.New();
+            recommendation.WbtId = wbtId;
+            recommendation.ScoId = scoId;
+            LearningRecommendations.Add(recommendation);
+            return true;
+        }
+
         public override QuestionCategoryTypes CategoryType
         {
             get { return QuestionCategoryTypes.LearningTarget; }

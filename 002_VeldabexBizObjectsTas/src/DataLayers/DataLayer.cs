@@ -77,6 +77,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
         public abstract void DeleteTasTestSessionPhysical(Guid testsession_id);
         public abstract TestSessionQuestion GetTestSessionQuestion(Guid testsession_id, Guid question_id, SerializeOptions options);
         public abstract DataTable GetStatsTestSessions(Guid? testSession_id);
+        public abstract Dictionary<Guid, List<String>> GetLearningRecommendations(Guid testSession_id, int? user_id);
 
         /// <summary>
         /// The session question with its question in full.

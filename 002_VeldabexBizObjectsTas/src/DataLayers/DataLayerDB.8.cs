@@ -9,7 +9,6 @@ using Veldabex.Web.UI.Utils;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.Tests.BIS;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Linker;
 using Veldabex.Core.Interfaces;
@@ -314,7 +313,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                 Dictionary<Guid, DataTable> structures = new Dictionary<Guid, DataTable>();
                 foreach (Guid wbtId in learningRecommendationsList.Keys)
                 {
-                    DataRow rowTheme = BOTheme.SelectByID(wbtId.ToString(), user.UserId);
+                    DataRow rowTheme = BOTheme.SelectByID(wbtId, user.UserId);
                     // wbtsBlocked holds an entry for every key of learningRecommendationsList,
                     // because GetLearningRecommendationsWithStatus fills both maps in the same
                     // branch. This indexer therefore cannot miss.

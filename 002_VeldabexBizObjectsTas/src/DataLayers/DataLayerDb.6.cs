@@ -13,6 +13,7 @@ using System.Xml;
 using System.IO;
 using System.Diagnostics;
 using Veldabex.Core;
+using WELRODOR.Utils;
 using log4net;
 
 namespace Veldabex.BizObjects.Tas.DataLayers

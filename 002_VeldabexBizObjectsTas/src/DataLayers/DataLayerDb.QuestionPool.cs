@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 
 using WELRODOR.Utils;
+using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.BizObjects.Tas.Questions;

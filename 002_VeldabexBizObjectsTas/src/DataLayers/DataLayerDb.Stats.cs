@@ -732,9 +732,9 @@ namespace Veldabex.BizObjects.Tas.DataLayers {
             PlainMultilingualText result = null;
 
             // Keine Sprache definiert. dann nehmen wir halt den Default-Mandator!
-            if (boMandator.ResourceBundles.UserLanguages.Length == 0) boMandator = boMandator.Default;
+            if (boMandator.Languages.Length == 0) boMandator = BOMandator.DefaultMandator;
 
-            foreach (var languageId in boMandator.ResourceBundles.UserLanguages) {
+            foreach (var languageId in boMandator.Languages) {
                 // The first language creates the text and each further language adds to it, giving
                 // one entry per user language.
                 if (result == null) result = PlainMultilingualText.New(boMandator.ResourceString(languageId, key), languageId);

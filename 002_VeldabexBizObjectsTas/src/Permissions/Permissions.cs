@@ -63,12 +63,21 @@ namespace Veldabex.BizObjects.Tas.Permissions
         }
 
         /// <summary>
+        /// Whether the user's permission entries permit (see HasPermission); subclasses add the
+        /// roles that are always permitted.
+        /// </summary>
+        public virtual bool IsUserPermitted(int userId, Guid mandatorId, bool checkUpToRoot, bool checkDown)
+        {
+            return HasPermission(userId, checkUpToRoot, checkDown);
+        }
+
+        /// <summary>
         /// Decided by the user's nearest entry: the object's own, then (with checkUpToRoot) the
         /// ancestors' up to the root. An entry permits when it is allowed, or, with checkDown on
         /// the object's own entry, when the user is allowed somewhere below. No entry: not
         /// permitted.
         /// </summary>
-        public virtual bool IsUserPermitted(int userId, Guid mandatorId, bool checkUpToRoot, bool checkDown)
+        public bool HasPermission(int userId, bool checkUpToRoot, bool checkDown)
         {
             for (int level = 0; level < _levels.Count; level++)
             {

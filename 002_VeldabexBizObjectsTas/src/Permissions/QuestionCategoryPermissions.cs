@@ -86,7 +86,7 @@ namespace Veldabex.BizObjects.Tas.Permissions
                     int iNumRowsTotal = 0;
                     // Page 1 with Int32.MaxValue rows and "%" returns all users of the role in one
                     // page; a user with several roles can appear more than once.
-                    DataTable usersTable = BOUser.GetUsers(mandatorId, currentUser, BOUser.SortSpec.lastName, 1, Int32.MaxValue, "%", null, roleId, null, ref iNumRowsTotal);
+                    DataTable usersTable = BOUser.GetUsers(mandatorId, currentUser, BOUser.SortSpec.LastNameAsc, 1, Int32.MaxValue, "%", null, roleId, null, ref iNumRowsTotal);
                     foreach (DataRow drUser in usersTable.Rows)
                     {
                         int userId = (int)drUser["user_id"];

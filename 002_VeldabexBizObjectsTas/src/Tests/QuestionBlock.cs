@@ -22,8 +22,8 @@ namespace Veldabex.BizObjects.Tas.Tests
         }
 
         /// <summary>
-        /// The number of questions the block asks: the base pool's UserMax, else every question
-        /// it can ask.
+        /// The number of questions the block asks: the base pool's maximum, at most every
+        /// question it can ask.
         /// </summary>
         public int GetQuestionCount()
         {
@@ -31,7 +31,7 @@ namespace Veldabex.BizObjects.Tas.Tests
             {
                 return 0;
             }
-            return BasePool.UserMax ?? BasePool.GetQuestionCount();
+            return Math.Min(BasePool.Max, BasePool.GetMaxMaxValue());
         }
     }
 }

@@ -33,6 +33,11 @@ namespace Veldabex.BizObjects.Tas.Tests
         public int? UserMin;
         public int? UserMax;
 
+        /// <summary>
+        /// The difficulty of each question the pool's category offers.
+        /// </summary>
+        public Dictionary<Guid, Questions.Question.QuestionDifficulty> Difficulty = new Dictionary<Guid, Questions.Question.QuestionDifficulty>();
+
         private readonly List<Guid> _localQuestionIds = new List<Guid>();
         private readonly Dictionary<Guid, AssignmentMode> _questionAssignmentModes = new Dictionary<Guid, AssignmentMode>();
         private readonly List<QuestionPool> _questionPools = new List<QuestionPool>();
@@ -47,11 +52,29 @@ namespace Veldabex.BizObjects.Tas.Tests
         }
 
         /// <summary>
-        /// The most questions this pool itself gives to a test: UserMax, unlimited when not set.
+        /// The most questions this pool itself gives to a test: UserMax, else UserMin (a weighted
+        /// pool gives exactly that many), unlimited when neither is set.
         /// </summary>
         public int Max
         {
-            get { return UserMax ?? int.MaxValue; }
+            get { return UserMax ?? UserMin ?? int.MaxValue; }
+        }
+
+        /// <summary>
+        /// The most questions the pool and its sub-pools can give: all that can be asked.
+        /// </summary>
+        public int GetMaxMaxValue()
+        {
+            return GetQuestionCount();
+        }
+
+        /// <summary>
+        /// The fewest questions the pool and its sub-pools give: the directly assigned ones,
+        /// which are always asked.
+        /// </summary>
+        public int GetMinMinValue()
+        {
+            return Locked ? 0 : GetQuestionIdsByMode(AssignmentMode.Directly).Count;
         }
 
         public List<Guid> LocalQuestionIds
@@ -75,7 +98,7 @@ namespace Veldabex.BizObjects.Tas.Tests
             _questionPools.Add(pool);
         }
 
-        public void InsertChildPool(int index, QuestionPool pool)
+        public void AddChildPoolAt(QuestionPool pool, int index)
         {
             pool.Parent = this;
             _questionPools.Insert(index, pool);
@@ -92,7 +115,7 @@ namespace Veldabex.BizObjects.Tas.Tests
         /// <summary>
         /// Assigns a question to this pool; assigning it again changes its mode.
         /// </summary>
-        public void AddQuestion(Guid questionId, AssignmentMode mode)
+        public void AddQuestionId(Guid questionId, AssignmentMode mode)
         {
             if (!_questionAssignmentModes.ContainsKey(questionId))
             {

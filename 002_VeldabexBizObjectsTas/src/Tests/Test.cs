@@ -1,18 +1,21 @@
 using System;
 using System.Collections.Generic;
 using Veldabex.BizObjects.Authorization;
+using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.Core.Enums;
+using Veldabex.Web.Model.AdminTool;
 
 namespace Veldabex.BizObjects.Tas.Tests
 {
     /// <summary>
     /// A test (exam, exercise, poll or feedback): its parts with their question pools, its
-    /// settings for execution, results and printing, and its versioning data.
+    /// settings for execution, results and printing, and its versioning data. A test made by
+    /// New() and given an Id loads itself from the database (InitPageData).
     /// </summary>
     [Serializable]
-    public class Test : IAuthorized
+    public class Test : AbstractModelBase<Guid>, IAuthorized
     {
         /// <summary>
         /// Stored as ints and compared by order (Mode &gt;= Poll): do not renumber.
@@ -46,7 +49,6 @@ namespace Veldabex.BizObjects.Tas.Tests
             BySubjectGroup = 2
         }
 
-        public Guid? Id = Guid.NewGuid();
         public Guid CreationId = Guid.NewGuid();
         public Guid MandatorId = Guid.Empty;
         public int? Version;
@@ -148,13 +150,145 @@ namespace Veldabex.BizObjects.Tas.Tests
 
         private Veldabex.BizObjects.Authorization.Authorization _authorization;
 
+        /// <summary>
+        /// The options the test is read and written with.
+        /// </summary>
+        public SerializeOptions XmlSerializeOptions;
+
         private Test()
         {
         }
 
+        /// <summary>
+        /// An empty test to be loaded: set Id (and Version for an older one), then InitPageData.
+        /// </summary>
+        public static Test New()
+        {
+            return new Test();
+        }
+
         public static Test New(Guid creationId)
         {
-            return new Test() { CreationId = creationId };
+            return new Test() { Id = Guid.NewGuid(), CreationId = creationId };
+        }
+
+        protected override void LoadDataFromDatabase(AppUser currentUser)
+        {
+            Test loaded = new DataLayerDb().GetTestData(Id.Value, currentUser != null ? currentUser.UserId : 0, Version ?? -1, XmlSerializeOptions ?? SerializeOptions.Default);
+            if (loaded != null)
+            {
+                CopyFrom(loaded);
+            }
+        }
+
+        protected override void SaveDataToDatabase(AppUser currentUser)
+        {
+            Save(XmlSerializeOptions ?? SerializeOptions.Default, currentUser);
+        }
+
+        /// <summary>
+        /// Takes over every value of the other test.
+        /// </summary>
+        private void CopyFrom(Test that)
+        {
+            Id = that.Id;
+            foreach (System.Reflection.FieldInfo field in typeof(Test).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+            {
+                field.SetValue(this, field.GetValue(that));
+            }
+        }
+
+        /// <summary>
+        /// Saves the test in the database.
+        /// </summary>
+        public void Save(SerializeOptions options, AppUser appUser)
+        {
+            new DataLayerDb().SaveTest(this, options, appUser != null ? (int?)appUser.UserId : null);
+        }
+
+        public void Save(SerializeOptions options, int currentUserId)
+        {
+            new DataLayerDb().SaveTest(this, options, currentUserId);
+        }
+
+        /// <summary>
+        /// Takes the pools of the category out of every block; a block whose base pool it was
+        /// loses its pool.
+        /// </summary>
+        public void RemoveQuestionCategory(Guid categoryId)
+        {
+            foreach (TestPart part in TestParts)
+            {
+                foreach (QuestionBlock block in part.QuestionBlocks)
+                {
+                    if (block.BasePool == null)
+                    {
+                        continue;
+                    }
+                    if (block.BasePool.QuestionCategoryId == categoryId)
+                    {
+                        block.BasePool = null;
+                    }
+                    else
+                    {
+                        RemovePools(block.BasePool, categoryId);
+                    }
+                }
+            }
+        }
+
+        private static void RemovePools(QuestionPool pool, Guid categoryId)
+        {
+            foreach (QuestionPool child in new List<QuestionPool>(pool.QuestionPools))
+            {
+                if (child.QuestionCategoryId == categoryId)
+                {
+                    pool.RemoveChild(child);
+                }
+                else
+                {
+                    RemovePools(child, categoryId);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gives the question the mode in the pools of the categories on its path (from the
+        /// question tree down to the category holding it): where a pool has it already its mode
+        /// changes, and the pool of the last category takes it when it lacks it.
+        /// </summary>
+        public void AddQuestion(Guid questionId, List<QuestionCategory> pathToQuestion, QuestionPool.AssignmentMode mode)
+        {
+            if (pathToQuestion == null || pathToQuestion.Count == 0)
+            {
+                return;
+            }
+            Guid lastCategoryId = pathToQuestion[pathToQuestion.Count - 1].Id;
+            foreach (TestPart part in TestParts)
+            {
+                foreach (QuestionBlock block in part.QuestionBlocks)
+                {
+                    if (block.BasePool != null)
+                    {
+                        AddQuestion(block.BasePool, questionId, pathToQuestion, lastCategoryId, mode);
+                    }
+                }
+            }
+        }
+
+        private static void AddQuestion(QuestionPool pool, Guid questionId, List<QuestionCategory> path, Guid lastCategoryId, QuestionPool.AssignmentMode mode)
+        {
+            if (pool.QuestionAssigmentModes.ContainsKey(questionId) || pool.QuestionCategoryId == lastCategoryId)
+            {
+                pool.AddQuestionId(questionId, mode);
+            }
+            foreach (QuestionPool child in pool.QuestionPools)
+            {
+                if (path.Exists(c => c.Id == child.QuestionCategoryId) || child.QuestionAssigmentModes.ContainsKey(questionId))
+                {
+                    AddQuestion(child, questionId, path, lastCategoryId, mode);
+                }
+            }
         }
 
         public Veldabex.BizObjects.Authorization.Authorization Authorization

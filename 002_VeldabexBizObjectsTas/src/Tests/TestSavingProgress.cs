@@ -1,4 +1,5 @@
 using System;
+using Veldabex.Core.Enums;
 
 
 namespace Veldabex.BizObjects.Tas.Tests

@@ -110,18 +110,8 @@ namespace Veldabex.BizObjects.Tas.Tests
             TestSession session = new TestSession();
             session.TestId = test.Id ?? Guid.Empty;
             session.TestVersion = test.Version ?? 0;
-            session.Mode = ModeOf(test.Mode);
-            session.ResultCalculationMode = (TestResultCalulcationMode)(int)test.ResultCalculationMode;
-            session.NavigationLanguageId = test.NavigationLanguageId;
             session.TimeLimit = test.TimeLimit;
-            session.EnableTopicSelection = test.EnableTestPartSelection;
-            session.EnableResultPrinting = test.EnableResultPrinting;
-            session.PrintResultDetails = test.PrintResultDetails;
-            session.PrintCertificate = test.PrintCertificate;
-            session.ShowRevision = test.ShowRevision;
-            session.ShowResults = test.ShowResults;
-            session.SaveStatisticalInformations = test.SaveStatisticalInformations;
-            session.SummaryPassingThreshold = test.SummaryPassingThreshold;
+            session.ImportGeneralSettings(test);
 
             List<Guid> excluded = test.ConsiderExcludingQuestions ? new List<Guid>() : null;
             foreach (TestPart testPart in test.TestParts)
@@ -162,6 +152,25 @@ namespace Veldabex.BizObjects.Tas.Tests
             }
             session.SerializeXMLWithTestSessionQuestions = !questionsStoredSeparately;
             return session;
+        }
+
+        /// <summary>
+        /// Takes over the test's general settings: mode, result calculation, navigation language
+        /// and what the learner may see and print.
+        /// </summary>
+        public void ImportGeneralSettings(Test test)
+        {
+            Mode = ModeOf(test.Mode);
+            ResultCalculationMode = (TestResultCalulcationMode)(int)test.ResultCalculationMode;
+            NavigationLanguageId = test.NavigationLanguageId;
+            EnableTopicSelection = test.EnableTestPartSelection;
+            EnableResultPrinting = test.EnableResultPrinting;
+            PrintResultDetails = test.PrintResultDetails;
+            PrintCertificate = test.PrintCertificate;
+            ShowRevision = test.ShowRevision;
+            ShowResults = test.ShowResults;
+            SaveStatisticalInformations = test.SaveStatisticalInformations;
+            SummaryPassingThreshold = test.SummaryPassingThreshold;
         }
 
         private static TestSessionMode ModeOf(Test.TestMode mode)
@@ -261,7 +270,7 @@ namespace Veldabex.BizObjects.Tas.Tests
         /// Achieved points as a percentage of the points possible over all parts; 0 when there
         /// are none to get.
         /// </summary>
-        public double GetScoringPercentage()
+        public decimal GetScoringPercentage()
         {
             int scoring = 0;
             int max = 0;
@@ -270,15 +279,15 @@ namespace Veldabex.BizObjects.Tas.Tests
                 scoring += part.GetScoring();
                 max += part.GetScoringMax();
             }
-            return max == 0 ? 0 : 100.0 * scoring / max;
+            return max == 0 ? 0 : 100m * scoring / max;
         }
 
         /// <summary>
         /// Passed when the percentage reaches the test's passing threshold.
         /// </summary>
-        public bool Passed
+        public bool Passed()
         {
-            get { return GetScoringPercentage() >= SummaryPassingThreshold; }
+            return GetScoringPercentage() >= SummaryPassingThreshold;
         }
 
         public object Clone()

@@ -30,7 +30,7 @@ namespace Veldabex.BizObjects.Tas.Tests
         public Guid TestPartId = Guid.Empty;
         public Guid SubjectGroupId = Guid.Empty;
         public int? IndexWithinPart;
-        public int UnsortedQuestionIndexWithinPart;
+        public int? UnsortedQuestionIndexWithinPart;
         public int? Attempts;
         public bool? IsCorrectlyAnswered;
         public bool Marked;
@@ -91,7 +91,7 @@ namespace Veldabex.BizObjects.Tas.Tests
             TestPartId = new Guid(reader.GetAttribute("testPartId"));
             SubjectGroupId = new Guid(reader.GetAttribute("subjectGroupId"));
             IndexWithinPart = ParseInt(reader.GetAttribute("indexWithinPart"));
-            UnsortedQuestionIndexWithinPart = ParseInt(reader.GetAttribute("unsortedIndexWithinPart")) ?? 0;
+            UnsortedQuestionIndexWithinPart = ParseInt(reader.GetAttribute("unsortedIndexWithinPart"));
             Attempts = ParseInt(reader.GetAttribute("attempts"));
             string att = reader.GetAttribute("isCorrectlyAnswered");
             IsCorrectlyAnswered = string.IsNullOrEmpty(att) ? (bool?)null : bool.Parse(att);

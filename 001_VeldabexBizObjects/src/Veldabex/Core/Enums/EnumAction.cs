@@ -6,6 +6,9 @@ namespace Veldabex.Core.Enums
     public enum EnumAction
     {
         ActRestorePreDeletedStatuses,
-        ActNewCertificate
+        ActNewCertificate,
+        TestCreated,
+        TestUpdated,
+        DLDBQuestionCategoryDeleted
     }
 }
