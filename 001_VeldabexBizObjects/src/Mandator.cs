@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Xml.Linq;
 using log4net;
 using Veldabex.BizObjects.Configuration;
 using Veldabex.Core.Configuration;
+using Veldabex.Core.Enums;
+using Veldabex.DataAccess;
 using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects
@@ -155,6 +158,66 @@ namespace Veldabex.BizObjects
         public List<IntRange> ReservedRanges => IntRange.ParseList(GetSetting("ReservedRanges"));
 
         /// <summary>
+        /// Whether the managers of the next higher organisation unit are notified too where the
+        /// affected user is a manager.
+        /// </summary>
+        public bool MailNotificationManagersOfHigherOu => CommonHelper.GetBool(GetSetting("MailNotificationManagersOfHigherOu"), false);
+
+        /// <summary>
+        /// The names of the mail templates in a language (default: the mandator's), by code key,
+        /// from the resources "MailTemplate.{codekey}.Name".
+        /// </summary>
+        public Dictionary<string, string> MailTemplateCodeKeys(int? languageId)
+        {
+            const string prefix = "MailTemplate.", suffix = ".Name";
+            var result = new Dictionary<string, string>();
+            foreach (var key in ResourceKeys().Where(k => k.StartsWith(prefix) && k.EndsWith(suffix) && k.Length > prefix.Length + suffix.Length))
+            {
+                result[key.Substring(prefix.Length, key.Length - prefix.Length - suffix.Length)] = ResourceString(key, languageId ?? DefaultLanguageId);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The subjects of the mail templates in a language, by code key, from the resources
+        /// "{codekey}.Subject"; templates without a subject are left out.
+        /// </summary>
+        public Dictionary<string, string> MailTemplateSubjects(int? languageId)
+        {
+            var keys = new HashSet<string>(ResourceKeys());
+            return MailTemplateCodeKeys(languageId).Keys.Where(codekey => keys.Contains(codekey + ".Subject"))
+                .ToDictionary(codekey => codekey, codekey => ResourceString(codekey + ".Subject", languageId ?? DefaultLanguageId));
+        }
+
+        private IEnumerable<string> ResourceKeys()
+        {
+            var own = _resources.Values.SelectMany(texts => texts.Keys);
+            return (_defaultMandator == null ? own : own.Concat(_defaultMandator.ResourceKeys())).Distinct();
+        }
+
+        /// <summary>
+        /// The e-mail address of one of the mandator's training organizers; null where there is none.
+        /// </summary>
+        public string GetOrganizerEmail(Guid organizerId)
+        {
+            var parameters = new List<SqlParameter>
+            {
+                new SqlParameter("@mandator_id", Id),
+                new SqlParameter("@organizer_id", organizerId)
+            };
+            DbAccess db = new DbAccess();
+            try
+            {
+                object email = db.ExecuteScalar("sp_GetOrganizerEmail", parameters);
+                return email == null || email == DBNull.Value ? null : email.ToString();
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+        }
+
+        /// <summary>
         /// Base URL of the external test system for a page requested on host: the setting
         /// "TestsystemUrl" may name the host as {0}.
         /// </summary>
@@ -248,5 +311,42 @@ namespace Veldabex.BizObjects
             }
             _adminControls = controls;
         }
+
+        /// <summary>
+        /// Whether trainings of other mandators are shared with this one.
+        /// </summary>
+        public bool TrainingsMultiMandator => CommonHelper.GetBool(GetSetting("TrainingsMultiMandator"), false);
+
+        /// <summary>
+        /// Whether the learner's education history shows dates without their time.
+        /// </summary>
+        public bool RemoveTimeFromDatesInEducationHistory => CommonHelper.GetBool(GetSetting("RemoveTimeFromDatesInEducationHistory"), false);
+
+        /// <summary>
+        /// How the administration's education card shows a result: 0 shows passed, not passed and
+        /// not processed.
+        /// </summary>
+        public int AdminToolEducationCardMode => CommonHelper.GetInt(GetSetting("AdminToolEducationCardMode"), 0);
+
+        /// <summary>
+        /// Whether modules are combined into one curriculum; an item is then deleted from all of them.
+        /// </summary>
+        public bool CombineModules => CommonHelper.GetBool(GetSetting("CombineModules"), false);
+
+        public bool EducationCardDisplayHistoryOfLearningPrograms => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfLearningPrograms"), true);
+
+        public bool EducationCardDisplayHistoryOfTest => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfTest"), true);
+
+        public bool EducationCardDisplayHistoryOfTrainings => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfTrainings"), true);
+
+        public bool EducationCardDisplayHistoryOfDocuments => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfDocuments"), true);
+
+        public bool EducationCardDisplayHistoryOfModules => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfModules"), true);
+
+        /// <summary>
+        /// The item types that can be part of a qualification (a list of item type ids).
+        /// </summary>
+        public List<ItemType> AvailableItemTypesForQualifications =>
+            CommonHelper.GetSettingIntList("AvailableItemTypesForQualifications", new List<int>(), GetSetting).Select(t => (ItemType)t).ToList();
     }
 }

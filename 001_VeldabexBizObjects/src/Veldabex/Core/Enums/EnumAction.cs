@@ -7,6 +7,8 @@ namespace Veldabex.Core.Enums
     {
         ActRestorePreDeletedStatuses,
         ActNewCertificate,
+        ActNewMainFocus,
+        ActEditMainFocus,
         TestCreated,
         TestUpdated,
         DLDBQuestionCategoryDeleted

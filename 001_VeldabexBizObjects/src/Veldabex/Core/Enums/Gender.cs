@@ -7,6 +7,8 @@ namespace Veldabex.Core.Enums
     public enum Gender
     {
         Undefined = 0,
+        None = Undefined,
+        not_specified = Undefined,
         Male = 1,
         Female = 2
     }
