@@ -20,7 +20,8 @@ namespace Veldabex.BizObjects
         {
             Temporary = 0,
             DataExchangeDocument = 1,
-            QuestionImage = 2
+            QuestionImage = 2,
+            QuestionImported = 3
         }
 
         /// <summary>

@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using WELRODOR.Utils;
 using log4net;
 using Veldabex.DataAccess;
-using Veldabex.Web.UI.Utils;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.Tests;

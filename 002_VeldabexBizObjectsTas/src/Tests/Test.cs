@@ -70,7 +70,7 @@ namespace Veldabex.BizObjects.Tas.Tests
         public string Tag;
         public TestMode Mode = TestMode.Exam;
         public MixQuestionsMode MixQuestions = MixQuestionsMode.MixQuestions;
-        public TasPlayer PlayerId = TasPlayer.Standard;
+        public TasPlayer PlayerId = TasPlayer.Plan1;
         public ItemType ItemType;
         public int? LearningTypeId;
         public string LearningContent;
