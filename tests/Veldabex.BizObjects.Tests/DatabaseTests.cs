@@ -20,7 +20,7 @@ namespace Veldabex.BizObjects.Tests
     [Collection("Database")]
     public class DatabaseTests
     {
-        private static void Sql(string sql, object parameters = null)
+        internal static void Sql(string sql, object parameters = null)
         {
             using (var connection = Database.CreateConnection())
             {
@@ -29,7 +29,7 @@ namespace Veldabex.BizObjects.Tests
             }
         }
 
-        private static T Scalar<T>(string sql, object parameters = null)
+        internal static T Scalar<T>(string sql, object parameters = null)
         {
             using (var connection = Database.CreateConnection())
             {
@@ -38,7 +38,7 @@ namespace Veldabex.BizObjects.Tests
             }
         }
 
-        private static Mandator NewMandator(params string[] settings)
+        internal static Mandator NewMandator(params string[] settings)
         {
             var id = Guid.NewGuid();
             string name = "m" + id.ToString("N").Substring(0, 12);
@@ -49,7 +49,7 @@ namespace Veldabex.BizObjects.Tests
             return BOMandator.GetMandator(id);
         }
 
-        private static int NewUser(Mandator mandator, string login, int status = 0)
+        internal static int NewUser(Mandator mandator, string login, int status = 0)
         {
             Sql("INSERT INTO tblUsers (mandator_id, descUserCn, firstname, lastname, Language_ID, status, statusStart) VALUES (@id, @login, 'Ada', @login, 1031, @status, @start)",
                 new { id = mandator.Id, login, status, start = DateTime.Now.AddYears(-2) });

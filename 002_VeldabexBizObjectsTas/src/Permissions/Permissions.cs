@@ -26,6 +26,10 @@ namespace Veldabex.BizObjects.Tas.Permissions
             LoadPermissions(dl, objectId, true);
         }
 
+        public Permissions(DataLayer dl, Questions.Question question) : this(dl, question.Id)
+        {
+        }
+
         public Guid ObjectId
         {
             get { return _objectId; }

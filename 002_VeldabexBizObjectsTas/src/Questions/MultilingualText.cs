@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using System.Xml;
+using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects.Tas.Questions
 {
@@ -48,6 +50,40 @@ namespace Veldabex.BizObjects.Tas.Questions
         public string GetText(int languageId, bool fallback)
         {
             return _texts.GetText(languageId, fallback);
+        }
+
+        /// <summary>
+        /// The texts of the MultilingualText elements in the list, those inside rich elements
+        /// included, in the given language (with fallback, else the first language that has one),
+        /// stripped as given, each ending a line.
+        /// </summary>
+        public static string GetAllTexts(List<LayoutableElement> elements, int languageId, HtmlStringTools.EStripType stripType = HtmlStringTools.EStripType.keepHTML, bool fallback = false)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (LayoutableElement element in elements)
+            {
+                string text = element is MultilingualText mt ? mt.GetText(languageId, fallback) : GetAllTexts(element.LayoutableElements, languageId, HtmlStringTools.EStripType.keepHTML, fallback);
+                if (!string.IsNullOrEmpty(text))
+                {
+                    if (sb.Length > 0)
+                        sb.Append('\n');
+                    sb.Append(text);
+                }
+            }
+            return HtmlStringTools.StripHTML(sb.ToString(), stripType);
+        }
+
+        /// <summary>
+        /// The first non-empty text among the MultilingualText elements of the list, or "".
+        /// </summary>
+        public static string GetFirstText(List<LayoutableElement> elements, int languageId, HtmlStringTools.EStripType stripType = HtmlStringTools.EStripType.keepHTML)
+        {
+            foreach (LayoutableElement element in elements)
+            {
+                if (element is MultilingualText mt && !string.IsNullOrEmpty(mt.GetText(languageId)))
+                    return HtmlStringTools.StripHTML(mt.GetText(languageId), stripType);
+            }
+            return "";
         }
 
         public override void FromXml(XmlReader reader, SerializeOptions options)

@@ -40,6 +40,14 @@ namespace Veldabex.BizObjects.Tas.Questions
         }
 
         public QuestionType Type = QuestionType.SingleChoice;
+
+        /// <summary>
+        /// The name of a question type in the user's language.
+        /// </summary>
+        public static string GetTypeName(QuestionType type, AppUser user)
+        {
+            return user.ResourceString("AdminQuestionGeneralSettings.QuestionType" + type.ToString());
+        }
         public QuestionDifficulty Difficulty = QuestionDifficulty.Middle;
         public Guid CreationId = Guid.NewGuid();
         public Guid MandatorId = Guid.Empty;

@@ -33,6 +33,14 @@ namespace Veldabex.BizObjects.Tas.Questions
         /// <summary>
         /// Adds the multilingual binaries of this element and of the elements inside it.
         /// </summary>
+        /// <summary>
+        /// The layoutable elements inside this element; none for an element without children.
+        /// </summary>
+        public virtual System.Collections.Generic.List<LayoutableElement> LayoutableElements
+        {
+            get { return new System.Collections.Generic.List<LayoutableElement>(); }
+        }
+
         public virtual void FillListOfMultilingualBinaries(System.Collections.Generic.List<MultilingualBinary> list)
         {
         }

@@ -27,7 +27,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             }
         }
 
-        public List<LayoutableElement> LayoutableElements
+        public override List<LayoutableElement> LayoutableElements
         {
             get { return _layoutableElements; }
         }
