@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using Veldabex.BizObjects.CalendarYearlyCertification;
+using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.Export;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
@@ -11,10 +14,59 @@ using Xunit;
 namespace Veldabex.BizObjects.Tests
 {
     /// <summary>
-    /// The test engine's exports, searches and renderings.
+    /// The test engine's renderings and searches.
+    /// </summary>
+    public class TasRenderingTests
+    {
+        private static DataTable Table(string name, params string[] columns)
+        {
+            var table = new DataTable(name);
+            foreach (string column in columns)
+                table.Columns.Add(column);
+            return table;
+        }
+
+        private static int Count(string html, string pattern) => Regex.Matches(html, pattern).Count;
+
+        [Theory]
+        [InlineData(false, 1, 1, 2)]
+        [InlineData(true, 2, 2, 2)]
+        public void DataTableListIsPrintedUnderItsTitleOnOneOrOnePageATable(bool tableOnNewPage, int pages, int titles, int subTitles)
+        {
+            DataTable users = Table("users", "name", "login");
+            users.Columns["name"].Caption = "Name";
+            users.Columns["login"].Caption = "";
+            users.ExtendedProperties["login"] = "Login";
+            users.Rows.Add("Ada", "");
+            DataTable scores = Table("scores", "test", "points", "passed");
+            scores.Columns["test"].Caption = "Test";
+            scores.Rows.Add("Fire safety", "17", "yes");
+            scores.Rows.Add("First aid", "9", "no");
+            var list = new PrintDataTableListRendering(null);
+            var options = new PrintOptions();
+            var html = new StringWriter();
+
+            list.RenderObjectToWriter(new Dictionary<string, DataTable> { { "Users", users }, { "Scores", scores } },
+                "Results", tableOnNewPage ? "December" : "December\\n2026", "<b>internal</b>", tableOnNewPage, 1031, options, html, null);
+
+            string text = html.ToString();
+            Assert.Equal(pages, Count(text, "<div class=\"Page\">"));
+            Assert.Equal(titles, Count(text, "<td align=\"left\" valign=\"top\" class=\"CategoryTitle\" colspan=\"3\"><div>Results</div>"));
+            Assert.Equal(subTitles, Count(text, "class=\"CategorySubTitle\""));
+            Assert.Contains("class=\"CategoryTextBold\" colspan=\"2\"><div>Users</div>", text);
+            Assert.Contains("<div>Login</div>", text);
+            Assert.Contains("<div>&nbsp;</div>", text);
+            Assert.Contains("<div>First aid</div></td><td align=\"left\" valign=\"top\" class=\"CategoryText\"><div>9</div>", text);
+            Assert.Contains("<div class=\"PageHtmlFooter\"><b>internal</b></div>", text);
+            Assert.InRange(list.AvailableHeight, 0, options.PageContentHeight - 1);
+        }
+    }
+
+    /// <summary>
+    /// The test engine's exports that keep their files in the database.
     /// </summary>
     [Collection("Database")]
-    public class TasRenderingTests
+    public class TasExportTests
     {
         [Fact]
         public void ManagerUsersListIsWrittenAsXlsxOnceForTheSameUsers()
