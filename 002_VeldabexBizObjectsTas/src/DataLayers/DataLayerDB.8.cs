@@ -16,6 +16,7 @@ using Veldabex.Core.Enums;
 using Veldabex.Web.ViewModel.DTO.React;
 using Veldabex.Web.ViewModel.DTO.React.Enums;
 using Veldabex.Web.UI.ViewModel;
+using Tabs = Veldabex.Web.UI.ViewModel.Tabs;
 using Veldabex.Web.UI.ViewModel.DTO.React;
 
 namespace Veldabex.BizObjects.Tas.DataLayers
