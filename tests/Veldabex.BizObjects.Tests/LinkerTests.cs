@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Web;
 using Veldabex.BizObjects.LearnerDesktop.Navigation;
 using Veldabex.BizObjects.Linker;
+using Veldabex.BizObjects.Linker.AccessibilityCheckers;
 using Veldabex.BizObjects.Linker.Generators;
 using Veldabex.Core.Enums;
 using Xunit;
@@ -25,19 +26,7 @@ namespace Veldabex.BizObjects.Tests
         private static ILinkGenerator Generator(LinkedObjectType type, Mandator mandator, ItemLinkType linkType)
         {
             var spec = new LinkSpecification(linkType) { LinkedObjectId = ItemId.ToString(), LinkedObjectType = type };
-            switch (type)
-            {
-                case LinkedObjectType.Test: return new TestLinkGenerator(spec, mandator, Request, "/app", ItemType.Test);
-                case LinkedObjectType.LearningProgram: return new ThemeLinkGenerator(spec, mandator, Request, "/app", 7);
-                case LinkedObjectType.Video: return new VideoLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.Training: return new TrainingEventLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.TrainingTitle: return new TrainingTitleLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.EduOffer: return new EduOfferLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.Forum: return new ForumLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.DataExchangeArea: return new DataExchangeLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.News: return new NewsLinkGenerator(spec, mandator, 7, Request, "/app");
-                default: return new TopicAreaLinkGenerator(spec, mandator, Request, "/app");
-            }
+            return LinkerFactory.CreateGenerator(spec, mandator, TestData.User(mandator), Request, "/app");
         }
 
         [Theory]
@@ -79,6 +68,48 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal("EduOffers", HttpUtility.ParseQueryString(link.Query)["Room"]);
             Assert.Equal("8", HttpUtility.ParseQueryString(link.Query)["Menu"]);
             Assert.Throws<NotImplementedException>(() => Generator(LinkedObjectType.TopicArea, mandator, ItemLinkType.Info).GenerateLink());
+        }
+
+        [Fact]
+        public void UnassignedCatalogueItemGetsTheCatalogueInfoLinkWhateverItsType()
+        {
+            var mandator = MandatorWithMenu();
+            var spec = new LinkSpecification(ItemLinkType.Direct) { LinkedObjectId = ItemId, LinkedObjectType = LinkedObjectType.Test };
+
+            var link = LinkerFactory.CreateGenerator(spec, mandator, null, Request, "/app", true).GenerateLink();
+
+            Assert.Equal($"http://lms.example/app/default.aspx?Room=EduOffers&SubRoom=TestInfo&item_id={ItemId}&itemtype=2&Menu=8&mandator_id={mandator.Id}", link);
+        }
+
+        [Fact]
+        public void FactoryRefusesAnObjectTypeWithoutGenerator()
+        {
+            var spec = new LinkSpecification(ItemLinkType.Info) { LinkedObjectId = ItemId, LinkedObjectType = LinkedObjectType.Information };
+
+            Assert.Throws<NotImplementedException>(() => LinkerFactory.CreateGenerator(spec, MandatorWithMenu(), null, Request, "/app"));
+        }
+
+        [Theory]
+        [InlineData(LinkedObjectType.Document, ItemLinkType.Info, true, true, false, true)]
+        [InlineData(LinkedObjectType.Document, ItemLinkType.Info, false, true, true, false)]
+        [InlineData(LinkedObjectType.Video, ItemLinkType.Auto, true, false, true, true)]
+        [InlineData(LinkedObjectType.TrainingTitle, ItemLinkType.Info, true, true, true, true)]
+        [InlineData(LinkedObjectType.TopicArea, ItemLinkType.Direct, true, false, true, true)]
+        [InlineData(LinkedObjectType.TopicArea, ItemLinkType.Direct, false, false, true, false)]
+        [InlineData(LinkedObjectType.TopicArea, ItemLinkType.Info, true, true, true, false)]
+        [InlineData(LinkedObjectType.EduOffer, ItemLinkType.Direct, true, true, true, true)]
+        public void AccessCheckerOpensOnlyAccessibleObjectsAndTheLinkTypesTheyOffer(LinkedObjectType type, ItemLinkType linkType,
+            bool isAccessible, bool infoLinkGenerated, bool linkGenerated, bool expected)
+        {
+            var details = new LinkDetails
+            {
+                LinkedObjectId = ItemId, LinkedObjectType = type, LinkType = linkType, IsAccessible = isAccessible,
+                IsInfoLinkGenerated = infoLinkGenerated, IsLinkGenerated = linkGenerated,
+                IsEduCatalogItemAndUnassigned = type == LinkedObjectType.EduOffer
+            };
+
+            Assert.Equal(expected, LinkerFactory.CreateLinkAccessor(details, TestData.User(MandatorWithMenu())).IsLinkAccessible());
+            Assert.Equal(linkType, details.LinkType);
         }
 
         [Fact]
