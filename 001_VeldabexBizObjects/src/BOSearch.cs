@@ -12,13 +12,13 @@ namespace Veldabex.BizObjects
     {
         /// <summary>
         /// Deletes the stored search results that hold the item, so that the next search finds
-        /// the item as it is now.
+        /// the item as it is now; all stored results when item_id is null.
         /// </summary>
-        public static void DeleteSearchResultsPhysical(Guid item_id)
+        public static void DeleteSearchResultsPhysical(Guid? item_id)
         {
             using (var db = new DbAccess())
             {
-                db.Execute("sp_DeleteSearchResultsPhysical", new List<SqlParameter> { new SqlParameter("@item_id", item_id) });
+                db.Execute("sp_DeleteSearchResultsPhysical", new List<SqlParameter> { new SqlParameter("@item_id", (object)item_id ?? System.DBNull.Value) });
             }
         }
     }

@@ -284,10 +284,11 @@ namespace Veldabex.BizObjects
         public Result<Core.DTO.TargetGroup> CreateTempVersion(Core.DTO.TargetGroup targetGroup)
         {
             var versioningId = new SqlParameter("@versioning_id", SqlDbType.UniqueIdentifier) { Direction = ParameterDirection.InputOutput, Value = (object)targetGroup.VersioningId ?? DBNull.Value };
+            var id = new SqlParameter("@id", SqlDbType.Int) { Direction = ParameterDirection.InputOutput, Value = (object)targetGroup.Id ?? DBNull.Value };
             var result = DbVersionData.CreateTempVersion("sp_CreateTargetGroupTempVersion", new List<SqlParameter>
             {
                 versioningId,
-                new SqlParameter("@id", (object)targetGroup.Id ?? DBNull.Value),
+                id,
                 new SqlParameter("@mandator_id", targetGroup.MandatorId),
                 new SqlParameter("@title", targetGroup.Title),
                 new SqlParameter("@titleForLearnersAdmin", (object)targetGroup.TitleForLearnersAdmin ?? DBNull.Value),
@@ -304,7 +305,23 @@ namespace Veldabex.BizObjects
             }
             targetGroup.Version = result.Value;
             targetGroup.VersioningId = (Guid)versioningId.Value;
+            targetGroup.Id = id.Value == null || id.Value == DBNull.Value ? targetGroup.Id : Convert.ToInt32(id.Value);
             return Result.Ok(targetGroup);
+        }
+
+        /// <summary>
+        /// The target group in the given version (the current one when version is null), null
+        /// when there is none.
+        /// </summary>
+        public Core.DTO.TargetGroup GetTargetGroup(Guid versioningId, Core.Interfaces.IAppUser currentUser, int? version)
+        {
+            using (IDbConnection connection = Database.CreateConnection())
+            {
+                connection.Open();
+                return connection.QueryFirstOrDefault<Core.DTO.TargetGroup>("sp_GetTargetGroup",
+                    new { versioning_id = versioningId, current_user_id = currentUser.UserId, version },
+                    null, Database.CommandTimeout, CommandType.StoredProcedure);
+            }
         }
 
         public bool RemoveTempVersion(Guid versioningId, int version)

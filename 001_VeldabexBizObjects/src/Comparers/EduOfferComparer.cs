@@ -8,5 +8,7 @@ namespace Veldabex.BizObjects.Comparers
     public static class EduOfferComparer
     {
         public static IEqualityComparer<Veldabex.Core.DTO.EduOffer> DataComparer => ModelComparer<Veldabex.Core.DTO.EduOffer>.Data;
+
+        public static IEqualityComparer<Veldabex.Web.Model.AdminTool.ContentManagement.EduOfferModel> ViewComparer => ModelComparer<Veldabex.Web.Model.AdminTool.ContentManagement.EduOfferModel>.View;
     }
 }

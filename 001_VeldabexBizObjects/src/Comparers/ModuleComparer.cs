@@ -8,5 +8,7 @@ namespace Veldabex.BizObjects.Comparers
     public static class ModuleComparer
     {
         public static IEqualityComparer<Veldabex.Core.DTO.Module> DataComparer => ModelComparer<Veldabex.Core.DTO.Module>.Data;
+
+        public static IEqualityComparer<Veldabex.Web.Model.AdminTool.ContentManagement.ModuleModel> ViewComparer => ModelComparer<Veldabex.Web.Model.AdminTool.ContentManagement.ModuleModel>.View;
     }
 }
