@@ -83,8 +83,9 @@ namespace Veldabex.BizObjects.Mail
             List<AddressedMail> mails = generator.GenerateAddressedMails();
             Context.NotificationUserList = generator.GetNotificationUserList();
 
-            string subject = ReplacePlaceholders(GetTemplateText(template.CodeKey, "subject", languageId), languageId);
-            string body = ReplacePlaceholders(GetTemplateText(template.CodeKey, "body", languageId), languageId);
+            string codeKey = template.CodeKey ?? CodeKey;
+            string subject = ReplacePlaceholders(GetTemplateText(codeKey, "subject", languageId), languageId);
+            string body = ReplacePlaceholders(GetTemplateText(codeKey, "body", languageId), languageId);
             bool sent = false;
             foreach (var mail in mails)
             {

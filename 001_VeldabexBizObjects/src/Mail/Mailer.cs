@@ -62,7 +62,10 @@ namespace Veldabex.BizObjects.Mail
                 return false;
             using (var message = new MailMessage())
             {
-                message.From = mail.From ?? GetSenderAddress(mandator);
+                // Without a sender of the mail or the mandator, the configuration's sender stays.
+                var from = mail.From ?? GetSenderAddress(mandator);
+                if (from != null)
+                    message.From = from;
                 mail.To.ForEach(message.To.Add);
                 mail.CC.ForEach(message.CC.Add);
                 mail.Bcc.ForEach(message.Bcc.Add);
