@@ -1,0 +1,87 @@
+using System;
+using System.Linq;
+using Veldabex.Core.DTO;
+using Veldabex.Core.Enums;
+using Xunit;
+using static Veldabex.BizObjects.Tests.DatabaseTests;
+
+namespace Veldabex.BizObjects.Tests
+{
+    /// <summary>
+    /// The items' jobs run through the business objects against the database made from database/*.sql,
+    /// each test with its own mandator.
+    /// </summary>
+    [Collection("Database")]
+    public class ItemsDatabaseTests
+    {
+        private static Guid SaveItem(Mandator mandator, int userId, string title, string tag, Guid? id = null, int? version = null)
+        {
+            var item = new Item { ItemTypeId = (int)ItemType.Link, Title = title, TitleForLearners = title + " (learners)", Tag = tag, RightGlobal = 1 };
+            return BOItems.SaveItem(userId, mandator.Id, id, item, version);
+        }
+
+        [Fact]
+        public void ItemIsSavedFoundVersionedAndDeleted()
+        {
+            var mandator = NewMandator();
+            int userId = NewUser(mandator, "author");
+            Guid id = SaveItem(mandator, userId, "Safety", "SAFE-1");
+
+            Assert.Equal(new[] { id }, BOItems.GetItemByTag(mandator.Id, "SAFE-1"));
+            Assert.Equal(new[] { id }, BOItems.GetItemByTitle(mandator.Id, "Safety", ItemType.Link));
+            Assert.Equal(mandator.Id, BOItems.GetItemMandatorId(id));
+            Assert.False(BOItems.IsUniqueItemTag("SAFE-1", Guid.Empty, mandator.Id));
+            Assert.True(BOItems.IsUniqueItemTag("SAFE-1", id, mandator.Id));
+
+            Assert.Equal(id, SaveItem(mandator, userId, "Safety at work", "SAFE-1", id, 1));
+            // A save over a version that is no longer the main one is a concurrent edit.
+            Assert.Throws<InvalidOperationException>(() => SaveItem(mandator, userId, "Stale", "SAFE-1", id, 1));
+
+            Assert.Equal(new[] { 2, 1 }, BOItems.GetItemVersions(id).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["version"])));
+            Assert.Equal("Safety at work", BOItems.GetItemTitleById(id));
+            Assert.Equal("Safety at work (learners)", BOItems.GetItemTitleForLearnersById(id));
+            Assert.Equal("Safety", BOItems.GetItemTitle(id, 1));
+            Assert.Equal("Safety", BOItems.GetItemData(id, 1)["title"]);
+            Assert.Null(BOItems.GetItemData(id, 3));
+            Assert.Equal(2, BOItems.GetLastValidVersion(id, null));
+
+            var user = AppUser.Get(userId, false);
+            Assert.True(BOItems.DeleteItem(user, id));
+            Assert.False(BOItems.DeleteItem(user, id));
+            Assert.Empty(BOItems.GetItemByTag(mandator.Id, "SAFE-1"));
+            Assert.True(BOItems.IsUniqueItemTag("SAFE-1", Guid.Empty, mandator.Id));
+        }
+
+        [Fact]
+        public void ItemIsBlockedByAPreconditionUntilPassedAndLockedOnceForAUser()
+        {
+            var mandator = NewMandator();
+            int userId = NewUser(mandator, "learner");
+            Guid first = SaveItem(mandator, userId, "Basics", null), second = SaveItem(mandator, userId, "Advanced", null);
+            var module = Guid.NewGuid();
+            Sql("INSERT INTO tblModules (id, mandator_id, title) VALUES (@module, @mandator, 'Path')", new { module, mandator = mandator.Id });
+            Sql("INSERT INTO tblModuleItems (module_id, item_id, sortOrder, dependsOnPreconditions) VALUES (@module, @first, 0, 0), (@module, @second, 1, 1)", new { module, first, second });
+            Sql("INSERT INTO tblModuleItemDependencies (module_id, item_id, requiredItem_id) VALUES (@module, @second, @first)", new { module, first, second });
+
+            Assert.False(BOItems.IsItemBlocked(first, ItemType.Link, userId, module));
+            Assert.True(BOItems.IsItemBlocked(second, ItemType.Link, userId, module));
+            var reasons = BOItems.GetBlockingReasons(userId, second, module).Value;
+            Assert.True(reasons.isBlockedByItemPrecondition);
+            Assert.False(reasons.isBlockedByItemTimeRestriction);
+            Assert.Equal(ItemType.Link, reasons.ItemType);
+
+            Sql("INSERT INTO tblUserItemStatus (id, user_id, item_id, progressState) VALUES (UUID(), @userId, @first, 4)", new { userId, first });
+            Assert.False(BOItems.IsItemBlocked(second, ItemType.Link, userId, module));
+
+            Sql("UPDATE tblModuleItems SET availableFrom = @from WHERE item_id = @first", new { from = DateTime.Now.AddDays(1), first });
+            Assert.True(BOItems.IsItemBlocked(first, ItemType.Link, userId, module));
+            Assert.True(BOItems.GetBlockingReasons(userId, first, module).Value.isBlockedByItemTimeRestriction);
+
+            Assert.True(BOItems.LockUserItem(userId, 0, first, second));
+            Assert.False(BOItems.LockUserItem(userId, 100, second));
+            Assert.True(BOItems.UnlockUserItem(userId, first, second));
+            Assert.False(BOItems.UnlockUserItem(userId, first));
+            Assert.True(BOItems.LockUserItem(userId, second));
+        }
+    }
+}
