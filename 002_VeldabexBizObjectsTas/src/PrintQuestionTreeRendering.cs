@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Questions;
 using WELRODOR.Utils;
-using Veldabex.BizObjects.Tas.CaseSets;
-using Veldabex.BizObjects.Tas.Recipients;
 using Veldabex.BizObjects.Tas.Categories;
 
 namespace Veldabex.BizObjects.Tas

@@ -3,8 +3,6 @@ using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.BizObjects.ViewModelManager;
 using Veldabex.Web.UI.ViewModel.Tabs;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.BizObjects.Tas.ViewModelManager.Base;
-using Veldabex.Core.BizObject;
 using Veldabex.Web.UI.ViewModel;
 
 namespace Veldabex.BizObjects.Tas.ViewModelManager
