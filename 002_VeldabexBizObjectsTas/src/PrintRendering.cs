@@ -15,7 +15,7 @@ namespace Veldabex.BizObjects.Tas
     /// PDF step prints (RenderToWriter). A rendering made for a parent draws into the parent's
     /// Root. Run renders the object of Id into Writer, whose text HtmlCode collects.
     /// </summary>
-    public abstract class PrintRendering : LongTermOperationBase
+    public abstract partial class PrintRendering : LongTermOperationBase
     {
         private readonly List<DocumentPage> _pages = new List<DocumentPage>();
         private readonly XmlElement _root;
