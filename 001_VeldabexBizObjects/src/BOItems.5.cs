@@ -46,7 +46,7 @@ namespace Veldabex.BizObjects {
             List<ProgressState> statusFilter = null) {
 
             // Undefined maps to null so the procedure applies no item type filter, and a null
-            // status list likewise sends null instead of an empty table. The ProgressState values
+            // status list sends an empty table, which filters nothing. The ProgressState values
             // are cast to int and sent as the "value" column of dbo.typeIntList.
             DynamicParameters parameters = new DynamicParameters(new {
                 user_id = userId,
@@ -55,7 +55,7 @@ namespace Veldabex.BizObjects {
                 PageSize = recordsPerPage,
                 TopicAreaId = topicAreaId,
                 ItemType = (itemType == ItemType.Unknown) ? null : itemType,
-                ProgressStateFilterList = statusFilter == null ? null : statusFilter.Cast<int>().ToList().ConvertToDataTable("value").
+                ProgressStateFilterList = (statusFilter ?? new List<ProgressState>()).Cast<int>().ToList().ConvertToDataTable("value").
                                                  AsTableValuedParameter("dbo.typeIntList")
             });
             // The total row count comes back through this output parameter and can only be read

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
@@ -16,7 +17,7 @@ namespace Veldabex.BizObjects.Tests
     {
         private static Guid SaveItem(Mandator mandator, int userId, string title, string tag, Guid? id = null, int? version = null)
         {
-            var item = new Item { ItemTypeId = (int)ItemType.Link, Title = title, TitleForLearners = title + " (learners)", Tag = tag, RightGlobal = 1 };
+            var item = new Item { ItemTypeId = (int)ItemType.Link, IsAvailableForLearners = 1, Title = title, TitleForLearners = title + " (learners)", Tag = tag, RightGlobal = 1 };
             return BOItems.SaveItem(userId, mandator.Id, id, item, version);
         }
 
@@ -82,6 +83,35 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(BOItems.UnlockUserItem(userId, first, second));
             Assert.False(BOItems.UnlockUserItem(userId, first));
             Assert.True(BOItems.LockUserItem(userId, second));
+        }
+            [Fact]
+        public void LearnerTilesShowTheAssignedAndBookedItemsWithTheirProgress()
+        {
+            var mandator = NewMandator();
+            int userId = NewUser(mandator, "learner");
+            Guid assigned = SaveItem(mandator, userId, "Assigned", null), booked = SaveItem(mandator, userId, "Booked", null);
+            Guid requested = SaveItem(mandator, userId, "Requested", null), deleted = SaveItem(mandator, userId, "Deleted", null);
+            Sql("INSERT INTO tblUserItemAssignments (user_id, item_id) VALUES (@userId, @assigned), (@userId, @deleted)", new { userId, assigned, deleted });
+            Sql("INSERT INTO tblUserItemBookingStatus (user_id, item_id, mandator_id, bookingState) VALUES (@userId, @booked, @mandator, 3), (@userId, @requested, @mandator, 1)",
+                new { userId, booked, requested, mandator = mandator.Id });
+            Sql("INSERT INTO tblTrainings (id, mandator_id, beginDate, endDate) VALUES (@booked, @mandator, @begin, @begin)", new { booked, mandator = mandator.Id, begin = new DateTime(2030, 5, 6) });
+            Sql("UPDATE tblItems SET deleted = NOW() WHERE id = @deleted", new { deleted });
+            var uri = new Uri("http://127.0.0.1/learner");
+
+            var tiles = BOItems.GetAssignedItemTileEntries(userId, mandator.Id, 0, 10, "http://127.0.0.1/", uri);
+            Assert.Equal(new[] { booked, assigned }, tiles.Select(t => t.ItemId));
+            Assert.Equal(new DateTime(2030, 5, 6), tiles[0].StartDate);
+            Assert.Equal("Assigned (learners)", tiles[1].Title);
+
+            Assert.Equal(new[] { booked }, BOItems.GetAssignedItemTileEntries(userId, mandator.Id, 0, 10, "http://127.0.0.1/", uri,
+                statusFilter: new List<ProgressState> { ProgressState.Booked }).Select(t => t.ItemId));
+            Sql("INSERT INTO tblUserItemStatus (id, user_id, item_id, progressState) VALUES (UUID(), @userId, @assigned, 3)", new { userId, assigned });
+            Assert.Equal(new[] { assigned }, BOItems.GetAssignedItemTileEntries(userId, mandator.Id, 0, 10, "http://127.0.0.1/", uri,
+                statusFilter: new List<ProgressState> { ProgressState.InProgress }).Select(t => t.ItemId));
+            Assert.Equal(new[] { assigned }, BOItems.GetAssignedItemTileEntries(userId, mandator.Id, 1, 1, "http://127.0.0.1/", uri).Select(t => t.ItemId));
+
+            var direct = new BOItems().List(new EntitySpec { UserId = userId, MandatorId = mandator.Id }).ToList();
+            Assert.Equal(new[] { assigned }, direct.Select(r => (Guid)r.id));
         }
     }
 }
