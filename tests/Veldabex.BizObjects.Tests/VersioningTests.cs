@@ -215,5 +215,96 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(ItemMapper.MapViewToDto(null, MandatorId).Failure);
             Assert.True(LinkMapper.MapDtoToView(null, null).Failure);
         }
+
+        /// <summary>
+        /// Records what the item and link stores are asked to stage and reset.
+        /// </summary>
+        private sealed class ItemStore : IItemData, ILinkData, IItemOUPermissionsData
+        {
+            public readonly List<string> Calls = new List<string>();
+
+            public Result<Item> CreateTempVersion(Item item, int currentUserId)
+            {
+                Calls.Add("item:" + item.Title);
+                item.Version++;
+                return Result.Ok(item);
+            }
+
+            public bool RemoveTempVersion(Guid id, int version)
+            {
+                Calls.Add("remove:" + version);
+                return true;
+            }
+
+            public Result ResetItemRequalification(Guid itemId)
+            {
+                Calls.Add("reset requalification");
+                return Result.Ok();
+            }
+
+            public Result ClearCalendarYearlyNotificationDates(Guid item_id)
+            {
+                Calls.Add("clear notification dates");
+                return Result.Ok();
+            }
+
+            public LinkModel GetLink(Guid id, Core.Interfaces.IAppUser appUser) => null;
+
+            public LinkModel GetLinkWithoutPermissionCheck(Guid id, Core.Interfaces.IAppUser appUser) => null;
+
+            public Result<Link> CreateTempVersion(Link link)
+            {
+                Calls.Add("link:" + link.Url);
+                return Result.Ok(link);
+            }
+
+            public Result<ItemOUPermissions> CreateOUPermissionsTempVersion(ItemOUPermissions permissions)
+            {
+                Calls.Add("permissions");
+                return Result.Ok(permissions);
+            }
+
+            public bool RemoveOUPermissionsTempVersion(Guid itemId, int version) => true;
+        }
+
+        private static LinkModel SavedLink()
+        {
+            var link = new LinkModel { Id = ItemId, Version = 3, Title = "Safety rules", Url = "https://intranet.example/safety", RequalificationPeriodType = 2 };
+            link.Authorization.OrganisationUnitsPermissions = Permissions((UnitA, Right.View));
+            return link;
+        }
+
+        [Fact]
+        public void LinkCoordinatorCommitsOnlyTheChangedParts()
+        {
+            var original = SavedLink();
+            var modified = WELRODOR.Utils.DeepCopy.Clone(original);
+            var store = new ItemStore();
+            var versions = new VersionStore();
+
+            var unchanged = new LinkVersioningCoordinator(store, store, store, new VersionCommitManager(versions)).SaveVersion(original, modified, MandatorId, 7);
+
+            Assert.False(unchanged.Value);
+            Assert.Empty(store.Calls);
+            Assert.Empty(versions.Committed);
+
+            modified.Title = "Safety rules 2025";
+            modified.RequalificationPeriodType = null;
+            var changed = new LinkVersioningCoordinator(store, store, store, new VersionCommitManager(versions)).SaveVersion(original, modified, MandatorId, 7);
+
+            Assert.True(changed.Value);
+            Assert.Equal(new[] { "item:Safety rules 2025", "reset requalification" }, store.Calls);
+            Assert.Equal(new[] { "tblItems", "tblLinks", "tblItemsOUPermissions" }, versions.Committed.Select(c => c.TableName));
+        }
+
+        [Fact]
+        public void LinkCoordinatorNeedsAnId()
+        {
+            var store = new ItemStore();
+            var result = new LinkVersioningCoordinator(store, store, store, new VersionCommitManager(new VersionStore())).SaveVersion(null, new LinkModel(), MandatorId, 7);
+
+            Assert.True(result.Failure);
+            Assert.Empty(store.Calls);
+        }
     }
 }
