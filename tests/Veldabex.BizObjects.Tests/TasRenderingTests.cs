@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using Veldabex.BizObjects.CalendarYearlyCertification;
 using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.Export;
+using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
 using Xunit;
@@ -59,6 +61,53 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("<div>First aid</div></td><td align=\"left\" valign=\"top\" class=\"CategoryText\"><div>9</div>", text);
             Assert.Contains("<div class=\"PageHtmlFooter\"><b>internal</b></div>", text);
             Assert.InRange(list.AvailableHeight, 0, options.PageContentHeight - 1);
+        }
+
+        [Theory]
+        [InlineData(0, "N")]
+        [InlineData(4, "IV")]
+        [InlineData(1994, "MCMXCIV")]
+        [InlineData(3999, "MMMCMXCIX")]
+        public void FeedbackTopicsAreNumberedInRomanNumerals(int number, string roman)
+        {
+            Assert.Equal(roman, FeedbackEvaluation.NumberToRoman(number));
+            Assert.Throws<ArgumentException>(() => FeedbackEvaluation.NumberToRoman(-1));
+            Assert.Throws<ArgumentException>(() => FeedbackEvaluation.NumberToRoman(4000));
+        }
+
+        private static MultilingualText Text(string text, int languageId)
+        {
+            var result = new MultilingualText();
+            result.AddText(text, languageId);
+            return result;
+        }
+
+        [Theory]
+        [InlineData(true, "2", "0")]
+        [InlineData(false, "X", "")]
+        public void FeedbackQuestionResultCountsEachChoiceOverTheParticipants(bool displayCount, string rightCell, string wrongCell)
+        {
+            AppUser user = TestData.User(TestData.Mandator());
+            Question reference = TestEngineTests.ChoiceQuestion(out AnswerPartChoice right, out AnswerPartChoice wrong);
+            var part = (QuestionPart)reference.QuestionElements[0];
+            part.LayoutableElements.Insert(0, Text("<p>Is the exit free?</p>", user.LanguageId));
+            right.LayoutableElements.Add(Text("Yes", user.LanguageId));
+            wrong.LayoutableElements.Add(Text("No", user.LanguageId));
+            var participants = new List<Question>();
+            for (int i = 0; i < 2; i++)
+            {
+                var copy = (Question)reference.Clone();
+                ((QuestionPart)copy.QuestionElements[0]).Answers.Add(AnswerChoice.New(right.Id));
+                participants.Add(copy);
+            }
+
+            var table = (System.Web.UI.WebControls.Table)new FeedbackEvaluation(user).RenderQuestionResult(reference, participants, displayCount, false, displayQuestionName: false);
+
+            string[] CellTexts(int row) => table.Rows[row].Cells.Cast<System.Web.UI.WebControls.TableCell>()
+                .Select(c => string.Concat(c.Controls.OfType<System.Web.UI.WebControls.Label>().Select(l => l.Text))).ToArray();
+            Assert.Equal(new[] { "", "Yes", "No" }, CellTexts(0));
+            Assert.Equal(new[] { "Is the exit free?", rightCell, wrongCell }, CellTexts(1));
+            Assert.Equal("question", table.Attributes["type"]);
         }
     }
 

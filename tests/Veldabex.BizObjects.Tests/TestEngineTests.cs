@@ -61,8 +61,8 @@ namespace Veldabex.BizObjects.Tests
             QuestionPartChoice part = QuestionPartChoice.New();
             right = AnswerPartChoice.New();
             wrong = AnswerPartChoice.New();
-            part.AnswerParts.Add(right);
-            part.AnswerParts.Add(wrong);
+            part.LayoutableElements.Add(right);
+            part.LayoutableElements.Add(wrong);
             part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(right.Id), true));
             part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(wrong.Id), false));
             q.AddElement(part);

@@ -91,6 +91,12 @@ namespace Veldabex.BizObjects.Tas.Questions
                     return AnswerChoice.NewFromXml(reader, options);
                 case "AnswerHotspot":
                     return AnswerHotspot.NewFromXml(reader, options);
+                case "AnswerValueText":
+                    return AnswerValueText.NewFromXml(reader, options);
+                case "AnswerValueNumber":
+                    return AnswerValueNumber.NewFromXml(reader, options);
+                case "AnswerValueDate":
+                    return AnswerValueDate.NewFromXml(reader, options);
                 default:
                     throw new ArgumentException("AnswerSpecification.AnswerFromXml: unknown answer (" + reader.Name + ")");
             }

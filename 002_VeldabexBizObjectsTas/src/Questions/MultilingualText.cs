@@ -53,16 +53,15 @@ namespace Veldabex.BizObjects.Tas.Questions
         }
 
         /// <summary>
-        /// The texts of the MultilingualText elements in the list, those inside rich elements
-        /// included, in the given language (with fallback, else the first language that has one),
-        /// stripped as given, each ending a line.
+        /// The texts of the MultilingualText elements in the list in the given language (with
+        /// fallback, else the first language that has one), stripped as given, one a line.
         /// </summary>
         public static string GetAllTexts(List<LayoutableElement> elements, int languageId, HtmlStringTools.EStripType stripType = HtmlStringTools.EStripType.keepHTML, bool fallback = false)
         {
             StringBuilder sb = new StringBuilder();
             foreach (LayoutableElement element in elements)
             {
-                string text = element is MultilingualText mt ? mt.GetText(languageId, fallback) : GetAllTexts(element.LayoutableElements, languageId, HtmlStringTools.EStripType.keepHTML, fallback);
+                string text = (element as MultilingualText)?.GetText(languageId, fallback);
                 if (!string.IsNullOrEmpty(text))
                 {
                     if (sb.Length > 0)

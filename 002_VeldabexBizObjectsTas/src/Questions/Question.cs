@@ -54,6 +54,14 @@ namespace Veldabex.BizObjects.Tas.Questions
         public int Version = 0;
         public string NumberPrefix = "";
         public int NumberSuffix = 0;
+
+        /// <summary>
+        /// The question's number, its prefix followed by its suffix; empty while it has none.
+        /// </summary>
+        public string Number
+        {
+            get { return NumberSuffix > 0 ? NumberPrefix + NumberSuffix : ""; }
+        }
         public bool Locked;
         public int? LockedByUser;
         public DateTime? LockedTime;
@@ -132,6 +140,36 @@ namespace Veldabex.BizObjects.Tas.Questions
                 }
                 return result;
             }
+        }
+
+        /// <summary>
+        /// The sub-question with the id, searched through nested questions; null if there is none.
+        /// </summary>
+        public Question GetSubQuestion(Guid id)
+        {
+            return GetChildElement(id) as Question;
+        }
+
+        /// <summary>
+        /// The element with the id among this question's elements and those of its parts and
+        /// nested questions; null if there is none.
+        /// </summary>
+        public QuestionElement GetChildElement(Guid id)
+        {
+            Stack<QuestionElement> stack = new Stack<QuestionElement>(LayoutableElements);
+            while (stack.Count > 0)
+            {
+                QuestionElement element = stack.Pop();
+                if (element.Id == id)
+                {
+                    return element;
+                }
+                foreach (LayoutableElement child in element.LayoutableElements)
+                {
+                    stack.Push(child);
+                }
+            }
+            return null;
         }
 
         /// <summary>

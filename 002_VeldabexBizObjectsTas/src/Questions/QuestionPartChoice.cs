@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 
 namespace Veldabex.BizObjects.Tas.Questions
@@ -12,9 +13,6 @@ namespace Veldabex.BizObjects.Tas.Questions
     public class QuestionPartChoice : QuestionPart
     {
         private const string XML_TAG_ROOT = "QuestionPartChoice";
-        private const string XML_TAG_ANSWERPARTS = "AnswerParts";
-
-        private List<AnswerPartChoice> _answerParts = new List<AnswerPartChoice>();
 
         private QuestionPartChoice()
         {
@@ -22,10 +20,6 @@ namespace Veldabex.BizObjects.Tas.Questions
 
         protected QuestionPartChoice(QuestionPartChoice that) : base(that)
         {
-            foreach (AnswerPartChoice part in that._answerParts)
-            {
-                _answerParts.Add((AnswerPartChoice)part.Clone());
-            }
         }
 
         public static QuestionPartChoice New()
@@ -40,18 +34,12 @@ namespace Veldabex.BizObjects.Tas.Questions
             return result;
         }
 
+        /// <summary>
+        /// The answer parts among the layoutable elements, in their order.
+        /// </summary>
         public List<AnswerPartChoice> AnswerParts
         {
-            get { return _answerParts; }
-        }
-
-        public override void FillListOfMultilingualBinaries(List<MultilingualBinary> list)
-        {
-            base.FillListOfMultilingualBinaries(list);
-            foreach (AnswerPartChoice part in _answerParts)
-            {
-                part.FillListOfMultilingualBinaries(list);
-            }
+            get { return LayoutableElements.OfType<AnswerPartChoice>().ToList(); }
         }
 
         public override void FromXml(XmlReader reader, SerializeOptions options)
@@ -61,33 +49,13 @@ namespace Veldabex.BizObjects.Tas.Questions
             {
                 throw new ArgumentException("QuestionPartChoice.FromXml: Couldn't find root tag (QuestionPartChoice), read " + reader.Name);
             }
-            ReadPart(reader, options, XML_TAG_ROOT, child =>
-            {
-                if (child.Name == XML_TAG_ANSWERPARTS && !child.IsEmptyElement)
-                {
-                    child.Read();
-                    while (!(child.Name == XML_TAG_ANSWERPARTS && child.NodeType == XmlNodeType.EndElement))
-                    {
-                        if (child.NodeType == XmlNodeType.Element)
-                        {
-                            _answerParts.Add((AnswerPartChoice)QuestionElement.NewFromXml(child, options));
-                        }
-                        child.Read();
-                    }
-                }
-            });
+            ReadPart(reader, options, XML_TAG_ROOT, null);
         }
 
         public override void ToXml(XmlWriter writer, SerializeOptions options)
         {
             writer.WriteStartElement(XML_TAG_ROOT);
             WritePart(writer, options);
-            writer.WriteStartElement(XML_TAG_ANSWERPARTS);
-            foreach (AnswerPartChoice part in _answerParts)
-            {
-                part.ToXml(writer, options);
-            }
-            writer.WriteEndElement();
             writer.WriteEndElement();
         }
 

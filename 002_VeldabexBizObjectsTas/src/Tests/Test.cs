@@ -70,6 +70,11 @@ namespace Veldabex.BizObjects.Tas.Tests
         public string Tag;
         public TestMode Mode = TestMode.Exam;
         public MixQuestionsMode MixQuestions = MixQuestionsMode.MixQuestions;
+
+        public MixQuestionsMode QuestionOrdering
+        {
+            get { return MixQuestions; }
+        }
         public TasPlayer PlayerId = TasPlayer.Plan1;
         public ItemType ItemType;
         public int? LearningTypeId;

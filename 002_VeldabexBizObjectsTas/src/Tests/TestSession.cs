@@ -123,25 +123,8 @@ namespace Veldabex.BizObjects.Tas.Tests
                 part.PauseIsSkipable = testPart.PauseIsSkipable;
                 foreach (QuestionBlock block in testPart.QuestionBlocks)
                 {
-                    if (block.BasePool == null)
+                    foreach (TestSessionQuestion tsq in block.GetSessionQuestions(excluded, dl, true, test.MandatorId, session.Mode, test.MixQuestions))
                     {
-                        continue;
-                    }
-                    QuestionSelector selector = QuestionSelector.New(session.Mode, block.BasePool, dl, test.MandatorId, test.MixQuestions);
-                    if (selector == null)
-                    {
-                        continue;
-                    }
-                    List<Guid> ids = selector.SelectQuestions(block.GetQuestionCount(), block.BasePool.GetDifficultyDistribution(), excluded);
-                    foreach (Guid id in ids)
-                    {
-                        Question question = dl.GetQuestion(id, SerializeOptions.Default);
-                        if (question == null)
-                        {
-                            continue;
-                        }
-                        TestSessionQuestion tsq = TestSessionQuestion.New((Question)question.Clone());
-                        tsq.TopicId = block.TopicId;
                         tsq.TestPartId = testPart.Id;
                         tsq.IndexWithinPart = part.SessionQuestions.Count;
                         tsq.UnsortedQuestionIndexWithinPart = part.SessionQuestions.Count;
