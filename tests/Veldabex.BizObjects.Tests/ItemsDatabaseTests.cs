@@ -113,5 +113,37 @@ namespace Veldabex.BizObjects.Tests
             var direct = new BOItems().List(new EntitySpec { UserId = userId, MandatorId = mandator.Id }).ToList();
             Assert.Equal(new[] { assigned }, direct.Select(r => (Guid)r.id));
         }
+            [Fact]
+        public void PassedItemIsAlertedForRecertificationAndExpiresAfterItsSpan()
+        {
+            var mandator = NewMandator();
+            int admin = NewUser(mandator, "admin"), alerted = NewUser(mandator, "alerted"), expired = NewUser(mandator, "expired");
+            var item = new Item { ItemTypeId = (int)ItemType.Test, IsAvailableForLearners = 1, Title = "Fire safety", RightGlobal = 1,
+                OverrideSpanMonths = 12, OverrideAlertSpanMonths = 2, Override2ndAlertSpanWeeks = 2 };
+            Guid id = BOItems.SaveItem(admin, mandator.Id, null, item);
+            DateTime alertedPass = DateTime.Now.AddMonths(-11), expiredPass = DateTime.Now.AddMonths(-13);
+            Sql("INSERT INTO tblUserItemStatus (id, user_id, item_id, progressState, startDate, endDate) VALUES (UUID(), @alerted, @id, 4, @alertedPass, @alertedPass), (UUID(), @expired, @id, 4, @expiredPass, @expiredPass)",
+                new { alerted, expired, id, alertedPass, expiredPass });
+
+            var due = BOExpiredItems.GetItemsForExpiration(mandator, null, null).Rows.Cast<System.Data.DataRow>()
+                .ToDictionary(r => Convert.ToInt32(r["user_id"]), r => Convert.ToInt32(r["expirationAction"]));
+            Assert.Equal(new Dictionary<int, int> { { alerted, (int)BOExpiredItems.ExpirationAction.SendAlert }, { expired, (int)BOExpiredItems.ExpirationAction.Expire } }, due);
+            Assert.Equal(new[] { alerted }, BOExpiredItems.GetUsersItemsForReCertification(mandator.Id, null).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["user_id"])));
+            Assert.Equal(alertedPass.AddMonths(12).Date, Convert.ToDateTime(BOExpiredItems.GetItemPassedDates(alerted, id)["expirationDate"]).Date);
+
+            BOExpiredItems.ExpireModuleItem(alerted, id, BOExpiredItems.ExpirationAction.SendAlert, false, admin, default(StatusChangeReasons));
+            BOExpiredItems.ExpireModuleItem(expired, id, BOExpiredItems.ExpirationAction.Expire, false, admin, default(StatusChangeReasons));
+            Assert.Equal(0, BOExpiredItems.GetItemsForExpiration(mandator, id, null).Rows.Count);
+            Assert.Equal(1, Convert.ToInt32(BOExpiredItems.GetModuleItemExpiration(alerted, id)["status"]));
+            Assert.Equal(0, Convert.ToInt32(BOExpiredItems.GetModuleItemExpiration(expired, id)["status"]));
+            // The expired item is open again: the user's newest status is untouched.
+            Assert.Equal(1, Scalar<int>("SELECT progressState FROM tblUserItemStatus WHERE user_id = @expired ORDER BY startDate DESC LIMIT 1", new { expired }));
+
+            Assert.False(BOExpiredItems.IsReadyForVoluntaryOverride(alerted, id));
+            BOExpiredItems.ActivateReadyForNewScore(alerted, id);
+            Assert.True(BOExpiredItems.IsReadyForVoluntaryOverride(alerted, id, out var trigger));
+            Assert.Equal(VoluntaryOverrideTrigger.ReadyForNewScore, trigger);
+            Assert.False(BOExpiredItems.IsReadyForVoluntaryOverride(expired, id));
+        }
     }
 }
