@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using WELRODOR.Utils;
 using log4net;
 using Veldabex.DataAccess;
-using Veldabex.Web.UI.Utils;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.Tests;
@@ -17,6 +16,7 @@ using Veldabex.Core.Enums;
 using Veldabex.Web.ViewModel.DTO.React;
 using Veldabex.Web.ViewModel.DTO.React.Enums;
 using Veldabex.Web.UI.ViewModel;
+using Tabs = Veldabex.Web.UI.ViewModel.Tabs;
 using Veldabex.Web.UI.ViewModel.DTO.React;
 
 namespace Veldabex.BizObjects.Tas.DataLayers
