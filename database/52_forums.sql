@@ -1,4 +1,4 @@
--- Forums (BOForums): a forum (an item of type 4) for everyone of the mandator or for its target groups or themes,
+-- Forums (BOForums): a forum (an item of type 4, made here and saved by sp_SaveItem) for everyone of the mandator or for its target groups or themes,
 -- its threads, each with a tree of messages (the thread's first message has no parent), and which user read which
 -- message when.
 
@@ -64,6 +64,7 @@ CREATE PROCEDURE sp_CreateForum(IN mandator_id CHAR(36), IN parent_id CHAR(36), 
   IN remind_receipients LONGTEXT, IN current_user_id INT, OUT forum_id CHAR(36), IN recipientsNotifications INT)
 BEGIN
   SET forum_id = UUID();
+  INSERT INTO tblItems (id, mandator_id, itemType_id) VALUES (forum_id, mandator_id, 4);
   INSERT INTO tblForums (id, mandator_id, parent_id, dependencyType_id, remind_admins, remind_receipients, recipientsNotifications, createdBy_user_id)
   VALUES (forum_id, mandator_id, parent_id, IFNULL(dependencyType_id, 0), IFNULL(remind_admins, 0), remind_receipients, IFNULL(recipientsNotifications, 0), current_user_id);
 END //
@@ -95,6 +96,7 @@ BEGIN
   DELETE FROM tblForumThemes WHERE tblForumThemes.forum_id = forum_id;
   DELETE FROM tblForums WHERE id = forum_id;
   SET RETURN_VALUE = IF(ROW_COUNT() = 1, 0, 1);
+  DELETE FROM tblItems WHERE id = forum_id AND itemType_id = 4;
 END //
 
 CREATE PROCEDURE sp_ApplyForumToTargetGroup(IN forum_id CHAR(36), IN targetgroup_id INT)
@@ -117,12 +119,12 @@ BEGIN
   DELETE FROM tblForumThemes WHERE tblForumThemes.forum_id = forum_id AND (theme_id IS NULL OR tblForumThemes.theme_id = theme_id);
 END //
 
--- A forum of target groups is blocked for a user in none of them (RETURN_VALUE 1).
+-- 1 where the forum is blocked for the user in a module (see sp_ItemBlocking), else 0.
 CREATE PROCEDURE fn_IsForumBlockedForUser(IN user_id INT, IN item_id CHAR(36), OUT RETURN_VALUE INT)
 BEGIN
-  SET RETURN_VALUE = IF(EXISTS (SELECT 1 FROM tblForums f WHERE f.id = item_id AND f.dependencyType_id = 1)
-    AND NOT EXISTS (SELECT 1 FROM tblForumTargetGroups t JOIN tblTargetGroupUsers g ON g.targetGroup_id = t.targetGroup_id
-      WHERE t.forum_id = item_id AND g.user_id = user_id AND (g.validFrom IS NULL OR g.validFrom <= NOW(3)) AND (g.validTo IS NULL OR g.validTo >= NOW(3))), 1, 0);
+  DECLARE v_moduleTime, v_itemTime, v_precondition BOOLEAN;
+  CALL sp_ItemBlocking(user_id, item_id, NULL, v_moduleTime, v_itemTime, v_precondition);
+  SET RETURN_VALUE = IF(v_moduleTime OR v_itemTime OR v_precondition, 1, 0);
 END //
 
 -- Starts a thread with its first message.
@@ -283,31 +285,3 @@ END //
 
 DELIMITER ;
 
-DELIMITER //
-
--- Saves an item (forums and data-exchange areas are items) under its id, or under a new id, and returns the id.
--- Made only where no other script has made it.
-CREATE PROCEDURE IF NOT EXISTS sp_SaveItem(IN isAvailableForEduCatalog BOOLEAN, IN isRestrictedByTargetGroup BOOLEAN, IN costs DECIMAL(18, 2),
-  IN cancellationPolicy LONGTEXT, IN requirements LONGTEXT, IN contact_id CHAR(36), IN isPermissionRequired BOOLEAN, IN ratingReminderWeeks INT,
-  IN infoUrl VARCHAR(2000), IN maximumParticipants INT, IN current_user_id INT, IN mandator_id CHAR(36), IN item_id CHAR(36), IN itemType_id INT,
-  IN isExternal INT, IN learningType_id INT, IN learningContent LONGTEXT, IN hasEducationTimePrecondition BOOLEAN,
-  IN firstReminderVariantTemplate_id CHAR(36), IN secondReminderVariantTemplate_id CHAR(36), IN expirationReminderVariantTemplate_id CHAR(36),
-  IN beginReminderVariantTemplate_id CHAR(36), IN certificate_id CHAR(36), IN tag VARCHAR(400), IN tag2 VARCHAR(400), IN isAvailableForLearners INT,
-  IN isVisibleInEducationCard INT, IN title VARCHAR(400), IN titleForLearners VARCHAR(1000), IN description LONGTEXT, IN educationTime INT,
-  IN canRescore INT, IN canRescoreAfterExpiration INT, IN override2ndAlertSpanWeeks INT, IN overrideAlertSpanMonths INT, IN overrideInitialMonths INT,
-  IN overrideSpanMonths INT, IN requalificationPeriodType INT, IN newCreditPointsSpanMonths INT, IN language_id INT, IN image_file_id CHAR(36),
-  IN globalRight INT, IN owner_id INT, IN contentOwner VARCHAR(400), IN trainerInfo LONGTEXT, IN deleteAfterYears INT, IN certificationType INT,
-  IN certYearlyInterval INT, IN certYearlyStartYear INT, IN isRateable BOOLEAN, IN showRatingFromOthers BOOLEAN, IN isReadonly BOOLEAN,
-  IN isLinkGenerated BOOLEAN, IN isInfoLinkGenerated BOOLEAN, IN managerFirstReminderNotificationRecipients INT,
-  IN managerFirstReminderNotificationVariant_id CHAR(36), IN managerSecondReminderNotificationRecipients INT,
-  IN managerSecondReminderNotificationVariant_id CHAR(36), IN versionToUpdate INT)
-BEGIN
-  DECLARE v_id CHAR(36) DEFAULT IFNULL(item_id, UUID());
-  INSERT INTO tblItems (id, mandator_id, itemType_id, title, description, isExternal, statusDeleteAfterYears)
-  VALUES (v_id, mandator_id, itemType_id, title, description, IFNULL(isExternal, 0), deleteAfterYears)
-  ON DUPLICATE KEY UPDATE title = VALUES(title), description = VALUES(description), isExternal = VALUES(isExternal),
-    statusDeleteAfterYears = VALUES(statusDeleteAfterYears), version = version + 1;
-  SELECT v_id AS id;
-END //
-
-DELIMITER ;
