@@ -268,10 +268,12 @@ BEGIN
   VALUES (id, mandator_id, area_id, filename, name, description, mimetype, IFNULL(fileClass, 0), LENGTH(filedata), filedata, links, user_id);
 END //
 
-CREATE PROCEDURE sp_GetModule(IN module_id CHAR(36))
+-- The module in the given version, else its current one (viewMode: ModuleViewMode).
+CREATE PROCEDURE sp_GetModule(IN module_id CHAR(36), IN current_user_id INT, IN version INT)
 BEGIN
-  SELECT m.id, m.mandator_id, m.title, m.titleForLearners, m.description AS SeminarDescription
-  FROM tblModules m WHERE m.id = module_id AND m.isTempVersion = 0;
+  SELECT m.id, m.version, m.mandator_id, m.title, m.titleForLearners, m.description AS SeminarDescription, m.viewMode,
+    m.target, m.participants, m.courseUnits, m.trainers
+  FROM tblModules m WHERE m.id = module_id AND (m.version = version OR (version IS NULL AND m.isTempVersion = 0));
 END //
 
 -- A module in a version (its main version where version is NULL) as the Module class reads it.

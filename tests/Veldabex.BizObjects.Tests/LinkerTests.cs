@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web;
+using Dapper;
 using Veldabex.BizObjects.LearnerDesktop.Navigation;
 using Veldabex.BizObjects.Linker;
 using Veldabex.BizObjects.Linker.AccessibilityCheckers;
 using Veldabex.BizObjects.Linker.Generators;
+using Veldabex.BizObjects.ViewModelManager;
 using Veldabex.Core.Enums;
+using Veldabex.DataAccess;
+using Veldabex.Web.UI.ViewModel.Tabs;
 using Xunit;
 
 namespace Veldabex.BizObjects.Tests
@@ -181,6 +186,86 @@ namespace Veldabex.BizObjects.Tests
 
             Assert.Equal(expected, link.DisplayClass);
             Assert.Equal("_self", link.Target);
+        }
+    }
+
+    /// <summary>
+    /// The info tabs and the module links, filled from the database made from database/*.sql.
+    /// </summary>
+    [Collection("Database")]
+    public class LinkerDatabaseTests
+    {
+        private static readonly Guid MandatorId = Guid.NewGuid();
+
+        private static void Sql(string sql, object parameters = null)
+        {
+            using (var connection = Database.CreateConnection())
+            {
+                connection.Open();
+                connection.Execute(sql, parameters);
+            }
+        }
+
+        private static Guid NewModule(int viewMode)
+        {
+            var id = Guid.NewGuid();
+            Sql("INSERT INTO tblItems (id, mandator_id, itemType_id, title, trainerInfo, tag) VALUES (@id, @m, 4, 'Safety', 'Two trainers', 'SAFE-1')", new { id, m = MandatorId });
+            Sql("INSERT INTO tblModules (id, mandator_id, title, viewMode, target, participants, trainers) VALUES (@id, @m, 'Safety', @viewMode, 'Work safely', 'Everyone', 'Ann Lee')",
+                new { id, m = MandatorId, viewMode });
+            return id;
+        }
+
+        [Fact]
+        public void ModuleDetailTabHoldsTheItemsAndTheModulesTexts()
+        {
+            var module = NewModule(0);
+            var props = new DetailModuleInfoTab.Properties();
+
+            LoadDetailModuleInfoProperties.Load(module, null, props);
+
+            Assert.Equal(new[] { "Two trainers", "SAFE-1", "Work safely", "Everyone", "Ann Lee" },
+                new[] { props.TrainerInfo.Value, props.CodeKey.Value, props.LearningTarget.Value, props.Participants.Value, props.Trainers.Value });
+            Assert.False(props.CourseUnits.HasValue);
+        }
+
+        [Theory]
+        [InlineData(0, "ModuleInfoList")]
+        [InlineData(1, "ModuleInfoGrouping")]
+        [InlineData(2, "ModuleInfoLearningPath")]
+        public void ModuleInfoLinkOpensTheSubRoomOfItsViewMode(int viewMode, string subRoom)
+        {
+            var module = NewModule(viewMode);
+            var mandator = TestData.Mandator();
+            mandator.MenuManager = new MenuManager(new MenuEntry[0]);
+            var spec = new LinkSpecification(ItemLinkType.Direct) { LinkedObjectId = module, LinkedObjectType = LinkedObjectType.Module };
+
+            var link = new Uri(LinkerFactory.CreateGenerator(spec, mandator, null, new Uri("http://lms.example/app/Desktop.aspx"), "/app").GenerateLink());
+
+            var query = HttpUtility.ParseQueryString(link.Query);
+            Assert.Equal(subRoom, query["SubRoom"]);
+            Assert.Equal(module.ToString(), query["module_id"]);
+            Assert.Equal("1", query["ShowItems"]);
+        }
+
+        [Fact]
+        public void TutorTabListsTheItemsTutorsAndJoinsTheirNames()
+        {
+            var item = NewModule(0);
+            foreach (var tutor in new[] { new { first = "Alan", last = "Turing", title = (string)null }, new { first = "Ada", last = "Lovelace", title = "Dr." } })
+            {
+                Sql("INSERT INTO tblUsers (mandator_id, descUserCn, firstname, lastname, title, email) VALUES (@m, @last, @first, @last, @title, 'tutor@example.org')",
+                    new { m = MandatorId, tutor.first, tutor.last, tutor.title });
+                Sql("INSERT INTO tblItemTutors (item_id, user_id) SELECT @item, user_id FROM tblUsers WHERE mandator_id = @m AND descUserCn = @last", new { item, m = MandatorId, tutor.last });
+            }
+            var list = new List<TutorItemInfoTab.Properties>();
+            var details = new DetailModuleInfoTab.Properties();
+
+            LoadTutorItemInfoProperties.Load(item, MandatorId, list);
+            LoadTutorItemInfoProperties.Load(item, MandatorId, details);
+
+            Assert.Equal(new[] { "Lovelace", "Turing" }, list.Select(tutor => tutor.LastName.Value));
+            Assert.True(list.All(tutor => tutor.IsOnline.HasValue && !tutor.IsOnline.Value && tutor.IsOnline.Label == null && tutor.UserId.HasValue));
+            Assert.Equal(" Dr. Ada Lovelace, Alan Turing", details.TutorInfo.Value);
         }
     }
 }
