@@ -11,8 +11,6 @@ CREATE TABLE tblItems (
   isExternal BOOLEAN NOT NULL DEFAULT 0,
   yearlyStatusReset BOOLEAN NOT NULL DEFAULT 0,
   statusDeleteAfterYears INT NULL,
-  trainerInfo LONGTEXT NULL,
-  tag VARCHAR(256) NULL,
   created DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3),
   deleted DATETIME(3) NULL
 );

@@ -1,6 +1,4 @@
--- The learner desktop: the details of an item's info page and its tutors.
-
--- The tutors of an item.
+-- The learner desktop: the tutors of an item.
 CREATE TABLE tblItemTutors (
   item_id CHAR(36) NOT NULL,
   user_id INT NOT NULL,
@@ -8,13 +6,6 @@ CREATE TABLE tblItemTutors (
 );
 
 DELIMITER //
-
--- The trainer info and the tag (code key) of an item.
-CREATE PROCEDURE sp_GetItemInfoBase(IN item_id CHAR(36), IN version INT)
-BEGIN
-  SELECT i.id, i.version, i.trainerInfo, i.tag FROM tblItems i
-  WHERE i.id = item_id AND (version IS NULL OR i.version = version);
-END //
 
 -- The tutors of an item among the mandator's users, and whether each has a live session.
 CREATE PROCEDURE sp_GetUsersForItem(IN item_id CHAR(36), IN mandator_id CHAR(36))
