@@ -77,6 +77,9 @@ namespace Veldabex.BizObjects
         /// <summary>The mandator's language ids; the first one is its default language.</summary>
         public int[] Languages { get; }
 
+        /// <summary>The language of test content that names no language (German).</summary>
+        public const int TasContentDefaultLanguageId = 1031;
+
         public int DefaultLanguageId => Languages.Length > 0 ? Languages[0] : _defaultMandator?.DefaultLanguageId ?? 0;
 
         /// <summary>

@@ -112,6 +112,66 @@ namespace Veldabex.BizObjects.Tests
     }
 
     /// <summary>
+    /// Questions rendered to HTML for the offline player.
+    /// </summary>
+    public class TasHtmlRenderingTests
+    {
+        private static MultilingualText Text(string text)
+        {
+            var result = new MultilingualText();
+            result.AddText(text, 1031);
+            return result;
+        }
+
+        private static AnswerPartChoice Choice(string text)
+        {
+            AnswerPartChoice part = AnswerPartChoice.New();
+            part.LayoutableElements.Add(AnswerElementChoice.New());
+            part.LayoutableElements.Add(Text(text));
+            return part;
+        }
+
+        [Theory]
+        [InlineData(false, "value=\"1\"", "Wrong answer")]
+        [InlineData(true, "value=\"0\"", "Correct answer")]
+        public void ChoiceQuestionIsRenderedOfflineWithTheLearnersChoiceAndFeedback(bool chooseRight, string wrongChoiceValue, string feedback)
+        {
+            AppUser user = TestData.User(TestData.Mandator(resources: new Dictionary<string, string>
+            {
+                { "HtmlRendering.CorrectAnswer", "Correct answer" },
+                { "HtmlRendering.InCorrectAnswer", "Wrong answer" }
+            }));
+            Question q = Question.New(Question.QuestionType.SingleChoice);
+            var image = new MultilingualBinary();
+            image.Binaries[1031] = new Binary { FileName = "exit.png", MimeType = "image/png" };
+            q.LayoutableElements.Add(image);
+            QuestionPartChoice part = QuestionPartChoice.New();
+            AnswerPartChoice right = Choice("Yes"), wrong = Choice("No");
+            part.LayoutableElements.Add(Text("<p>Is the exit free?</p>"));
+            part.LayoutableElements.Add(right);
+            part.LayoutableElements.Add(wrong);
+            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(right.Id), true));
+            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(wrong.Id), false));
+            part.Answers.Add(AnswerChoice.New(chooseRight ? right.Id : wrong.Id));
+            q.AddElement(part);
+            q.Evaluate();
+            var prefs = new LanguagePrefs();
+            prefs.AddPreferredLanguage(1031);
+            var html = new StringWriter();
+
+            HtmlRendering.RenderToWriter(q, prefs, new RenderOptions { OfflineMode = true, Feedback = true }, html, "q1", user);
+
+            string text = html.ToString();
+            Assert.Contains("<img src=\"" + image.Id + "\" style=\"padding: 0px; margin: 0px\" alt=\"exit.png\" />", text);
+            Assert.Contains("class=\"TasQuestionPartQuestionText\">Is the exit free?</div>", text);
+            Assert.Contains("<input type=\"hidden\" id=\"q1_" + wrong.Id + "_choice\" name=\"q1_" + wrong.Id + "\" " + wrongChoiceValue + " />", text);
+            Assert.Contains("name=\"q1_" + part.Id + "\" value=\"q1_" + (chooseRight ? right.Id : wrong.Id) + "\" />", text);
+            Assert.Contains("<span class=\"TitleSpan\">" + feedback + "</span>", text);
+            Assert.True(text.IndexOf(">Yes<") < text.IndexOf(">No<"));
+        }
+    }
+
+    /// <summary>
     /// The test engine's exports that keep their files in the database.
     /// </summary>
     [Collection("Database")]

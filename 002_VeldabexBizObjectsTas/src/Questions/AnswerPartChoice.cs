@@ -11,6 +11,9 @@ namespace Veldabex.BizObjects.Tas.Questions
     {
         private const string XML_TAG_ROOT = "AnswerPartChoice";
 
+        [NonSerialized]
+        private QuestionPartChoice _questionPart;
+
         private AnswerPartChoice()
         {
         }
@@ -22,6 +25,15 @@ namespace Veldabex.BizObjects.Tas.Questions
         public static AnswerPartChoice New()
         {
             return new AnswerPartChoice();
+        }
+
+        /// <summary>
+        /// The choice part this option belongs to; the part sets it.
+        /// </summary>
+        public QuestionPartChoice QuestionPart
+        {
+            get { return _questionPart; }
+            set { _questionPart = value; }
         }
 
         public static AnswerPartChoice NewFromXml(XmlReader reader, SerializeOptions options)

@@ -97,6 +97,8 @@ namespace Veldabex.BizObjects.Tas.Questions
                     return AnswerValueNumber.NewFromXml(reader, options);
                 case "AnswerValueDate":
                     return AnswerValueDate.NewFromXml(reader, options);
+                case "AnswerMapping":
+                    return AnswerMapping.NewFromXml(reader, options);
                 default:
                     throw new ArgumentException("AnswerSpecification.AnswerFromXml: unknown answer (" + reader.Name + ")");
             }

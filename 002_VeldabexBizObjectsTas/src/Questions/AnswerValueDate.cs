@@ -14,6 +14,11 @@ namespace Veldabex.BizObjects.Tas.Questions
         public DateTime LowerBound;
         public DateTime UpperBound;
 
+        /// <summary>
+        /// Only day and month count; the year is neither shown nor compared.
+        /// </summary>
+        public bool WhithoutYear;
+
         private AnswerValueDate()
         {
         }
@@ -22,6 +27,7 @@ namespace Veldabex.BizObjects.Tas.Questions
         {
             LowerBound = that.LowerBound;
             UpperBound = that.UpperBound;
+            WhithoutYear = that.WhithoutYear;
         }
 
         public static AnswerValueDate New(DateTime lowerBound, DateTime upperBound)
@@ -41,6 +47,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             ReadRoot(reader, XML_TAG_ROOT);
             LowerBound = XmlConvert.ToDateTime(reader.GetAttribute("lowerBound"), XmlDateTimeSerializationMode.RoundtripKind);
             UpperBound = XmlConvert.ToDateTime(reader.GetAttribute("upperBound"), XmlDateTimeSerializationMode.RoundtripKind);
+            WhithoutYear = reader.GetAttribute("withoutYear") == "true";
         }
 
         public override void ToXml(XmlWriter writer, SerializeOptions options)
@@ -48,6 +55,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             writer.WriteStartElement(XML_TAG_ROOT);
             writer.WriteAttributeString("lowerBound", XmlConvert.ToString(LowerBound, XmlDateTimeSerializationMode.RoundtripKind));
             writer.WriteAttributeString("upperBound", XmlConvert.ToString(UpperBound, XmlDateTimeSerializationMode.RoundtripKind));
+            writer.WriteAttributeString("withoutYear", WhithoutYear ? "true" : "false");
             writer.WriteEndElement();
         }
 

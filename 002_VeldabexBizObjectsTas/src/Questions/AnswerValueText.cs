@@ -41,6 +41,11 @@ namespace Veldabex.BizObjects.Tas.Questions
             return _text.GetText(languageId);
         }
 
+        public PlainMultilingualText GetText()
+        {
+            return _text;
+        }
+
         public override void FromXml(XmlReader reader, SerializeOptions options)
         {
             ReadRoot(reader, XML_TAG_ROOT);

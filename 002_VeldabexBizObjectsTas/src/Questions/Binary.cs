@@ -17,6 +17,14 @@ namespace Veldabex.BizObjects.Tas.Questions
         public string MimeType = "";
         public byte[] Content;
 
+        /// <summary>
+        /// Images are shown in place; other files are offered as a link.
+        /// </summary>
+        public bool RenderInPlace
+        {
+            get { return MimeType != null && MimeType.StartsWith("image/", StringComparison.OrdinalIgnoreCase); }
+        }
+
         public static Binary NewFromXml(XmlReader reader, SerializeOptions options)
         {
             Binary result = new Binary();

@@ -39,6 +39,20 @@ namespace Veldabex.BizObjects.Tas.Questions
             get { return _binaries; }
         }
 
+        public List<int> GetLanguages()
+        {
+            return new List<int>(_binaries.Keys);
+        }
+
+        /// <summary>
+        /// The binary of the language, or null when it has none.
+        /// </summary>
+        public Binary GetBinary(int languageId)
+        {
+            Binary binary;
+            return _binaries.TryGetValue(languageId, out binary) ? binary : null;
+        }
+
         public override void FillListOfMultilingualBinaries(List<MultilingualBinary> list)
         {
             list.Add(this);

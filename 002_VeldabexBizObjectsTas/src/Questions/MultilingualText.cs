@@ -47,6 +47,11 @@ namespace Veldabex.BizObjects.Tas.Questions
             return _texts.GetText(languageId);
         }
 
+        public string GetText(LanguagePrefs langPrefs)
+        {
+            return _texts.GetText(langPrefs);
+        }
+
         public string GetText(int languageId, bool fallback)
         {
             return _texts.GetText(languageId, fallback);

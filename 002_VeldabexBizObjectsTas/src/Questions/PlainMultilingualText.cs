@@ -77,6 +77,22 @@ namespace Veldabex.BizObjects.Tas.Questions
             return string.Empty;
         }
 
+        /// <summary>
+        /// The text of the first preferred language that has one, else of any language.
+        /// </summary>
+        public string GetText(LanguagePrefs langPrefs)
+        {
+            foreach (int languageId in langPrefs.getLanguageList())
+            {
+                string text = GetText(languageId);
+                if (!string.IsNullOrEmpty(text))
+                {
+                    return text;
+                }
+            }
+            return GetText(0, true);
+        }
+
         public void FromXml(XmlReader reader, SerializeOptions options)
         {
             reader.MoveToContent();

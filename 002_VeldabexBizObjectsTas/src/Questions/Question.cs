@@ -83,6 +83,11 @@ namespace Veldabex.BizObjects.Tas.Questions
         /// </summary>
         public List<Guid> ExcludingQuestions = new List<Guid>();
 
+        /// <summary>
+        /// The worked solution shown on request, or null.
+        /// </summary>
+        public RichElement Solution;
+
         private Question()
         {
         }
@@ -107,6 +112,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             Name = (PlainMultilingualText)that.Name.Clone();
             Description = (PlainMultilingualText)that.Description.Clone();
             ExcludingQuestions = new List<Guid>(that.ExcludingQuestions);
+            Solution = that.Solution == null ? null : (RichElement)that.Solution.Clone();
             LinkParts();
         }
 

@@ -80,6 +80,24 @@ namespace Veldabex.BizObjects.Tas.Questions
                     case "QuestionPartHotspot":
                         result = QuestionPartHotspot.NewFromXml(subtree, options);
                         break;
+                    case "AnswerElementOpen":
+                        result = AnswerElementOpen.NewFromXml(subtree, options);
+                        break;
+                    case "AnswerElementValue":
+                        result = AnswerElementValue.NewFromXml(subtree, options);
+                        break;
+                    case "AnswerPartMapping":
+                        result = AnswerPartMapping.NewFromXml(subtree, options);
+                        break;
+                    case "QuestionPartMapping":
+                        result = QuestionPartMapping.NewFromXml(subtree, options);
+                        break;
+                    case "QuestionPartOpen":
+                        result = QuestionPartOpen.NewFromXml(subtree, options);
+                        break;
+                    case "QuestionPartValue":
+                        result = QuestionPartValue.NewFromXml(subtree, options);
+                        break;
                     case "Question":
                         result = Question.NewFromXml(subtree, options);
                         break;

@@ -50,7 +50,18 @@ namespace Veldabex.BizObjects.Tas.Questions
         public Question Question
         {
             get { return _question; }
-            set { _question = value; }
+            set
+            {
+                _question = value;
+                LinkAnswerParts();
+            }
+        }
+
+        /// <summary>
+        /// Links the part's answer parts back to it; called when the part joins its question.
+        /// </summary>
+        protected virtual void LinkAnswerParts()
+        {
         }
 
         public List<Answer> Answers
@@ -184,6 +195,34 @@ namespace Veldabex.BizObjects.Tas.Questions
                 scoring += spec.IsRequired ? spec.RatingCorrectMade : spec.RatingCorrectNotMade;
             }
             return scoring;
+        }
+
+        /// <summary>
+        /// Shuffles the places of the elements that match among the layoutable elements, in the
+        /// same way for the same seed; a seed of 0 keeps their order.
+        /// </summary>
+        protected void ShuffleElements(int seed, Predicate<LayoutableElement> match)
+        {
+            if (seed == 0)
+            {
+                return;
+            }
+            List<int> places = new List<int>();
+            for (int i = 0; i < LayoutableElements.Count; i++)
+            {
+                if (match(LayoutableElements[i]))
+                {
+                    places.Add(i);
+                }
+            }
+            Random random = new Random(seed);
+            for (int i = places.Count - 1; i > 0; i--)
+            {
+                int j = random.Next(i + 1);
+                LayoutableElement element = LayoutableElements[places[i]];
+                LayoutableElements[places[i]] = LayoutableElements[places[j]];
+                LayoutableElements[places[j]] = element;
+            }
         }
 
         /// <summary>

@@ -42,6 +42,23 @@ namespace Veldabex.BizObjects.Tas.Questions
             get { return LayoutableElements.OfType<AnswerPartChoice>().ToList(); }
         }
 
+        protected override void LinkAnswerParts()
+        {
+            foreach (AnswerPartChoice part in AnswerParts)
+            {
+                part.QuestionPart = this;
+                foreach (AnswerElementChoice element in part.LayoutableElements.OfType<AnswerElementChoice>())
+                {
+                    element.AnswerPart = part;
+                }
+            }
+        }
+
+        public void ShuffleAnswerParts(int seed)
+        {
+            ShuffleElements(seed, element => element is AnswerPartChoice);
+        }
+
         public override void FromXml(XmlReader reader, SerializeOptions options)
         {
             reader.MoveToContent();
