@@ -247,6 +247,28 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal("1", query["ShowItems"]);
         }
 
+        [Theory]
+        [InlineData(1, ItemLinkType.Info, true)]
+        [InlineData(-1, ItemLinkType.Direct, false)]
+        public void DirectLinkToAnItemBlockedForTheUserIsDemotedToItsInfoLink(int moduleStartsInDays, ItemLinkType expectedType, bool expectedAccessible)
+        {
+            var module = NewModule(0);
+            var document = Guid.NewGuid();
+            Sql("INSERT INTO tblItems (id, mandator_id, itemType_id, title) VALUES (@document, @m, 5, 'Rules')", new { document, m = MandatorId });
+            Sql("INSERT INTO tblModuleItems (module_id, item_id, availableFrom) VALUES (@module, @document, @from)",
+                new { module, document, from = DateTime.Now.AddDays(moduleStartsInDays) });
+            var details = new LinkDetails
+            {
+                LinkedObjectId = document, LinkedObjectType = LinkedObjectType.Document, LinkType = ItemLinkType.Direct,
+                IsAccessible = true, IsInfoLinkGenerated = true, IsLinkGenerated = false
+            };
+
+            var checker = LinkerFactory.CreateLinkAccessor(details, TestData.User(TestData.Mandator()));
+
+            Assert.Equal(expectedType, details.LinkType);
+            Assert.Equal(expectedAccessible, checker.IsLinkAccessible());
+        }
+
         [Fact]
         public void TutorTabListsTheItemsTutorsAndJoinsTheirNames()
         {
