@@ -149,12 +149,12 @@ BEGIN
 END //
 
 -- Makes the temporary version of the rows of a versioned table whose column tableIdentifier is id
--- their main version. 1: the table has no such columns.
+-- their main version (a relation table's only when its entity staged rows, hasTempVersions). 1: the table has no such columns.
 CREATE PROCEDURE sp_CommitVersion(IN id CHAR(36), IN tableName VARCHAR(128), IN tableIdentifier VARCHAR(128), IN isRelationTable BOOLEAN,
   IN hasRelations BOOLEAN, IN hasTempVersions BOOLEAN, OUT RETURN_VALUE INT)
 proc: BEGIN
   SET RETURN_VALUE = 0;
-  IF NOT IFNULL(hasTempVersions, 0) THEN
+  IF IFNULL(isRelationTable, 0) AND NOT IFNULL(hasTempVersions, 0) THEN
     LEAVE proc;
   END IF;
   IF (SELECT COUNT(*) FROM information_schema.COLUMNS c WHERE c.TABLE_SCHEMA = DATABASE() AND c.TABLE_NAME = tableName

@@ -1,6 +1,10 @@
 -- Items: the columns an item's save keeps, its main versions (tblItemVersions), finding, reading and deleting items.
+-- An item row is versioned: its main version and, while a versioned save runs, one temporary version (isTempVersion).
 
 ALTER TABLE tblItems
+  ADD COLUMN isTempVersion BOOLEAN NOT NULL DEFAULT 0,
+  DROP PRIMARY KEY,
+  ADD PRIMARY KEY (id, version),
   ADD COLUMN titleForLearners VARCHAR(400) NULL,
   ADD COLUMN tag VARCHAR(400) NULL,
   ADD COLUMN tag2 VARCHAR(400) NULL,
@@ -99,7 +103,7 @@ proc: BEGIN
     SET v_id = UUID(), v_version = 1;
     INSERT INTO tblItems (id, mandator_id, itemType_id, version, createdBy_user_id, owner_id) VALUES (v_id, p_mandator_id, p_itemType_id, 1, p_current_user_id, p_current_user_id);
   ELSE
-    SELECT i.version INTO v_version FROM tblItems i WHERE i.id = v_id FOR UPDATE;
+    SELECT i.version INTO v_version FROM tblItems i WHERE i.id = v_id AND i.isTempVersion = 0 FOR UPDATE;
     IF v_version IS NULL THEN
       SET RETURN_VALUE = 1;
       LEAVE proc;
@@ -134,8 +138,8 @@ proc: BEGIN
     i.costs = p_costs, i.cancellationPolicy = p_cancellationPolicy, i.requirements = p_requirements, i.contact_id = p_contact_id,
     i.isPermissionRequired = IFNULL(p_isPermissionRequired, 0), i.maximumParticipants = p_maximumParticipants,
     i.ratingReminderWeeks = p_ratingReminderWeeks, i.infoUrl = p_infoUrl, i.modified = NOW(3), i.modifiedBy_user_id = p_current_user_id
-  WHERE i.id = v_id;
-  INSERT INTO tblItemVersions (item_id, version, title, titleForLearners, description, tag, createdBy_user_id)
+  WHERE i.id = v_id AND i.isTempVersion = 0;
+  REPLACE INTO tblItemVersions (item_id, version, title, titleForLearners, description, tag, createdBy_user_id)
   VALUES (v_id, v_version, p_title, p_titleForLearners, p_description, p_tag, p_current_user_id);
   SELECT v_id AS id;
   SET RETURN_VALUE = 0;
@@ -159,7 +163,7 @@ BEGIN
     IFNULL(v.version, i.version) AS version, i.globalRight AS right_global, i.statusDeleteAfterYears AS deleteAfterYears,
     fn_UserName(i.createdBy_user_id) AS createdBy, fn_UserName(i.modifiedBy_user_id) AS modifiedBy
   FROM tblItems i LEFT JOIN tblItemVersions v ON v.item_id = i.id AND v.version = p_version
-  WHERE i.id = p_item_id AND (p_version IS NULL OR v.version IS NOT NULL);
+  WHERE i.id = p_item_id AND i.isTempVersion = 0 AND (p_version IS NULL OR v.version IS NOT NULL);
 END //
 
 CREATE PROCEDURE sp_GetItemInfoBase(IN p_item_id CHAR(36), IN p_version INT)
@@ -172,51 +176,51 @@ CREATE PROCEDURE sp_GetItemVersions(IN p_item_id CHAR(36))
 BEGIN
   SELECT v.item_id, v.version, v.title, v.titleForLearners, v.created, fn_UserName(v.createdBy_user_id) AS createdBy,
     CAST(v.version = i.version AS UNSIGNED) AS isMainVersion
-  FROM tblItemVersions v JOIN tblItems i ON i.id = v.item_id
-  WHERE v.item_id = p_item_id ORDER BY v.version DESC;
+  FROM tblItemVersions v JOIN tblItems i ON i.id = v.item_id AND i.isTempVersion = 0
+  WHERE v.item_id = p_item_id AND v.version <= i.version ORDER BY v.version DESC;
 END //
 
 -- The item's main version saved last at or before created (its newest without created).
 CREATE PROCEDURE sp_GetLastValidMainVersion(IN p_item_id CHAR(36), IN p_created DATETIME(3))
 BEGIN
-  SELECT v.version AS itemVersion FROM tblItemVersions v
-  WHERE v.item_id = p_item_id AND (p_created IS NULL OR v.created <= p_created)
+  SELECT v.version AS itemVersion FROM tblItemVersions v JOIN tblItems i ON i.id = v.item_id AND i.isTempVersion = 0
+  WHERE v.item_id = p_item_id AND v.version <= i.version AND (p_created IS NULL OR v.created <= p_created)
   ORDER BY v.version DESC LIMIT 1;
 END //
 
 CREATE PROCEDURE sp_GetItemTitle(IN p_item_id CHAR(36), IN p_version INT)
 BEGIN
   SELECT IFNULL(v.title, i.title) FROM tblItems i LEFT JOIN tblItemVersions v ON v.item_id = i.id AND v.version = p_version
-  WHERE i.id = p_item_id;
+  WHERE i.id = p_item_id AND i.isTempVersion = 0;
 END //
 
 CREATE PROCEDURE sp_GetItemMandator(IN p_item_id CHAR(36), IN p_version INT)
 BEGIN
-  SELECT i.mandator_id FROM tblItems i WHERE i.id = p_item_id;
+  SELECT i.mandator_id FROM tblItems i WHERE i.id = p_item_id AND i.isTempVersion = 0;
 END //
 
 -- The mandator's items (not deleted) with the tag, in either of its tag columns.
 CREATE PROCEDURE sp_GetItemByTag(IN p_mandator_id CHAR(36), IN p_tag VARCHAR(400))
 BEGIN
-  SELECT i.id FROM tblItems i WHERE i.mandator_id = p_mandator_id AND i.deleted IS NULL AND (i.tag = p_tag OR i.tag2 = p_tag);
+  SELECT i.id FROM tblItems i WHERE i.mandator_id = p_mandator_id AND i.isTempVersion = 0 AND i.deleted IS NULL AND (i.tag = p_tag OR i.tag2 = p_tag);
 END //
 
 CREATE PROCEDURE sp_GetItemByTitle(IN p_mandator_id CHAR(36), IN p_title VARCHAR(400), IN p_itemType INT)
 BEGIN
-  SELECT i.id FROM tblItems i WHERE i.mandator_id = p_mandator_id AND i.deleted IS NULL AND i.title = p_title AND i.itemType_id = p_itemType;
+  SELECT i.id FROM tblItems i WHERE i.mandator_id = p_mandator_id AND i.isTempVersion = 0 AND i.deleted IS NULL AND i.title = p_title AND i.itemType_id = p_itemType;
 END //
 
 -- 1: another item of the mandator, not deleted, has the tag.
 CREATE PROCEDURE sp_IsItemUniqueTag(IN p_mandator_id CHAR(36), IN p_tag VARCHAR(400), IN p_excluded_id CHAR(36), IN p_version INT, OUT RETURN_VALUE INT)
 BEGIN
-  SET RETURN_VALUE = IF(EXISTS(SELECT 1 FROM tblItems i WHERE i.mandator_id = p_mandator_id AND i.deleted IS NULL AND i.tag = p_tag
+  SET RETURN_VALUE = IF(EXISTS(SELECT 1 FROM tblItems i WHERE i.mandator_id = p_mandator_id AND i.isTempVersion = 0 AND i.deleted IS NULL AND i.tag = p_tag
     AND i.id <> IFNULL(p_excluded_id, '')), 1, 0);
 END //
 
 -- Marks an item deleted. 1: no such item, or it is deleted already.
 CREATE PROCEDURE sp_DeleteItem(IN p_current_user_id INT, IN p_item_id CHAR(36), IN p_combineModules INT, OUT RETURN_VALUE INT)
 BEGIN
-  UPDATE tblItems i SET i.deleted = NOW(3), i.deletedBy_user_id = p_current_user_id WHERE i.id = p_item_id AND i.deleted IS NULL;
+  UPDATE tblItems i SET i.deleted = NOW(3), i.deletedBy_user_id = p_current_user_id WHERE i.id = p_item_id AND i.isTempVersion = 0 AND i.deleted IS NULL;
   SET RETURN_VALUE = IF(ROW_COUNT() = 1, 0, 1);
 END //
 

@@ -45,7 +45,7 @@ BEGIN
   CALL sp_ItemBlocking(p_user_id, p_item_id, p_module_id, isBlockedByModuleTimeRestriction, isBlockedByItemTimeRestriction, isBlockedByItemPrecondition);
   SELECT i.itemType_id AS ItemType, 0 AS isBlockedByModuleReadyForVoluntaryOverride, 0 AS isModuleBlockedByPrecondition,
     isBlockedByModuleTimeRestriction, isBlockedByItemPrecondition, isBlockedByItemTimeRestriction, isLearningPaths, isMaxExecutionsExceeded
-  FROM tblItems i WHERE i.id = p_item_id;
+  FROM tblItems i WHERE i.id = p_item_id AND i.isTempVersion = 0;
 END //
 
 -- Locks the items (items) for the user: succeeded when none of them is locked for the user, else after waiting
@@ -54,14 +54,14 @@ CREATE PROCEDURE sp_LockUserItemCreate(IN p_userId INT, IN p_lockTimeoutMillisec
 BEGIN
   DECLARE waitUntil DATETIME(3) DEFAULT NOW(3) + INTERVAL IFNULL(p_lockTimeoutMilliseconds, 0) * 1000 MICROSECOND;
   SET succeeded = 0;
-  WHILE NOT succeeded AND NOW(3) <= waitUntil DO
+  REPEAT
     IF EXISTS(SELECT 1 FROM tblUserItemLocks l JOIN items i ON i.value = l.item_id WHERE l.user_id = p_userId) THEN
       DO SLEEP(0.05);
     ELSE
       INSERT IGNORE INTO tblUserItemLocks (user_id, item_id) SELECT DISTINCT p_userId, i.value FROM items i WHERE i.value IS NOT NULL;
       SET succeeded = 1;
     END IF;
-  END WHILE;
+  UNTIL succeeded OR NOW(3) > waitUntil END REPEAT;
 END //
 
 -- Unlocks the items (items) for the user: succeeded when they were locked.

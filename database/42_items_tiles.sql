@@ -18,7 +18,7 @@ BEGIN
         UNION ALL
         SELECT b.item_id, 1, b.modified FROM tblUserItemBookingStatus b WHERE b.user_id = p_user_id AND b.bookingState IN (3, 4)) x
       GROUP BY x.item_id) a
-    JOIN tblItems i ON i.id = a.item_id
+    JOIN tblItems i ON i.id = a.item_id AND i.isTempVersion = 0
     LEFT JOIN tblTrainings t ON t.id = i.id
     WHERE i.deleted IS NULL AND i.isAvailableForLearners = 1 AND (p_mandator_id IS NULL OR i.mandator_id = p_mandator_id)
       AND (p_itemType IS NULL OR i.itemType_id = p_itemType);

@@ -35,7 +35,7 @@ BEGIN
         FROM tblUserItemStatus s
         WHERE s.progressState = 4 AND s.preDeleted IS NULL AND (p_item_id IS NULL OR s.item_id = p_item_id) AND (p_user_id IS NULL OR s.user_id = p_user_id)
         GROUP BY s.user_id, s.item_id) p
-    JOIN tblItems i ON i.id = p.item_id
+    JOIN tblItems i ON i.id = p.item_id AND i.isTempVersion = 0
     LEFT JOIN tblUserItemExpirations e ON e.user_id = p.user_id AND e.item_id = p.item_id AND e.passedDate = p.passedDate
     WHERE i.deleted IS NULL AND (p_mandator_id IS NULL OR i.mandator_id = p_mandator_id);
 END //

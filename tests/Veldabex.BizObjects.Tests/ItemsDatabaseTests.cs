@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Veldabex.BizObjects.DataAccess;
+using Veldabex.BizObjects.Versioning;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
+using Veldabex.Web.Model.AdminTool.ContentManagement;
 using Xunit;
 using static Veldabex.BizObjects.Tests.DatabaseTests;
 
@@ -144,6 +147,27 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(BOExpiredItems.IsReadyForVoluntaryOverride(alerted, id, out var trigger));
             Assert.Equal(VoluntaryOverrideTrigger.ReadyForNewScore, trigger);
             Assert.False(BOExpiredItems.IsReadyForVoluntaryOverride(expired, id));
+        }
+            [Fact]
+        public void WebLinkIsSavedAsACommittedVersionAndReadBack()
+        {
+            var mandator = NewMandator();
+            var user = AppUser.Get(NewUser(mandator, "editor"), false);
+            var coordinator = new LinkVersioningCoordinator(new BOLinks(), new BOItems(), new DbAuthorizationData(), new VersionCommitManager(new DbVersionData()));
+            var link = new LinkModel { Id = Guid.NewGuid(), Title = "Intranet", TitleForLearners = "Our intranet", Url = "https://intranet.invalid/safety" };
+
+            Assert.True(coordinator.SaveVersion(null, link, mandator.Id, user.UserId).Value);
+            var saved = new BOLinks().GetLink(link.Id.Value, user);
+            Assert.Equal("https://intranet.invalid/safety", saved.Url);
+            Assert.Equal("Intranet", saved.Title);
+            Assert.Equal("https://intranet.invalid/safety", BOLinks.GetInfoDetails(link.Id.Value)["url"]);
+
+            var changed = new LinkModel { Id = link.Id, Title = "Intranet", TitleForLearners = "Our intranet", Url = "https://intranet.invalid/fire" };
+            Assert.True(new LinkVersioningCoordinator(new BOLinks(), new BOItems(), new DbAuthorizationData(), new VersionCommitManager(new DbVersionData()))
+                .SaveVersion(link, changed, mandator.Id, user.UserId).Value);
+            Assert.Equal("https://intranet.invalid/fire", new BOLinks().GetLink(link.Id.Value, user).Url);
+            Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM tblLinks WHERE id = @id", new { id = link.Id }));
+            Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM tblItems WHERE id = @id AND isTempVersion = 1", new { id = link.Id }));
         }
     }
 }
