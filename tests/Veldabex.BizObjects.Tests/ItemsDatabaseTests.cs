@@ -169,5 +169,26 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM tblLinks WHERE id = @id", new { id = link.Id }));
             Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM tblItems WHERE id = @id AND isTempVersion = 1", new { id = link.Id }));
         }
+            [Fact]
+        public void DocumentIsSavedAsACommittedVersionAndReadBack()
+        {
+            var mandator = NewMandator();
+            var user = AppUser.Get(NewUser(mandator, "editor"), false);
+            var document = new DocumentModel { Id = Guid.NewGuid(), Title = "Fire code", TitleForLearners = "The fire code", FolderName = "firecode",
+                Href = "firecode/index.html", ReadConfirmation = true, ImportedDate = new DateTime(2026, 3, 4), ImportedByUserId = user.UserId,
+                RecertificationExcludedTargetGroups = new List<int> { 5, 3 } };
+            var coordinator = new DocumentVersioningCoordinator(new BODocuments(), new BOItems(), new BOItemContents(), new BORecertificationExcludedTargetGroups(),
+                new DbAuthorizationData(), new VersionCommitManager(new DbVersionData()), "documents/firecode", "documents");
+
+            Assert.True(coordinator.SaveVersion(null, document, mandator.Id, user.UserId).Value);
+            var saved = new BODocuments().GetDocument(document.Id.Value, mandator.Id, user.UserId);
+            Assert.Equal("firecode/index.html", saved.Href);
+            Assert.Equal("Fire code", saved.Title);
+            Assert.True(saved.ReadConfirmation);
+            Assert.Equal(new DateTime(2026, 3, 4), saved.ImportedDate);
+            Assert.Equal(document.Id, new BODocuments().GetDocument(null, "firecode", mandator.Id, user.UserId).Id);
+            Assert.Equal(new[] { 3, 5 }, new BORecertificationExcludedTargetGroups().GetExcludedTargetGroups(document.Id.Value, null));
+            Assert.Null(new BODocuments().GetDocument(document.Id.Value, NewMandator().Id, user.UserId));
+        }
     }
 }
