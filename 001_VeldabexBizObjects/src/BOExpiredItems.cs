@@ -222,7 +222,7 @@ namespace Veldabex.BizObjects
         /// Runs the expiration procedure for a single user and item. The integer value of
         /// expirationType is passed straight to the procedure.
         /// </summary>
-        public static void ExpireModuleItem(int userID, Guid moduleItemID, ExpirationAction expirationType, bool isVoluntary, int createdBy_userId, StatusChangeReasons createdReason_id, DateTime? expirationDate = null)
+        public static void ExpireModuleItem(int userID, Guid moduleItemID, ExpirationAction expirationType, bool isVoluntary, int createdBy_userId, CreatedReason createdReason_id, DateTime? expirationDate = null)
         {
             // The log writes the reason as an integer and a null date as "<null>", so each call
             // can be matched to the values sent to the procedure.

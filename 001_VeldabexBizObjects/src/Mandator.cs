@@ -450,6 +450,38 @@ namespace Veldabex.BizObjects
         public bool EducationCardDisplayHistoryOfModules => CommonHelper.GetBool(GetSetting("EducationCardDisplayHistoryOfModules"), true);
 
         /// <summary>
+        /// The language of texts that have none of their own (an external item without a language).
+        /// </summary>
+        public int FallbackLanguage => CommonHelper.GetInt(GetSetting("FallbackLanguage"), DefaultLanguageId);
+
+        /// <summary>
+        /// Whether the mandator works without the test system.
+        /// </summary>
+        public bool NoTas => CommonHelper.GetBool(GetSetting("NoTas"), false);
+
+        /// <summary>
+        /// Whether the mandator uses credit points.
+        /// </summary>
+        public bool FeatureCreditPoints => CommonHelper.GetBool(GetSetting("FeatureCreditPoints"), false);
+
+        /// <summary>
+        /// The item types the mandator works with (a list of item type ids).
+        /// </summary>
+        public List<ItemType> AvailableItemTypes =>
+            CommonHelper.GetSettingIntList("AvailableItemTypes", new List<int>(), GetSetting).Select(t => (ItemType)t).ToList();
+
+        /// <summary>
+        /// The kinds of external items the mandator offers (a list of item type ids).
+        /// </summary>
+        public List<ItemType> AvailableExternalItemTypes =>
+            CommonHelper.GetSettingIntList("AvailableExternalItemTypes", new List<int>(), GetSetting).Select(t => (ItemType)t).ToList();
+
+        /// <summary>
+        /// The mandator's exchange rules for credit points.
+        /// </summary>
+        public Model.Exchangers.ExchangeManager ExchangeManager => new Model.Exchangers.ExchangeManager(GetSetting);
+
+        /// <summary>
         /// The item types that can be part of a qualification (a list of item type ids).
         /// </summary>
         public List<ItemType> AvailableItemTypesForQualifications =>

@@ -242,5 +242,35 @@ namespace Veldabex.BizObjects.Tests
         {
             Assert.Equal(expected, BOEducationCard.DetermineSortSpec(field, direction));
         }
+
+        [Fact]
+        public void ExternalItemTypesAreTheMandatorsAvailableOnesWithoutTheIgnoredAndNoTasTypes()
+        {
+            int Id(ItemType type) => (int)type;
+            var mandator = TestData.Mandator(new Dictionary<string, string>
+            {
+                { "AvailableItemTypes", string.Join(",", Id(ItemType.ExtNoTas), Id(ItemType.ExtTasOnly), Id(ItemType.ExtIgnoreQcmImport), Id(ItemType.Training)) },
+                { "AvailableExternalItemTypes", string.Join(",", Id(ItemType.ExtNoTas), Id(ItemType.ExtTasOnly), Id(ItemType.ExtIgnoreQcmImport)) },
+                { "NoTas", "true" },
+                { "FeatureCreditPoints", "true" },
+                { "ExchangeRules", "points:GDVIMPORTPOINT" }
+            });
+            var types = BOExternalItems.GetItemTypes(mandator, TestData.User(mandator), new KeyValuePair<int, string>(0, "-"));
+
+            Assert.Equal(new[] { 0, Id(ItemType.ExtTasOnly), Id(ItemType.ExtUnknownScorable) }, types.Keys);
+            Assert.Equal("AdminTool.General.ItemTypes.External.ExtTasOnly", types[Id(ItemType.ExtTasOnly)]);
+        }
+
+        [Fact]
+        public void UnknownScorableExternalItemsNeedAnImportExchangeRule()
+        {
+            var mandator = TestData.Mandator(new Dictionary<string, string>
+            {
+                { "FeatureCreditPoints", "true" },
+                { "ExchangeRules", "points:NOSUCHLOGIC" }
+            });
+
+            Assert.Empty(BOExternalItems.GetItemTypes(mandator, TestData.User(mandator)));
+        }
     }
 }

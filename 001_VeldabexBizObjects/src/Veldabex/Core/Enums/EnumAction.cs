@@ -33,6 +33,10 @@ namespace Veldabex.Core.Enums
         TestCreated,
         TestUpdated,
         DLDBQuestionCategoryDeleted,
-        ActDenyItemBookingRequest
+        ActDenyItemBookingRequest,
+        ActNewExternalItem,
+        ActEditExternalItem,
+        ActDeleteExternalItem,
+        ActAssignExternalItemUser
     }
 }

@@ -1,0 +1,12 @@
+namespace Veldabex.Core.Enums
+{
+    /// <summary>
+    /// Why a user's item status was created or changed; the value is stored as the status entry's
+    /// createdReason_id.
+    /// </summary>
+    public enum CreatedReason
+    {
+        /// <summary>The user was assigned to an external item.</summary>
+        ExternalItemAssigned = 1
+    }
+}
