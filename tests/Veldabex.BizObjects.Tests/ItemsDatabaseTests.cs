@@ -134,8 +134,8 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(new[] { alerted }, BOExpiredItems.GetUsersItemsForReCertification(mandator.Id, null).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["user_id"])));
             Assert.Equal(alertedPass.AddMonths(12).Date, Convert.ToDateTime(BOExpiredItems.GetItemPassedDates(alerted, id)["expirationDate"]).Date);
 
-            BOExpiredItems.ExpireModuleItem(alerted, id, BOExpiredItems.ExpirationAction.SendAlert, false, admin, default(StatusChangeReasons));
-            BOExpiredItems.ExpireModuleItem(expired, id, BOExpiredItems.ExpirationAction.Expire, false, admin, default(StatusChangeReasons));
+            BOExpiredItems.ExpireModuleItem(alerted, id, BOExpiredItems.ExpirationAction.SendAlert, false, admin, default(CreatedReason));
+            BOExpiredItems.ExpireModuleItem(expired, id, BOExpiredItems.ExpirationAction.Expire, false, admin, default(CreatedReason));
             Assert.Equal(0, BOExpiredItems.GetItemsForExpiration(mandator, id, null).Rows.Count);
             Assert.Equal(1, Convert.ToInt32(BOExpiredItems.GetModuleItemExpiration(alerted, id)["status"]));
             Assert.Equal(0, Convert.ToInt32(BOExpiredItems.GetModuleItemExpiration(expired, id)["status"]));
