@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Versioning;
+using Veldabex.BizObjects.Versioning.Themes;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
 using Veldabex.Web.Model.AdminTool.ContentManagement;
@@ -189,6 +190,31 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(document.Id, new BODocuments().GetDocument(null, "firecode", mandator.Id, user.UserId).Id);
             Assert.Equal(new[] { 3, 5 }, new BORecertificationExcludedTargetGroups().GetExcludedTargetGroups(document.Id.Value, null));
             Assert.Null(new BODocuments().GetDocument(document.Id.Value, NewMandator().Id, user.UserId));
+        }
+            private static ThemeVersioningCoordinator ThemeCoordinator()
+        {
+            var theme = new BOTheme();
+            return new ThemeVersioningCoordinator(theme, new BOItems(), new BOItemContents(), theme, new BORecertificationExcludedTargetGroups(),
+                new DbAuthorizationData(), new VersionCommitManager(new DbVersionData()));
+        }
+
+        [Fact]
+        public void ThemeVersionIsCommittedAndAFailingOneRolledBack()
+        {
+            var mandator = NewMandator();
+            var user = AppUser.Get(NewUser(mandator, "editor"), false);
+            var theme = new ThemeModel { Id = Guid.NewGuid(), Title = "Evacuation", TitleForLearners = "Evacuation", FolderName = "evacuation", ThemeWidth = 800 };
+
+            Assert.True(ThemeCoordinator().SaveVersion(null, theme, mandator.Id, user.UserId).Value);
+            Assert.Equal("evacuation", BOTheme.SelectByID(theme.Id.Value, user.UserId)["folderName"]);
+            Assert.Equal("Evacuation", BOItems.GetItemTitleById(theme.Id.Value));
+
+            // The theme's part fails (its folder name is too long for the table), so the item's new version goes too.
+            var changed = new ThemeModel { Id = theme.Id, Title = "Evacuation drill", TitleForLearners = "Evacuation", FolderName = new string('f', 500), ThemeWidth = 800 };
+            Assert.True(ThemeCoordinator().SaveVersion(theme, changed, mandator.Id, user.UserId).Failure);
+            Assert.Equal("Evacuation", BOItems.GetItemTitleById(theme.Id.Value));
+            Assert.Equal(new[] { 1 }, BOItems.GetItemVersions(theme.Id.Value).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["version"])));
+            Assert.Equal(0, Scalar<int>("SELECT (SELECT COUNT(*) FROM tblItems WHERE id = @id AND isTempVersion = 1) + (SELECT COUNT(*) FROM tblThemes WHERE id = @id AND isTempVersion = 1)", new { id = theme.Id }));
         }
     }
 }
