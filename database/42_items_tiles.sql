@@ -1,4 +1,4 @@
--- The learner desktop's tiles of the items assigned to a user: directly, or booked by the user.
+-- The learner desktop's tiles of the items assigned to a user (directly, or booked by the user), and deep links to them.
 
 DELIMITER //
 
@@ -51,6 +51,28 @@ BEGIN
   SELECT a.id, a.itemType_id, a.titleForLearner, a.info, a.image_file_id, a.startDate, a.endDate
   FROM userAssignedItems a WHERE EXISTS(SELECT 1 FROM tblUserItemAssignments d WHERE d.user_id = p_userId AND d.item_id = a.id)
   ORDER BY a.assigned, a.titleForLearner LIMIT skipRows, takeRows;
+  DROP TEMPORARY TABLE userAssignedItems;
+END //
+
+DELIMITER ;
+
+DELIMITER //
+
+-- The item a deep link's tag names (of the mandator, of any mandator with isMultiMandator): whether the user may open it
+-- (it is among the user's assigned or booked items), its type, which links were generated for it, and whether it is
+-- an education catalog item not assigned to the user. No row for no such item.
+CREATE PROCEDURE sp_GetLinkDetailsByTag(IN p_tag VARCHAR(256), IN p_mandatorId CHAR(36), IN p_userId INT, IN p_isMultiMandator BOOLEAN)
+BEGIN
+  CALL sp_UserAssignedItems(p_userId, NULL, NULL);
+  DROP TEMPORARY TABLE IF EXISTS linkDetails;
+  CREATE TEMPORARY TABLE linkDetails (id CHAR(36), isAccessible BOOLEAN, linkedObjectTypeId INT, IsLinkGenerated BOOLEAN,
+    IsInfoLinkGenerated BOOLEAN, isEduCatalogItemAndUnassigned BOOLEAN);
+  INSERT INTO linkDetails
+  SELECT i.id, a.id IS NOT NULL, i.itemType_id, i.isLinkGenerated, i.isInfoLinkGenerated, i.isAvailableForEduCatalog AND a.id IS NULL
+  FROM tblItems i LEFT JOIN userAssignedItems a ON a.id = i.id
+  WHERE i.tag = p_tag AND i.isTempVersion = 0 AND i.deleted IS NULL AND (IFNULL(p_isMultiMandator, 0) = 1 OR i.mandator_id = p_mandatorId);
+  SELECT d.id, d.isAccessible, d.linkedObjectTypeId, d.IsLinkGenerated, d.IsInfoLinkGenerated, d.isEduCatalogItemAndUnassigned FROM linkDetails d;
+  DROP TEMPORARY TABLE linkDetails;
   DROP TEMPORARY TABLE userAssignedItems;
 END //
 

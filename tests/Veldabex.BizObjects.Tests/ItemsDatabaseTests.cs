@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Veldabex.BizObjects.DataAccess;
+using Veldabex.BizObjects.Linker;
 using Veldabex.BizObjects.Versioning;
 using Veldabex.BizObjects.Versioning.Themes;
 using Veldabex.Core.DTO;
@@ -215,6 +216,24 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal("Evacuation", BOItems.GetItemTitleById(theme.Id.Value));
             Assert.Equal(new[] { 1 }, BOItems.GetItemVersions(theme.Id.Value).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["version"])));
             Assert.Equal(0, Scalar<int>("SELECT (SELECT COUNT(*) FROM tblItems WHERE id = @id AND isTempVersion = 1) + (SELECT COUNT(*) FROM tblThemes WHERE id = @id AND isTempVersion = 1)", new { id = theme.Id }));
+        }
+            [Fact]
+        public void DeepLinkOpensForAUserTheItemIsAssignedToAndNotForAnother()
+        {
+            var mandator = NewMandator();
+            int assignedUser = NewUser(mandator, "assigned"), otherUser = NewUser(mandator, "other");
+            var item = new Item { ItemTypeId = (int)ItemType.Document, IsAvailableForLearners = 1, Title = "Fire code", Tag = "DOC-FIRE", RightGlobal = 1, IsLinkGenerated = true };
+            Guid id = BOItems.SaveItem(assignedUser, mandator.Id, null, item);
+            Sql("INSERT INTO tblUserItemAssignments (user_id, item_id) VALUES (@assignedUser, @id)", new { assignedUser, id });
+
+            Assert.True(BOLinks.TryGetLinkDetailsByTag("DOC-FIRE", mandator.Id, assignedUser, false, out var details));
+            Assert.Equal(id, details.LinkedObjectId);
+            Assert.Equal(LinkedObjectType.Document, details.LinkedObjectType);
+            Assert.True(LinkerFactory.CreateLinkAccessor(details, AppUser.Get(assignedUser, false)).IsLinkAccessible());
+
+            Assert.True(BOLinks.TryGetLinkDetailsByTag("DOC-FIRE", mandator.Id, otherUser, false, out details));
+            Assert.False(LinkerFactory.CreateLinkAccessor(details, AppUser.Get(otherUser, false)).IsLinkAccessible());
+            Assert.False(BOLinks.TryGetLinkDetailsByTag("DOC-FIRE", NewMandator().Id, otherUser, false, out details));
         }
     }
 }
