@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Linker;
+using Veldabex.BizObjects.ViewModelManager;
 using Veldabex.BizObjects.Versioning;
 using Veldabex.BizObjects.Versioning.Themes;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
 using Veldabex.Web.Model.AdminTool.ContentManagement;
+using Veldabex.Web.UI.ViewModel;
 using Xunit;
 using static Veldabex.BizObjects.Tests.DatabaseTests;
 
@@ -234,6 +236,22 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(BOLinks.TryGetLinkDetailsByTag("DOC-FIRE", mandator.Id, otherUser, false, out details));
             Assert.False(LinkerFactory.CreateLinkAccessor(details, AppUser.Get(otherUser, false)).IsLinkAccessible());
             Assert.False(BOLinks.TryGetLinkDetailsByTag("DOC-FIRE", NewMandator().Id, otherUser, false, out details));
+        }
+            [Fact]
+        public void DetailInfoTabShowsTheItemsTrainerInfoAndCode()
+        {
+            var mandator = NewMandator();
+            int userId = NewUser(mandator, "author");
+            var item = new Item { ItemTypeId = (int)ItemType.Theme, IsAvailableForLearners = 1, Title = "Evacuation", Tag = "EVAC", RightGlobal = 1, TrainerInfo = "Bring a helmet" };
+            Guid id = BOItems.SaveItem(userId, mandator.Id, null, item);
+
+            var props = new BaseDetailItemProperties();
+            LoadBaseDetailItemProperties.Load(id, null, props);
+            Assert.Equal("Bring a helmet", props.TrainerInfo.Value);
+            Assert.Equal("EVAC", props.CodeKey.Value);
+            var missing = new BaseDetailItemProperties();
+            LoadBaseDetailItemProperties.Load(Guid.NewGuid(), null, missing);
+            Assert.False(missing.CodeKey.HasValue);
         }
     }
 }
