@@ -3,25 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Web;
-using WELRODOR.Diagnostics;
 using WELRODOR.Utils;
-using Veldabex.AdminTool.Framework;
-using Veldabex.AdminTool.Framework.Tools;
-using Veldabex.BizObjects.Tas.Areas;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.BizObjects.Tas.Intranets;
-using Veldabex.BizObjects.Tas.Organizations;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.Core;
 using Veldabex.ConfigurationSections;
 using Veldabex.Web.UI;
-using Veldabex.Web.UI.Controls;
-using Veldabex.Web.UI.CustomControlAutoDataBindings;
-using Veldabex.Web.UI.Flowgarde;
-using Veldabex.Web.UI.Grids;
-using Veldabex.Web.UI.Tab;
 
 namespace Veldabex.BizObjects.Tas
 {

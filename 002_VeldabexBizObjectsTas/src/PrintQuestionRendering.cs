@@ -3,9 +3,7 @@ using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Questions;
 using System.IO;
 using WELRODOR.Utils;
-using Veldabex.BizObjects.Tas.TestInstances;
 using System.Data;
-using Veldabex.BizObjects.Tas.Answers;
 using Veldabex.BizObjects.Tas.Categories;
 using System.Xml;
 

@@ -1,4 +1,3 @@
-using Veldabex.Core.Math;
 using System;
 using System.IO;
 using System.Resources;
@@ -6,11 +5,8 @@ using WELRODOR.Utils;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.Web.UI;
 using Veldabex.BizObjects.Tas.Questions;
-using Veldabex.BizObjects.Tas.Tasks;
 using Veldabex.BizObjects.Tas.Tests;
 using Veldabex.BizObjects.Tas.Categories;
-using Veldabex.BizObjects.Tas.QuestionExecution;
-using Veldabex.BizObjects.Tas.Analysis;
 
 namespace Veldabex.BizObjects.Tas
 {

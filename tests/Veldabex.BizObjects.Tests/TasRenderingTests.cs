@@ -169,6 +169,31 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("<span class=\"TitleSpan\">" + feedback + "</span>", text);
             Assert.True(text.IndexOf(">Yes<") < text.IndexOf(">No<"));
         }
+
+        [Theory]
+        [InlineData(" fire exit ", "TasAnswerElementValueTextAreaCorrect")]
+        [InlineData("door", "TasAnswerElementValueTextAreaInCorrect")]
+        public void ValueQuestionIsRenderedOfflineWithTheLearnersTextJudged(string given, string cssClass)
+        {
+            AppUser user = TestData.User(TestData.Mandator());
+            Question q = Question.New(Question.QuestionType.Value);
+            AnswerElementValue input = AnswerElementValue.New();
+            QuestionPartValue part = QuestionPartValue.New(input);
+            part.AnswerSpecifications.Add(AnswerValueSpecification.New(AnswerValueText.New("Fire Exit", 1031)));
+            part.Answers.Add(AnswerValueText.New(given, 1033));
+            q.AddElement(part);
+            q.Evaluate();
+            var prefs = new LanguagePrefs();
+            prefs.AddPreferredLanguage(1031);
+            var html = new StringWriter();
+
+            HtmlRendering.RenderToWriter(q, prefs, new RenderOptions { OfflineMode = true, Feedback = true }, html, "q1", user);
+
+            string text = html.ToString();
+            Assert.Contains("q1_" + part.Id + "_answer", text);
+            Assert.Contains(cssClass, text);
+            Assert.Contains(given, text);
+        }
     }
 
     /// <summary>

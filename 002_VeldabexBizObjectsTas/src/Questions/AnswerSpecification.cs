@@ -114,6 +114,8 @@ namespace Veldabex.BizObjects.Tas.Questions
             {
                 case "AnswerChoiceSpecification":
                     return AnswerChoiceSpecification.NewFromXml(reader, options);
+                case "AnswerValueSpecification":
+                    return AnswerValueSpecification.NewFromXml(reader, options);
                 case "AnswerHotspotSpecification":
                     return AnswerHotspotSpecification.NewFromXml(reader, options);
                 default:
