@@ -253,5 +253,21 @@ namespace Veldabex.BizObjects.Tests
             LoadBaseDetailItemProperties.Load(Guid.NewGuid(), null, missing);
             Assert.False(missing.CodeKey.HasValue);
         }
+            [Fact]
+        public void EducationCardListsTheLearnersStatusesInItemsShownOnIt()
+        {
+            var mandator = NewMandator();
+            int userId = NewUser(mandator, "learner"), otherId = NewUser(mandator, "other");
+            Guid shown = BOItems.SaveItem(userId, mandator.Id, null, new Item { ItemTypeId = (int)ItemType.Test, IsAvailableForLearners = 1, IsVisibleInEducationCard = 1, Title = "Exam", RightGlobal = 1 });
+            Guid hidden = BOItems.SaveItem(userId, mandator.Id, null, new Item { ItemTypeId = (int)ItemType.Test, IsAvailableForLearners = 1, Title = "Hidden", RightGlobal = 1 });
+            Sql("INSERT INTO tblUserItemStatus (id, user_id, item_id, progressState) VALUES (UUID(), @userId, @shown, 4), (UUID(), @userId, @hidden, 4), (UUID(), @otherId, @shown, 3)",
+                new { userId, otherId, shown, hidden });
+
+            var card = BOEducationCard.GetUserHistoryForEducationCardLearner(userId, mandator.Id, 0, ItemType.Unknown, true);
+            var row = Assert.Single(card.Rows.Cast<System.Data.DataRow>());
+            Assert.Equal(shown, row["id"]);
+            Assert.Equal(4, Convert.ToInt32(row["status"]));
+            Assert.Empty(BOEducationCard.GetUserHistoryForEducationCardLearner(userId, mandator.Id, 0, ItemType.Document, true).Rows);
+        }
     }
 }
