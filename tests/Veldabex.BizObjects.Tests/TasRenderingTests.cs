@@ -194,6 +194,36 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains(cssClass, text);
             Assert.Contains(given, text);
         }
+
+        [Theory]
+        [InlineData("Close the door and leave by the fire exit", "TasAnswerElementOpenCorrect", "Correct answer")]
+        [InlineData("Leave by the fire exit", "TasAnswerElementOpenInCorrect", "The correct answer is: Close doors, use the exit")]
+        [InlineData("Close the window and run to the car park", "TasAnswerElementOpenInCorrect", "The correct answer is: Close doors, use the exit")]
+        public void OpenQuestionIsRenderedOfflineWithTheLearnersTextJudgedByWordCountAndKeyWords(string given, string cssClass, string feedback)
+        {
+            AppUser user = TestData.User(TestData.Mandator(resources: new Dictionary<string, string>
+            {
+                { "HtmlRendering.CorrectAnswer", "Correct answer" },
+                { "HtmlRendering.CorrectAnswerIs", "The correct answer is" }
+            }));
+            Question q = Question.New(Question.QuestionType.Open);
+            QuestionPartOpen part = QuestionPartOpen.New(AnswerElementOpen.New());
+            part.AnswerSpecifications.Add(AnswerOpenSpecification.New(AnswerValueText.New("Close doors, use the exit", 1031),
+                PlainMultilingualText.New("door; EXIT", 1031), 5));
+            part.Answers.Add(AnswerValueText.New(given, 1031));
+            q.AddElement(part);
+            q.Evaluate();
+            var prefs = new LanguagePrefs();
+            prefs.AddPreferredLanguage(1031);
+            var html = new StringWriter();
+
+            HtmlRendering.RenderToWriter(q, prefs, new RenderOptions { OfflineMode = true, Feedback = true }, html, "q1", user);
+
+            string text = html.ToString();
+            Assert.Contains("id=\"q1_" + part.Id + "_answer\" class=\"" + cssClass + " TitleSpanParent\"", text);
+            Assert.Contains(">" + given + "</textArea>", text);
+            Assert.Contains("<span class=\"TitleSpan\">" + feedback + "</span>", text);
+        }
     }
 
     /// <summary>

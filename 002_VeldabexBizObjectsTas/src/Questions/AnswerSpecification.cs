@@ -116,6 +116,8 @@ namespace Veldabex.BizObjects.Tas.Questions
                     return AnswerChoiceSpecification.NewFromXml(reader, options);
                 case "AnswerValueSpecification":
                     return AnswerValueSpecification.NewFromXml(reader, options);
+                case "AnswerOpenSpecification":
+                    return AnswerOpenSpecification.NewFromXml(reader, options);
                 case "AnswerHotspotSpecification":
                     return AnswerHotspotSpecification.NewFromXml(reader, options);
                 default:
