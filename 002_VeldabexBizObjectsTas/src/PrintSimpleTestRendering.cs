@@ -1,12 +1,9 @@
 using System;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Tas.Categories;
-using Veldabex.BizObjects.Tas.Db;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.UserRoles;
-using Veldabex.BizObjects.Tas.Users;
 
 namespace Veldabex.BizObjects.Tas
 {

@@ -8,12 +8,9 @@ using System.Security;
 using System.Text;
 using System.Xml;
 using WELRODOR.Utils;
-using Veldabex.BizObjects.Tas.Catalogs;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.BizObjects.Tas.Items;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.Training;
 using Veldabex.Core.Interfaces;
 
 namespace Veldabex.BizObjects.Tas

@@ -11,7 +11,7 @@ namespace Veldabex.BizObjects.Tas.Tests
     /// stands, its state and the settings taken over from the test.
     /// </summary>
     [Serializable]
-    public class TestSession : IXmlSerializable, ICloneable
+    public partial class TestSession : IXmlSerializable, ICloneable
     {
         private const string XML_TAG_ROOT = "TestSession";
         private const string XML_TAG_PARTS = "TestSessionParts";
@@ -154,6 +154,8 @@ namespace Veldabex.BizObjects.Tas.Tests
             ShowResults = test.ShowResults;
             SaveStatisticalInformations = test.SaveStatisticalInformations;
             SummaryPassingThreshold = test.SummaryPassingThreshold;
+            UseGrading = test.UseGrading;
+            _grades = new List<TestGrade>(test.Grades);
         }
 
         private static TestSessionMode ModeOf(Test.TestMode mode)
@@ -330,6 +332,9 @@ namespace Veldabex.BizObjects.Tas.Tests
             SaveStatisticalInformations = bool.Parse(reader.GetAttribute("saveStatisticalInformations"));
             SummaryPassingThreshold = int.Parse(reader.GetAttribute("summaryPassingThreshold"), SerializeOptions.s_SerializeCulture);
             _serializeXMLWithTestSessionQuestions = bool.Parse(reader.GetAttribute("withQuestions"));
+            att = reader.GetAttribute("useGrading");
+            UseGrading = !string.IsNullOrEmpty(att) && bool.Parse(att);
+            _grades = new List<TestGrade>();
             if (reader.IsEmptyElement)
             {
                 return;
@@ -342,6 +347,10 @@ namespace Veldabex.BizObjects.Tas.Tests
                     TestSessionPart part = TestSessionPart.NewFromXml(reader, options);
                     part.SerializeXMLWithTestSessionQuestions = _serializeXMLWithTestSessionQuestions;
                     _parts.Add(part);
+                }
+                else if (reader.Name == XML_TAG_GRADE && reader.NodeType == XmlNodeType.Element)
+                {
+                    _grades.Add(GradeFromXml(reader, options));
                 }
                 reader.Read();
             }
@@ -377,6 +386,8 @@ namespace Veldabex.BizObjects.Tas.Tests
             writer.WriteAttributeString("saveStatisticalInformations", SaveStatisticalInformations.ToString());
             writer.WriteAttributeString("summaryPassingThreshold", SummaryPassingThreshold.ToString(SerializeOptions.s_SerializeCulture));
             writer.WriteAttributeString("withQuestions", _serializeXMLWithTestSessionQuestions.ToString());
+            writer.WriteAttributeString("useGrading", UseGrading.ToString());
+            GradesToXml(writer, options);
             writer.WriteStartElement(XML_TAG_PARTS);
             foreach (TestSessionPart part in _parts)
             {
