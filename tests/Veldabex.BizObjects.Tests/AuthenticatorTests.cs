@@ -18,7 +18,12 @@ namespace Veldabex.BizObjects.Tests
 
         static AuthenticatorTests()
         {
-            // What the ASP.NET host sets for its application domain; Response.Redirect reads it.
+            HostWebApplication();
+        }
+
+        /// <summary>What the ASP.NET host sets for its application domain; Response.Redirect and FormsAuthentication read it.</summary>
+        internal static void HostWebApplication()
+        {
             var root = Path.Combine(Path.GetTempPath(), "veldabex-web");
             Directory.CreateDirectory(root);
             AppDomain.CurrentDomain.SetData(".appPath", root);
