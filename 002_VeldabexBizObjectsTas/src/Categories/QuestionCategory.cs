@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Xml;
 using Veldabex.BizObjects.Tas.Questions;
 
 namespace Veldabex.BizObjects.Tas.Categories
@@ -26,7 +27,12 @@ namespace Veldabex.BizObjects.Tas.Categories
         }
 
         public Guid Id = Guid.NewGuid();
-        public Guid CreationId = Guid.NewGuid();
+        internal Guid _creationId = Guid.NewGuid();
+        public Guid CreationId
+        {
+            get { return _creationId; }
+            set { _creationId = value; }
+        }
         public Guid MandatorId = Guid.Empty;
         public Guid ParentId = Guid.Empty;
         public PlainMultilingualText Name = new PlainMultilingualText();
@@ -43,7 +49,7 @@ namespace Veldabex.BizObjects.Tas.Categories
         public List<Guid> PollIds = new List<Guid>();
 
         private QuestionCategory _parent;
-        private readonly List<QuestionCategory> _children = new List<QuestionCategory>();
+        private List<QuestionCategory> _children = new List<QuestionCategory>();
 
         protected QuestionCategory()
         {
@@ -57,6 +63,139 @@ namespace Veldabex.BizObjects.Tas.Categories
         public static QuestionCategory New(Guid creationId)
         {
             return new QuestionCategory() { CreationId = creationId };
+        }
+
+        public void SetCreationId(Guid creationId)
+        {
+            _creationId = creationId;
+        }
+
+        /// <summary>
+        /// A copy with its own question lists and copies of the children.
+        /// </summary>
+        public object Clone()
+        {
+            QuestionCategory result = (QuestionCategory)MemberwiseClone();
+            result.RealQuestionIds = new List<Guid>(RealQuestionIds);
+            result.PollIds = new List<Guid>(PollIds);
+            result._children = new List<QuestionCategory>();
+            foreach (QuestionCategory child in _children)
+            {
+                result.AddChild((QuestionCategory)child.Clone());
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Reads a category of the kind its element names (QuestionCategory,
+        /// QuestionCategorySeminar, QuestionCategoryTopic, QuestionCategoryLearningTarget) with its
+        /// texts, questions and children; leaves the reader on its end tag (or on it when it is
+        /// empty).
+        /// </summary>
+        public static QuestionCategory NewFromXml(XmlReader reader, SerializeOptions options)
+        {
+            reader.MoveToContent();
+            string tag = reader.Name;
+            QuestionCategory result;
+            switch (tag)
+            {
+                case "QuestionCategory":
+                    result = new QuestionCategory();
+                    break;
+                case "QuestionCategorySeminar":
+                    QuestionCategorySeminar seminar = QuestionCategorySeminar.New(Guid.Empty);
+                    seminar.LockedForTests = reader.GetAttribute("lockedForTests") == "True";
+                    seminar.CatalogName = reader.GetAttribute("catalogName") ?? string.Empty;
+                    result = seminar;
+                    break;
+                case "QuestionCategoryTopic":
+                    result = QuestionCategoryTopic.New(Guid.Empty);
+                    break;
+                case "QuestionCategoryLearningTarget":
+                    QuestionCategoryLearningTarget target = QuestionCategoryLearningTarget.New(Guid.Empty);
+                    string weighting = reader.GetAttribute("weighting");
+                    target.Weighting = string.IsNullOrEmpty(weighting) ? (int?)null : int.Parse(weighting, SerializeOptions.s_SerializeCulture);
+                    result = target;
+                    break;
+                default:
+                    throw new ArgumentException("QuestionCategory.FromXml: Couldn't find root tag (QuestionCategory), read " + tag);
+            }
+            result.Id = new Guid(reader.GetAttribute("id"));
+            result._creationId = new Guid(reader.GetAttribute("creationId"));
+            string att = reader.GetAttribute("mandatorId");
+            result.MandatorId = string.IsNullOrEmpty(att) ? Guid.Empty : new Guid(att);
+            result.InternalName = reader.GetAttribute("internalName") ?? "";
+            att = reader.GetAttribute("specialPurpose");
+            if (!string.IsNullOrEmpty(att))
+            {
+                result.SpecialPurpose = (QuestionCategorySpecialPurpose)Enum.Parse(typeof(QuestionCategorySpecialPurpose), att);
+            }
+            result.CreatedByUserId = ReadInt(reader.GetAttribute("createdByUserId"));
+            result.ModifiedByUserId = ReadInt(reader.GetAttribute("modifiedByUserId"));
+            result.Created = ReadDate(reader.GetAttribute("created"));
+            result.Modified = ReadDate(reader.GetAttribute("modified"));
+            if (reader.IsEmptyElement)
+            {
+                return result;
+            }
+            reader.Read();
+            while (!(reader.Name == tag && reader.NodeType == XmlNodeType.EndElement))
+            {
+                if (reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement)
+                {
+                    string name = reader.Name;
+                    reader.Read();
+                    while (!(reader.Name == name && reader.NodeType == XmlNodeType.EndElement))
+                    {
+                        if (reader.NodeType == XmlNodeType.Element)
+                        {
+                            result.ReadChild(name, reader, options);
+                        }
+                        reader.Read();
+                    }
+                }
+                reader.Read();
+            }
+            return result;
+        }
+
+        private void ReadChild(string container, XmlReader reader, SerializeOptions options)
+        {
+            switch (container)
+            {
+                case "Name":
+                    Name = PlainMultilingualText.NewFromXml(reader, options);
+                    break;
+                case "ShortDescription":
+                    ShortDescription = PlainMultilingualText.NewFromXml(reader, options);
+                    break;
+                case "Description":
+                    Description = PlainMultilingualText.NewFromXml(reader, options);
+                    break;
+                case "QuestionIds":
+                    List<Guid> ids = reader.GetAttribute("poll") == "True" ? PollIds : RealQuestionIds;
+                    ids.Add(new Guid(reader.GetAttribute("id")));
+                    break;
+                case "SubjectGroup":
+                    ((QuestionCategoryTopic)this).SubjectGroup = NewFromXml(reader, options);
+                    break;
+                case "LearningRecommendations":
+                    ((QuestionCategoryLearningTarget)this).AddNewRecommendation(new Guid(reader.GetAttribute("wbtId")), reader.GetAttribute("scoId"));
+                    break;
+                case "Children":
+                    AddChild(NewFromXml(reader, options));
+                    break;
+            }
+        }
+
+        private static int? ReadInt(string value)
+        {
+            return string.IsNullOrEmpty(value) ? (int?)null : int.Parse(value, SerializeOptions.s_SerializeCulture);
+        }
+
+        private static DateTime? ReadDate(string value)
+        {
+            return string.IsNullOrEmpty(value) ? (DateTime?)null : DateTime.Parse(value, SerializeOptions.s_SerializeCulture);
         }
 
         /// <summary>
@@ -89,6 +228,40 @@ namespace Veldabex.BizObjects.Tas.Categories
             if (!ids.Contains(question.Id))
             {
                 ids.Add(question.Id);
+            }
+        }
+
+        /// <summary>
+        /// Takes the question out of this category.
+        /// </summary>
+        public void RemoveQuestionId(Guid questionId)
+        {
+            RealQuestionIds.Remove(questionId);
+            PollIds.Remove(questionId);
+        }
+
+        /// <summary>
+        /// The number of categories from this one down.
+        /// </summary>
+        public int QuestionCategoryCountRecursively()
+        {
+            int count = 1;
+            foreach (QuestionCategory child in _children)
+            {
+                count += child.QuestionCategoryCountRecursively();
+            }
+            return count;
+        }
+
+        /// <summary>
+        /// Adds the creation ids of this category and those below it.
+        /// </summary>
+        public void CategoryCreationIds(ref List<Guid> creationIds)
+        {
+            creationIds.Add(CreationId);
+            foreach (QuestionCategory child in _children)
+            {
+                child.CategoryCreationIds(ref creationIds);
             }
         }
 

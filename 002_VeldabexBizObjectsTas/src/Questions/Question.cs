@@ -49,7 +49,12 @@ namespace Veldabex.BizObjects.Tas.Questions
             return user.ResourceString("AdminQuestionGeneralSettings.QuestionType" + type.ToString());
         }
         public QuestionDifficulty Difficulty = QuestionDifficulty.Middle;
-        public Guid CreationId = Guid.NewGuid();
+        internal Guid _creationId = Guid.NewGuid();
+        public Guid CreationId
+        {
+            get { return _creationId; }
+            set { _creationId = value; }
+        }
         public Guid MandatorId = Guid.Empty;
         public int Version = 0;
         public string NumberPrefix = "";
@@ -68,6 +73,9 @@ namespace Veldabex.BizObjects.Tas.Questions
         public bool LockedForPrinting;
         public bool PollOnly;
         public int? CreatedByUserId;
+        public DateTime? Created;
+        public int? ModifiedByUserId;
+        public DateTime? Modified;
         public DateTime? Deleted;
 
         /// <summary>
@@ -107,6 +115,9 @@ namespace Veldabex.BizObjects.Tas.Questions
             LockedForPrinting = that.LockedForPrinting;
             PollOnly = that.PollOnly;
             CreatedByUserId = that.CreatedByUserId;
+            Created = that.Created;
+            ModifiedByUserId = that.ModifiedByUserId;
+            Modified = that.Modified;
             Deleted = that.Deleted;
             RatingThreshold = that.RatingThreshold;
             Name = (PlainMultilingualText)that.Name.Clone();
@@ -392,6 +403,12 @@ namespace Veldabex.BizObjects.Tas.Questions
             RatingThreshold = int.Parse(reader.GetAttribute("ratingThreshold"), SerializeOptions.s_SerializeCulture);
             string att = reader.GetAttribute("createdByUserId");
             CreatedByUserId = string.IsNullOrEmpty(att) ? (int?)null : int.Parse(att, SerializeOptions.s_SerializeCulture);
+            att = reader.GetAttribute("modifiedByUserId");
+            ModifiedByUserId = string.IsNullOrEmpty(att) ? (int?)null : int.Parse(att, SerializeOptions.s_SerializeCulture);
+            att = reader.GetAttribute("created");
+            Created = string.IsNullOrEmpty(att) ? (DateTime?)null : DateTime.Parse(att, SerializeOptions.s_SerializeCulture);
+            att = reader.GetAttribute("modified");
+            Modified = string.IsNullOrEmpty(att) ? (DateTime?)null : DateTime.Parse(att, SerializeOptions.s_SerializeCulture);
             reader.Read();
             ReadChildren(reader, options, XML_TAG_ROOT, child =>
             {
@@ -438,6 +455,9 @@ namespace Veldabex.BizObjects.Tas.Questions
             writer.WriteAttributeString("pollOnly", PollOnly.ToString());
             writer.WriteAttributeString("ratingThreshold", RatingThreshold.ToString(SerializeOptions.s_SerializeCulture));
             writer.WriteAttributeString("createdByUserId", CreatedByUserId.HasValue ? CreatedByUserId.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
+            writer.WriteAttributeString("modifiedByUserId", ModifiedByUserId.HasValue ? ModifiedByUserId.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
+            writer.WriteAttributeString("created", Created.HasValue ? Created.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
+            writer.WriteAttributeString("modified", Modified.HasValue ? Modified.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
             WriteChildren(writer, options);
             writer.WriteStartElement(XML_TAG_NAME);
             Name.ToXml(writer, options);

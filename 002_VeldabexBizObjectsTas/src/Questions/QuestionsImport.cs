@@ -10,6 +10,7 @@ using WELRODOR.Utils;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.DataLayers;
 using Veldabex.BizObjects.Tas.Tests;
+using Veldabex.Core.Enums;
 using Veldabex.Export;
 using Veldabex.Web.Model.AdminTool;
 

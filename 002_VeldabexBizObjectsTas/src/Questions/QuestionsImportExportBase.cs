@@ -60,6 +60,7 @@ namespace Veldabex.BizObjects.Tas.Questions
 		public enum ETransferType
 		{
 			Append,
+			NewId = Append,
 			Replace,
 			Skip,
 			ByTimestamp

@@ -170,5 +170,49 @@ namespace Veldabex.BizObjects.Tas.Tests
                 { Questions.Question.QuestionDifficulty.Hard, PercentageHard ?? 0 }
             };
         }
+
+        /// <summary>
+        /// Drops the questions no longer filed under the pool's category (a pool of a category
+        /// outside the tree stays as it is); an Assigned pool takes the category's other questions
+        /// in randomly. The same for the sub-pools; true when a pool changed.
+        /// </summary>
+        public bool Rebuild(Dictionary<Guid, Categories.QuestionCategory> categories)
+        {
+            bool changed = false;
+            Categories.QuestionCategory category;
+            if (QuestionCategoryId != Guid.Empty && categories.TryGetValue(QuestionCategoryId, out category))
+            {
+                List<Guid> filed = category.QuestionIds;
+                foreach (Guid id in new List<Guid>(_localQuestionIds))
+                {
+                    if (!filed.Contains(id))
+                    {
+                        _localQuestionIds.Remove(id);
+                        _questionAssignmentModes.Remove(id);
+                        Difficulty.Remove(id);
+                        changed = true;
+                    }
+                }
+                if (Assigned)
+                {
+                    foreach (Guid id in filed)
+                    {
+                        if (!_questionAssignmentModes.ContainsKey(id))
+                        {
+                            AddQuestionId(id, AssignmentMode.Randomly);
+                            changed = true;
+                        }
+                    }
+                }
+            }
+            foreach (QuestionPool pool in _questionPools)
+            {
+                if (pool.Rebuild(categories))
+                {
+                    changed = true;
+                }
+            }
+            return changed;
+        }
     }
 }

@@ -429,5 +429,40 @@ namespace Veldabex.BizObjects.Tas.Tests
             }
             return result;
         }
+
+        /// <summary>
+        /// Brings the pools of every block in line with their categories in the question tree
+        /// (after questions moved or were removed); true when a pool changed.
+        /// </summary>
+        public bool RebuildQuestionPools(QuestionCategory questionTree)
+        {
+            Dictionary<Guid, QuestionCategory> categories = new Dictionary<Guid, QuestionCategory>();
+            Stack<QuestionCategory> stack = new Stack<QuestionCategory>();
+            if (questionTree != null)
+            {
+                stack.Push(questionTree);
+            }
+            while (stack.Count > 0)
+            {
+                QuestionCategory category = stack.Pop();
+                categories[category.Id] = category;
+                foreach (QuestionCategory child in category.Children)
+                {
+                    stack.Push(child);
+                }
+            }
+            bool changed = false;
+            foreach (TestPart part in TestParts)
+            {
+                foreach (QuestionBlock block in part.QuestionBlocks)
+                {
+                    if (block.BasePool != null && block.BasePool.Rebuild(categories))
+                    {
+                        changed = true;
+                    }
+                }
+            }
+            return changed;
+        }
     }
 }

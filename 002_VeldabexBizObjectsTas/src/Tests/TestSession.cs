@@ -138,6 +138,55 @@ namespace Veldabex.BizObjects.Tas.Tests
         }
 
         /// <summary>
+        /// Makes the test's frozen session again with the same questions in the same places, each
+        /// read anew through the data layer. A question the data layer no longer has is left out
+        /// unless keepMissingQuestions (then its old copy stays); the learner's answers are taken
+        /// over only with keepAnswers. The session keeps the frozen session's id.
+        /// </summary>
+        public static TestSession NewFromFrozenTestSession(Test test, DataLayer dl, bool questionsStoredSeparately, bool keepMissingQuestions, bool keepAnswers)
+        {
+            TestSession frozen = test.FrozenTestSession;
+            TestSession session = new TestSession();
+            session.Id = frozen.Id;
+            session.TestId = test.Id ?? Guid.Empty;
+            session.TestVersion = test.Version ?? 0;
+            session.TimeLimit = test.TimeLimit;
+            session.ImportGeneralSettings(test);
+            foreach (TestSessionPart frozenPart in frozen.Parts)
+            {
+                TestSessionPart part = TestSessionPart.New();
+                part.TimeLimit = frozenPart.TimeLimit;
+                part.HasPause = frozenPart.HasPause;
+                part.PauseTimeLimit = frozenPart.PauseTimeLimit;
+                part.PauseIsSkipable = frozenPart.PauseIsSkipable;
+                foreach (TestSessionQuestion frozenQuestion in frozenPart.SessionQuestions)
+                {
+                    Question question = frozenQuestion.Question == null ? null : dl.GetQuestion(frozenQuestion.Question.Id, SerializeOptions.Default);
+                    if (question == null && !keepMissingQuestions)
+                    {
+                        continue;
+                    }
+                    TestSessionQuestion tsq = (TestSessionQuestion)frozenQuestion.Clone();
+                    if (question != null)
+                    {
+                        question = (Question)question.Clone();
+                        if (keepAnswers)
+                        {
+                            question.SetAnswers(frozenQuestion.Question.GetAnswers());
+                        }
+                        tsq.Question = question;
+                    }
+                    tsq.IndexWithinPart = part.SessionQuestions.Count;
+                    tsq.UnsortedQuestionIndexWithinPart = part.SessionQuestions.Count;
+                    part.SessionQuestions.Add(tsq);
+                }
+                session._parts.Add(part);
+            }
+            session.SerializeXMLWithTestSessionQuestions = !questionsStoredSeparately;
+            return session;
+        }
+
+        /// <summary>
         /// Takes over the test's general settings: mode, result calculation, navigation language
         /// and what the learner may see and print.
         /// </summary>

@@ -37,6 +37,7 @@ namespace Veldabex.Core.Enums
         ActNewExternalItem,
         ActEditExternalItem,
         ActDeleteExternalItem,
-        ActAssignExternalItemUser
+        ActAssignExternalItemUser,
+        DeleteQuestionsPermanentByImport
     }
 }
