@@ -45,6 +45,24 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// The mandator's target groups (id, title) that the user belongs to and whose curricula
+        /// hold the test.
+        /// </summary>
+        public static DataTable SelectByTestID(Guid test_id, Guid mandator_id, int user_id)
+        {
+            using (var db = new DbAccess())
+            {
+                DataSet ds = db.GetDataSetRows("sp_GetTargetGroupsByTest", new List<SqlParameter>
+                {
+                    new SqlParameter("@test_id", test_id),
+                    new SqlParameter("@mandator_id", mandator_id),
+                    new SqlParameter("@user_id", user_id)
+                });
+                return ds != null && ds.Tables.Count > 0 ? ds.Tables[0] : null;
+            }
+        }
+
+        /// <summary>
         /// The target groups of a curriculum (id, title); with onlyAssigned false also those the
         /// user may still assign, with allTargetGroups the user's own authorisation is ignored.
         /// </summary>

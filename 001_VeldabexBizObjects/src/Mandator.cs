@@ -332,6 +332,9 @@ namespace Veldabex.BizObjects
         public string TestsystemAdministration => GetSetting("TestsystemAdministration");
 
         public bool TestsystemWiederholungslisteShowTitleFromTAS => CommonHelper.GetBool(GetSetting("TestsystemWiederholungslisteShowTitleFromTAS"), false);
+
+        /// <summary>Whether a test's results link each wrongly answered question to its details.</summary>
+        public bool TestsystemTestergebnisLinkFalscheAntworten => CommonHelper.GetBool(GetSetting("TestsystemTestergebnisLinkFalscheAntworten"), false);
         public string TestsystemCredentialsUser => GetSetting("TestsystemCredentialsUser");
         public string TestsystemCredentialsPassword => GetSetting("TestsystemCredentialsPassword");
         public string TestsystemCredentialsDomain => GetSetting("TestsystemCredentialsDomain");

@@ -56,7 +56,7 @@ namespace Veldabex.BizObjects.Tas
                 // field stays empty and the query runs again on every access.
                 if (string.IsNullOrEmpty(_targetGroupId) && CurrentTest!=null && AppUser != null && UserId > 0)
                 {
-                    DataTable dt = Items.BOTargetGroup.SelectByTestID(CurrentTest.Id.Value, AppUser.MandantId, UserId);
+                    DataTable dt = BOTargetGroup.SelectByTestID(CurrentTest.Id.Value, AppUser.MandantId, UserId);
                     if (dt != null && dt.Rows.Count > 0)
                     {
                         _targetGroupId = dt.Rows[0][ATTR_ID].ToString();
@@ -147,7 +147,7 @@ namespace Veldabex.BizObjects.Tas
             // The full test is loaded without content here. The branches below reload it with
             // QuickTestInfo into the local test.
             CurrentTest = _dataLayer.GetTest(testSession, SerializeOptions.NoContent);
-            AppUser = appUser;
+            AppUser = (AppUser)appUser;
 
             // UserId keeps its earlier value when the session has no user.
             if (testSession.UserId != null)
@@ -178,7 +178,7 @@ namespace Veldabex.BizObjects.Tas
             // preferred, with title as the fallback.
             if (String.IsNullOrEmpty(TargetGroupName) && TargetGroupId != String.Empty)
             {
-                DataRow targetGroup = Items.BOTargetGroup.SelectByID(TargetGroupId);
+                DataRow targetGroup = BOTargetGroup.SelectByID(TargetGroupId);
                 if (targetGroup != null)
                 {
                     TargetGroupName = targetGroup["titleForLearners"].ToString();

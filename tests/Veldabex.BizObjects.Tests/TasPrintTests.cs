@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Text.RegularExpressions;
+using Veldabex.BizObjects.Tas;
+using Veldabex.BizObjects.Tas.Categories;
+using Veldabex.BizObjects.Tas.DataLayers;
+using Veldabex.BizObjects.Tas.Questions;
+using Veldabex.BizObjects.Tas.Tests;
+using Xunit;
+
+namespace Veldabex.BizObjects.Tests
+{
+    /// <summary>
+    /// The test engine's printed documents and its results page.
+    /// </summary>
+    public class TasPrintTests
+    {
+        /// <summary>
+        /// A data layer that keeps the test, its sessions, questions and categories in memory.
+        /// </summary>
+        internal class PrintDataLayer : DataLayer
+        {
+            public readonly Dictionary<Guid, Question> Questions = new Dictionary<Guid, Question>();
+            public readonly Dictionary<Guid, QuestionCategory> Categories = new Dictionary<Guid, QuestionCategory>();
+            public readonly Dictionary<Guid, QuestionCategory> Parents = new Dictionary<Guid, QuestionCategory>();
+            public readonly List<TestSession> Sessions = new List<TestSession>();
+            public Test Test;
+
+            public override Question GetQuestion(Guid questionId, SerializeOptions options) => Questions.TryGetValue(questionId, out var q) ? q : null;
+            public override void SaveQuestion(Question q, SerializeOptions options, int? currentUserId) => Questions[q.Id] = q;
+            public override void DeleteQuestion(Guid question_id) => Questions.Remove(question_id);
+            public override List<Guid> GetLockedQuestionIds(Guid mandator_id) => new List<Guid>();
+            public override void GetQuestionStatistics(Guid questionId, out int correctAnswers, out int wrongAnswers) { correctAnswers = 0; wrongAnswers = 0; }
+            public override QuestionCategory GetQuestionParentCategory(Guid question_id) => Parents.TryGetValue(question_id, out var c) ? c : null;
+            public override Test GetTest(Guid test_id, SerializeOptions options) => Test != null && Test.Id == test_id ? Test : null;
+            public override Test GetTest(TestSession testSession, SerializeOptions options) => GetTest(testSession.TestId, options);
+            public override Test GetTestForPlayer(int user_id, Guid test_id, SerializeOptions options) => GetTest(test_id, options);
+            public override Test GetTestByUser(Guid test_id, int version, SerializeOptions options, AppUser currentUser) => GetTest(test_id, options);
+            public override void SaveTest(Test t, SerializeOptions options, int? currentUserId) => Test = t;
+            public override void DeleteTest(Guid test_id, int currentUserId) => Test = null;
+            public override DataTableTests GetTestsByLearner(int user_id) => null;
+            public override DataTableTests GetTestsByLearner(int user_id, bool ignoreMaximumTestExecutions) => null;
+            public override TestSession GetTestSession(Guid testsession_id, SerializeOptions options) => Sessions.Find(s => s.Id == testsession_id);
+            public override void SaveTestSession(TestSession ts, SerializeOptions options) => Sessions.Add(ts);
+            public override void DeleteTasTestSessionPhysical(Guid testsession_id) => Sessions.RemoveAll(s => s.Id == testsession_id);
+            public override TestSessionQuestion GetTestSessionQuestion(Guid testsession_id, Guid question_id, SerializeOptions options) => null;
+            public override DataTable GetStatsTestSessions(Guid? testSession_id) => new DataTable();
+            public override Dictionary<Guid, List<string>> GetLearningRecommendations(Guid testSession_id, int? user_id) => new Dictionary<Guid, List<string>>();
+            public override QuestionCategory GetQuestionCategory(Guid categoryId, SerializeOptions options) => GetSingleQuestionCategory(categoryId);
+            public override QuestionCategory GetSingleQuestionCategory(Guid categoryId) => Categories.TryGetValue(categoryId, out var c) ? c : null;
+            public override void SaveQuestionCategory(QuestionCategory c, SerializeOptions options, int? userId) => Categories[c.Id] = c;
+            public override void DeleteTasQuestionCategoryPhysical(Guid category_id, int currentUserId) => Categories.Remove(category_id);
+            public override Guid GetSpecialQuestionCategoryId(Guid mandator_id, QuestionCategory.QuestionCategorySpecialPurpose specialPurpose, int userId) => Guid.Empty;
+            public override QuestionCategory GetSpecialQuestionCategory(Guid mandator_id, QuestionCategory.QuestionCategorySpecialPurpose specialPurpose, int userId) => null;
+            public override List<PermissionInfo> GetPermissions(Guid objectId) => new List<PermissionInfo>();
+            public override PermissionInfo GetPermission(Guid objectId, int userId) => null;
+            public override void SavePermission(Guid objectId, int userId, bool permitted, bool permittedAtChildren) { }
+            public override bool DeleteTasPermissionPhysical(Guid objectId, int userId) => false;
+
+            public QuestionCategoryTopic Topic(string name)
+            {
+                QuestionCategoryTopic topic = QuestionCategoryTopic.New(Guid.NewGuid());
+                topic.Name.AddText(name, 1031);
+                Categories[topic.Id] = topic;
+                return topic;
+            }
+        }
+
+        private static readonly Dictionary<string, string> Resources = new Dictionary<string, string>
+        {
+            { "TasWebPlayer.ResultOf", "of" },
+            { "TasWebPlayer.Passed", "passed" },
+            { "TasWebPlayer.NotPassed", "not passed" },
+            { "TestResultsRendering.TestWasPassed", "The test was" },
+            { "AdminTool.Test.Grade", "Grade" }
+        };
+
+        private static TestSessionQuestion Answered(bool right, Guid topicId, Guid subjectGroupId = default(Guid))
+        {
+            Question q = TestEngineTests.ChoiceQuestion(out AnswerPartChoice r, out AnswerPartChoice w);
+            q.Name.AddText("Question " + q.Id, 1031);
+            ((QuestionPart)q.QuestionElements[0]).Answers.Add(AnswerChoice.New(right ? r.Id : w.Id));
+            TestSessionQuestion tsq = TestSessionQuestion.New(q);
+            tsq.TopicId = topicId;
+            tsq.SubjectGroupId = subjectGroupId;
+            tsq.State = TestSessionQuestion.QuestionState.Answered;
+            return tsq;
+        }
+
+        /// <summary>
+        /// A finished exam of the data layer's test: the given questions in one part, evaluated.
+        /// </summary>
+        private static TestSession Finished(PrintDataLayer dl, params TestSessionQuestion[] questions)
+        {
+            TestSession session = TestSession.New(dl.Test, dl, false);
+            TestSessionPart part = TestSessionPart.New();
+            part.SessionQuestions.AddRange(questions);
+            session.Parts.Add(part);
+            session.Evaluate();
+            session.State = TestSession.TestSessionState.Finished;
+            session.EndDate = new DateTime(2026, 12, 1);
+            dl.Sessions.Add(session);
+            return session;
+        }
+
+        private static PrintDataLayer Exam(int passingThreshold, Test.TestResultCalulcationMode calculation)
+        {
+            var dl = new PrintDataLayer { Test = Test.New(Guid.NewGuid()) };
+            dl.Test.Title = dl.Test.TitleForLearners = "Fire safety";
+            dl.Test.Mode = Test.TestMode.Exam;
+            dl.Test.ShowResults = true;
+            dl.Test.SummaryPassingThreshold = passingThreshold;
+            dl.Test.ResultCalculationMode = calculation;
+            return dl;
+        }
+
+        private static string Results(PrintDataLayer dl, TestSession session, PrintOptions options = null)
+        {
+            var rendering = new TestResultsRendering(dl) { AppUser = TestData.User(TestData.Mandator(resources: Resources)) };
+            var html = new StringWriter();
+            rendering.RenderObjectToWriter(session.Id.ToString(), 1031, options ?? new PrintOptions(), html, null);
+            return Regex.Replace(html.ToString(), @">\s+<", "><");
+        }
+
+        [Fact]
+        public void ResultsPageScoresEachTopicAndTheTotalInPercent()
+        {
+            PrintDataLayer dl = Exam(70, Test.TestResultCalulcationMode.ByTopic);
+            QuestionCategoryTopic fire = dl.Topic("Fire"), aid = dl.Topic("First aid");
+            TestSession session = Finished(dl, Answered(true, fire.Id), Answered(true, fire.Id), Answered(true, aid.Id), Answered(false, aid.Id));
+
+            string html = Results(dl, session, new PrintOptions { NavigationLanguageId = 1031 });
+
+            Assert.Contains("<TD class=\"ResultTopicColumn\" nowrap=\"true\">Fire</TD><TD class=\"ResultColumn\">2 of 2</TD><TD class=\"ResultColumn\">100 % </TD>", html);
+            Assert.Contains("<TD class=\"ResultTopicColumn\" nowrap=\"true\">First aid</TD><TD class=\"ResultColumn\">1 of 2</TD><TD class=\"ResultColumn\">50 % </TD>", html);
+            Assert.Contains("<TD class=\"TestResultHeader\">3 of 4</TD><TD class=\"TestResultHeader\">75 %</TD>", html);
+            Assert.Contains(">The test was  passed.</P>", html);
+            Assert.Contains(">Ada Lovelace</TD>", html);
+        }
+
+        [Theory]
+        [InlineData(60, "67 %", "passed")]
+        [InlineData(70, "67 %", "not passed")]
+        public void ResultsPageRoundsThePercentageAndJudgesThePassAgainstTheThreshold(int threshold, string percentage, string judgement)
+        {
+            PrintDataLayer dl = Exam(threshold, Test.TestResultCalulcationMode.ByTopic);
+            Guid topic = dl.Topic("Fire").Id;
+            TestSession session = Finished(dl, Answered(true, topic), Answered(true, topic), Answered(false, topic));
+
+            string html = Results(dl, session);
+
+            Assert.Contains(">2 of 3</TD><TD class=\"TestResultHeader\">" + percentage + "</TD>", html);
+            Assert.Contains(">The test was  " + judgement + ".</P>", html);
+        }
+
+        [Theory]
+        [InlineData(null, "passed")]
+        [InlineData(60, "not passed")]
+        public void ResultsPageSumsEachSubjectGroupAndHoldsItsThreshold(int? otherGroupsThreshold, string judgement)
+        {
+            PrintDataLayer dl = Exam(70, Test.TestResultCalulcationMode.BySubjectGroup);
+            dl.Test.MainSubjectGroupThreshold = 100;
+            dl.Test.OtherSubjectGroupsThreshold = otherGroupsThreshold;
+            QuestionCategoryTopic main = dl.Topic("Main group"), other = dl.Topic("Other group"), fire = dl.Topic("Fire"), aid = dl.Topic("First aid");
+            TestSession session = Finished(dl, Answered(true, fire.Id, main.Id), Answered(true, fire.Id, main.Id),
+                Answered(true, aid.Id, other.Id), Answered(false, aid.Id, other.Id));
+
+            string html = Results(dl, session, new PrintOptions { NavigationLanguageId = 1031 });
+
+            Assert.Contains(">First aid</TD><TD class=\"ResultColumn\">1 of 2</TD><TD class=\"ResultColumn\">50 % </TD>", html);
+            Assert.Matches("AdminTool.Test.Sum:</TD><TD class=\"ResultColumn\">2 of 2</TD><TD class=\"ResultColumn\">100 %</TD>.*"
+                + "AdminTool.Test.Sum:</TD><TD class=\"ResultColumn\">1 of 2</TD><TD class=\"ResultColumn\">50 %</TD>", html);
+            Assert.Contains(">3 of 4</TD><TD class=\"TestResultHeader\">75 %</TD>", html);
+            Assert.Contains(">The test was  " + judgement + ".</P>", html);
+        }
+
+        [Fact]
+        public void ResultsPageShowsTheGradeOfASessionReadBackFromItsXml()
+        {
+            PrintDataLayer dl = Exam(50, Test.TestResultCalulcationMode.ByTopic);
+            dl.Test.UseGrading = true;
+            dl.Test.AddGrade(TestGrade.New(0, 49, PlainMultilingualText.New("Poor", 1031)));
+            dl.Test.AddGrade(TestGrade.New(50, 100, PlainMultilingualText.New("Good", 1031)));
+            Guid topic = dl.Topic("Fire").Id;
+            TestSession session = Finished(dl, Answered(true, topic), Answered(false, topic));
+            session.SerializeXMLWithTestSessionQuestions = true;
+            var xml = new StringWriter();
+            using (var writer = new System.Xml.XmlTextWriter(xml))
+                session.ToXml(writer, SerializeOptions.Default);
+            dl.Sessions[0] = TestSession.NewFromXml(new System.Xml.XmlTextReader(new StringReader(xml.ToString())), SerializeOptions.Default);
+            dl.Sessions[0].Evaluate();
+
+            string html = Results(dl, dl.Sessions[0], new PrintOptions { NavigationLanguageId = 1031 });
+
+            Assert.Contains(">Grade: Good</P>", html);
+        }
+
+        [Theory]
+        [InlineData(TestSession.TestSessionState.Finished, true)]
+        [InlineData(TestSession.TestSessionState.Active, false)]
+        public void ResultsPageHidesTheResultsOfAnUnfinishedSessionAndFromTheLearnerWhereTheTestSaysSo(TestSession.TestSessionState state, bool hidden)
+        {
+            PrintDataLayer dl = Exam(50, Test.TestResultCalulcationMode.ByTopic);
+            dl.Test.ShowResults = !hidden;
+            TestSession session = Finished(dl, Answered(true, dl.Topic("Fire").Id));
+            session.State = state;
+
+            string html = Results(dl, session, new PrintOptions { RenderForLearnerView = true });
+
+            Assert.Equal("<DIV class=\"TestResultContent\"" + (hidden ? "><BR /><BR /><BR /><BR /></DIV>" : " />"), html);
+        }
+    }
+}
