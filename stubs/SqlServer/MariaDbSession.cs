@@ -419,7 +419,12 @@ namespace SqlServerStandIn
             {
                 command.Parameters.AddRange(values.Select(v => v.Clone()).ToArray());
                 using (var reader = command.ExecuteReader())
+                {
                     WriteResults(reader, w, TokenWriter.DoneInProc);
+                    // The rows the procedure's statements changed, which SQL Server reports and ExecuteNonQuery returns.
+                    if (reader.RecordsAffected > 0)
+                        w.WriteDone(TokenWriter.DoneInProc, (ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount), reader.RecordsAffected, 0xC3);
+                }
             }
 
             var variables = outputs.Select(o => o.Value).ToList();

@@ -133,11 +133,12 @@ namespace SqlServerStandIn
             writer.Write(Encoding.Unicode.GetBytes(value));
         }
 
-        public void WriteDone(byte token, ushort status, long rowCount)
+        /// <summary>A DONE token; command (CurCmd) 0xC1 is a SELECT, whose count SqlClient does not take as rows affected.</summary>
+        public void WriteDone(byte token, ushort status, long rowCount, ushort command = 0xC1)
         {
             Byte(token);
             UShort(status);
-            UShort(0xC1);
+            UShort(command);
             Long(rowCount);
         }
 
