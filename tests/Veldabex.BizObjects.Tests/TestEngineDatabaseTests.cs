@@ -1,0 +1,122 @@
+using System;
+using System.Linq;
+using Veldabex.BizObjects.Tas;
+using Veldabex.BizObjects.Tas.Categories;
+using Veldabex.BizObjects.Tas.DataLayers;
+using Veldabex.BizObjects.Tas.Questions;
+using Veldabex.BizObjects.Tas.TestExecution;
+using Veldabex.Core.DTO;
+using Veldabex.Core.Enums;
+using Xunit;
+using static Veldabex.BizObjects.Tests.DatabaseTests;
+using QuestionBlock = Veldabex.BizObjects.Tas.Tests.QuestionBlock;
+using QuestionPool = Veldabex.BizObjects.Tas.Tests.QuestionPool;
+using TasTest = Veldabex.BizObjects.Tas.Tests.Test;
+using TestGrade = Veldabex.BizObjects.Tas.Tests.TestGrade;
+using TestPart = Veldabex.BizObjects.Tas.Tests.TestPart;
+using TestSession = Veldabex.BizObjects.Tas.Tests.TestSession;
+
+namespace Veldabex.BizObjects.Tests
+{
+    /// <summary>
+    /// The test engine's jobs through DataLayerDb and the session context, against the database made from
+    /// database/*.sql, each test with its own mandator.
+    /// </summary>
+    [Collection("Database")]
+    public class TestEngineDatabaseTests
+    {
+        private static PlainMultilingualText Text(string text)
+        {
+            var result = new PlainMultilingualText();
+            result.AddText(text, 1031);
+            return result;
+        }
+
+        private static Question SaveQuestion(DataLayerDb dl, Mandator mandator, int userId, string name, out AnswerPartChoice right)
+        {
+            Question q = TestEngineTests.ChoiceQuestion(out right, out _);
+            q.MandatorId = mandator.Id;
+            q.Name = Text(name);
+            q.NumberSuffix = dl.GetNextFreeQuestionNumber(mandator.Id);
+            dl.SaveQuestion(q, new SerializeOptions(), userId);
+            return q;
+        }
+
+        /// <summary>
+        /// An exam item with one part whose pool draws the questions from a category holding them.
+        /// </summary>
+        private static TasTest SaveExam(DataLayerDb dl, Mandator mandator, AppUser author, TasTest.TestMode mode, params Question[] questions)
+        {
+            QuestionCategory category = QuestionCategory.New();
+            category.MandatorId = mandator.Id;
+            category.Name = Text("Safety");
+            foreach (Question q in questions)
+                category.AddQuestion(q);
+            dl.SaveQuestionCategory(category, new SerializeOptions(), author.UserId);
+
+            Guid id = BOItems.SaveItem(author.UserId, mandator.Id, null, new Item { ItemTypeId = (int)ItemType.Test, Title = "Safety exam", Tag = "EXAM-1" }, null);
+            TasTest test = TasTest.New(Guid.NewGuid());
+            test.Id = id;
+            test.MandatorId = mandator.Id;
+            test.Mode = mode;
+            test.MixQuestions = TasTest.MixQuestionsMode.OrderQuestions;
+            test.SummaryPassingThreshold = 50;
+            test.TimeLimit = 1200;
+            test.AddGrade(TestGrade.New(0, 49, Text("failed")));
+            test.AddGrade(TestGrade.New(50, 100, Text("passed")));
+            Authorization.Authorization.SetInitialAuthorizationValues(test, author);
+            TestPart part = TestPart.New();
+            part.TimeLimit = 600;
+            QuestionBlock block = QuestionBlock.New();
+            block.BasePool = QuestionPool.New();
+            block.BasePool.QuestionCategoryId = category.Id;
+            foreach (Question q in questions)
+                block.BasePool.AddQuestionId(q.Id, QuestionPool.AssignmentMode.Directly);
+            part.QuestionBlocks.Add(block);
+            test.TestParts.Add(part);
+            test.Save(SerializeOptions.Default, author);
+            return test;
+        }
+
+        [Fact]
+        public void TestWithPartsPoolsAndQuestionsIsSavedAndReadBack()
+        {
+            var mandator = NewMandator();
+            var author = AppUser.Get(NewUser(mandator, "author"), false);
+            var dl = new DataLayerDb();
+            Question first = SaveQuestion(dl, mandator, author.UserId, "Fire exits", out _);
+            Question second = SaveQuestion(dl, mandator, author.UserId, "First aid", out _);
+            TasTest saved = SaveExam(dl, mandator, author, TasTest.TestMode.Exam, first, second);
+
+            Assert.Equal(new[] { 1, 2 }, new[] { first.NumberSuffix, second.NumberSuffix });
+            Question read = dl.GetQuestion(second.Id, SerializeOptions.NoCache);
+            Assert.Equal("First aid", read.Name.GetText(1031));
+            Assert.Equal(1, read.Version);
+            Assert.Equal(2, read.NumberSuffix);
+            Assert.Equal(new[] { true, false }, ((QuestionPartChoice)read.QuestionElements[0]).AnswerSpecifications.Select(s => ((AnswerChoiceSpecification)s).Checked));
+
+            dl.RemoveTestFromCache(saved.Id.Value);
+            TasTest test = dl.GetTestByUser(saved.Id.Value, SerializeOptions.NoCache, author);
+            Assert.Equal("Safety exam", test.Title);
+            Assert.Equal("EXAM-1", test.Tag);
+            Assert.Equal(saved.Version, test.Version);
+            Assert.Equal(mandator.Id, test.MandatorId);
+            Assert.Equal(1200, test.TimeLimit);
+            Assert.Equal(50, test.SummaryPassingThreshold);
+            Assert.Equal(new[] { "failed", "passed" }, test.Grades.Select(g => g.Name.GetText(1031)));
+            TestPart part = Assert.Single(test.TestParts);
+            Assert.Equal(600, part.TimeLimit);
+            QuestionPool pool = Assert.Single(part.QuestionBlocks).BasePool;
+            Assert.Equal(saved.TestParts[0].QuestionBlocks[0].BasePool.QuestionCategoryId, pool.QuestionCategoryId);
+            Assert.Equal(new[] { first.Id, second.Id }.OrderBy(i => i), pool.GetQuestionIdsByMode(QuestionPool.AssignmentMode.Directly).OrderBy(i => i));
+            Assert.Equal(2, test.GetQuestionCount());
+
+            // A second save replaces the parts and makes the next version.
+            test.TestParts[0].TimeLimit = 900;
+            test.Save(SerializeOptions.Default, author);
+            TasTest again = dl.GetTestByUser(saved.Id.Value, SerializeOptions.NoCache, author);
+            Assert.Equal(saved.Version + 1, again.Version);
+            Assert.Equal(900, Assert.Single(again.TestParts).TimeLimit);
+        }
+    }
+}
