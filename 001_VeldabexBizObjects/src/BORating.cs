@@ -72,6 +72,29 @@ namespace Veldabex.BizObjects
             }
         }
 
+        /// <summary>
+        /// The categories the item is rated in (with includeExcluded also those it leaves out; with isMultiMandator also
+        /// the categories shared by all mandators' trainings), their texts in the language and the ratings given in them.
+        /// </summary>
+        public Result<List<ItemRatingCategoryOverview>> GetItemRatingCategories(Guid itemId, int languageId, bool includeExcluded, bool isMultiMandator)
+        {
+            try
+            {
+                using (IDbConnection connection = Database.CreateConnection())
+                {
+                    connection.Open();
+                    return Result.Ok(connection.Query<ItemRatingCategoryOverview>("sp_GetItemRatingCategories",
+                        new { item_id = itemId, languageId, includeExcluded, isMultiMandator },
+                        null, true, Database.CommandTimeout, CommandType.StoredProcedure).ToList());
+                }
+            }
+            catch (SqlException e)
+            {
+                log.Error("sp_GetItemRatingCategories failed", e);
+                return Result.Fail<List<ItemRatingCategoryOverview>>("SqlException occurred calling sp_GetItemRatingCategories, check the log for details.");
+            }
+        }
+
         public Result<Guid> New(RatingCategoryModel model, int currentUserId, bool trainingsMultiMandator, bool excludeFromRelatedItems)
         {
             Guid id = Guid.NewGuid();

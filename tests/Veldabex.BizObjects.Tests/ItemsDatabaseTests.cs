@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Linker;
@@ -10,6 +11,7 @@ using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
 using Veldabex.Web.Model.AdminTool.ContentManagement;
 using Veldabex.Web.UI.ViewModel;
+using Veldabex.Web.UI.ViewModel.Tabs;
 using Xunit;
 using static Veldabex.BizObjects.Tests.DatabaseTests;
 
@@ -268,6 +270,124 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(shown, row["id"]);
             Assert.Equal(4, Convert.ToInt32(row["status"]));
             Assert.Empty(BOEducationCard.GetUserHistoryForEducationCardLearner(userId, mandator.Id, 0, ItemType.Document, true).Rows);
+        }
+        [Theory]
+        [InlineData("certification")]
+        [InlineData("costs")]
+        [InlineData("module")]
+        [InlineData("theme")]
+        [InlineData("educationTime")]
+        [InlineData("trainingMaterials")]
+        [InlineData("tutors")]
+        [InlineData("ratingCategories")]
+        [InlineData("categoryRatings")]
+        public void InfoTabOfEachLoaderKindIsLoadedForAnItem(string kind)
+        {
+            var mandator = NewMandator();
+            int userId = NewUser(mandator, "learner"), otherId = NewUser(mandator, "other");
+            var item = new Item { ItemTypeId = (int)ItemType.Document, IsAvailableForLearners = 1, Title = "Fire code", RightGlobal = 1, TrainerInfo = "Bring a helmet",
+                CertificationType = CertificationType.DateSpan, OverrideSpanMonths = 12, OverrideAlertSpanMonths = 2, EducationTime = 90,
+                RequalificationPeriodType = (int)EduRecertificationPeriodType.NEW_CREDITS_FOR_ALL_ASSIGNMENTS, RequalificationSpanMonths = 24, Costs = 120.5m, CancellationPolicy = "Free until a week before" };
+            Guid id = BOItems.SaveItem(userId, mandator.Id, null, item);
+            DateTime passed = new DateTime(DateTime.Now.Year - 1, 3, 10);
+            Sql("INSERT INTO tblUserItemStatus (id, user_id, item_id, progressState, startDate, endDate) VALUES (UUID(), @userId, @id, 4, @passed, @passed)", new { userId, id, passed });
+            Sql("INSERT INTO tblUserItemAssignments (user_id, item_id, created) VALUES (@userId, @id, @assigned)", new { userId, id, assigned = passed.AddDays(-5) });
+            var category = Guid.NewGuid();
+            Sql("INSERT INTO tblRatingCategories (id, mandator_id, titleForLearners_id, isCommentPossible) VALUES (@category, @mandator, @category, 1)", new { category, mandator = mandator.Id });
+            Sql("INSERT INTO tblResourceTexts (resource_id, language_id, text) VALUES (@category, 1031, 'Verständlichkeit')", new { category });
+            Sql("INSERT INTO tblRatingCategoryItemTypes (ratingCategory_id, itemType_id) VALUES (@category, 5)", new { category });
+            Sql("INSERT INTO tblUserItemRatings (user_id, item_id, ratingCategory_id, rating, comment) VALUES (@userId, @id, @category, 4, 'Clear'), (@otherId, @id, @category, 1, NULL)",
+                new { userId, otherId, id, category });
+
+            switch (kind)
+            {
+                case "certification":
+                    var certification = new CertificationItemInfoTab.Properties();
+                    LoadCertificationItemProperties.Load(id, userId, null, certification, "yyyy-MM-dd");
+                    Assert.Equal(passed.AddDays(-5), certification.AssignedDate.Value);
+                    Assert.Equal(passed.AddMonths(12), certification.ExpirationDate.Value);
+                    Assert.Equal(passed.AddMonths(10).ToString("yyyy-MM-dd") + " - " + passed.AddMonths(12).ToString("yyyy-MM-dd"), certification.ProcessingPeriod.Value);
+                    // A user in a target group the item excludes from recertification keeps no expiry.
+                    Sql("INSERT INTO tblRecertificationExcludedTargetGroups (item_id, version, isTempVersion, targetGroup_id) VALUES (@id, 1, 0, 77)", new { id });
+                    Sql("INSERT INTO tblTargetGroupUsers (targetGroup_id, user_id) VALUES (77, @userId)", new { userId });
+                    var excluded = new CertificationItemInfoTab.Properties();
+                    LoadCertificationItemProperties.Load(id, userId, null, excluded, "yyyy-MM-dd");
+                    Assert.False(excluded.ExpirationDate.HasValue);
+                    break;
+                case "costs":
+                    var costs = new CostsTab.Properties();
+                    LoadCostProperties.Load(id, CultureInfo.InvariantCulture, costs);
+                    Assert.Equal("€ 120.50", costs.Costs.Value);
+                    Assert.Equal("Free until a week before", costs.Cancelation.Value);
+                    break;
+                case "module":
+                    Sql("INSERT INTO tblModules (id, mandator_id, title, target, trainers) VALUES (@id, @mandator, 'Fire code', 'Know the exits', 'Fire brigade')", new { id, mandator = mandator.Id });
+                    var module = new DetailModuleInfoTab.Properties();
+                    LoadDetailModuleInfoProperties.Load(id, null, module);
+                    Assert.Equal("Know the exits", module.LearningTarget.Value);
+                    Assert.Equal("Fire brigade", module.Trainers.Value);
+                    Assert.False(module.Participants.HasValue);
+                    Assert.Equal("Bring a helmet", module.TrainerInfo.Value);
+                    break;
+                case "theme":
+                    Sql("INSERT INTO tblThemes (id, mandator_id, title, folderName, learningObjective) VALUES (@id, @mandator, 'Fire code', 'firecode', 'Leave the building safely')", new { id, mandator = mandator.Id });
+                    var theme = new DetailThemeInfoTab.Properties();
+                    LoadDetailThemeInfoProperties.Load(id, userId, null, theme);
+                    Assert.Equal("Leave the building safely", theme.LearningObjective.Value);
+                    break;
+                case "educationTime":
+                    var educationTime = new EducationTimeItemInfoTab.Properties();
+                    LoadEducationTimeItemInfoProperties.Load(id, userId, null, educationTime);
+                    Assert.Equal(90, educationTime.AvailableEducationTime.Value);
+                    Assert.Equal(24, educationTime.ReQualificationMonths);
+                    Assert.Equal(passed, educationTime.LastScoreDate);
+                    Assert.Equal(passed.AddMonths(24), educationTime.ReadyForEducationTime);
+                    Assert.False(educationTime.HasOnlyModuleScoring);
+                    break;
+                case "trainingMaterials":
+                    Guid agenda = Guid.NewGuid(), slides = Guid.NewGuid();
+                    BOAnnotations.SaveAnnotation(userId, mandator.Id, agenda, "Agenda", null, null, BOAnnotations.AnnotationType.Agenda, null);
+                    BOAnnotations.SaveAnnotation(userId, mandator.Id, slides, "Slides", null, null, BOAnnotations.AnnotationType.Presentation, null);
+                    BOAnnotations.AssignAnnotationToItem(id, agenda);
+                    BOAnnotations.AssignAnnotationToItem(id, slides);
+                    var notBooked = new List<TrainingMaterialsTab.Properties>();
+                    LoadTrainingMaterialsProperties.Load(mandator, id, BOAnnotations.AnnotationType.Agenda, userId, notBooked);
+                    Assert.Empty(notBooked);
+                    Sql("INSERT INTO tblUserItemBookingStatus (user_id, item_id, mandator_id, bookingState) VALUES (@userId, @id, @mandator, 3)", new { userId, id, mandator = mandator.Id });
+                    var materials = new List<TrainingMaterialsTab.Properties>();
+                    LoadTrainingMaterialsProperties.Load(mandator, id, BOAnnotations.AnnotationType.Agenda, userId, materials);
+                    Assert.Equal(new[] { "Agenda" }, materials.Select(m => m.Title.Value));
+                    break;
+                case "tutors":
+                    Sql("INSERT INTO tblItemTutors (item_id, user_id) VALUES (@id, @otherId)", new { id, otherId });
+                    var tutors = new List<TutorItemInfoTab.Properties>();
+                    LoadTutorItemInfoProperties.Load(id, mandator.Id, tutors);
+                    Assert.Equal(otherId, Assert.Single(tutors).UserId.Value);
+                    Assert.False(tutors[0].IsOnline.Value);
+                    break;
+                case "ratingCategories":
+                    var overview = new ItemRatingCategoriesTab.Properties();
+                    LoadItemRatingCategoriesProperties.Load(id, 1031, overview);
+                    var row = Assert.Single(overview.ItemRatingCategoryOverviews);
+                    Assert.Equal("Verständlichkeit", row.Title);
+                    Assert.Equal(2.5m, row.AverageRating);
+                    Assert.Equal(2, row.NumberOfRatings);
+                    BOItems.SaveExcludedRatingCategories(id, new List<Guid> { category });
+                    var withoutExcluded = new ItemRatingCategoriesTab.Properties();
+                    LoadItemRatingCategoriesProperties.Load(id, 1031, withoutExcluded);
+                    Assert.Empty(withoutExcluded.ItemRatingCategoryOverviews);
+                    break;
+                case "categoryRatings":
+                    var ratings = new ItemCategoryRatingsTab.Properties();
+                    LoadItemCategoryRatingsProperties.Load(id, userId, 1031, ratings);
+                    var rating = Assert.Single(ratings.ItemCategoryRatings);
+                    Assert.Equal(4, rating.Rating);
+                    Assert.Equal("Clear", rating.Comment);
+                    var unrated = new ItemCategoryRatingsTab.Properties();
+                    LoadItemCategoryRatingsProperties.Load(id, NewUser(mandator, "unrated"), 1031, unrated);
+                    Assert.Null(Assert.Single(unrated.ItemCategoryRatings).Rating);
+                    break;
+            }
         }
     }
 }
