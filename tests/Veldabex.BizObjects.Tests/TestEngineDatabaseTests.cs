@@ -15,6 +15,7 @@ using TasTest = Veldabex.BizObjects.Tas.Tests.Test;
 using TestGrade = Veldabex.BizObjects.Tas.Tests.TestGrade;
 using TestPart = Veldabex.BizObjects.Tas.Tests.TestPart;
 using TestSession = Veldabex.BizObjects.Tas.Tests.TestSession;
+using TestSessionQuestion = Veldabex.BizObjects.Tas.Tests.TestSessionQuestion;
 
 namespace Veldabex.BizObjects.Tests
 {
@@ -62,6 +63,7 @@ namespace Veldabex.BizObjects.Tests
             test.MixQuestions = TasTest.MixQuestionsMode.OrderQuestions;
             test.SummaryPassingThreshold = 50;
             test.TimeLimit = 1200;
+            test.SaveStatisticalInformations = true;
             test.AddGrade(TestGrade.New(0, 49, Text("failed")));
             test.AddGrade(TestGrade.New(50, 100, Text("passed")));
             Authorization.Authorization.SetInitialAuthorizationValues(test, author);
@@ -117,6 +119,71 @@ namespace Veldabex.BizObjects.Tests
             TasTest again = dl.GetTestByUser(saved.Id.Value, SerializeOptions.NoCache, author);
             Assert.Equal(saved.Version + 1, again.Version);
             Assert.Equal(900, Assert.Single(again.TestParts).TimeLimit);
+        }
+
+        private static void Choose(TestSessionQuestion question, bool right)
+        {
+            var part = (QuestionPartChoice)question.Question.QuestionElements[0];
+            part.Answers.Add(AnswerChoice.New(part.AnswerParts[right ? 0 : 1].Id));
+        }
+
+        [Fact]
+        public void SessionIsCreatedAnsweredResumedAndFinishedWithItsResult()
+        {
+            var mandator = NewMandator();
+            var author = AppUser.Get(NewUser(mandator, "author"), false);
+            int learner = NewUser(mandator, "learner");
+            var dl = new DataLayerDb();
+            Question first = SaveQuestion(dl, mandator, author.UserId, "Fire exits", out _);
+            Question second = SaveQuestion(dl, mandator, author.UserId, "First aid", out _);
+            Guid testId = SaveExam(dl, mandator, author, TasTest.TestMode.Exam, first, second).Id.Value;
+
+            var context = new TestSessionContext(dl, learner, testId, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, false, true);
+            Assert.True(((TestSessionStatePreparing)context.State).StartTest());
+            Assert.Equal(TestSessionState.EState.Executing, context.State.StateType);
+            Guid sessionId = context.TestSession.Id;
+            TestSessionQuestion asked = context.TestSession.CurrentPart.CurrentQuestion;
+            Choose(asked, true);
+            Assert.True(((TestSessionStateQuestions)context.State).MoveToNextQuestion());
+            context.SaveCurrentTestSession(asked, true);
+
+            // The learner comes back on another server: the open session is found and taken up where it was left.
+            DataLayerCache.Instance.RemoveTestSession(sessionId);
+            var resumed = new TestSessionContext(new DataLayerDb(), learner, testId, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, false, true);
+            TestSession session = resumed.TestSession;
+            Assert.Equal(sessionId, session.Id);
+            Assert.Equal(TestSession.TestSessionState.Active, session.State);
+            TestSessionQuestion answered = session.CurrentPart.SessionQuestions.Single(q => q.Id == asked.Id);
+            Assert.Equal(TestSessionQuestion.QuestionState.Answered, answered.State);
+            Assert.True(answered.IsCorrectlyAnswered);
+            Assert.Equal(1, answered.Question.GetAnswerCount());
+
+            resumed = new TestSessionContext(new DataLayerDb(), sessionId);
+            Assert.Equal(TestSessionState.EState.Executing, resumed.State.StateType);
+            Assert.True(((TestSessionStateQuestions)resumed.State).MoveToNextQuestion());
+            TestSessionQuestion last = resumed.TestSession.CurrentPart.CurrentQuestion;
+            Choose(last, false);
+            resumed.SaveCurrentTestSession(last, true);
+            ((TestSessionStateExecuting)resumed.State).FinishTest(false, false);
+            Assert.Equal(TestSessionState.EState.Finished, resumed.State.StateType);
+
+            DataLayerCache.Instance.RemoveTestSession(sessionId);
+            TestSession finished = dl.GetTestSession(sessionId, SerializeOptions.Default);
+            Assert.Equal(TestSession.TestSessionState.Finished, finished.State);
+            Assert.NotNull(finished.EndDate);
+            finished.Evaluate();
+            Assert.Equal(50m, finished.GetScoringPercentage());
+            Assert.True(finished.Passed());
+            dl.SaveTestSessionStatistics(finished);
+
+            var row = dl.GetTestSessionsByUser(author.UserId, learner, testId, true).Rows.Cast<System.Data.DataRow>().Single();
+            Assert.Equal(sessionId, (Guid)row["id"]);
+            Assert.Equal(1, Convert.ToInt32(row["passed"]));
+            Assert.Equal(50m, Convert.ToDecimal(row["pctQuestions"]));
+            Assert.Equal(1, dl.GetTestExecutionCount(testId, learner));
+            dl.GetQuestionStatistics(asked.Id, out int correct, out int wrong);
+            Assert.Equal(new[] { 1, 0 }, new[] { correct, wrong });
+            Assert.Null(new DataLayerDb().GetNotFinishedTestSessionsByUser(learner, testId, Guid.Empty, true).Rows.Cast<System.Data.DataRow>().FirstOrDefault());
         }
     }
 }
