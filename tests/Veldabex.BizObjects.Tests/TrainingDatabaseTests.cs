@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Veldabex.BizObjects.ItemBooking;
+using Veldabex.BizObjects.ItemBooking.Actions;
+using Veldabex.BizObjects.Mail;
+using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
+using Veldabex.Core.DTO;
+using Veldabex.Core.Enums;
+using Veldabex.Web.Model.AdminTool.ContentManagement;
+using Xunit;
+using static Veldabex.BizObjects.Tests.DatabaseTests;
+
+namespace Veldabex.BizObjects.Tests
+{
+    /// <summary>
+    /// The trainings' jobs (bookings, agenda planning, events) run through the business objects against
+    /// the database made from database/*.sql, each test with its own mandator.
+    /// </summary>
+    [Collection("Database")]
+    public class TrainingDatabaseTests
+    {
+        private static Guid SaveItem(Mandator mandator, int userId, string title)
+        {
+            var item = new Item { ItemTypeId = (int)ItemType.Link, IsAvailableForLearners = 1, Title = title, TitleForLearners = title, RightGlobal = 1 };
+            return BOItems.SaveItem(userId, mandator.Id, null, item, null);
+        }
+
+        private static List<string> AssignedTitles(Mandator mandator, int userId)
+        {
+            return new BOItems().List(new EntitySpec { UserId = userId, MandatorId = mandator.Id }).Select(i => (string)i.titleForLearner).ToList();
+        }
+
+        [Fact]
+        public void ItemIsAssignedDirectlyOrAfterApprovalThroughTheItemBookingActions()
+        {
+            var mandator = NewMandator();
+            int admin = NewUser(mandator, "admin"), learner = NewUser(mandator, "learner");
+            Guid direct = SaveItem(mandator, admin, "Direct"), requested = SaveItem(mandator, admin, "Requested");
+            var registrar = new ItemBookingActionRegistrar();
+            var recipient = new MailRecipient { UserId = learner, LanguageId = 1031 };
+
+            var directContext = new ItemBookingContext(learner, 1031, direct, BookingState.Undefined, mandator.Id, admin, mandator.Name + "\\admin") { MailRecipient = recipient };
+            Assert.True(new ItemBookingDirectAction(directContext, registrar).Execute().Success);
+            Assert.Equal(new[] { "Direct" }, AssignedTitles(mandator, learner));
+
+            var request = new ItemBookingContext(learner, 1031, requested, BookingState.Request, mandator.Id, admin, mandator.Name + "\\admin") { MailRecipient = recipient };
+            var approve = new ItemBookingApproveAction(request, registrar);
+            Assert.True(approve.CanExecute);
+            Assert.True(approve.Execute().Success);
+            Assert.Equal(new[] { "Direct", "Requested" }, AssignedTitles(mandator, learner).OrderBy(t => t));
+
+        }
+
+        [Fact]
+        public void AgendaIsPlannedFromSubjectsContentsLearningTargetsAndSkills()
+        {
+            var mandator = NewMandator();
+            var planner = AppUser.Get(NewUser(mandator, "planner"), false);
+            ObjectModel NewObject(BOObjects.ObjectType type, string title)
+            {
+                var model = new ObjectModel { Type = type, Title = title, MandatorId = mandator.Id };
+                model.Save(planner);
+                return model;
+            }
+            var target = new ObjectModel { Type = BOObjects.ObjectType.TrainingAgendaLearningTarget, Title = "Reads a balance sheet", MandatorId = mandator.Id };
+            var skill = new ObjectModel { Type = BOObjects.ObjectType.TrainingAgendaSkill, Title = "Accounting", MandatorId = mandator.Id };
+            BOTrainingAgendaPlanning.SaveLearningTargetAndSkill(target, skill, planner);
+            var subject = NewObject(BOObjects.ObjectType.TrainingAgendaSubject, "Finance");
+            var content = NewObject(BOObjects.ObjectType.TrainingAgendaContent, "Balance sheet");
+
+            BOTrainingAgendaPlanning.SaveSubjectContentMappings(new Dictionary<Guid, TrainingAgendaSubjectContentMapping>
+            {
+                { subject.Id.Value, new TrainingAgendaSubjectContentMapping(subject.Id.Value, new Dictionary<Guid, Guid> { { content.Id.Value, mandator.Id } }) }
+            }, mandator.Id);
+            BOTrainingAgendaPlanning.SaveContentLearningTargetMappings(new Dictionary<Guid, Tuple<Guid, Guid>> { { content.Id.Value, Tuple.Create(target.Id.Value, mandator.Id) } }, mandator.Id);
+            var title = Guid.NewGuid();
+            Sql("INSERT INTO tblTrainingTitles (id, mandator_id, title) VALUES (@title, @m, 'Finance for managers')", new { title, m = mandator.Id });
+            Sql("INSERT INTO tblTrainingTitleSubjects (trainingTitle_id, version, subject_id) VALUES (@title, 1, @subject)", new { title, subject = subject.Id.Value });
+
+            var assignable = Assert.Single(BOTrainingAgendaPlanning.GetLearningTargetsWithSkillsForAssignment(mandator.Id, "balance"));
+            Assert.Equal((target.Id, skill.Id, "Accounting"), (assignable.Item1.Id, assignable.Item2.Id, assignable.Item2.Title));
+            Assert.Empty(BOTrainingAgendaPlanning.GetLearningTargetsWithSkillsForAssignment(mandator.Id, "cash flow"));
+            Assert.Equal(skill.Id, BOTrainingAgendaPlanning.GetSkillForLearningTarget(target.Id.Value).Id);
+            Assert.Equal(Tuple.Create("Reads a balance sheet", "Accounting"),
+                BOTrainingAgendaPlanning.GetContentMappedToLearningTargetsWithSkillsForTrainingTitle(title)[content.Id.Value]);
+            var plan = Assert.Single(BOTrainingAgendaPlanning.GetSubjectContentMappingsForTrainingTitle(title).Rows.Cast<System.Data.DataRow>());
+            Assert.Equal(("Finance", "Balance sheet"), ((string)plan["subjectTitle"], (string)plan["contentTitle"]));
+            Assert.Equal(new[] { content.Id.Value }, BOTrainingAgendaPlanning.GetSubjectContentMappingsForMandator(mandator.Id)[subject.Id.Value].AllContentsForMandator(mandator.Id));
+
+            // Deleting the learning target takes its skill and its links along.
+            Assert.True(BOTrainingAgendaPlanning.DeleteLearningTargetAndSkill(target.Id.Value, planner));
+            Assert.Empty(BOTrainingAgendaPlanning.GetContentLearningTargetMappingsForMandator(mandator.Id));
+            Assert.Empty(BOTrainingAgendaPlanning.GetContentMappedToLearningTargetsWithSkillsForTrainingTitle(title));
+            Assert.True(BOTrainingAgendaPlanning.DeleteSubject(subject.Id.Value, planner));
+            Assert.Empty(BOTrainingAgendaPlanning.GetSubjectContentMappingsForMandator(mandator.Id));
+        }
+    }
+}
