@@ -244,6 +244,9 @@ namespace Veldabex.BizObjects
         /// <summary>The mandator uses the test engine only (no WBT content).</summary>
         public bool TasOnly => CommonHelper.GetBool(GetSetting("TasOnly"), false);
 
+        /// <summary>The result page of a test links each wrongly answered question to its details.</summary>
+        public bool TestsystemTestergebnisLinkFalscheAntworten => CommonHelper.GetBool(GetSetting("TestsystemTestergebnisLinkFalscheAntworten"), false);
+
         /// <summary>Learning recommendations leave out tests the learner has passed.</summary>
         public bool ExcludePassedTests => CommonHelper.GetBool(GetSetting("ExcludePassedTests"), false);
 

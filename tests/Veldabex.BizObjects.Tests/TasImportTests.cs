@@ -12,6 +12,8 @@ using QuestionBlock = Veldabex.BizObjects.Tas.Tests.QuestionBlock;
 using QuestionPool = Veldabex.BizObjects.Tas.Tests.QuestionPool;
 using TasTest = Veldabex.BizObjects.Tas.Tests.Test;
 using TestPart = Veldabex.BizObjects.Tas.Tests.TestPart;
+using TestGrade = Veldabex.BizObjects.Tas.Tests.TestGrade;
+using TestImportExport = Veldabex.BizObjects.Tas.Tests.TestImportExport;
 using TestSession = Veldabex.BizObjects.Tas.Tests.TestSession;
 
 namespace Veldabex.BizObjects.Tests
@@ -223,6 +225,118 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(new List<Guid> { changed.Id, kept.Id }, session.Parts[0].SessionQuestions.ConvertAll(q => q.Question.Id));
             Assert.Equal("Neu", session.Parts[0].SessionQuestions[0].Question.Name.GetText(1031, true));
             Assert.Equal(1, session.Parts[0].SessionQuestions[1].IndexWithinPart);
+        }
+
+        private static string TestXml(TasTest test)
+        {
+            var text = new StringWriter();
+            var writer = new XmlTextWriter(text);
+            test.ToXml(writer, SerializeOptions.Default);
+            writer.Flush();
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// An exam of two parts, the second with a pause, whose block draws from a category pool
+        /// with a sub-pool, graded, with a footer and a reminder template.
+        /// </summary>
+        private static TasTest ExportedTest(out Guid question, out Guid subQuestion)
+        {
+            TasTest test = TasTest.New(Guid.NewGuid());
+            test.Title = "Brandschutz";
+            test.Mode = TasTest.TestMode.Exercise;
+            test.TimeLimit = 1800;
+            test.Modified = new DateTime(2026, 12, 1, 9, 30, 0);
+            test.FirstReminderVariantTemplateId = Guid.NewGuid();
+            test.PrintFooterLeft = PlainMultilingualText.New("Seite", 1031);
+            test.RecertificationExcludedTargetGroups.Add(7);
+            test.AddGrade(TestGrade.New(50, 100, PlainMultilingualText.New("bestanden", 1031)));
+            question = Guid.NewGuid();
+            subQuestion = Guid.NewGuid();
+            for (int p = 0; p < 2; p++)
+            {
+                TestPart part = TestPart.New();
+                part.HasPause = p == 1;
+                part.PauseTimeLimit = p == 1 ? (int?)300 : null;
+                test.TestParts.Add(part);
+            }
+            QuestionBlock block = QuestionBlock.New();
+            block.TopicId = Guid.NewGuid();
+            block.BasePool = CategoryPool(Guid.NewGuid(), true, question);
+            block.BasePool.UserMax = 3;
+            block.BasePool.AddChildPool(CategoryPool(Guid.NewGuid(), false, subQuestion));
+            test.TestParts[1].QuestionBlocks.Add(block);
+            return test;
+        }
+
+        [Fact]
+        public void TestIsExportedToXmlAndReadBackAsItWas()
+        {
+            TasTest test = ExportedTest(out Guid question, out Guid subQuestion);
+            string xml = TestXml(test);
+
+            TasTest read = TasTest.NewFromXml(new XmlTextReader(new StringReader(xml)), SerializeOptions.Default);
+
+            Assert.Equal(xml, TestXml(read));
+            Assert.Equal(test.Id, read.Id);
+            Assert.Equal(TasTest.TestMode.Exercise, read.Mode);
+            Assert.Equal(test.Modified, read.Modified);
+            Assert.Equal(test.FirstReminderVariantTemplateId, read.FirstReminderVariantTemplateId);
+            Assert.Null(read.SecondReminderVariantTemplateId);
+            Assert.Equal(300, read.TestParts[1].PauseTimeLimit);
+            QuestionPool pool = read.TestParts[1].QuestionBlocks[0].BasePool;
+            Assert.Equal(new List<Guid> { question, subQuestion }, pool.GetQuestionIdsByMode(QuestionPool.AssignmentMode.Directly));
+            Assert.Same(pool, pool.QuestionPools[0].Parent);
+            Assert.Equal("bestanden", read.Grades[0].Name.GetText(1031, true));
+        }
+
+        [Fact]
+        public void ImportedCopyKeepsTheCreationIdAndGetsIdsOfItsOwn()
+        {
+            TasTest test = ExportedTest(out _, out _);
+            var dl = new TestEngineTests.MemoryDataLayer();
+            TestPart frozenPart = TestPart.New();
+            QuestionBlock block = QuestionBlock.New();
+            block.BasePool = QuestionPool.New();
+            block.BasePool.AddQuestionId(dl.Add(Question.QuestionDifficulty.Easy).Id, QuestionPool.AssignmentMode.Directly);
+            frozenPart.QuestionBlocks.Add(block);
+            test.TestParts.Add(frozenPart);
+            test.FrozenTestSession = TestSession.New(test, dl, true);
+
+            TasTest copy = (TasTest)test.CloneSynchronized();
+
+            Assert.Equal(test.CreationId, copy.CreationId);
+            Assert.NotEqual(test.Id, copy.Id);
+            Assert.NotEqual(test.TestParts[2].Id, copy.TestParts[2].Id);
+            Assert.NotEqual(test.TestParts[1].QuestionBlocks[0].BasePool.QuestionPools[0].Id, copy.TestParts[1].QuestionBlocks[0].BasePool.QuestionPools[0].Id);
+            Assert.NotEqual(test.FrozenTestSession.Id, copy.FrozenTestSession.Id);
+            Assert.Equal(copy.TestParts[2].Id, copy.FrozenTestSession.Parts[2].SessionQuestions[0].TestPartId);
+            Assert.Equal(test.FrozenTestSession.Parts[2].SessionQuestions[0].Question.Id, copy.FrozenTestSession.Parts[2].SessionQuestions[0].Question.Id);
+        }
+
+        [Fact]
+        public void PoolQuestionsAreMappedToTheMandatorsQuestionsAndTheMissingReported()
+        {
+            Guid mapped = Guid.NewGuid(), missing = Guid.NewGuid(), local = Guid.NewGuid();
+            QuestionPool pool = CategoryPool(Guid.Empty, false, mapped, missing);
+            pool.AddQuestionId(mapped, QuestionPool.AssignmentMode.Locked);
+
+            List<string> notFound = pool.MapQuestionIdsToDbIds(new Dictionary<Guid, Guid> { { mapped, local } });
+
+            Assert.Equal(new List<Guid> { local }, pool.LocalQuestionIds);
+            Assert.Equal(QuestionPool.AssignmentMode.Locked, pool.QuestionAssigmentModes[local]);
+            Assert.Equal(new List<string> { "Missing question id=" + missing }, notFound);
+        }
+
+        [Fact]
+        public void FileWithoutTheTestsElementImportsNothing()
+        {
+            var import = new TestImportExport(Guid.NewGuid(), null);
+
+            Assert.True(import.Import(new MemoryStream(Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><Items appVersion=\"1.0.0.0\" />"))));
+
+            Assert.Equal("Content not found!", import.LastErrorMessage);
+            Assert.StartsWith("0 Test(s) Successfully imported.", import.LastLogDescription);
         }
     }
 }

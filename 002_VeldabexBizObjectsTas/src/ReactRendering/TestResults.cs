@@ -117,7 +117,7 @@ namespace Veldabex.BizObjects.Tas.ReactRendering
             resultPageHtml = resultPageHtml.Replace("[topic]", sbTopics.ToString());
 
             // Only show the percentage and the scoring result for tests.
-            if (ts.Mode == Test.TestMode.Exam || ts.Mode == Test.TestMode.Exercise)
+            if (ts.Mode == TestSession.TestSessionMode.Exam || ts.Mode == TestSession.TestSessionMode.Exercise)
             {
                 resultPageHtml = resultPageHtml.Replace("[percentage]", ts.GetScoringPercentage().ToString() + "%");
 

@@ -214,5 +214,31 @@ namespace Veldabex.BizObjects.Tas.Tests
             }
             return changed;
         }
+
+        /// <summary>
+        /// Puts the questions of this pool (not of its sub-pools) under the ids the mapping gives
+        /// them, keeping their places and modes; a question the mapping lacks is dropped and
+        /// reported.
+        /// </summary>
+        public List<string> MapQuestionIdsToDbIds(Dictionary<Guid, Guid> mapping)
+        {
+            List<string> notFound = new List<string>();
+            List<Guid> ids = new List<Guid>(_localQuestionIds);
+            Dictionary<Guid, AssignmentMode> modes = new Dictionary<Guid, AssignmentMode>(_questionAssignmentModes);
+            _localQuestionIds.Clear();
+            _questionAssignmentModes.Clear();
+            foreach (Guid id in ids)
+            {
+                if (mapping.ContainsKey(id))
+                {
+                    AddQuestionId(mapping[id], modes[id]);
+                }
+                else
+                {
+                    notFound.Add(string.Format("Missing question id={0}", id));
+                }
+            }
+            return notFound;
+        }
     }
 }

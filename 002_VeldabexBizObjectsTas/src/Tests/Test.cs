@@ -15,7 +15,7 @@ namespace Veldabex.BizObjects.Tas.Tests
     /// New() and given an Id loads itself from the database (InitPageData).
     /// </summary>
     [Serializable]
-    public class Test : AbstractModelBase<Guid>, IAuthorized
+    public partial class Test : AbstractModelBase<Guid>, IAuthorized
     {
         /// <summary>
         /// Stored as ints and compared by order (Mode &gt;= Poll): do not renumber.

@@ -7,28 +7,17 @@ using System.Xml.Serialization;
 
 using Veldabex;
 using Veldabex.BizObjects.Authorization;
-using Veldabex.BizObjects.Mediaserver;
 using Veldabex.BizObjects.Tas.DataLayers;
-using Veldabex.BizObjects.Tas.Extensions;
 using Veldabex.BizObjects.Tas.Tests;
-using Veldabex.BizObjects.Tas.Settings;
 using Veldabex.BizObjects.Tas.Categories;
-using Veldabex.BizObjects.Tas.Users;
 using Veldabex.BizObjects.Tas.Questions;
-using Veldabex.BizObjects.Web;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
 using Veldabex.Core.Interfaces;
 using Veldabex.Export;
-using Veldabex.Utils;
 using Veldabex.IO;
-using Veldabex.BizObjects.Tas.QTIExport;
-using Veldabex.BizObjects.Tas.QTIImport;
 using System.Xml;
 using WELRODOR.Utils;
-using Veldabex.BizObjects.Tas.QTIExport.Provider._1_2_1;
-using Veldabex.BizObjects.Tas.QTIExport.Provider._2_0;
-using Veldabex.BizObjects.Tas.QTIExport.Provider._2_1;
 
 namespace Veldabex.BizObjects.Tas.Tests
 {

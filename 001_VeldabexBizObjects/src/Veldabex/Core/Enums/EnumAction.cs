@@ -38,6 +38,7 @@ namespace Veldabex.Core.Enums
         ActEditExternalItem,
         ActDeleteExternalItem,
         ActAssignExternalItemUser,
-        DeleteQuestionsPermanentByImport
+        DeleteQuestionsPermanentByImport,
+        Import
     }
 }

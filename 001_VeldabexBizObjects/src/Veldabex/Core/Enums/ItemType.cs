@@ -18,6 +18,8 @@ namespace Veldabex.Core.Enums
         EduOffer = 9,
         WBT = 10,
         DataExchange = 11,
+        /// <summary>A feedback questionnaire of the test engine.</summary>
+        Feedback = 12,
         /// <summary>A learning program (theme), as the desktop's links name it.</summary>
         ContentTheme = Theme,
         /// <summary>A training title, as the desktop's links name it.</summary>
@@ -47,6 +49,8 @@ namespace Veldabex.Core.Enums
         Task = 168,
         SCORM = 169,
         Poll = 170,
+        /// <summary>A poll of the test engine, as the tests name it.</summary>
+        Polls = Poll,
         DynamicTest = 171,
         TrainingInstance = 172,
         Event = 173,
