@@ -7,6 +7,8 @@ using ICSharpCode.SharpZipLib.Zip;
 using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.Questions;
+using Veldabex.BizObjects.Tas.ReactRendering;
+using Veldabex.Core.DTO.TasPlayer;
 using Xunit;
 using QuestionBlock = Veldabex.BizObjects.Tas.Tests.QuestionBlock;
 using QuestionPool = Veldabex.BizObjects.Tas.Tests.QuestionPool;
@@ -15,6 +17,8 @@ using TestPart = Veldabex.BizObjects.Tas.Tests.TestPart;
 using TestGrade = Veldabex.BizObjects.Tas.Tests.TestGrade;
 using TestImportExport = Veldabex.BizObjects.Tas.Tests.TestImportExport;
 using TestSession = Veldabex.BizObjects.Tas.Tests.TestSession;
+using TestSessionPart = Veldabex.BizObjects.Tas.Tests.TestSessionPart;
+using TestSessionQuestion = Veldabex.BizObjects.Tas.Tests.TestSessionQuestion;
 
 namespace Veldabex.BizObjects.Tests
 {
@@ -337,6 +341,130 @@ namespace Veldabex.BizObjects.Tests
 
             Assert.Equal("Content not found!", import.LastErrorMessage);
             Assert.StartsWith("0 Test(s) Successfully imported.", import.LastLogDescription);
+        }
+    }
+
+    /// <summary>
+    /// The results the test player shows after a test.
+    /// </summary>
+    public class TasReactResultsTests
+    {
+        private static readonly Dictionary<string, string> Resources = new Dictionary<string, string>
+        {
+            { "TasWebPlayer.ResultOf", "of" },
+            { "Learner.Test.ResultsPoints", "points" },
+            { "LearnerDesktop.Tests.TestResults.Passed", "passed" },
+            { "LearnerDesktop.Tests.TestResults.NotPassed", "not passed" },
+            { "LearnerDesktop.Tests.TestResults.Grade", "Grade" }
+        };
+
+        internal static AppUser User() => TestData.User(TestData.Mandator(resources: Resources));
+
+        private static TestSessionQuestion Answered(bool right, Guid topicId, Guid subjectGroupId, string name)
+        {
+            Question q = TestEngineTests.ChoiceQuestion(out AnswerPartChoice r, out AnswerPartChoice w);
+            q.Name.AddText(name, 1031);
+            ((QuestionPart)q.QuestionElements[0]).Answers.Add(AnswerChoice.New(right ? r.Id : w.Id));
+            TestSessionQuestion tsq = TestSessionQuestion.New(q);
+            tsq.TopicId = topicId;
+            tsq.SubjectGroupId = subjectGroupId;
+            tsq.State = TestSessionQuestion.QuestionState.Answered;
+            return tsq;
+        }
+
+        /// <summary>
+        /// A finished exam: fire (subject group safety) answered 2 of 2, first aid (subject group
+        /// health) 1 of 2, the second first aid question wrong.
+        /// </summary>
+        internal static TestSession Finished(TasPrintTests.PrintDataLayer dl, TasTest.TestResultCalulcationMode calculation)
+        {
+            dl.Test = TasTest.New(Guid.NewGuid());
+            dl.Test.Mode = TasTest.TestMode.Exam;
+            dl.Test.ResultCalculationMode = calculation;
+            dl.Test.SummaryPassingThreshold = 70;
+            QuestionCategory safety = dl.Topic("Safety"), health = dl.Topic("Health");
+            QuestionCategory fire = dl.Topic("Fire"), aid = dl.Topic("First aid");
+            TestSession session = TestSession.New(dl.Test, dl, false);
+            TestSessionPart part = TestSessionPart.New();
+            part.SessionQuestions.Add(Answered(true, fire.Id, safety.Id, "Exits"));
+            part.SessionQuestions.Add(Answered(true, fire.Id, safety.Id, "Extinguisher"));
+            part.SessionQuestions.Add(Answered(true, aid.Id, health.Id, "Bandage"));
+            part.SessionQuestions.Add(Answered(false, aid.Id, health.Id, "Recovery position"));
+            session.Parts.Add(part);
+            session.Evaluate();
+            session.State = TestSession.TestSessionState.Finished;
+            return session;
+        }
+
+        private static List<string> Rows(GroupResultContext group) => group.topicresults.ConvertAll(t => t.title + ": " + t.points);
+
+        [Fact]
+        public void PointsAreScoredPerTopic()
+        {
+            var dl = new TasPrintTests.PrintDataLayer();
+            TestSession session = Finished(dl, TasTest.TestResultCalulcationMode.ByTopic);
+
+            List<GroupResultContext> result = TestResults.PointResult(session, dl, User());
+
+            Assert.Single(result);
+            Assert.Equal(new List<string> { "Fire: 2 of 2 points (100 % )", "First aid: 1 of 2 points (50 % )" }, Rows(result[0]));
+        }
+
+        [Fact]
+        public void PointsAreScoredPerSubjectGroupWithItsTopics()
+        {
+            var dl = new TasPrintTests.PrintDataLayer();
+            TestSession session = Finished(dl, TasTest.TestResultCalulcationMode.BySubjectGroup);
+
+            List<GroupResultContext> result = TestResults.PointResult(session, dl, User());
+
+            Assert.Equal(new List<string> { "Safety", "Health" }, result.ConvertAll(g => g.title));
+            Assert.Equal("2 of 2 points (100 % )", result[0].points);
+            Assert.Equal("1 of 2 points (50 % )", result[1].points);
+            Assert.Equal(new List<string> { "First aid: 1 of 2 points (50 % )" }, Rows(result[1]));
+        }
+
+        [Fact]
+        public void ASummaryResultHasNoPointRows()
+        {
+            var dl = new TasPrintTests.PrintDataLayer();
+            TestSession session = Finished(dl, TasTest.TestResultCalulcationMode.Summary);
+
+            Assert.Empty(TestResults.PointResult(session, dl, User()));
+        }
+
+        [Fact]
+        public void WrongQuestionsAreListedWithoutLinksOutsideTheDatabase()
+        {
+            var dl = new TasPrintTests.PrintDataLayer();
+            TestSession session = Finished(dl, TasTest.TestResultCalulcationMode.Summary);
+
+            List<LinkContext> wrong = TestResults.WrongQuestions(session, dl, User(), "/");
+
+            Assert.Equal("Recovery position", Assert.Single(wrong).title);
+            Assert.Null(wrong[0].url);
+        }
+    }
+
+    /// <summary>
+    /// The result page text of a test (its [name] placeholder reads the user's name).
+    /// </summary>
+    [Collection("Database")]
+    public class TasReactResultsDatabaseTests
+    {
+        [Theory]
+        [InlineData(TasTest.TestMode.Exam, "3/4 75% passed Grade: good")]
+        [InlineData(TasTest.TestMode.Poll, "3/4  Grade: good")]
+        public void ResultPageTextGetsTheScoreAndForTestsThePercentageAndResult(TasTest.TestMode mode, string text)
+        {
+            var dl = new TasPrintTests.PrintDataLayer();
+            TestSession session = TasReactResultsTests.Finished(dl, TasTest.TestResultCalulcationMode.Summary);
+            session.Mode = mode == TasTest.TestMode.Exam ? TestSession.TestSessionMode.Exam : TestSession.TestSessionMode.Poll;
+            session.UseGrading = true;
+            session.Grades.Add(TestGrade.New(70, 100, PlainMultilingualText.New("good", 1031)));
+            dl.Test.ResultPageText = "[correct questions]/[number of questions] [percentage][test result] [grade][name]";
+
+            Assert.Equal(text, TestResults.CustomTestResult(session, dl.Test, dl, TasReactResultsTests.User()));
         }
     }
 }
