@@ -121,6 +121,52 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(900, Assert.Single(again.TestParts).TimeLimit);
         }
 
+        [Fact]
+        public void QuestionSearchFiltersByTheCriteriaAndLeavesOutDeletedAndUnpermittedQuestions()
+        {
+            var mandator = NewMandator();
+            var author = AppUser.Get(NewUser(mandator, "author"), false);
+            var dl = new DataLayerDb();
+            Question exits = SaveQuestion(dl, mandator, author.UserId, "Fire exits", out _);
+            Question aid = SaveQuestion(dl, mandator, author.UserId, "First aid", out _);
+            Question blanket = SaveQuestion(dl, mandator, author.UserId, "Fire blanket", out _);
+            Question gone = SaveQuestion(dl, mandator, author.UserId, "Fire alarm", out _);
+            blanket.Difficulty = Question.QuestionDifficulty.Hard;
+            blanket.Locked = true;
+            dl.SaveQuestion(blanket, new SerializeOptions(), author.UserId);
+            dl.DeleteQuestion(gone.Id);
+            SaveQuestion(dl, NewMandator(), author.UserId, "Fire drill", out _);
+
+            // Run as a long operation: the result comes with the last report.
+            Func<Action<QuestionsSearch>, Guid[]> search = criteria =>
+            {
+                var s = new QuestionsSearch(author, dl);
+                criteria(s);
+                System.Collections.Generic.List<Question> found = null;
+                s.Run((sender, finished, percent, message, result) => { if (finished) found = (System.Collections.Generic.List<Question>)result; });
+                return found.Select(q => q.Id).OrderBy(i => i).ToArray();
+            };
+            Assert.Equal(new[] { exits.Id, blanket.Id }.OrderBy(i => i), search(s => s.QuestionName = "Fire"));
+            Assert.Equal(new[] { exits.Id, aid.Id, blanket.Id }.OrderBy(i => i), search(s => { }));
+            Assert.Equal(new[] { blanket.Id }, search(s => { s.QuestionName = "Fire"; s.Locked = 1; }));
+            Assert.Equal(new[] { blanket.Id }, search(s => s.Difficulty = (int)Question.QuestionDifficulty.Hard));
+            Assert.Equal(new[] { aid.Id }, search(s => s.QuestionNumber = aid.NumberSuffix.ToString()));
+            Assert.Empty(search(s => s.QuestionType = (int)Question.QuestionType.Open));
+
+            QuestionCategory category = QuestionCategory.New();
+            category.MandatorId = mandator.Id;
+            category.AddQuestion(aid);
+            category.AddQuestion(blanket);
+            dl.SaveQuestionCategory(category, new SerializeOptions(), author.UserId);
+            Assert.Equal(new[] { blanket.Id }, search(s => { s.CategoryID1 = category.Id; s.QuestionName = "Fire"; }));
+
+            // A user who is no administrator finds only the questions he is permitted on.
+            var editor = AppUser.Get(NewUser(mandator, "editor"), false);
+            dl.SavePermission(exits.Id, editor.UserId, true, false);
+            dl.SavePermission(blanket.Id, editor.UserId, false, false);
+            Assert.Equal(new[] { exits.Id }, search(s => { s.QuestionName = "Fire"; s.PermissionUser = editor; }));
+        }
+
         private static void Choose(TestSessionQuestion question, bool right)
         {
             var part = (QuestionPartChoice)question.Question.QuestionElements[0];
