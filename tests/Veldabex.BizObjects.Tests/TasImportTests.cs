@@ -7,12 +7,18 @@ using ICSharpCode.SharpZipLib.Zip;
 using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.Questions;
+using Veldabex.BizObjects.Tas.ReactRendering;
+using Veldabex.Core.DTO.TasPlayer;
 using Xunit;
 using QuestionBlock = Veldabex.BizObjects.Tas.Tests.QuestionBlock;
 using QuestionPool = Veldabex.BizObjects.Tas.Tests.QuestionPool;
 using TasTest = Veldabex.BizObjects.Tas.Tests.Test;
 using TestPart = Veldabex.BizObjects.Tas.Tests.TestPart;
+using TestGrade = Veldabex.BizObjects.Tas.Tests.TestGrade;
+using TestImportExport = Veldabex.BizObjects.Tas.Tests.TestImportExport;
 using TestSession = Veldabex.BizObjects.Tas.Tests.TestSession;
+using TestSessionPart = Veldabex.BizObjects.Tas.Tests.TestSessionPart;
+using TestSessionQuestion = Veldabex.BizObjects.Tas.Tests.TestSessionQuestion;
 
 namespace Veldabex.BizObjects.Tests
 {
@@ -223,6 +229,242 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(new List<Guid> { changed.Id, kept.Id }, session.Parts[0].SessionQuestions.ConvertAll(q => q.Question.Id));
             Assert.Equal("Neu", session.Parts[0].SessionQuestions[0].Question.Name.GetText(1031, true));
             Assert.Equal(1, session.Parts[0].SessionQuestions[1].IndexWithinPart);
+        }
+
+        private static string TestXml(TasTest test)
+        {
+            var text = new StringWriter();
+            var writer = new XmlTextWriter(text);
+            test.ToXml(writer, SerializeOptions.Default);
+            writer.Flush();
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// An exam of two parts, the second with a pause, whose block draws from a category pool
+        /// with a sub-pool, graded, with a footer and a reminder template.
+        /// </summary>
+        private static TasTest ExportedTest(out Guid question, out Guid subQuestion)
+        {
+            TasTest test = TasTest.New(Guid.NewGuid());
+            test.Title = "Brandschutz";
+            test.Mode = TasTest.TestMode.Exercise;
+            test.TimeLimit = 1800;
+            test.Modified = new DateTime(2026, 12, 1, 9, 30, 0);
+            test.FirstReminderVariantTemplateId = Guid.NewGuid();
+            test.PrintFooterLeft = PlainMultilingualText.New("Seite", 1031);
+            test.RecertificationExcludedTargetGroups.Add(7);
+            test.AddGrade(TestGrade.New(50, 100, PlainMultilingualText.New("bestanden", 1031)));
+            question = Guid.NewGuid();
+            subQuestion = Guid.NewGuid();
+            for (int p = 0; p < 2; p++)
+            {
+                TestPart part = TestPart.New();
+                part.HasPause = p == 1;
+                part.PauseTimeLimit = p == 1 ? (int?)300 : null;
+                test.TestParts.Add(part);
+            }
+            QuestionBlock block = QuestionBlock.New();
+            block.TopicId = Guid.NewGuid();
+            block.BasePool = CategoryPool(Guid.NewGuid(), true, question);
+            block.BasePool.UserMax = 3;
+            block.BasePool.AddChildPool(CategoryPool(Guid.NewGuid(), false, subQuestion));
+            test.TestParts[1].QuestionBlocks.Add(block);
+            return test;
+        }
+
+        [Fact]
+        public void TestIsExportedToXmlAndReadBackAsItWas()
+        {
+            TasTest test = ExportedTest(out Guid question, out Guid subQuestion);
+            string xml = TestXml(test);
+
+            TasTest read = TasTest.NewFromXml(new XmlTextReader(new StringReader(xml)), SerializeOptions.Default);
+
+            Assert.Equal(xml, TestXml(read));
+            Assert.Equal(test.Id, read.Id);
+            Assert.Equal(TasTest.TestMode.Exercise, read.Mode);
+            Assert.Equal(test.Modified, read.Modified);
+            Assert.Equal(test.FirstReminderVariantTemplateId, read.FirstReminderVariantTemplateId);
+            Assert.Null(read.SecondReminderVariantTemplateId);
+            Assert.Equal(300, read.TestParts[1].PauseTimeLimit);
+            QuestionPool pool = read.TestParts[1].QuestionBlocks[0].BasePool;
+            Assert.Equal(new List<Guid> { question, subQuestion }, pool.GetQuestionIdsByMode(QuestionPool.AssignmentMode.Directly));
+            Assert.Same(pool, pool.QuestionPools[0].Parent);
+            Assert.Equal("bestanden", read.Grades[0].Name.GetText(1031, true));
+        }
+
+        [Fact]
+        public void ImportedCopyKeepsTheCreationIdAndGetsIdsOfItsOwn()
+        {
+            TasTest test = ExportedTest(out _, out _);
+            var dl = new TestEngineTests.MemoryDataLayer();
+            TestPart frozenPart = TestPart.New();
+            QuestionBlock block = QuestionBlock.New();
+            block.BasePool = QuestionPool.New();
+            block.BasePool.AddQuestionId(dl.Add(Question.QuestionDifficulty.Easy).Id, QuestionPool.AssignmentMode.Directly);
+            frozenPart.QuestionBlocks.Add(block);
+            test.TestParts.Add(frozenPart);
+            test.FrozenTestSession = TestSession.New(test, dl, true);
+
+            TasTest copy = (TasTest)test.CloneSynchronized();
+
+            Assert.Equal(test.CreationId, copy.CreationId);
+            Assert.NotEqual(test.Id, copy.Id);
+            Assert.NotEqual(test.TestParts[2].Id, copy.TestParts[2].Id);
+            Assert.NotEqual(test.TestParts[1].QuestionBlocks[0].BasePool.QuestionPools[0].Id, copy.TestParts[1].QuestionBlocks[0].BasePool.QuestionPools[0].Id);
+            Assert.NotEqual(test.FrozenTestSession.Id, copy.FrozenTestSession.Id);
+            Assert.Equal(copy.TestParts[2].Id, copy.FrozenTestSession.Parts[2].SessionQuestions[0].TestPartId);
+            Assert.Equal(test.FrozenTestSession.Parts[2].SessionQuestions[0].Question.Id, copy.FrozenTestSession.Parts[2].SessionQuestions[0].Question.Id);
+        }
+
+        [Fact]
+        public void PoolQuestionsAreMappedToTheMandatorsQuestionsAndTheMissingReported()
+        {
+            Guid mapped = Guid.NewGuid(), missing = Guid.NewGuid(), local = Guid.NewGuid();
+            QuestionPool pool = CategoryPool(Guid.Empty, false, mapped, missing);
+            pool.AddQuestionId(mapped, QuestionPool.AssignmentMode.Locked);
+
+            List<string> notFound = pool.MapQuestionIdsToDbIds(new Dictionary<Guid, Guid> { { mapped, local } });
+
+            Assert.Equal(new List<Guid> { local }, pool.LocalQuestionIds);
+            Assert.Equal(QuestionPool.AssignmentMode.Locked, pool.QuestionAssigmentModes[local]);
+            Assert.Equal(new List<string> { "Missing question id=" + missing }, notFound);
+        }
+
+        [Fact]
+        public void FileWithoutTheTestsElementImportsNothing()
+        {
+            var import = new TestImportExport(Guid.NewGuid(), null);
+
+            Assert.True(import.Import(new MemoryStream(Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><Items appVersion=\"1.0.0.0\" />"))));
+
+            Assert.Equal("Content not found!", import.LastErrorMessage);
+            Assert.StartsWith("0 Test(s) Successfully imported.", import.LastLogDescription);
+        }
+    }
+
+    /// <summary>
+    /// The results the test player shows after a test.
+    /// </summary>
+    public class TasReactResultsTests
+    {
+        private static readonly Dictionary<string, string> Resources = new Dictionary<string, string>
+        {
+            { "TasWebPlayer.ResultOf", "of" },
+            { "Learner.Test.ResultsPoints", "points" },
+            { "LearnerDesktop.Tests.TestResults.Passed", "passed" },
+            { "LearnerDesktop.Tests.TestResults.NotPassed", "not passed" },
+            { "LearnerDesktop.Tests.TestResults.Grade", "Grade" }
+        };
+
+        internal static AppUser User() => TestData.User(TestData.Mandator(resources: Resources));
+
+        private static TestSessionQuestion Answered(bool right, Guid topicId, Guid subjectGroupId, string name)
+        {
+            Question q = TestEngineTests.ChoiceQuestion(out AnswerPartChoice r, out AnswerPartChoice w);
+            q.Name.AddText(name, 1031);
+            ((QuestionPart)q.QuestionElements[0]).Answers.Add(AnswerChoice.New(right ? r.Id : w.Id));
+            TestSessionQuestion tsq = TestSessionQuestion.New(q);
+            tsq.TopicId = topicId;
+            tsq.SubjectGroupId = subjectGroupId;
+            tsq.State = TestSessionQuestion.QuestionState.Answered;
+            return tsq;
+        }
+
+        /// <summary>
+        /// A finished exam: fire (subject group safety) answered 2 of 2, first aid (subject group
+        /// health) 1 of 2, the second first aid question wrong.
+        /// </summary>
+        internal static TestSession Finished(TasPrintTests.PrintDataLayer dl, TasTest.TestResultCalulcationMode calculation)
+        {
+            dl.Test = TasTest.New(Guid.NewGuid());
+            dl.Test.Mode = TasTest.TestMode.Exam;
+            dl.Test.ResultCalculationMode = calculation;
+            dl.Test.SummaryPassingThreshold = 70;
+            QuestionCategory safety = dl.Topic("Safety"), health = dl.Topic("Health");
+            QuestionCategory fire = dl.Topic("Fire"), aid = dl.Topic("First aid");
+            TestSession session = TestSession.New(dl.Test, dl, false);
+            TestSessionPart part = TestSessionPart.New();
+            part.SessionQuestions.Add(Answered(true, fire.Id, safety.Id, "Exits"));
+            part.SessionQuestions.Add(Answered(true, fire.Id, safety.Id, "Extinguisher"));
+            part.SessionQuestions.Add(Answered(true, aid.Id, health.Id, "Bandage"));
+            part.SessionQuestions.Add(Answered(false, aid.Id, health.Id, "Recovery position"));
+            session.Parts.Add(part);
+            session.Evaluate();
+            session.State = TestSession.TestSessionState.Finished;
+            return session;
+        }
+
+        private static List<string> Rows(GroupResultContext group) => group.topicresults.ConvertAll(t => t.title + ": " + t.points);
+
+        [Fact]
+        public void PointsAreScoredPerTopic()
+        {
+            var dl = new TasPrintTests.PrintDataLayer();
+            TestSession session = Finished(dl, TasTest.TestResultCalulcationMode.ByTopic);
+
+            List<GroupResultContext> result = TestResults.PointResult(session, dl, User());
+
+            Assert.Single(result);
+            Assert.Equal(new List<string> { "Fire: 2 of 2 points (100 % )", "First aid: 1 of 2 points (50 % )" }, Rows(result[0]));
+        }
+
+        [Fact]
+        public void PointsAreScoredPerSubjectGroupWithItsTopics()
+        {
+            var dl = new TasPrintTests.PrintDataLayer();
+            TestSession session = Finished(dl, TasTest.TestResultCalulcationMode.BySubjectGroup);
+
+            List<GroupResultContext> result = TestResults.PointResult(session, dl, User());
+
+            Assert.Equal(new List<string> { "Safety", "Health" }, result.ConvertAll(g => g.title));
+            Assert.Equal("2 of 2 points (100 % )", result[0].points);
+            Assert.Equal("1 of 2 points (50 % )", result[1].points);
+            Assert.Equal(new List<string> { "First aid: 1 of 2 points (50 % )" }, Rows(result[1]));
+        }
+
+        [Fact]
+        public void ASummaryResultHasNoPointRows()
+        {
+            var dl = new TasPrintTests.PrintDataLayer();
+            TestSession session = Finished(dl, TasTest.TestResultCalulcationMode.Summary);
+
+            Assert.Empty(TestResults.PointResult(session, dl, User()));
+        }
+
+        [Fact]
+        public void WrongQuestionsAreListedWithoutLinksOutsideTheDatabase()
+        {
+            var dl = new TasPrintTests.PrintDataLayer();
+            TestSession session = Finished(dl, TasTest.TestResultCalulcationMode.Summary);
+
+            List<LinkContext> wrong = TestResults.WrongQuestions(session, dl, User(), "/");
+
+            Assert.Equal("Recovery position", Assert.Single(wrong).title);
+            Assert.Null(wrong[0].url);
+        }
+    }
+
+    /// <summary>
+    /// The result page text of a test (its [name] placeholder reads the user's name).
+    /// </summary>
+    [Collection("Database")]
+    public class TasReactResultsDatabaseTests
+    {
+        [Theory]
+        [InlineData(TasTest.TestMode.Exam, "3/4 75% passed Grade: good")]
+        [InlineData(TasTest.TestMode.Poll, "3/4  Grade: good")]
+        public void ResultPageTextGetsTheScoreAndForTestsThePercentageAndResult(TasTest.TestMode mode, string text)
+        {
+            var dl = new TasPrintTests.PrintDataLayer();
+            TestSession session = TasReactResultsTests.Finished(dl, TasTest.TestResultCalulcationMode.Summary);
+            session.Mode = mode == TasTest.TestMode.Exam ? TestSession.TestSessionMode.Exam : TestSession.TestSessionMode.Poll;
+            session.UseGrading = true;
+            session.Grades.Add(TestGrade.New(70, 100, PlainMultilingualText.New("good", 1031)));
+            dl.Test.ResultPageText = "[correct questions]/[number of questions] [percentage][test result] [grade][name]";
+
+            Assert.Equal(text, TestResults.CustomTestResult(session, dl.Test, dl, TasReactResultsTests.User()));
         }
     }
 }
