@@ -14,7 +14,7 @@ using Veldabex.Web.UI;
 
 namespace Veldabex.BizObjects.Tas
 {
-    public class PrintAnswerPatternRendering : PrintRendering
+    public partial class PrintAnswerPatternRendering : PrintRendering
     {
         /// <summary>
         /// Mode values are accepted only in the range 0 to MODE_MAX, which the Mode setter

@@ -14,7 +14,7 @@ namespace Veldabex.BizObjects.Tas
     /// <summary>
     /// Renders page(s) content containing the test pager
     /// </summary>
-    public class PrintExerciseBookletRendering : PrintRendering
+    public partial class PrintExerciseBookletRendering : PrintRendering
     {
         private const int ModeTestQuestionsOnly = 1;
         private const int ModeTestLearnerSolutions = 3;

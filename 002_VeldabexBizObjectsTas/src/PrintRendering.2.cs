@@ -26,10 +26,19 @@ namespace Veldabex.BizObjects.Tas
                 get { return _columns; }
             }
 
+            /// <summary>
+            /// The column added last; null before the first.
+            /// </summary>
+            public PageColumn CurrentColumn
+            {
+                get { return _columns.Count > 0 ? _columns[_columns.Count - 1] : null; }
+            }
+
             public PageColumn AddColumn(int columnsOnPage)
             {
                 PageColumn column = new PageColumn(columnsOnPage);
                 _columns.Add(column);
+                column.ColumnNr = _columns.Count;
                 return column;
             }
 
@@ -74,6 +83,12 @@ namespace Veldabex.BizObjects.Tas
             private readonly List<ColumnParagraph> _paragraphs = new List<ColumnParagraph>();
             private readonly int _columnsOnPage;
 
+            /// <summary>
+            /// The column's place on its page, from 1.
+            /// </summary>
+            public int ColumnNr;
+            public string CssClass;
+
             public PageColumn(int columnsOnPage)
             {
                 _columnsOnPage = Math.Max(1, columnsOnPage);
@@ -82,6 +97,14 @@ namespace Veldabex.BizObjects.Tas
             public List<ColumnParagraph> Paragraphs
             {
                 get { return _paragraphs; }
+            }
+
+            /// <summary>
+            /// The paragraph added last; null before the first.
+            /// </summary>
+            public ColumnParagraph CurrentParagraph
+            {
+                get { return _paragraphs.Count > 0 ? _paragraphs[_paragraphs.Count - 1] : null; }
             }
 
             public ColumnParagraph AddParagraph(string tag, string text)
@@ -94,7 +117,7 @@ namespace Veldabex.BizObjects.Tas
             internal void RenderToXML(XmlElement row)
             {
                 XmlElement cell = row.OwnerDocument.CreateElement("td");
-                cell.SetAttribute("class", "PageColumn");
+                cell.SetAttribute("class", string.IsNullOrEmpty(CssClass) ? "PageColumn" : "PageColumn " + CssClass);
                 cell.SetAttribute("valign", "top");
                 cell.SetAttribute("width", (100 / _columnsOnPage).ToString(CultureInfo.InvariantCulture) + "%");
                 foreach (ColumnParagraph paragraph in _paragraphs)
@@ -141,6 +164,7 @@ namespace Veldabex.BizObjects.Tas
             public string Tag;
             public string Text;
             public string CssClass;
+            public readonly Dictionary<string, string> Attributes = new Dictionary<string, string>();
 
             public Paragraph(string tag, string text)
             {
@@ -151,8 +175,7 @@ namespace Veldabex.BizObjects.Tas
             internal virtual XmlElement RenderToXML(XmlElement parent)
             {
                 XmlElement element = parent.OwnerDocument.CreateElement(string.IsNullOrEmpty(Tag) ? "div" : Tag.ToLowerInvariant());
-                if (!string.IsNullOrEmpty(CssClass))
-                    element.SetAttribute("class", CssClass);
+                ParagraphTable.WriteAttributes(element, Attributes, CssClass);
                 if (!string.IsNullOrEmpty(Text))
                     element.AppendChild(parent.OwnerDocument.CreateTextNode(Text));
                 parent.AppendChild(element);
@@ -166,6 +189,10 @@ namespace Veldabex.BizObjects.Tas
         [Serializable]
         public class ParagraphTable
         {
+            public const string FORMAT_PARAGRAPH = "P";
+            public const string FORMAT_HEADING2 = "H2";
+            public const string FORMAT_HEADING3 = "H3";
+
             private readonly List<TableRow> _rows = new List<TableRow>();
 
             public string CssClass;
@@ -228,6 +255,8 @@ namespace Veldabex.BizObjects.Tas
             private readonly List<RowColumn> _columns = new List<RowColumn>();
             private readonly string _align;
 
+            public string CssClass;
+
             public TableRow(string align)
             {
                 _align = align;
@@ -236,6 +265,11 @@ namespace Veldabex.BizObjects.Tas
             public List<RowColumn> Columns
             {
                 get { return _columns; }
+            }
+
+            public RowColumn AddColumn(string align)
+            {
+                return AddColumn(align, null);
             }
 
             public RowColumn AddColumn(string align, string width)
@@ -248,6 +282,8 @@ namespace Veldabex.BizObjects.Tas
             internal void RenderToXML(XmlElement table)
             {
                 XmlElement row = table.OwnerDocument.CreateElement("tr");
+                if (!string.IsNullOrEmpty(CssClass))
+                    row.SetAttribute("class", CssClass);
                 if (!string.IsNullOrEmpty(_align))
                 {
                     string align = _align.ToLowerInvariant();
@@ -284,9 +320,9 @@ namespace Veldabex.BizObjects.Tas
                 get { return _paragraphs; }
             }
 
-            public Paragraph AddParagraph(string tag, string text)
+            public ColumnParagraph AddParagraph(string tag, string text)
             {
-                Paragraph paragraph = new Paragraph(tag, text);
+                ColumnParagraph paragraph = new ColumnParagraph(tag, text);
                 _paragraphs.Add(paragraph);
                 return paragraph;
             }

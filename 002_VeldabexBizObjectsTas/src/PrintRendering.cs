@@ -112,13 +112,14 @@ namespace Veldabex.BizObjects.Tas
         }
 
         /// <summary>
-        /// Adds this rendering's pages to the tree under root, numbered from FirstPageNr + 1
-        /// where AutoPageNumbers is set.
+        /// Adds this rendering's pages to the tree under root where AutoPageNumbers is set
+        /// numbered from TotalPageNr (the number its first page has in the whole document), else
+        /// from FirstPageNr + 1.
         /// </summary>
         public void RenderToXML(XmlElement root)
         {
             for (int i = 0; i < _pages.Count; i++)
-                _pages[i].RenderToXML(root, AutoPageNumbers ? FirstPageNr + i + 1 : (int?)null);
+                _pages[i].RenderToXML(root, AutoPageNumbers ? (TotalPageNr > 0 ? TotalPageNr : FirstPageNr + 1) + i : (int?)null);
         }
 
         /// <summary>

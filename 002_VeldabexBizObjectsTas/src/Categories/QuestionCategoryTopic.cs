@@ -19,6 +19,22 @@ namespace Veldabex.BizObjects.Tas.Categories
             return new QuestionCategoryTopic() { CreationId = creationId };
         }
 
+        /// <summary>
+        /// The topmost topic among the categories above the question (its parent category and
+        /// theirs); null where none is a topic.
+        /// </summary>
+        public static QuestionCategoryTopic FindByQuestion(DataLayers.DataLayer dl, Questions.Question question)
+        {
+            QuestionCategoryTopic topic = null;
+            QuestionCategory category = dl.GetQuestionParentCategory(question.Id);
+            while (category != null)
+            {
+                topic = category as QuestionCategoryTopic ?? topic;
+                category = category.ParentId == Guid.Empty ? null : dl.GetSingleQuestionCategory(category.ParentId);
+            }
+            return topic;
+        }
+
         public override QuestionCategoryTypes CategoryType
         {
             get { return QuestionCategoryTypes.Topic; }

@@ -78,6 +78,14 @@ namespace Veldabex.BizObjects.Tas.Questions
         }
 
         /// <summary>
+        /// GetText(languageId, fallback) with its HTML stripped as given.
+        /// </summary>
+        public string GetText(int languageId, WELRODOR.Utils.HtmlStringTools.EStripType stripType, bool fallback)
+        {
+            return WELRODOR.Utils.HtmlStringTools.StripHTML(GetText(languageId, fallback), stripType);
+        }
+
+        /// <summary>
         /// The text of the first preferred language that has one, else of any language.
         /// </summary>
         public string GetText(LanguagePrefs langPrefs)

@@ -83,6 +83,11 @@ namespace Veldabex.BizObjects.Tas.Questions
         /// </summary>
         public int RatingThreshold;
 
+        /// <summary>
+        /// The weight of the question in a ranking.
+        /// </summary>
+        public int RatingCoefficient = 1;
+
         public PlainMultilingualText Name = new PlainMultilingualText();
         public PlainMultilingualText Description = new PlainMultilingualText();
 
@@ -120,6 +125,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             Modified = that.Modified;
             Deleted = that.Deleted;
             RatingThreshold = that.RatingThreshold;
+            RatingCoefficient = that.RatingCoefficient;
             Name = (PlainMultilingualText)that.Name.Clone();
             Description = (PlainMultilingualText)that.Description.Clone();
             ExcludingQuestions = new List<Guid>(that.ExcludingQuestions);
@@ -401,7 +407,9 @@ namespace Veldabex.BizObjects.Tas.Questions
             LockedForPrinting = bool.Parse(reader.GetAttribute("lockedForPrinting"));
             PollOnly = bool.Parse(reader.GetAttribute("pollOnly"));
             RatingThreshold = int.Parse(reader.GetAttribute("ratingThreshold"), SerializeOptions.s_SerializeCulture);
-            string att = reader.GetAttribute("createdByUserId");
+            string att = reader.GetAttribute("ratingCoefficient");
+            RatingCoefficient = string.IsNullOrEmpty(att) ? 1 : int.Parse(att, SerializeOptions.s_SerializeCulture);
+            att = reader.GetAttribute("createdByUserId");
             CreatedByUserId = string.IsNullOrEmpty(att) ? (int?)null : int.Parse(att, SerializeOptions.s_SerializeCulture);
             att = reader.GetAttribute("modifiedByUserId");
             ModifiedByUserId = string.IsNullOrEmpty(att) ? (int?)null : int.Parse(att, SerializeOptions.s_SerializeCulture);
@@ -454,6 +462,7 @@ namespace Veldabex.BizObjects.Tas.Questions
             writer.WriteAttributeString("lockedForPrinting", LockedForPrinting.ToString());
             writer.WriteAttributeString("pollOnly", PollOnly.ToString());
             writer.WriteAttributeString("ratingThreshold", RatingThreshold.ToString(SerializeOptions.s_SerializeCulture));
+            writer.WriteAttributeString("ratingCoefficient", RatingCoefficient.ToString(SerializeOptions.s_SerializeCulture));
             writer.WriteAttributeString("createdByUserId", CreatedByUserId.HasValue ? CreatedByUserId.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
             writer.WriteAttributeString("modifiedByUserId", ModifiedByUserId.HasValue ? ModifiedByUserId.Value.ToString(SerializeOptions.s_SerializeCulture) : "");
             writer.WriteAttributeString("created", Created.HasValue ? Created.Value.ToString(SerializeOptions.s_SerializeCulture) : "");

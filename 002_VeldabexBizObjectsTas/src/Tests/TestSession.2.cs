@@ -131,6 +131,33 @@ namespace Veldabex.BizObjects.Tas.Tests
             return Percentages(Sum(q => q.SubjectGroupId, Scoring), Sum(q => q.SubjectGroupId, q => q.Question.GetScoringMax()));
         }
 
+        /// <summary>
+        /// The subject groups of the questions in the order first met.
+        /// </summary>
+        public List<Guid> GetSubjectGroups()
+        {
+            return new List<Guid>(Sum(q => q.SubjectGroupId, q => 0).Keys);
+        }
+
+        /// <summary>
+        /// The subject group of each topic (of its first question).
+        /// </summary>
+        public Dictionary<Guid, Guid> GetTopicsSubjectGroups()
+        {
+            Dictionary<Guid, Guid> groups = new Dictionary<Guid, Guid>();
+            foreach (TestSessionPart part in _parts)
+            {
+                foreach (TestSessionQuestion q in part.SessionQuestions)
+                {
+                    if (!groups.ContainsKey(q.TopicId))
+                    {
+                        groups[q.TopicId] = q.SubjectGroupId;
+                    }
+                }
+            }
+            return groups;
+        }
+
         private static int Scoring(TestSessionQuestion question)
         {
             bool correct = question.IsCorrectlyAnswered == true;
