@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Linker;
+using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.BizObjects.ViewModelManager;
 using Veldabex.BizObjects.Versioning;
 using Veldabex.BizObjects.Versioning.Themes;
@@ -388,6 +389,54 @@ namespace Veldabex.BizObjects.Tests
                     Assert.Null(Assert.Single(unrated.ItemCategoryRatings).Rating);
                     break;
             }
+        }
+        [Fact]
+        public void TargetGroupRuleIsSavedReadBackAndEvaluatedToItsUsers()
+        {
+            var mandator = NewMandator();
+            int admin = NewUser(mandator, "admin"), lovelace = NewUser(mandator, "Lovelace"), turing = NewUser(mandator, "Turing"), hopper = NewUser(mandator, "Hopper");
+            Sql("UPDATE tblUsers SET division = IF(user_id = @hopper, 'Navy', 'Research') WHERE mandator_id = @mandator", new { hopper, mandator = mandator.Id });
+            Sql("INSERT INTO tblTargetGroups (id, versioning_id, mandator_id, title) VALUES (901, UUID(), @mandator, 'Pilots')", new { mandator = mandator.Id });
+            Sql("INSERT INTO tblUsersTargetGroups (UserCn, targetGroup_id) VALUES (@turing, 901), (@hopper, 901)", new { turing, hopper });
+            var user = AppUser.Get(admin, false);
+
+            var root = new QueryTree(new List<UserCondition> { new UserCondition(Guid.NewGuid(), "division", FieldType.String, "=", "Research", null, null) }, Guid.NewGuid(), LogicOperator.and);
+            root.AddChildNode(new List<UserCondition>
+            {
+                new UserCondition(Guid.NewGuid(), "nachname", FieldType.String, "like", "Love", null, null),
+                new UserCondition(Guid.NewGuid(), "targetgroup", FieldType.Assignment, "like", "Pilots", null, null)
+            }, Guid.NewGuid(), LogicOperator.or);
+            var rule = new AssignmentRuleModel { Title = "Research pilots", IsEnabled = true, RootQuery = root };
+            rule.TargetGroups.Add(new Model.AdminTool.ContentManagement.TargetGroup(new List<TargetGroupCondition> { new TargetGroupCondition(Guid.NewGuid(), null, "division", 1, 3) }, Guid.NewGuid()));
+            rule.Save(user);
+
+            var loaded = new AssignmentRuleModel { Id = rule.Id };
+            loaded.InitPageData(user);
+            Assert.Equal("Research pilots", loaded.Title);
+            Assert.True(loaded.IsEnabled);
+            Assert.Equal(3, Assert.Single(Assert.Single(loaded.TargetGroups).Conditions).FieldEnd);
+            Assert.Equal(2, Assert.Single(loaded.RootQuery.Children).Conditions.Count);
+            Assert.True(loaded.CheckQuery(mandator.Id));
+
+            string sql = loaded.RootQuery.GetSql(mandator.Id);
+            var users = BOTargetGroup.GetTargetGroupAssignmentRulePreview(mandator.Id, sql, null, null, null, null, "lastname", true, 0, 10, out int count);
+            Assert.Equal(new[] { lovelace, turing }, users.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["user_id"])));
+            Assert.Equal(2, count);
+            users = BOTargetGroup.GetTargetGroupAssignmentRulePreview(mandator.Id, sql, null, null, null, null, "lastname", false, 1, 1, out count);
+            Assert.Equal(new[] { lovelace }, users.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["user_id"])));
+            Assert.Equal(2, count);
+            BOTargetGroup.GetTargetGroupAssignmentRulePreview(mandator.Id, sql, null, "Tur", null, null, null, true, 0, 10, out count);
+            Assert.Equal(1, count);
+
+            // A saved rule keeps only its current tree: a condition taken away no longer selects.
+            loaded.RootQuery.Children.First.Value.Conditions.RemoveAt(1);
+            loaded.Title = "Research";
+            loaded.Save(user);
+            var again = new AssignmentRuleModel { Id = rule.Id };
+            again.InitPageData(user);
+            BOTargetGroup.GetTargetGroupAssignmentRulePreview(mandator.Id, again.RootQuery.GetSql(mandator.Id), null, null, null, null, null, true, 0, 10, out count);
+            Assert.Equal(1, count);
+            Assert.False(new AssignmentRuleModel { RootQuery = new QueryTree(new List<UserCondition>(), Guid.NewGuid(), LogicOperator.and) }.CheckQuery(mandator.Id));
         }
     }
 }
