@@ -122,6 +122,14 @@ namespace Veldabex.BizObjects
 
         public string Name => FullName;
 
+        /// <summary>The user's mail address; null where the user has none.</summary>
+        public string Email => BOUser.SelectByID(UserId)?["email"] as string;
+
+        /// <summary>
+        /// The id of the user's account in the mandator's virtual classroom; empty when it has none.
+        /// </summary>
+        public string VirtualClassroomId => VirtualClassRoom.VirtualClassRoomAPIFactory.CreateAPI(Mandator, this)?.GetUserID(UserName, Mandator.Name) ?? string.Empty;
+
         public Gender UserSex { get; }
 
         public UserStatus Status { get; }
@@ -163,6 +171,14 @@ namespace Veldabex.BizObjects
         {
             DateTime? value = CommonHelper.GetDate(row, column);
             return value.HasValue ? value.Value.ToString("g", CultureInfo) : string.Empty;
+        }
+
+        /// <summary>
+        /// A date as the user's culture writes it, with the time where asked; empty where there is none.
+        /// </summary>
+        public string GetDateTimeString(DateTime? value, bool withTime)
+        {
+            return value.HasValue ? value.Value.ToString(withTime ? "g" : "d", CultureInfo) : string.Empty;
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.DataAccess;
+using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects
 {
@@ -44,6 +45,22 @@ namespace Veldabex.BizObjects
                 db.CloseConnection();
             }
             return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+        }
+
+        /// <summary>
+        /// The education time the user is credited with for taking part in the item now: the item's
+        /// education time when the user may score it again (no requalification date or one that has
+        /// passed), else 0; null where the user has no requalification state in the item.
+        /// </summary>
+        public static int? CanUserScoreItem(Guid item_id, int user_id)
+        {
+            DataRow info = GetUserItemRequalificationInfo(user_id, item_id, null);
+            if (info == null)
+                return null;
+            DateTime? readyForNewScoreDate = CommonHelper.GetDate(info["readyForNewScoreDate"]);
+            return readyForNewScoreDate == null || readyForNewScoreDate.Value <= Database.GetDatabaseTime()
+                ? CommonHelper.GetInt(info["educationTime"], 0)
+                : 0;
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using log4net;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.Core;
+using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
 using Veldabex.Core.Interfaces;
 using Veldabex.DataAccess;
@@ -159,6 +160,45 @@ namespace Veldabex.BizObjects
             {
                 dbAccess.CloseConnection();
             }
+        }
+
+        /// <summary>
+        /// Whether a precondition of the module (or of the item itself where no module is given)
+        /// blocks the item for the user; null where that cannot be told.
+        /// </summary>
+        public bool? IsModuleItemBlockedByPrecondition(Guid? module_id, int user_id, Guid item_id)
+        {
+            Result<BlockingReasons> reasons = BOItems.GetBlockingReasons(user_id, item_id, module_id);
+            if (reasons.Failure)
+                return null;
+            return reasons.Value.isBlockedByItemPrecondition || reasons.Value.isModuleBlockedByPrecondition != 0;
+        }
+
+        /// <summary>
+        /// The items whose preconditions the user has not met yet and that block the item, with
+        /// their modules (moduleTitleForLearners, itemTitleForLearners), sorted by module.
+        /// </summary>
+        public DataTable GetBlockingModuleItems(Guid mandator_id, Guid? module_id, int user_id, Guid item_id)
+        {
+            DataSet ds;
+            DbAccess db = new DbAccess();
+            try
+            {
+                int res = db.GetDataSetRows(out ds, "sp_GetBlockingModuleItems", new List<SqlParameter>
+                {
+                    new SqlParameter("@mandator_id", mandator_id),
+                    new SqlParameter("@module_id", SqlDbType.UniqueIdentifier) { Value = (object)module_id ?? DBNull.Value },
+                    new SqlParameter("@user_id", SqlDbType.Int) { Value = user_id },
+                    new SqlParameter("@item_id", item_id)
+                });
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_GetBlockingModuleItems", res);
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
+            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Net.Mail;
+using System.Linq;
 using System.Data.SqlClient;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.DataAccess;
@@ -35,6 +37,84 @@ namespace Veldabex.BizObjects
                 db.CloseConnection();
             }
             return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+        }
+
+        /// <summary>
+        /// The sender address of a unit's mails.
+        /// </summary>
+        public class OUSignatureAndSenderMail
+        {
+            public MailAddress OUMailAddress { get; set; }
+        }
+
+        /// <summary>
+        /// The sender of the mails of an organisation unit: the unit's sender address (its own or
+        /// the nearest parent unit's), else the given default, else the mandator's sender.
+        /// </summary>
+        public static OUSignatureAndSenderMail GetOUSignatureAndSenderMailAddress(Guid mandatorId, Guid? organisationUnitId, string defaultAddress, string defaultFriendlyName)
+        {
+            string address = null;
+            string friendlyName = null;
+            if (organisationUnitId.HasValue)
+            {
+                using (DbAccess db = new DbAccess())
+                {
+                    DataSet ds = db.GetDataSetRows("sp_GetOUSenderMailAddress", new List<SqlParameter>
+                    {
+                        new SqlParameter("@mandator_id", mandatorId),
+                        new SqlParameter("@organisationUnit_id", organisationUnitId.Value)
+                    });
+                    if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
+                    {
+                        address = ds.Tables[0].Rows[0]["senderMailAddress"] as string;
+                        friendlyName = ds.Tables[0].Rows[0]["senderFriendlyName"] as string;
+                    }
+                }
+            }
+            if (string.IsNullOrWhiteSpace(address))
+            {
+                address = defaultAddress;
+                friendlyName = defaultFriendlyName;
+            }
+            return new OUSignatureAndSenderMail
+            {
+                OUMailAddress = string.IsNullOrWhiteSpace(address)
+                    ? Mail.Mailer.GetSenderAddress(BOMandator.GetMandator(mandatorId))
+                    : new MailAddress(address, friendlyName ?? string.Empty)
+            };
+        }
+
+        /// <summary>
+        /// A postal address (of a hotel's parking, for instance), loaded by its id.
+        /// </summary>
+        public class Address
+        {
+            public Guid Id { get; set; }
+            public string Title { get; private set; }
+            public string StreetName { get; private set; }
+            public string StreetNumber { get; private set; }
+            public string ZipCode { get; private set; }
+            public string Town { get; private set; }
+            public string Country { get; private set; }
+
+            public bool IsEmpty => new[] { Title, StreetName, StreetNumber, ZipCode, Town, Country }.All(string.IsNullOrEmpty);
+
+            public void LoadDataFromDatabase()
+            {
+                using (DbAccess db = new DbAccess())
+                {
+                    DataSet ds = db.GetDataSetRows("sp_GetAddress", new List<SqlParameter> { new SqlParameter("@id", Id) });
+                    if (ds == null || ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
+                        return;
+                    DataRow row = ds.Tables[0].Rows[0];
+                    Title = row["title"] as string;
+                    StreetName = row["streetname"] as string;
+                    StreetNumber = row["streetnumber"] as string;
+                    ZipCode = row["zipcode"] as string;
+                    Town = row["town"] as string;
+                    Country = row["country"] as string;
+                }
+            }
         }
     }
 }

@@ -13,7 +13,9 @@ namespace Veldabex.BizObjects
             ViaDate = 2,
             DayBefore = 3,
             FollowingDay = 4,
-            DayBeforeAndFollowingDay = 5
+            DayBeforeAndFollowingDay = 5,
+            /// <summary>A stay is asked for, on the dates given with it.</summary>
+            Overnight_StayRequested = ViaDate
         }
     }
 }

@@ -12,19 +12,14 @@ using log4net;
 using Veldabex.Core;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
-using Veldabex.Core.Security;
-using Veldabex.Core.Types;
-using Veldabex.Core.Utils;
 using Veldabex.DataAccess;
 using WELRODOR.Utils;
 using WELRODOR.Utils.DateFormatting;
-using WELRODOR.Utils.Dates;
 using Veldabex.BizObjects.TrainingActions;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.Mail;
 using Veldabex.BizObjects.Mail.ContextData;
 using Veldabex.BizObjects.Mail.Placeholders;
-using Veldabex.BizObjects.ICSParser;
 using Veldabex.BizObjects.VirtualClassRoom;
 using Veldabex.BizObjects.Mail.MailObjects;
 using Veldabex.Web.Model.AdminTool.ContentManagement;
@@ -178,10 +173,10 @@ namespace Veldabex.BizObjects
                     EventFeedbackId = null;
                 }
 
-                IsMicroTraining = CommonHelper.GetBool(fullData[BOTraining.Columns.IsMicroTraining]);
-                IsMsTeams = CommonHelper.GetBool(fullData[BOTraining.Columns.IsMsTeams]);
+                IsMicroTraining = CommonHelper.GetBool(fullData[BOTraining.Columns.IsMicroTraining], false);
+                IsMsTeams = CommonHelper.GetBool(fullData[BOTraining.Columns.IsMsTeams], false);
                 // IsVirtual is read from the same column as IsMsTeams.
-                IsVirtual = CommonHelper.GetBool(fullData[BOTraining.Columns.IsMsTeams]);
+                IsVirtual = CommonHelper.GetBool(fullData[BOTraining.Columns.IsMsTeams], false);
             }
         }
 
@@ -196,6 +191,19 @@ namespace Veldabex.BizObjects
             NotEnoughPlaces = 8,
             WronStatus = 16,
             NoRoleFunction = 32,
+            NoUser = 64,
+            None = Unknown,
+            NO_ITEM = NoData,
+            Closed = IsClosed,
+            ITEM_IS_CLOSED = IsClosed,
+            Cancelled = IsCancelled,
+            ITEM_IS_CANCELLED = IsCancelled,
+            NoFreeWaitListSeat = NotEnoughPlaces,
+            WrongBookingStatus = WronStatus,
+            USER_IS_BOOKED = WronStatus,
+            LackingRights = NoRoleFunction,
+            ACTION_USER_NOT_ALLOWED = NoRoleFunction,
+            NO_USER = NoUser,
         }
 
         [Serializable]
@@ -224,7 +232,10 @@ namespace Veldabex.BizObjects
             BOOKING_APPROVALS,
             USER_CONFIRM_INVITATION,
             USER_RESET_CANCEL_STATUS,
-            USER_PARTICIPATION_TYPE_CHANGE
+            USER_PARTICIPATION_TYPE_CHANGE,
+            USER_REMOVE_FORM_WAITINGLIST,
+            USER_REMOVE_FORM_SEAT,
+            TRAINING
         }
 
         [Serializable]
@@ -496,7 +507,7 @@ namespace Veldabex.BizObjects
         private string GetVirtualSessionLink(int user_id, bool asHtml = true)
         {
             string sessionLink = string.Empty;
-            if (CommonHelper.GetBool(_training.FullData["isVirtual"]))
+            if (CommonHelper.GetBool(_training.FullData["isVirtual"], false))
             {
                 string sessionCode = BOTraining.GetTrainingEventUserSessionCode(user_id, _training.Id);
                 if (!string.IsNullOrEmpty(sessionCode))

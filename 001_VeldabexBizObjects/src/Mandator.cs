@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -155,6 +156,14 @@ namespace Veldabex.BizObjects
         public string ResourceString(int languageId, string key)
         {
             return ResourceString(key, languageId);
+        }
+
+        /// <summary>
+        /// A resource text of the mandator's default language with the arguments put in.
+        /// </summary>
+        public string ResourceStringFormat(string key, params object[] args)
+        {
+            return string.Format(DefaultLanguageId > 0 ? CultureInfo.GetCultureInfo(DefaultLanguageId) : CultureInfo.InvariantCulture, ResourceString(key), args);
         }
 
         private string FindResource(string key, int languageId)
@@ -425,6 +434,33 @@ namespace Veldabex.BizObjects
         /// Whether trainings of other mandators are shared with this one.
         /// </summary>
         public bool TrainingsMultiMandator => CommonHelper.GetBool(GetSetting("TrainingsMultiMandator"), false);
+
+        /// <summary>Whether learners may not book, cancel or wait for trainings themselves.</summary>
+        public bool DisableTrainingsLearnerInteraction => CommonHelper.GetBool(GetSetting("DisableTrainingsLearnerInteraction"), false);
+
+        /// <summary>
+        /// The hours before a training's start at which its calendar entries remind; null for no reminder.
+        /// </summary>
+        public int? TrainingNotificationsEmailICSReminderHoursBeforeStart => CommonHelper.GetInt(GetSetting("TrainingNotificationsEmailICSReminderHoursBeforeStart"));
+
+        /// <summary>The sender of the training mails where the organizer unit has none.</summary>
+        public string MailDefaultOrganizerAddress => GetSetting("MailDefaultOrganizerAddress");
+
+        public string MailDefaultOrganizerFriendlyName => GetSetting("MailDefaultOrganizerFriendlyName");
+
+        /// <summary>The organizer of the trainings' calendar items where the organizer unit has none.</summary>
+        public string MailDefaultOrganizerAddressICS => GetSetting("MailDefaultOrganizerAddressICS");
+
+        public string MailDefaultOrganizerICSFriendlyName => GetSetting("MailDefaultOrganizerICSFriendlyName");
+
+        /// <summary>How many empty columns the overnight list adds for notes.</summary>
+        public int UseNonDataColumnsOvernight => CommonHelper.GetInt(GetSetting("UseNonDataColumnsOvernight"), 0);
+
+        /// <summary>The columns the night management's lists leave out.</summary>
+        public List<string> RemoveResultColumnsNightManagement => CommonHelper.GetSettingStringList("RemoveResultColumnsNightManagement", GetSetting);
+
+        /// <summary>Whether the overnight list also lists the training's trainers.</summary>
+        public bool TrainingsShowTrainersInOvernightList => CommonHelper.GetBool(GetSetting("TrainingsShowTrainersInOvernightList"), false);
 
         /// <summary>
         /// Whether the learner's education history shows dates without their time.

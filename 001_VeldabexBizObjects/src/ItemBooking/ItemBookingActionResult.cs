@@ -5,6 +5,7 @@ namespace Veldabex.BizObjects.ItemBooking
     /// </summary>
     public class ItemBookingActionResult
     {
+        public string Title { get; set; }
         public string Description { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using Veldabex.BizObjects.Mail;
 using Veldabex.BizObjects.TrainingActions;
+using Veldabex.Core.DTO;
 using Veldabex.Core.Interfaces;
 
 namespace Veldabex.BizObjects.ItemBooking
@@ -45,5 +46,9 @@ namespace Veldabex.BizObjects.ItemBooking
         public Guid? EventOrganizerId { get; private set; }
 
         public string UrlRoot { get; set; }
+
+        public UserBasicDetails AffectedUserDetails { get; set; }
+
+        public string NotificationUserList { get; set; }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using Veldabex.BizObjects.Mail.AttachmentGenerators;
 using Veldabex.BizObjects.Mail.ContextData;
 using Veldabex.BizObjects.Mail.Placeholders;
+using Veldabex.Core;
 
 namespace Veldabex.BizObjects.Mail
 {
@@ -17,6 +19,16 @@ namespace Veldabex.BizObjects.Mail
             : base(codeKey, context, trainingID, contextId)
         {
             _combiner = combiner;
+        }
+
+        /// <summary>
+        /// SendEmail as the training actions name its arguments: the affected user, the attachments
+        /// and an alternate view of the body (a calendar item).
+        /// </summary>
+        public Result<bool> SendEmail(MailRecipient recipient, int? sentByID = null, IAttachmentGenerator emailAttachmentGenerator = null,
+            string emailAlternateViewContentType = null, string emailAlternateViewContent = null)
+        {
+            return SendEmail(recipient, null, sentByID, emailAlternateViewContentType, emailAlternateViewContent, emailAttachmentGenerator);
         }
 
         protected override string ReplacePlaceholders(string text, int languageId)

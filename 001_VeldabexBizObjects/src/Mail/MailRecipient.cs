@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
 
@@ -32,5 +33,19 @@ namespace Veldabex.BizObjects.Mail
         public string Email { get; set; }
         public int LanguageId { get; set; }
         public Gender Gender { get; set; }
+
+        /// <summary>The recipient's status on the training a training action works on.</summary>
+        public BOTraining.BookingStatus BookingStatus { get; set; }
+
+        /// <summary>The organisation unit that books the recipient on a training.</summary>
+        public Guid? BookingOrganisationUnit_id { get; set; }
+
+        /// <summary>The education time the recipient is credited with for the item.</summary>
+        public int? EducationTime { get; set; }
+
+        public string GetFullName()
+        {
+            return string.Join(" ", new[] { FirstName, LastName }.Where(n => !string.IsNullOrEmpty(n)));
+        }
     }
 }

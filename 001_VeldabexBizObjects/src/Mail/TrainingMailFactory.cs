@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Net.Mail;
 using log4net;
 using Veldabex.BizObjects.Mail.AttachmentGenerators;
+using Veldabex.BizObjects.Mail.Placeholders;
 using Veldabex.BizObjects.TrainingActions;
 
 using Veldabex.Core;
@@ -11,8 +13,25 @@ namespace Veldabex.BizObjects.Mail
     /// Hands out the senders of the mails about a training action: each sends the mandator's
     /// template of a code key, in the recipient's language, with the training's data put in.
     /// </summary>
-    public class TrainingMailFactory : IMailSenderFactory<ITrainingActionContext>
+    public class TrainingMailFactory : IMailSenderFactory<ITrainingActionContext>, IPlaceholderInitialiser<ITrainingActionContext>
     {
+        /// <summary>
+        /// The training's data, the action's reason and expectations and the affected user's name,
+        /// for the "{name}" placeholders of a coordinated mail.
+        /// </summary>
+        public void AddPlaceholders(ITrainingActionContext context, Mandator mandator, int languageId, IDictionary<string, string> placeholders)
+        {
+            var training = context.TrainingData;
+            placeholders["trainingTitle"] = training?.Title;
+            placeholders["startDate"] = training?.StartDate?.ToString("g");
+            placeholders["endDate"] = training?.EndDate?.ToString("g");
+            placeholders["location"] = training?.Location;
+            placeholders["reason"] = context.Reason;
+            placeholders["expectations"] = context.Expectations;
+            placeholders["firstname"] = context.AffectedUserDetails?.FirstName;
+            placeholders["lastname"] = context.AffectedUserDetails?.LastName;
+        }
+
         public IMailSender GetMailSender(string codeKey, ITrainingActionContext context)
         {
             return new TrainingMail(codeKey, context);

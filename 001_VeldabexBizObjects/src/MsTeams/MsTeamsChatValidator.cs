@@ -73,7 +73,7 @@ namespace Veldabex.BizObjects.MsTeams
         }
 
         /// <summary>The service's error code (such as Forbidden), else the exception's message.</summary>
-        private static string ErrorText(Exception e)
+        internal static string ErrorText(Exception e)
         {
             var inner = e is AggregateException ? e.InnerException ?? e : e;
             return inner is ServiceException se && !string.IsNullOrEmpty(se.Error?.Code) ? se.Error.Code : inner.Message;

@@ -1,4 +1,5 @@
 using System;
+using Veldabex.BizObjects.Mail.ContextData;
 
 namespace Veldabex.BizObjects.TrainingActions
 {
@@ -6,11 +7,9 @@ namespace Veldabex.BizObjects.TrainingActions
     /// What the mails of a training action are filled from: the training event, its data and the
     /// reason and expectations given with the action.
     /// </summary>
-    public interface ITrainingActionContext
+    public interface ITrainingActionContext : ICoordinatedMailContext
     {
         Guid ItemId { get; }
-
-        Guid MandatorId { get; }
 
         string Reason { get; }
 

@@ -207,7 +207,7 @@ namespace Veldabex.BizObjects.ItemBooking.Actions
                     var user = BOUser.SelectByID(BookingContext.UserId);
                     var mandator = BOMandator.GetMandator(user.GetColumnValue<Guid>("mandator_id"));
 
-                    var dr = BOModules.Instance.GetModule(BookingContext.ItemId);
+                    var dr = BOModules.Instance.GetModule(BookingContext.ItemId.ToString());
                     var titleForLearners = dr.GetColumnValue<string>("titleForLearners");
                     var startDate = dr["availableFrom"].ToString();
                     var endDate = dr["availableTo"].ToString();

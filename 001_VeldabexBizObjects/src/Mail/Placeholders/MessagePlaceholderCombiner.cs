@@ -12,13 +12,15 @@ namespace Veldabex.BizObjects.Mail.Placeholders
     /// </summary>
     public class MessagePlaceholderCombiner<TContext> : IMessagePlaceholderCombiner where TContext : ICoordinatedMailContext
     {
-        private readonly TContext _context;
+        /// <summary>The context the placeholders are taken from.</summary>
+        public readonly TContext _baseContext;
+        private readonly HashSet<string> _forcedPlaceholders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly IPlaceholderInitialiser<TContext> _initialiser;
         private readonly IActionExecutingUser _executingUser;
 
         public MessagePlaceholderCombiner(TContext context, IPlaceholderInitialiser<TContext> initialiser, IActionExecutingUser executingUser)
         {
-            _context = context;
+            _baseContext = context;
             _initialiser = initialiser;
             _executingUser = executingUser;
         }
@@ -26,8 +28,21 @@ namespace Veldabex.BizObjects.Mail.Placeholders
         public Dictionary<string, string> GetPlaceholders(int languageId)
         {
             var placeholders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            _initialiser.AddPlaceholders(_context, _executingUser.ActionMandator(_context.MandatorId), languageId, placeholders);
+            _initialiser.AddPlaceholders(_baseContext, _executingUser.ActionMandator(_baseContext.MandatorId), languageId, placeholders);
+            foreach (string name in _forcedPlaceholders)
+            {
+                if (!placeholders.ContainsKey(name))
+                    placeholders[name] = string.Empty;
+            }
             return placeholders;
+        }
+
+        /// <summary>
+        /// Makes the placeholder be replaced in the text even where the context gives it no value.
+        /// </summary>
+        public void ForcePlaceholder(string name)
+        {
+            _forcedPlaceholders.Add(name);
         }
 
         public string Combine(string text, int languageId)

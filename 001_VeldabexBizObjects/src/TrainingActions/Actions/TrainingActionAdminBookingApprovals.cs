@@ -55,9 +55,9 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
                !this.TrainingItemBookingContext.TrainingData.IsClosed &&
                !this.TrainingItemBookingContext.TrainingData.IsCancelled &&
                (this._executingUser != null) &&
-               this._executingUser.UserHasFunction(logon: this.TrainingItemBookingContext.ExecutingUserLogon, Enums.Function.ProcessBookingConfirmPending) &&
-               (this.TrainingItemBookingContext.State != Enums.BookingState.S00_NONE) &&
-               (this.TrainingItemBookingContext.State != Enums.BookingState.S07_EXPIRED);
+               this._executingUser.UserHasFunction(userLogon: this.TrainingItemBookingContext.ExecutingUserLogon, Core.Enums.Function.ProcessBookingConfirmPending) &&
+               (this.TrainingItemBookingContext.State != BookingState.S00_NONE) &&
+               (this.TrainingItemBookingContext.State != BookingState.S07_EXPIRED);
       }
     }
 
@@ -118,7 +118,7 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
       var registrationResult = false;
       var userId = this._executingUser.UserId(BookingContext.ExecutingUserLogon);
       // Shared failure result returned both on Graph errors and on registration failure.
-      var errorResult = Result.Fail<ItemBookingActionResult>(error: "Can not approve request for training {0} and user {1}", this.TrainingItemBookingContext.TrainingData.Title,
+      var errorResult = Result.Fail<ItemBookingActionResult>(message: "Can not approve request for training {0} and user {1}", this.TrainingItemBookingContext.TrainingData.Title,
                                                              this.TrainingItemBookingContext.UserId);
 
 
@@ -167,10 +167,10 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
         // sent inside it, so a mail exception also rolls the booking back.
         using (var transactionScope = new TransactionScope())
         {
-          registrationResult = Registrar.RegisterUserItemRequest(TrainingItemBookingContext, Enums.BookingState.S03_BOOKED, userId);
+          registrationResult = Registrar.RegisterUserItemRequest(TrainingItemBookingContext, BookingState.S03_BOOKED, userId);
 
           // Both writes run even if the first fails; &= keeps the combined result.
-          registrationResult &= Registrar.RegisterUserItemBookingStatus(TrainingItemBookingContext, Enums.BookingState.S03_BOOKED, userId);
+          registrationResult &= Registrar.RegisterUserItemBookingStatus(TrainingItemBookingContext, BookingState.S03_BOOKED, userId);
 
           if (registrationResult)
           {

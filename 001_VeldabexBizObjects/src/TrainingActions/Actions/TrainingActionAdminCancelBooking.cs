@@ -10,6 +10,7 @@ using Veldabex.BizObjects.Mail.AttachmentGenerators;
 using Veldabex.BizObjects.MsTeams;
 using Veldabex.BizObjects.WaitingListAdvancement;
 using Veldabex.Core;
+using Veldabex.Core.Enums;
 
 namespace Veldabex.BizObjects.TrainingActions.Actions
 {

@@ -7,11 +7,11 @@ using Veldabex.Core;
 using Veldabex.Core.Enums;
 using WELRODOR.Utils;
 using log4net;
-using static BOCorrections;
-using static BOItems;
-using static BOTraining;
-using static BOTrainingAction;
-using static Mailer;
+using static Veldabex.BizObjects.BOCorrections;
+using static Veldabex.BizObjects.BOItems;
+using static Veldabex.BizObjects.BOTraining;
+using static Veldabex.BizObjects.BOTrainingAction;
+using static Veldabex.BizObjects.Mail.Mailer;
 
 namespace Veldabex.BizObjects.TrainingActions.Actions
 {

@@ -6,7 +6,7 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
   using System.Linq;
   using Veldabex.BizObjects.ItemBooking;
   using Veldabex.Core;
-  using static Veldabex.BizObjects.TrainingActions.BOTrainingAction;
+  using static Veldabex.BizObjects.BOTrainingAction;
 
   #endregion
 
@@ -67,13 +67,13 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
                                     trainingDataReader["endDate"]);
 
         // Raises an INVITE_ACK action on behalf of the creator so the training creator is notified
-        // of the confirmation; similar pending events are replaced rather than added.
+        // of the confirmation.
         var followupTrainingAction = new BOTrainingAction(creator.Mandator,
                                                           creator,
                                                           ActionType.INVITE_ACK,
                                                           creator.UserId,
                                                           new BOTrainingAction.Training(trainingDataReader, BOTraining.WorkflowType.Pull),
-                                                          destroySimilarEvents:true,
+                                                          sendEmailNotifications:true,
                                                           true,
                                                           false,
                                                           false);

@@ -8,7 +8,7 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
   using Veldabex.BizObjects.MsTeams;
   using Veldabex.Core;
 
-  using static Veldabex.BizObjects.TrainingActions.BOTrainingAction;
+  using static Veldabex.BizObjects.BOTrainingAction;
 
   /// <summary>
   ///  The actions the user can take

@@ -8,7 +8,7 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
 
   #region
 
-  using static Veldabex.BizObjects.TrainingActions.BOTrainingAction;
+  using static Veldabex.BizObjects.BOTrainingAction;
 
   #endregion
 

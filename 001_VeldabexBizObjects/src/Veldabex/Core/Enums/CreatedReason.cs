@@ -7,6 +7,8 @@ namespace Veldabex.Core.Enums
     public enum CreatedReason
     {
         /// <summary>The user was assigned to an external item.</summary>
-        ExternalItemAssigned = 1
+        ExternalItemAssigned = 1,
+        /// <summary>A training action (booking, participation ...) was registered for the user.</summary>
+        RegisteredTrainingAction = 2
     }
 }

@@ -37,6 +37,9 @@ namespace Veldabex.Core.Enums
         ActNewExternalItem,
         ActEditExternalItem,
         ActDeleteExternalItem,
-        ActAssignExternalItemUser
+        ActAssignExternalItemUser,
+        ActRemoveStatus,
+        UserItemBookingCancelActionStart,
+        UpdateChangeStatusCancelAdmin
     }
 }

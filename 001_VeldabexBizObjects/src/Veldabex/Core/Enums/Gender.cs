@@ -9,6 +9,7 @@ namespace Veldabex.Core.Enums
         Undefined = 0,
         None = Undefined,
         not_specified = Undefined,
+        Unknown = Undefined,
         Male = 1,
         Female = 2
     }

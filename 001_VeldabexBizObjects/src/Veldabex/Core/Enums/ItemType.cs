@@ -22,6 +22,8 @@ namespace Veldabex.Core.Enums
         ContentTheme = Theme,
         /// <summary>A training title, as the desktop's links name it.</summary>
         Product = Training,
+        TRN = Training,
+        TRAINING = Training,
         /// <summary>Key for a setting that applies to every item type.</summary>
         AllItemTypes = 98,
         /// <summary>Number of item types; stands for "no specific type" in setting keys.</summary>
