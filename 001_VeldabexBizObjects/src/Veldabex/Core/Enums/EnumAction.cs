@@ -39,6 +39,7 @@ namespace Veldabex.Core.Enums
         ActDeleteExternalItem,
         ActAssignExternalItemUser,
         DeleteQuestionsPermanentByImport,
+        Import,
         ActRemoveStatus,
         UserItemBookingCancelActionStart,
         UpdateChangeStatusCancelAdmin
