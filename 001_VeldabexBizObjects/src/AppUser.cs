@@ -166,6 +166,15 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// A date (and time) as the user's culture writes it; null where the text is empty or no date.
+        /// </summary>
+        public DateTime? ParseDateTimeString(string value)
+        {
+            DateTime result;
+            return DateTime.TryParse(value, CultureInfo, DateTimeStyles.None, out result) ? result : (DateTime?)null;
+        }
+
+        /// <summary>
         /// The name shown in place of a user whose personal data has been removed, in this user's
         /// language.
         /// </summary>

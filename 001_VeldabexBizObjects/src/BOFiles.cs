@@ -104,6 +104,17 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// The file's title, name and description; empty where there is no such file.
+        /// </summary>
+        public static void SelectFile(Guid fileId, out string title, out string fileName, out string description)
+        {
+            DataRow row = SelectFile(fileId);
+            title = row.GetColumnValue("title", string.Empty);
+            fileName = row.GetColumnValue("fileName", string.Empty);
+            description = row.GetColumnValue("description", string.Empty);
+        }
+
+        /// <summary>
         /// The file's row, or null where there is none.
         /// </summary>
         public static DataRow SelectFile(Guid fileId)

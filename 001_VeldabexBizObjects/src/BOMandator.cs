@@ -62,6 +62,14 @@ namespace Veldabex.BizObjects
             return _mandators.GetOrAdd(mandatorId, Load);
         }
 
+        /// <summary>
+        /// The mandators (id, name) that are active.
+        /// </summary>
+        public static DataTable GetActiveMandators()
+        {
+            return DbUtil.SelectTable("sp_GetActiveMandators");
+        }
+
         public static string MandantName(Guid mandatorId)
         {
             return GetMandator(mandatorId).Name;

@@ -36,5 +36,15 @@ namespace Veldabex.BizObjects
             }
             return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
         }
+
+        /// <summary>
+        /// The organisation units (id, parent_id, mandator_id, title) that may book events of the
+        /// training title, from the mandator's (and the mandators it is shared with) root units down.
+        /// </summary>
+        public static DataTable GetOrganisationUnitsTreeForTraining(Guid mandatorId, Guid trainingTitleId)
+        {
+            return DbUtil.SelectTable("sp_GetOrganisationUnitsTreeForTraining", new SqlParameter("@mandator_id", mandatorId),
+                new SqlParameter("@trainingTitle_id", trainingTitleId));
+        }
     }
 }

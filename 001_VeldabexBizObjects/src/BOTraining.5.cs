@@ -45,6 +45,7 @@ namespace Veldabex.BizObjects
             public static readonly string IsMsTeams = "isMsTeams";
             public static readonly string IsMicroTraining = "isMicroTraining";
             public static readonly string TrainingEvents = "trainingEvents";
+            public static readonly string SubjectId = "subject_id";
         }
 
         /// <summary>

@@ -43,9 +43,9 @@ namespace Veldabex.BizObjects
         /// The seats of a training (or of its title) per organisation unit (id, seatCount), below
         /// the given unit; withMandators adds the seats assigned to whole mandators.
         /// </summary>
-        public static DataTable GetTrainingSeatsCountOrgUnit(Guid organisationUnit_id, Guid? training_id, Guid trainingTitle_id, AppUser currentUser, bool withMandators)
+        public static DataTable GetTrainingSeatsCountOrgUnit(Guid? organisationUnit_id, Guid? training_id, Guid trainingTitle_id, AppUser currentUser, bool withMandators)
         {
-            return DbUtil.SelectTable("sp_GetTrainingSeatsCountOrgUnit", new SqlParameter("@organisationUnit_id", organisationUnit_id),
+            return DbUtil.SelectTable("sp_GetTrainingSeatsCountOrgUnit", new SqlParameter("@organisationUnit_id", (object)organisationUnit_id ?? DBNull.Value),
                 new SqlParameter("@training_id", (object)training_id ?? DBNull.Value), new SqlParameter("@trainingTitle_id", trainingTitle_id),
                 new SqlParameter("@current_user_id", currentUser.UserId), new SqlParameter("@withMandators", withMandators));
         }

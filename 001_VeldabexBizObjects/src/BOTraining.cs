@@ -1,15 +1,11 @@
 using WELRODOR.Utils;
 using WELRODOR.Utils.DateFormatting;
-using Veldabex.BizObjects.AdaptiveContent;
-using Veldabex.BizObjects.AdministrationTool;
-using Veldabex.BizObjects.AdministrationTool.Statistics;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
 using Veldabex.DataAccess;
 using Veldabex.Web.Model;
 using Veldabex.Web.Model.AdminTool.ContentManagement;
-using Veldabex.Web.Model.AdminTool.Statistics;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -254,7 +250,7 @@ namespace Veldabex.BizObjects
                 // A scalar function is evaluated, not a procedure. The raw result goes through
                 // GetInt, so how null is read depends on that helper.
                 object result = db.ExecuteScalarFunction("dbo.fn_GetTrainingFreeWaitlistSeats", parameters);
-                return CommonHelper.GetInt(result);
+                return CommonHelper.GetInt(result, 0);
             }
         }
 
@@ -489,7 +485,7 @@ namespace Veldabex.BizObjects
                         TrainingEventLevel = row.TrainingEventLevel,
                         NeededFeedbacks = row.NeededFeedbacks,
                         SubmittedFeedbacks = row.SubmittedFeedbacks,
-                        ExpirationText = FeedbackExpirationText(appUser.ResourceString, row.ExpirationStatus, row.ExpirationDate, row.ExpirationFromDate),
+                        ExpirationText = FeedbackExpirationText(new Func<string, string>(appUser.ResourceString), row.ExpirationStatus, row.ExpirationDate, row.ExpirationFromDate),
                         MinDate = row.MinDate,
                         MaxDate = row.MaxDate,
                         TrainingUrl = row.TrainingId == Guid.Empty

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Xml.Linq;
@@ -425,6 +426,49 @@ namespace Veldabex.BizObjects
         /// Whether trainings of other mandators are shared with this one.
         /// </summary>
         public bool TrainingsMultiMandator => CommonHelper.GetBool(GetSetting("TrainingsMultiMandator"), false);
+
+        /// <summary>
+        /// Whether a learner's training feedbacks are due only once the learner took part.
+        /// </summary>
+        public bool TrainingsRequireParticipationForPoll => CommonHelper.GetBool(GetSetting("TrainingsRequireParticipationForPoll"), false);
+
+        /// <summary>
+        /// The time of day at which a new training agenda day starts (setting "hh:mm"); 08:00 where it is not set.
+        /// </summary>
+        public TimeSpan TrainingAgendaDayDefaultStartTime => TimeSpan.TryParse(GetSetting("TrainingAgendaDayDefaultStartTime"), CultureInfo.InvariantCulture, out var time) ? time : new TimeSpan(8, 0, 0);
+
+        /// <summary>
+        /// The minutes of a new training agenda entry.
+        /// </summary>
+        public int TrainingAgendaDefaultDuration => CommonHelper.GetInt(GetSetting("TrainingAgendaDefaultDuration"), 60);
+
+        /// <summary>
+        /// The pattern of a new training event's tag; empty where tags are not suggested.
+        /// </summary>
+        public string TrainingAutoTagPattern => GetSetting("TrainingAutoTagPattern");
+
+        /// <summary>
+        /// The pattern of a virtual classroom booking's title ({title}, {startdate}, {starttime}, {enddate}, {endtime}).
+        /// </summary>
+        public string AutoBookingTitlePattern => GetSetting("AutoBookingTitlePattern");
+
+        /// <summary>
+        /// The hours before a training's start at which its calendar entries remind; null for no reminder.
+        /// </summary>
+        public int? TrainingNotificationsEmailICSReminderHoursBeforeStart => CommonHelper.GetInt(GetSetting("TrainingNotificationsEmailICSReminderHoursBeforeStart"));
+
+        /// <summary>
+        /// The user that the mandator's system mails name as their author.
+        /// </summary>
+        public AppUser SystemUser => ScriptUser;
+
+        /// <summary>
+        /// A resource text of the mandator's default language with the arguments put in.
+        /// </summary>
+        public string ResourceStringFormat(string key, params object[] args)
+        {
+            return string.Format(DefaultLanguageId > 0 ? CultureInfo.GetCultureInfo(DefaultLanguageId) : CultureInfo.InvariantCulture, ResourceString(key), args);
+        }
 
         /// <summary>
         /// Whether the learner's education history shows dates without their time.

@@ -1,6 +1,7 @@
 using System;
 using Veldabex.BizObjects.Mail.ContextData;
 using Veldabex.BizObjects.Mail.Placeholders;
+using Veldabex.Core;
 
 namespace Veldabex.BizObjects.Mail
 {
@@ -17,6 +18,22 @@ namespace Veldabex.BizObjects.Mail
             : base(codeKey, context, trainingID, contextId)
         {
             _combiner = combiner;
+        }
+
+        /// <summary>
+        /// Sends the mail with an alternate view of its body (a calendar item).
+        /// </summary>
+        public Result<bool> SendEmail(MailRecipient recipient, string alternateViewMIME, string alternateViewContents, int? userId = null)
+        {
+            return SendEmail(recipient, null, userId, alternateViewMIME, alternateViewContents);
+        }
+
+        /// <summary>
+        /// Sends the mail with an alternate text of its body (a calendar item).
+        /// </summary>
+        public Result<bool> SendEmail(MailRecipient recipient, string alternativeTextContentType, string alternateTextContent)
+        {
+            return SendEmail(recipient, null, null, alternativeTextContentType, alternateTextContent);
         }
 
         protected override string ReplacePlaceholders(string text, int languageId)

@@ -16,5 +16,8 @@ namespace Veldabex.BizObjects.TrainingActions
         public string Location { get; set; }
         public Guid TrainingTitleId { get; set; }
         public Guid? OrganizerId { get; set; }
+        public string ExternalLink { get; set; }
+        public string ExternalLinkLabel { get; set; }
+        public bool IsWaitingListAutomaticallyAdvanced { get; set; }
     }
 }

@@ -36,6 +36,9 @@ namespace Veldabex.BizObjects.Model.AdminTool
         public BOUser.ContactData BusinessContact { get; set; } = new BOUser.ContactData();
         public BOUser.ContactData PrivateContact { get; set; } = new BOUser.ContactData();
         public Guid? AzureId { get; set; }
+        public string Company { get; set; }
+        public string Title { get; set; }
+        public int? Language_Id { get; set; }
         public AppUser.UserStatus UserStatus { get; set; }
         public DateTime? UserStatusStart { get; set; }
         public TgAssignmentType TgAssignmentType { get; set; }

@@ -37,6 +37,17 @@ namespace Veldabex.Core.Enums
         ActNewExternalItem,
         ActEditExternalItem,
         ActDeleteExternalItem,
-        ActAssignExternalItemUser
+        ActAssignExternalItemUser,
+        ActAssignHotelToTraining,
+        ActRemoveHotelFromTraining,
+        ActAssignRoomToTraining,
+        ActRemoveRoomFromTraining,
+        ActAssignMediaToTraining,
+        ActRemoveMediaFromTraining,
+        ActAssignLocationToTraining,
+        ActRemoveLocationFromTraining,
+        ActNewTrainingAgendaEntry,
+        ActEditTrainingAgendaEntry,
+        ActDeleteTrainingAgendaEntry
     }
 }

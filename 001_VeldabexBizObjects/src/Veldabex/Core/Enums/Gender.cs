@@ -8,6 +8,7 @@ namespace Veldabex.Core.Enums
     {
         Undefined = 0,
         None = Undefined,
+        NONE = Undefined,
         not_specified = Undefined,
         Male = 1,
         Female = 2

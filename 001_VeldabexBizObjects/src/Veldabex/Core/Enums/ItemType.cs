@@ -15,6 +15,8 @@ namespace Veldabex.Core.Enums
         Link = 6,
         Video = 7,
         TrainingEvent = 8,
+        /// <summary>A training event held in presence, as the training models name it.</summary>
+        Presencetraining = TrainingEvent,
         EduOffer = 9,
         WBT = 10,
         DataExchange = 11,

@@ -57,6 +57,21 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
         [NotViewEquatable]
         public int? Version { get; set; }
 
+        /// <summary>
+        /// The main version the item was loaded in, against which a save checks for concurrent edits.
+        /// </summary>
+        [NotViewEquatable]
+        public int? MainVersion => Version;
+
+        /// <summary>
+        /// Whether items of this type can expire (certificates, status overrides).
+        /// </summary>
+        [NotViewEquatable]
+        public bool ItemTypeIsExpirable { get; protected set; } = true;
+
+        /// <summary>The mandator that created the item.</summary>
+        protected Guid _createdByMandator;
+
         [NotViewEquatable]
         public ModifiedData ModifiedData { get; set; }
 

@@ -7,8 +7,6 @@ using WELRODOR.Utils;
 using System.Linq;
 using System.Drawing;
 using Veldabex.BizObjects.Comparers;
-using Veldabex.BizObjects.Models;
-using Veldabex.Core.Definitions;
 using Veldabex.Core.Enums;
 using Veldabex.Core;
 
@@ -461,7 +459,7 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
                 // that point.
                 if (_trainingFreeWaitlistSeats < 0)
                 {
-                    _trainingFreeWaitlistSeats = BOTraining.GetTrainingFreeWaitlistSeats(trainingId: this.Id.Value);
+                    _trainingFreeWaitlistSeats = BOTraining.GetTrainingFreeWaitlistSeats(null, this.Id.Value);
                 }
 
                 return _trainingFreeWaitlistSeats;

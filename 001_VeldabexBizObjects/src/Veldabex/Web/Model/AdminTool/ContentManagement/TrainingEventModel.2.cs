@@ -3,18 +3,14 @@ using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Linq;
-using AdminTool.Models.AdminUI.Shared;
-using AdminTool.Models.Shared;
-using VIWIS.Utils;
+using WELRODOR.Utils;
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.Authorization;
 using static Veldabex.BizObjects.BOTraining;
-using Veldabex.BizObjects.LabelRecords;
 using Veldabex.Core.Enums;
 
 namespace Veldabex.Web.Model.AdminTool.ContentManagement
 {
-    using System.Components.Interfaces;
 
     public partial class TrainingEventModel : ItemModel, ICloneable, IRelatedAuthorization, IAuthorized
     {

@@ -9,10 +9,9 @@ using System.Linq;
 using System.ComponentModel.DataAnnotations;
 using WELRODOR.Utils;
 using Veldabex.BizObjects.Authorization;
-using Veldabex.BizObjects.BOMe;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
-using Veldabex.BizObjects.Model.Exceptions;
 using Veldabex.Core.Enums;
+using WaitingListAdvancement = Veldabex.BizObjects.WaitingListAdvancement;
 
 namespace Veldabex.Web.Model.AdminTool.ContentManagement
 {
@@ -433,7 +432,7 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
 
             // Organisation unit permissions are written only when they differ from those of the
             // original model.
-            if (!ValueEquality.AreDictionariesEqual(Authorization.OrganisationUnitsPermissions, _originalModel?.Authorization.OrganisationUnitsPermissions))
+            if (!ValueEquality.AreDictionariesEqual(Authorization.OrganisationUnitsPermissions, (_originalModel as ItemModel)?.Authorization.OrganisationUnitsPermissions))
             {
                 BOItems.SaveItemOUPermissions(Id.Value, Authorization.OrganisationUnitsPermissions, currentUser.MandantId);
             }

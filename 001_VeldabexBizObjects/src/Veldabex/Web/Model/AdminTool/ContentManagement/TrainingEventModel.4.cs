@@ -1,11 +1,8 @@
-using ABCpdf;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
 using Veldabex.Core.Extensions;
 using Veldabex.DataAccess;
-using Veldabex.Web.Model.AdminTool.ContentManagement.EduCat;
-using Veldabex.Web.UI.Controls.ItemMetadata;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -17,8 +14,6 @@ using System.Threading.Tasks;
 using WELRODOR.Utils;
 using log4net;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.BOTraining;
-using Veldabex.BizObjects.BOTrainingAgenda;
 using Veldabex.BizObjects.Configuration;
 using Veldabex.BizObjects.MsTeams;
 

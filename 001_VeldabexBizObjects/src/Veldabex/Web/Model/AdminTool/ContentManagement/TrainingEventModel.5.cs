@@ -7,7 +7,6 @@ using System.Text;
 using WELRODOR.Utils;
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.Authorization;
-using Veldabex.BizObjects.BOTrainingAgenda;
 using Veldabex.BizObjects.Model.AdminTool;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.BizObjects.VirtualClassRoom;
@@ -15,7 +14,6 @@ using Veldabex.Core;
 
 namespace Veldabex.Web.Model.AdminTool.ContentManagement
 {
-    [Serializable]
     public partial class TrainingEventModel : ItemModel, ICloneable, IRelatedAuthorization, IAuthorized
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(TrainingEventModel));
@@ -253,12 +251,12 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
 
                         if (annotation.FileId.HasValue)
                         {
-                            string title;
-                            string fileName;
-                            byte[] content;
-                            int contentSize;
+                            string title = null;
+                            string fileName = null;
+                            byte[] content = null;
+                            int contentSize = 0;
 
-                            BOFiles.SelectFile(annotation.FileId.Value, out fileName, out title, out content, out contentSize);
+                            BOFiles.SelectFile(annotation.FileId.Value, ref fileName, ref title, ref content, ref contentSize);
                             // Empty files are skipped without an error, even though their old node
                             // was already deleted above.
                             if (contentSize > 0)

@@ -9,14 +9,12 @@ using Veldabex.BizObjects.Authorization;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.DataAccess;
 using WELRODOR.Utils;
-using Veldabex.BizObjects.BOTrainingAgenda;
 using Veldabex.BizObjects.TrainingActions;
 using Veldabex.BizObjects.Mail.ContextData;
 using Veldabex.BizObjects.Mail.Placeholders;
 using Veldabex.BizObjects.Mail;
-using Veldabex.BizObjects.Mail.AppointmentMailsICS;
 using Veldabex.BizObjects.ItemBooking;
-using Veldabex.BizObjects.Competence;
+using Veldabex.Core.Enums;
 
 namespace Veldabex.Web.Model.AdminTool.ContentManagement
 {

@@ -7,7 +7,6 @@ using WELRODOR.Utils;
 using Veldabex.Core.Enums;
 using Veldabex.BizObjects;
 using Veldabex.BizObjects.Authorization;
-using Veldabex.Web.Model.Booking;
 using Veldabex.BizObjects.MsTeams;
 
 namespace Veldabex.Web.Model.AdminTool.ContentManagement
