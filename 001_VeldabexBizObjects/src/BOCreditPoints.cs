@@ -24,6 +24,17 @@ namespace Veldabex.BizObjects
         /// newcreditPointsSpanMonths, readyForNewScoreDate, lastScoreDate, educationTime ...) in the
         /// given version or the current one; null where there is none.
         /// </summary>
+        /// <summary>
+        /// The user's education time entries (item_id, titleForLearners, startDate, endDate,
+        /// educationTime, isExternal) in the qualification within [fromDate, untilDate);
+        /// onlyExternal keeps only those of external items.
+        /// </summary>
+        public static DataTable GetUsersCreditPoints(int user_id, DateTime fromDate, DateTime untilDate, Guid qualification_id, bool onlyExternal)
+        {
+            return DbUtil.SelectTable("sp_GetUsersCreditPoints", new SqlParameter("@user_id", user_id), new SqlParameter("@fromDate", fromDate),
+                new SqlParameter("@untilDate", untilDate), new SqlParameter("@qualification_id", qualification_id), new SqlParameter("@onlyExternal", onlyExternal));
+        }
+
         public static DataRow GetUserItemRequalificationInfo(int user_id, Guid item_id, int? version)
         {
             DataSet ds;

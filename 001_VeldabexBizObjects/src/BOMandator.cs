@@ -70,6 +70,15 @@ namespace Veldabex.BizObjects
             return DbUtil.SelectTable("sp_GetActiveMandators");
         }
 
+        /// <summary>
+        /// The mandator's own row (id, name, educationProvider ...), or null.
+        /// </summary>
+        public static DataRow MandantInfo(Guid mandatorId)
+        {
+            DataTable table = DbUtil.SelectTable("sp_GetMandator", new SqlParameter("@mandator_id", mandatorId));
+            return table.Rows.Count > 0 ? table.Rows[0] : null;
+        }
+
         public static string MandantName(Guid mandatorId)
         {
             return GetMandator(mandatorId).Name;

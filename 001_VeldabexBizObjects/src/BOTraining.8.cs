@@ -74,11 +74,23 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
-        /// The contact persons (user_id, fullName) of a training event.
+        /// The contact persons of a training event (user_id, fullName, phone, email, Address, Country).
         /// </summary>
         public static DataTable GetContactPersons(Guid training_id)
         {
             return DbUtil.SelectTable("sp_GetTrainingContactPersons", P("@training_id", training_id));
+        }
+
+        /// <summary>
+        /// The events of a training title as a learner sees them (id, trainingId, title, dates,
+        /// location, the user's status, free seats and waiting list, deadlines, overnight stay,
+        /// booking expectations); hidePastEvents leaves out those that have ended, moduleId
+        /// restricts them to a module's.
+        /// </summary>
+        public static DataTable GetTrainingsForTrainingTitle(Guid mandator_id, bool multiMandator, Guid trainingTitle_id, int user_id, bool? hidePastEvents, Guid? module_id)
+        {
+            return DbUtil.SelectTable("sp_GetTrainingsForTrainingTitle", P("@mandator_id", mandator_id), P("@multiMandator", multiMandator),
+                P("@trainingTitle_id", trainingTitle_id), P("@user_id", user_id), P("@hidePastEvents", hidePastEvents), P("@module_id", module_id));
         }
 
         /// <summary>

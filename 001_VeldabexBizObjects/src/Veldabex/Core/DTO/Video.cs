@@ -16,5 +16,12 @@ namespace Veldabex.Core.DTO
         public string FolderName { get; set; }
 
         public string FileName { get; set; }
+
+        public string LearningObjective { get; set; }
+
+        /// <summary>The percentage of the video a learner has to watch.</summary>
+        public int? ThresholdPercent { get; set; }
+
+        public int DurationSeconds { get; set; }
     }
 }
