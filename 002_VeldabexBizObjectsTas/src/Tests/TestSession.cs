@@ -11,7 +11,7 @@ namespace Veldabex.BizObjects.Tas.Tests
     /// stands, its state and the settings taken over from the test.
     /// </summary>
     [Serializable]
-    public class TestSession : IXmlSerializable, ICloneable
+    public partial class TestSession : IXmlSerializable, ICloneable
     {
         private const string XML_TAG_ROOT = "TestSession";
         private const string XML_TAG_PARTS = "TestSessionParts";
@@ -138,6 +138,55 @@ namespace Veldabex.BizObjects.Tas.Tests
         }
 
         /// <summary>
+        /// Makes the test's frozen session again with the same questions in the same places, each
+        /// read anew through the data layer. A question the data layer no longer has is left out
+        /// unless keepMissingQuestions (then its old copy stays); the learner's answers are taken
+        /// over only with keepAnswers. The session keeps the frozen session's id.
+        /// </summary>
+        public static TestSession NewFromFrozenTestSession(Test test, DataLayer dl, bool questionsStoredSeparately, bool keepMissingQuestions, bool keepAnswers)
+        {
+            TestSession frozen = test.FrozenTestSession;
+            TestSession session = new TestSession();
+            session.Id = frozen.Id;
+            session.TestId = test.Id ?? Guid.Empty;
+            session.TestVersion = test.Version ?? 0;
+            session.TimeLimit = test.TimeLimit;
+            session.ImportGeneralSettings(test);
+            foreach (TestSessionPart frozenPart in frozen.Parts)
+            {
+                TestSessionPart part = TestSessionPart.New();
+                part.TimeLimit = frozenPart.TimeLimit;
+                part.HasPause = frozenPart.HasPause;
+                part.PauseTimeLimit = frozenPart.PauseTimeLimit;
+                part.PauseIsSkipable = frozenPart.PauseIsSkipable;
+                foreach (TestSessionQuestion frozenQuestion in frozenPart.SessionQuestions)
+                {
+                    Question question = frozenQuestion.Question == null ? null : dl.GetQuestion(frozenQuestion.Question.Id, SerializeOptions.Default);
+                    if (question == null && !keepMissingQuestions)
+                    {
+                        continue;
+                    }
+                    TestSessionQuestion tsq = (TestSessionQuestion)frozenQuestion.Clone();
+                    if (question != null)
+                    {
+                        question = (Question)question.Clone();
+                        if (keepAnswers)
+                        {
+                            question.SetAnswers(frozenQuestion.Question.GetAnswers());
+                        }
+                        tsq.Question = question;
+                    }
+                    tsq.IndexWithinPart = part.SessionQuestions.Count;
+                    tsq.UnsortedQuestionIndexWithinPart = part.SessionQuestions.Count;
+                    part.SessionQuestions.Add(tsq);
+                }
+                session._parts.Add(part);
+            }
+            session.SerializeXMLWithTestSessionQuestions = !questionsStoredSeparately;
+            return session;
+        }
+
+        /// <summary>
         /// Takes over the test's general settings: mode, result calculation, navigation language
         /// and what the learner may see and print.
         /// </summary>
@@ -154,6 +203,8 @@ namespace Veldabex.BizObjects.Tas.Tests
             ShowResults = test.ShowResults;
             SaveStatisticalInformations = test.SaveStatisticalInformations;
             SummaryPassingThreshold = test.SummaryPassingThreshold;
+            UseGrading = test.UseGrading;
+            _grades = new List<TestGrade>(test.Grades);
         }
 
         private static TestSessionMode ModeOf(Test.TestMode mode)
@@ -330,6 +381,9 @@ namespace Veldabex.BizObjects.Tas.Tests
             SaveStatisticalInformations = bool.Parse(reader.GetAttribute("saveStatisticalInformations"));
             SummaryPassingThreshold = int.Parse(reader.GetAttribute("summaryPassingThreshold"), SerializeOptions.s_SerializeCulture);
             _serializeXMLWithTestSessionQuestions = bool.Parse(reader.GetAttribute("withQuestions"));
+            att = reader.GetAttribute("useGrading");
+            UseGrading = !string.IsNullOrEmpty(att) && bool.Parse(att);
+            _grades = new List<TestGrade>();
             if (reader.IsEmptyElement)
             {
                 return;
@@ -342,6 +396,10 @@ namespace Veldabex.BizObjects.Tas.Tests
                     TestSessionPart part = TestSessionPart.NewFromXml(reader, options);
                     part.SerializeXMLWithTestSessionQuestions = _serializeXMLWithTestSessionQuestions;
                     _parts.Add(part);
+                }
+                else if (reader.Name == XML_TAG_GRADE && reader.NodeType == XmlNodeType.Element)
+                {
+                    _grades.Add(GradeFromXml(reader, options));
                 }
                 reader.Read();
             }
@@ -377,6 +435,8 @@ namespace Veldabex.BizObjects.Tas.Tests
             writer.WriteAttributeString("saveStatisticalInformations", SaveStatisticalInformations.ToString());
             writer.WriteAttributeString("summaryPassingThreshold", SummaryPassingThreshold.ToString(SerializeOptions.s_SerializeCulture));
             writer.WriteAttributeString("withQuestions", _serializeXMLWithTestSessionQuestions.ToString());
+            writer.WriteAttributeString("useGrading", UseGrading.ToString());
+            GradesToXml(writer, options);
             writer.WriteStartElement(XML_TAG_PARTS);
             foreach (TestSessionPart part in _parts)
             {

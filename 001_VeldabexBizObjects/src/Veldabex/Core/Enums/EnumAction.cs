@@ -48,6 +48,10 @@ namespace Veldabex.Core.Enums
         ActRemoveLocationFromTraining,
         ActNewTrainingAgendaEntry,
         ActEditTrainingAgendaEntry,
-        ActDeleteTrainingAgendaEntry
+        ActDeleteTrainingAgendaEntry,
+        DeleteQuestionsPermanentByImport,
+        ActRemoveStatus,
+        UserItemBookingCancelActionStart,
+        UpdateChangeStatusCancelAdmin
     }
 }

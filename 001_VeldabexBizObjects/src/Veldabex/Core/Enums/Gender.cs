@@ -10,6 +10,7 @@ namespace Veldabex.Core.Enums
         None = Undefined,
         NONE = Undefined,
         not_specified = Undefined,
+        Unknown = Undefined,
         Male = 1,
         Female = 2
     }
