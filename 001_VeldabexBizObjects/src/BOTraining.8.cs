@@ -252,6 +252,14 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// The mail recipient data of the user a booking mail of the training event is about.
+        /// </summary>
+        public static Result<MailRecipient> GetTrainingMailRecipientData(ItemBooking.TrainingItemBookingContext context)
+        {
+            return GetTrainingMailRecipientData(BOMandator.GetMandator(context.MandatorId), context.TrainingId, context.UserId);
+        }
+
+        /// <summary>
         /// The users (user_id ...) booked on the training event, of the mandator or of all (null).
         /// </summary>
         public static DataTable GetUsersForTrainingActive(Guid? mandator_id, Guid training_id)

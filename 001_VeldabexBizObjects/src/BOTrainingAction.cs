@@ -1399,7 +1399,7 @@ namespace Veldabex.BizObjects
             return "";
         }
 
-        public static string GetOvernightStay(Guid training_id, AppUser appuser, int? userId)
+        public static string GetOvernightStay(Guid training_id, AppUser appuser, int? userId = null)
         {
             string line = string.Empty;
             try

@@ -2,6 +2,9 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using log4net;
+using Veldabex.BizObjects.Mail;
+using Veldabex.BizObjects.Mail.ContextData;
+using Veldabex.BizObjects.Mail.MailObjects;
 using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects
@@ -20,6 +23,39 @@ namespace Veldabex.BizObjects
         {
             DataTable table = DbUtil.SelectTable("sp_GetTrainingLocation", new SqlParameter("@id", trainingLocation_id));
             return table.Rows.Count > 0 ? table.Rows[0] : table.NewRow();
+        }
+
+        /// <summary>
+        /// The calendar item of a venue mail about the training event's rooms and media: sent to
+        /// the location's address, organized by the sender of the training's calendar items.
+        /// </summary>
+        public static ICSNotification CreateICSNotificationStrings(AppUser appUser, AppointmentMailsICS.Method method, Guid trainingLocation_id, ITrainingBookingContext context)
+        {
+            var training = context.TrainingData;
+            return CreateICSNotification(method, context.TrainingId ?? Guid.Empty, training.StartDate ?? DateTime.Now, training.EndDate, training.Title,
+                training.Location, training.ExternalLink, trainingLocation_id, training.GetOrganizerICSMail(appUser.Mandator).Address);
+        }
+
+        /// <summary>
+        /// The calendar item of a venue mail about a training action (as CreateICSNotificationStrings).
+        /// </summary>
+        public static ICSNotification CreateICSNotificationStringsFromTrainingModel(AppUser appUser, AppointmentMailsICS.Method method, Guid trainingLocation_id, ITrainingModelContext context)
+        {
+            var training = context.TrainingModel;
+            return CreateICSNotification(method, training.Id, training.StartDate, training.EndDate, training.Title,
+                training.FullData.GetColumnValue<string>("location"), training.ExternalLink, trainingLocation_id, training.GetICSOrganizerSenderMail(appUser.Mandator).Address);
+        }
+
+        private static ICSNotification CreateICSNotification(AppointmentMailsICS.Method method, Guid trainingId, DateTime start, DateTime? end, string title,
+            string location, string externalLink, Guid trainingLocation_id, string organizerAddress)
+        {
+            string receiver = GetTrainingLocation(trainingLocation_id).GetColumnValue<string>("email");
+            return new ICSNotification
+            {
+                AlternateViewMIME = string.Format("text/calendar; method={0}", method),
+                AlternateViewContents = AppointmentMailsICS.BuildICSItemFromTraining(trainingId, start, end, title, title, location, null, externalLink,
+                    !string.IsNullOrEmpty(externalLink), method, receiver, organizerAddress)
+            };
         }
 
         public static DataRow GetTrainingLocationRoom(Guid room_id)

@@ -13,6 +13,8 @@ using Veldabex.BizObjects.TrainingActions;
 using Veldabex.BizObjects.Mail.ContextData;
 using Veldabex.BizObjects.Mail.Placeholders;
 using Veldabex.BizObjects.Mail;
+using static Veldabex.BizObjects.Mail.AppointmentMailsICS;
+using Veldabex.BizObjects.Mail.MailObjects;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.Core.Enums;
 
