@@ -52,6 +52,7 @@ namespace Veldabex.Core.Enums
         DeleteQuestionsPermanentByImport,
         ActRemoveStatus,
         UserItemBookingCancelActionStart,
-        UpdateChangeStatusCancelAdmin
+        UpdateChangeStatusCancelAdmin,
+        Import
     }
 }
