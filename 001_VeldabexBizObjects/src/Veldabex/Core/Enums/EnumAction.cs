@@ -50,9 +50,9 @@ namespace Veldabex.Core.Enums
         ActEditTrainingAgendaEntry,
         ActDeleteTrainingAgendaEntry,
         DeleteQuestionsPermanentByImport,
+        Import,
         ActRemoveStatus,
         UserItemBookingCancelActionStart,
-        UpdateChangeStatusCancelAdmin,
-        Import
+        UpdateChangeStatusCancelAdmin
     }
 }
