@@ -89,6 +89,76 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(result.Failure);
             Assert.Equal("Failed to retrieve GraphServiceClient", result.Error);
         }
+
+        private OnlineMeeting MeetingInTenant(params MeetingParticipantInfo[] attendees)
+        {
+            var client = new GraphServiceClient(_tenant.BaseUrl, null);
+            return client.Users[_technicalUser.Id].OnlineMeetings.Request()
+                .AddAsync(new OnlineMeeting { Subject = "Forklift licence", Participants = new MeetingParticipants { Attendees = attendees } }).Result;
+        }
+
+        private static MeetingParticipantInfo Attendee(User user, OnlineMeetingRole role = OnlineMeetingRole.Attendee)
+        {
+            return new OnlineMeetingAttendee { AzureAdId = Guid.Parse(user.Id), UserPrincipalName = user.UserPrincipalName, IsTrainer = role != OnlineMeetingRole.Attendee }.GetMeetingParticipantInfo();
+        }
+
+        [Fact]
+        public void MeetingDefaultsAreTakenFromTheTrainingEventAndTheSettings()
+        {
+            var start = new DateTime(2027, 3, 1, 9, 0, 0);
+            var trainingEvent = new Veldabex.Web.Model.AdminTool.ContentManagement.TrainingEventModel { Title = "Forklift licence", StartDate = start, EndDate = start.AddHours(3) };
+            var settings = Settings(new Dictionary<string, string>
+            {
+                ["AdminTool.MSTeams.OnlineMeetingsDefaults.AllowMeetingChat"] = "disabled",
+                ["AdminTool.MSTeams.OnlineMeetingsDefaults.LobbyBypassScope"] = "Everyone",
+                ["AdminTool.MSTeams.OnlineMeetingsDefaults.RecordAutomatically"] = "true"
+            });
+
+            var meeting = OnlineMeetingManager.CreateMeetingFromTrainingEvent(trainingEvent, settings.OnlineMeetingDefaults, includeAttendees: false);
+
+            Assert.Equal("Forklift licence", meeting.Subject);
+            Assert.Equal(new DateTimeOffset(start), meeting.StartDateTime);
+            Assert.Equal(new DateTimeOffset(start.AddHours(3)), meeting.EndDateTime);
+            Assert.Equal(OnlineMeetingPresenters.Organizer, meeting.AllowedPresenters);
+            Assert.Equal(MeetingChatMode.Disabled, meeting.AllowMeetingChat);
+            Assert.Equal(LobbyBypassScope.Everyone, meeting.LobbyBypassSettings.Scope);
+            Assert.True(meeting.RecordAutomatically);
+            Assert.True(meeting.AllowAttendeeToEnableCamera);
+            Assert.False(meeting.IsEntryExitAnnounced);
+        }
+
+        [Fact]
+        public async Task MeetingAttendeesAreAddedAndRemovedThenTheMeetingIsDeleted()
+        {
+            var settings = Settings();
+            var ada = AddUser("Ada");
+            var bob = AddUser("Bob");
+            var meeting = MeetingInTenant(Attendee(ada));
+
+            var added = await OnlineMeetingManager.AddMeetingParticipants(settings, meeting.JoinWebUrl, new[] { Attendee(ada), Attendee(bob, OnlineMeetingRole.Presenter) });
+            Assert.True(added.Success);
+            var stored = _tenant.Meetings(_technicalUser.Id).Single().Participants.Attendees.ToList();
+            Assert.Equal(new[] { ada.Id, bob.Id }, stored.Select(a => a.Identity.User.Id));
+            Assert.Equal(OnlineMeetingRole.Coorganizer, stored.Single(a => a.Identity.User.Id == bob.Id).Role);
+            Assert.Equal(2, added.Value.Count);
+
+            var removed = await OnlineMeetingManager.RemoveMeetingParticipants(settings, meeting.JoinWebUrl, new[] { Attendee(ada) });
+            Assert.True(removed.Success);
+            Assert.Equal(new[] { bob.Id }, removed.Value.Select(a => a.Identity.User.Id));
+            Assert.Equal(new[] { bob.Id }, _tenant.Meetings(_technicalUser.Id).Single().Participants.Attendees.Select(a => a.Identity.User.Id));
+
+            Assert.True(await OnlineMeetingManager.DeleteOnlineMeeting(settings, meeting.JoinWebUrl));
+            Assert.Empty(_tenant.Meetings(_technicalUser.Id));
+            Assert.False(await OnlineMeetingManager.DeleteOnlineMeeting(settings, meeting.JoinWebUrl));
+        }
+
+        [Fact]
+        public async Task ChangingTheAttendeesOfAnUnknownMeetingFails()
+        {
+            var result = await OnlineMeetingManager.AddMeetingParticipants(Settings(), "https://teams.microsoft.com/l/meetup-join/none/0", new[] { Attendee(AddUser("Ada")) });
+
+            Assert.True(result.Failure);
+        }
     }
 }
 
@@ -96,6 +166,7 @@ namespace Veldabex.BizObjects.Tests
 {
     using Dapper;
     using Veldabex.BizObjects.Model.AdminTool;
+    using Veldabex.BizObjects.MsTeams;
     using Veldabex.BizObjects.MsTeams.SyncUsers;
     using Veldabex.DataAccess;
     using User = Microsoft.Graph.User;
@@ -123,6 +194,82 @@ namespace Veldabex.BizObjects.Tests
                 connection.Open();
                 connection.Execute(sql, parameters);
             }
+        }
+
+        private static T Scalar<T>(string sql, object parameters = null)
+        {
+            using (var connection = Database.CreateConnection())
+            {
+                connection.Open();
+                return connection.ExecuteScalar<T>(sql, parameters);
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TrainingEventMeetingIsCreatedUpdatedAndDeleted()
+        {
+            var tenant = new InMemoryTenant($"https://graph.test/{Guid.NewGuid():N}/v1.0");
+            var technical = tenant.AddUser(new User { DisplayName = "Teams", UserPrincipalName = "teams@acme.test" });
+            var ada = tenant.AddUser(new User { DisplayName = "Ada", UserPrincipalName = "ada@acme.test" });
+            var tom = tenant.AddUser(new User { DisplayName = "Tom", UserPrincipalName = "tom@acme.test" });
+            var values = new Dictionary<string, string>
+            {
+                ["AdminTool.MSTeams.GraphBaseUrl"] = tenant.BaseUrl,
+                ["AdminTool.MSTeams.TenantId"] = tenant.TenantId,
+                ["AdminTool.MSTeams.ClientId"] = "veldabex-app",
+                ["AdminTool.MSTeams.TechnicalUserId"] = technical.Id
+            };
+            var settings = new Veldabex.BizObjects.Configuration.MSTeamsSettings(key => values.TryGetValue(key, out var value) ? value : null);
+
+            var mandatorId = Guid.NewGuid();
+            var trainingId = Guid.NewGuid();
+            var trainerId = Guid.NewGuid();
+            int NewUser(string login, string azureId)
+            {
+                Sql("INSERT INTO tblUsers (mandator_id, descUserCn, Language_ID) VALUES (@mandatorId, @login, 1031)", new { mandatorId, login });
+                int id = Scalar<int>("SELECT user_id FROM tblUsers WHERE mandator_id = @mandatorId AND descUserCn = @login", new { mandatorId, login });
+                Sql("INSERT INTO tblUsersContacts (user_id, contactType_id, email) VALUES (@id, 1, @email)", new { id, email = login + "@acme.test" });
+                if (azureId != null)
+                    Sql("INSERT INTO tblUserExternalReferences (user_id, azureAD_id) VALUES (@id, @azureId)", new { id, azureId });
+                return id;
+            }
+            int adaId = NewUser("ada", ada.Id);
+            int bobId = NewUser("bob", null);
+            int tomId = NewUser("tom", tom.Id);
+            Sql("INSERT INTO tblTrainers (id, user_id) VALUES (@trainerId, @tomId)", new { trainerId, tomId });
+            Sql("INSERT INTO tblTrainingsTrainers (training_id, trainer_id) VALUES (@trainingId, @trainerId)", new { trainingId, trainerId });
+            Sql("INSERT INTO tblUserTrainingStatus (user_id, training_id, actionclass_id, hybridParticipation) VALUES (@adaId, @trainingId, 20, NULL), (@bobId, @trainingId, 30, 1)", new { adaId, bobId, trainingId });
+
+            var start = DateTime.Today.AddDays(10).AddHours(9);
+            var trainingEvent = new Veldabex.Web.Model.AdminTool.ContentManagement.TrainingEventModel
+            {
+                Id = trainingId, Title = "Forklift licence", StartDate = start, EndDate = start.AddHours(2), Trainers = new List<Guid> { trainerId }
+            };
+
+            string joinUrl = await OnlineMeetingManager.CreateOnlineMeeting(settings, trainingEvent);
+
+            var meeting = Assert.Single(tenant.Meetings(technical.Id));
+            Assert.Equal(meeting.JoinWebUrl, joinUrl);
+            Assert.Equal("Forklift licence", meeting.Subject);
+            Assert.Equal(OnlineMeetingPresenters.RoleIsPresenter, meeting.AllowedPresenters);
+            Assert.Equal(new[] { "ada@acme.test|attendee", "tom@acme.test|coorganizer" },
+                meeting.Participants.Attendees.Select(a => a.Upn + "|" + a.Role.ToString().ToLower()).OrderBy(a => a));
+
+            // Bob now takes part online, and the title changed.
+            Sql("UPDATE tblUserTrainingStatus SET hybridParticipation = 2 WHERE user_id = @bobId", new { bobId });
+            trainingEvent.Title = "Forklift licence (refresher)";
+            trainingEvent.ExternalLink = joinUrl;
+            Assert.True((await OnlineMeetingManager.UpdateOnlineMeeting(settings, trainingEvent)).Success);
+
+            meeting = Assert.Single(tenant.Meetings(technical.Id));
+            Assert.Equal("Forklift licence (refresher)", meeting.Subject);
+            Assert.Equal(new[] { "ada@acme.test", "bob@acme.test", "tom@acme.test" }, meeting.Participants.Attendees.Select(a => a.Upn).OrderBy(a => a));
+
+            var unchanged = await OnlineMeetingManager.UpdateOnlineMeeting(settings, trainingEvent);
+            Assert.Contains("skipped", Assert.IsType<Veldabex.Core.Result<string>>(unchanged).Value);
+
+            Assert.True(await OnlineMeetingManager.DeleteOnlineMeeting(settings, joinUrl));
+            Assert.Empty(tenant.Meetings(technical.Id));
         }
 
         [Fact]
