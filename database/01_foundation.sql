@@ -61,20 +61,57 @@ CREATE TABLE tblFiles (
   created DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3)
 );
 
+-- Modules (seminars, curricula) in their main version and a temporary version being edited.
 CREATE TABLE tblModules (
-  id CHAR(36) NOT NULL PRIMARY KEY,
+  id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
   mandator_id CHAR(36) NULL,
   title VARCHAR(400) NULL,
   titleForLearners VARCHAR(400) NULL,
-  description TEXT NULL
+  description TEXT NULL,
+  sortOrder INT NOT NULL DEFAULT 0,
+  timeRestrictionType INT NOT NULL DEFAULT 0,
+  availableFromWeeks INT NULL,
+  availableToWeeks INT NULL,
+  availableFrom DATETIME(3) NULL,
+  availableTo DATETIME(3) NULL,
+  scoringMode INT NULL,
+  addItemScoreToModuleScore BOOLEAN NOT NULL DEFAULT 0,
+  participants TEXT NULL,
+  courseUnits TEXT NULL,
+  trainers TEXT NULL,
+  isCurriculum BOOLEAN NOT NULL DEFAULT 0,
+  target TEXT NULL,
+  showInAppointments BOOLEAN NOT NULL DEFAULT 0,
+  notificationEnabled BOOLEAN NULL,
+  notificationStartWeeks INT NULL,
+  notificationEndWeeks INT NULL,
+  repeatNotificationInWeeks INT NULL,
+  availabilityNotificationEnabled BOOLEAN NULL,
+  countAllTrainingTitlesForStatus BOOLEAN NOT NULL DEFAULT 0,
+  viewMode INT NOT NULL DEFAULT 0,
+  learningPathBackgroundType INT NOT NULL DEFAULT 0,
+  chat_id CHAR(36) NULL,
+  PRIMARY KEY (id, version)
 );
 
 -- The items of a module in their order, and which of them a learner must finish before another.
 CREATE TABLE tblModuleItems (
   module_id CHAR(36) NOT NULL,
   item_id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
   sortOrder INT NOT NULL DEFAULT 0,
-  PRIMARY KEY (module_id, item_id)
+  hidden INT NOT NULL DEFAULT 0,
+  manualStart INT NOT NULL DEFAULT 0,
+  availableFrom DATETIME(3) NULL,
+  availableTo DATETIME(3) NULL,
+  showInAppointments INT NOT NULL DEFAULT 0,
+  isPrecondition INT NULL,
+  dependsOnPreconditions INT NULL,
+  isOptional INT NULL,
+  PRIMARY KEY (module_id, item_id, version)
 );
 
 CREATE TABLE tblModuleItemDependencies (
@@ -82,6 +119,14 @@ CREATE TABLE tblModuleItemDependencies (
   item_id CHAR(36) NOT NULL,
   requiredItem_id CHAR(36) NOT NULL,
   PRIMARY KEY (module_id, item_id, requiredItem_id)
+);
+
+-- The entries of a mandator's learner menu (the room each opens), in their order.
+CREATE TABLE tblMenuEntries (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  mandator_id CHAR(36) NOT NULL,
+  roomCodeKey VARCHAR(200) NOT NULL,
+  sortOrder INT NOT NULL DEFAULT 0
 );
 
 -- Texts of a resource (resource_id) per language.
@@ -99,24 +144,34 @@ CREATE TABLE tblModuleCache (
   PRIMARY KEY (user_id, item_id)
 );
 
+-- Themes (course packages) in their main version and a temporary version being edited.
 CREATE TABLE tblThemes (
-  id CHAR(36) NOT NULL PRIMARY KEY,
+  id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
   mandator_id CHAR(36) NULL,
   module_id CHAR(36) NULL,
   title VARCHAR(400) NULL,
   titleForLearners VARCHAR(400) NULL,
-  folderName VARCHAR(400) NULL
+  folderName VARCHAR(400) NULL,
+  player_id VARCHAR(100) NULL,
+  themeWidth INT NULL,
+  themeHeight INT NULL,
+  PRIMARY KEY (id, version)
 );
 
--- The entries of a theme's course structure in their order; isSco: the entry can be started.
-CREATE TABLE tblThemeStructure (
+-- The entries of a theme's course structure in their order, in versions; isSco: the entry can be started.
+CREATE TABLE tblThemeStructures (
   theme_id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
   identifier VARCHAR(400) NOT NULL,
   parentIdentifier VARCHAR(400) NULL,
   title VARCHAR(1000) NULL,
+  href VARCHAR(1000) NULL,
   isSco BOOLEAN NOT NULL DEFAULT 0,
   sortOrder INT NOT NULL DEFAULT 0,
-  PRIMARY KEY (theme_id, identifier)
+  PRIMARY KEY (theme_id, version, identifier)
 );
 
 CREATE TABLE tblThemeImports (
@@ -213,10 +268,73 @@ BEGIN
   VALUES (id, mandator_id, area_id, filename, name, description, mimetype, IFNULL(fileClass, 0), LENGTH(filedata), filedata, links, user_id);
 END //
 
-CREATE PROCEDURE sp_GetModule(IN module_id CHAR(36))
+-- The module in the given version, else its current one (viewMode: ModuleViewMode).
+CREATE PROCEDURE sp_GetModule(IN module_id CHAR(36), IN current_user_id INT, IN version INT)
 BEGIN
-  SELECT m.id, m.mandator_id, m.title, m.titleForLearners, m.description AS SeminarDescription
-  FROM tblModules m WHERE m.id = module_id;
+  SELECT m.id, m.version, m.mandator_id, m.title, m.titleForLearners, m.description AS SeminarDescription, m.viewMode,
+    m.target, m.participants, m.courseUnits, m.trainers
+  FROM tblModules m WHERE m.id = module_id AND (m.version = version OR (version IS NULL AND m.isTempVersion = 0));
+END //
+
+-- A module in a version (its main version where version is NULL) as the Module class reads it.
+CREATE PROCEDURE sp_GetModuleVersion(IN id CHAR(36), IN current_user_id INT, IN version INT)
+BEGIN
+  SELECT m.id AS Id, m.mandator_id AS MandatorId, m.version AS Version, m.sortOrder AS SortOrder, m.timeRestrictionType AS TimeRestrictionType,
+    m.availableFromWeeks AS AvailableFromWeeks, m.availableToWeeks AS AvailableToWeeks, m.availableFrom AS AvailableFrom, m.availableTo AS AvailableTo,
+    m.scoringMode AS ScoringMode, m.addItemScoreToModuleScore AS AddItemScoreToModuleScore, m.participants AS Participants,
+    m.courseUnits AS CourseUnits, m.trainers AS Trainers, m.isCurriculum AS IsCurriculum, m.target AS Target,
+    m.showInAppointments AS ShowInAppointments, m.notificationEnabled AS NotificationEnabled, m.notificationStartWeeks AS NotificationStartWeeks,
+    m.notificationEndWeeks AS NotificationEndWeeks, m.repeatNotificationInWeeks AS RepeatNotificationInWeeks,
+    m.availabilityNotificationEnabled AS AvailabilityNotificationEnabled, m.countAllTrainingTitlesForStatus AS CountAllTrainingTitlesForStatus,
+    m.viewMode AS ViewMode, m.learningPathBackgroundType AS LearningPathBackgroundType, m.chat_id AS ChatId
+  FROM tblModules m WHERE m.id = id AND ((version IS NULL AND m.isTempVersion = 0) OR m.version = version);
+END //
+
+-- Saves the module's temporary version (the version after its main version), whose number goes back in version.
+CREATE PROCEDURE sp_CreateModuleTempVersion(IN id CHAR(36), IN mandator_id CHAR(36), IN sortOrder INT, IN timeRestrictionType INT,
+  IN availableFromWeeks INT, IN availableToWeeks INT, IN availableFrom DATETIME(3), IN availableTo DATETIME(3), IN scoringMode INT,
+  IN addItemScoreToModuleScore BOOLEAN, IN participants TEXT, IN courseUnits TEXT, IN trainers TEXT, IN isCurriculum BOOLEAN, IN target TEXT,
+  IN showInAppointments BOOLEAN, IN notificationEnabled BOOLEAN, IN notificationStartWeeks INT, IN notificationEndWeeks INT,
+  IN repeatNotificationInWeeks INT, IN availabilityNotificationEnabled BOOLEAN, IN countAllTrainingTitlesForStatus BOOLEAN, IN viewMode INT,
+  IN learningPathBackgroundType INT, IN chat_id CHAR(36), INOUT version INT)
+BEGIN
+  SELECT IFNULL(MAX(m.version), 0) + 1 INTO version FROM tblModules m WHERE m.id = id AND m.isTempVersion = 0;
+  DELETE m FROM tblModules m WHERE m.id = id AND m.isTempVersion = 1;
+  INSERT INTO tblModules (id, version, isTempVersion, mandator_id, title, titleForLearners, description, sortOrder, timeRestrictionType,
+    availableFromWeeks, availableToWeeks, availableFrom, availableTo, scoringMode, addItemScoreToModuleScore, participants, courseUnits, trainers,
+    isCurriculum, target, showInAppointments, notificationEnabled, notificationStartWeeks, notificationEndWeeks, repeatNotificationInWeeks,
+    availabilityNotificationEnabled, countAllTrainingTitlesForStatus, viewMode, learningPathBackgroundType, chat_id)
+  SELECT id, version, 1, mandator_id, m.title, m.titleForLearners, m.description, IFNULL(sortOrder, 0), IFNULL(timeRestrictionType, 0),
+    availableFromWeeks, availableToWeeks, availableFrom, availableTo, scoringMode, IFNULL(addItemScoreToModuleScore, 0), participants, courseUnits,
+    trainers, IFNULL(isCurriculum, 0), target, IFNULL(showInAppointments, 0), notificationEnabled, notificationStartWeeks, notificationEndWeeks,
+    repeatNotificationInWeeks, availabilityNotificationEnabled, IFNULL(countAllTrainingTitlesForStatus, 0), IFNULL(viewMode, 0),
+    IFNULL(learningPathBackgroundType, 0), chat_id
+  FROM (SELECT 1) one LEFT JOIN tblModules m ON m.id = id AND m.isTempVersion = 0;
+END //
+
+-- Saves an item's place in the module's temporary version of its items, whose number goes back in version; the
+-- module's other items come into that version the first time.
+CREATE PROCEDURE sp_CreateModuleItemTempVersion(IN module_id CHAR(36), IN item_id CHAR(36), IN hidden INT, IN manualStart INT,
+  IN availableFrom DATETIME(3), IN availableTo DATETIME(3), IN showInAppointments INT, IN sortOrder INT, IN isPrecondition INT,
+  IN dependsOnPreconditions INT, IN isOptional INT, INOUT version INT)
+BEGIN
+  DECLARE mainVersion INT;
+  SELECT MAX(mi.version) INTO mainVersion FROM tblModuleItems mi WHERE mi.module_id = module_id AND mi.isTempVersion = 0;
+  SET version = IFNULL(mainVersion, 0) + 1;
+  IF NOT EXISTS(SELECT 1 FROM tblModuleItems mi WHERE mi.module_id = module_id AND mi.isTempVersion = 1) THEN
+    INSERT INTO tblModuleItems (module_id, item_id, version, isTempVersion, sortOrder, hidden, manualStart, availableFrom, availableTo,
+      showInAppointments, isPrecondition, dependsOnPreconditions, isOptional)
+    SELECT mi.module_id, mi.item_id, version, 1, mi.sortOrder, mi.hidden, mi.manualStart, mi.availableFrom, mi.availableTo,
+      mi.showInAppointments, mi.isPrecondition, mi.dependsOnPreconditions, mi.isOptional
+    FROM tblModuleItems mi WHERE mi.module_id = module_id AND mi.version = mainVersion;
+  END IF;
+  INSERT INTO tblModuleItems (module_id, item_id, version, isTempVersion, sortOrder, hidden, manualStart, availableFrom, availableTo,
+    showInAppointments, isPrecondition, dependsOnPreconditions, isOptional)
+  VALUES (module_id, item_id, version, 1, IFNULL(sortOrder, 0), IFNULL(hidden, 0), IFNULL(manualStart, 0), availableFrom, availableTo,
+    IFNULL(showInAppointments, 0), isPrecondition, dependsOnPreconditions, isOptional)
+  ON DUPLICATE KEY UPDATE sortOrder = VALUES(sortOrder), hidden = VALUES(hidden), manualStart = VALUES(manualStart),
+    availableFrom = VALUES(availableFrom), availableTo = VALUES(availableTo), showInAppointments = VALUES(showInAppointments),
+    isPrecondition = VALUES(isPrecondition), dependsOnPreconditions = VALUES(dependsOnPreconditions), isOptional = VALUES(isOptional);
 END //
 
 -- Drops what is cached for an item: for one user, or for all where user_id is NULL.
@@ -227,17 +345,55 @@ END //
 
 CREATE PROCEDURE sp_GetTheme(IN theme_id CHAR(36), IN current_user_id INT)
 BEGIN
-  SELECT t.id AS GUID_Thema, t.id, t.mandator_id, t.module_id, t.title, t.titleForLearners, t.folderName,
+  SELECT t.id AS GUID_Thema, t.id, t.version, t.mandator_id, t.module_id, t.title, t.titleForLearners, t.folderName, t.player_id, t.themeWidth, t.themeHeight,
     t.title AS ThemeTitle, m.title AS SeminarTitle
-  FROM tblThemes t LEFT JOIN tblModules m ON m.id = t.module_id
-  WHERE t.id = theme_id;
+  FROM tblThemes t LEFT JOIN tblModules m ON m.id = t.module_id AND m.isTempVersion = 0
+  WHERE t.id = theme_id AND t.isTempVersion = 0;
 END //
 
-CREATE PROCEDURE sp_GetThemeStructure(IN theme_id CHAR(36), IN onlyScos BOOLEAN)
+-- The version of a theme's structure: the given one where it exists, else the main one.
+CREATE FUNCTION fn_ThemeStructureVersion(theme_id CHAR(36), version INT) RETURNS INT
+READS SQL DATA
 BEGIN
-  SELECT s.identifier, s.parentIdentifier, s.title, s.isSco, s.sortOrder FROM tblThemeStructure s
-  WHERE s.theme_id = theme_id AND (IFNULL(onlyScos, 0) = 0 OR s.isSco = 1)
+  RETURN IFNULL((SELECT MAX(s.version) FROM tblThemeStructures s WHERE s.theme_id = theme_id AND s.version = version),
+    (SELECT MAX(s.version) FROM tblThemeStructures s WHERE s.theme_id = theme_id AND s.isTempVersion = 0));
+END //
+
+-- The entries of a theme's structure in a version (the main one without), only the startable ones with onlyScos.
+CREATE PROCEDURE sp_GetThemeStructure(IN theme_id CHAR(36), IN onlyScos BOOLEAN, IN version INT)
+BEGIN
+  SELECT s.identifier, s.parentIdentifier, s.title, s.href, s.isSco, s.sortOrder FROM tblThemeStructures s
+  WHERE s.theme_id = theme_id AND s.version = fn_ThemeStructureVersion(theme_id, version) AND (IFNULL(onlyScos, 0) = 0 OR s.isSco = 1)
   ORDER BY s.sortOrder;
+END //
+
+CREATE PROCEDURE sp_GetThemeStructureVersion(IN theme_id CHAR(36), IN version INT)
+BEGIN
+  SELECT fn_ThemeStructureVersion(theme_id, version) AS version;
+END //
+
+-- Copies the structure of a version (the main one without) as the theme's temporary version, whose number goes back in version.
+CREATE PROCEDURE sp_CreateThemeStructureTempVersion(IN theme_id CHAR(36), INOUT version INT)
+BEGIN
+  DECLARE fromVersion INT DEFAULT fn_ThemeStructureVersion(theme_id, version);
+  DECLARE newVersion INT;
+  SELECT IFNULL(MAX(s.version), 0) + 1 INTO newVersion FROM tblThemeStructures s WHERE s.theme_id = theme_id AND s.isTempVersion = 0;
+  DELETE s FROM tblThemeStructures s WHERE s.theme_id = theme_id AND s.isTempVersion = 1;
+  INSERT INTO tblThemeStructures (theme_id, version, isTempVersion, identifier, parentIdentifier, title, href, isSco, sortOrder)
+  SELECT s.theme_id, newVersion, 1, s.identifier, s.parentIdentifier, s.title, s.href, s.isSco, s.sortOrder
+  FROM tblThemeStructures s WHERE s.theme_id = theme_id AND s.version = fromVersion;
+  SET version = newVersion;
+END //
+
+-- Saves the theme's temporary version (the version after its main version), whose number goes back in version.
+CREATE PROCEDURE sp_CreateThemeTempVersion(IN id CHAR(36), IN mandator_id CHAR(36), IN folderName VARCHAR(400), IN player_id VARCHAR(100),
+  IN themeWidth INT, IN themeHeight INT, INOUT version INT)
+BEGIN
+  SELECT IFNULL(MAX(t.version), 0) + 1 INTO version FROM tblThemes t WHERE t.id = id AND t.isTempVersion = 0;
+  DELETE t FROM tblThemes t WHERE t.id = id AND t.isTempVersion = 1;
+  INSERT INTO tblThemes (id, version, isTempVersion, mandator_id, module_id, title, titleForLearners, folderName, player_id, themeWidth, themeHeight)
+  SELECT id, version, 1, mandator_id, m.module_id, m.title, m.titleForLearners, folderName, player_id, themeWidth, themeHeight
+  FROM (SELECT 1) one LEFT JOIN tblThemes m ON m.id = id AND m.isTempVersion = 0;
 END //
 
 CREATE PROCEDURE sp_ModuleHasDependency(IN module_id CHAR(36))
@@ -252,10 +408,11 @@ BEGIN
   DECLARE takeRows INT DEFAULT IF(IFNULL(recordsPerPage, 0) <= 0, 2147483647, recordsPerPage);
   DECLARE skipRows INT DEFAULT IF(IFNULL(recordsPerPage, 0) <= 0, 0, GREATEST(IFNULL(pageIndex, 0), 0) * recordsPerPage);
   SELECT COUNT(*) INTO totalRecords FROM tblModuleItems mi JOIN tblItems i ON i.id = mi.item_id
-  WHERE mi.module_id = module_id AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id);
-  SELECT i.id AS item_id, i.id, i.itemType_id, i.title, i.description, i.version, mi.sortOrder
+  WHERE mi.module_id = module_id AND mi.isTempVersion = 0 AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id);
+  SELECT i.id AS item_id, i.id, i.itemType_id, i.title, i.description, i.version, mi.sortOrder, mi.hidden, mi.manualStart, mi.availableFrom,
+    mi.availableTo, mi.showInAppointments, mi.isPrecondition, mi.dependsOnPreconditions, mi.isOptional
   FROM tblModuleItems mi JOIN tblItems i ON i.id = mi.item_id
-  WHERE mi.module_id = module_id AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id)
+  WHERE mi.module_id = module_id AND mi.isTempVersion = 0 AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id)
   ORDER BY mi.sortOrder, i.title
   LIMIT skipRows, takeRows;
 END //
@@ -293,6 +450,16 @@ END //
 CREATE PROCEDURE sp_SaveResourceText(IN resource_id CHAR(36), IN language_id INT, IN text LONGTEXT)
 BEGIN
   INSERT INTO tblResourceTexts (resource_id, language_id, text) VALUES (resource_id, language_id, text) ON DUPLICATE KEY UPDATE text = VALUES(text);
+END //
+
+CREATE PROCEDURE sp_GetModuleViewMode(IN module_id CHAR(36))
+BEGIN
+  SELECT m.viewMode FROM tblModules m WHERE m.id = module_id AND m.isTempVersion = 0;
+END //
+
+CREATE PROCEDURE sp_GetMenuEntries(IN mandator_id CHAR(36))
+BEGIN
+  SELECT e.id AS Id, e.roomCodeKey AS RoomCodeKey FROM tblMenuEntries e WHERE e.mandator_id = mandator_id ORDER BY e.sortOrder, e.id;
 END //
 
 DELIMITER ;

@@ -44,7 +44,68 @@ CREATE TABLE tblThemeCatalogEntries (
   subTitle VARCHAR(1000) NULL
 );
 
+-- Videos, in their main version and a temporary version being edited.
+CREATE TABLE tblVideos (
+  id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
+  mandator_id CHAR(36) NOT NULL,
+  folderName VARCHAR(400) NULL,
+  fileName VARCHAR(400) NULL,
+  PRIMARY KEY (id, version)
+);
+
+-- The folder (below the content type's folder) that holds an item's content, in versions.
+CREATE TABLE tblItemContents (
+  item_id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
+  mandator_id CHAR(36) NOT NULL,
+  name VARCHAR(400) NULL,
+  contentTypeFolder VARCHAR(400) NULL,
+  PRIMARY KEY (item_id, version)
+);
+
+-- The rights (value) that organisation units have on an item, in versions.
+CREATE TABLE tblItemsOUPermissions (
+  item_id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
+  organisationUnit_id CHAR(36) NOT NULL,
+  permission INT NOT NULL,
+  PRIMARY KEY (item_id, version, organisationUnit_id)
+);
+
 DELIMITER //
+
+-- Saves the video's temporary version (the version after its main version), whose number goes back in version.
+CREATE PROCEDURE sp_CreateVideoTempVersion(IN id CHAR(36), IN mandator_id CHAR(36), IN folderName VARCHAR(400), IN fileName VARCHAR(400), INOUT version INT)
+BEGIN
+  SELECT IFNULL(MAX(v.version), 0) + 1 INTO version FROM tblVideos v WHERE v.id = id AND v.isTempVersion = 0;
+  DELETE v FROM tblVideos v WHERE v.id = id AND v.isTempVersion = 1;
+  INSERT INTO tblVideos (id, version, isTempVersion, mandator_id, folderName, fileName) VALUES (id, version, 1, mandator_id, folderName, fileName);
+END //
+
+-- Saves the temporary version of an item's content folder (the content type's folder and its name;
+-- currentContentFolder is where the files are now), whose number goes back in version.
+CREATE PROCEDURE sp_CreateItemContentTempVersion(IN item_id CHAR(36), IN mandator_id CHAR(36), IN name VARCHAR(400), IN contentTypeFolder VARCHAR(400),
+  IN currentContentFolder VARCHAR(400), OUT version INT)
+BEGIN
+  SELECT IFNULL(MAX(c.version), 0) + 1 INTO version FROM tblItemContents c WHERE c.item_id = item_id AND c.isTempVersion = 0;
+  DELETE c FROM tblItemContents c WHERE c.item_id = item_id AND c.isTempVersion = 1;
+  INSERT INTO tblItemContents (item_id, version, isTempVersion, mandator_id, name, contentTypeFolder)
+  VALUES (item_id, version, 1, mandator_id, name, contentTypeFolder);
+END //
+
+-- Saves the organisation units' rights on an item (temporary table permissions, typeGuidIntPairs:
+-- unit, right) as its temporary version, whose number goes back in version.
+CREATE PROCEDURE sp_CreateItemOUPermissionsTempVersion(IN item_id CHAR(36), INOUT version INT)
+BEGIN
+  SELECT IFNULL(MAX(p.version), 0) + 1 INTO version FROM tblItemsOUPermissions p WHERE p.item_id = item_id AND p.isTempVersion = 0;
+  DELETE p FROM tblItemsOUPermissions p WHERE p.item_id = item_id AND p.isTempVersion = 1;
+  INSERT INTO tblItemsOUPermissions (item_id, version, isTempVersion, organisationUnit_id, permission)
+  SELECT item_id, version, 1, l.`key`, l.value FROM permissions l WHERE l.`key` IS NOT NULL;
+END //
 
 CREATE PROCEDURE sp_SaveDirectAssignment(IN user_id INT, IN item_id CHAR(36))
 BEGIN
@@ -82,7 +143,7 @@ BEGIN
   FROM JSON_TABLE(CONCAT('["', REPLACE(REPLACE(REPLACE(IFNULL(catalogEntries, ''), '\\', '\\\\'), '"', '\\"'), ';', '","'), '"]'),
       '$[*]' COLUMNS (entry VARCHAR(400) PATH '$')) l
     JOIN tblThemeCatalogEntries e ON CONCAT(e.catalog, ':', e.ref_id) = l.entry
-    JOIN tblThemes t ON t.id = e.theme_id
+    JOIN tblThemes t ON t.id = e.theme_id AND t.isTempVersion = 0
   WHERE (theme_id IS NULL OR e.theme_id = theme_id) AND (mandator_id IS NULL OR t.mandator_id = mandator_id)
   ORDER BY t.title, e.subTitle;
 END //
@@ -103,8 +164,14 @@ proc: BEGIN
   END IF;
   SET @commitId = id;
   SET @commitTable = CONCAT('`', REPLACE(tableName, '`', '``'), '`'), @commitColumn = CONCAT('`', REPLACE(tableIdentifier, '`', '``'), '`');
-  SET @commitSql = CONCAT('DELETE m FROM ', @commitTable, ' m WHERE m.', @commitColumn, ' = ? AND m.isTempVersion = 0 AND EXISTS(SELECT 1 FROM ',
-    @commitTable, ' t WHERE t.', @commitColumn, ' = m.', @commitColumn, ' AND t.isTempVersion = 1)');
+  SET @commitSql = CONCAT('SELECT COUNT(*) INTO @commitTempRows FROM ', @commitTable, ' WHERE ', @commitColumn, ' = ? AND isTempVersion = 1');
+  PREPARE commitStatement FROM @commitSql;
+  EXECUTE commitStatement USING @commitId;
+  IF @commitTempRows = 0 THEN
+    DEALLOCATE PREPARE commitStatement;
+    LEAVE proc;
+  END IF;
+  SET @commitSql = CONCAT('DELETE FROM ', @commitTable, ' WHERE ', @commitColumn, ' = ? AND isTempVersion = 0');
   PREPARE commitStatement FROM @commitSql;
   EXECUTE commitStatement USING @commitId;
   SET @commitSql = CONCAT('UPDATE ', @commitTable, ' SET isTempVersion = 0 WHERE ', @commitColumn, ' = ? AND isTempVersion = 1');

@@ -20,7 +20,8 @@ namespace Veldabex.BizObjects
         {
             Temporary = 0,
             DataExchangeDocument = 1,
-            QuestionImage = 2
+            QuestionImage = 2,
+            QuestionImported = 3
         }
 
         /// <summary>
@@ -129,6 +130,14 @@ namespace Veldabex.BizObjects
         public static string GetFileURL(string urlRoot, string fileId, bool inline)
         {
             return CommonHelper.GetFullAppUrl("/File/Get", new { id = fileId, inline }, urlRoot);
+        }
+
+        /// <summary>
+        /// As above, with the name the file is handed out under; an empty name keeps the stored one.
+        /// </summary>
+        public static string GetFileURL(string urlRoot, string fileId, string fileName, bool inline)
+        {
+            return CommonHelper.GetFullAppUrl("/File/Get", new { id = fileId, name = string.IsNullOrEmpty(fileName) ? null : fileName, inline }, urlRoot);
         }
 
         /// <summary>

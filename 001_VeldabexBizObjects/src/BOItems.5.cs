@@ -16,6 +16,7 @@ using Veldabex.DataAccess;
 using Veldabex.DataAccess.DataSourceSpecifications;
 using Veldabex.Web.ViewModel;
 using Veldabex.Web.ViewModel.ListEntries;
+using Veldabex.Web.UI.ViewModel.Tabs;
 using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects {
@@ -45,7 +46,7 @@ namespace Veldabex.BizObjects {
             List<ProgressState> statusFilter = null) {
 
             // Undefined maps to null so the procedure applies no item type filter, and a null
-            // status list likewise sends null instead of an empty table. The ProgressState values
+            // status list sends an empty table, which filters nothing. The ProgressState values
             // are cast to int and sent as the "value" column of dbo.typeIntList.
             DynamicParameters parameters = new DynamicParameters(new {
                 user_id = userId,
@@ -54,7 +55,7 @@ namespace Veldabex.BizObjects {
                 PageSize = recordsPerPage,
                 TopicAreaId = topicAreaId,
                 ItemType = (itemType == ItemType.Unknown) ? null : itemType,
-                ProgressStateFilterList = statusFilter == null ? null : statusFilter.Cast<int>().ToList().ConvertToDataTable("value").
+                ProgressStateFilterList = (statusFilter ?? new List<ProgressState>()).Cast<int>().ToList().ConvertToDataTable("value").
                                                  AsTableValuedParameter("dbo.typeIntList")
             });
             // The total row count comes back through this output parameter and can only be read
@@ -451,7 +452,7 @@ namespace Veldabex.BizObjects {
 
             // The info link is built once, up front. It is used only for icons shown inside a
             // module, where the module id and a tab name are appended.
-            var link = LinkerFactory.CreateGenerator(new LinkSpecification(ItemLinkType.Info, ItemLinkType.Direct) { LinkedObjectId = itemId, LinkedObjectType = blockingReasons.ItemType }, BOMandator.GetMandator(user.MandantId), user, requestUrl, urlRoot)
+            var link = LinkerFactory.CreateGenerator(new LinkSpecification(ItemLinkType.Info, ItemLinkType.Direct) { LinkedObjectId = itemId, LinkedObjectType = (LinkedObjectType)blockingReasons.ItemType }, BOMandator.GetMandator(user.MandantId), user, requestUrl, urlRoot)
                 .GenerateLink();
 
             // The values 1, 2 and 3 are mutually exclusive, so at most one of these three icons is

@@ -166,6 +166,21 @@ namespace Veldabex.BizObjects
         /// <summary>The application's base URL as seen from outside the company network; empty: none.</summary>
         public string BaseExternalUrl => GetSetting("BaseExternalUrl");
 
+        /// <summary>The host name the mandator's links are built with.</summary>
+        public string Host => GetSetting("Host");
+
+        /// <summary>The protocol ("https") of the mandator's links, over the one the base URL names.</summary>
+        public string ProtocolAfterLogin => GetSetting("ProtocolAfterLogin");
+
+        /// <summary>Links are built without a host (root-relative) where no external base URL is set.</summary>
+        public bool IgnoreLinkHost => CommonHelper.GetBool(GetSetting("IgnoreLinkHost"), false);
+
+        /// <summary>
+        /// The pattern of the tags given to new items ({currentYear}, {itemType}, {itemTitleMax24},
+        /// {nnnn}); none where empty.
+        /// </summary>
+        public string ItemAutoTagPattern => GetSetting("ItemAutoTagPattern");
+
         /// <summary>
         /// The Azure AD sync's mappings (RoleMapping, ClaimMapping and CountryMapping elements under
         /// the root), from the XML of the setting "AzureSync"; without it, no mappings.
@@ -173,6 +188,39 @@ namespace Veldabex.BizObjects
         public XDocument AzureSync => XDocument.Parse(string.IsNullOrWhiteSpace(GetSetting("AzureSync")) ? "<AzureSync />" : GetSetting("AzureSync"));
 
         public string CssStyle => GetSetting("CssStyle");
+
+        /// <summary>The SOAP address of the virtual classroom service; empty: the mandator has none.</summary>
+        public string NetucateAPIUrl => GetSetting("NetucateAPIUrl");
+
+        public string NetucateRegistrarName => GetSetting("NetucateRegistrarName");
+
+        public string NetucateRegistrarPassword => GetSetting("NetucateRegistrarPassword");
+
+        /// <summary>The mandator's customer on the virtual classroom service.</summary>
+        public string NetucateCustomerId => GetSetting("NetucateCustomerId");
+
+        /// <summary>The virtual classroom's client page that session links open; empty: the service's own.</summary>
+        public string VirtualSessionUrlClient => GetSetting("VirtualSessionUrlClient");
+
+        /// <summary>
+        /// The learning contents that course packages name, each to the learning content of the
+        /// mandator's list it stands for: the setting "LearningContentMapping" holds the pairs
+        /// "listKey=packageValue", separated by ";".
+        /// </summary>
+        public Dictionary<string, string> ReverseLearningContentMapping
+        {
+            get
+            {
+                var mapping = new Dictionary<string, string>();
+                foreach (var pair in (GetSetting("LearningContentMapping") ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var parts = pair.Split(new[] { '=' }, 2);
+                    if (parts.Length == 2)
+                        mapping[parts[1].Trim()] = parts[0].Trim();
+                }
+                return mapping;
+            }
+        }
 
         /// <summary>Where a user goes after signing out; empty: the sign-in page.</summary>
         public string LogoutRedirectLink => GetSetting("LogoutRedirectLink");

@@ -1,10 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web;
+using Dapper;
 using Veldabex.BizObjects.LearnerDesktop.Navigation;
 using Veldabex.BizObjects.Linker;
+using Veldabex.BizObjects.Linker.AccessibilityCheckers;
 using Veldabex.BizObjects.Linker.Generators;
+using Veldabex.BizObjects.ViewModelManager;
 using Veldabex.Core.Enums;
+using Veldabex.DataAccess;
+using Veldabex.Web.UI.ViewModel.Tabs;
 using Xunit;
 
 namespace Veldabex.BizObjects.Tests
@@ -25,19 +31,7 @@ namespace Veldabex.BizObjects.Tests
         private static ILinkGenerator Generator(LinkedObjectType type, Mandator mandator, ItemLinkType linkType)
         {
             var spec = new LinkSpecification(linkType) { LinkedObjectId = ItemId.ToString(), LinkedObjectType = type };
-            switch (type)
-            {
-                case LinkedObjectType.Test: return new TestLinkGenerator(spec, mandator, Request, "/app", ItemType.Test);
-                case LinkedObjectType.LearningProgram: return new ThemeLinkGenerator(spec, mandator, Request, "/app", 7);
-                case LinkedObjectType.Video: return new VideoLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.Training: return new TrainingEventLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.TrainingTitle: return new TrainingTitleLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.EduOffer: return new EduOfferLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.Forum: return new ForumLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.DataExchangeArea: return new DataExchangeLinkGenerator(spec, mandator, Request, "/app");
-                case LinkedObjectType.News: return new NewsLinkGenerator(spec, mandator, 7, Request, "/app");
-                default: return new TopicAreaLinkGenerator(spec, mandator, Request, "/app");
-            }
+            return LinkerFactory.CreateGenerator(spec, mandator, TestData.User(mandator), Request, "/app");
         }
 
         [Theory]
@@ -82,6 +76,48 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Fact]
+        public void UnassignedCatalogueItemGetsTheCatalogueInfoLinkWhateverItsType()
+        {
+            var mandator = MandatorWithMenu();
+            var spec = new LinkSpecification(ItemLinkType.Direct) { LinkedObjectId = ItemId, LinkedObjectType = LinkedObjectType.Test };
+
+            var link = LinkerFactory.CreateGenerator(spec, mandator, null, Request, "/app", true).GenerateLink();
+
+            Assert.Equal($"http://lms.example/app/default.aspx?Room=EduOffers&SubRoom=TestInfo&item_id={ItemId}&itemtype=2&Menu=8&mandator_id={mandator.Id}", link);
+        }
+
+        [Fact]
+        public void FactoryRefusesAnObjectTypeWithoutGenerator()
+        {
+            var spec = new LinkSpecification(ItemLinkType.Info) { LinkedObjectId = ItemId, LinkedObjectType = LinkedObjectType.Information };
+
+            Assert.Throws<NotImplementedException>(() => LinkerFactory.CreateGenerator(spec, MandatorWithMenu(), null, Request, "/app"));
+        }
+
+        [Theory]
+        [InlineData(LinkedObjectType.Document, ItemLinkType.Info, true, true, false, true)]
+        [InlineData(LinkedObjectType.Document, ItemLinkType.Info, false, true, true, false)]
+        [InlineData(LinkedObjectType.Video, ItemLinkType.Auto, true, false, true, true)]
+        [InlineData(LinkedObjectType.TrainingTitle, ItemLinkType.Info, true, true, true, true)]
+        [InlineData(LinkedObjectType.TopicArea, ItemLinkType.Direct, true, false, true, true)]
+        [InlineData(LinkedObjectType.TopicArea, ItemLinkType.Direct, false, false, true, false)]
+        [InlineData(LinkedObjectType.TopicArea, ItemLinkType.Info, true, true, true, false)]
+        [InlineData(LinkedObjectType.EduOffer, ItemLinkType.Direct, true, true, true, true)]
+        public void AccessCheckerOpensOnlyAccessibleObjectsAndTheLinkTypesTheyOffer(LinkedObjectType type, ItemLinkType linkType,
+            bool isAccessible, bool infoLinkGenerated, bool linkGenerated, bool expected)
+        {
+            var details = new LinkDetails
+            {
+                LinkedObjectId = ItemId, LinkedObjectType = type, LinkType = linkType, IsAccessible = isAccessible,
+                IsInfoLinkGenerated = infoLinkGenerated, IsLinkGenerated = linkGenerated,
+                IsEduCatalogItemAndUnassigned = type == LinkedObjectType.EduOffer
+            };
+
+            Assert.Equal(expected, LinkerFactory.CreateLinkAccessor(details, TestData.User(MandatorWithMenu())).IsLinkAccessible());
+            Assert.Equal(linkType, details.LinkType);
+        }
+
+        [Fact]
         public void TestLinkTakesTheRequestsIdsBeforeTheOptionalOnes()
         {
             var offerInRequest = Guid.NewGuid();
@@ -112,6 +148,19 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Theory]
+        [InlineData("https://lms.example/app", null, "https://lms.example/app/")]
+        [InlineData("https://lms.example/app", "http://other.example/inst/", "http://other.example/inst/")]
+        public void ResetPasswordLinkOpensTheLoginPageWithTheCode(string baseExternalUrl, string instanceLink, string expectedBase)
+        {
+            var mandator = TestData.Mandator(new Dictionary<string, string> { ["BaseExternalUrl"] = baseExternalUrl });
+            var code = Guid.NewGuid();
+
+            var link = new ResetPasswordLinkGenerator(new LinkSpecification(), mandator, code, instanceLink).GenerateLink();
+
+            Assert.Equal($"{expectedBase}Login/Login.aspx?mandator_id={mandator.Id}&resetCode={code}", link);
+        }
+
+        [Theory]
         [InlineData("13", ActionLink.LinkType.News)]
         [InlineData("AdminLink", ActionLink.LinkType.AdminLink)]
         [InlineData("5", (ActionLink.LinkType)5)]
@@ -137,6 +186,86 @@ namespace Veldabex.BizObjects.Tests
 
             Assert.Equal(expected, link.DisplayClass);
             Assert.Equal("_self", link.Target);
+        }
+    }
+
+    /// <summary>
+    /// The info tabs and the module links, filled from the database made from database/*.sql.
+    /// </summary>
+    [Collection("Database")]
+    public class LinkerDatabaseTests
+    {
+        private static readonly Guid MandatorId = Guid.NewGuid();
+
+        private static void Sql(string sql, object parameters = null)
+        {
+            using (var connection = Database.CreateConnection())
+            {
+                connection.Open();
+                connection.Execute(sql, parameters);
+            }
+        }
+
+        private static Guid NewModule(int viewMode)
+        {
+            var id = Guid.NewGuid();
+            Sql("INSERT INTO tblItems (id, mandator_id, itemType_id, title, trainerInfo, tag) VALUES (@id, @m, 4, 'Safety', 'Two trainers', 'SAFE-1')", new { id, m = MandatorId });
+            Sql("INSERT INTO tblModules (id, mandator_id, title, viewMode, target, participants, trainers) VALUES (@id, @m, 'Safety', @viewMode, 'Work safely', 'Everyone', 'Ann Lee')",
+                new { id, m = MandatorId, viewMode });
+            return id;
+        }
+
+        [Fact]
+        public void ModuleDetailTabHoldsTheItemsAndTheModulesTexts()
+        {
+            var module = NewModule(0);
+            var props = new DetailModuleInfoTab.Properties();
+
+            LoadDetailModuleInfoProperties.Load(module, null, props);
+
+            Assert.Equal(new[] { "Two trainers", "SAFE-1", "Work safely", "Everyone", "Ann Lee" },
+                new[] { props.TrainerInfo.Value, props.CodeKey.Value, props.LearningTarget.Value, props.Participants.Value, props.Trainers.Value });
+            Assert.False(props.CourseUnits.HasValue);
+        }
+
+        [Theory]
+        [InlineData(0, "ModuleInfoList")]
+        [InlineData(1, "ModuleInfoGrouping")]
+        [InlineData(2, "ModuleInfoLearningPath")]
+        public void ModuleInfoLinkOpensTheSubRoomOfItsViewMode(int viewMode, string subRoom)
+        {
+            var module = NewModule(viewMode);
+            var mandator = TestData.Mandator();
+            mandator.MenuManager = new MenuManager(new MenuEntry[0]);
+            var spec = new LinkSpecification(ItemLinkType.Direct) { LinkedObjectId = module, LinkedObjectType = LinkedObjectType.Module };
+
+            var link = new Uri(LinkerFactory.CreateGenerator(spec, mandator, null, new Uri("http://lms.example/app/Desktop.aspx"), "/app").GenerateLink());
+
+            var query = HttpUtility.ParseQueryString(link.Query);
+            Assert.Equal(subRoom, query["SubRoom"]);
+            Assert.Equal(module.ToString(), query["module_id"]);
+            Assert.Equal("1", query["ShowItems"]);
+        }
+
+        [Fact]
+        public void TutorTabListsTheItemsTutorsAndJoinsTheirNames()
+        {
+            var item = NewModule(0);
+            foreach (var tutor in new[] { new { first = "Alan", last = "Turing", title = (string)null }, new { first = "Ada", last = "Lovelace", title = "Dr." } })
+            {
+                Sql("INSERT INTO tblUsers (mandator_id, descUserCn, firstname, lastname, title, email) VALUES (@m, @last, @first, @last, @title, 'tutor@example.org')",
+                    new { m = MandatorId, tutor.first, tutor.last, tutor.title });
+                Sql("INSERT INTO tblItemTutors (item_id, user_id) SELECT @item, user_id FROM tblUsers WHERE mandator_id = @m AND descUserCn = @last", new { item, m = MandatorId, tutor.last });
+            }
+            var list = new List<TutorItemInfoTab.Properties>();
+            var details = new DetailModuleInfoTab.Properties();
+
+            LoadTutorItemInfoProperties.Load(item, MandatorId, list);
+            LoadTutorItemInfoProperties.Load(item, MandatorId, details);
+
+            Assert.Equal(new[] { "Lovelace", "Turing" }, list.Select(tutor => tutor.LastName.Value));
+            Assert.True(list.All(tutor => tutor.IsOnline.HasValue && !tutor.IsOnline.Value && tutor.IsOnline.Label == null && tutor.UserId.HasValue));
+            Assert.Equal(" Dr. Ada Lovelace, Alan Turing", details.TutorInfo.Value);
         }
     }
 }

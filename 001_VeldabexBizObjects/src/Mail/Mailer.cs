@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Net.Configuration;
@@ -32,8 +33,11 @@ namespace Veldabex.BizObjects.Mail
         public static SmtpClient CreateClient(Mandator mandator)
         {
             var client = new SmtpClient();
-            // Not every runtime's SmtpClient applies a configured pickup directory by itself.
-            var section = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
+            // Not every runtime's SmtpClient applies a configured pickup directory by itself, so the
+            // host's configuration file is read here.
+            var configuration = ConfigurationManager.OpenMappedExeConfiguration(
+                new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None);
+            var section = configuration.GetSection("system.net/mailSettings/smtp") as SmtpSection;
             if (section != null && section.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
             {
                 client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
@@ -58,7 +62,10 @@ namespace Veldabex.BizObjects.Mail
                 return false;
             using (var message = new MailMessage())
             {
-                message.From = mail.From ?? GetSenderAddress(mandator);
+                // Without a sender of the mail or the mandator, the configuration's sender stays.
+                var from = mail.From ?? GetSenderAddress(mandator);
+                if (from != null)
+                    message.From = from;
                 mail.To.ForEach(message.To.Add);
                 mail.CC.ForEach(message.CC.Add);
                 mail.Bcc.ForEach(message.Bcc.Add);

@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using ClosedXML.Excel;
+using Veldabex.BizObjects.CalendarYearlyCertification;
+using Veldabex.BizObjects.Tas;
+using Veldabex.BizObjects.Tas.Export;
+using Veldabex.BizObjects.Tas.Questions;
+using Veldabex.Core.DTO;
+using Veldabex.Core.Enums;
+using Xunit;
+
+namespace Veldabex.BizObjects.Tests
+{
+    /// <summary>
+    /// The test engine's renderings and searches.
+    /// </summary>
+    public class TasRenderingTests
+    {
+        private static DataTable Table(string name, params string[] columns)
+        {
+            var table = new DataTable(name);
+            foreach (string column in columns)
+                table.Columns.Add(column);
+            return table;
+        }
+
+        private static int Count(string html, string pattern) => Regex.Matches(html, pattern).Count;
+
+        [Theory]
+        [InlineData(false, 1, 1, 2)]
+        [InlineData(true, 2, 2, 2)]
+        public void DataTableListIsPrintedUnderItsTitleOnOneOrOnePageATable(bool tableOnNewPage, int pages, int titles, int subTitles)
+        {
+            DataTable users = Table("users", "name", "login");
+            users.Columns["name"].Caption = "Name";
+            users.Columns["login"].Caption = "";
+            users.ExtendedProperties["login"] = "Login";
+            users.Rows.Add("Ada", "");
+            DataTable scores = Table("scores", "test", "points", "passed");
+            scores.Columns["test"].Caption = "Test";
+            scores.Rows.Add("Fire safety", "17", "yes");
+            scores.Rows.Add("First aid", "9", "no");
+            var list = new PrintDataTableListRendering(null);
+            var options = new PrintOptions();
+            var html = new StringWriter();
+
+            list.RenderObjectToWriter(new Dictionary<string, DataTable> { { "Users", users }, { "Scores", scores } },
+                "Results", tableOnNewPage ? "December" : "December\\n2026", "<b>internal</b>", tableOnNewPage, 1031, options, html, null);
+
+            string text = html.ToString();
+            Assert.Equal(pages, Count(text, "<div class=\"Page\">"));
+            Assert.Equal(titles, Count(text, "<td align=\"left\" valign=\"top\" class=\"CategoryTitle\" colspan=\"3\"><div>Results</div>"));
+            Assert.Equal(subTitles, Count(text, "class=\"CategorySubTitle\""));
+            Assert.Contains("class=\"CategoryTextBold\" colspan=\"2\"><div>Users</div>", text);
+            Assert.Contains("<div>Login</div>", text);
+            Assert.Contains("<div>&nbsp;</div>", text);
+            Assert.Contains("<div>First aid</div></td><td align=\"left\" valign=\"top\" class=\"CategoryText\"><div>9</div>", text);
+            Assert.Contains("<div class=\"PageHtmlFooter\"><b>internal</b></div>", text);
+            Assert.InRange(list.AvailableHeight, 0, options.PageContentHeight - 1);
+        }
+
+        [Theory]
+        [InlineData(0, "N")]
+        [InlineData(4, "IV")]
+        [InlineData(1994, "MCMXCIV")]
+        [InlineData(3999, "MMMCMXCIX")]
+        public void FeedbackTopicsAreNumberedInRomanNumerals(int number, string roman)
+        {
+            Assert.Equal(roman, FeedbackEvaluation.NumberToRoman(number));
+            Assert.Throws<ArgumentException>(() => FeedbackEvaluation.NumberToRoman(-1));
+            Assert.Throws<ArgumentException>(() => FeedbackEvaluation.NumberToRoman(4000));
+        }
+
+        private static MultilingualText Text(string text, int languageId)
+        {
+            var result = new MultilingualText();
+            result.AddText(text, languageId);
+            return result;
+        }
+
+        [Theory]
+        [InlineData(true, "2", "0")]
+        [InlineData(false, "X", "")]
+        public void FeedbackQuestionResultCountsEachChoiceOverTheParticipants(bool displayCount, string rightCell, string wrongCell)
+        {
+            AppUser user = TestData.User(TestData.Mandator());
+            Question reference = TestEngineTests.ChoiceQuestion(out AnswerPartChoice right, out AnswerPartChoice wrong);
+            var part = (QuestionPart)reference.QuestionElements[0];
+            part.LayoutableElements.Insert(0, Text("<p>Is the exit free?</p>", user.LanguageId));
+            right.LayoutableElements.Add(Text("Yes", user.LanguageId));
+            wrong.LayoutableElements.Add(Text("No", user.LanguageId));
+            var participants = new List<Question>();
+            for (int i = 0; i < 2; i++)
+            {
+                var copy = (Question)reference.Clone();
+                ((QuestionPart)copy.QuestionElements[0]).Answers.Add(AnswerChoice.New(right.Id));
+                participants.Add(copy);
+            }
+
+            var table = (System.Web.UI.WebControls.Table)new FeedbackEvaluation(user).RenderQuestionResult(reference, participants, displayCount, false, displayQuestionName: false);
+
+            string[] CellTexts(int row) => table.Rows[row].Cells.Cast<System.Web.UI.WebControls.TableCell>()
+                .Select(c => string.Concat(c.Controls.OfType<System.Web.UI.WebControls.Label>().Select(l => l.Text))).ToArray();
+            Assert.Equal(new[] { "", "Yes", "No" }, CellTexts(0));
+            Assert.Equal(new[] { "Is the exit free?", rightCell, wrongCell }, CellTexts(1));
+            Assert.Equal("question", table.Attributes["type"]);
+        }
+    }
+
+    /// <summary>
+    /// The test engine's exports that keep their files in the database.
+    /// </summary>
+    [Collection("Database")]
+    public class TasExportTests
+    {
+        [Fact]
+        public void ManagerUsersListIsWrittenAsXlsxOnceForTheSameUsers()
+        {
+            Mandator mandator = DatabaseTests.NewMandator();
+            int scriptUser = DatabaseTests.NewUser(mandator, "script");
+            DatabaseTests.Sql("UPDATE tblUsers SET isAutoScriptUser = 1 WHERE user_id = @scriptUser", new { scriptUser });
+            int first = DatabaseTests.NewUser(mandator, "zeta");
+            int second = DatabaseTests.NewUser(mandator, "alpha");
+            Guid itemId = Guid.NewGuid();
+            var notifications = new List<CalendarYearlyCertificationNotification>
+            {
+                Notification(itemId, first, "Zeta", ProgressState.Passed),
+                Notification(Guid.NewGuid(), second, "Alpha", ProgressState.Failed),
+                Notification(itemId, second, "Alpha", ProgressState.InProgress),
+                Notification(itemId, first, "Zeta", ProgressState.Passed)
+            };
+            var parameters = new ManagerUsersExcelListParameters
+            {
+                userIds = new List<int> { first, second },
+                notifications = notifications,
+                mandator = mandator,
+                itemId = itemId,
+                fileIds = new Dictionary<List<int>, Guid>()
+            };
+            var generator = new ManagerUsersRecertificationNotificationGenerator(parameters);
+
+            Guid fileId = generator.GenerateUsersExcelFile();
+
+            byte[] data = (byte[])BOFiles.SelectFile(fileId)["data"];
+            using (var workbook = new XLWorkbook(new MemoryStream(data)))
+            {
+                IXLWorksheet sheet = workbook.Worksheet(1);
+                Assert.Equal("Fire safety", sheet.Cell(1, 2).GetString());
+                Assert.Equal(DateTime.Today, sheet.Cell(2, 2).GetDateTime());
+                Assert.True(sheet.Cell(3, 1).IsEmpty());
+                Assert.Equal(new[] { "Zeta", "Alpha" }, new[] { sheet.Cell(5, 1).GetString(), sheet.Cell(6, 1).GetString() });
+                Assert.Equal("login" + second, sheet.Cell(6, 3).GetString());
+                Assert.EndsWith("." + ProgressState.InProgress, sheet.Cell(6, 4).GetString());
+                Assert.Equal("31.12." + DateTime.Now.Year, sheet.Cell(5, 5).GetString());
+                Assert.True(sheet.Cell(7, 1).IsEmpty());
+            }
+            Assert.Equal(fileId, generator.GenerateUsersExcelFile());
+            parameters.userIds = new List<int> { second, first };
+            Assert.NotEqual(fileId, generator.GenerateUsersExcelFile());
+        }
+
+        private static CalendarYearlyCertificationNotification Notification(Guid itemId, int userId, string lastName, ProgressState state)
+        {
+            return new CalendarYearlyCertificationNotification
+            {
+                ItemId = itemId,
+                ItemTitle = "Fire safety",
+                User = new UserBasicDetails { UserId = userId, LastName = lastName, FirstName = "Ada", Logon = "login" + userId },
+                ProgressStatus = state
+            };
+        }
+    }
+}
