@@ -9,10 +9,7 @@ using Veldabex.BizObjects.VirtualClassRoom;
 using Veldabex.Core;
 using Veldabex.Core.Enums;
 using WELRODOR.Utils;
-using static Veldabex.BizObjects.BOCorrections;
-using static Veldabex.BizObjects.BOItems;
 using static Veldabex.BizObjects.BOTrainingAction;
-using static Veldabex.BizObjects.Mail.Mailer;
 
 namespace Veldabex.BizObjects.TrainingActions.Actions
 {

@@ -11,7 +11,6 @@ using static Veldabex.BizObjects.BOCorrections;
 using static Veldabex.BizObjects.BOItems;
 using static Veldabex.BizObjects.BOTraining;
 using static Veldabex.BizObjects.BOTrainingAction;
-using static Veldabex.BizObjects.Mail.Mailer;
 
 namespace Veldabex.BizObjects.TrainingActions.Actions
 {

@@ -6,11 +6,8 @@ using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.Mail;
 using Veldabex.Core;
 using WELRODOR.Utils;
-using static Veldabex.BizObjects.BOCorrections;
-using static Veldabex.BizObjects.BOItems;
 using static Veldabex.BizObjects.BOTraining;
 using static Veldabex.BizObjects.BOTrainingAction;
-using static Veldabex.BizObjects.Mail.Mailer;
 
 namespace Veldabex.BizObjects.TrainingActions.Actions
 {
