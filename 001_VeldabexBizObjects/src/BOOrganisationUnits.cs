@@ -40,6 +40,16 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// The organisation units (id, parent_id, mandator_id, title) that may book events of the
+        /// training title, from the mandator's (and the mandators it is shared with) root units down.
+        /// </summary>
+        public static DataTable GetOrganisationUnitsTreeForTraining(Guid mandatorId, Guid trainingTitleId)
+        {
+            return DbUtil.SelectTable("sp_GetOrganisationUnitsTreeForTraining", new SqlParameter("@mandator_id", mandatorId),
+                new SqlParameter("@trainingTitle_id", trainingTitleId));
+        }
+
+        /// <summary>
         /// The sender address of a unit's mails.
         /// </summary>
         public class OUSignatureAndSenderMail

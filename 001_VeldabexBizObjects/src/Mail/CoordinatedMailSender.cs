@@ -22,6 +22,22 @@ namespace Veldabex.BizObjects.Mail
         }
 
         /// <summary>
+        /// Sends the mail with an alternate view of its body (a calendar item).
+        /// </summary>
+        public Result<bool> SendEmail(MailRecipient recipient, string alternateViewMIME, string alternateViewContents, int? userId = null)
+        {
+            return SendEmail(recipient, null, userId, alternateViewMIME, alternateViewContents);
+        }
+
+        /// <summary>
+        /// Sends the mail with an alternate text of its body (a calendar item).
+        /// </summary>
+        public Result<bool> SendEmail(MailRecipient recipient, string alternativeTextContentType, string alternateTextContent)
+        {
+            return SendEmail(recipient, null, null, alternativeTextContentType, alternateTextContent);
+        }
+
+        /// <summary>
         /// SendEmail as the training actions name its arguments: the affected user, the attachments
         /// and an alternate view of the body (a calendar item).
         /// </summary>

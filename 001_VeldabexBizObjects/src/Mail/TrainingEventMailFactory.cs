@@ -4,25 +4,27 @@ using Veldabex.BizObjects.Mail.ContextData;
 namespace Veldabex.BizObjects.Mail
 {
     /// <summary>
-    /// The training event mails; those to a participant (withParticipantDetails) also carry the
-    /// participant's join link of a virtual training and the parking of the training's hotels.
+    /// Mails about an action on a training event to one user: the placeholders of
+    /// TrainingModelMailFactory; with the user, also {firstname}, {lastname} and {login} of the
+    /// affected user.
     /// </summary>
     public class TrainingEventMailFactory : TrainingModelMailFactory
     {
-        private readonly bool _withParticipantDetails;
+        private readonly bool _withAffectedUser;
 
-        public TrainingEventMailFactory(bool withParticipantDetails)
+        public TrainingEventMailFactory(bool withAffectedUser)
         {
-            _withParticipantDetails = withParticipantDetails;
+            _withAffectedUser = withAffectedUser;
         }
 
         public override void AddPlaceholders(ITrainingModelContext context, Mandator mandator, int languageId, IDictionary<string, string> placeholders)
         {
             base.AddPlaceholders(context, mandator, languageId, placeholders);
-            if (_withParticipantDetails)
+            if (_withAffectedUser && context.AffectedUserDetails != null)
             {
-                placeholders["virtualSessionLink"] = context.VirtualSessionLink;
-                placeholders["hotelParking"] = BOTrainingAction.GetHotelParkingLocations(context.TrainingId, mandator, new List<System.Guid>());
+                placeholders["firstname"] = context.AffectedUserDetails.FirstName;
+                placeholders["lastname"] = context.AffectedUserDetails.LastName;
+                placeholders["login"] = context.AffectedUserDetails.Logon;
             }
         }
     }
