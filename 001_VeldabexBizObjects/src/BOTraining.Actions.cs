@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using Veldabex.BizObjects.Exceptions;
-using Veldabex.BizObjects.ItemBooking;
-using Veldabex.BizObjects.Mail;
-using Veldabex.Core;
 using Veldabex.DataAccess;
 
 namespace Veldabex.BizObjects
@@ -50,14 +47,6 @@ namespace Veldabex.BizObjects
                 db.CloseConnection();
             }
             return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
-        }
-
-        /// <summary>
-        /// The recipient of a training mail to the booked user of a booking context.
-        /// </summary>
-        public static Result<MailRecipient> GetTrainingMailRecipientData(TrainingItemBookingContext context)
-        {
-            return GetTrainingMailRecipientData(BOMandator.GetMandator(context.MandatorId), context.ItemId, context.UserId);
         }
     }
 }

@@ -123,21 +123,5 @@ namespace Veldabex.BizObjects
             if (!DbUtil.ExecuteProcedure(procedureName, parameters))
                 log.ErrorFormat("{0} failed", procedureName);
         }
-
-        /// <summary>
-        /// The calendar item that goes to a training's location with a mail about the training's
-        /// rooms (a cancellation, for instance), addressed to the location's mail address.
-        /// </summary>
-        public static ICSNotification CreateICSNotificationStringsFromTrainingModel(AppUser appUser, AppointmentMailsICS.Method method, Guid trainingLocation_id, ITrainingModelContext context)
-        {
-            DataRow location = GetTrainingLocation(trainingLocation_id);
-            string locationAddress = location != null && location.Table.Columns.Contains("email") ? location["email"] as string : null;
-            return new ICSNotification
-            {
-                AlternateViewMIME = string.Format("text/calendar; method={0}", method),
-                AlternateViewContents = AppointmentMailsICS.BuildICSItemFromTraining(context.TrainingModel.FullData, method, locationAddress,
-                    context.TrainingModel.GetICSOrganizerSenderMail(appUser.Mandator).Address, null, appUser.Mandator.TrainingNotificationsEmailICSReminderHoursBeforeStart)
-            };
-        }
     }
 }
