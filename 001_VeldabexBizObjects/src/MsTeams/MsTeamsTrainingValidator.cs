@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Graph;
 using Veldabex.BizObjects.Configuration;
@@ -8,9 +9,9 @@ using Veldabex.Core;
 namespace Veldabex.BizObjects.MsTeams
 {
     /// <summary>
-    /// Adds users to or removes them from the online meeting of a training (by its join link) and
-    /// turns the service's faults into failed results. The value maps each user with a meeting
-    /// identity to that identity; updatedAttendees holds the meeting's attendees afterwards.
+    /// Adds users to, or removes them from, the online meeting of a training before their booking
+    /// changes. The value of a successful result holds the participant each user was resolved to;
+    /// <c>updatedAttendees</c> the meeting's attendees afterwards.
     /// </summary>
     public class MsTeamsTrainingValidator
     {
@@ -31,8 +32,8 @@ namespace Veldabex.BizObjects.MsTeams
             updatedAttendees = new List<MeetingParticipantInfo>();
             try
             {
-                Dictionary<int, MeetingParticipantInfo> participants = OnlineMeetingAttendee.GetUserParticipants(userIds);
-                Result<List<MeetingParticipantInfo>> result = Task.Run(async () => await OnlineMeetingManager.ChangeMeetingParticipants(settings, joinWebUrl, participants.Values, add)).Result;
+                var participants = OnlineMeetingAttendee.GetUserParticipants(userIds);
+                var result = Task.Run(async () => await OnlineMeetingManager.ChangeMeetingParticipants(settings, joinWebUrl, participants.Values, add)).Result;
                 if (result.Failure)
                 {
                     return Result.Fail<Dictionary<int, MeetingParticipantInfo>>(result.Error);
@@ -42,8 +43,8 @@ namespace Veldabex.BizObjects.MsTeams
             }
             catch (Exception e)
             {
-                log.Error($"Failed to {(add ? "add" : "remove")} attendees of the meeting '{joinWebUrl}'", e);
-                return Result.Fail<Dictionary<int, MeetingParticipantInfo>>(MsTeamsChatValidator.ErrorText(e));
+                log.Error($"Failed to {(add ? "add" : "remove")} attendees of the online meeting '{joinWebUrl}'", e);
+                return Result.Fail<Dictionary<int, MeetingParticipantInfo>>((e.InnerException ?? e).Message);
             }
         }
     }
