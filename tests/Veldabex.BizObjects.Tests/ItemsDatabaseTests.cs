@@ -438,5 +438,32 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(1, count);
             Assert.False(new AssignmentRuleModel { RootQuery = new QueryTree(new List<UserCondition>(), Guid.NewGuid(), LogicOperator.and) }.CheckQuery(mandator.Id));
         }
+        [Fact]
+        public void ExternalItemIsSavedAsACommittedVersionAndReadBack()
+        {
+            var mandator = NewMandator();
+            var user = AppUser.Get(NewUser(mandator, "editor"), false);
+            var course = new ExternalItemModel { ItemType = ItemType.Course, Title = "First aid", TitleForLearners = "First aid course", Tag = "EXT-AID",
+                StartDate = new DateTime(2026, 5, 4), EndDate = new DateTime(2026, 5, 5), LearningTarget = "Help the injured", Organizer = "Red Cross",
+                CourseUnits = "16", Location = "Munich" };
+            course.Save(user);
+
+            var loaded = new ExternalItemModel { Id = course.Id };
+            loaded.InitPageData(user);
+            Assert.Equal("First aid", loaded.Title);
+            Assert.True(loaded.IsExternal);
+            Assert.Equal(new DateTime(2026, 5, 5), loaded.EndDate);
+            Assert.Equal("Help the injured", loaded.LearningTarget);
+            Assert.Equal("Red Cross", loaded.Organizer);
+            Assert.Equal("Munich", loaded.Location);
+
+            loaded.Location = "Berlin";
+            loaded.Save(user);
+            var changed = new ExternalItemModel { Id = course.Id };
+            changed.InitPageData(user);
+            Assert.Equal("Berlin", changed.Location);
+            Assert.Equal("16", changed.CourseUnits);
+            Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM tblExternalItems WHERE id = @id AND (isTempVersion = 1 OR version <> 2)", new { id = course.Id }));
+        }
     }
 }
