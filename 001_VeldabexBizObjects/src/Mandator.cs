@@ -466,6 +466,36 @@ namespace Veldabex.BizObjects
         public bool TrainingsShowTrainersInOvernightList => CommonHelper.GetBool(GetSetting("TrainingsShowTrainersInOvernightList"), false);
 
         /// <summary>
+        /// Whether a learner's training feedbacks are due only once the learner took part.
+        /// </summary>
+        public bool TrainingsRequireParticipationForPoll => CommonHelper.GetBool(GetSetting("TrainingsRequireParticipationForPoll"), false);
+
+        /// <summary>
+        /// The time of day at which a new training agenda day starts (setting "hh:mm"); 08:00 where it is not set.
+        /// </summary>
+        public TimeSpan TrainingAgendaDayDefaultStartTime => TimeSpan.TryParse(GetSetting("TrainingAgendaDayDefaultStartTime"), CultureInfo.InvariantCulture, out var time) ? time : new TimeSpan(8, 0, 0);
+
+        /// <summary>
+        /// The minutes of a new training agenda entry.
+        /// </summary>
+        public int TrainingAgendaDefaultDuration => CommonHelper.GetInt(GetSetting("TrainingAgendaDefaultDuration"), 60);
+
+        /// <summary>
+        /// The pattern of a new training event's tag; empty where tags are not suggested.
+        /// </summary>
+        public string TrainingAutoTagPattern => GetSetting("TrainingAutoTagPattern");
+
+        /// <summary>
+        /// The pattern of a virtual classroom booking's title ({title}, {startdate}, {starttime}, {enddate}, {endtime}).
+        /// </summary>
+        public string AutoBookingTitlePattern => GetSetting("AutoBookingTitlePattern");
+
+        /// <summary>
+        /// The user that the mandator's system mails name as their author.
+        /// </summary>
+        public AppUser SystemUser => ScriptUser;
+
+        /// <summary>
         /// Whether the learner's education history shows dates without their time.
         /// </summary>
         public bool RemoveTimeFromDatesInEducationHistory => CommonHelper.GetBool(GetSetting("RemoveTimeFromDatesInEducationHistory"), false);
