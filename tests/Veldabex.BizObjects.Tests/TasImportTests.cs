@@ -8,6 +8,7 @@ using Veldabex.BizObjects.Tas;
 using Veldabex.BizObjects.Tas.Categories;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.BizObjects.Tas.ReactRendering;
+using Veldabex.BizObjects.Tas.TestExecution;
 using Veldabex.Core.DTO.TasPlayer;
 using Xunit;
 using QuestionBlock = Veldabex.BizObjects.Tas.Tests.QuestionBlock;
@@ -465,6 +466,66 @@ namespace Veldabex.BizObjects.Tests
             dl.Test.ResultPageText = "[correct questions]/[number of questions] [percentage][test result] [grade][name]";
 
             Assert.Equal(text, TestResults.CustomTestResult(session, dl.Test, dl, TasReactResultsTests.User()));
+        }
+    }
+
+    /// <summary>
+    /// The text the test player shows before a test goes on.
+    /// </summary>
+    public class TasStartTextTests
+    {
+        private class PlayerContext : TestSessionContext
+        {
+            public PlayerContext(Veldabex.BizObjects.Tas.DataLayers.DataLayer dl, Guid testSessionId) : base(dl, testSessionId, true, false)
+            {
+            }
+
+            public override void CreateAppUser(TasTest test)
+            {
+                _appUser = TestData.User(TestData.Mandator(resources: new Dictionary<string, string>
+                {
+                    { "TasWebPlayer.PauseBreak", "Break." },
+                    { "TasWebPlayer.PauseTextBeforeTimeLimit", "Go on in" },
+                    { "TasWebPlayer.PauseTextAfterTimeLimit", "minutes." },
+                    { "TasWebPlayer.UserFinishedPartBreak", "Part done." },
+                    { "TasWebPlayer.UserFinishedLastPartBreak", "All parts done." },
+                    { "TasWebPlayer.FinishAnnounced", "Time is up." }
+                }));
+            }
+        }
+
+        [Theory]
+        [InlineData(TestSession.TestSessionState.Paused, 0, "Break.<br /><br />Go on in&nbsp; <span id='timeLimit'></span> &nbsp;minutes.<script>document.getElementById('timeLimit').innerHTML = formatSeconds(timeLimit);</script>")]
+        [InlineData(TestSession.TestSessionState.Paused, 1, "Break.")]
+        [InlineData(TestSession.TestSessionState.UserFinishedPart, 0, "Part done.")]
+        [InlineData(TestSession.TestSessionState.UserFinishedPart, 1, "All parts done.")]
+        [InlineData(TestSession.TestSessionState.FinishAnnounced, 1, "Time is up.")]
+        [InlineData(TestSession.TestSessionState.Active, 0, null)]
+        public void StartTextFollowsTheSessionsState(TestSession.TestSessionState state, int partIndex, string text)
+        {
+            var dl = new TestEngineTests.MemoryDataLayer();
+            dl.Test = TasTest.New(Guid.NewGuid());
+            for (int p = 0; p < 2; p++)
+            {
+                TestPart part = TestPart.New();
+                part.HasPause = p == 0;
+                part.PauseTimeLimit = p == 0 ? (int?)300 : null;
+                QuestionBlock block = QuestionBlock.New();
+                block.BasePool = QuestionPool.New();
+                block.BasePool.AddQuestionId(dl.Add(Question.QuestionDifficulty.Easy).Id, QuestionPool.AssignmentMode.Directly);
+                part.QuestionBlocks.Add(block);
+                dl.Test.TestParts.Add(part);
+            }
+            TestSession session = TestSession.New(dl.Test, dl, true);
+            session.State = state;
+            session.CurrentPartIndex = partIndex;
+            dl.SaveTestSession(session, SerializeOptions.Default);
+            var context = new PlayerContext(dl, session.Id);
+
+            if (text == null)
+                Assert.Equal("Incorrect session state for splash", Assert.Throws<Exception>(() => TestStart.StartText(context)).Message);
+            else
+                Assert.Equal(text, TestStart.StartText(context));
         }
     }
 }
