@@ -39,6 +39,9 @@ namespace Veldabex.Core.Enums
         ActDeleteExternalItem,
         ActAssignExternalItemUser,
         DeleteQuestionsPermanentByImport,
-        Import
+        Import,
+        ActRemoveStatus,
+        UserItemBookingCancelActionStart,
+        UpdateChangeStatusCancelAdmin
     }
 }
