@@ -174,6 +174,15 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
+        /// A date (and time) as the user's culture writes it; null where the text is empty or no date.
+        /// </summary>
+        public DateTime? ParseDateTimeString(string value)
+        {
+            DateTime result;
+            return DateTime.TryParse(value, CultureInfo, DateTimeStyles.None, out result) ? result : (DateTime?)null;
+        }
+
+        /// <summary>
         /// A date as the user's culture writes it, with the time where asked; empty where there is none.
         /// </summary>
         public string GetDateTimeString(DateTime? value, bool withTime)

@@ -8,6 +8,7 @@ namespace Veldabex.Core.Enums
     {
         Undefined = 0,
         None = Undefined,
+        NONE = Undefined,
         not_specified = Undefined,
         Unknown = Undefined,
         Male = 1,
