@@ -1,6 +1,7 @@
--- Target groups (tblTargetGroups: the main version of each and, while a versioned save runs, its temporary one; the
--- users in them: tblUsersTargetGroups) and the rules that assign users to target groups: a rule's query tree of user
--- conditions, saved with the SQL it makes (querySql), and the target groups it fills, each made by its conditions.
+-- Target groups (tblTargetGroups: the main version of each and, while a versioned save runs, its temporary one), the
+-- users in them (tblUsersTargetGroups), their managers and the rights of organisation units on them; and the rules that
+-- assign users to target groups: a rule's query tree of user conditions, saved with the SQL it makes (querySql), and
+-- the target groups it fills, each made by its conditions.
 
 CREATE TABLE tblTargetGroups (
   id INT NOT NULL,
@@ -16,6 +17,10 @@ CREATE TABLE tblTargetGroups (
   defaultForLibrary BOOLEAN NOT NULL DEFAULT 0,
   owner_id INT NULL,
   globalRight INT NULL,
+  created DATETIME(3) NOT NULL DEFAULT CURRENT_TIMESTAMP(3),
+  createdBy_user_id INT NULL,
+  modified DATETIME(3) NULL,
+  modifiedBy_user_id INT NULL,
   PRIMARY KEY (versioning_id, version)
 );
 
@@ -206,6 +211,114 @@ BEGIN
     p.user_id
   LIMIT p_recordsPerPage OFFSET p_cursorPos;
   DROP TEMPORARY TABLE rulePreview;
+END //
+
+DELIMITER ;
+
+-- The rights of organisation units on a target group, versioned with it, and the users who manage a target group.
+CREATE TABLE tblTargetGroupsOUPermissions (
+  targetGroupVersioning_id CHAR(36) NOT NULL,
+  version INT NOT NULL DEFAULT 1,
+  isTempVersion BOOLEAN NOT NULL DEFAULT 0,
+  organisationUnit_id CHAR(36) NOT NULL,
+  permission INT NOT NULL,
+  PRIMARY KEY (targetGroupVersioning_id, version, organisationUnit_id)
+);
+
+CREATE TABLE tblTargetGroupManagers (
+  targetGroup_id INT NOT NULL,
+  user_id INT NOT NULL,
+  isOwner BOOLEAN NOT NULL DEFAULT 0,
+  PRIMARY KEY (targetGroup_id, user_id)
+);
+
+DELIMITER //
+
+-- Writes the target group's next version as its only temporary version. A new group (versioning_id NULL or unknown)
+-- gets its versioning id and its number (id) here; version: the version's number.
+CREATE PROCEDURE sp_CreateTargetGroupTempVersion(INOUT p_versioning_id CHAR(36), INOUT p_id INT, IN p_mandator_id CHAR(36), IN p_title VARCHAR(400),
+  IN p_titleForLearnersAdmin VARCHAR(400), IN p_description TEXT, IN p_noTestExpirationAlert BOOLEAN, IN p_visibleOnStartPage BOOLEAN,
+  IN p_owner_id INT, IN p_globalRight INT, IN p_currentUser_id INT, INOUT p_version INT, OUT RETURN_VALUE INT)
+BEGIN
+  DECLARE v_id INT;
+  DECLARE v_created DATETIME(3);
+  DECLARE v_createdBy INT;
+  IF p_versioning_id IS NULL THEN
+    SET p_versioning_id = UUID();
+  END IF;
+  SELECT t.id, t.version + 1, t.created, t.createdBy_user_id INTO v_id, p_version, v_created, v_createdBy
+  FROM tblTargetGroups t WHERE t.versioning_id = p_versioning_id AND t.isTempVersion = 0;
+  IF v_id IS NULL THEN
+    SELECT IFNULL(p_id, IFNULL(MAX(t.id), 0) + 1) INTO v_id FROM tblTargetGroups t;
+    SET p_version = 1, v_created = NOW(3), v_createdBy = p_currentUser_id;
+  END IF;
+  SET p_id = v_id;
+  DELETE t FROM tblTargetGroups t WHERE t.versioning_id = p_versioning_id AND t.isTempVersion = 1;
+  INSERT INTO tblTargetGroups (id, versioning_id, version, isTempVersion, mandator_id, title, titleForLearnersAdmin, description,
+    noTestExpirationAlert, visibleOnStartPage, owner_id, globalRight, created, createdBy_user_id, modified, modifiedBy_user_id)
+  VALUES (v_id, p_versioning_id, p_version, 1, p_mandator_id, p_title, p_titleForLearnersAdmin, p_description, IFNULL(p_noTestExpirationAlert, 0),
+    IFNULL(p_visibleOnStartPage, 0), p_owner_id, p_globalRight, v_created, v_createdBy, NOW(3), p_currentUser_id);
+  SET RETURN_VALUE = 0;
+END //
+
+-- A target group by its number or by its versioning id: its main version, or the version given.
+CREATE PROCEDURE sp_GetTargetGroup(IN p_targetGroup_id INT, IN p_versioning_id CHAR(36), IN p_current_user_id INT, IN p_version INT)
+BEGIN
+  SELECT t.id AS Id, t.versioning_id AS VersioningId, t.version AS Version,
+    (SELECT m.version FROM tblTargetGroups m WHERE m.versioning_id = t.versioning_id AND m.isTempVersion = 0) AS MainVersion,
+    t.mandator_id AS MandatorId, t.title AS Title, t.titleForLearnersAdmin AS TitleForLearnersAdmin, t.description AS Description,
+    t.noTestExpirationAlert AS NoTestExpirationAlert, t.visibleOnStartPage AS VisibleOnStartPage, IFNULL(t.owner_id, 0) AS OwnerId,
+    IFNULL(t.globalRight, 0) AS RightGlobal, t.created AS Created, fn_UserName(t.createdBy_user_id) AS CreatedBy, t.modified AS Modified,
+    fn_UserName(t.modifiedBy_user_id) AS ModifiedBy
+  FROM tblTargetGroups t
+  WHERE (p_targetGroup_id IS NULL OR t.id = p_targetGroup_id) AND (p_versioning_id IS NULL OR t.versioning_id = p_versioning_id)
+    AND IF(p_version IS NULL, t.isTempVersion = 0, t.version = p_version)
+  ORDER BY t.isTempVersion
+  LIMIT 1;
+END //
+
+-- Saves the organisation units' rights on a target group (temporary table permissions: unit, right) as their temporary version.
+CREATE PROCEDURE sp_CreateTargetGroupOUPermissionsTempVersion(IN p_targetGroupVersioning_id CHAR(36), INOUT p_version INT, OUT RETURN_VALUE INT)
+BEGIN
+  SELECT IFNULL(MAX(p.version), 0) + 1 INTO p_version FROM tblTargetGroupsOUPermissions p
+  WHERE p.targetGroupVersioning_id = p_targetGroupVersioning_id AND p.isTempVersion = 0;
+  DELETE p FROM tblTargetGroupsOUPermissions p WHERE p.targetGroupVersioning_id = p_targetGroupVersioning_id AND p.isTempVersion = 1;
+  INSERT INTO tblTargetGroupsOUPermissions (targetGroupVersioning_id, version, isTempVersion, organisationUnit_id, permission)
+  SELECT p_targetGroupVersioning_id, p_version, 1, l.`key`, l.value FROM permissions l WHERE l.`key` IS NOT NULL;
+  SET RETURN_VALUE = 0;
+END //
+
+-- The rights of organisation units (of the mandator) on a target group's main version.
+CREATE PROCEDURE sp_GetAssignedTargetGroupOrganisationUnitsPermissions(IN p_targetGroupId INT, IN p_mandatorId CHAR(36), IN p_version INT)
+BEGIN
+  SELECT p.organisationUnit_id, p.permission
+  FROM tblTargetGroups t JOIN tblTargetGroupsOUPermissions p ON p.targetGroupVersioning_id = t.versioning_id AND p.isTempVersion = 0
+    LEFT JOIN tblOrganisationUnits o ON o.id = p.organisationUnit_id
+  WHERE t.id = p_targetGroupId AND t.isTempVersion = 0 AND (p_mandatorId IS NULL OR o.mandator_id IS NULL OR o.mandator_id = p_mandatorId)
+  ORDER BY p.organisationUnit_id;
+END //
+
+CREATE PROCEDURE sp_GetTargetGroupManagers(IN p_targetGroup_id INT)
+BEGIN
+  SELECT m.user_id, fn_UserName(m.user_id) AS name, m.isOwner FROM tblTargetGroupManagers m WHERE m.targetGroup_id = p_targetGroup_id ORDER BY m.user_id;
+END //
+
+CREATE PROCEDURE sp_ApplyAuthorizedUserToTargetGroup(IN p_user_id INT, IN p_targetGroup_id INT, IN p_isOwner BOOLEAN)
+BEGIN
+  INSERT INTO tblTargetGroupManagers (targetGroup_id, user_id, isOwner) VALUES (p_targetGroup_id, p_user_id, IFNULL(p_isOwner, 0))
+  ON DUPLICATE KEY UPDATE isOwner = VALUES(isOwner);
+END //
+
+CREATE PROCEDURE sp_RemoveAuthorizedUserFromTargetGroup(IN p_user_id INT, IN p_targetGroup_id INT)
+BEGIN
+  DELETE m FROM tblTargetGroupManagers m WHERE m.targetGroup_id = p_targetGroup_id AND m.user_id = p_user_id;
+END //
+
+-- How many other target groups of the mandator carry the title.
+CREATE PROCEDURE sp_GetTargetGroupCount4Name(IN p_mandator_id CHAR(36), IN p_excluded_id INT, IN p_title VARCHAR(400))
+BEGIN
+  SELECT COUNT(*) FROM tblTargetGroups t
+  WHERE t.mandator_id = p_mandator_id AND t.isTempVersion = 0 AND t.title = p_title AND t.id <> IFNULL(p_excluded_id, 0);
 END //
 
 DELIMITER ;

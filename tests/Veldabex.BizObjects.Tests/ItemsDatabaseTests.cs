@@ -5,6 +5,7 @@ using System.Linq;
 using Veldabex.BizObjects.DataAccess;
 using Veldabex.BizObjects.Linker;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
+using Veldabex.BizObjects.Model.AdminTool.UserManagement;
 using Veldabex.BizObjects.ViewModelManager;
 using Veldabex.BizObjects.Versioning;
 using Veldabex.BizObjects.Versioning.Themes;
@@ -464,6 +465,38 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal("Berlin", changed.Location);
             Assert.Equal("16", changed.CourseUnits);
             Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM tblExternalItems WHERE id = @id AND (isTempVersion = 1 OR version <> 2)", new { id = course.Id }));
+        }
+        [Fact]
+        public void TargetGroupIsSavedAsACommittedVersionWithItsManagersAndReadBack()
+        {
+            var mandator = NewMandator();
+            int admin = NewUser(mandator, "admin"), manager = NewUser(mandator, "manager");
+            var user = AppUser.Get(admin, false);
+            var unit = Guid.NewGuid();
+            var group = new TargetGroupModel(mandator) { Title = "Pilots", Description = "Everyone who flies", AuthorizedUsersIds = new List<int> { manager } };
+            group.Authorization.OrganisationUnitsPermissions = new Dictionary<Guid, Right> { { unit, Right.Edit } };
+            group.Save(user);
+
+            var loaded = new TargetGroupModel { VersioningId = group.VersioningId };
+            loaded.InitPageData(user);
+            Assert.Equal(group.Id, loaded.Id);
+            Assert.Equal("Everyone who flies", loaded.Description);
+            Assert.Equal(new[] { manager }, loaded.AuthorizedUsersIds);
+            Assert.Equal(Right.Edit, loaded.Authorization.OrganisationUnitsPermissions[unit]);
+            Assert.Equal("Pilots", BOTargetGroup.SelectByID(group.Id.ToString())["Title"]);
+            Assert.Equal(1, BOTargetGroup.GetTargetGroupCount4Name(mandator.Id, 0, "Pilots"));
+            Assert.Equal(0, BOTargetGroup.GetTargetGroupCount4Name(mandator.Id, group.Id.Value, "Pilots"));
+
+            loaded.Title = "Glider pilots";
+            loaded.AuthorizedUsersIds = new List<int>();
+            loaded.Save(user);
+            var changed = new TargetGroupModel { VersioningId = group.VersioningId };
+            changed.InitPageData(user);
+            Assert.Equal("Glider pilots", changed.Title);
+            Assert.Equal(2, changed.Version);
+            Assert.Empty(changed.AuthorizedUsersIds);
+            Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM tblTargetGroups WHERE versioning_id = @id", new { id = group.VersioningId }));
+            Assert.Equal(0, BOTargetGroup.GetTargetGroupCount4Name(mandator.Id, 0, "Pilots"));
         }
     }
 }
