@@ -167,6 +167,32 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(new[] { exits.Id }, search(s => { s.QuestionName = "Fire"; s.PermissionUser = editor; }));
         }
 
+        [Fact]
+        public void LoadBalancedCacheDropsWhatAnotherServerChangedAndAnnouncesItsOwnChanges()
+        {
+            var mandator = NewMandator();
+            int author = NewUser(mandator, "author");
+            Question question = SaveQuestion(new DataLayerDb(), mandator, author, "Fire exits", out _);
+            var cache = new DataLayerCacheNLBTimeStamp();
+            cache.UpdateQuestion(question, SerializeOptions.Default, true, false);
+            System.Threading.Thread.Sleep(20);
+            Assert.Same(question, cache.GetQuestion(question.Id, -1, SerializeOptions.Default));
+
+            // Another server changed the question and announced it.
+            Sql("INSERT INTO tblDataLayerCacheInvalidObjects (ObjectId, ObjectType, NodeId) VALUES (@id, 1, 'server2')", new { id = question.Id.ToString() });
+            System.Threading.Thread.Sleep(20);
+            Assert.Null(cache.GetQuestion(question.Id, -1, SerializeOptions.Default));
+
+            // A change made here is dropped here and announced to the others, not to this server.
+            Guid category = Guid.NewGuid();
+            cache.InvalidateObject(category, DataLayerCache.ObjectType.Category);
+            Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM tblDataLayerCacheInvalidObjects WHERE ObjectId = @id AND ObjectType = 0 AND NodeId <> 'server2'",
+                new { id = category.ToString() }));
+            cache.UpdateQuestion(question, SerializeOptions.Default, true, false);
+            System.Threading.Thread.Sleep(20);
+            Assert.Same(question, cache.GetQuestion(question.Id, -1, SerializeOptions.Default));
+        }
+
         private static void Choose(TestSessionQuestion question, bool right)
         {
             var part = (QuestionPartChoice)question.Question.QuestionElements[0];
