@@ -28,6 +28,7 @@ namespace Veldabex.BizObjects.TrainingActions
         public bool IsVirtual { get; set; }
         /// <summary>The join link of the online meeting (MS Teams).</summary>
         public string ExternalLink { get; set; }
+        public string ExternalLinkLabel { get; set; }
         /// <summary>The booking (activity) and group of the virtual classroom.</summary>
         public int? ActivityId { get; set; }
         public int? GroupId { get; set; }
