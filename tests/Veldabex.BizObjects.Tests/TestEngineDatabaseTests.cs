@@ -33,10 +33,11 @@ namespace Veldabex.BizObjects.Tests
             return result;
         }
 
-        private static Question SaveQuestion(DataLayerDb dl, Mandator mandator, int userId, string name, out AnswerPartChoice right)
+        private static Question SaveQuestion(DataLayerDb dl, Mandator mandator, int userId, string name, out AnswerPartChoice right, bool pollOnly = false)
         {
             Question q = TestEngineTests.ChoiceQuestion(out right, out _);
             q.MandatorId = mandator.Id;
+            q.PollOnly = pollOnly;
             q.Name = Text(name);
             q.NumberSuffix = dl.GetNextFreeQuestionNumber(mandator.Id);
             dl.SaveQuestion(q, new SerializeOptions(), userId);
@@ -193,10 +194,60 @@ namespace Veldabex.BizObjects.Tests
             Assert.Same(question, cache.GetQuestion(question.Id, -1, SerializeOptions.Default));
         }
 
+        /// <summary>The answer part of the question's choice that is right (or wrong).</summary>
+        private static Guid AnswerPart(Question question, bool right)
+        {
+            var part = (QuestionPartChoice)question.QuestionElements[0];
+            return ((AnswerChoice)part.AnswerSpecifications.Cast<AnswerChoiceSpecification>().First(s => s.Checked == right).Answer).AnswerPartId;
+        }
+
         private static void Choose(TestSessionQuestion question, bool right)
         {
-            var part = (QuestionPartChoice)question.Question.QuestionElements[0];
-            part.Answers.Add(AnswerChoice.New(part.AnswerParts[right ? 0 : 1].Id));
+            ((QuestionPartChoice)question.Question.QuestionElements[0]).Answers.Add(AnswerChoice.New(AnswerPart(question.Question, right)));
+        }
+
+        /// <summary>
+        /// A learner's run through the test: a session made and started, each question answered (right or wrong)
+        /// and saved, and the test finished.
+        /// </summary>
+        private static Guid Run(int learner, Guid testId, params bool[] answers)
+        {
+            var context = new TestSessionContext(new DataLayerDb(), learner, testId, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, false, true);
+            ((TestSessionStatePreparing)context.State).StartTest();
+            foreach (bool right in answers)
+            {
+                TestSessionQuestion question = context.TestSession.CurrentPart.CurrentQuestion;
+                Choose(question, right);
+                context.SaveCurrentTestSession(question, true);
+                ((TestSessionStateQuestions)context.State).MoveToNextQuestion();
+            }
+            ((TestSessionStateExecuting)context.State).FinishTest(false, false);
+            Assert.Equal(TestSessionState.EState.Finished, context.State.StateType);
+            return context.TestSession.Id;
+        }
+
+        [Fact]
+        public void FeedbackEvaluationOfAFinishedPollGathersEachQuestionsAnswersOfAllParticipants()
+        {
+            var mandator = NewMandator();
+            var author = AppUser.Get(NewUser(mandator, "author"), false);
+            var dl = new DataLayerDb();
+            Question first = SaveQuestion(dl, mandator, author.UserId, "Were the exits marked?", out _, true);
+            Question second = SaveQuestion(dl, mandator, author.UserId, "Was the alarm heard?", out _, true);
+            Guid pollId = SaveExam(dl, mandator, author, TasTest.TestMode.Poll, first, second).Id.Value;
+            Run(NewUser(mandator, "ada"), pollId, true, false);
+            Run(NewUser(mandator, "bob"), pollId, true, true);
+
+            var sessions = dl.GetTestSessionsByUser(author.UserId, null, pollId, null, null, true);
+            Assert.Equal(2, Veldabex.BizObjects.Tas.Export.FeedbackEvaluation.DistinctUserCount(sessions));
+            TasTest poll = dl.GetTestByUser(pollId, SerializeOptions.NoCache, author);
+            var results = new Veldabex.BizObjects.Tas.Export.FeedbackEvaluation(author).RenderTestAgregated(poll, sessions, dl, false);
+
+            Assert.Equal(new[] { first.Id, second.Id }, results.Select(r => r.QuestionList.Select(q => q.Id).Distinct().Single()));
+            // Each participant's copy carries the choice made: both chose the same answer to the first question.
+            Func<Question, Guid> chosen = q => ((QuestionPartChoice)q.QuestionElements[0]).Answers.Cast<AnswerChoice>().Single().AnswerPartId;
+            Assert.Equal(new[] { AnswerPart(first, true), AnswerPart(first, true) }, results[0].QuestionList.Select(chosen));
+            Assert.Equal(new[] { AnswerPart(second, true), AnswerPart(second, false) }.OrderBy(i => i), results[1].QuestionList.Select(chosen).OrderBy(i => i));
         }
 
         [Fact]

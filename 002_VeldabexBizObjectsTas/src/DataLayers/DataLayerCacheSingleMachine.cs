@@ -9,7 +9,8 @@ namespace Veldabex.BizObjects.Tas.DataLayers
     /// <summary>
     /// The cache in this machine's memory. Questions and tests are kept by id, each with whether
     /// it is the current version; a cached one serves a request for the current version (-1) only
-    /// when it is current, and a request for a version only when it is that version. A test
+    /// when it is current, and a request for a version only when it is that version; a request
+    /// without cache (SerializeOptions.WithoutCache) is never served from it. A test
     /// session is served only for the options it was stored with.
     /// </summary>
     public class DataLayerCacheSingleMachine : DataLayerCache
@@ -56,6 +57,8 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
         public override Question GetQuestion(Guid questionId, int version, SerializeOptions options)
         {
+            if (options != null && options.WithoutCache)
+                return null;
             lock (_lock)
             {
                 Entry<Question> entry;
@@ -87,6 +90,8 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
         public override Test GetTest(Guid testId, int version, SerializeOptions options)
         {
+            if (options != null && options.WithoutCache)
+                return null;
             lock (_lock)
             {
                 Entry<Test> entry;
