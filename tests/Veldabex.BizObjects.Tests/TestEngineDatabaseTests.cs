@@ -194,6 +194,35 @@ namespace Veldabex.BizObjects.Tests
             Assert.Same(question, cache.GetQuestion(question.Id, -1, SerializeOptions.Default));
         }
 
+        [Fact]
+        public void DetailTabOfATestShowsItsQuestionsThresholdAndTimeLimitAndOfAPollNeitherThresholdNorType()
+        {
+            var mandator = NewMandator();
+            var author = AppUser.Get(NewUser(mandator, "author"), false);
+            var dl = new DataLayerDb();
+            Question first = SaveQuestion(dl, mandator, author.UserId, "Fire exits", out _);
+            Question second = SaveQuestion(dl, mandator, author.UserId, "First aid", out _);
+            Guid examId = SaveExam(dl, mandator, author, TasTest.TestMode.Exam, first, second).Id.Value;
+
+            var props = new Veldabex.Web.UI.ViewModel.Tabs.DetailTestInfoTab.Properties();
+            Veldabex.BizObjects.Tas.ViewModelManager.LoadDetailTestInfoProperties.Load(examId, null, props, author);
+            Assert.Equal("EXAM-1", props.CodeKey.Value);
+            Assert.Equal(2, props.QuestionCount.Value);
+            Assert.True(props.SummaryResultCalculationMode.Value);
+            Assert.Equal(50, props.SummaryThreshold.Value);
+            Assert.Equal(20, props.TimeLimit.Value);
+            Assert.Equal("Exam", props.TestType.Value);
+            Assert.False(props.MainSubjectGroupThreshold.HasValue);
+
+            Question asked = SaveQuestion(dl, mandator, author.UserId, "Was the alarm heard?", out _, true);
+            Guid pollId = SaveExam(dl, mandator, author, TasTest.TestMode.Poll, asked).Id.Value;
+            var poll = new Veldabex.Web.UI.ViewModel.Tabs.DetailTestInfoTab.Properties();
+            Veldabex.BizObjects.Tas.ViewModelManager.LoadDetailTestInfoProperties.Load(pollId, null, poll, author);
+            Assert.Equal(1, poll.QuestionCount.Value);
+            Assert.False(poll.TestType.HasValue);
+            Assert.False(poll.SummaryThreshold.HasValue);
+        }
+
         /// <summary>The answer part of the question's choice that is right (or wrong).</summary>
         private static Guid AnswerPart(Question question, bool right)
         {
