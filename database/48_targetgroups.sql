@@ -1,7 +1,7 @@
 -- Target groups (tblTargetGroups: the main version of each and, while a versioned save runs, its temporary one), the
--- users in them (tblUsersTargetGroups), their managers and the rights of organisation units on them; and the rules that
--- assign users to target groups: a rule's query tree of user conditions, saved with the SQL it makes (querySql), and
--- the target groups it fills, each made by its conditions.
+-- users in them (tblUsersTargetGroups), their managers, the rights of organisation units on them and the curricula
+-- assigned to them; and the rules that assign users to target groups: a rule's query tree of user conditions, saved
+-- with the SQL it makes (querySql), and the target groups it fills, each made by its conditions.
 
 CREATE TABLE tblTargetGroups (
   id INT NOT NULL,
@@ -73,6 +73,13 @@ CREATE TABLE tblTargetGroupAssignmentTargetGroupConditions (
   fieldStart INT NULL,
   fieldEnd INT NULL,
   sort INT NOT NULL
+);
+
+-- The target groups a curriculum (an item of type EduOffer) is assigned to.
+CREATE TABLE tblEduOfferTargetGroups (
+  eduOffer_id CHAR(36) NOT NULL,
+  targetGroup_id INT NOT NULL,
+  PRIMARY KEY (eduOffer_id, targetGroup_id)
 );
 
 DELIMITER //
@@ -319,6 +326,44 @@ CREATE PROCEDURE sp_GetTargetGroupCount4Name(IN p_mandator_id CHAR(36), IN p_exc
 BEGIN
   SELECT COUNT(*) FROM tblTargetGroups t
   WHERE t.mandator_id = p_mandator_id AND t.isTempVersion = 0 AND t.title = p_title AND t.id <> IFNULL(p_excluded_id, 0);
+END //
+
+-- Takes the curriculum from the target groups of removedTargetGroup_ids and assigns it to those of addedTargetGroup_ids
+-- (comma-separated numbers). 1: an added target group does not exist; 2: there is no such curriculum.
+CREATE PROCEDURE sp_ApplyTargetGroupsToCurriculum(IN p_eduOffer_id CHAR(36), IN p_removedTargetGroup_ids TEXT, IN p_addedTargetGroup_ids TEXT,
+  OUT RETURN_VALUE INT)
+proc: BEGIN
+  IF NOT EXISTS(SELECT 1 FROM tblItems i WHERE i.id = p_eduOffer_id AND i.isTempVersion = 0 AND i.itemType_id = 9 AND i.deleted IS NULL) THEN
+    SET RETURN_VALUE = 2;
+    LEAVE proc;
+  END IF;
+  CREATE TEMPORARY TABLE addedTargetGroups AS
+    SELECT l.value FROM JSON_TABLE(CONCAT('[', IFNULL(p_addedTargetGroup_ids, ''), ']'), '$[*]' COLUMNS (value INT PATH '$')) l;
+  IF EXISTS(SELECT 1 FROM addedTargetGroups a WHERE NOT EXISTS(SELECT 1 FROM tblTargetGroups t WHERE t.id = a.value AND t.isTempVersion = 0)) THEN
+    DROP TEMPORARY TABLE addedTargetGroups;
+    SET RETURN_VALUE = 1;
+    LEAVE proc;
+  END IF;
+  DELETE e FROM tblEduOfferTargetGroups e
+  WHERE e.eduOffer_id = p_eduOffer_id AND e.targetGroup_id IN
+    (SELECT l.value FROM JSON_TABLE(CONCAT('[', IFNULL(p_removedTargetGroup_ids, ''), ']'), '$[*]' COLUMNS (value INT PATH '$')) l);
+  INSERT IGNORE INTO tblEduOfferTargetGroups (eduOffer_id, targetGroup_id) SELECT p_eduOffer_id, a.value FROM addedTargetGroups a;
+  DROP TEMPORARY TABLE addedTargetGroups;
+  SET RETURN_VALUE = 0;
+END //
+
+-- The target groups of a curriculum (id, title, Applied); with onlyAssigned false also the mandator's other target groups
+-- the current user may assign: those open to all, owned or managed by the user, or with allTargetGroups every one.
+CREATE PROCEDURE sp_GetEduOfferTargetGroups(IN p_eduOffer_id CHAR(36), IN p_onlyAssigned BOOLEAN, IN p_mandator_id CHAR(36), IN p_currentUser_id INT,
+  IN p_allTargetGroups BOOLEAN)
+BEGIN
+  SELECT t.id, t.title, EXISTS(SELECT 1 FROM tblEduOfferTargetGroups e WHERE e.eduOffer_id = p_eduOffer_id AND e.targetGroup_id = t.id) AS Applied
+  FROM tblTargetGroups t
+  WHERE t.isTempVersion = 0 AND t.mandator_id = p_mandator_id
+    AND (EXISTS(SELECT 1 FROM tblEduOfferTargetGroups e WHERE e.eduOffer_id = p_eduOffer_id AND e.targetGroup_id = t.id)
+      OR (NOT p_onlyAssigned AND (p_allTargetGroups OR IFNULL(t.globalRight, 0) > 0 OR t.owner_id = p_currentUser_id
+        OR EXISTS(SELECT 1 FROM tblTargetGroupManagers m WHERE m.targetGroup_id = t.id AND m.user_id = p_currentUser_id))))
+  ORDER BY t.title;
 END //
 
 DELIMITER ;

@@ -498,5 +498,27 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM tblTargetGroups WHERE versioning_id = @id", new { id = group.VersioningId }));
             Assert.Equal(0, BOTargetGroup.GetTargetGroupCount4Name(mandator.Id, 0, "Pilots"));
         }
+        [Fact]
+        public void CurriculumIsAssignedToTargetGroupsAndTakenFromThem()
+        {
+            var mandator = NewMandator();
+            int admin = NewUser(mandator, "admin");
+            var user = AppUser.Get(admin, false);
+            Guid curriculum = BOItems.SaveItem(admin, mandator.Id, null, new Item { ItemTypeId = (int)ItemType.EduOffer, IsAvailableForLearners = 1, Title = "Safety path", RightGlobal = 1 });
+            Sql("INSERT INTO tblTargetGroups (id, versioning_id, mandator_id, title, globalRight) VALUES (911, UUID(), @mandator, 'Pilots', 0), (912, UUID(), @mandator, 'Crew', 1), (913, UUID(), @mandator, 'Ground', 0)",
+                new { mandator = mandator.Id });
+
+            Assert.Equal(0, BOTargetGroup.ApplyTargetGroupsToCurriculum(curriculum.ToString(), "", "911,912"));
+            Assert.Equal(new[] { "Crew", "Pilots" }, BOTargetGroup.SelectByEduOfferID(curriculum.ToString(), true, user, false).Rows.Cast<System.Data.DataRow>().Select(r => (string)r["title"]));
+            Assert.Equal(0, BOTargetGroup.ApplyTargetGroupsToCurriculum(curriculum.ToString(), "911", ""));
+            Assert.Equal(new[] { 912 }, BOTargetGroup.SelectByEduOfferID(curriculum.ToString(), true, user, false).Rows.Cast<System.Data.DataRow>().Select(r => (int)r["id"]));
+            // Not assigned, the admin sees the groups open to all, or with allTargetGroups every one.
+            Assert.Equal(new[] { 912 }, BOTargetGroup.SelectByEduOfferID(curriculum.ToString(), false, user, false).Rows.Cast<System.Data.DataRow>().Select(r => (int)r["id"]));
+            Assert.Equal(3, BOTargetGroup.SelectByEduOfferID(curriculum.ToString(), false, user, true).Rows.Count);
+
+            Assert.Equal(1, BOTargetGroup.ApplyTargetGroupsToCurriculum(curriculum.ToString(), "", "999"));
+            Assert.Equal(2, BOTargetGroup.ApplyTargetGroupsToCurriculum(Guid.NewGuid().ToString(), "", "911"));
+            Assert.Single(BOTargetGroup.SelectByEduOfferID(curriculum.ToString(), true, user, false).Rows);
+        }
     }
 }
