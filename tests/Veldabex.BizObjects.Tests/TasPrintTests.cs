@@ -74,7 +74,8 @@ namespace Veldabex.BizObjects.Tests
             { "TasWebPlayer.Passed", "passed" },
             { "TasWebPlayer.NotPassed", "not passed" },
             { "TestResultsRendering.TestWasPassed", "The test was" },
-            { "AdminTool.Test.Grade", "Grade" }
+            { "AdminTool.Test.Grade", "Grade" },
+            { "PrintAnswerPattern.Questions", "{0}{1} questions" }
         };
 
         private static TestSessionQuestion Answered(bool right, Guid topicId, Guid subjectGroupId = default(Guid))
@@ -210,6 +211,101 @@ namespace Veldabex.BizObjects.Tests
             string html = Results(dl, session, new PrintOptions { RenderForLearnerView = true });
 
             Assert.Equal("<DIV class=\"TestResultContent\"" + (hidden ? "><BR /><BR /><BR /><BR /></DIV>" : " />"), html);
+        }
+
+        private static MultilingualText Text(string text)
+        {
+            var result = new MultilingualText();
+            result.AddText(text, 1031);
+            return result;
+        }
+
+        /// <summary>
+        /// A choice question "Is the exit free?" (Yes right, No wrong) and a value question "How
+        /// many exits?" (2) of the topic Fire, an open question of the topic First aid, in one
+        /// part of a test printed two columns a page.
+        /// </summary>
+        private static PrintDataLayer PrintedTest()
+        {
+            var dl = new PrintDataLayer { Test = Test.New(Guid.NewGuid()) };
+            dl.Test.Title = dl.Test.TitleForLearners = "Fire safety";
+            dl.Test.Mode = Test.TestMode.Exam;
+            dl.Test.MixQuestions = Test.MixQuestionsMode.OrderQuestions;
+            dl.Test.ColumnsPerPrintPage = 2;
+            QuestionCategoryTopic fire = dl.Topic("Fire"), aid = dl.Topic("First aid");
+
+            Question choice = TestEngineTests.ChoiceQuestion(out AnswerPartChoice yes, out AnswerPartChoice no);
+            choice.LayoutableElements.Add(Text("<p>Is the exit free?</p>"));
+            yes.LayoutableElements.Add(Text("Yes"));
+            no.LayoutableElements.Add(Text("No"));
+            ((QuestionPartChoice)choice.QuestionElements[0]).SelectableAnswers = 1;
+
+            Question value = Question.New(Question.QuestionType.Value);
+            value.LayoutableElements.Add(Text("How many exits?"));
+            QuestionPartValue valuePart = QuestionPartValue.New(AnswerElementValue.New());
+            valuePart.AnswerSpecifications.Add(AnswerValueSpecification.New(AnswerValueText.New("2", 1031)));
+            value.AddElement(valuePart);
+
+            Question open = Question.New(Question.QuestionType.Open);
+            open.LayoutableElements.Add(Text("What do you do first?"));
+            QuestionPartOpen openPart = QuestionPartOpen.New(AnswerElementOpen.New());
+            openPart.AnswerSpecifications.Add(AnswerOpenSpecification.New(AnswerValueText.New("Call for help", 1031), PlainMultilingualText.New("help", 1031), 3));
+            open.AddElement(openPart);
+
+            TestPart part = TestPart.New();
+            foreach (var topic in new[] { new { Topic = fire, Questions = new[] { choice, value } }, new { Topic = aid, Questions = new[] { open } } })
+            {
+                QuestionPool pool = QuestionPool.New();
+                foreach (Question q in topic.Questions)
+                {
+                    dl.Questions[q.Id] = q;
+                    dl.Parents[q.Id] = topic.Topic;
+                    pool.AddQuestionId(q.Id, QuestionPool.AssignmentMode.Randomly);
+                }
+                QuestionBlock block = QuestionBlock.New();
+                block.BasePool = pool;
+                block.TopicId = topic.Topic.Id;
+                part.QuestionBlocks.Add(block);
+            }
+            dl.Test.TestParts.Add(part);
+            return dl;
+        }
+
+        [Fact]
+        public void TestIsPrintedAsExerciseBookletAndAnswerPattern()
+        {
+            PrintDataLayer dl = PrintedTest();
+            var rendering = new PrintTestRendering(dl)
+            {
+                AppUser = TestData.User(TestData.Mandator(resources: Resources)),
+                Id = dl.Test.Id.ToString(),
+                LanguageId = 1031
+            };
+            string html = null;
+
+            rendering.Run((sender, finished, percent, message, result) => { if (finished) html = (string)result; });
+
+            string[] pages = Regex.Split(html, "<div class=\"Page[ \"]");
+            Assert.Equal(10, pages.Length - 1);
+            Assert.Contains("<h2 class=\"ExerciseBookletTitle\">Fire safety</h2>", pages[1]);
+            Assert.Contains("<h4 class=\"ExerciseBookletQuestionTopic\">Fire</h4>", pages[2]);
+            Assert.Contains("<div>&nbsp;1</div>", pages[2]);
+            Assert.Contains("<div class=\"ExerciseBookletQuestionText\"><p>Is the exit free?</p></div>", pages[2]);
+            Assert.Contains("<p>a</p></td><td align=\"left\" class=\"ExerciseBookletAnswerGap\"><p>-</p></td><td align=\"left\" class=\"ExerciseBookletAnswerText\"><div>Yes</div>", pages[2]);
+            Assert.Contains("<div class=\"ExerciseBookletQuestionText\">How many exits?</div><div><table><tr valign=\"top\"><td align=\"left\" class=\"ExerciseBookletAnswerText\"><div>_________________</div>", pages[2]);
+            Assert.Contains("<h4 class=\"ExerciseBookletQuestionTopic\">First aid</h4>", pages[3]);
+            Assert.Equal(3, Regex.Matches(pages[3], "_{80}\r\n").Count);
+            Assert.DoesNotContain("PageNumber", string.Concat(pages[1], pages[2], pages[3]));
+
+            Assert.Contains("<p>Fire</p></td><td align=\"right\" width=\"25%\" class=\"AnswerPatternQuestionsColumn\"><p>2 questions</p>", pages[4]);
+            Assert.Contains("<p>First aid</p></td><td align=\"right\" width=\"25%\" class=\"AnswerPatternQuestionsColumn\"><p>1 questions</p>", pages[4]);
+            Assert.Contains("<p class=\"AnswerPatternQuestionNumber\">001</p></td><td align=\"center\" width=\"14%\" class=\"AnswerPatternQuestionColumn\"><p class=\"AnswerPatternQuestionParagraph\">(a)</p></td><td align=\"center\" width=\"14%\" class=\"AnswerPatternQuestionColumn\"><p class=\"AnswerPatternQuestionParagraph\">(b)</p>", pages[6]);
+            Assert.Contains("<p class=\"AnswerPatternQuestionNumber\">002</p></td><td width=\"40%\" class=\"AnswerPatternValueQuestionBox\" colspan=\"10\"><p>&nbsp;</p>", pages[6]);
+            Assert.Contains("<p class=\"AnswerPatternQuestionParagraph\">(a)</p></td><td align=\"center\" width=\"14%\" class=\"AnswerPatternQuestionColumn\"><p class=\"AnswerPatternQuestionParagraph\">b</p>", pages[8]);
+            Assert.Contains("<p class=\"AnswerPatternQuestionNumber\">002</p></td><td width=\"40%\" class=\"AnswerPatternQuestionColumn\" colspan=\"10\"><p class=\"AnswerPatternQuestionParagraph\">2</p>", pages[8]);
+            Assert.Contains("<p class=\"AnswerPatternQuestionParagraph\">PrintQuestionRendering.AnswerText: Call for help</p>", pages[8]);
+            for (int page = 4; page <= 10; page++)
+                Assert.Contains("<div class=\"PageNumber\">" + page + "</div>", pages[page]);
         }
     }
 }
