@@ -307,5 +307,65 @@ namespace Veldabex.BizObjects.Tests
             for (int page = 4; page <= 10; page++)
                 Assert.Contains("<div class=\"PageNumber\">" + page + "</div>", pages[page]);
         }
+
+        private static string Print(PrintDataLayer dl, string id)
+        {
+            var rendering = new PrintTestRendering(dl)
+            {
+                AppUser = TestData.User(TestData.Mandator(resources: Resources)),
+                Id = id,
+                LanguageId = 1031
+            };
+            string html = null;
+            rendering.Run((sender, finished, percent, message, result) => { if (finished) html = (string)result; });
+            return html;
+        }
+
+        [Fact]
+        public void SimpleModePrintsTheQuestionsAloneInOneColumnUnderTheTestsTitle()
+        {
+            PrintDataLayer dl = PrintedTest();
+
+            string html = Print(dl, dl.Test.Id + ",1");
+
+            string[] pages = Regex.Split(html, "<div class=\"Page[ \"]");
+            Assert.Equal(3, pages.Length - 1);
+            Assert.Contains("<td class=\"PageColumn\" valign=\"top\" width=\"100%\"><h4 class=\"ExerciseBookletQuestionTopic\">Fire safety</h4><h4 class=\"ExerciseBookletQuestionTopic\">Fire</h4>", pages[1]);
+            Assert.Contains("<p>(a)</p>", pages[1]);
+            Assert.Contains("<p>b</p>", pages[1]);
+            Assert.Contains("<div>[2]</div>", pages[2]);
+            Assert.Contains("<div>PrintExerciseBooklet.Solution:</div></td></tr><tr valign=\"top\"><td align=\"left\" class=\"ExerciseBookletAnswerText\"><div>Call for help</div>", pages[3]);
+            for (int page = 1; page <= 3; page++)
+                Assert.Contains("<div class=\"PageNumber\">" + page + "</div>", pages[page]);
+            Assert.DoesNotContain("AnswerPattern", html);
+            Assert.DoesNotContain("ExerciseBookletTitle", html);
+        }
+
+        [Fact]
+        public void ResultDetailsPrintTheLearnersSessionAfterItsResultsWithHisAnswersMarked()
+        {
+            PrintDataLayer dl = PrintedTest();
+            TestSession session = TestSession.New(dl.Test, dl, false);
+            List<TestSessionQuestion> questions = session.Parts[0].SessionQuestions;
+            var choice = (QuestionPartChoice)questions[0].Question.QuestionElements[0];
+            choice.Answers.Add(AnswerChoice.New(choice.AnswerParts[1].Id));
+            ((QuestionPart)questions[1].Question.QuestionElements[0]).Answers.Add(AnswerValueText.New("3", 1031));
+            ((QuestionPart)questions[2].Question.QuestionElements[0]).Answers.Add(AnswerValueText.New("Call for help now", 1031));
+            session.Evaluate();
+            session.State = TestSession.TestSessionState.Finished;
+            dl.Sessions.Add(session);
+
+            string html = Print(dl, session.Id + ",3");
+
+            string[] pages = Regex.Split(html, "<div class=\"Page[ \"]");
+            Assert.Equal(3, pages.Length - 1);
+            Assert.Contains("<DIV class=\"TestResultContent\">", pages[1]);
+            Assert.Contains(">The test was  passed.</P>", pages[1]);
+            Assert.Contains("<p>(a)</p></td><td align=\"left\" class=\"ExerciseBookletAnswerGap\"><p>-</p></td><td align=\"left\" class=\"ExerciseBookletAnswerText\"><div>Yes</div>", pages[2]);
+            Assert.Contains("<p>b*</p></td><td align=\"left\" class=\"ExerciseBookletAnswerGap\"><p>-</p></td><td align=\"left\" class=\"ExerciseBookletAnswerText\"><div>No</div>", pages[2]);
+            Assert.Contains("<div>[2] - *3</div>", pages[2]);
+            Assert.Contains("<div>[Call for help now]\r\n</div>", pages[3]);
+            Assert.DoesNotContain("AnswerPattern", html);
+        }
     }
 }
