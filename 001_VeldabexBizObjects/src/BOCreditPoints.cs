@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using Veldabex.BizObjects.Exceptions;
 using Veldabex.DataAccess;
+using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects
 {
@@ -24,6 +25,17 @@ namespace Veldabex.BizObjects
         /// newcreditPointsSpanMonths, readyForNewScoreDate, lastScoreDate, educationTime ...) in the
         /// given version or the current one; null where there is none.
         /// </summary>
+        /// <summary>
+        /// The user's education time entries (item_id, titleForLearners, startDate, endDate,
+        /// educationTime, isExternal) in the qualification within [fromDate, untilDate);
+        /// onlyExternal keeps only those of external items.
+        /// </summary>
+        public static DataTable GetUsersCreditPoints(int user_id, DateTime fromDate, DateTime untilDate, Guid qualification_id, bool onlyExternal)
+        {
+            return DbUtil.SelectTable("sp_GetUsersCreditPoints", new SqlParameter("@user_id", user_id), new SqlParameter("@fromDate", fromDate),
+                new SqlParameter("@untilDate", untilDate), new SqlParameter("@qualification_id", qualification_id), new SqlParameter("@onlyExternal", onlyExternal));
+        }
+
         public static DataRow GetUserItemRequalificationInfo(int user_id, Guid item_id, int? version)
         {
             DataSet ds;
@@ -44,6 +56,22 @@ namespace Veldabex.BizObjects
                 db.CloseConnection();
             }
             return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+        }
+
+        /// <summary>
+        /// The education time the user is credited with for taking part in the item now: the item's
+        /// education time when the user may score it again (no requalification date or one that has
+        /// passed), else 0; null where the user has no requalification state in the item.
+        /// </summary>
+        public static int? CanUserScoreItem(Guid item_id, int user_id)
+        {
+            DataRow info = GetUserItemRequalificationInfo(user_id, item_id, null);
+            if (info == null)
+                return null;
+            DateTime? readyForNewScoreDate = CommonHelper.GetDate(info["readyForNewScoreDate"]);
+            return readyForNewScoreDate == null || readyForNewScoreDate.Value <= Database.GetDatabaseTime()
+                ? CommonHelper.GetInt(info["educationTime"], 0)
+                : 0;
         }
     }
 }

@@ -38,7 +38,21 @@ namespace Veldabex.Core.Enums
         ActEditExternalItem,
         ActDeleteExternalItem,
         ActAssignExternalItemUser,
+        ActAssignHotelToTraining,
+        ActRemoveHotelFromTraining,
+        ActAssignRoomToTraining,
+        ActRemoveRoomFromTraining,
+        ActAssignMediaToTraining,
+        ActRemoveMediaFromTraining,
+        ActAssignLocationToTraining,
+        ActRemoveLocationFromTraining,
+        ActNewTrainingAgendaEntry,
+        ActEditTrainingAgendaEntry,
+        ActDeleteTrainingAgendaEntry,
         DeleteQuestionsPermanentByImport,
-        Import
+        Import,
+        ActRemoveStatus,
+        UserItemBookingCancelActionStart,
+        UpdateChangeStatusCancelAdmin
     }
 }

@@ -8,7 +8,9 @@ namespace Veldabex.Core.Enums
     {
         Undefined = 0,
         None = Undefined,
+        NONE = Undefined,
         not_specified = Undefined,
+        Unknown = Undefined,
         Male = 1,
         Female = 2
     }

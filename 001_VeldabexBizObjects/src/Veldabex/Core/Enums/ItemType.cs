@@ -15,6 +15,8 @@ namespace Veldabex.Core.Enums
         Link = 6,
         Video = 7,
         TrainingEvent = 8,
+        /// <summary>A training event held in presence, as the training models name it.</summary>
+        Presencetraining = TrainingEvent,
         EduOffer = 9,
         WBT = 10,
         DataExchange = 11,
@@ -24,6 +26,8 @@ namespace Veldabex.Core.Enums
         ContentTheme = Theme,
         /// <summary>A training title, as the desktop's links name it.</summary>
         Product = Training,
+        TRN = Training,
+        TRAINING = Training,
         /// <summary>Key for a setting that applies to every item type.</summary>
         AllItemTypes = 98,
         /// <summary>Number of item types; stands for "no specific type" in setting keys.</summary>
