@@ -100,13 +100,12 @@ BEGIN
   RETURN 'S20_BOOKABLE';
 END //
 
--- The training event with its location, its bookings and seats, and the user's status where a user is given.
+-- The training event with its training location, its bookings and seats, and the user's status where a user is given.
 CREATE PROCEDURE sp_GetTraining(IN mandator_id CHAR(36), IN training_id CHAR(36), IN version INT, IN user_id INT)
 BEGIN
   DECLARE booked INT DEFAULT fn_TrainingBookedUserCount(training_id, NULL);
   SELECT t.*, t.beginDate AS startDate,
-    IFNULL(l.titleForLearners, l.title) AS location, l.parkingAddress_id,
-    (SELECT IFNULL(SUM(r.roomSize), 0) FROM tblTrainingRoomBookings rb JOIN tblTrainingLocationRooms r ON r.id = rb.room_id WHERE rb.training_id = t.id) AS roomSize,
+    IFNULL(l.titleForLearners, l.title) AS trainingLocationTitle, l.parkingAddress_id,
     EXISTS(SELECT 1 FROM tblTrainingRoomBookings rb WHERE rb.training_id = t.id) AS hasRoomBookings,
     fn_TrainingBookedUserCount(t.id, IFNULL(mandator_id, t.mandator_id)) AS bookedUserCount,
     booked AS bookedAllMandatorsUserCount,
