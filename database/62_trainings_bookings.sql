@@ -43,17 +43,41 @@ CREATE TABLE tblTrainingTitleUserReservations (
   PRIMARY KEY (trainingTitle_id, user_id)
 );
 
--- The bookings as action classes (20 booked, 30 invited, 60 invitation acknowledged, 10 waiting,
--- 40 cancelled, 70 participated, 80 was present).
-CREATE VIEW tblUserTrainingStatus AS
-  SELECT b.user_id, b.training_id,
-    CASE b.statusCode WHEN 'S30_BOOKED' THEN 20 WHEN 'S50_INVITED' THEN 30 WHEN 'S55_INVITATION_ACKNOWLEDGED' THEN 60
-      WHEN 'S27_IS_WAITING' THEN 10 WHEN 'S60_CANCELLED' THEN 40 WHEN 'S90_PARTICIPATED' THEN 70 WHEN 'S85_PARTICIPATED_NO_POLLS' THEN 70
-      WHEN 'S82_WAS_PRESENT' THEN 80 ELSE 0 END AS actionclass_id,
-    b.hybridParticipation
-  FROM tblTrainingUsers b WHERE b.deleted = 0;
-
 DELIMITER //
+
+-- The bookings as action classes in tblUserTrainingStatus (90_msteams.sql), which the online meetings'
+-- attendees are read from: 20 booked, 30 invited, 60 invitation acknowledged, 10 waiting, 40 cancelled,
+-- 70 participated, 80 was present; a removed booking leaves it.
+CREATE FUNCTION fn_TrainingActionClass(statusCode VARCHAR(50)) RETURNS INT DETERMINISTIC
+BEGIN
+  RETURN CASE statusCode WHEN 'S30_BOOKED' THEN 20 WHEN 'S50_INVITED' THEN 30 WHEN 'S55_INVITATION_ACKNOWLEDGED' THEN 60
+    WHEN 'S27_IS_WAITING' THEN 10 WHEN 'S60_CANCELLED' THEN 40 WHEN 'S90_PARTICIPATED' THEN 70 WHEN 'S85_PARTICIPATED_NO_POLLS' THEN 70
+    WHEN 'S82_WAS_PRESENT' THEN 80 ELSE 0 END;
+END //
+
+CREATE PROCEDURE sp_SyncUserTrainingStatus(IN training_id CHAR(36), IN user_id INT)
+BEGIN
+  DECLARE code VARCHAR(50);
+  DECLARE hybrid INT;
+  SELECT b.statusCode, b.hybridParticipation INTO code, hybrid FROM tblTrainingUsers b
+  WHERE b.training_id = training_id AND b.user_id = user_id AND b.deleted = 0 ORDER BY b.actionTime DESC LIMIT 1;
+  IF code IS NULL THEN
+    DELETE s FROM tblUserTrainingStatus s WHERE s.training_id = training_id AND s.user_id = user_id;
+  ELSE
+    INSERT INTO tblUserTrainingStatus (user_id, training_id, actionclass_id, hybridParticipation)
+    VALUES (user_id, training_id, fn_TrainingActionClass(code), hybrid)
+    ON DUPLICATE KEY UPDATE actionclass_id = VALUES(actionclass_id), hybridParticipation = VALUES(hybridParticipation);
+  END IF;
+END //
+
+CREATE TRIGGER trg_TrainingUsersInserted AFTER INSERT ON tblTrainingUsers FOR EACH ROW
+  CALL sp_SyncUserTrainingStatus(NEW.training_id, NEW.user_id) //
+
+CREATE TRIGGER trg_TrainingUsersUpdated AFTER UPDATE ON tblTrainingUsers FOR EACH ROW
+  CALL sp_SyncUserTrainingStatus(NEW.training_id, NEW.user_id) //
+
+CREATE TRIGGER trg_TrainingUsersDeleted AFTER DELETE ON tblTrainingUsers FOR EACH ROW
+  CALL sp_SyncUserTrainingStatus(OLD.training_id, OLD.user_id) //
 
 -- The statuses that take a seat.
 CREATE FUNCTION fn_TrainingStatusTakesSeat(statusCode VARCHAR(50)) RETURNS BOOLEAN DETERMINISTIC
