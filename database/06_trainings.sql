@@ -228,7 +228,7 @@ CREATE PROCEDURE sp_GetTrainingUsersOnWaitList(IN training_id CHAR(36), IN manda
 BEGIN
   SELECT b.user_id, b.statusCode, u.mandator_id, b.bookingOrganisationUnit_id, b.actionTime, IFNULL(b.hybridParticipation, 0) AS hybridParticipation
   FROM tblTrainingUsers b JOIN tblUsers u ON u.user_id = b.user_id
-  WHERE b.training_id = training_id AND b.deleted = 0 AND u.deleted IS NULL AND u.mandator_id = mandator_id
+  WHERE b.training_id = training_id AND b.deleted = 0 AND u.deleted IS NULL AND (mandator_id IS NULL OR u.mandator_id = mandator_id)
   ORDER BY b.actionTime;
 END //
 

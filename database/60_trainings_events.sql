@@ -292,12 +292,14 @@ BEGIN
   FROM tblTrainers t LEFT JOIN tblUsers u ON u.user_id = t.user_id WHERE t.id = id;
 END //
 
--- The event's trainers whose assignment falls into [from, until] where given.
+-- The event's trainers whose assignment falls into [from, until] where given; deleted: when the
+-- trainer's user was deleted.
 CREATE PROCEDURE sp_GetTrainersForTraining(IN training_id CHAR(36), IN `from` DATETIME(3), IN until DATETIME(3))
 BEGIN
   SELECT tr.id, tr.user_id, IFNULL(u.firstname, tr.firstName) AS firstName, IFNULL(u.lastname, tr.lastName) AS lastName,
     IFNULL(u.email, tr.email) AS email, tr.company, tr.telephoneNumber, tr.isInternal, tr.isQualifiedTrainer,
-    tt.sortOrder, tt.sessionCode AS virtualSessionCode, IFNULL(tt.startDate, t.beginDate) AS startDate, IFNULL(tt.endDate, t.endDate) AS endDate
+    tt.sortOrder, tt.sessionCode AS virtualSessionCode, IFNULL(tt.startDate, t.beginDate) AS startDate, IFNULL(tt.endDate, t.endDate) AS endDate,
+    u.deleted
   FROM tblTrainingsTrainers tt JOIN tblTrainers tr ON tr.id = tt.trainer_id JOIN tblTrainings t ON t.id = tt.training_id
     LEFT JOIN tblUsers u ON u.user_id = tr.user_id
   WHERE tt.training_id = training_id

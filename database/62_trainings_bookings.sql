@@ -150,9 +150,13 @@ BEGIN
   CALL sp_GetTraining(mandator_id, training_id, NULL, NULL);
 END //
 
+-- The title's row with its item's availability in the education catalog.
 CREATE PROCEDURE sp_GetTrainingTitle(IN trainingTitle_id CHAR(36), IN version INT)
 BEGIN
-  SELECT tt.* FROM tblTrainingTitles tt WHERE tt.id = trainingTitle_id;
+  SELECT tt.*, i.isAvailableForEduCatalog
+  FROM tblTrainingTitles tt
+    LEFT JOIN tblItems i ON i.id = tt.id AND i.isTempVersion = 0 AND i.version = (SELECT MAX(v.version) FROM tblItems v WHERE v.id = tt.id AND v.isTempVersion = 0)
+  WHERE tt.id = trainingTitle_id;
 END //
 
 -- The training of a registered action, with the mandator's name and the login of the event's creator.

@@ -26,8 +26,8 @@ ALTER TABLE tblTrainingTitles
   ADD COLUMN IF NOT EXISTS department VARCHAR(400) NULL,
   ADD COLUMN IF NOT EXISTS trainingType_id INT NULL,
   ADD COLUMN IF NOT EXISTS calendarColor INT NULL,
-  ADD COLUMN IF NOT EXISTS showInCurriculum BOOLEAN NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS isArchived BOOLEAN NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS showInCurriculum INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS isArchived INT NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS objective LONGTEXT NULL,
   ADD COLUMN IF NOT EXISTS notificationMailAddresses VARCHAR(4000) NULL,
   ADD COLUMN IF NOT EXISTS invitationMailTemplate_id CHAR(36) NULL,
@@ -209,7 +209,8 @@ BEGIN
   INSERT IGNORE INTO tblTrainingContactPersons (training_id, user_id) SELECT training_id, l.value FROM user_ids l WHERE l.value IS NOT NULL;
 END //
 
--- Sets the seats of a unit or mandator on the event; a negative count removes them.
+-- Sets the seats of a unit or mandator on the event; a negative count removes them. The event's
+-- maxParticipants are all its seats.
 CREATE PROCEDURE sp_SetTrainingMandatorAssignedSeats(IN training_id CHAR(36), IN organisationUnit_id CHAR(36), IN seatCount INT)
 BEGIN
   DELETE s FROM tblTrainingSeats s WHERE s.training_id = training_id AND s.organisationUnit_id = organisationUnit_id;
@@ -217,6 +218,8 @@ BEGIN
     INSERT INTO tblTrainingSeats (training_id, trainingTitle_id, organisationUnit_id, seatCount)
     SELECT training_id, t.trainingTitle_id, organisationUnit_id, seatCount FROM tblTrainings t WHERE t.id = training_id;
   END IF;
+  UPDATE tblTrainings t SET t.maxParticipants = (SELECT SUM(s.seatCount) FROM tblTrainingSeats s WHERE s.training_id = training_id)
+  WHERE t.id = training_id;
 END //
 
 -- Per booking unit of the event's bookings: the units' users holding seats, the cancelled ones (their
@@ -332,6 +335,27 @@ BEGIN
   SELECT IFNULL(MAX(f.version), 0) + 1 INTO nextVersion FROM tblTrainingTitleMainFocuses f WHERE f.trainingTitle_id = trainingTitle_id;
   INSERT INTO tblTrainingTitleMainFocuses (trainingTitle_id, version, mainFocus_id)
   SELECT f.trainingTitle_id, nextVersion, f.mainFocus_id FROM tblTrainingTitleMainFocuses f WHERE f.trainingTitle_id = trainingTitle_id AND f.version = 0;
+END //
+
+-- The global right (right_global) of the training title's main version, where the user's mandator sees
+-- the title: its own, or with trainings shared between mandators one that the title is shared with.
+CREATE PROCEDURE sp_GetCurrentTrainingTitleGlobalRight(IN itemId CHAR(36), IN multiMandator INT, IN userMandatorId CHAR(36), IN itemMandatorId CHAR(36))
+BEGIN
+  SELECT i.id, i.globalRight AS right_global, i.mandator_id
+  FROM tblItems i
+  WHERE i.id = itemId AND i.isTempVersion = 0 AND i.deleted IS NULL
+    AND i.version = (SELECT MAX(v.version) FROM tblItems v WHERE v.id = itemId AND v.isTempVersion = 0)
+    AND (itemMandatorId IS NULL OR i.mandator_id = itemMandatorId)
+    AND (i.mandator_id = userMandatorId
+      OR (IFNULL(multiMandator, 0) AND EXISTS(SELECT 1 FROM tblTrainingTitleMandators m WHERE m.trainingTitle_id = itemId AND m.mandator_id = userMandatorId)));
+END //
+
+-- After an item's data changed: its users keep their direct assignments while it is open to learners
+-- and not deleted. (IF NOT EXISTS: the items' scripts may hold it.)
+CREATE PROCEDURE IF NOT EXISTS sp_UpdateItemUserAssignments(IN item_id CHAR(36), IN current_user_id INT)
+BEGIN
+  DELETE a FROM tblUserItemAssignments a
+  WHERE a.item_id = item_id AND NOT EXISTS(SELECT 1 FROM tblItems i WHERE i.id = item_id AND i.isTempVersion = 0 AND i.deleted IS NULL AND i.isAvailableForLearners = 1);
 END //
 
 DELIMITER ;

@@ -95,5 +95,52 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(BOTrainingAgendaPlanning.DeleteSubject(subject.Id.Value, planner));
             Assert.Empty(BOTrainingAgendaPlanning.GetSubjectContentMappingsForMandator(mandator.Id));
         }
+
+        private static (TrainingTitleModel title, TrainingEventModel training, Guid room, Guid trainer) SaveTitleAndEvent(Mandator mandator, AppUser admin, DateTime start)
+        {
+            Sql("INSERT IGNORE INTO tblMailTemplates (id, mandator_id, codekey, category_id) VALUES (UUID(), @m, 'AdminTool.Inhalt.Trainings.TrainingTitle.CREATE', 1)", new { m = mandator.Id });
+            var title = new TrainingTitleModel { Title = "First aid", TitleForLearners = "First aid for everyone", CurrentWorkflow = BOTraining.WorkflowType.Pull, Contents = "Resuscitation" };
+            title.Save(admin);
+            Guid location = Guid.NewGuid(), room = Guid.NewGuid();
+            Sql("INSERT INTO tblTrainingLocations (id, mandator_id, title) VALUES (@location, @m, 'Head office')", new { location, m = mandator.Id });
+            Sql("INSERT INTO tblTrainingLocationRooms (id, trainingLocation_id, title, roomSize) VALUES (@room, @location, 'Room 1', 12)", new { room, location });
+            Guid trainer = BOTrainers.Create(mandator.Id, false, null, "Nightingale", "Florence", null, "florence@acme.test", null, null, null, null, null, null, null, true, false).Value;
+            var training = new TrainingEventModel
+            {
+                TrainingTitleID = title.Id.Value, Title = "First aid in May", TitleForLearners = "First aid", StartDate = start, EndDate = start.AddDays(1).AddHours(7),
+                TrainingLocationID = location, Location = "Head office, 2nd floor", IsPublished = true
+            };
+            training.Trainers.Add(trainer);
+            training.Rooms.Add(room);
+            training.Seats[mandator.Id] = 10;
+            training.Save(admin);
+            return (title, training, room, trainer);
+        }
+
+        [Fact]
+        public void TrainingTitleAndEventAreSavedAndReadBackWithLocationTrainersAndDates()
+        {
+            var mandator = NewMandator();
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            var start = DateTime.Today.AddDays(30).AddHours(9);
+            var (title, saved, room, trainer) = SaveTitleAndEvent(mandator, admin, start);
+
+            var readTitle = new TrainingTitleModel { Id = title.Id };
+            readTitle.InitPageData(admin);
+            Assert.Equal(("First aid", BOTraining.WorkflowType.Pull, "Resuscitation"), (readTitle.Title, readTitle.CurrentWorkflow, readTitle.Contents));
+
+            var read = new TrainingEventModel { Id = saved.Id };
+            read.InitPageData(admin);
+            Assert.Equal(title.Id.Value, read.TrainingTitleID);
+            Assert.Equal((start, start.AddDays(1).AddHours(7)), (read.StartDate, read.EndDate));
+            Assert.Equal("Head office, 2nd floor", read.Location);
+            Assert.Equal(saved.TrainingLocationID, read.TrainingLocationID);
+            Assert.Equal(new[] { trainer }, read.Trainers);
+            Assert.Equal(new[] { room }, read.Rooms);
+            Assert.Equal(10, read.Seats[mandator.Id]);
+
+            // Another event at the same time does not get the booked room.
+            Assert.Null(BOTrainingLocations.BookLocationRoomForTraining(room, SaveTitleAndEvent(mandator, admin, start.AddHours(2)).training.Id.Value));
+        }
     }
 }
