@@ -7,6 +7,7 @@ using Dapper;
 using Veldabex.BizObjects.ThemeImport;
 using Veldabex.BizObjects.VirtualClassRoom;
 using Veldabex.DataAccess;
+using Veldabex.Web.Model.AdminTool.ContentManagement;
 using ViteroServerStandIn;
 using Xunit;
 
@@ -79,6 +80,36 @@ namespace Veldabex.BizObjects.Tests
                 Assert.Equal(name + "_ada", user.UserName);
                 Assert.Equal("ada@example.org", user.Email);
                 Assert.Equal("de", user.Locale);
+            }
+        }
+
+        [Fact]
+        public void ViteroBookingOfAVirtualTrainingEventIsStoredWithTheEvent()
+        {
+            using (var server = new ViteroServer("registrar", "secret", new[] { 7 }, new[] { 10 }))
+            {
+                server.Start();
+                var mandator = DatabaseTests.NewMandator("NetucateAPIUrl", server.Url, "NetucateRegistrarName", "registrar",
+                    "NetucateRegistrarPassword", "secret", "NetucateCustomerId", "7");
+                var admin = AppUser.Get(DatabaseTests.NewUser(mandator, "admin"), false);
+                DatabaseTests.Sql("INSERT IGNORE INTO tblMailTemplates (id, mandator_id, codekey, category_id) VALUES (UUID(), @m, 'AdminTool.Inhalt.Trainings.TrainingTitle.CREATE', 1)", new { m = mandator.Id });
+                var title = new TrainingTitleModel { Title = "Sales", TitleForLearners = "Sales", CurrentWorkflow = BOTraining.WorkflowType.Pull };
+                title.Save(admin);
+                var start = DateTime.Today.AddDays(30).AddHours(9);
+                var training = new TrainingEventModel { TrainingTitleID = title.Id.Value, Title = "Sales online", TitleForLearners = "Sales", IsVirtual = true,
+                    StartDate = start, EndDate = start.AddHours(3), RoomSize = 10 };
+
+                var booked = training.SaveVirtualTrainingData(admin);
+                Assert.True(booked.Success, booked.Error);
+                training.Save(admin);
+
+                var read = new TrainingEventModel { Id = training.Id };
+                read.InitPageData(admin);
+                Assert.NotNull(read.ActivityId);
+                Assert.Equal(training.ActivityId, read.ActivityId);
+                Assert.Equal(training.VirtualSessionCode, read.VirtualSessionCode);
+                var activity = VirtualClassRoomAPIFactory.CreateAPI(mandator).GetActivity(read.ActivityId.ToString());
+                Assert.Equal(start, activity.Start);
             }
         }
     }
