@@ -172,7 +172,7 @@ namespace Veldabex.BizObjects.Tests
     using User = Microsoft.Graph.User;
 
     /// <summary>
-    /// The Azure AD sync from an in-memory tenant into the database.
+    /// The Azure AD sync from an in-memory tenant into the database, and a training event's Teams meeting stored with it.
     /// </summary>
     [Collection("Database")]
     public class AzureSyncTests
@@ -324,6 +324,35 @@ namespace Veldabex.BizObjects.Tests
             user.InitPageData(BOMandator.GetMandator(mandatorId).ScriptUser, true);
             Assert.Equal(AppUser.UserStatus.resign, user.UserStatus);
             Assert.NotNull(user.UserStatusStart);
+        }
+
+        [Fact]
+        public void TeamsMeetingCreatedForATrainingEventIsStoredAsItsLink()
+        {
+            var tenant = new InMemoryTenant($"https://graph.test/{Guid.NewGuid():N}/v1.0");
+            var technical = tenant.AddUser(new User { DisplayName = "Teams Service", UserPrincipalName = "teams@acme.test" });
+            var mandator = DatabaseTests.NewMandator("AdminTool.MSTeams.GraphBaseUrl", tenant.BaseUrl, "AdminTool.MSTeams.TenantId", tenant.TenantId,
+                "AdminTool.MSTeams.ClientId", "veldabex-app", "AdminTool.MSTeams.TechnicalUserId", technical.Id);
+            var admin = AppUser.Get(DatabaseTests.NewUser(mandator, "admin"), false);
+            Sql("INSERT IGNORE INTO tblMailTemplates (id, mandator_id, codekey, category_id) VALUES (UUID(), @m, 'AdminTool.Inhalt.Trainings.TrainingTitle.CREATE', 1)", new { m = mandator.Id });
+            var title = new Veldabex.Web.Model.AdminTool.ContentManagement.TrainingTitleModel { Title = "Forklift", TitleForLearners = "Forklift", CurrentWorkflow = BOTraining.WorkflowType.Pull };
+            title.Save(admin);
+            var start = DateTime.Today.AddDays(30).AddHours(9);
+            var training = new Veldabex.Web.Model.AdminTool.ContentManagement.TrainingEventModel { TrainingTitleID = title.Id.Value, Title = "Forklift licence",
+                TitleForLearners = "Forklift", IsMsTeams = true, StartDate = start, EndDate = start.AddHours(3) };
+            var settings = admin.VeldabexSettings.Features.MSTeams;
+            training.Save(admin);
+
+            training.ExternalLink = OnlineMeetingManager.CreateOnlineMeeting(settings, training).Result;
+            training.Save(admin);
+
+            var read = new Veldabex.Web.Model.AdminTool.ContentManagement.TrainingEventModel { Id = training.Id };
+            read.InitPageData(admin);
+            Assert.False(string.IsNullOrEmpty(read.ExternalLink));
+            Assert.Equal(training.ExternalLink, read.ExternalLink);
+            var meeting = OnlineMeetingManager.GetMeetingForJoinWebUrlSync(settings, read.ExternalLink);
+            Assert.True(meeting.Success);
+            Assert.Equal("Forklift licence", meeting.Value.Subject);
         }
     }
 }
