@@ -367,5 +367,73 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("<div>[Call for help now]\r\n</div>", pages[3]);
             Assert.DoesNotContain("AnswerPattern", html);
         }
+
+        /// <summary>
+        /// A test of the questions in one block of the topic Fire, printed one column a page.
+        /// </summary>
+        private static PrintDataLayer TestOf(params Question[] questions)
+        {
+            var dl = new PrintDataLayer { Test = Test.New(Guid.NewGuid()) };
+            dl.Test.Title = dl.Test.TitleForLearners = "Fire safety";
+            dl.Test.MixQuestions = Test.MixQuestionsMode.OrderQuestions;
+            dl.Test.ColumnsPerPrintPage = 1;
+            QuestionCategoryTopic fire = dl.Topic("Fire");
+            QuestionPool pool = QuestionPool.New();
+            foreach (Question q in questions)
+            {
+                dl.Questions[q.Id] = q;
+                dl.Parents[q.Id] = fire;
+                pool.AddQuestionId(q.Id, QuestionPool.AssignmentMode.Randomly);
+            }
+            QuestionBlock block = QuestionBlock.New();
+            block.BasePool = pool;
+            block.TopicId = fire.Id;
+            TestPart part = TestPart.New();
+            part.QuestionBlocks.Add(block);
+            dl.Test.TestParts.Add(part);
+            return dl;
+        }
+
+        [Fact]
+        public void ClozeIsPrintedWithItsGapBetweenTheTextsAroundIt()
+        {
+            Question cloze = Question.New(Question.QuestionType.Cloze);
+            QuestionPartValue part = QuestionPartValue.New(AnswerElementValue.New());
+            part.LayoutableElements.Insert(0, Text("The exit is"));
+            part.LayoutableElements.Add(Text("free."));
+            part.AnswerSpecifications.Add(AnswerValueSpecification.New(AnswerValueText.New("kept", 1031)));
+            cloze.AddElement(part);
+            PrintDataLayer dl = TestOf(cloze);
+
+            string html = Print(dl, dl.Test.Id.ToString());
+
+            Assert.Contains("<div class=\"ExerciseBookletQuestionText\">The exit is _________________</div><div class=\"ExerciseBookletQuestionText\">free.</div>", html);
+            Assert.Contains("<p class=\"AnswerPatternQuestionParagraph\">kept</p>", html);
+        }
+
+        [Theory]
+        [InlineData(Question.QuestionType.SingleChoice, 1, "(a)", "(b)")]
+        [InlineData(Question.QuestionType.MultipleChoice, 1, "[1]", "[2]")]
+        [InlineData(Question.QuestionType.SingleChoice, 2, "[1]", "[2]")]
+        public void LockedQuestionIsLeftOutOfTheBookletAndTheAnswerSheetWhoseChoicesAreLetteredForOneAnswer(
+            Question.QuestionType type, int selectable, string first, string second)
+        {
+            Question locked = TestEngineTests.ChoiceQuestion(out _, out _);
+            locked.LayoutableElements.Add(Text("Locked question"));
+            locked.LockedForPrinting = true;
+            Question choice = TestEngineTests.ChoiceQuestion(out _, out _);
+            choice.Type = type;
+            ((QuestionPartChoice)choice.QuestionElements[0]).SelectableAnswers = selectable;
+            PrintDataLayer dl = TestOf(locked, choice);
+
+            string html = Print(dl, dl.Test.Id.ToString());
+
+            Assert.DoesNotContain("Locked question", html);
+            Assert.Contains("<div>&nbsp;1</div>", html);
+            Assert.DoesNotContain("<div>&nbsp;2</div>", html);
+            Assert.DoesNotContain(">002<", html);
+            Assert.Contains("<p class=\"AnswerPatternQuestionNumber\">001</p></td><td align=\"center\" width=\"14%\" class=\"AnswerPatternQuestionColumn\"><p class=\"AnswerPatternQuestionParagraph\">"
+                + first + "</p></td><td align=\"center\" width=\"14%\" class=\"AnswerPatternQuestionColumn\"><p class=\"AnswerPatternQuestionParagraph\">" + second + "</p>", html);
+        }
     }
 }
