@@ -8,8 +8,9 @@ namespace Veldabex.BizObjects.Tas
     public abstract partial class PrintRendering
     {
         /// <summary>
-        /// A page of a printed document: a header, its columns side by side, a footer, an HTML footer
-        /// and, where the rendering numbers its pages, the page number.
+        /// A page of a printed document: a header, its columns side by side, a footer, the print's
+        /// left and right footer, an HTML footer and, where the rendering numbers its pages, the
+        /// page number.
         /// </summary>
         [Serializable]
         public class DocumentPage
@@ -42,7 +43,7 @@ namespace Veldabex.BizObjects.Tas
                 return column;
             }
 
-            internal void RenderToXML(XmlElement root, int? pageNr)
+            internal void RenderToXML(XmlElement root, int? pageNr, PrintOptions options)
             {
                 XmlDocument doc = root.OwnerDocument;
                 XmlElement page = doc.CreateElement("div");
@@ -57,6 +58,11 @@ namespace Veldabex.BizObjects.Tas
                 table.AppendChild(row);
                 page.AppendChild(table);
                 AddText(page, "PageFooter", Footer);
+                if (options != null)
+                {
+                    AddText(page, "PageFooterLeft", options.FooterLeft);
+                    AddText(page, "PageFooterRight", options.FooterRight);
+                }
                 AddText(page, "PageHtmlFooter", HtmlFooter);
                 if (pageNr.HasValue)
                     AddText(page, "PageNumber", pageNr.Value.ToString(CultureInfo.InvariantCulture));

@@ -112,14 +112,14 @@ namespace Veldabex.BizObjects.Tas
         }
 
         /// <summary>
-        /// Adds this rendering's pages to the tree under root where AutoPageNumbers is set
-        /// numbered from TotalPageNr (the number its first page has in the whole document), else
+        /// Adds this rendering's pages to the tree under root, with the options' footers, where
+        /// AutoPageNumbers is set numbered from TotalPageNr (the number its first page has in the whole document), else
         /// from FirstPageNr + 1.
         /// </summary>
         public void RenderToXML(XmlElement root)
         {
             for (int i = 0; i < _pages.Count; i++)
-                _pages[i].RenderToXML(root, AutoPageNumbers ? (TotalPageNr > 0 ? TotalPageNr : FirstPageNr + 1) + i : (int?)null);
+                _pages[i].RenderToXML(root, AutoPageNumbers ? (TotalPageNr > 0 ? TotalPageNr : FirstPageNr + 1) + i : (int?)null, Options);
         }
 
         /// <summary>

@@ -275,6 +275,7 @@ namespace Veldabex.BizObjects.Tests
         public void TestIsPrintedAsExerciseBookletAndAnswerPattern()
         {
             PrintDataLayer dl = PrintedTest();
+            dl.Test.PrintFooterLeft = PlainMultilingualText.New("Safety office", 1031);
             var rendering = new PrintTestRendering(dl)
             {
                 AppUser = TestData.User(TestData.Mandator(resources: Resources)),
@@ -306,6 +307,8 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("<p class=\"AnswerPatternQuestionParagraph\">PrintQuestionRendering.AnswerText: Call for help</p>", pages[8]);
             for (int page = 4; page <= 10; page++)
                 Assert.Contains("<div class=\"PageNumber\">" + page + "</div>", pages[page]);
+            Assert.Equal(10, Regex.Matches(html, "<div class=\"PageFooterLeft\">Safety office</div>").Count);
+            Assert.DoesNotContain("PageFooterRight", html);
         }
 
         private static string Print(PrintDataLayer dl, string id)
