@@ -106,3 +106,19 @@ BEGIN
 END //
 
 DELIMITER ;
+
+DELIMITER //
+
+-- The target groups (id, title) of the mandator through which a user sees a test in the catalog: those the test's item
+-- is offered to and the user belongs to.
+CREATE PROCEDURE sp_GetTargetGroupsByTest(IN p_test_id CHAR(36), IN p_mandator_id CHAR(36), IN p_user_id INT)
+BEGIN
+  SELECT t.id, t.title
+  FROM tblTargetGroups t
+  JOIN tblItemEduCatalogTargetGroups c ON c.targetGroup_id = t.id AND c.item_id = p_test_id
+  JOIN tblUsersTargetGroups u ON u.targetGroup_id = t.id AND u.UserCn = p_user_id
+  WHERE t.isTempVersion = 0 AND t.mandator_id = p_mandator_id
+  ORDER BY t.title;
+END //
+
+DELIMITER ;
