@@ -4,6 +4,8 @@ using System.Linq;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.ItemBooking.Actions;
 using Veldabex.BizObjects.Mail;
+using Veldabex.BizObjects.Mapper.PrintTemplates;
+using Veldabex.BizObjects.Model.PrintModels;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
@@ -96,10 +98,14 @@ namespace Veldabex.BizObjects.Tests
             Assert.Empty(BOTrainingAgendaPlanning.GetSubjectContentMappingsForMandator(mandator.Id));
         }
 
-        private static (TrainingTitleModel title, TrainingEventModel training, Guid room, Guid trainer) SaveTitleAndEvent(Mandator mandator, AppUser admin, DateTime start)
+        private static (TrainingTitleModel title, TrainingEventModel training, Guid room, Guid trainer) SaveTitleAndEvent(Mandator mandator, AppUser admin, DateTime start,
+            Guid? subject = null, Guid? protocolType = null, int seats = 10, int? maxWaitList = null)
         {
             Sql("INSERT IGNORE INTO tblMailTemplates (id, mandator_id, codekey, category_id) VALUES (UUID(), @m, 'AdminTool.Inhalt.Trainings.TrainingTitle.CREATE', 1)", new { m = mandator.Id });
             var title = new TrainingTitleModel { Title = "First aid", TitleForLearners = "First aid for everyone", CurrentWorkflow = BOTraining.WorkflowType.Pull, Contents = "Resuscitation" };
+            if (subject.HasValue)
+                title.SubjectIds = new List<Guid> { subject.Value };
+            title.ProtocolTypeId = protocolType;
             title.Save(admin);
             Guid location = Guid.NewGuid(), room = Guid.NewGuid();
             Sql("INSERT INTO tblTrainingLocations (id, mandator_id, title) VALUES (@location, @m, 'Head office')", new { location, m = mandator.Id });
@@ -108,11 +114,11 @@ namespace Veldabex.BizObjects.Tests
             var training = new TrainingEventModel
             {
                 TrainingTitleID = title.Id.Value, Title = "First aid in May", TitleForLearners = "First aid", StartDate = start, EndDate = start.AddDays(1).AddHours(7),
-                TrainingLocationID = location, Location = "Head office, 2nd floor", IsPublished = true
+                TrainingLocationID = location, Location = "Head office, 2nd floor", IsPublished = true, MaxWaitList = maxWaitList
             };
             training.Trainers.Add(trainer);
             training.Rooms.Add(room);
-            training.Seats[mandator.Id] = 10;
+            training.Seats[mandator.Id] = seats;
             training.Save(admin);
             return (title, training, room, trainer);
         }
@@ -141,6 +147,39 @@ namespace Veldabex.BizObjects.Tests
 
             // Another event at the same time does not get the booked room.
             Assert.Null(BOTrainingLocations.BookLocationRoomForTraining(room, SaveTitleAndEvent(mandator, admin, start.AddHours(2)).training.Id.Value));
+        }
+
+        [Fact]
+        public void ScheduleOfAnEventIsPrintedFromItsStoredAgenda()
+        {
+            var mandator = NewMandator();
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            var subject = new ObjectModel { Type = BOObjects.ObjectType.TrainingAgendaSubject, Title = "Finance", MandatorId = mandator.Id };
+            subject.Save(admin);
+            var content = new ObjectModel { Type = BOObjects.ObjectType.TrainingAgendaContent, Title = "Balance sheet", MandatorId = mandator.Id };
+            content.Save(admin);
+            Guid? protocolType = null;
+            BOObjects.ChangeObject(BOObjects.ObjectType.ProtocolType, ref protocolType, mandator.Id, "Minutes", null, null, admin, out _);
+            BOProtocolTypes.Create(new ProtocolTypeModel { Id = protocolType.Value }, admin.UserId);
+            var training = SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(40).AddHours(9), subject.Id.Value, protocolType).training;
+
+            var day = training.TrainingEventAgendas[0];
+            Assert.Empty(day.Agenda);
+            day.IsActive = true;
+            day.AddEntry(new TrainingEventModel.TrainingEventAgendaEntry(TrainingEventModel.TrainingEventAgendaEntry.AgendaType.manual)
+                { TopicId = subject.Id, ContentId = content.Id, Target = "Reads a balance sheet", IsScorable = true }, mandator);
+            training.Save(admin);
+
+            var read = new TrainingEventModel { Id = training.Id };
+            read.InitPageData(admin);
+            var print = (SchedulePrintModel)new SchedulePrintMapper(admin).Map(read);
+
+            Assert.Equal(("First aid", "Head office", "Florence Nightingale"), (print.Title, print.TrainingLocationTitle, print.TrainersNames));
+            // The first and the last day of the event take place; the entry is on the first.
+            Assert.Equal(2, print.ScheduleDays.Count);
+            Assert.Empty(print.ScheduleDays[1].AgendaEntries);
+            var entry = Assert.Single(print.ScheduleDays[0].AgendaEntries);
+            Assert.Equal(("Finance", "Balance sheet", "Reads a balance sheet"), (entry.Subject, entry.Content, entry.LearningTarget));
         }
     }
 }
