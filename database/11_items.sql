@@ -112,11 +112,10 @@ BEGIN
   INSERT IGNORE INTO tblUserItemAssignments (user_id, item_id) VALUES (user_id, item_id);
 END //
 
--- 1: the user had no such assignment.
-CREATE PROCEDURE sp_DeleteDirectAssignment(IN user_id INT, IN item_id CHAR(36), OUT RETURN_VALUE INT)
+-- A user without the assignment (one booked through an approval, or waiting) has none to remove.
+CREATE PROCEDURE sp_DeleteDirectAssignment(IN user_id INT, IN item_id CHAR(36))
 BEGIN
   DELETE a FROM tblUserItemAssignments a WHERE a.user_id = user_id AND a.item_id = item_id;
-  SET RETURN_VALUE = IF(ROW_COUNT() > 0, 0, 1);
 END //
 
 CREATE PROCEDURE sp_RegisterUserItemRequest(IN user_id INT, IN item_id CHAR(36), IN mandator_id CHAR(36), IN bookingState INT,

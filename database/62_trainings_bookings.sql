@@ -98,6 +98,12 @@ BEGIN
   RETURN (SELECT COUNT(*) FROM tblTrainingUsers b WHERE b.training_id = training_id AND b.deleted = 0 AND b.statusCode = 'S27_IS_WAITING');
 END //
 
+-- The places left on the training's waiting list.
+CREATE FUNCTION fn_GetTrainingFreeWaitlistSeats(mandator_id CHAR(36), training_id CHAR(36)) RETURNS INT READS SQL DATA
+BEGIN
+  RETURN GREATEST(IFNULL((SELECT t.maxWaitList FROM tblTrainings t WHERE t.id = training_id), 0) - fn_TrainingWaitingCount(training_id), 0);
+END //
+
 -- The user's status on the training: that of the user's booking; without one S83_CLOSED for a closed
 -- or cancelled event, S25_EXPIRED once it has begun, S70_FULL when its seats are taken (S68_HAS_WAITLIST
 -- while its waiting list has room), else S20_BOOKABLE.

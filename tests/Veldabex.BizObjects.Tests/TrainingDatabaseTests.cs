@@ -6,6 +6,8 @@ using Veldabex.BizObjects.ItemBooking.Actions;
 using Veldabex.BizObjects.Mail;
 using Veldabex.BizObjects.Mapper.PrintTemplates;
 using Veldabex.BizObjects.Model.PrintModels;
+using Veldabex.BizObjects.TrainingActions;
+using Veldabex.BizObjects.TrainingActions.Actions;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
@@ -180,6 +182,73 @@ namespace Veldabex.BizObjects.Tests
             Assert.Empty(print.ScheduleDays[1].AgendaEntries);
             var entry = Assert.Single(print.ScheduleDays[0].AgendaEntries);
             Assert.Equal(("Finance", "Balance sheet", "Reads a balance sheet"), (entry.Subject, entry.Content, entry.LearningTarget));
+        }
+
+        /// <summary>Puts the selected users on the waiting list as the given executing user.</summary>
+        private class PutOnWaitlist : TrainingActionAdminPutUserOnWaitlist
+        {
+            public PutOnWaitlist(TrainingActionContext context, IActionExecutingUser user) : base(context) => TrainingActionExecutingUser = user;
+        }
+
+        /// <summary>The context of an action on the users of a training's user list, with their statuses.</summary>
+        private static TrainingActionContext ActionContext(Guid trainingId, Mandator mandator, AppUser admin, TrainingActionContextData data, params int[] users)
+        {
+            var statuses = BOTraining.GetUsersForTrainingForValidation(trainingId, users.ToList(), false).Value;
+            return new TrainingActionContext(trainingId, TrainingActionHelper.ConvertToDataTable(statuses), admin.UserId, admin.LogonName, mandator.Id, data, trainingId)
+            {
+                SkipNotification = true
+            };
+        }
+
+        [Fact]
+        public void LearnersAreApprovedPutOnTheWaitingListCancelledAndBookedThroughTheTrainingActions()
+        {
+            var mandator = NewMandator();
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            var unit = Guid.NewGuid();
+            Sql("INSERT INTO tblOrganisationUnits (id, mandator_id, name) VALUES (@unit, @m, 'Sales')", new { unit, m = mandator.Id });
+            int ada = NewUser(mandator, "ada"), carol = NewUser(mandator, "carol"), dan = NewUser(mandator, "dan");
+            foreach (var user in new[] { ada, carol, dan })
+                Sql("INSERT INTO tblUserOrganisationUnits (user_id, organisationUnit_id) VALUES (@user, @unit)", new { user, unit });
+            var training = SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(20).AddHours(9), seats: 1, maxWaitList: 1).training;
+            Guid trainingId = training.Id.Value;
+            var executing = new TrainingTests.FixedExecutingUser(TestData.User(mandator, Gender.Female, Function.ProcessBookingConfirmPending,
+                Function.AdminTooLTraining_Bookings, Function.ADMINTOOL_INHALTE_TRAININGS_LIST_CANCELPARTICIPATION));
+            var data = new TrainingActionContextData
+            {
+                Title = training.Title, StartDate = training.StartDate, EndDate = training.EndDate, TrainingTitleId = training.TrainingTitleID, OrganizerId = Guid.NewGuid(), MaxWaitList = 1
+            };
+            BOTraining.BookingStatus Status(int user) => BOTrainingAction.GetUserLastTrainingBookingStatus(mandator.Id, trainingId, user);
+
+            // Ada's request is approved while the event has a free seat.
+            var row = BOTraining.Select(mandator.Id, trainingId);
+            int freeSeats = Convert.ToInt32(row["seatCount"]) - Convert.ToInt32(row["bookedUserCount"]);
+            var request = new TrainingItemBookingContext(ada, 1031, trainingId, BookingState.Request, admin, "", "", BOTraining.OvernightOption.NotSpecified, data, null, unit, mandator,
+                null, trainingId);
+            var approval = new TrainingActionAdminBookingApprovals(request, new ItemBookingActionRegistrar(), new TrainingActionRegistrar(), executing, new TrainingMailFactory(), freeSeats)
+                .Execute();
+            Assert.True(approval.Success, approval.Error);
+            Assert.Equal((1, BOTraining.BookingStatus.S30_BOOKED), (freeSeats, Status(ada)));
+
+            // The event is full: the admin puts Carol on its one waiting place, after which it is full for Dan.
+            Assert.Equal(BOTraining.BookingStatus.S68_HAS_WAITLIST, Status(carol));
+            data.TrainingFreeWaitlistSeats = BOTraining.GetTrainingFreeWaitlistSeats(mandator.Id, trainingId);
+            var waiting = new PutOnWaitlist(ActionContext(trainingId, mandator, admin, data, carol), executing).Execute();
+            Assert.True(waiting.Success, waiting.Error);
+            Assert.Equal(new[] { carol }, BOTraining.GetUsersOnWaitlist(trainingId).Value.Select(u => u.UserId));
+            Assert.Equal(BOTraining.BookingStatus.S70_FULL, Status(dan));
+
+            // Ada's booking is cancelled, and the admin books Dan on the seat that became free.
+            var cancel = new TrainingActionAdminCancelBooking(ActionContext(trainingId, mandator, admin, data, ada), executing, new TrainingActionRegistrar(),
+                new ItemBookingActionRegistrar(), new TrainingMailFactory()).Execute();
+            Assert.True(cancel.Success, cancel.Error);
+            Assert.Equal(BOTraining.BookingStatus.S60_CANCELLED, Status(ada));
+            var booking = new TrainingActionAdminBooking(ActionContext(trainingId, mandator, admin, data, dan), executing, new TrainingActionRegistrar(),
+                new ItemBookingActionRegistrar(), new TrainingMailFactory());
+            var booked = booking.Execute();
+            Assert.True(booked.Success, booked.Error);
+            Assert.Equal(new[] { dan }, BOTraining.GetUsersForTrainingActive(mandator.Id, trainingId).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["user_id"])));
+            Assert.Equal(BOTraining.BookingStatus.S27_IS_WAITING, Status(carol));
         }
     }
 }
