@@ -4,6 +4,10 @@ using System.Linq;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.ItemBooking.Actions;
 using Veldabex.BizObjects.Mail;
+using Veldabex.BizObjects.Mapper.PrintTemplates;
+using Veldabex.BizObjects.Model.PrintModels;
+using Veldabex.BizObjects.TrainingActions;
+using Veldabex.BizObjects.TrainingActions.Actions;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
@@ -96,10 +100,14 @@ namespace Veldabex.BizObjects.Tests
             Assert.Empty(BOTrainingAgendaPlanning.GetSubjectContentMappingsForMandator(mandator.Id));
         }
 
-        private static (TrainingTitleModel title, TrainingEventModel training, Guid room, Guid trainer) SaveTitleAndEvent(Mandator mandator, AppUser admin, DateTime start)
+        private static (TrainingTitleModel title, TrainingEventModel training, Guid room, Guid trainer) SaveTitleAndEvent(Mandator mandator, AppUser admin, DateTime start,
+            Guid? subject = null, Guid? protocolType = null, int seats = 10, int? maxWaitList = null)
         {
             Sql("INSERT IGNORE INTO tblMailTemplates (id, mandator_id, codekey, category_id) VALUES (UUID(), @m, 'AdminTool.Inhalt.Trainings.TrainingTitle.CREATE', 1)", new { m = mandator.Id });
             var title = new TrainingTitleModel { Title = "First aid", TitleForLearners = "First aid for everyone", CurrentWorkflow = BOTraining.WorkflowType.Pull, Contents = "Resuscitation" };
+            if (subject.HasValue)
+                title.SubjectIds = new List<Guid> { subject.Value };
+            title.ProtocolTypeId = protocolType;
             title.Save(admin);
             Guid location = Guid.NewGuid(), room = Guid.NewGuid();
             Sql("INSERT INTO tblTrainingLocations (id, mandator_id, title) VALUES (@location, @m, 'Head office')", new { location, m = mandator.Id });
@@ -108,11 +116,11 @@ namespace Veldabex.BizObjects.Tests
             var training = new TrainingEventModel
             {
                 TrainingTitleID = title.Id.Value, Title = "First aid in May", TitleForLearners = "First aid", StartDate = start, EndDate = start.AddDays(1).AddHours(7),
-                TrainingLocationID = location, Location = "Head office, 2nd floor", IsPublished = true
+                TrainingLocationID = location, Location = "Head office, 2nd floor", IsPublished = true, MaxWaitList = maxWaitList
             };
             training.Trainers.Add(trainer);
             training.Rooms.Add(room);
-            training.Seats[mandator.Id] = 10;
+            training.Seats[mandator.Id] = seats;
             training.Save(admin);
             return (title, training, room, trainer);
         }
@@ -141,6 +149,106 @@ namespace Veldabex.BizObjects.Tests
 
             // Another event at the same time does not get the booked room.
             Assert.Null(BOTrainingLocations.BookLocationRoomForTraining(room, SaveTitleAndEvent(mandator, admin, start.AddHours(2)).training.Id.Value));
+        }
+
+        [Fact]
+        public void ScheduleOfAnEventIsPrintedFromItsStoredAgenda()
+        {
+            var mandator = NewMandator();
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            var subject = new ObjectModel { Type = BOObjects.ObjectType.TrainingAgendaSubject, Title = "Finance", MandatorId = mandator.Id };
+            subject.Save(admin);
+            var content = new ObjectModel { Type = BOObjects.ObjectType.TrainingAgendaContent, Title = "Balance sheet", MandatorId = mandator.Id };
+            content.Save(admin);
+            Guid? protocolType = null;
+            BOObjects.ChangeObject(BOObjects.ObjectType.ProtocolType, ref protocolType, mandator.Id, "Minutes", null, null, admin, out _);
+            BOProtocolTypes.Create(new ProtocolTypeModel { Id = protocolType.Value }, admin.UserId);
+            var training = SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(40).AddHours(9), subject.Id.Value, protocolType).training;
+
+            var day = training.TrainingEventAgendas[0];
+            Assert.Empty(day.Agenda);
+            day.IsActive = true;
+            day.AddEntry(new TrainingEventModel.TrainingEventAgendaEntry(TrainingEventModel.TrainingEventAgendaEntry.AgendaType.manual)
+                { TopicId = subject.Id, ContentId = content.Id, Target = "Reads a balance sheet", IsScorable = true }, mandator);
+            training.Save(admin);
+
+            var read = new TrainingEventModel { Id = training.Id };
+            read.InitPageData(admin);
+            var print = (SchedulePrintModel)new SchedulePrintMapper(admin).Map(read);
+
+            Assert.Equal(("First aid", "Head office", "Florence Nightingale"), (print.Title, print.TrainingLocationTitle, print.TrainersNames));
+            // The first and the last day of the event take place; the entry is on the first.
+            Assert.Equal(2, print.ScheduleDays.Count);
+            Assert.Empty(print.ScheduleDays[1].AgendaEntries);
+            var entry = Assert.Single(print.ScheduleDays[0].AgendaEntries);
+            Assert.Equal(("Finance", "Balance sheet", "Reads a balance sheet"), (entry.Subject, entry.Content, entry.LearningTarget));
+        }
+
+        /// <summary>Puts the selected users on the waiting list as the given executing user.</summary>
+        private class PutOnWaitlist : TrainingActionAdminPutUserOnWaitlist
+        {
+            public PutOnWaitlist(TrainingActionContext context, IActionExecutingUser user) : base(context) => TrainingActionExecutingUser = user;
+        }
+
+        /// <summary>The context of an action on the users of a training's user list, with their statuses.</summary>
+        private static TrainingActionContext ActionContext(Guid trainingId, Mandator mandator, AppUser admin, TrainingActionContextData data, params int[] users)
+        {
+            var statuses = BOTraining.GetUsersForTrainingForValidation(trainingId, users.ToList(), false).Value;
+            return new TrainingActionContext(trainingId, TrainingActionHelper.ConvertToDataTable(statuses), admin.UserId, admin.LogonName, mandator.Id, data, trainingId)
+            {
+                SkipNotification = true
+            };
+        }
+
+        [Fact]
+        public void LearnersAreApprovedPutOnTheWaitingListCancelledAndBookedThroughTheTrainingActions()
+        {
+            var mandator = NewMandator();
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            var unit = Guid.NewGuid();
+            Sql("INSERT INTO tblOrganisationUnits (id, mandator_id, name) VALUES (@unit, @m, 'Sales')", new { unit, m = mandator.Id });
+            int ada = NewUser(mandator, "ada"), carol = NewUser(mandator, "carol"), dan = NewUser(mandator, "dan");
+            foreach (var user in new[] { ada, carol, dan })
+                Sql("INSERT INTO tblUserOrganisationUnits (user_id, organisationUnit_id) VALUES (@user, @unit)", new { user, unit });
+            var training = SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(20).AddHours(9), seats: 1, maxWaitList: 1).training;
+            Guid trainingId = training.Id.Value;
+            var executing = new TrainingTests.FixedExecutingUser(TestData.User(mandator, Gender.Female, Function.ProcessBookingConfirmPending,
+                Function.AdminTooLTraining_Bookings, Function.ADMINTOOL_INHALTE_TRAININGS_LIST_CANCELPARTICIPATION));
+            var data = new TrainingActionContextData
+            {
+                Title = training.Title, StartDate = training.StartDate, EndDate = training.EndDate, TrainingTitleId = training.TrainingTitleID, OrganizerId = Guid.NewGuid(), MaxWaitList = 1
+            };
+            BOTraining.BookingStatus Status(int user) => BOTrainingAction.GetUserLastTrainingBookingStatus(mandator.Id, trainingId, user);
+
+            // Ada's request is approved while the event has a free seat.
+            var row = BOTraining.Select(mandator.Id, trainingId);
+            int freeSeats = Convert.ToInt32(row["seatCount"]) - Convert.ToInt32(row["bookedUserCount"]);
+            var request = new TrainingItemBookingContext(ada, 1031, trainingId, BookingState.Request, admin, "", "", BOTraining.OvernightOption.NotSpecified, data, null, unit, mandator,
+                null, trainingId);
+            var approval = new TrainingActionAdminBookingApprovals(request, new ItemBookingActionRegistrar(), new TrainingActionRegistrar(), executing, new TrainingMailFactory(), freeSeats)
+                .Execute();
+            Assert.True(approval.Success, approval.Error);
+            Assert.Equal((1, BOTraining.BookingStatus.S30_BOOKED), (freeSeats, Status(ada)));
+
+            // The event is full: the admin puts Carol on its one waiting place, after which it is full for Dan.
+            Assert.Equal(BOTraining.BookingStatus.S68_HAS_WAITLIST, Status(carol));
+            data.TrainingFreeWaitlistSeats = BOTraining.GetTrainingFreeWaitlistSeats(mandator.Id, trainingId);
+            var waiting = new PutOnWaitlist(ActionContext(trainingId, mandator, admin, data, carol), executing).Execute();
+            Assert.True(waiting.Success, waiting.Error);
+            Assert.Equal(new[] { carol }, BOTraining.GetUsersOnWaitlist(trainingId).Value.Select(u => u.UserId));
+            Assert.Equal(BOTraining.BookingStatus.S70_FULL, Status(dan));
+
+            // Ada's booking is cancelled, and the admin books Dan on the seat that became free.
+            var cancel = new TrainingActionAdminCancelBooking(ActionContext(trainingId, mandator, admin, data, ada), executing, new TrainingActionRegistrar(),
+                new ItemBookingActionRegistrar(), new TrainingMailFactory()).Execute();
+            Assert.True(cancel.Success, cancel.Error);
+            Assert.Equal(BOTraining.BookingStatus.S60_CANCELLED, Status(ada));
+            var booking = new TrainingActionAdminBooking(ActionContext(trainingId, mandator, admin, data, dan), executing, new TrainingActionRegistrar(),
+                new ItemBookingActionRegistrar(), new TrainingMailFactory());
+            var booked = booking.Execute();
+            Assert.True(booked.Success, booked.Error);
+            Assert.Equal(new[] { dan }, BOTraining.GetUsersForTrainingActive(mandator.Id, trainingId).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["user_id"])));
+            Assert.Equal(BOTraining.BookingStatus.S27_IS_WAITING, Status(carol));
         }
     }
 }
