@@ -162,6 +162,55 @@ namespace Veldabex.BizObjects.Tests
         }
     }
 
+    /// <summary>
+    /// A test saved in the database exported with the ids of what it refers to.
+    /// </summary>
+    [Collection("Database")]
+    public class TasTestExportDatabaseTests
+    {
+        [Fact]
+        public void SavedTestIsExportedWithTheCreationIdsOfItsCategoryAndQuestions()
+        {
+            var mandator = DatabaseTests.NewMandator();
+            var author = AppUser.Get(DatabaseTests.NewUser(mandator, "author"), false);
+            var dl = new Veldabex.BizObjects.Tas.DataLayers.DataLayerDb();
+            Question question = TestEngineTests.ChoiceQuestion(out _, out _);
+            question.MandatorId = mandator.Id;
+            dl.SaveQuestion(question, new SerializeOptions(), author.UserId);
+            QuestionCategory category = QuestionCategory.New();
+            category.MandatorId = mandator.Id;
+            category.AddQuestion(question);
+            dl.SaveQuestionCategory(category, new SerializeOptions(), author.UserId);
+            Guid id = BOItems.SaveItem(author.UserId, mandator.Id, null, new Veldabex.Core.DTO.Item { ItemTypeId = (int)Veldabex.Core.Enums.ItemType.Test, Title = "Safety exam" }, null);
+            TasTest test = TasTest.New(Guid.NewGuid());
+            test.Id = id;
+            test.MandatorId = mandator.Id;
+            Authorization.Authorization.SetInitialAuthorizationValues(test, author);
+            TestPart part = TestPart.New();
+            QuestionBlock block = QuestionBlock.New();
+            block.BasePool = QuestionPool.New();
+            block.BasePool.QuestionCategoryId = category.Id;
+            block.BasePool.AddQuestionId(question.Id, QuestionPool.AssignmentMode.Directly);
+            part.QuestionBlocks.Add(block);
+            test.TestParts.Add(part);
+            test.Save(SerializeOptions.Default, author);
+
+            var output = new MemoryStream();
+            new TestImportExport(mandator.Id, author).Export(output, new[] { id.ToString(), id.ToString() });
+            var xml = new XmlDocument();
+            xml.LoadXml(Encoding.UTF8.GetString(output.ToArray()).TrimStart('\uFEFF'));
+
+            XmlElement exported = (XmlElement)xml.SelectSingleNode("/TasTests/Test");
+            Assert.Equal(1, xml.SelectNodes("/TasTests/Test").Count);
+            Assert.Equal(test.CreationId.ToString(), exported.GetAttribute("CreationId"));
+            XmlElement categoryIds = (XmlElement)xml.SelectSingleNode("/TasTests/QuestionCategoryIds/QuestionCategory");
+            Assert.Equal(category.Id.ToString(), categoryIds.GetAttribute("id"));
+            Assert.Equal(category.CreationId.ToString(), categoryIds.GetAttribute("creation_id"));
+            XmlElement questionIds = (XmlElement)xml.SelectSingleNode("/TasTests/QuestionIds/Question");
+            Assert.Equal(question.CreationId.ToString(), questionIds.GetAttribute("creation_id"));
+        }
+    }
+
     public class TasImportTests
     {
         private static QuestionPool CategoryPool(Guid categoryId, bool assigned, params Guid[] questionIds)
