@@ -68,6 +68,8 @@ namespace Veldabex.BizObjects.Tests
         [InlineData(ActionType.USER_PARTICIPATION_TYPE_CHANGE, false, "S60_CANCELLED", false)]
         [InlineData(ActionType.USER_PUT_SELF_TO_WAITINGLIST, false, "S68_HAS_WAITLIST", true)]
         [InlineData(ActionType.USER_PUT_SELF_TO_WAITINGLIST, false, "S20_BOOKABLE", false)]
+        [InlineData(ActionType.USER_SELF_BOOKING, false, "S20_BOOKABLE", true)]
+        [InlineData(ActionType.USER_SELF_BOOKING, false, "S30_BOOKED", false)]
         public void ActionOfTheContextRunsOnlyForUsersInItsStatuses(ActionType actionType, bool microTraining, string statusCode, bool allowed)
         {
             var data = Open();
@@ -83,7 +85,7 @@ namespace Veldabex.BizObjects.Tests
         [Fact]
         public void ContextHasNoActionForATypeNoTrainingActionCarriesOut()
         {
-            Assert.Null(Context(Open(), (7, "S20_BOOKABLE")).TrainingActionByActionType(ActionType.USER_SELF_BOOKING));
+            Assert.Null(Context(Open(), (7, "S20_BOOKABLE")).TrainingActionByActionType(ActionType.NOTE));
         }
 
         [Theory]
@@ -195,9 +197,11 @@ namespace Veldabex.BizObjects.Tests
             Assert.Throws<NotImplementedException>(() => factory.CreateAction(context, BOUserItemBookings.ActionType.CURRICULUM_BOOKING));
         }
 
+        /// <summary>A micro training of a curriculum: not booked, finished on its status date.</summary>
         private static TrainingActionContext CurriculumCourse(int startsInDays, DateTime? statusDate)
         {
             var data = Open();
+            data.IsMicroTraining = true;
             data.StartDate = DateTime.Now.AddDays(startsInDays);
             data.EndDate = data.StartDate.Value.AddHours(8);
             var course = Context(data, (7, "S90_PARTICIPATED"));

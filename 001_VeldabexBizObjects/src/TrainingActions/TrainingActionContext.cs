@@ -85,6 +85,9 @@ namespace Veldabex.BizObjects.TrainingActions
                     return new TrainingActionUserDeleteSelfFromWaitingList(this);
                 case BOTrainingAction.ActionType.USER_PUT_SELF_TO_WAITINGLIST:
                     return new TrainingActionUserPutSelfOnWaitlist(this);
+                case BOTrainingAction.ActionType.USER_SELF_BOOKING:
+                    // A micro training has no seats to book: its learners take part without a booking.
+                    return TrainingData != null && TrainingData.IsMicroTraining ? null : new TrainingActionUserSelfBooking(this);
                 case BOTrainingAction.ActionType.USER_CANCEL_SELF_BOOKING:
                     return new TrainingActionUserCancelSelfBooking(this);
                 case BOTrainingAction.ActionType.USER_CONFIRM_INVITATION:
