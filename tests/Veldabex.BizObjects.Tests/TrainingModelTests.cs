@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Linq;
 using Veldabex.BizObjects.Mapper.PrintTemplates;
 using Veldabex.BizObjects.Model.PrintModels;
 using Veldabex.BizObjects.VirtualClassRoom;
@@ -38,6 +40,32 @@ namespace Veldabex.BizObjects.Tests
                 Assert.Equal(string.Format(expected, Start.ToShortDateString(), Start.ToShortTimeString(), End.ToShortTimeString()), booking.Title);
                 Assert.False(string.IsNullOrEmpty(training.VirtualSessionCode));
             }
+        }
+
+        [Theory]
+        [InlineData("Push", false, 0, null, null, "MaxParticipantsMandatory")]
+        [InlineData("Pull", false, 0, "2030-05-13", null, "CompareLatestBookingEndDate")]
+        [InlineData("Pull", false, 0, null, "2030-05-12 10:00", "CustomLatestCancellation")]
+        [InlineData("Pull", true, -3000, null, null, "BookingInThePast")]
+        [InlineData("Push", false, 0, "2030-05-01", "2030-05-10", null)]
+        public void NewTrainingEventIsValidated(string workflow, bool isVirtual, int startShiftDays, string latestBooking, string latestCancellation, string expectedError)
+        {
+            var keys = new[] { "MaxParticipantsMandatory", "CompareLatestBookingEndDate", "CustomLatestCancellation" };
+            var resources = new Dictionary<string, string> { { "AdminTool.VirtualClassroom.Error.BookingInThePast", "BookingInThePast" } };
+            foreach (var key in keys)
+                resources["AdminTool.Inhalt.Trainings.AdminTrainingEventEdit.Validation." + key] = key;
+            var training = new TrainingEventModel
+            {
+                Title = "Sales", IsVirtual = isVirtual, StartDate = Start.AddDays(startShiftDays), EndDate = End,
+                CurrentWorkflow = (BOTraining.WorkflowType)Enum.Parse(typeof(BOTraining.WorkflowType), workflow),
+                LatestBookingDate = latestBooking, LatestCancellation = latestCancellation
+            };
+            if (expectedError == null)
+                training.Seats[Guid.Empty] = 12;
+
+            var errors = training.Validate(new ValidationContext(training), TestData.User(TestData.Mandator(resources: resources))).Select(error => error.ErrorMessage);
+
+            Assert.Equal(expectedError == null ? new string[0] : new[] { expectedError }, errors);
         }
 
         [Fact]
