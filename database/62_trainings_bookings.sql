@@ -311,6 +311,15 @@ BEGIN
   DROP TEMPORARY TABLE trainingSeats;
 END //
 
+-- The training titles among the items of the module's main version (its tabs), in their order.
+CREATE PROCEDURE sp_GetTrainingTitleTabsForXtcModule(IN module_id CHAR(36))
+BEGIN
+  SELECT mi.item_id AS trainingTitle_id FROM tblModuleItems mi JOIN tblTrainingTitles tt ON tt.id = mi.item_id
+  WHERE mi.module_id = module_id AND mi.isTempVersion = 0
+    AND mi.version = (SELECT MAX(v.version) FROM tblModuleItems v WHERE v.module_id = module_id AND v.isTempVersion = 0)
+  ORDER BY mi.sortOrder;
+END //
+
 CREATE PROCEDURE sp_SetTrainingTitleUserReservationStatus(IN trainingTitleId CHAR(36))
 BEGIN
   INSERT IGNORE INTO tblTrainingTitleUserReservations (trainingTitle_id, user_id)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Veldabex.BizObjects.ItemBooking;
 using Veldabex.BizObjects.ItemBooking.Actions;
+using Veldabex.BizObjects.ItemBooking.Context;
 using Veldabex.BizObjects.Mail;
 using Veldabex.BizObjects.Mapper.PrintTemplates;
 using Veldabex.BizObjects.Model.PrintModels;
@@ -249,6 +250,36 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(booked.Success, booked.Error);
             Assert.Equal(new[] { dan }, BOTraining.GetUsersForTrainingActive(mandator.Id, trainingId).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r["user_id"])));
             Assert.Equal(BOTraining.BookingStatus.S27_IS_WAITING, Status(carol));
+        }
+
+        [Fact]
+        public void CurriculumOfTrainingTitlesIsBookedAndCancelledThroughTheItemBookingActions()
+        {
+            var mandator = NewMandator();
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            int learner = NewUser(mandator, "learner");
+            var unit = Guid.NewGuid();
+            Sql("INSERT INTO tblOrganisationUnits (id, mandator_id, name) VALUES (@unit, @m, 'Sales')", new { unit, m = mandator.Id });
+            Sql("INSERT INTO tblUserOrganisationUnits (user_id, organisationUnit_id) VALUES (@learner, @unit)", new { learner, unit });
+            var events = new[] { SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(20).AddHours(9)).training, SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(30).AddHours(9)).training };
+            var module = Guid.NewGuid();
+            Sql("INSERT INTO tblModules (id, mandator_id, title) VALUES (@module, @m, 'Leadership')", new { module, m = mandator.Id });
+            Sql("INSERT INTO tblModuleItems (module_id, item_id, sortOrder) VALUES (@module, @first, 0), (@module, @second, 1)",
+                new { module, first = events[0].TrainingTitleID, second = events[1].TrainingTitleID });
+            var executing = new TrainingTests.FixedExecutingUser(TestData.User(mandator, Gender.Female, Function.AdminTooLTraining_Bookings));
+            List<TrainingActionContext> Contexts() => events.Select(t => ActionContext(t.Id.Value, mandator, admin, new TrainingActionContextData
+            {
+                Title = t.Title, StartDate = t.StartDate, EndDate = t.EndDate, TrainingTitleId = t.TrainingTitleID, OrganizerId = Guid.NewGuid()
+            }, learner)).ToList();
+            foreach (var context in Contexts())
+                Assert.True(new TrainingActionAdminBooking(context, executing, new TrainingActionRegistrar(), new ItemBookingActionRegistrar(), new TrainingMailFactory()).Execute().Success);
+
+            var booking = new CurriculumBookingDirectAction(new CurriculumBookingContext(Contexts(), learner, 1031, module, BookingState.Request, mandator.Id, admin.UserId, admin.LogonName),
+                new ItemBookingActionRegistrar());
+            Assert.True(booking.CanExecute);
+            Assert.True(booking.Execute().Success);
+            Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM tblUserItemAssignments WHERE user_id = @learner AND item_id = @module", new { learner, module }));
+            Assert.True(BOTraining.IsUserBookedOnTrainingTitle(mandator.Id, events[1].TrainingTitleID, learner));
         }
     }
 }
