@@ -7,6 +7,7 @@ using Veldabex.BizObjects.ItemBooking.Context;
 using Veldabex.BizObjects.Mail;
 using Veldabex.BizObjects.Mapper.PrintTemplates;
 using Veldabex.BizObjects.Model.PrintModels;
+using Veldabex.BizObjects.MsTeams;
 using Veldabex.BizObjects.TrainingActions;
 using Veldabex.BizObjects.TrainingActions.Actions;
 using Veldabex.BizObjects.Model.AdminTool.ContentManagement;
@@ -280,6 +281,51 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(booking.Execute().Success);
             Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM tblUserItemAssignments WHERE user_id = @learner AND item_id = @module", new { learner, module }));
             Assert.True(BOTraining.IsUserBookedOnTrainingTitle(mandator.Id, events[1].TrainingTitleID, learner));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task AttendanceReportIsReadFromTheMeetingOfTheEventsBookedLearners()
+        {
+            var tenant = new Microsoft.Graph.InMemoryTenant($"https://graph.test/{Guid.NewGuid():N}/v1.0");
+            var technical = tenant.AddUser(new Microsoft.Graph.User { DisplayName = "Teams", UserPrincipalName = "teams@acme.test" });
+            tenant.AddUser(new Microsoft.Graph.User { DisplayName = "Ada", UserPrincipalName = "ada@acme.test" });
+            var values = new Dictionary<string, string>
+            {
+                ["AdminTool.MSTeams.GraphBaseUrl"] = tenant.BaseUrl, ["AdminTool.MSTeams.TenantId"] = tenant.TenantId,
+                ["AdminTool.MSTeams.ClientId"] = "veldabex-app", ["AdminTool.MSTeams.TechnicalUserId"] = technical.Id
+            };
+            var settings = new Veldabex.BizObjects.Configuration.MSTeamsSettings(key => values.TryGetValue(key, out var value) ? value : null);
+            var mandator = NewMandator();
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            int ada = NewUser(mandator, "ada"), bob = NewUser(mandator, "bob");
+            var unit = Guid.NewGuid();
+            Sql("INSERT INTO tblOrganisationUnits (id, mandator_id, name) VALUES (@unit, @m, 'Sales')", new { unit, m = mandator.Id });
+            foreach (var (user, login) in new[] { (ada, "ada"), (bob, "bob") })
+            {
+                Sql("INSERT INTO tblUserOrganisationUnits (user_id, organisationUnit_id) VALUES (@user, @unit)", new { user, unit });
+                Sql("INSERT INTO tblUsersContacts (user_id, contactType_id, email) VALUES (@user, 1, @email)", new { user, email = login + "@acme.test" });
+            }
+            var training = SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(20).AddHours(9)).training;
+            var data = new TrainingActionContextData { Title = training.Title, StartDate = training.StartDate, EndDate = training.EndDate, OrganizerId = Guid.NewGuid() };
+            var executing = new TrainingTests.FixedExecutingUser(TestData.User(mandator, Gender.Female, Function.AdminTooLTraining_Bookings));
+
+            // Ada is booked; Bob only waits, so he is no attendee of the event's meeting. (Its external trainer has no
+            // Azure AD account to present with, so the meeting is made without.)
+            Assert.True(new TrainingActionAdminBooking(ActionContext(training.Id.Value, mandator, admin, data, ada), executing, new TrainingActionRegistrar(),
+                new ItemBookingActionRegistrar(), new TrainingMailFactory()).Execute().Success);
+            BOTrainingAction.RegisterTrainingAction(bob, admin.UserId, BOTrainingAction.ActionType.WAIT, training.Id.Value, null, null, false, null, null);
+            training.Trainers.Clear();
+            string joinUrl = await OnlineMeetingManager.CreateOnlineMeeting(settings, training);
+            var meeting = Assert.Single(tenant.Meetings(technical.Id));
+            Assert.Equal(new[] { "ada@acme.test" }, meeting.Participants.Attendees.Select(a => a.Upn));
+
+            tenant.AddAttendanceReport(meeting.Id, new Microsoft.Graph.MeetingAttendanceReport { TotalParticipantCount = 0 }, new Microsoft.Graph.AttendanceRecord[0]);
+            tenant.AddAttendanceReport(meeting.Id, new Microsoft.Graph.MeetingAttendanceReport { TotalParticipantCount = 1 },
+                new[] { new Microsoft.Graph.AttendanceRecord { EmailAddress = "ada@acme.test", TotalAttendanceInSeconds = 3000 } });
+            var report = await OnlineMeetingManager.GetVeldabexAttendanceReport(settings, joinUrl);
+            Assert.True(report.Success);
+            Assert.Equal(1, report.Value.meetingAttendanceReport.TotalParticipantCount);
+            Assert.Equal(("ada@acme.test", (int?)3000), (Assert.Single(report.Value.attendanceRecords).EmailAddress, Assert.Single(report.Value.attendanceRecords).TotalAttendanceInSeconds));
         }
     }
 }
