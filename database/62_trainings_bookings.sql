@@ -320,6 +320,24 @@ BEGIN
   ORDER BY mi.sortOrder;
 END //
 
+-- The user's session code in the virtual classroom booking of the training.
+CREATE PROCEDURE sp_GetTrainingEventUserSessionCode(IN user_id INT, IN training_id CHAR(36))
+BEGIN
+  SELECT b.viteroSessionCode FROM tblTrainingUsers b WHERE b.training_id = training_id AND b.user_id = user_id AND b.deleted = 0
+  ORDER BY b.actionTime DESC LIMIT 1;
+END //
+
+-- The expectations that the users holding a seat or waiting on the training gave with their latest booking action.
+CREATE PROCEDURE sp_GetTrainingUsersExpectations(IN training_id CHAR(36))
+BEGIN
+  SELECT b.user_id, u.descUserCn, u.lastname, u.firstname, b.statusCode,
+    (SELECT a.expectations FROM tblTrainingActions a WHERE a.training_id = b.training_id AND a.user_id = b.user_id AND a.expectations IS NOT NULL
+      ORDER BY a.actionTime DESC LIMIT 1) AS expectations
+  FROM tblTrainingUsers b JOIN tblUsers u ON u.user_id = b.user_id
+  WHERE b.training_id = training_id AND b.deleted = 0 AND (fn_TrainingStatusTakesSeat(b.statusCode) OR b.statusCode = 'S27_IS_WAITING')
+  ORDER BY u.lastname, u.firstname;
+END //
+
 CREATE PROCEDURE sp_SetTrainingTitleUserReservationStatus(IN trainingTitleId CHAR(36))
 BEGIN
   INSERT IGNORE INTO tblTrainingTitleUserReservations (trainingTitle_id, user_id)
