@@ -45,11 +45,8 @@ CREATE TABLE IF NOT EXISTS tblUserTrainingStatus (
   PRIMARY KEY (user_id, training_id)
 );
 
-CREATE TABLE IF NOT EXISTS tblUsersTargetGroups (
-  UserCn INT NOT NULL,
-  targetGroup_id INT NOT NULL,
-  PRIMARY KEY (UserCn, targetGroup_id)
-);
+-- The memberships of tblTargetGroupUsers under the names that the rule and chat queries use.
+CREATE VIEW tblUsersTargetGroups AS SELECT user_id AS UserCn, targetGroup_id FROM tblTargetGroupUsers;
 
 CREATE TABLE IF NOT EXISTS tblChats (
   object_id CHAR(36) NOT NULL PRIMARY KEY,
