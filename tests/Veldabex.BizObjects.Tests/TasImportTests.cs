@@ -53,7 +53,7 @@ namespace Veldabex.BizObjects.Tests
             return text.ToString();
         }
 
-        private static string Package(int fileVersion, Question question, Guid seminarId)
+        internal static string Package(int fileVersion, Question question, Guid seminarId)
         {
             Guid treeId = Guid.NewGuid();
             string seminarName = Xml(w => PlainMultilingualText.New("Brandschutz", 1031).ToXml(w, SerializeOptions.Default));
@@ -74,7 +74,7 @@ namespace Veldabex.BizObjects.Tests
                 "</Structure></Package></Synchronisation></Veldabex>";
         }
 
-        private static string WriteFile(string content, bool zipped)
+        internal static string WriteFile(string content, bool zipped)
         {
             string path = Path.Combine(Path.GetTempPath(), "veldabex-sync-" + Guid.NewGuid().ToString("N") + (zipped ? ".zip" : ".xml"));
             byte[] data = Encoding.UTF8.GetBytes(content);

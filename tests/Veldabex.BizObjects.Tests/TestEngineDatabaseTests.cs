@@ -223,6 +223,37 @@ namespace Veldabex.BizObjects.Tests
             Assert.False(poll.SummaryThreshold.HasValue);
         }
 
+        [Fact]
+        public void QuestionSyncPackageIsImportedIntoTheMandatorsQuestionTree()
+        {
+            var mandator = NewMandator();
+            int author = NewUser(mandator, "author");
+            Question question = TestEngineTests.ChoiceQuestion(out _, out _);
+            question.Name = PlainMultilingualText.New("Fluchtwege", 1031);
+            Guid seminarId = Guid.NewGuid();
+            string path = TasImportDatabaseTests.WriteFile(TasImportDatabaseTests.Package(2, question, seminarId), true);
+            try
+            {
+                var import = new QuestionsImport(mandator.Id, author, "author", 1031, "import", false);
+                Assert.NotNull(import.ImportFromFile(path));
+                Assert.True(import.ApplyImportedToDatalayer(new DataLayerDb(), null));
+            }
+            finally
+            {
+                System.IO.File.Delete(path);
+            }
+
+            var dl = new DataLayerDb();
+            QuestionCategory tree = dl.GetSpecialQuestionCategory(mandator.Id, QuestionCategory.QuestionCategorySpecialPurpose.QuestionTree, author);
+            var seminar = (QuestionCategorySeminar)Assert.Single(tree.Children);
+            Assert.Equal("BS-1", seminar.CatalogName);
+            Assert.Equal("Brandschutz", seminar.Name.GetText(1031));
+            Question imported = dl.GetQuestion(Assert.Single(seminar.QuestionIds), SerializeOptions.NoCache);
+            Assert.Equal("Fluchtwege", imported.Name.GetText(1031));
+            Assert.Equal(mandator.Id, imported.MandatorId);
+            Assert.Equal(imported.Id, dl.GetQuestionIdByCreationId(mandator.Id, question.CreationId));
+        }
+
         /// <summary>The answer part of the question's choice that is right (or wrong).</summary>
         private static Guid AnswerPart(Question question, bool right)
         {
