@@ -13,6 +13,7 @@ using QuestionBlock = Veldabex.BizObjects.Tas.Tests.QuestionBlock;
 using QuestionPool = Veldabex.BizObjects.Tas.Tests.QuestionPool;
 using TasTest = Veldabex.BizObjects.Tas.Tests.Test;
 using TestGrade = Veldabex.BizObjects.Tas.Tests.TestGrade;
+using TestImportExport = Veldabex.BizObjects.Tas.Tests.TestImportExport;
 using TestPart = Veldabex.BizObjects.Tas.Tests.TestPart;
 using TestSession = Veldabex.BizObjects.Tas.Tests.TestSession;
 using TestSessionQuestion = Veldabex.BizObjects.Tas.Tests.TestSessionQuestion;
@@ -49,6 +50,14 @@ namespace Veldabex.BizObjects.Tests
         /// </summary>
         private static TasTest SaveExam(DataLayerDb dl, Mandator mandator, AppUser author, TasTest.TestMode mode, params Question[] questions)
         {
+            return SaveExam(dl, mandator, author, mode, false, questions);
+        }
+
+        /// <summary>
+        /// With categoryBelowRoot the block's pool is the root of a pool for the category, as the question tree gives it.
+        /// </summary>
+        private static TasTest SaveExam(DataLayerDb dl, Mandator mandator, AppUser author, TasTest.TestMode mode, bool categoryBelowRoot, params Question[] questions)
+        {
             QuestionCategory category = QuestionCategory.New();
             category.MandatorId = mandator.Id;
             category.Name = Text("Safety");
@@ -71,10 +80,16 @@ namespace Veldabex.BizObjects.Tests
             TestPart part = TestPart.New();
             part.TimeLimit = 600;
             QuestionBlock block = QuestionBlock.New();
-            block.BasePool = QuestionPool.New();
-            block.BasePool.QuestionCategoryId = category.Id;
+            QuestionPool pool = QuestionPool.New();
+            pool.QuestionCategoryId = category.Id;
             foreach (Question q in questions)
-                block.BasePool.AddQuestionId(q.Id, QuestionPool.AssignmentMode.Directly);
+                pool.AddQuestionId(q.Id, QuestionPool.AssignmentMode.Directly);
+            block.BasePool = pool;
+            if (categoryBelowRoot)
+            {
+                block.BasePool = QuestionPool.New();
+                block.BasePool.AddChildPool(pool);
+            }
             part.QuestionBlocks.Add(block);
             test.TestParts.Add(part);
             test.Save(SerializeOptions.Default, author);
@@ -252,6 +267,51 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal("Fluchtwege", imported.Name.GetText(1031));
             Assert.Equal(mandator.Id, imported.MandatorId);
             Assert.Equal(imported.Id, dl.GetQuestionIdByCreationId(mandator.Id, question.CreationId));
+        }
+
+        [Fact]
+        public void TestExportedToXmlIsImportedIntoAnotherMandatorWithItsQuestionsThere()
+        {
+            var source = NewMandator();
+            var author = AppUser.Get(NewUser(source, "author"), false);
+            var dl = new DataLayerDb();
+            Question first = SaveQuestion(dl, source, author.UserId, "Fire exits", out _);
+            Question second = SaveQuestion(dl, source, author.UserId, "First aid", out _);
+            TasTest exam = SaveExam(dl, source, author, TasTest.TestMode.Exam, true, first, second);
+            var xml = new System.IO.MemoryStream();
+            new TestImportExport(source.Id, author).Export(xml, new[] { exam.Id.Value.ToString() });
+
+            // The other mandator holds the same questions and category (by their creation ids).
+            var target = NewMandator();
+            var importer = AppUser.Get(NewUser(target, "importer"), false);
+            Guid categoryId = exam.TestParts[0].QuestionBlocks[0].BasePool.QuestionPools[0].QuestionCategoryId;
+            QuestionCategory category = QuestionCategory.New(dl.GetQuestionCategory(categoryId).CreationId);
+            category.MandatorId = target.Id;
+            category.Name = Text("Safety");
+            var copies = new[] { first, second }.Select(q =>
+            {
+                Question copy = (Question)dl.GetQuestion(q.Id, SerializeOptions.NoCache).Clone();
+                copy.Id = Guid.NewGuid();
+                copy.MandatorId = target.Id;
+                dl.SaveQuestion(copy, new SerializeOptions(), importer.UserId);
+                category.AddQuestion(copy);
+                return copy.Id;
+            }).ToArray();
+            dl.SaveQuestionCategory(category, new SerializeOptions(), importer.UserId);
+
+            Assert.True(new TestImportExport(target.Id, importer).Import(new System.IO.MemoryStream(xml.ToArray())));
+            Guid? importedId = dl.GetTestIdByCreationId(target.Id, exam.CreationId);
+            Assert.NotEqual(exam.Id, importedId);
+            TasTest imported = dl.GetTestByUser(importedId.Value, SerializeOptions.NoCache, importer);
+            Assert.Equal(target.Id, imported.MandatorId);
+            Assert.Equal(new[] { "failed", "passed" }, imported.Grades.Select(g => g.Name.GetText(1031)));
+            QuestionPool pool = Assert.Single(Assert.Single(Assert.Single(imported.TestParts).QuestionBlocks).BasePool.QuestionPools);
+            Assert.Equal(category.Id, pool.QuestionCategoryId);
+            Assert.Equal(copies.OrderBy(i => i), pool.GetQuestionIdsByMode(QuestionPool.AssignmentMode.Directly).OrderBy(i => i));
+
+            // Imported again, the test is updated in place.
+            Assert.True(new TestImportExport(target.Id, importer).Import(new System.IO.MemoryStream(xml.ToArray())));
+            Assert.Equal(importedId, dl.GetTestIdByCreationId(target.Id, exam.CreationId));
         }
 
         /// <summary>The answer part of the question's choice that is right (or wrong).</summary>
