@@ -284,6 +284,36 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Fact]
+        public void SeatsOfAUnitOrOfItsParentUnitMustCoverTheUnitsBookedLearners()
+        {
+            var mandator = NewMandator();
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            Guid company = Guid.NewGuid(), sales = Guid.NewGuid();
+            Sql("INSERT INTO tblOrganisationUnits (id, mandator_id, parent_id, name) VALUES (@company, @m, NULL, 'Company'), (@sales, @m, @company, 'Sales')",
+                new { company, sales, m = mandator.Id });
+            var training = SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(20).AddHours(9)).training;
+            var executing = new TrainingTests.FixedExecutingUser(TestData.User(mandator, Gender.Female, Function.AdminTooLTraining_Bookings));
+            var data = new TrainingActionContextData { Title = training.Title, StartDate = training.StartDate, EndDate = training.EndDate, OrganizerId = Guid.NewGuid() };
+            foreach (var login in new[] { "ada", "bob" })
+            {
+                int user = NewUser(mandator, login);
+                Sql("INSERT INTO tblUserOrganisationUnits (user_id, organisationUnit_id) VALUES (@user, @sales)", new { user, sales });
+                Assert.True(new TrainingActionAdminBooking(ActionContext(training.Id.Value, mandator, admin, data, user), executing, new TrainingActionRegistrar(),
+                    new ItemBookingActionRegistrar(), new TrainingMailFactory()).Execute().Success);
+            }
+            List<string> Errors(Guid unit, int seats)
+            {
+                training.Seats.Clear();
+                training.Seats[unit] = seats;
+                return training.ValidateSeatCounts(new System.ComponentModel.DataAnnotations.ValidationContext(training), admin, false).Select(r => r.ErrorMessage).ToList();
+            }
+
+            Assert.Equal(new[] { "AdminTool.Inhalt.Trainings.AdminTrainingEventEdit.Validation.MaxParticipantsValue" }, Errors(sales, 1));
+            Assert.Empty(Errors(sales, 2));
+            Assert.Empty(Errors(company, 2));
+        }
+
+        [Fact]
         public async System.Threading.Tasks.Task AttendanceReportIsReadFromTheMeetingOfTheEventsBookedLearners()
         {
             var tenant = new Microsoft.Graph.InMemoryTenant($"https://graph.test/{Guid.NewGuid():N}/v1.0");
