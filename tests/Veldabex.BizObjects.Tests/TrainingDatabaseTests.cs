@@ -154,7 +154,7 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Fact]
-        public void ScheduleOfAnEventIsPrintedFromItsStoredAgenda()
+        public void ScheduleAndActivityDescriptionOfAnEventArePrintedFromItsStoredAgenda()
         {
             var mandator = NewMandator();
             var admin = AppUser.Get(NewUser(mandator, "admin"), false);
@@ -184,6 +184,12 @@ namespace Veldabex.BizObjects.Tests
             Assert.Empty(print.ScheduleDays[1].AgendaEntries);
             var entry = Assert.Single(print.ScheduleDays[0].AgendaEntries);
             Assert.Equal(("Finance", "Balance sheet", "Reads a balance sheet"), (entry.Subject, entry.Content, entry.LearningTarget));
+
+            var activity = (TrainingEventPrintModel)new ActivityDescriptionPrintMapper(admin).Map(read);
+            Assert.Equal(("First aid", "Head office", "Florence Nightingale"), (activity.Title, activity.TrainingLocationTitle, activity.TrainersNames));
+            Assert.Equal(2, activity.AgendaDays.Count);
+            var item = activity.AgendaDays[0].AgendaItems.First();
+            Assert.Equal(("Finance", "Balance sheet", "Reads a balance sheet"), (item.Topic, item.Content, item.Target));
         }
 
         /// <summary>Puts the selected users on the waiting list as the given executing user.</summary>
