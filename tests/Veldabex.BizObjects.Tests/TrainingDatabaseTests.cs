@@ -319,6 +319,30 @@ namespace Veldabex.BizObjects.Tests
             Assert.Empty(Errors(company, 2));
         }
 
+        [Theory]
+        [InlineData("video")]
+        public void InfoTabOfEachTrainingAndVideoLoaderKindIsLoadedForAnItem(string kind)
+        {
+            var mandator = NewMandator();
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            var learner = AppUser.Get(NewUser(mandator, "learner"), false);
+            switch (kind)
+            {
+                case "video":
+                    Guid video = SaveItem(mandator, admin.UserId, "Evacuation");
+                    Sql("INSERT INTO tblVideos (id, version, mandator_id, fileName, learningObjective, threSholdPercentage, durationSeconds) VALUES (@video, 1, @m, 'exit.mp4', 'Find the exit', 80, 600)",
+                        new { video, m = mandator.Id });
+                    Sql("INSERT INTO tblUserItemStatus (id, user_id, item_id, score) VALUES (UUID(), @user, @video, 50)", new { user = learner.UserId, video });
+                    var tab = new Veldabex.Web.UI.ViewModel.Tabs.DetailVideoInfoTab.Properties();
+                    Veldabex.BizObjects.ViewModelManager.LoadDetailVideoInfoProperties.Load(video, null, learner, tab);
+                    Assert.Equal(("Find the exit", 80, 50d, "5:00"), (tab.LearningObjective.Value, tab.ThresholdPercentage.Value, tab.CurrentStatusPercentage.Value, tab.VideoSeenTime.Value));
+                    var unseen = new Veldabex.Web.UI.ViewModel.Tabs.DetailVideoInfoTab.Properties();
+                    Veldabex.BizObjects.ViewModelManager.LoadDetailVideoInfoProperties.Load(video, null, admin, unseen);
+                    Assert.False(unseen.CurrentStatusPercentage.HasValue);
+                    break;
+            }
+        }
+
         [Fact]
         public async System.Threading.Tasks.Task AttendanceReportIsReadFromTheMeetingOfTheEventsBookedLearners()
         {

@@ -1,0 +1,20 @@
+-- The info tabs of training events, training titles and videos.
+
+-- What the video's info tab shows beside its file.
+ALTER TABLE tblVideos ADD COLUMN learningObjective LONGTEXT NULL, ADD COLUMN threSholdPercentage INT NULL, ADD COLUMN durationSeconds INT NOT NULL DEFAULT 0;
+
+DELIMITER //
+
+-- The video data of the version (else the current one) with how far the user has watched it: the score
+-- (percent) of the user's latest status in the item, NULL where the user has not started it.
+CREATE PROCEDURE sp_GetVideoWithUser(IN item_id CHAR(36), IN version INT, IN user_id INT)
+BEGIN
+  SELECT v.id, v.mandator_id, v.version, v.folderName, v.fileName, v.learningObjective, v.threSholdPercentage, v.durationSeconds,
+    (SELECT CAST(s.score AS DOUBLE) FROM tblUserItemStatus s WHERE s.item_id = v.id AND s.user_id = user_id AND s.preDeleted IS NULL
+     ORDER BY s.startDate DESC LIMIT 1) AS currentStatusPercentage
+  FROM tblVideos v
+  WHERE v.id = item_id AND v.isTempVersion = 0
+    AND v.version = IFNULL(version, (SELECT MAX(c.version) FROM tblVideos c WHERE c.id = item_id AND c.isTempVersion = 0));
+END //
+
+DELIMITER ;
