@@ -146,7 +146,9 @@ BEGIN
       WHERE s.training_id = t.id OR (s.training_id IS NULL AND s.trainingTitle_id = t.trainingTitle_id)) AS multiAssignment,
     EXISTS(SELECT 1 FROM tblTrainingUserOvernights n WHERE n.training_id = t.id) AS hasOvernightInformation,
     IF(user_id IS NULL, NULL, fn_GetTrainingStatusCodeForUser(IFNULL(mandator_id, t.mandator_id), t.id, user_id)) AS trainingStatusCode,
-    tt.educationTime AS availableEducationTimeFromTitle
+    tt.educationTime AS availableEducationTimeFromTitle,
+    (SELECT i.tag FROM tblItems i WHERE i.id = t.id AND i.isTempVersion = 0 ORDER BY i.version DESC LIMIT 1) AS tag,
+    (SELECT IFNULL(o.titleForLearners, o.title) FROM tblObjects o WHERE o.id = t.mainFocus_id AND o.isTempVersion = 0 ORDER BY o.version DESC LIMIT 1) AS mainFocusTitle
   FROM tblTrainings t LEFT JOIN tblTrainingLocations l ON l.id = t.trainingLocation_id LEFT JOIN tblTrainingTitles tt ON tt.id = t.trainingTitle_id
   WHERE t.id = training_id AND t.deleted IS NULL;
 END //
@@ -156,10 +158,10 @@ BEGIN
   CALL sp_GetTraining(mandator_id, training_id, NULL, NULL);
 END //
 
--- The title's row with its item's availability in the education catalog.
+-- The title's row with its item's availability in the education catalog and the texts kept on its item.
 CREATE PROCEDURE sp_GetTrainingTitle(IN trainingTitle_id CHAR(36), IN version INT)
 BEGIN
-  SELECT tt.*, i.isAvailableForEduCatalog
+  SELECT tt.*, i.isAvailableForEduCatalog, i.cancellationPolicy, i.requirements, i.trainerInfo, i.tag
   FROM tblTrainingTitles tt
     LEFT JOIN tblItems i ON i.id = tt.id AND i.isTempVersion = 0 AND i.version = (SELECT MAX(v.version) FROM tblItems v WHERE v.id = tt.id AND v.isTempVersion = 0)
   WHERE tt.id = trainingTitle_id;

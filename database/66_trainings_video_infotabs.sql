@@ -17,4 +17,19 @@ BEGIN
     AND v.version = IFNULL(version, (SELECT MAX(c.version) FROM tblVideos c WHERE c.id = item_id AND c.isTempVersion = 0));
 END //
 
+-- The event's agenda as its date-and-location tab reads it: one row per entry of its agenda days (a day without
+-- entries gives one row without duration), each with the event's dates and location, the day's number counted
+-- from the event's first day, its start time on the event's first date and whether it takes place; an event
+-- without agenda gives one row of its dates and location.
+CREATE PROCEDURE sp_GetTrainingAgendaEntriesInfo(IN item_id CHAR(36))
+BEGIN
+  SELECT t.beginDate AS startDate, t.endDate, t.location, TIMESTAMP(DATE(t.beginDate), d.startTime) AS startTime,
+    e.duration, d.orderId - (SELECT MIN(f.orderId) FROM tblTrainingAgendaDays f WHERE f.training_id = t.id) AS dayNumber, d.isActive AS active
+  FROM tblTrainings t
+    LEFT JOIN tblTrainingAgendaDays d ON d.training_id = t.id
+    LEFT JOIN tblTrainingAgendaDayEntries e ON e.agendaDay_id = d.id
+  WHERE t.id = item_id
+  ORDER BY d.orderId, e.orderId;
+END //
+
 DELIMITER ;

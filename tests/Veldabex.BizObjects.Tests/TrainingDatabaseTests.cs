@@ -321,6 +321,8 @@ namespace Veldabex.BizObjects.Tests
 
         [Theory]
         [InlineData("video")]
+        [InlineData("training")]
+        [InlineData("dateAndLocation")]
         public void InfoTabOfEachTrainingAndVideoLoaderKindIsLoadedForAnItem(string kind)
         {
             var mandator = NewMandator();
@@ -339,6 +341,24 @@ namespace Veldabex.BizObjects.Tests
                     var unseen = new Veldabex.Web.UI.ViewModel.Tabs.DetailVideoInfoTab.Properties();
                     Veldabex.BizObjects.ViewModelManager.LoadDetailVideoInfoProperties.Load(video, null, admin, unseen);
                     Assert.False(unseen.CurrentStatusPercentage.HasValue);
+                    break;
+                case "training":
+                    var training = SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(30).AddHours(9)).training;
+                    Sql("UPDATE tblItems SET cancellationPolicy = 'Free until a week before' WHERE id = @title", new { title = training.TrainingTitleID });
+                    Sql("UPDATE tblTrainings SET trainerInfo = 'Bring a blanket', courseunits = '8' WHERE id = @id", new { id = training.Id });
+                    var info = new Veldabex.Web.UI.ViewModel.Tabs.DetailTrainingInfoTab.Properties();
+                    Veldabex.BizObjects.ViewModelManager.LoadDetailTrainingInfoProperties.Load(mandator.Id, training.Id.Value, null, learner.UserId, info);
+                    Assert.Equal(("Resuscitation", "Free until a week before", "Bring a blanket", "8"), (info.Contents.Value, info.CancellationPolicy.Value, info.TrainerInfo.Value, info.CourseUnits.Value));
+                    break;
+                case "dateAndLocation":
+                    var start = DateTime.Today.AddDays(30).AddHours(9);
+                    var (_, saved, room, trainer) = SaveTitleAndEvent(mandator, admin, start);
+                    var dates = new Veldabex.Web.UI.ViewModel.Tabs.DateAndLocationTab.Properties();
+                    Veldabex.BizObjects.ViewModelManager.LoadDataAndLocationProperties.Load(saved.Id.Value, learner.UserId, key => key, dates);
+                    Assert.Equal("Head office, 2nd floor", dates.Location.Value);
+                    // Both days of the event without timed agenda entries: the event shows as one range.
+                    Assert.StartsWith(start.ToString("dd.MM.yyyy HH:mm") + " LearnerDesktop.ToggleControl.Text.RestrictedTill ", dates.Date.Value);
+                    Assert.Equal(new[] { room }, dates.TrainingRooms.Rows.Cast<System.Data.DataRow>().Select(r => Guid.Parse(r["room_id"].ToString())));
                     break;
             }
         }
