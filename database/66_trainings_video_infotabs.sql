@@ -32,4 +32,36 @@ BEGIN
   ORDER BY d.orderId, e.orderId;
 END //
 
+-- The published events of a training title as the user sees them (those of other mandators only where trainings
+-- are shared; hidePastEvents leaves out the ended ones; module_id keeps those of the module's titles): dates,
+-- location, the user's status, free seats and waiting places, deadlines, the education time the user can receive
+-- (none where the user's booking gives no credit points), the user's overnight stay and booking expectations.
+CREATE PROCEDURE sp_GetTrainingsForTrainingTitle(IN mandator_id CHAR(36), IN multiMandator BOOLEAN, IN trainingTitle_id CHAR(36), IN user_id INT,
+  IN hidePastEvents BOOLEAN, IN module_id CHAR(36))
+BEGIN
+  SELECT t.id, t.id AS trainingId, IFNULL(t.titleForLearners, t.title) AS title, t.beginDate AS startDate, t.endDate,
+    IFNULL(t.location, IFNULL(l.titleForLearners, l.title)) AS location,
+    fn_GetTrainingStatusCodeForUser(mandator_id, t.id, user_id) AS trainingUserStatus,
+    GREATEST(IFNULL(t.maxParticipants, 0) - fn_TrainingBookedUserCount(t.id, NULL), 0) AS freeSeatsCount,
+    fn_TrainingWaitingCount(t.id) AS waitListCount,
+    IF(t.maxWaitList IS NULL, NULL, GREATEST(t.maxWaitList - fn_TrainingWaitingCount(t.id), 0)) AS freeWaitListCount,
+    CAST(NOT EXISTS(SELECT 1 FROM tblTrainingUsers b WHERE b.training_id = t.id AND b.user_id = user_id AND b.deleted = 0 AND b.noCreditpoints = 1) AS INT) AS canReceiveScore,
+    NULLIF(IF(t.inheritCreditPoints, tt.educationTime, t.educationTime), 0) AS potentialUserEducationTime,
+    t.latestCancellation, t.latestBookingDate,
+    EXISTS(SELECT 1 FROM tblTrainingUserOvernights n WHERE n.training_id = t.id) AS hasOvernightInformation,
+    o.overnightStartDate, o.overnightEndDate, IF(o.user_id IS NULL, NULL, o.overnightStartDate IS NOT NULL) AS overnightRequired,
+    t.expectationMandatory,
+    (SELECT a.expectations FROM tblTrainingActions a WHERE a.training_id = t.id AND a.user_id = user_id AND a.expectations IS NOT NULL
+      ORDER BY a.actionTime DESC LIMIT 1) AS bookingExpectations
+  FROM tblTrainings t
+    LEFT JOIN tblTrainingTitles tt ON tt.id = t.trainingTitle_id
+    LEFT JOIN tblTrainingLocations l ON l.id = t.trainingLocation_id
+    LEFT JOIN tblTrainingUserOvernights o ON o.training_id = t.id AND o.user_id = user_id
+  WHERE t.trainingTitle_id = trainingTitle_id AND t.deleted IS NULL AND t.isPublished = 1 AND t.isHiddenFromLearners = 0
+    AND (t.mandator_id = mandator_id OR IFNULL(multiMandator, 0))
+    AND (NOT IFNULL(hidePastEvents, 0) OR t.endDate >= NOW(3))
+    AND (module_id IS NULL OR EXISTS(SELECT 1 FROM tblModuleItems m WHERE m.module_id = module_id AND m.item_id = t.trainingTitle_id))
+  ORDER BY t.beginDate;
+END //
+
 DELIMITER ;

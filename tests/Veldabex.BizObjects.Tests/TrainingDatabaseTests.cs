@@ -323,6 +323,7 @@ namespace Veldabex.BizObjects.Tests
         [InlineData("video")]
         [InlineData("training")]
         [InlineData("dateAndLocation")]
+        [InlineData("trainingTitleDates")]
         public void InfoTabOfEachTrainingAndVideoLoaderKindIsLoadedForAnItem(string kind)
         {
             var mandator = NewMandator();
@@ -359,6 +360,17 @@ namespace Veldabex.BizObjects.Tests
                     // Both days of the event without timed agenda entries: the event shows as one range.
                     Assert.StartsWith(start.ToString("dd.MM.yyyy HH:mm") + " LearnerDesktop.ToggleControl.Text.RestrictedTill ", dates.Date.Value);
                     Assert.Equal(new[] { room }, dates.TrainingRooms.Rows.Cast<System.Data.DataRow>().Select(r => Guid.Parse(r["room_id"].ToString())));
+                    break;
+                case "trainingTitleDates":
+                    var (title, upcoming, _, _) = SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(30).AddHours(9), seats: 3, maxWaitList: 2);
+                    Sql("UPDATE tblTrainings SET endDate = @past WHERE id = @id", new { past = DateTime.Today.AddDays(-2), id = SaveTitleAndEvent(mandator, admin, DateTime.Today.AddDays(-3)).training.Id });
+                    BOTrainingAction.RegisterTrainingAction(learner.UserId, admin.UserId, BOTrainingAction.ActionType.BOOK, upcoming.Id.Value, null, "Learn CPR", false, null, null);
+                    var events = new List<Veldabex.Web.UI.ViewModel.Tabs.DateAndLocationTrainingTitleTab.Properties>();
+                    Veldabex.BizObjects.ViewModelManager.LoadDateAndLocationTrainingTitleProperties.Load(mandator.Id, title.Id.Value, learner.UserId, null, new List<BOTraining.OvernightOption>(), events);
+                    // The ended event is left out; the learner holds one of the three seats.
+                    var entry = Assert.Single(events);
+                    Assert.Equal((upcoming.Id.Value, "Head office, 2nd floor", BOTraining.BookingStatus.S30_BOOKED.ToString(), 2, 2, "Learn CPR"),
+                        (entry.ItemId.Value, entry.Location.Value, entry.TrainingEventUserStatus.Value, entry.FreeSeatsCount.Value, entry.FreeWaitListCount.Value, entry.Expectations.Value));
                     break;
             }
         }
