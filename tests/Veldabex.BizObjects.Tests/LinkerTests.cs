@@ -2,16 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using Dapper;
 using Veldabex.BizObjects.LearnerDesktop.Navigation;
 using Veldabex.BizObjects.Linker;
 using Veldabex.BizObjects.Linker.AccessibilityCheckers;
 using Veldabex.BizObjects.Linker.Generators;
 using Veldabex.BizObjects.ViewModelManager;
 using Veldabex.Core.Enums;
-using Veldabex.DataAccess;
 using Veldabex.Web.UI.ViewModel.Tabs;
 using Xunit;
+using static Veldabex.BizObjects.Tests.DatabaseTests;
 
 namespace Veldabex.BizObjects.Tests
 {
@@ -196,15 +195,6 @@ namespace Veldabex.BizObjects.Tests
     public class LinkerDatabaseTests
     {
         private static readonly Guid MandatorId = Guid.NewGuid();
-
-        private static void Sql(string sql, object parameters = null)
-        {
-            using (var connection = Database.CreateConnection())
-            {
-                connection.Open();
-                connection.Execute(sql, parameters);
-            }
-        }
 
         private static Guid NewModule(int viewMode)
         {

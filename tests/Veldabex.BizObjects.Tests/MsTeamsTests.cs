@@ -164,11 +164,10 @@ namespace Veldabex.BizObjects.Tests
 
 namespace Veldabex.BizObjects.Tests
 {
-    using Dapper;
     using Veldabex.BizObjects.Model.AdminTool;
     using Veldabex.BizObjects.MsTeams;
     using Veldabex.BizObjects.MsTeams.SyncUsers;
-    using Veldabex.DataAccess;
+    using static Veldabex.BizObjects.Tests.DatabaseTests;
     using User = Microsoft.Graph.User;
 
     /// <summary>
@@ -186,24 +185,6 @@ namespace Veldabex.BizObjects.Tests
   <ClaimMapping veldabexClaim=""BusinessContact.CountryValue"" azureClaim=""Country"" />
   <CountryMapping azureCountry=""Germany"" veldabexCountryCode=""DE"" />
 </AzureSync>";
-
-        private static void Sql(string sql, object parameters = null)
-        {
-            using (var connection = Database.CreateConnection())
-            {
-                connection.Open();
-                connection.Execute(sql, parameters);
-            }
-        }
-
-        private static T Scalar<T>(string sql, object parameters = null)
-        {
-            using (var connection = Database.CreateConnection())
-            {
-                connection.Open();
-                return connection.ExecuteScalar<T>(sql, parameters);
-            }
-        }
 
         [Fact]
         public async System.Threading.Tasks.Task TrainingEventMeetingIsCreatedUpdatedAndDeleted()
