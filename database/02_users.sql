@@ -217,7 +217,7 @@ END //
 CREATE PROCEDURE sp_IsUserTrainer(IN user_id INT, OUT RETURN_VALUE INT)
 BEGIN
   SET RETURN_VALUE = IF(EXISTS(SELECT 1 FROM tblUsers u WHERE u.user_id = user_id AND u.isQualifiedTrainer = 1)
-    OR EXISTS(SELECT 1 FROM tblTrainingTrainers t WHERE t.user_id = user_id), 1, 0);
+    OR EXISTS(SELECT 1 FROM tblTrainingsTrainers tt JOIN tblTrainers t ON t.id = tt.trainer_id WHERE t.user_id = user_id), 1, 0);
 END //
 
 -- Minutes after the last request that a session counts as open: the configuration's SessionTimeout, else 20.
@@ -385,7 +385,7 @@ proc: BEGIN
   CALL sp_DeleteUserData(user_id);
   UPDATE tblTrainingUsers t SET t.deleted = 1 WHERE t.user_id = user_id;
   IF trainerTeamsLinkFeatureEnabled = 1 THEN
-    DELETE t FROM tblTrainingTrainers t WHERE t.user_id = user_id;
+    DELETE tt FROM tblTrainingsTrainers tt JOIN tblTrainers t ON t.id = tt.trainer_id WHERE t.user_id = user_id;
   END IF;
   UPDATE tblUsers u SET u.deleted = NOW(3), u.deletedBy_user_id = current_user_id, u.password = NULL
   WHERE u.user_id = user_id;
@@ -401,7 +401,7 @@ proc: BEGIN
   END IF;
   CALL sp_DeleteUserData(intUser);
   DELETE t FROM tblTrainingUsers t WHERE t.user_id = intUser;
-  DELETE t FROM tblTrainingTrainers t WHERE t.user_id = intUser;
+  DELETE tt FROM tblTrainingsTrainers tt JOIN tblTrainers t ON t.id = tt.trainer_id WHERE t.user_id = intUser;
   DELETE s FROM tblUserItemStatus s WHERE s.user_id = intUser;
   DELETE s FROM tblStatsPlatformSessions s WHERE s.user_id = intUser;
   DELETE s FROM tblStatsThemeSessions s WHERE s.user_id = intUser;

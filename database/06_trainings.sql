@@ -25,12 +25,6 @@ CREATE TABLE tblTrainingUsers (
   deleted BOOLEAN NOT NULL DEFAULT 0
 );
 
-CREATE TABLE tblTrainingTrainers (
-  training_id CHAR(36) NOT NULL,
-  user_id INT NOT NULL,
-  PRIMARY KEY (training_id, user_id)
-);
-
 -- Costs of a training event (trainingEventCostType_id: BOTrainingEventCosts.TrainingEventCostType), of a participant where user_id is set.
 CREATE TABLE tblTrainingEventCosts (
   id CHAR(36) NOT NULL PRIMARY KEY,
