@@ -81,8 +81,8 @@ namespace Veldabex.BizObjects
             _unc = ((PathElement)VeldabexConfiguration.ContentFolders.Themes).FilePath;
             break;
         }
-        if (_unc != null && !_unc.EndsWith("\\"))
-          _unc += "\\";
+        if (_unc != null && !_unc.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+          _unc += System.IO.Path.DirectorySeparatorChar.ToString();
       }
       else
       {

@@ -56,6 +56,27 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Fact]
+        public void ManifestIsReadFromAPackageFolderBelowTheMandatorsThemes()
+        {
+            var mandator = DatabaseTests.NewMandator();
+            var user = AppUser.Get(DatabaseTests.NewUser(mandator, "ada"), false);
+            var folder = Path.Combine(BOTheme.GetMaterialFolderAsUnc(mandator.Id), "forklift");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "imsmanifest.xml"), ThemeImportTests.LomManifest);
+            try
+            {
+                var manifest = BOThemeManifest.GetThemeManifestFromFile(user, "/forklift", null);
+                Assert.IsType<ThemeManifestV1P1>(manifest);
+                Assert.True(manifest.Parse().Successful);
+                Assert.Equal("Brandschutz", manifest.Title);
+            }
+            finally
+            {
+                Directory.Delete(BOTheme.GetMaterialFolderAsUnc(mandator.Id), true);
+            }
+        }
+
+        [Fact]
         public void ClassroomUserSyncCreatesTheMandatorsUsersThere()
         {
             using (var server = new ViteroServer("registrar", "secret", new[] { 7 }, new[] { 10 }))

@@ -67,7 +67,7 @@ namespace Veldabex.BizObjects.ThemeImport
 
         private static string GetManifestFileSystemPath(string sThemePath, Guid mandatorId)
         {
-            return String.Format("{0}{1}\\imsmanifest.xml", BOTheme.GetMaterialFolderAsUnc(mandatorId), sThemePath);
+            return String.Format("{0}{1}{2}imsmanifest.xml", BOTheme.GetMaterialFolderAsUnc(mandatorId), sThemePath, Path.DirectorySeparatorChar);
         }
 
         #region Public Function
