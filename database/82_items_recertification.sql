@@ -168,8 +168,9 @@ END //
 -- One page (pageIndex from 0) of the mandator's items that count education time (educationTime minutes), open to
 -- learners, of the types in availableItemTypes and of itemType (0 and 98: all), by title. With nowReadyForScore
 -- (not 0) only those the user may score now: never passed, or ready for a new score (readyForNewCreditPointsDate,
--- else newCreditPointsSpanMonths after the pass). The user's best grade and certificate in them go with them.
--- recordsInDatabase: all that match.
+-- else newCreditPointsSpanMonths after the pass; validFrom). The user's best score (grade) and certificate in them go
+-- with them. qualification_id hands qualificationId back: no table here ties items to qualifications, so it does
+-- not filter. recordsInDatabase: all that match.
 CREATE PROCEDURE sp_TileEducationTimeItems(IN p_userId INT, IN p_mandatorId CHAR(36), IN p_pageIndex INT, IN p_recordsPerPage INT,
   IN p_itemType INT, IN p_qualificationId CHAR(36), IN p_nowReadyForScore INT, OUT recordsInDatabase INT)
 BEGIN

@@ -159,6 +159,11 @@ namespace Veldabex.BizObjects.Tests
                 BOExpiredItems.UserSortSpec.LastNameAsc)).Select(r => Convert.ToInt32(r["user_id"])));
             Assert.Equal(item, (Guid)Assert.Single(Rows(BOExpiredItems.GetExpiredItemsForUserAndTargetGroup(mandator.Id, due, 931, ItemType.Test)))["item_id"]);
             Assert.Empty(Rows(BOExpiredItems.GetExpiredItemsForUserAndTargetGroup(mandator.Id, notDue, 931, null)));
+
+            // A period set anew for the expired user holds against the job, which counts from the last pass.
+            BOExpiredItems.UpdateUserItemCertificationPeriod(due, item, DateTime.Today, false, default(CertificationPeriodActionType), notDue);
+            BOExpiredItems.JobUpdateUserItemCertificationPeriod(mandator.Id);
+            Assert.Equal(DateTime.Today.AddMonths(12), Scalar<DateTime>("SELECT scheduledRecertificationDate FROM tblUserItemCertifications WHERE user_id = @due", new { due }));
         }
 
         [Fact]
