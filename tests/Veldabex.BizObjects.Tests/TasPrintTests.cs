@@ -438,5 +438,19 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("<p class=\"AnswerPatternQuestionNumber\">001</p></td><td align=\"center\" width=\"14%\" class=\"AnswerPatternQuestionColumn\"><p class=\"AnswerPatternQuestionParagraph\">"
                 + first + "</p></td><td align=\"center\" width=\"14%\" class=\"AnswerPatternQuestionColumn\"><p class=\"AnswerPatternQuestionParagraph\">" + second + "</p>", html);
         }
+
+        [Fact]
+        public void NewTestIsPrintedOneColumnAPageWithoutItsColumnsSet()
+        {
+            PrintDataLayer dl = TestOf(TestEngineTests.ChoiceQuestion(out _, out _));
+            Test fresh = Test.New(Guid.NewGuid());
+            fresh.Title = fresh.TitleForLearners = "Fire safety";
+            fresh.TestParts.AddRange(dl.Test.TestParts);
+            dl.SaveTest(fresh, SerializeOptions.Default, null);
+
+            string html = Print(dl, fresh.Id.ToString());
+
+            Assert.Contains("<td class=\"PageColumn\" valign=\"top\" width=\"100%\"><h4 class=\"ExerciseBookletQuestionTopic\">Fire</h4>", html);
+        }
     }
 }

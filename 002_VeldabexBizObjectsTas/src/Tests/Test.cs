@@ -85,7 +85,7 @@ namespace Veldabex.BizObjects.Tas.Tests
 
         public Guid? CertificateId;
         public bool PrintPageNumbers;
-        public short ColumnsPerPrintPage;
+        public short ColumnsPerPrintPage = 1;
         public PlainMultilingualText PrintFooterLeft;
         public PlainMultilingualText PrintFooterRight;
         public bool PrintCertificate;
