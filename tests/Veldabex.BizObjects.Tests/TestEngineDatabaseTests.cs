@@ -428,5 +428,67 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(new[] { 1, 0 }, new[] { correct, wrong });
             Assert.Null(new DataLayerDb().GetNotFinishedTestSessionsByUser(learner, testId, Guid.Empty, true).Rows.Cast<System.Data.DataRow>().FirstOrDefault());
         }
+
+        /// <summary>
+        /// A pool of the category (saved with the questions filed under it) that draws at most max of them at random.
+        /// </summary>
+        private static QuestionPool RandomPool(DataLayerDb dl, Mandator mandator, int author, QuestionCategory category, string name, int max, params Question[] questions)
+        {
+            category.MandatorId = mandator.Id;
+            category.Name = Text(name);
+            QuestionPool pool = QuestionPool.New();
+            pool.QuestionCategoryId = category.Id;
+            pool.Assigned = true;
+            pool.UserMax = max;
+            foreach (Question q in questions)
+            {
+                category.AddQuestion(q);
+                pool.AddQuestionId(q.Id, QuestionPool.AssignmentMode.Randomly);
+            }
+            dl.SaveQuestionCategory(category, new SerializeOptions(), author);
+            return pool;
+        }
+
+        /// <summary>A test item of one part with a block for each pool, saved and dropped from the cache.</summary>
+        private static Guid SaveTest(Mandator mandator, AppUser author, TasTest.MixQuestionsMode mix, params QuestionPool[] pools)
+        {
+            TasTest test = TasTest.New(Guid.NewGuid());
+            test.Id = BOItems.SaveItem(author.UserId, mandator.Id, null, new Item { ItemTypeId = (int)ItemType.Test, Title = "Fire safety", Tag = "EXAM-2" }, null);
+            test.MandatorId = mandator.Id;
+            test.MixQuestions = mix;
+            Authorization.Authorization.SetInitialAuthorizationValues(test, author);
+            TestPart part = TestPart.New();
+            foreach (QuestionPool pool in pools)
+            {
+                QuestionBlock block = QuestionBlock.New();
+                block.BasePool = pool;
+                part.QuestionBlocks.Add(block);
+            }
+            test.TestParts.Add(part);
+            test.Save(SerializeOptions.Default, author);
+            new DataLayerDb().RemoveTestFromCache(test.Id.Value);
+            return test.Id.Value;
+        }
+
+        [Fact]
+        public void SavedTestWithRandomPoolsDrawsItsQuestionsAgainWhenReadBack()
+        {
+            var mandator = NewMandator();
+            var author = AppUser.Get(NewUser(mandator, "author"), false);
+            var dl = new DataLayerDb();
+            Question[] fire = { SaveQuestion(dl, mandator, author.UserId, "Fire exits", out _), SaveQuestion(dl, mandator, author.UserId, "Fire alarm", out _) };
+            Question[] aid = { SaveQuestion(dl, mandator, author.UserId, "Bandage", out _), SaveQuestion(dl, mandator, author.UserId, "Recovery position", out _) };
+            // The block's pool gives 3 questions, its child pool at most 1 of them.
+            QuestionPool top = RandomPool(dl, mandator, author.UserId, QuestionCategory.New(), "Fire", 3, fire);
+            top.AddChildPool(RandomPool(dl, mandator, author.UserId, QuestionCategory.New(), "First aid", 1, aid));
+            Guid testId = SaveTest(mandator, author, TasTest.MixQuestionsMode.MixQuestions, top);
+
+            var context = new TestSessionContext(new DataLayerDb(), NewUser(mandator, "learner"), testId, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, false, true);
+            Assert.True(((TestSessionStatePreparing)context.State).StartTest());
+            Guid[] asked = context.TestSession.CurrentPart.SessionQuestions.Select(q => q.Id).ToArray();
+            Assert.Equal(3, asked.Length);
+            Assert.Equal(fire.Select(q => q.Id).OrderBy(i => i), asked.Intersect(fire.Select(q => q.Id)).OrderBy(i => i));
+            Assert.Single(asked.Intersect(aid.Select(q => q.Id)));
+        }
     }
 }

@@ -23,7 +23,8 @@ namespace Veldabex.BizObjects.Tas.Tests
         public bool Locked;
 
         /// <summary>
-        /// Only the directly assigned questions are asked.
+        /// The category's questions left without an assignment of their own come in as randomly
+        /// assigned (when the pool is loaded or rebuilt).
         /// </summary>
         public bool Assigned;
         public int? PercentageEasy;

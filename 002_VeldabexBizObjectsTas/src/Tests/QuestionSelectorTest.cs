@@ -141,10 +141,6 @@ namespace Veldabex.BizObjects.Tas.Tests
                 {
                     continue;
                 }
-                if (pool.Assigned && mode != QuestionPool.AssignmentMode.Directly)
-                {
-                    continue;
-                }
                 Question question = DataLayer.GetQuestion(questionId, new SerializeOptions(true));
                 if (question == null)
                 {
