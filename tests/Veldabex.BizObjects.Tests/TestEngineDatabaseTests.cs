@@ -490,5 +490,22 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(fire.Select(q => q.Id).OrderBy(i => i), asked.Intersect(fire.Select(q => q.Id)).OrderBy(i => i));
             Assert.Single(asked.Intersect(aid.Select(q => q.Id)));
         }
+
+        [Fact]
+        public void BookletOfATestWithTwoTopicsCarriesTheirHeadings()
+        {
+            var mandator = NewMandator();
+            var author = AppUser.Get(NewUser(mandator, "author"), false);
+            var dl = new DataLayerDb();
+            QuestionPool fire = RandomPool(dl, mandator, author.UserId, QuestionCategoryTopic.New(Guid.NewGuid()), "Fire", 1, SaveQuestion(dl, mandator, author.UserId, "Fire exits", out _));
+            QuestionPool aid = RandomPool(dl, mandator, author.UserId, QuestionCategoryTopic.New(Guid.NewGuid()), "First aid", 1, SaveQuestion(dl, mandator, author.UserId, "Bandage", out _));
+            Guid testId = SaveTest(mandator, author, TasTest.MixQuestionsMode.OrderQuestions, fire, aid);
+
+            var rendering = new Veldabex.BizObjects.Tas.PrintTestRendering(dl) { AppUser = author, Id = testId.ToString(), LanguageId = 1031 };
+            string html = null;
+            rendering.Run((sender, finished, percent, message, result) => { if (finished) html = (string)result; });
+
+            Assert.Matches("(?s)<h4 class=\"ExerciseBookletQuestionTopic\">Fire</h4>.*<h4 class=\"ExerciseBookletQuestionTopic\">First aid</h4>", html);
+        }
     }
 }

@@ -20,13 +20,16 @@ namespace Veldabex.BizObjects.Tas.Categories
         }
 
         /// <summary>
-        /// The topmost topic among the categories above the question (its parent category and
-        /// theirs); null where none is a topic.
+        /// The topmost topic among the categories above the question: the topic it is filed under
+        /// (else its parent category, a learning target) and the categories above; null where none
+        /// is a topic.
         /// </summary>
         public static QuestionCategoryTopic FindByQuestion(DataLayers.DataLayer dl, Questions.Question question)
         {
             QuestionCategoryTopic topic = null;
-            QuestionCategory category = dl.GetQuestionParentCategory(question.Id);
+            // DataLayerDb's one-argument form looks only for a learning target, so the topic is asked for by its type.
+            DataLayers.DataLayerDb db = dl as DataLayers.DataLayerDb;
+            QuestionCategory category = (db != null ? db.GetQuestionParentCategory(question.Id, QuestionCategoryTypes.Topic) : null) ?? dl.GetQuestionParentCategory(question.Id);
             while (category != null)
             {
                 topic = category as QuestionCategoryTopic ?? topic;
