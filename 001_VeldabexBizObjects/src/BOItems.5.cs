@@ -71,10 +71,16 @@ namespace Veldabex.BizObjects {
                 connection.Open();
 
                 // Each dynamic row is wrapped in an AssignmentEntry, which the tile entry is built
-                // from. The paging itself is done by the procedure through PageIndex and PageSize.
+                // from, with its image and info link and its type's title. The paging itself is done
+                // by the procedure through PageIndex and PageSize.
                 return connection.Query("sp_TileAssignedItems", parameters, commandTimeout: Database.CommandTimeout, commandType: CommandType.StoredProcedure)
                     .Select(row => {
-                        var itemEntry = new DirectAssignedTileEntry(new AssignmentEntry(row));
+                        var entry = new AssignmentEntry(row);
+                        string imageUrl = entry.ImageFileId != null ? BOFiles.GetFileURL(urlRoot, entry.ImageFileId.ToString(), true) : null;
+                        string infoUrl = LinkerFactory.CreateGenerator(new LinkSpecification(ItemLinkType.Info) { LinkedObjectId = entry.ItemId, LinkedObjectType = (LinkedObjectType)entry.ItemType },
+                            appUser.Mandator, appUser, requestUrl, urlRoot).GenerateLink();
+                        var itemEntry = new DirectAssignedTileEntry(entry.ItemId, entry.ItemType, imageUrl, entry.Title, entry.Description,
+                            infoUrl, entry.StartDate, entry.EndDate, function);
 
                         return itemEntry;
                     }).ToList();

@@ -490,7 +490,17 @@ namespace SqlServerStandIn
         private void FillTable(string table, TvpValue tvp, List<string> tables)
         {
             NonQuery("DROP TEMPORARY TABLE IF EXISTS `" + table + "`");
-            NonQuery(string.Format("CREATE TEMPORARY TABLE `{0}` LIKE `{1}`", table, PlainName(tvp.TypeName)));
+            string type = PlainName(tvp.TypeName ?? "");
+            // A table sent without its type name takes, on SQL Server, the type the procedure declares; the scripts
+            // declare none, so a one-column table is taken as the list type of its column.
+            if (type.Length == 0 && tvp.Columns.Count == 1)
+            {
+                byte column = tvp.Columns[0].Type.Type;
+                type = column == TdsType.Guid ? "typeGuidList"
+                    : column == TdsType.IntN || column == TdsType.Int4 || column == TdsType.Int2 || column == TdsType.Int1 || column == TdsType.Int8 ? "typeIntList"
+                    : "typeStringList";
+            }
+            NonQuery(string.Format("CREATE TEMPORARY TABLE `{0}` LIKE `{1}`", table, type));
             tables.Add(table);
             foreach (var row in tvp.Rows)
             {

@@ -8,16 +8,6 @@ namespace Veldabex.Web.ViewModel.ListEntries
     /// </summary>
     public class DirectAssignedTileEntry
     {
-        public DirectAssignedTileEntry(AssignmentEntry entry)
-        {
-            ItemId = entry.ItemId;
-            ItemType = entry.ItemType;
-            Title = entry.Title;
-            Description = entry.Description;
-            StartDate = entry.StartDate;
-            EndDate = entry.EndDate;
-        }
-
         public DirectAssignedTileEntry(Guid itemId, ItemType itemType, string imageUrl, string title, string description,
             string infoUrl, DateTime? startDate, DateTime? endDate, Func<string, string> resourceString)
         {
