@@ -25,7 +25,7 @@ BEGIN
 END //
 
 -- One page (PageIndex from 0) of the user's assigned and booked items, in the progress states of ProgressStateFilterList
--- when it has any; recordsInDatabase: all that match.
+-- when it has any and in the topic area TopicAreaId when it is sent; recordsInDatabase: all that match.
 CREATE PROCEDURE sp_TileAssignedItems(IN p_user_id INT, IN p_mandatorId CHAR(36), IN p_PageIndex INT, IN p_PageSize INT,
   IN p_TopicAreaId CHAR(36), IN p_ItemType INT, OUT recordsInDatabase INT)
 BEGIN
@@ -35,6 +35,9 @@ BEGIN
   CALL sp_UserAssignedItems(p_user_id, p_mandatorId, p_ItemType);
   IF hasStatusFilter THEN
     DELETE a FROM userAssignedItems a WHERE a.progressState NOT IN (SELECT f.value FROM ProgressStateFilterList f);
+  END IF;
+  IF p_TopicAreaId IS NOT NULL THEN
+    DELETE a FROM userAssignedItems a WHERE a.id NOT IN (SELECT t.item_id FROM tblTopicAreaItems t WHERE t.topicArea_id = p_TopicAreaId);
   END IF;
   SELECT COUNT(*) INTO recordsInDatabase FROM userAssignedItems;
   SELECT a.id, a.itemType_id, a.titleForLearner, a.info, a.image_file_id, a.startDate, a.endDate, a.progressState
