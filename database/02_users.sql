@@ -102,19 +102,19 @@ CREATE TABLE tblUserOrganisationUnits (
   PRIMARY KEY (user_id, organisationUnit_id)
 );
 
--- A user's private (contactType 1) and business (2) contact data.
-CREATE TABLE tblUserContactData (
+-- A user's business (contactType_id 1) and personal (2) contact data (BOUser.ContactType), kept here alone.
+CREATE TABLE tblUsersContacts (
   user_id INT NOT NULL,
-  contactType INT NOT NULL,
-  streetname VARCHAR(400) NULL,
+  contactType_id INT NOT NULL,
+  streetname VARCHAR(200) NULL,
   streetnumber VARCHAR(50) NULL,
   zipcode VARCHAR(50) NULL,
-  town VARCHAR(400) NULL,
-  country VARCHAR(100) NULL,
+  town VARCHAR(200) NULL,
+  country VARCHAR(10) NULL,
   phone VARCHAR(100) NULL,
   mobile VARCHAR(100) NULL,
   email VARCHAR(400) NULL,
-  PRIMARY KEY (user_id, contactType)
+  PRIMARY KEY (user_id, contactType_id)
 );
 
 -- Platform sessions: a user's logins, with the time of the last request and of the logout.
@@ -372,7 +372,7 @@ BEGIN
   DELETE p FROM tblUserProperties p WHERE p.user_id = user_id;
   DELETE b FROM tblUserBudgets b WHERE b.user_id = user_id;
   DELETE c FROM tblModuleCache c WHERE c.user_id = user_id;
-  DELETE c FROM tblUserContactData c WHERE c.user_id = user_id;
+  DELETE c FROM tblUsersContacts c WHERE c.user_id = user_id;
 END //
 
 -- Deletes a user and what belongs to it; the user's row stays, marked deleted. 1: no such user.
@@ -482,18 +482,19 @@ BEGIN
   FROM tblUsers u WHERE u.user_id = user_id;
 END //
 
--- A page of the mandator's users, filtered by names (LIKE patterns), role and target group;
--- sort: BOUser.SortSpec; the number of matching users goes to numRowsTotal.
+-- A page of the mandator's users (pages counted from 1, as the callers count them; none before page 1),
+-- filtered by names (LIKE patterns), role and target group; sort: BOUser.SortSpec; the telephone number is the
+-- business one; the number of matching users goes to numRowsTotal.
 CREATE PROCEDURE sp_GetUsers(IN mandator_id CHAR(36), IN current_user_id INT, IN sort INT, IN page INT, IN pageSize INT,
   IN lastName VARCHAR(200), IN firstName VARCHAR(200), IN role_id INT, IN targetGroup_id INT, OUT numRowsTotal INT)
 BEGIN
-  DECLARE takeRows INT DEFAULT IF(IFNULL(pageSize, 0) <= 0, 2147483647, pageSize);
-  DECLARE skipRows INT DEFAULT IF(IFNULL(pageSize, 0) <= 0, 0, GREATEST(IFNULL(page, 0), 0) * pageSize);
+  DECLARE takeRows INT DEFAULT IF(IFNULL(page, 1) < 1, 0, IF(IFNULL(pageSize, 0) <= 0, 2147483647, pageSize));
+  DECLARE skipRows BIGINT DEFAULT IF(IFNULL(pageSize, 0) <= 0, 0, GREATEST(IFNULL(page, 1) - 1, 0) * pageSize);
   DROP TEMPORARY TABLE IF EXISTS userList;
   CREATE TEMPORARY TABLE userList AS
     SELECT u.user_id, u.descUserCn, u.firstname, u.lastname, u.email, u.status, u.division, u.area, u.isBlocked, u.accountExpires,
       (SELECT MAX(ur.role_id) FROM tblUserRoles ur WHERE ur.user_id = u.user_id) AS role_id,
-      (SELECT c.phone FROM tblUserContactData c WHERE c.user_id = u.user_id AND c.contactType = 2) AS telephoneNumber
+      (SELECT c.phone FROM tblUsersContacts c WHERE c.user_id = u.user_id AND c.contactType_id = 1) AS telephoneNumber
     FROM tblUsers u
     WHERE u.mandator_id = mandator_id AND u.deleted IS NULL AND u.isArchiveUser = 0
       AND (lastName IS NULL OR u.lastname LIKE lastName) AND (firstName IS NULL OR u.firstname LIKE firstName)
@@ -541,8 +542,8 @@ CREATE PROCEDURE sp_GetUserModel(IN user_id INT)
 BEGIN
   SELECT u.user_id, u.mandator_id, u.descUserCn, u.firstname, u.lastname, u.gender, u.internalID, u.externalID, u.birthday
   FROM tblUsers u WHERE u.user_id = user_id;
-  SELECT c.contactType, c.streetname, c.streetnumber, c.zipcode, c.town, c.country, c.phone, c.mobile, c.email
-  FROM tblUserContactData c WHERE c.user_id = user_id;
+  SELECT c.contactType_id AS contactType, c.streetname, c.streetnumber, c.zipcode, c.town, c.country, c.phone, c.mobile, c.email
+  FROM tblUsersContacts c WHERE c.user_id = user_id;
 END //
 
 -- 1: no such user.
@@ -558,7 +559,7 @@ END //
 CREATE PROCEDURE sp_SaveUserContactData(IN user_id INT, IN contactType INT, IN streetname VARCHAR(400), IN streetnumber VARCHAR(50),
   IN zipcode VARCHAR(50), IN town VARCHAR(400), IN country VARCHAR(100), IN phone VARCHAR(100), IN mobile VARCHAR(100), IN email VARCHAR(400))
 BEGIN
-  INSERT INTO tblUserContactData (user_id, contactType, streetname, streetnumber, zipcode, town, country, phone, mobile, email)
+  INSERT INTO tblUsersContacts (user_id, contactType_id, streetname, streetnumber, zipcode, town, country, phone, mobile, email)
   VALUES (user_id, contactType, streetname, streetnumber, zipcode, town, country, phone, mobile, email)
   ON DUPLICATE KEY UPDATE streetname = VALUES(streetname), streetnumber = VALUES(streetnumber), zipcode = VALUES(zipcode),
     town = VALUES(town), country = VALUES(country), phone = VALUES(phone), mobile = VALUES(mobile), email = VALUES(email);

@@ -257,12 +257,19 @@ BEGIN
   ORDER BY b.sortOrder;
 END //
 
--- The user's latest favourites of a kind (generatedType: VisitedRoom.Type).
+-- The user's favourites: every page the user marked (generated 0, VisitedRoom.Type.manual), which Favorites looks
+-- up to toggle them off, and with generatedType 1 (automatic) also the latest `records` pages the user visited.
 CREATE PROCEDURE sp_GetUserFavorites(IN user_id INT, IN records INT, IN generatedType INT)
 BEGIN
   SELECT f.id, f.user_id, f.roomId, f.generated, f.created FROM tblUserFavorites f
-  WHERE f.user_id = user_id AND f.generated = generatedType
-  ORDER BY f.created DESC LIMIT records;
+  WHERE f.user_id = user_id AND f.generated = 0
+  UNION
+  SELECT v.id, v.user_id, v.roomId, v.generated, v.created FROM (
+    SELECT f.id, f.user_id, f.roomId, f.generated, f.created FROM tblUserFavorites f
+    WHERE f.user_id = user_id AND f.generated = generatedType AND generatedType <> 0
+      AND NOT EXISTS (SELECT 1 FROM tblUserFavorites m WHERE m.user_id = f.user_id AND m.roomId = f.roomId AND m.generated = 0)
+    ORDER BY f.created DESC LIMIT records) v
+  ORDER BY created DESC;
 END //
 
 CREATE PROCEDURE sp_SaveUserFavorites(INOUT id CHAR(36), IN roomId VARCHAR(200), IN generated INT, IN user_id INT)

@@ -197,7 +197,7 @@ BEGIN
   SELECT c.user_id, fn_UserName(c.user_id) AS fullName, d.phone, IFNULL(d.email, u.email) AS email,
     TRIM(CONCAT_WS(' ', CONCAT_WS(' ', d.streetname, d.streetnumber), CONCAT_WS(' ', d.zipcode, d.town))) AS Address, d.country AS Country
   FROM tblTrainingContactPersons c JOIN tblUsers u ON u.user_id = c.user_id
-    LEFT JOIN tblUserContactData d ON d.user_id = c.user_id AND d.contactType = 2
+    LEFT JOIN tblUsersContacts d ON d.user_id = c.user_id AND d.contactType_id = 1
   WHERE c.training_id = training_id
   ORDER BY u.lastname, u.firstname;
 END //

@@ -1,20 +1,6 @@
--- MS Teams and Azure AD: users' contacts and Azure AD ids, the user model's own procedures, the
+-- MS Teams and Azure AD: users' Azure AD ids, the user model's own procedures (contacts in tblUsersContacts), the
 -- learners and trainers that online meetings are made from, chats and their target groups, role
 -- assignment and password reset codes of the Azure AD sync.
-
-CREATE TABLE IF NOT EXISTS tblUsersContacts (
-  user_id INT NOT NULL,
-  contactType_id INT NOT NULL,
-  streetname VARCHAR(200) NULL,
-  streetnumber VARCHAR(50) NULL,
-  zipcode VARCHAR(50) NULL,
-  town VARCHAR(200) NULL,
-  country VARCHAR(10) NULL,
-  phone VARCHAR(100) NULL,
-  mobile VARCHAR(100) NULL,
-  email VARCHAR(400) NULL,
-  PRIMARY KEY (user_id, contactType_id)
-);
 
 CREATE TABLE IF NOT EXISTS tblUserExternalReferences (
   user_id INT NOT NULL PRIMARY KEY,
