@@ -271,9 +271,10 @@ END //
 -- The module in the given version, else its current one (viewMode: ModuleViewMode).
 CREATE PROCEDURE sp_GetModule(IN module_id CHAR(36), IN current_user_id INT, IN version INT)
 BEGIN
-  SELECT m.id, m.version, m.mandator_id, m.title, m.titleForLearners, m.description AS SeminarDescription, m.viewMode,
-    m.target, m.participants, m.courseUnits, m.trainers
-  FROM tblModules m WHERE m.id = module_id AND (m.version = version OR (version IS NULL AND m.isTempVersion = 0));
+  SELECT m.id, m.version, m.mandator_id, IFNULL(i.title, m.title) AS title, IFNULL(i.titleForLearners, m.titleForLearners) AS titleForLearners,
+    IFNULL(i.description, m.description) AS SeminarDescription, m.viewMode, m.target, m.participants, m.courseUnits, m.trainers
+  FROM tblModules m LEFT JOIN tblItems i ON i.id = m.id AND i.isTempVersion = 0
+  WHERE m.id = module_id AND (m.version = version OR (version IS NULL AND m.isTempVersion = 0));
 END //
 
 -- A module in a version (its main version where version is NULL) as the Module class reads it.
@@ -401,18 +402,18 @@ BEGIN
   SELECT EXISTS(SELECT 1 FROM tblModuleItemDependencies d WHERE d.module_id = module_id) AS hasDependency;
 END //
 
--- A page of a module's items of a type (all types for 0) in the module's order.
+-- A page (pageIndex from 1) of a module's items of a type (all types for 0 and AllItemTypes, 98) in the module's order.
 CREATE PROCEDURE sp_GetModuleItems(IN module_id CHAR(36), IN itemType_id INT, IN pageIndex INT, IN recordsPerPage INT, IN sortSpec INT,
   IN current_user_id INT, OUT totalRecords INT)
 BEGIN
   DECLARE takeRows INT DEFAULT IF(IFNULL(recordsPerPage, 0) <= 0, 2147483647, recordsPerPage);
-  DECLARE skipRows INT DEFAULT IF(IFNULL(recordsPerPage, 0) <= 0, 0, GREATEST(IFNULL(pageIndex, 0), 0) * recordsPerPage);
-  SELECT COUNT(*) INTO totalRecords FROM tblModuleItems mi JOIN tblItems i ON i.id = mi.item_id
-  WHERE mi.module_id = module_id AND mi.isTempVersion = 0 AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id);
-  SELECT i.id AS item_id, i.id, i.itemType_id, i.title, i.description, i.version, mi.sortOrder, mi.hidden, mi.manualStart, mi.availableFrom,
+  DECLARE skipRows INT DEFAULT IF(IFNULL(recordsPerPage, 0) <= 0, 0, (GREATEST(IFNULL(pageIndex, 1), 1) - 1) * recordsPerPage);
+  SELECT COUNT(*) INTO totalRecords FROM tblModuleItems mi JOIN tblItems i ON i.id = mi.item_id AND i.isTempVersion = 0
+  WHERE mi.module_id = module_id AND mi.isTempVersion = 0 AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) IN (0, 98) OR i.itemType_id = itemType_id);
+  SELECT i.id AS item_id, i.id, mi.module_id, i.itemType_id, i.title, i.description, mi.version, mi.sortOrder, mi.hidden, mi.manualStart, mi.availableFrom,
     mi.availableTo, mi.showInAppointments, mi.isPrecondition, mi.dependsOnPreconditions, mi.isOptional
-  FROM tblModuleItems mi JOIN tblItems i ON i.id = mi.item_id
-  WHERE mi.module_id = module_id AND mi.isTempVersion = 0 AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) = 0 OR i.itemType_id = itemType_id)
+  FROM tblModuleItems mi JOIN tblItems i ON i.id = mi.item_id AND i.isTempVersion = 0
+  WHERE mi.module_id = module_id AND mi.isTempVersion = 0 AND i.deleted IS NULL AND (IFNULL(itemType_id, 0) IN (0, 98) OR i.itemType_id = itemType_id)
   ORDER BY mi.sortOrder, i.title
   LIMIT skipRows, takeRows;
 END //

@@ -114,6 +114,8 @@ namespace Veldabex.BizObjects.Versioning.Modules
             {
                 // Overwrites the caller's item version in place.
                 item.Version = latestVersion;
+                // A new module's items carry no module id yet; they are staged under this module.
+                item.ModuleId = _moduleId;
 
                 var createVersionResult = _dataAccess.CreateAssignedItemsTempVersion(item);
 
