@@ -22,9 +22,21 @@ BEGIN
     SELECT i.id, IFNULL(i.titleForLearners, i.title) AS title, i.titleForLearners, i.itemType_id, s.startDate, s.endDate,
       s.progressState AS status, CAST(s.progressState = 4 AS SIGNED) AS completed, s.educationTime_id, s.certificate_id,
       IF(EXISTS(SELECT 1 FROM tblUserItemAssignments a WHERE a.user_id = s.user_id AND a.item_id = i.id), 1, 0) AS assignmentMode,
-      s.id AS status_id, i.version, s.user_id, i.educationTime
+      s.id AS status_id, i.version, s.user_id, i.educationTime,
+      -- The columns BOEducationCard.HandleRow reads: the card's type (documents are its library), the status's state and the
+      -- certificates; supplement: an entry of an external item.
+      i.id AS item_id, IF(i.itemType_id = 5, 164, i.itemType_id) AS type,
+      IF(EXISTS(SELECT 1 FROM tblUserItemExpirations e WHERE e.user_id = s.user_id AND e.item_id = i.id AND e.expiredDate <= NOW(3)), 1, 0) AS expired,
+      IF(i.deleted IS NULL, 0, 1) AS deleted, IF(i.isExternal, 1, 0) AS supplement, IF(IFNULL(t.isArchived, 0), 1, 0) AS archived,
+      IFNULL(s.score, -1) AS complete,
+      CASE WHEN s.progressState = 4 THEN IF(i.itemType_id = 5, 2, 1) WHEN s.progressState = 5 THEN 0
+        WHEN s.progressState = 3 AND i.itemType_id = 5 THEN 2 END AS passed,
+      s.statusCode, IF(EXISTS(SELECT 1 FROM tblUserItemAssignments a WHERE a.user_id = s.user_id AND a.item_id = i.id), 1, 0) AS assigned,
+      (SELECT c.id FROM tblUserItemCertificates c WHERE c.user_id = s.user_id AND c.item_id = i.id ORDER BY c.created DESC LIMIT 1) AS userItemCertificate_id,
+      s.externalCertificateFile_id, i.certificate_id AS itemCertificate_id
     FROM tblUserItemStatus s
     JOIN tblItems i ON i.id = s.item_id AND i.isTempVersion = 0
+    LEFT JOIN tblTrainings t ON t.id = i.id
     JOIN tblUsers u ON u.user_id = s.user_id
     WHERE u.mandator_id = p_mandator_id AND (p_user_id IS NULL OR s.user_id = p_user_id) AND i.isVisibleInEducationCard = 1
       AND (IFNULL(p_statusFilter, 0) <> 1 OR s.preDeleted IS NULL)
@@ -38,11 +50,12 @@ BEGIN
   DROP TEMPORARY TABLE educationCard;
 END //
 
--- How many statuses the user has in items visible in the education card, by item type.
+-- How many statuses the user has in items visible in the education card, by the card's type (documents: its library).
 CREATE PROCEDURE sp_GetUserHistoryCountForEducationCard(IN p_user_id INT)
 BEGIN
-  SELECT i.itemType_id, COUNT(*) AS entries FROM tblUserItemStatus s JOIN tblItems i ON i.id = s.item_id AND i.isTempVersion = 0
-  WHERE s.user_id = p_user_id AND s.preDeleted IS NULL AND i.isVisibleInEducationCard = 1 GROUP BY i.itemType_id;
+  SELECT IF(i.itemType_id = 5, 164, i.itemType_id) AS type, COUNT(*) AS itemCount
+  FROM tblUserItemStatus s JOIN tblItems i ON i.id = s.item_id AND i.isTempVersion = 0
+  WHERE s.user_id = p_user_id AND s.preDeleted IS NULL AND i.isVisibleInEducationCard = 1 GROUP BY IF(i.itemType_id = 5, 164, i.itemType_id);
 END //
 
 DELIMITER ;
