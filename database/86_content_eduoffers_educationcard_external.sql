@@ -26,9 +26,9 @@ CREATE TABLE tblEduOfferModules (
 );
 
 ALTER TABLE tblUserItemStatus
-  ADD COLUMN externalCertificateFile_id CHAR(36) NULL,
-  ADD COLUMN createdBy_user_id INT NULL,
-  ADD COLUMN createdReason_id INT NULL;
+  ADD COLUMN IF NOT EXISTS externalCertificateFile_id CHAR(36) NULL,
+  ADD COLUMN IF NOT EXISTS createdBy_user_id INT NULL,
+  ADD COLUMN IF NOT EXISTS createdReason_id INT NULL;
 
 DELIMITER //
 
