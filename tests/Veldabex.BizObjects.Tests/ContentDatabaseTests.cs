@@ -222,10 +222,11 @@ namespace Veldabex.BizObjects.Tests
             curriculum.Save(user);
 
             Guid id = curriculum.Id.Value;
-            Assert.Equal(3, ((IEduOfferData)BOEduOffer.Instance).GetEduOffer(id, user, null).Weight);
+            var loaded = new EduOfferModel { Id = id };
+            loaded.InitPageData(user);
+            Assert.Equal(3, loaded.Weight);
+            Assert.Equal(new[] { first, second }, loaded.ModulesAssigned.Keys);
             Assert.Equal("Safety path", BOEduOffer.Instance.SelectByID(id.ToString(), user.UserId)["title"]);
-            var modules = BOEduOffer.Instance.GetEduOfferModules(mandator.Id, id.ToString(), user.UserId, null, true, false);
-            Assert.Equal(new[] { first, second }, modules.Rows.Cast<DataRow>().Select(r => (Guid)r["SeminarGuid"]));
 
             Sql("INSERT INTO tblUserItemAssignments (user_id, item_id) VALUES (@learner, @id)", new { learner, id });
             Assert.False(BOEduOffer.Instance.IsEduOfferBlockedForUser(id, learner));
