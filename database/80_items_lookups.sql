@@ -35,30 +35,6 @@ CREATE TABLE tblLearningTypes (
   sortOrder INT NOT NULL DEFAULT 0
 );
 
--- Curricula (edu offers, items of type 9) hold modules; topic areas of the education catalog hold items. Their own
--- scripts may add columns; these are the columns the item look-ups read.
-CREATE TABLE IF NOT EXISTS tblEduOfferModules (
-  eduOffer_id CHAR(36) NOT NULL,
-  module_id CHAR(36) NOT NULL,
-  sortOrder INT NOT NULL DEFAULT 0,
-  PRIMARY KEY (eduOffer_id, module_id)
-);
-
-CREATE TABLE IF NOT EXISTS tblTopicAreas (
-  id CHAR(36) NOT NULL PRIMARY KEY,
-  mandator_id CHAR(36) NOT NULL,
-  title_resource_id CHAR(36) NULL,
-  titleForLearners_resource_id CHAR(36) NULL,
-  sortOrder INT NOT NULL DEFAULT 0
-);
-
-CREATE TABLE IF NOT EXISTS tblTopicAreaItems (
-  topicArea_id CHAR(36) NOT NULL,
-  item_id CHAR(36) NOT NULL,
-  sortOrder INT NOT NULL DEFAULT 0,
-  PRIMARY KEY (topicArea_id, item_id)
-);
-
 DELIMITER //
 
 -- A resource text in the language, else in the fallback language.
@@ -298,8 +274,8 @@ END //
 CREATE PROCEDURE sp_FiltersUserTopicAreas(IN p_UserId INT, IN p_LanguageId INT, IN p_FallbackLanguageId INT)
 BEGIN
   CALL sp_UserAssignedItems(p_UserId, NULL, NULL);
-  SELECT t.id, IFNULL(fn_ResourceTextOrFallback(t.titleForLearners_resource_id, p_LanguageId, p_FallbackLanguageId),
-      fn_ResourceTextOrFallback(t.title_resource_id, p_LanguageId, p_FallbackLanguageId)) AS titleForLearner
+  SELECT t.id, IFNULL(fn_ResourceTextOrFallback(t.titleForLearners_id, p_LanguageId, p_FallbackLanguageId),
+      fn_ResourceTextOrFallback(t.title_id, p_LanguageId, p_FallbackLanguageId)) AS titleForLearner
   FROM tblTopicAreas t
   WHERE EXISTS(SELECT 1 FROM tblTopicAreaItems ti JOIN userAssignedItems a ON a.id = ti.item_id WHERE ti.topicArea_id = t.id)
   ORDER BY t.sortOrder, titleForLearner;
@@ -309,9 +285,9 @@ END //
 -- The education catalog topic areas the item is in, with their titles in the language (else the fallback language).
 CREATE PROCEDURE sp_GetItemAssignedEduCatalogTopicAreas(IN p_itemId CHAR(36), IN p_mandatorId CHAR(36), IN p_languageId INT, IN p_fallbackLanguageId INT)
 BEGIN
-  SELECT t.id, fn_ResourceTextOrFallback(t.title_resource_id, p_languageId, p_fallbackLanguageId) AS title,
-    IFNULL(fn_ResourceTextOrFallback(t.titleForLearners_resource_id, p_languageId, p_fallbackLanguageId),
-      fn_ResourceTextOrFallback(t.title_resource_id, p_languageId, p_fallbackLanguageId)) AS titleForLearner, ti.sortOrder
+  SELECT t.id, fn_ResourceTextOrFallback(t.title_id, p_languageId, p_fallbackLanguageId) AS title,
+    IFNULL(fn_ResourceTextOrFallback(t.titleForLearners_id, p_languageId, p_fallbackLanguageId),
+      fn_ResourceTextOrFallback(t.title_id, p_languageId, p_fallbackLanguageId)) AS titleForLearner, ti.sortOrder
   FROM tblTopicAreaItems ti JOIN tblTopicAreas t ON t.id = ti.topicArea_id
   WHERE ti.item_id = p_itemId AND t.mandator_id = p_mandatorId
   ORDER BY t.sortOrder, title;

@@ -171,7 +171,7 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains(test.ToString(), tile.DetailsUrl, StringComparison.OrdinalIgnoreCase);
 
             Guid area = Guid.NewGuid(), title = Guid.NewGuid();
-            Sql("INSERT INTO tblTopicAreas (id, mandator_id, title_resource_id) VALUES (@area, @id, @title)", new { area, id, title });
+            Sql("INSERT INTO tblTopicAreas (id, mandator_id, title_id) VALUES (@area, @id, @title)", new { area, id, title });
             Sql("INSERT INTO tblResourceTexts (resource_id, language_id, text) VALUES (@title, 1031, 'Safety')", new { title });
             Sql("INSERT INTO tblTopicAreaItems (topicArea_id, item_id) VALUES (@area, @test)", new { area, test });
             Assert.Equal(new Dictionary<Guid, string> { { area, "Safety" } }, BOItems.AssignedTopicAreaFilter(learner, 1031, 1033));
