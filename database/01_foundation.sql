@@ -272,7 +272,7 @@ END //
 CREATE PROCEDURE sp_GetModule(IN module_id CHAR(36), IN current_user_id INT, IN version INT)
 BEGIN
   SELECT m.id, m.version, m.mandator_id, m.title, m.titleForLearners, m.description AS SeminarDescription, m.viewMode,
-    m.target, m.participants, m.courseUnits, m.trainers
+    m.target, m.participants, m.courseUnits, m.trainers, m.availableFrom, m.availableTo
   FROM tblModules m WHERE m.id = module_id AND (m.version = version OR (version IS NULL AND m.isTempVersion = 0));
 END //
 

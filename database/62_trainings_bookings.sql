@@ -178,10 +178,11 @@ END //
 
 -- Registers the action and sets the user's status by it: BOOK and USER_SELF_BOOKING book, WAIT and
 -- USER_PUT_SELF_TO_WAITINGLIST put on the waiting list, CANCEL and USER_CANCEL_SELF_BOOKING cancel,
--- INVITE invites, INVITE_ACK and USER_CONFIRM_INVITATION acknowledge, WAS_PRESENT, PARTICIPATED and
--- PARTICIPATED_CANCEL (back to booked) record the attendance; RESET, DELETE_FROM_WAITINGLIST,
--- USER_DELETE_SELF_FROM_WAITINGLIST and USER_RESET_CANCEL_STATUS remove the status;
--- USER_PARTICIPATION_TYPE_CHANGE changes the hybrid participation only. Returns the action's Identifier.
+-- USER_REMOVE_FORM_SEAT (a learner's own cancellation) cancel, INVITE invites, INVITE_ACK and
+-- USER_CONFIRM_INVITATION acknowledge, WAS_PRESENT, PARTICIPATED and PARTICIPATED_CANCEL (back to
+-- booked) record the attendance; RESET, DELETE_FROM_WAITINGLIST, USER_DELETE_SELF_FROM_WAITINGLIST,
+-- USER_REMOVE_FORM_WAITINGLIST and USER_RESET_CANCEL_STATUS remove the status; USER_PARTICIPATION_TYPE_CHANGE
+-- and NoAction change the hybrid participation only. Returns the action's Identifier.
 CREATE PROCEDURE sp_RegisterTrainingAction(IN user_id INT, IN training_id CHAR(36), IN noCreditpoints BOOLEAN, IN educationTime INT,
   IN actionBy_user_id INT, IN actionCodeKey VARCHAR(100), IN reason LONGTEXT, IN expectations LONGTEXT, IN viteroSessionCode VARCHAR(400),
   IN createdReason_id INT, IN organisationUnit_id CHAR(36), IN hybridParticipation INT)
@@ -190,10 +191,11 @@ BEGIN
   DECLARE newStatus VARCHAR(50) DEFAULT CASE actionCodeKey
     WHEN 'BOOK' THEN 'S30_BOOKED' WHEN 'USER_SELF_BOOKING' THEN 'S30_BOOKED' WHEN 'PARTICIPATED_CANCEL' THEN 'S30_BOOKED'
     WHEN 'WAIT' THEN 'S27_IS_WAITING' WHEN 'USER_PUT_SELF_TO_WAITINGLIST' THEN 'S27_IS_WAITING'
-    WHEN 'CANCEL' THEN 'S60_CANCELLED' WHEN 'USER_CANCEL_SELF_BOOKING' THEN 'S60_CANCELLED'
+    WHEN 'CANCEL' THEN 'S60_CANCELLED' WHEN 'USER_CANCEL_SELF_BOOKING' THEN 'S60_CANCELLED' WHEN 'USER_REMOVE_FORM_SEAT' THEN 'S60_CANCELLED'
     WHEN 'INVITE' THEN 'S50_INVITED' WHEN 'INVITE_ACK' THEN 'S55_INVITATION_ACKNOWLEDGED' WHEN 'USER_CONFIRM_INVITATION' THEN 'S55_INVITATION_ACKNOWLEDGED'
     WHEN 'WAS_PRESENT' THEN 'S82_WAS_PRESENT' WHEN 'PARTICIPATED' THEN 'S90_PARTICIPATED'
     WHEN 'RESET' THEN '' WHEN 'DELETE_FROM_WAITINGLIST' THEN '' WHEN 'USER_DELETE_SELF_FROM_WAITINGLIST' THEN '' WHEN 'USER_RESET_CANCEL_STATUS' THEN ''
+    WHEN 'USER_REMOVE_FORM_WAITINGLIST' THEN ''
     ELSE NULL END;
   INSERT INTO tblTrainingActions (Identifier, training_id, user_id, actionCodeKey, actionBy_user_id, reason, expectations, noCreditpoints,
     educationTime, viteroSessionCode, createdReason_id, organisationUnit_id, hybridParticipation)
@@ -214,7 +216,7 @@ BEGIN
       VALUES (UUID(), training_id, user_id, newStatus, actionBy_user_id, organisationUnit_id, hybridParticipation, viteroSessionCode,
         IFNULL(noCreditpoints, 0), educationTime);
     END IF;
-  ELSEIF actionCodeKey = 'USER_PARTICIPATION_TYPE_CHANGE' THEN
+  ELSEIF actionCodeKey IN ('USER_PARTICIPATION_TYPE_CHANGE', 'NoAction') THEN
     UPDATE tblTrainingUsers b SET b.hybridParticipation = hybridParticipation
     WHERE b.training_id = training_id AND b.user_id = user_id AND b.deleted = 0;
   END IF;
@@ -240,12 +242,14 @@ BEGIN
     (SELECT o.organisationUnit_id FROM tblUserOrganisationUnits o WHERE o.user_id = user_id ORDER BY o.position, o.organisationUnit_id LIMIT 1));
 END //
 
--- The status of each user of @userIds (temporary table userIds) on the training, with the unit that books the user.
+-- The status of each user of @userIds (temporary table userIds) on the training, with the unit that books the user
+-- and the user's logon, names, mail address and language.
 CREATE PROCEDURE sp_GetUsersForTrainingForValidation(IN training_id CHAR(36), IN multiMandator BOOLEAN)
 BEGIN
   SELECT u.user_id AS UserId, t.id AS Training_id, t.trainingTitle_id AS TrainingTitle_id,
     fn_GetTrainingStatusCodeForUser(t.mandator_id, t.id, u.user_id) AS StatusCode,
-    fn_TrainingBookingOrganisationUnit(t.id, u.user_id, multiMandator) AS BookingOrganisationUnitId
+    fn_TrainingBookingOrganisationUnit(t.id, u.user_id, multiMandator) AS BookingOrganisationUnitId,
+    u.descUserCn AS Logon, u.firstname AS FirstName, u.lastname AS LastName, u.email AS Email, u.Language_ID
   FROM tblTrainings t JOIN tblUsers u ON u.user_id IN (SELECT l.value FROM userIds l)
   WHERE t.id = training_id AND u.deleted IS NULL
   ORDER BY u.user_id;

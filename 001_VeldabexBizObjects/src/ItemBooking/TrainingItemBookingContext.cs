@@ -3,6 +3,7 @@ using Veldabex.BizObjects.Mail;
 using Veldabex.BizObjects.TrainingActions;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Interfaces;
+using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects.ItemBooking
 {
@@ -22,12 +23,43 @@ namespace Veldabex.BizObjects.ItemBooking
         {
             Expectations = expectations;
             OvernightOption = overnightOption;
-            TrainingData = trainingData;
+            TrainingData = trainingData ?? TrainingDataOf(MandatorId, trainingId);
             MailRecipient = trainingMailRecipient;
             OrganisationUnitId = organisationUnitId;
             HybridParticipation = hybridParticipation;
             TrainingId = trainingId;
             EventOrganizerId = eventOrganizerId;
+        }
+
+        /// <summary>
+        /// The training's data read from its id, for a context given none; null for no such training.
+        /// </summary>
+        private static TrainingActionContextData TrainingDataOf(Guid mandatorId, Guid trainingId)
+        {
+            var row = trainingId == Guid.Empty ? null : BOTraining.GetTrainingBasic(mandatorId, trainingId);
+            if (row == null)
+                return null;
+            return new TrainingActionContextData
+            {
+                Title = row["title"] as string,
+                TitleForLearners = row["titleForLearners"] as string,
+                StartDate = CommonHelper.GetDate(row["startDate"]),
+                EndDate = CommonHelper.GetDate(row["endDate"]),
+                LatestCancellation = CommonHelper.GetDate(row["latestCancellation"]),
+                BufferBefore = CommonHelper.GetInt(row["bufferBefore"]),
+                BufferAfter = CommonHelper.GetInt(row["bufferAfter"]),
+                Location = row["location"] as string,
+                TrainingTitleId = CommonHelper.GetGuid(row["trainingTitle_id"]),
+                OrganizerId = CommonHelper.GetGuidNullable(row["organizer_id"]),
+                IsClosed = CommonHelper.GetBool(row["isClosed"], false),
+                IsCancelled = CommonHelper.GetBool(row["isCancelled"], false),
+                IsMicroTraining = CommonHelper.GetBool(row["isMicroTraining"], false),
+                IsMsTeams = CommonHelper.GetBool(row["isMsTeams"], false),
+                IsHybrid = CommonHelper.GetBool(row["isHybrid"], false),
+                IsVirtual = CommonHelper.GetBool(row["isVirtual"], false),
+                ExternalLink = row["externalLink"] as string,
+                IsWaitingListAutomaticallyAdvanced = CommonHelper.GetBool(row["isWaitingListAutomaticallyAdvanced"], false)
+            };
         }
 
         public BOTraining.OvernightOption OvernightOption { get; set; }

@@ -79,7 +79,7 @@ namespace Veldabex.BizObjects.Mail
                 };
             }
             var generator = new StandardRecipientGenerator(template, CodeKey, key => Mandator.ResourceString(key, languageId), Mandator,
-                Mailer.GetSenderAddress(Mandator), userId, ItemId, Context.AffectedUserDetails, null, ContextId);
+                Mailer.GetSenderAddress(Mandator), userId, ItemId, Context.AffectedUserDetails, userId, ContextId);
             List<AddressedMail> mails = generator.GenerateAddressedMails();
             Context.NotificationUserList = generator.GetNotificationUserList();
 

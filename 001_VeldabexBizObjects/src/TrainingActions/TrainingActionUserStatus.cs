@@ -3,7 +3,8 @@ using System;
 namespace Veldabex.BizObjects.TrainingActions
 {
     /// <summary>
-    /// A user's status on a training event, as the training's status procedures return it.
+    /// A user's status on a training event, as the training's status procedures return it, with
+    /// the user's logon, names, mail address and language that the training actions read.
     /// </summary>
     [Serializable]
     public class TrainingActionUserStatus
@@ -13,5 +14,10 @@ namespace Veldabex.BizObjects.TrainingActions
         public Guid TrainingTitle_id { get; set; }
         public string StatusCode { get; set; }
         public Guid? BookingOrganisationUnitId { get; set; }
+        public string Logon { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string Email { get; set; }
+        public int? Language_ID { get; set; }
     }
 }
