@@ -102,7 +102,7 @@ namespace Veldabex.BizObjects.Tests
             Assert.Empty(BOTrainingAgendaPlanning.GetSubjectContentMappingsForMandator(mandator.Id));
         }
 
-        private static (TrainingTitleModel title, TrainingEventModel training, Guid room, Guid trainer) SaveTitleAndEvent(Mandator mandator, AppUser admin, DateTime start,
+        internal static (TrainingTitleModel title, TrainingEventModel training, Guid room, Guid trainer) SaveTitleAndEvent(Mandator mandator, AppUser admin, DateTime start,
             Guid? subject = null, Guid? protocolType = null, int seats = 10, int? maxWaitList = null)
         {
             Sql("INSERT IGNORE INTO tblMailTemplates (id, mandator_id, codekey, category_id) VALUES (UUID(), @m, 'AdminTool.Inhalt.Trainings.TrainingTitle.CREATE', 1)", new { m = mandator.Id });
@@ -199,7 +199,7 @@ namespace Veldabex.BizObjects.Tests
         }
 
         /// <summary>The context of an action on the users of a training's user list, with their statuses.</summary>
-        private static TrainingActionContext ActionContext(Guid trainingId, Mandator mandator, AppUser admin, TrainingActionContextData data, params int[] users)
+        internal static TrainingActionContext ActionContext(Guid trainingId, Mandator mandator, AppUser admin, TrainingActionContextData data, params int[] users)
         {
             var statuses = BOTraining.GetUsersForTrainingForValidation(trainingId, users.ToList(), false).Value;
             return new TrainingActionContext(trainingId, TrainingActionHelper.ConvertToDataTable(statuses), admin.UserId, admin.LogonName, mandator.Id, data, trainingId)
