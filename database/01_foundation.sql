@@ -272,7 +272,8 @@ END //
 CREATE PROCEDURE sp_GetModule(IN module_id CHAR(36), IN current_user_id INT, IN version INT)
 BEGIN
   SELECT m.id, m.version, m.mandator_id, IFNULL(i.title, m.title) AS title, IFNULL(i.titleForLearners, m.titleForLearners) AS titleForLearners,
-    IFNULL(i.description, m.description) AS SeminarDescription, m.viewMode, m.target, m.participants, m.courseUnits, m.trainers
+    IFNULL(i.description, m.description) AS SeminarDescription, m.viewMode, m.target, m.participants, m.courseUnits, m.trainers,
+    m.availableFrom, m.availableTo
   FROM tblModules m LEFT JOIN tblItems i ON i.id = m.id AND i.isTempVersion = 0
   WHERE m.id = module_id AND (m.version = version OR (version IS NULL AND m.isTempVersion = 0));
 END //
