@@ -62,6 +62,26 @@ BEGIN
   ORDER BY IFNULL(i.titleForLearners, i.title);
 END //
 
+-- The page of the administration's list in the temporary table adminList: rows whose search_filter column (title,
+-- titleForLearners, createdBy, modifiedBy) is like search_text and whose titles are like globalSearch, in the list's sort order.
+CREATE PROCEDURE sp_PageAdministrationList(IN search_filter VARCHAR(64), IN search_text VARCHAR(255), IN globalSearch VARCHAR(255),
+  IN sortOrder INT, IN skipRows INT, IN takeRows INT, OUT recordsInDatabase INT)
+BEGIN
+  DELETE l FROM adminList l
+  WHERE (IFNULL(search_text, '') <> '' AND NOT IFNULL(CASE search_filter WHEN 'titleForLearners' THEN l.titleForLearners WHEN 'createdBy' THEN l.createdBy
+      WHEN 'modifiedBy' THEN l.modifiedBy ELSE l.title END, '') LIKE search_text)
+    OR (IFNULL(globalSearch, '') <> '' AND NOT (IFNULL(l.title, '') LIKE globalSearch OR IFNULL(l.titleForLearners, '') LIKE globalSearch));
+  SELECT COUNT(*) INTO recordsInDatabase FROM adminList;
+  SELECT * FROM adminList l
+  ORDER BY
+    CASE sortOrder WHEN 0 THEN l.created WHEN 10 THEN l.modified END ASC,
+    CASE sortOrder WHEN 1 THEN l.created WHEN 11 THEN l.modified END DESC,
+    CASE sortOrder WHEN 2 THEN l.title WHEN 4 THEN l.titleForLearners WHEN 6 THEN l.createdBy WHEN 8 THEN l.modifiedBy END ASC,
+    CASE sortOrder WHEN 3 THEN l.title WHEN 5 THEN l.titleForLearners WHEN 7 THEN l.createdBy WHEN 9 THEN l.modifiedBy END DESC,
+    l.title
+  LIMIT skipRows, takeRows;
+END //
+
 -- The administration's page of the mandator's forums of a dependency type: of a target group manager's target groups
 -- where tgm_user_id is set, of a target group or theme where given, whose search_filter column (title,
 -- titleForLearners, createdBy, modifiedBy) is like search_text, whose titles are like globalSearch.
@@ -71,8 +91,8 @@ CREATE PROCEDURE sp_GetForumList(IN mandator_id CHAR(36), IN tgm_user_id INT, IN
 BEGIN
   DECLARE skipRows INT DEFAULT GREATEST(IFNULL(cursorPos, 0), 0);
   DECLARE takeRows INT DEFAULT IFNULL(recordsPerPage, 2147483647);
-  DROP TEMPORARY TABLE IF EXISTS forumList;
-  CREATE TEMPORARY TABLE forumList AS
+  DROP TEMPORARY TABLE IF EXISTS adminList;
+  CREATE TEMPORARY TABLE adminList AS
     SELECT f.id, f.parent_id, f.dependencyType_id, i.title, i.titleForLearners, f.remind_admins, f.remind_receipients, f.recipientsNotifications,
       i.created, fn_UserName(i.createdBy_user_id) AS createdBy, i.modified, fn_UserName(i.modifiedBy_user_id) AS modifiedBy,
       fn_CommunicationTargetGroupTitles('forum', f.id, NULL) AS targetGroups, fn_CommunicationTargetGroupTitles('forum', f.id, 2) AS firstTwoTargetGroups,
@@ -82,20 +102,8 @@ BEGIN
       AND fn_CommunicationManagedByTgm('forum', f.id, tgm_user_id)
       AND (targetGroupId IS NULL OR EXISTS (SELECT 1 FROM tblForumTargetGroups t WHERE t.forum_id = f.id AND t.targetGroup_id = targetGroupId))
       AND (themeId IS NULL OR EXISTS (SELECT 1 FROM tblForumThemes t WHERE t.forum_id = f.id AND t.theme_id = themeId));
-  DELETE l FROM forumList l
-  WHERE (IFNULL(search_text, '') <> '' AND NOT IFNULL(CASE search_filter WHEN 'titleForLearners' THEN l.titleForLearners WHEN 'createdBy' THEN l.createdBy
-      WHEN 'modifiedBy' THEN l.modifiedBy ELSE l.title END, '') LIKE search_text)
-    OR (IFNULL(globalSearch, '') <> '' AND NOT (IFNULL(l.title, '') LIKE globalSearch OR IFNULL(l.titleForLearners, '') LIKE globalSearch));
-  SELECT COUNT(*) INTO recordsInDatabase FROM forumList;
-  SELECT * FROM forumList l
-  ORDER BY
-    CASE sortOrder WHEN 0 THEN l.created WHEN 10 THEN l.modified END ASC,
-    CASE sortOrder WHEN 1 THEN l.created WHEN 11 THEN l.modified END DESC,
-    CASE sortOrder WHEN 2 THEN l.title WHEN 4 THEN l.titleForLearners WHEN 6 THEN l.createdBy WHEN 8 THEN l.modifiedBy END ASC,
-    CASE sortOrder WHEN 3 THEN l.title WHEN 5 THEN l.titleForLearners WHEN 7 THEN l.createdBy WHEN 9 THEN l.modifiedBy END DESC,
-    l.title
-  LIMIT skipRows, takeRows;
-  DROP TEMPORARY TABLE forumList;
+  CALL sp_PageAdministrationList(search_filter, search_text, globalSearch, sortOrder, skipRows, takeRows, recordsInDatabase);
+  DROP TEMPORARY TABLE adminList;
 END //
 
 -- A forum's target groups (all of the mandator's with intGetAllTargetGroups, else the assigned ones; only those the
@@ -189,8 +197,8 @@ CREATE PROCEDURE sp_GetDataExchangeAreasEx(IN mandator_id CHAR(36), IN tgm_user_
 BEGIN
   DECLARE skipRows INT DEFAULT GREATEST(IFNULL(cursorPos, 0), 0);
   DECLARE takeRows INT DEFAULT IFNULL(recordsPerPage, 2147483647);
-  DROP TEMPORARY TABLE IF EXISTS areaList;
-  CREATE TEMPORARY TABLE areaList AS
+  DROP TEMPORARY TABLE IF EXISTS adminList;
+  CREATE TEMPORARY TABLE adminList AS
     SELECT a.id, a.parent_id, a.dependencyType_id, a.enableLearnerUpload, i.title, i.titleForLearners,
       i.created, fn_UserName(i.createdBy_user_id) AS createdBy, i.modified, fn_UserName(i.modifiedBy_user_id) AS modifiedBy,
       fn_CommunicationTargetGroupTitles('area', a.id, NULL) AS targetGroups, fn_CommunicationTargetGroupTitles('area', a.id, 2) AS firstTwoTargetGroups,
@@ -199,20 +207,8 @@ BEGIN
     WHERE a.mandator_id = mandator_id AND (dependencyType_id IS NULL OR a.dependencyType_id = dependencyType_id)
       AND fn_CommunicationManagedByTgm('area', a.id, tgm_user_id)
       AND (targetGroupId IS NULL OR EXISTS (SELECT 1 FROM tblDataExchangeAreaTargetGroups t WHERE t.area_id = a.id AND t.targetGroup_id = targetGroupId));
-  DELETE l FROM areaList l
-  WHERE (IFNULL(search_text, '') <> '' AND NOT IFNULL(CASE search_filter WHEN 'titleForLearners' THEN l.titleForLearners WHEN 'createdBy' THEN l.createdBy
-      WHEN 'modifiedBy' THEN l.modifiedBy ELSE l.title END, '') LIKE search_text)
-    OR (IFNULL(globalSearch, '') <> '' AND NOT (IFNULL(l.title, '') LIKE globalSearch OR IFNULL(l.titleForLearners, '') LIKE globalSearch));
-  SELECT COUNT(*) INTO recordsInDatabase FROM areaList;
-  SELECT * FROM areaList l
-  ORDER BY
-    CASE sortOrder WHEN 0 THEN l.created WHEN 10 THEN l.modified END ASC,
-    CASE sortOrder WHEN 1 THEN l.created WHEN 11 THEN l.modified END DESC,
-    CASE sortOrder WHEN 2 THEN l.title WHEN 4 THEN l.titleForLearners WHEN 6 THEN l.createdBy WHEN 8 THEN l.modifiedBy END ASC,
-    CASE sortOrder WHEN 3 THEN l.title WHEN 5 THEN l.titleForLearners WHEN 7 THEN l.createdBy WHEN 9 THEN l.modifiedBy END DESC,
-    l.title
-  LIMIT skipRows, takeRows;
-  DROP TEMPORARY TABLE areaList;
+  CALL sp_PageAdministrationList(search_filter, search_text, globalSearch, sortOrder, skipRows, takeRows, recordsInDatabase);
+  DROP TEMPORARY TABLE adminList;
 END //
 
 -- An area's target groups ('1' in assigned_only: the assigned ones, else all of the mandator's; only those the target
