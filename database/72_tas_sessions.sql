@@ -353,9 +353,11 @@ BEGIN
   VALUES (p_testsession_id, p_question_id, p_questionpart_id, p_answerpart_id, IFNULL(p_selected, 0), IFNULL(p_answer_index, 0), IFNULL(p_answer_correct, 0));
 END //
 
+-- Also keeps the session's learning recommendations (77_tas_upkeep.sql).
 CREATE PROCEDURE sp_CommitTestStats(IN p_testsession_id CHAR(36))
 BEGIN
   UPDATE tblTasStatsTestSessions SET committed = 1 WHERE testsession_id = p_testsession_id;
+  CALL sp_TasFillTestSessionLearningRecommendations(p_testsession_id);
 END //
 
 -- RETURN_VALUE: 1 when the choice was selected in the session.

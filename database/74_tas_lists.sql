@@ -25,17 +25,20 @@ BEGIN
   WHERE tree.questionCategory_id = p_questionCategory_id;
 END //
 
--- The tests one of whose pools has the question assigned or draws on a category holding it.
+-- The tests one of whose pools has the question assigned or draws on a category holding it; assignmentType: how a
+-- pool has it assigned (QuestionPool.AssignmentMode; NULL where it is only drawn from a category).
 CREATE PROCEDURE sp_GetTasTestsByQuestion(IN p_question_id CHAR(36))
 BEGIN
   WITH RECURSIVE tree AS (
     SELECT p.id, p.id AS root, p.questionCategory_id FROM tblTasQuestionPools p WHERE p.parent_id IS NULL
     UNION ALL
     SELECT c.id, tree.root, c.questionCategory_id FROM tblTasQuestionPools c JOIN tree ON c.parent_id = tree.id)
-  SELECT DISTINCT i.id, i.title FROM tree JOIN tblTasQuestionBlocks b ON b.basepool_id = tree.root JOIN tblTasTestParts tp ON tp.id = b.testpart_id
-    JOIN tblItems i ON i.id = tp.test_id AND i.isTempVersion = 0
-  WHERE EXISTS (SELECT 1 FROM tblTasQuestionPoolQuestions pq WHERE pq.questionPool_id = tree.id AND pq.question_id = p_question_id)
-    OR EXISTS (SELECT 1 FROM tblTasQuestionCategoryQuestions cq WHERE cq.questionCategory_id = tree.questionCategory_id AND cq.question_id = p_question_id);
+  SELECT i.id, i.title, MIN(pq.type) AS assignmentType FROM tree JOIN tblTasQuestionBlocks b ON b.basepool_id = tree.root
+    JOIN tblTasTestParts tp ON tp.id = b.testpart_id JOIN tblItems i ON i.id = tp.test_id AND i.isTempVersion = 0
+    LEFT JOIN tblTasQuestionPoolQuestions pq ON pq.questionPool_id = tree.id AND pq.question_id = p_question_id
+  WHERE pq.question_id IS NOT NULL
+    OR EXISTS (SELECT 1 FROM tblTasQuestionCategoryQuestions cq WHERE cq.questionCategory_id = tree.questionCategory_id AND cq.question_id = p_question_id)
+  GROUP BY i.id, i.title;
 END //
 
 DELIMITER ;

@@ -27,14 +27,14 @@ namespace Veldabex.BizObjects.Tests
     [Collection("Database")]
     public class TestEngineDatabaseTests
     {
-        private static PlainMultilingualText Text(string text)
+        internal static PlainMultilingualText Text(string text)
         {
             var result = new PlainMultilingualText();
             result.AddText(text, 1031);
             return result;
         }
 
-        private static Question SaveQuestion(DataLayerDb dl, Mandator mandator, int userId, string name, out AnswerPartChoice right, bool pollOnly = false)
+        internal static Question SaveQuestion(DataLayerDb dl, Mandator mandator, int userId, string name, out AnswerPartChoice right, bool pollOnly = false)
         {
             Question q = TestEngineTests.ChoiceQuestion(out right, out _);
             q.MandatorId = mandator.Id;
@@ -48,7 +48,7 @@ namespace Veldabex.BizObjects.Tests
         /// <summary>
         /// An exam item with one part whose pool draws the questions from a category holding them.
         /// </summary>
-        private static TasTest SaveExam(DataLayerDb dl, Mandator mandator, AppUser author, TasTest.TestMode mode, params Question[] questions)
+        internal static TasTest SaveExam(DataLayerDb dl, Mandator mandator, AppUser author, TasTest.TestMode mode, params Question[] questions)
         {
             return SaveExam(dl, mandator, author, mode, false, questions);
         }
@@ -56,7 +56,7 @@ namespace Veldabex.BizObjects.Tests
         /// <summary>
         /// With categoryBelowRoot the block's pool is the root of a pool for the category, as the question tree gives it.
         /// </summary>
-        private static TasTest SaveExam(DataLayerDb dl, Mandator mandator, AppUser author, TasTest.TestMode mode, bool categoryBelowRoot, params Question[] questions)
+        internal static TasTest SaveExam(DataLayerDb dl, Mandator mandator, AppUser author, TasTest.TestMode mode, bool categoryBelowRoot, params Question[] questions)
         {
             QuestionCategory category = QuestionCategory.New();
             category.MandatorId = mandator.Id;
@@ -315,7 +315,7 @@ namespace Veldabex.BizObjects.Tests
         }
 
         /// <summary>The answer part of the question's choice that is right (or wrong).</summary>
-        private static Guid AnswerPart(Question question, bool right)
+        internal static Guid AnswerPart(Question question, bool right)
         {
             var part = (QuestionPartChoice)question.QuestionElements[0];
             return ((AnswerChoice)part.AnswerSpecifications.Cast<AnswerChoiceSpecification>().First(s => s.Checked == right).Answer).AnswerPartId;
