@@ -14,7 +14,8 @@ CREATE VIEW vwTasUserAssignedTests AS
     JOIN tblTasTests t ON t.test_id = c.item_id
   WHERE (g.validFrom IS NULL OR g.validFrom <= NOW(3)) AND (g.validTo IS NULL OR g.validTo >= NOW(3));
 
--- Each committed session's answer to each question, with the session's result.
+-- Each committed session's answer to each question, with the session's result. The questions' statistics count the
+-- visible sessions only (not those of exams that keep no statistical information).
 CREATE VIEW vwTasStatsAnswers AS
   SELECT s.testsession_id, s.test_id, s.user_id, s.endDate, s.pctQuestions, s.passed, s.visible, q.question_id, q.correct, q.sortOrder
   FROM tblTasStatsTestSessions s JOIN tblTasStatsTestSessionQuestions q ON q.testsession_id = s.testsession_id
@@ -22,24 +23,22 @@ CREATE VIEW vwTasStatsAnswers AS
 
 DELIMITER //
 
--- A question's answers in the sessions closed between dateFrom and dateTo (either may be NULL): how many sessions
--- answered it, right and wrong, and how many chose its first to eighth answer (answerA_Count ... answerH_Count).
+-- A question's answers in the sessions closed between dateFrom and dateTo (either may be NULL) that kept its choices:
+-- how many sessions answered it, right and wrong, and how many chose its first to eighth answer (answerA_Count ...
+-- answerH_Count).
 CREATE PROCEDURE sp_GetTasStatsQuestionStatistic(IN p_question_id CHAR(36), IN p_dateFrom DATETIME(3), IN p_dateTo DATETIME(3))
 BEGIN
-  SELECT p_question_id AS question_id,
-    (SELECT COUNT(*) FROM vwTasStatsAnswers a WHERE a.question_id = p_question_id
-      AND (p_dateFrom IS NULL OR a.endDate >= p_dateFrom) AND (p_dateTo IS NULL OR a.endDate <= p_dateTo)) AS answered_Count,
-    (SELECT COUNT(*) FROM vwTasStatsAnswers a WHERE a.question_id = p_question_id AND a.correct = 1
-      AND (p_dateFrom IS NULL OR a.endDate >= p_dateFrom) AND (p_dateTo IS NULL OR a.endDate <= p_dateTo)) AS correct_Count,
-    (SELECT COUNT(*) FROM vwTasStatsAnswers a WHERE a.question_id = p_question_id AND a.correct <> 1
-      AND (p_dateFrom IS NULL OR a.endDate >= p_dateFrom) AND (p_dateTo IS NULL OR a.endDate <= p_dateTo)) AS incorrect_Count,
-    SUM(c.answer_index = 1) AS answerA_Count, SUM(c.answer_index = 2) AS answerB_Count, SUM(c.answer_index = 3) AS answerC_Count,
-    SUM(c.answer_index = 4) AS answerD_Count, SUM(c.answer_index = 5) AS answerE_Count, SUM(c.answer_index = 6) AS answerF_Count,
-    SUM(c.answer_index = 7) AS answerG_Count, SUM(c.answer_index = 8) AS answerH_Count
-  FROM (SELECT DISTINCT ch.testsession_id, ch.answer_index FROM tblTasStatsQuestionsChoice ch
-      JOIN tblTasStatsTestSessions s ON s.testsession_id = ch.testsession_id AND s.committed = 1
-      WHERE ch.question_id = p_question_id AND ch.selected = 1
-        AND (p_dateFrom IS NULL OR s.endDate >= p_dateFrom) AND (p_dateTo IS NULL OR s.endDate <= p_dateTo)) c;
+  SELECT p_question_id AS question_id, COUNT(*) AS answered_Count, IFNULL(SUM(a.correct = 1), 0) AS correct_Count,
+    IFNULL(SUM(a.correct <> 1), 0) AS incorrect_Count, IFNULL(SUM(c.a1), 0) AS answerA_Count, IFNULL(SUM(c.a2), 0) AS answerB_Count,
+    IFNULL(SUM(c.a3), 0) AS answerC_Count, IFNULL(SUM(c.a4), 0) AS answerD_Count, IFNULL(SUM(c.a5), 0) AS answerE_Count,
+    IFNULL(SUM(c.a6), 0) AS answerF_Count, IFNULL(SUM(c.a7), 0) AS answerG_Count, IFNULL(SUM(c.a8), 0) AS answerH_Count
+  FROM vwTasStatsAnswers a
+    JOIN (SELECT ch.testsession_id, MAX(ch.selected = 1 AND ch.answer_index = 1) AS a1, MAX(ch.selected = 1 AND ch.answer_index = 2) AS a2,
+        MAX(ch.selected = 1 AND ch.answer_index = 3) AS a3, MAX(ch.selected = 1 AND ch.answer_index = 4) AS a4,
+        MAX(ch.selected = 1 AND ch.answer_index = 5) AS a5, MAX(ch.selected = 1 AND ch.answer_index = 6) AS a6,
+        MAX(ch.selected = 1 AND ch.answer_index = 7) AS a7, MAX(ch.selected = 1 AND ch.answer_index = 8) AS a8
+      FROM tblTasStatsQuestionsChoice ch WHERE ch.question_id = p_question_id GROUP BY ch.testsession_id) c ON c.testsession_id = a.testsession_id
+  WHERE a.question_id = p_question_id AND (p_dateFrom IS NULL OR a.endDate >= p_dateFrom) AND (p_dateTo IS NULL OR a.endDate <= p_dateTo);
 END //
 
 -- result: how often the answer part was chosen in the sessions closed between dateFrom and dateTo.
@@ -65,7 +64,7 @@ BEGIN
     CAST(AVG(CASE WHEN a.correct <> 1 THEN a.pctQuestions END) AS DECIMAL(9,4)) AS avgPctIncorrect,
     CAST(AVG(CASE WHEN a.correct = 1 THEN a.pctQuestions END) - AVG(CASE WHEN a.correct <> 1 THEN a.pctQuestions END) AS DECIMAL(9,4)) AS discrepancy
   FROM tasDiscrepancyQuestions q JOIN tblTasQuestions tq ON tq.id = q.question_id
-    LEFT JOIN vwTasStatsAnswers a ON a.question_id = q.question_id
+    LEFT JOIN vwTasStatsAnswers a ON a.question_id = q.question_id AND a.visible = 1
   GROUP BY q.question_id, tq.numberSuffix, tq.type, tq.name_resource_id
   ORDER BY tq.numberSuffix;
 END //
@@ -138,9 +137,9 @@ BEGIN
   ORDER BY u.lastname, u.firstname, p.user_id, i.title;
 END //
 
--- Per question of the committed sessions of the test (or of the one session; of the user's sessions where given): how
--- often it was answered, right and wrong, and its solution rate (percent); with addQuestionInfo also its number, type
--- and name resource. By the order the questions were asked in (reversed unless sortAscending).
+-- Per question of the visible sessions of the test (or of the one session, visible or not; of the user's sessions
+-- where given): how often it was answered, right and wrong, and its solution rate (percent); with addQuestionInfo also
+-- its number, type and name resource. By the order the questions were asked in (reversed unless sortAscending).
 CREATE PROCEDURE sp_GetTasStatsTestSessionQuestionStatisticsByTest(IN p_test_id CHAR(36), IN p_user_id INT, IN p_testSession_id CHAR(36),
   IN p_sortAscending BOOLEAN, IN p_addQuestionInfo BOOLEAN)
 BEGIN
@@ -150,7 +149,7 @@ BEGIN
     IF(p_addQuestionInfo, q.name_resource_id, NULL) AS name_resource_id
   FROM vwTasStatsAnswers a JOIN tblTasQuestions q ON q.id = a.question_id
   WHERE (p_test_id IS NULL OR a.test_id = p_test_id) AND (p_testSession_id IS NULL OR a.testsession_id = p_testSession_id)
-    AND (p_user_id IS NULL OR a.user_id = p_user_id)
+    AND (p_user_id IS NULL OR a.user_id = p_user_id) AND (a.visible = 1 OR p_testSession_id IS NOT NULL)
   GROUP BY a.question_id, q.numberSuffix, q.type, q.name_resource_id
   ORDER BY CASE WHEN p_sortAscending THEN MIN(a.sortOrder) END ASC, MIN(a.sortOrder) DESC;
 END //
@@ -170,7 +169,7 @@ BEGIN
     CAST(100 * SUM(a.correct = 1) / COUNT(*) AS DECIMAL(9,4)) AS solutionRate
   FROM vwTasStatsAnswers a JOIN tblTasQuestions q ON q.id = a.question_id
     JOIN tblItems i ON i.id = a.test_id AND i.isTempVersion = 0
-  WHERE (NOT hasTests OR a.test_id IN (SELECT t.value FROM testIDs t))
+  WHERE a.visible = 1 AND (NOT hasTests OR a.test_id IN (SELECT t.value FROM testIDs t))
     AND (NOT hasTargetGroups OR EXISTS (SELECT 1 FROM tblTargetGroupUsers g JOIN targetGroupIDs l ON l.value = g.targetGroup_id
       WHERE g.user_id = a.user_id))
     AND (NOT hasOrgUnits OR EXISTS (SELECT 1 FROM tblUserOrganisationUnits uo JOIN orgUnitIDs o ON o.value = uo.organisationUnit_id
@@ -189,12 +188,14 @@ BEGIN
   ORDER BY s.endDate DESC;
 END //
 
--- Removes a session's statistics and, where they were visible, takes its answers off the question counters.
+-- Removes a session's statistics with the learning recommendations kept with them and, where they were visible, takes
+-- its answers off the question counters.
 CREATE PROCEDURE sp_DeleteTasStatsTestSessionPhysical(IN p_testSession_id CHAR(36))
 BEGIN
   UPDATE tblTasStatsQuestions sq JOIN tblTasStatsTestSessionQuestions q ON q.question_id = sq.question_id AND q.testsession_id = p_testSession_id
     JOIN tblTasStatsTestSessions s ON s.testsession_id = q.testsession_id AND s.visible = 1
   SET sq.correct = GREATEST(sq.correct - (q.correct = 1), 0), sq.incorrect = GREATEST(sq.incorrect - (q.correct <> 1), 0);
+  DELETE FROM tblTasTestSessionLearningRecommendations WHERE testSession_id = p_testSession_id;
   DELETE FROM tblTasStatsQuestionsChoice WHERE testsession_id = p_testSession_id;
   DELETE FROM tblTasStatsTestSessionQuestions WHERE testsession_id = p_testSession_id;
   DELETE FROM tblTasStatsTestSessions WHERE testsession_id = p_testSession_id;
@@ -288,7 +289,7 @@ BEGIN
     CAST(100 * SUM(a.correct = 1) / COUNT(a.testsession_id) AS DECIMAL(9,4)) AS solutionRate
   FROM (SELECT DISTINCT cq.question_id FROM tree JOIN tblTasQuestionCategoryQuestions cq ON cq.questionCategory_id = tree.id) x
     JOIN tblTasQuestions q ON q.id = x.question_id
-    LEFT JOIN vwTasStatsAnswers a ON a.question_id = q.id AND (p_dateFrom IS NULL OR a.endDate >= p_dateFrom) AND (p_dateTo IS NULL OR a.endDate <= p_dateTo)
+    LEFT JOIN vwTasStatsAnswers a ON a.question_id = q.id AND a.visible = 1 AND (p_dateFrom IS NULL OR a.endDate >= p_dateFrom) AND (p_dateTo IS NULL OR a.endDate <= p_dateTo)
   WHERE q.deleted IS NULL
   GROUP BY q.id, q.numberSuffix, q.type, q.name_resource_id
   ORDER BY q.numberSuffix;
@@ -302,7 +303,7 @@ BEGIN
   WITH RECURSIVE tree AS (SELECT p_questionCategory_id AS id UNION SELECT c.id FROM tblTasQuestionCategories c JOIN tree ON c.parent_id = tree.id)
   SELECT DISTINCT q.id AS question_id, q.numberSuffix
   FROM tree JOIN tblTasQuestionCategoryQuestions cq ON cq.questionCategory_id = tree.id JOIN tblTasQuestions q ON q.id = cq.question_id
-  WHERE q.type = p_questionType AND EXISTS (SELECT 1 FROM vwTasStatsAnswers a WHERE a.question_id = q.id
+  WHERE q.type = p_questionType AND EXISTS (SELECT 1 FROM vwTasStatsAnswers a WHERE a.question_id = q.id AND a.visible = 1
     AND (p_dateFrom IS NULL OR a.endDate >= p_dateFrom) AND (p_dateTo IS NULL OR a.endDate <= p_dateTo))
   ORDER BY q.numberSuffix;
 END //

@@ -235,7 +235,7 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(dl.DeleteUnusedTestSessionsPhysical() >= 1);
             Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM tblTasTestSessions WHERE id = @unused", new { unused = unused.ToString() }));
             Assert.Equal(new[] { old }, dl.GetOldOpenTestSessions(30).Rows.Cast<DataRow>().Select(r => (Guid)r["id"]).Where(id => id == old || id == finished));
-            Assert.Empty(dl.GetOldOpenTestSessions(50).Rows.Cast<DataRow>().Where(r => (Guid)r["id"] == old));
+            Assert.DoesNotContain(dl.GetOldOpenTestSessions(50).Rows.Cast<DataRow>(), r => (Guid)r["id"] == old);
             DataLayerCache.Instance.RemoveTestSession(old);
             dl.CloseOpenTestSession(old);
 
