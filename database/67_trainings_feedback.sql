@@ -89,20 +89,22 @@ BEGIN
 END //
 
 -- Feedback statistics per event of the mandator's title (or of one event): the learners whose
--- feedback is asked (of the units of orgUnitIds and target groups of targetGroupIds where listed),
--- the feedbacks needed and given. Events from startDate until endDate where given.
+-- feedback is asked (by TrainingsRequireParticipationForPoll of the mandator, else of the mandator
+-- `default`, as Mandator.GetSetting reads it; of the units of orgUnitIds and target groups of
+-- targetGroupIds where listed), the feedbacks needed and given. Events from startDate until endDate where given.
 CREATE PROCEDURE sp_GetTrainingFeedbackStatsOfEvents(IN mandatorId CHAR(36), IN trainingTitleId CHAR(36), IN trainingEventId CHAR(36),
   IN startDate DATETIME(3), IN endDate DATETIME(3))
 BEGIN
   DECLARE useOrgUnits BOOLEAN DEFAULT EXISTS(SELECT 1 FROM orgUnitIds);
   DECLARE useTargetGroups BOOLEAN DEFAULT EXISTS(SELECT 1 FROM targetGroupIds);
-  DECLARE requireParticipation BOOLEAN DEFAULT IFNULL((SELECT s.value IN ('1', 'true', 'True') FROM tblMandatorSettings s
-    WHERE s.mandator_id = mandatorId AND s.codekey = 'TrainingsRequireParticipationForPoll' LIMIT 1), 0);
+  DECLARE requireParticipation BOOLEAN DEFAULT IFNULL((SELECT s.value IN ('1', 'true', 'True') FROM tblMandatorSettings s JOIN tblMandators d ON d.id = s.mandator_id
+    WHERE (s.mandator_id = mandatorId OR d.name = 'default') AND s.codekey = 'TrainingsRequireParticipationForPoll' AND s.value <> ''
+    ORDER BY s.mandator_id = mandatorId DESC LIMIT 1), 0);
   SELECT t.id AS training_id, t.title, t.beginDate AS startDate, t.endDate, t.trainingTitle_id,
     CAST(COUNT(b.user_id) AS INT) AS participantCount,
-    CAST(IFNULL(SUM(fn_TrainingFeedbacksNeeded(t.id)), 0) AS INT) AS neededFeedbacks,
+    CAST(IFNULL(SUM(IF(b.user_id IS NULL, 0, fn_TrainingFeedbacksNeeded(t.id))), 0) AS INT) AS neededFeedbacks,
     CAST(IFNULL(SUM(fn_TrainingFeedbacksDone(t.id, b.user_id)), 0) AS INT) AS submittedFeedbacks,
-    CAST(IFNULL(SUM(fn_TrainingFeedbacksNeeded(t.id) - fn_TrainingFeedbacksDone(t.id, b.user_id)), 0) AS INT) AS openFeedbacks
+    CAST(IFNULL(SUM(IF(b.user_id IS NULL, 0, fn_TrainingFeedbacksNeeded(t.id) - fn_TrainingFeedbacksDone(t.id, b.user_id))), 0) AS INT) AS openFeedbacks
   FROM tblTrainings t
     LEFT JOIN tblTrainingUsers b ON b.training_id = t.id AND b.deleted = 0 AND fn_TrainingFeedbackStatus(b.statusCode, requireParticipation)
       AND (NOT useOrgUnits OR EXISTS(SELECT 1 FROM tblUserOrganisationUnits o JOIN orgUnitIds l ON l.value = o.organisationUnit_id WHERE o.user_id = b.user_id))

@@ -150,6 +150,11 @@ namespace Veldabex.BizObjects.Tests
                 var row = Rows(stats).Single();
                 Assert.Equal((2, 2, 1, 1), (Convert.ToInt32(row["participantCount"]), Convert.ToInt32(row["neededFeedbacks"]), Convert.ToInt32(row["submittedFeedbacks"]), Convert.ToInt32(row["openFeedbacks"])));
             }
+            // Another event of the title without participants asks no feedback.
+            Guid empty = Guid.NewGuid();
+            Sql("INSERT INTO tblTrainings (id, mandator_id, trainingTitle_id, title, beginDate, endDate) VALUES (@empty, @m, @title, 'Empty', NOW(), NOW())", new { empty, m = mandator.Id, title = title.Id });
+            var emptyStats = Rows(BOTraining.GetTrainingTitleFeedbackStats(mandator.Id, title.Id.Value, new List<Guid>(), new List<int>(), null, null)).Single(r => (Guid)r["training_id"] == empty);
+            Assert.Equal((0, 0), (Convert.ToInt32(emptyStats["neededFeedbacks"]), Convert.ToInt32(emptyStats["openFeedbacks"])));
             Assert.Equal(new[] { title.Id.Value }, BOItems.GetTrainingTitlesWithFeedback(mandator.Id).Keys);
             Assert.Equal(new[] { trainingId }, BOItems.GetTrainingEventsWithFeedback(mandator.Id, DateTime.Today.AddDays(-10), null).Keys);
 
