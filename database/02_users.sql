@@ -492,7 +492,7 @@ BEGIN
   DECLARE skipRows BIGINT DEFAULT IF(IFNULL(pageSize, 0) <= 0, 0, GREATEST(IFNULL(page, 1) - 1, 0) * pageSize);
   DROP TEMPORARY TABLE IF EXISTS userList;
   CREATE TEMPORARY TABLE userList AS
-    SELECT u.user_id, u.descUserCn, u.firstname, u.lastname, u.email, u.status, u.division, u.area, u.isBlocked, u.accountExpires,
+    SELECT u.user_id, u.descUserCn, u.descUserCn AS loginName, u.firstname, u.lastname, u.email, u.status, u.division, u.area, u.isBlocked, u.accountExpires,
       (SELECT MAX(ur.role_id) FROM tblUserRoles ur WHERE ur.user_id = u.user_id) AS role_id,
       (SELECT c.phone FROM tblUsersContacts c WHERE c.user_id = u.user_id AND c.contactType_id = 1) AS telephoneNumber
     FROM tblUsers u

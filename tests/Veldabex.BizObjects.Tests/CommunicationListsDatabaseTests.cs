@@ -275,6 +275,7 @@ namespace Veldabex.BizObjects.Tests
             int count = 0;
             var listed = BOUser.GetUsers(mandator.Id, admin, BOUser.SortSpec.LastNameAsc, 1, int.MaxValue, "%", null, 0, null, ref count);
             Assert.Equal(new[] { "", "0228 1" }, Column(listed, "telephoneNumber"));
+            Assert.Equal(new[] { "admin", "ada" }, Column(listed, "loginName"));
 
             Assert.Equal(0, BOUser.DeleteUserPhysical(ada, admin.UserId));
             Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM tblUsersContacts WHERE user_id = @ada", new { ada }));
