@@ -190,7 +190,9 @@ BEGIN
   ORDER BY IFNULL(i.titleForLearners, i.title);
 END //
 
--- The administration's page of the mandator's areas of a dependency type, filtered as sp_GetForumList filters forums.
+-- The administration's page of the mandator's areas of a dependency type, filtered as sp_GetForumList filters forums;
+-- tgm_user_id (sent for every user without PFUSelection) keeps only those of the areas depending on target groups
+-- (dependencyType 1) that belong to one of the manager's groups: the others have no target groups to manage.
 CREATE PROCEDURE sp_GetDataExchangeAreasEx(IN mandator_id CHAR(36), IN tgm_user_id INT, IN search_filter VARCHAR(64), IN search_text VARCHAR(255),
   IN dependencyType_id INT, IN sortOrder INT, IN cursorPos INT, IN globalSearch VARCHAR(255), IN targetGroupId INT, IN recordsPerPage INT,
   OUT recordsInDatabase INT)
@@ -205,7 +207,7 @@ BEGIN
       (SELECT COUNT(*) FROM tblFiles f WHERE f.area_id = a.id AND f.fileClass = 1) AS fileCount
     FROM tblDataExchangeAreas a LEFT JOIN tblItems i ON i.id = a.id AND i.isTempVersion = 0
     WHERE a.mandator_id = mandator_id AND (dependencyType_id IS NULL OR a.dependencyType_id = dependencyType_id)
-      AND fn_CommunicationManagedByTgm('area', a.id, tgm_user_id)
+      AND (a.dependencyType_id <> 1 OR fn_CommunicationManagedByTgm('area', a.id, tgm_user_id))
       AND (targetGroupId IS NULL OR EXISTS (SELECT 1 FROM tblDataExchangeAreaTargetGroups t WHERE t.area_id = a.id AND t.targetGroup_id = targetGroupId));
   CALL sp_PageAdministrationList(search_filter, search_text, globalSearch, sortOrder, skipRows, takeRows, recordsInDatabase);
   DROP TEMPORARY TABLE adminList;

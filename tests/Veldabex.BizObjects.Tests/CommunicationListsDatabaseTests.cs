@@ -106,6 +106,8 @@ namespace Veldabex.BizObjects.Tests
                 BODependencies.DependencyTypeId.TargetGroup).Rows.Cast<DataRow>().Single();
             Assert.Equal("Project team", adminRow["titleForLearners"]);
             Assert.Equal("Project group", adminRow[BODataExchangeAreas.Columns.TargetGroups]);
+            Assert.Equal(new[] { "Everyone" }, Column(BODataExchangeAreas.SelectAll(mandator.Id, AppUser.Get(author, false), null, null, DataExchangeSortSpec.TITLE_ASC, 0,
+                null, ref total, BODependencies.DependencyTypeId.None), "title"));
             var group = BODataExchangeAreas.SelectTargetGroups(mandator.Id, groupArea, true, true, member, null).Rows.Cast<DataRow>().Single();
             Assert.Equal(2805, Convert.ToInt32(group["TargetGroupID"]));
             Assert.Equal(1, Convert.ToInt32(group["isMember"]));
