@@ -106,6 +106,8 @@ namespace Veldabex.BizObjects.Tests
                 BODependencies.DependencyTypeId.TargetGroup).Rows.Cast<DataRow>().Single();
             Assert.Equal("Project team", adminRow["titleForLearners"]);
             Assert.Equal("Project group", adminRow[BODataExchangeAreas.Columns.TargetGroups]);
+            Assert.Equal(new[] { "Everyone" }, Column(BODataExchangeAreas.SelectAll(mandator.Id, AppUser.Get(author, false), null, null, DataExchangeSortSpec.TITLE_ASC, 0,
+                null, ref total, BODependencies.DependencyTypeId.None), "title"));
             var group = BODataExchangeAreas.SelectTargetGroups(mandator.Id, groupArea, true, true, member, null).Rows.Cast<DataRow>().Single();
             Assert.Equal(2805, Convert.ToInt32(group["TargetGroupID"]));
             Assert.Equal(1, Convert.ToInt32(group["isMember"]));
@@ -275,6 +277,7 @@ namespace Veldabex.BizObjects.Tests
             int count = 0;
             var listed = BOUser.GetUsers(mandator.Id, admin, BOUser.SortSpec.LastNameAsc, 1, int.MaxValue, "%", null, 0, null, ref count);
             Assert.Equal(new[] { "", "0228 1" }, Column(listed, "telephoneNumber"));
+            Assert.Equal(new[] { "admin", "ada" }, Column(listed, "loginName"));
 
             Assert.Equal(0, BOUser.DeleteUserPhysical(ada, admin.UserId));
             Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM tblUsersContacts WHERE user_id = @ada", new { ada }));
