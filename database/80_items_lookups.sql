@@ -394,7 +394,8 @@ BEGIN
 END //
 
 -- isAuthorized: the item (of the type, of the mandator or, in multi-mandator mode, any mandator's training) is there and
--- not deleted, and the user has it assigned or booked, it is open in the education catalog, or the user has a right on it.
+-- not deleted, and the user has it assigned or booked, it is open to the user in the education catalog (see
+-- sp_GetAllUsersIdsAvailableForItem), or the user has a right on it.
 CREATE PROCEDURE sp_UserAuthorizedForItem(IN p_item_id CHAR(36), IN p_itemType_id INT, IN p_mandator_id CHAR(36), IN p_user_id INT,
   IN p_multiMandator BOOLEAN, IN p_viewModelType INT)
 BEGIN
@@ -404,7 +405,12 @@ BEGIN
       AND (i.mandator_id = p_mandator_id OR (IFNULL(p_multiMandator, 0) AND i.itemType_id IN (3, 8)))) THEN
     CALL sp_UserAssignedItems(p_user_id, NULL, NULL);
     SET authorized = EXISTS(SELECT 1 FROM userAssignedItems a WHERE a.id = p_item_id)
-      OR EXISTS(SELECT 1 FROM tblItems i WHERE i.id = p_item_id AND i.isTempVersion = 0 AND i.isAvailableForEduCatalog = 1)
+      OR EXISTS(SELECT 1 FROM tblItems i WHERE i.id = p_item_id AND i.isTempVersion = 0 AND i.isAvailableForEduCatalog = 1
+        AND (i.isRestrictedByTargetGroup = 0
+          OR EXISTS(SELECT 1 FROM tblItemEduCatalogTargetGroups g JOIN tblTargetGroupUsers tu ON tu.targetGroup_id = g.targetGroup_id
+            WHERE g.item_id = i.id AND tu.user_id = p_user_id)
+          OR EXISTS(SELECT 1 FROM tblItemEduCatalogOrgUnits o JOIN tblUserOrganisationUnits uo ON uo.organisationUnit_id = o.organisationUnit_id
+            WHERE o.item_id = i.id AND uo.user_id = p_user_id)))
       OR fn_UserHasItemRight(p_user_id, p_item_id, 0);
     DROP TEMPORARY TABLE userAssignedItems;
   END IF;

@@ -214,6 +214,9 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(new[] { learner }, BOItems.GetAllUsersIdsAvailableForItem(wbt));
             Assert.True(BOItems.IsWbtOrDocumentConnectedAndNotBlockedForUser(learner, wbt));
             Assert.False(BOItems.IsWbtOrDocumentConnectedAndNotBlockedForUser(outsider, wbt));
+            // The catalog opens an item restricted by target group only to the users of its groups.
+            Assert.False(BOItems.CanUserAccessItem(mandator.Id, outsider, wbt, ItemType.Theme, false, default(ViewModelType)));
+            Assert.True(BOItems.CanUserAccessItem(mandator.Id, outsider, exam, ItemType.Test, false, default(ViewModelType)));
             Assert.Equal("Safety basics", new BOItems().ItemInfos(wbt, learner, module, offer, null)["title"]);
             Assert.Equal(1, Convert.ToInt32(BOItems.GetEduCatalogItemInfo(wbt, null, admin)["isManager"]));
         }
