@@ -169,8 +169,8 @@ END //
 -- learners, of the types in availableItemTypes and of itemType (0 and 98: all), by title. With nowReadyForScore
 -- (not 0) only those the user may score now: never passed, or ready for a new score (readyForNewCreditPointsDate,
 -- else newCreditPointsSpanMonths after the pass; validFrom). The user's best score (grade) and certificate in them go
--- with them. qualification_id hands qualificationId back: no table here ties items to qualifications, so it does
--- not filter. recordsInDatabase: all that match.
+-- with them. With qualificationId only the items that count towards that qualification (tblQualificationItems), and
+-- qualification_id hands it back. recordsInDatabase: all that match.
 CREATE PROCEDURE sp_TileEducationTimeItems(IN p_userId INT, IN p_mandatorId CHAR(36), IN p_pageIndex INT, IN p_recordsPerPage INT,
   IN p_itemType INT, IN p_qualificationId CHAR(36), IN p_nowReadyForScore INT, OUT recordsInDatabase INT)
 BEGIN
@@ -198,6 +198,8 @@ BEGIN
   LEFT JOIN userItemPasses p ON p.item_id = i.id
   WHERE i.mandator_id = p_mandatorId AND i.isTempVersion = 0 AND i.deleted IS NULL AND i.isAvailableForLearners = 1 AND i.educationTime > 0
     AND i.itemType_id IN (SELECT t.value FROM availableItemTypes t) AND (IFNULL(p_itemType, 0) IN (0, 98) OR i.itemType_id = p_itemType)
+    AND (p_qualificationId IS NULL OR EXISTS(SELECT 1 FROM tblQualificationItems q
+      WHERE q.qualification_id = p_qualificationId AND q.item_id = i.id AND q.isTempVersion = 0))
     AND (IFNULL(p_nowReadyForScore, 0) = 0 OR p.passedDate IS NULL
       OR IFNULL(p.readyForNewCreditPointsDate, p.passedDate + INTERVAL i.newCreditPointsSpanMonths MONTH) <= NOW(3));
   SELECT COUNT(*) INTO recordsInDatabase FROM educationTimeTiles;

@@ -70,6 +70,11 @@ namespace Veldabex.BizObjects.Tests
 
             var tile = Assert.Single(BOItems.GetEducationTimeItemTileEntries(userId, mandator.Id, 0, 10, ItemType.AllItemTypes, null, 1, s => s, "http://127.0.0.1/", Url));
             Assert.Equal((test, 1, 30, "typeTest"), (tile.ItemId, tile.PresentationHours, tile.PresentationMinutes, tile.ItemTypeTitle));
+            // For a qualification, only the items that count towards it.
+            Guid qualification = Guid.NewGuid();
+            Sql("INSERT INTO tblQualificationItems (qualification_id, item_id) VALUES (@qualification, @test)", new { qualification, test });
+            Assert.Single(BOItems.GetEducationTimeItemTileEntries(userId, mandator.Id, 0, 10, ItemType.AllItemTypes, qualification, 1, s => s, "http://127.0.0.1/", Url));
+            Assert.Empty(BOItems.GetEducationTimeItemTileEntries(userId, mandator.Id, 0, 10, ItemType.AllItemTypes, Guid.NewGuid(), 1, s => s, "http://127.0.0.1/", Url));
             // Passed a month ago, it can be scored anew only after twelve months.
             Pass(userId, test, DateTime.Now.AddMonths(-1));
             Assert.Empty(BOItems.GetEducationTimeItemTileEntries(userId, mandator.Id, 0, 10, ItemType.AllItemTypes, null, 1, s => s, "http://127.0.0.1/", Url));
