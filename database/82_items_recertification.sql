@@ -1,5 +1,5 @@
 -- Recertification of items (tiles, gauge, exclusion of target groups) and the expiry and assignment jobs
--- (BOExpiredItems). A user's pass of an item with a certification span (tblItems.overrideSpanMonths) is in one
+-- (BOExpiredItems). A user's pass of an item with a certification span (tblItems.overrideSpanMonths > 0) is in one
 -- expiration state: 1 valid, 2 in the alert period (overrideAlertSpanMonths before expiry), 3 in the final alert
 -- period (override2ndAlertSpanWeeks before), 4 expired, or the caller's nowReadyForScore (6) when the user may score
 -- it anew before any alert. A user of a target group excluded from the item's recertification has none.
@@ -80,7 +80,7 @@ BEGIN
     WHEN periodStart IS NULL THEN NULL
     WHEN certificationType = 2 THEN MAKEDATE(y + n, 1)
     WHEN certificationType = 3 THEN MAKEDATE(y + n - MOD(MOD(y - IFNULL(startYear, y), n) + n, n), 1)
-    WHEN spanMonths IS NULL THEN NULL
+    WHEN IFNULL(spanMonths, 0) <= 0 THEN NULL
     ELSE DATE(periodStart) + INTERVAL spanMonths MONTH END;
 END //
 
@@ -103,7 +103,7 @@ BEGIN
   FROM userItemPasses p
   JOIN tblItems i ON i.id = p.item_id AND i.isTempVersion = 0
   JOIN tblUsers u ON u.user_id = p.user_id AND u.deleted IS NULL
-  WHERE p.overrideSpanMonths IS NOT NULL AND p.overrideDate IS NULL AND u.mandator_id = p_mandator_id
+  WHERE p.overrideSpanMonths > 0 AND p.overrideDate IS NULL AND u.mandator_id = p_mandator_id
     AND (IFNULL(p_itemType, 0) IN (0, 98) OR i.itemType_id = p_itemType)
     AND NOT fn_IsUserExcludedFromRecertification(p.user_id, p.item_id);
   IF p_byCertificationType THEN
@@ -303,7 +303,7 @@ BEGIN
       CASE WHEN p.expirationDate <= NOW(3) THEN 1
         WHEN p.override2ndAlertSpanWeeks IS NOT NULL AND p.finalAlertDate <= NOW(3) AND p.finalAlertSentDate IS NULL THEN 2
         WHEN p.overrideAlertSpanMonths IS NOT NULL AND p.alertDate <= NOW(3) AND p.alertSentDate IS NULL THEN 4 END AS expirationAction
-    FROM userItemPasses p WHERE p.overrideSpanMonths IS NOT NULL AND p.expiredDate IS NULL AND p.overrideDate IS NULL
+    FROM userItemPasses p WHERE p.overrideSpanMonths > 0 AND p.expiredDate IS NULL AND p.overrideDate IS NULL
       AND p.user_id BETWEEN p_userStart_id AND p_userEnd_id) x
   WHERE x.expirationAction IS NOT NULL ORDER BY x.user_id, x.expirationDate;
   DROP TEMPORARY TABLE userItemPasses;
@@ -433,7 +433,7 @@ BEGIN
       p.passedDate = p.firstPassedDate AND NOT EXISTS(SELECT 1 FROM tblUserItemCertificationPeriods x
         WHERE x.user_id = p.user_id AND x.item_id = p.item_id AND x.periodStart > DATE(p.passedDate) AND x.isInitialPeriod = 0) AS isInitialPeriod
     FROM userItemPasses p JOIN tblItems i ON i.id = p.item_id AND i.isTempVersion = 0
-    WHERE p.overrideSpanMonths IS NOT NULL OR i.certificationType IN (2, 3);
+    WHERE p.overrideSpanMonths > 0 OR i.certificationType IN (2, 3);
   INSERT INTO tblUserItemCertifications (id, user_id, item_id, firstPassedDate, lastPassedDate, periodStart, isInitialPeriod,
     firstCalendarYearRecertificationDate, scheduledRecertificationDate, modified)
   SELECT UUID(), c.user_id, c.item_id, c.firstPassedDate, c.passedDate, c.periodStart, c.isInitialPeriod,
@@ -459,7 +459,7 @@ BEGIN
     fn_CertificationDueDate(i.certificationType, i.overrideSpanMonths, i.certYearlyInterval, i.certYearlyStartYear, IFNULL(s.endDate, s.startDate)),
     (SELECT e.expiredDate FROM tblUserItemExpirations e WHERE e.user_id = s.user_id AND e.item_id = s.item_id AND e.passedDate = IFNULL(s.endDate, s.startDate))
   FROM tblUserItemStatus s JOIN tblItems i ON i.id = s.item_id AND i.isTempVersion = 0
-  WHERE s.progressState = 4 AND s.preDeleted IS NULL AND (i.overrideSpanMonths IS NOT NULL OR i.certificationType IN (2, 3))
+  WHERE s.progressState = 4 AND s.preDeleted IS NULL AND (i.overrideSpanMonths > 0 OR i.certificationType IN (2, 3))
     AND (p_mandator_id IS NULL OR i.mandator_id = p_mandator_id)
   ON DUPLICATE KEY UPDATE dueDate = VALUES(dueDate), expiredDate = VALUES(expiredDate);
 END //

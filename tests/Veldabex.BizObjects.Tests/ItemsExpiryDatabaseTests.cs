@@ -42,6 +42,7 @@ namespace Veldabex.BizObjects.Tests
             Pass(userId, valid, DateTime.Now.AddMonths(-1));
             Pass(userId, alerted, DateTime.Now.AddMonths(-11));
             Pass(userId, expired, DateTime.Now.AddMonths(-13));
+            Pass(userId, NewItem(mandator, userId, "No certification", spanMonths: 0), DateTime.Now.AddMonths(-1));
             Sql("INSERT INTO tblUserItemAssignments (user_id, item_id) VALUES (@userId, @alerted), (@other, @alerted)", new { userId, other, alerted });
 
             Assert.Equal(new[] { (1, 1), (2, 1), (4, 1) }, BOItems.GetRecertififcationDataForGauge(userId));
