@@ -69,7 +69,7 @@ BEGIN
       CASE WHEN p.expirationDate <= NOW(3) THEN 1
         WHEN p.override2ndAlertSpanWeeks IS NOT NULL AND p.finalAlertDate <= NOW(3) AND p.finalAlertSentDate IS NULL THEN 2
         WHEN p.overrideAlertSpanMonths IS NOT NULL AND p.alertDate <= NOW(3) AND p.alertSentDate IS NULL THEN 4 END AS expirationAction
-    FROM userItemPasses p WHERE p.overrideSpanMonths IS NOT NULL AND p.expiredDate IS NULL AND p.overrideDate IS NULL) x
+    FROM userItemPasses p WHERE p.overrideSpanMonths > 0 AND p.expiredDate IS NULL AND p.overrideDate IS NULL) x
   WHERE x.expirationAction IS NOT NULL ORDER BY x.user_id, x.expirationDate;
   DROP TEMPORARY TABLE userItemPasses;
 END //
@@ -79,7 +79,7 @@ CREATE PROCEDURE sp_JobGetUsersItemsForRecertification(IN p_mandator_id CHAR(36)
 BEGIN
   CALL sp_UserItemPasses(p_mandator_id, NULL, NULL);
   SELECT p.user_id, p.item_id, p.passedDate, p.expirationDate, p.alertDate FROM userItemPasses p
-  WHERE p.overrideSpanMonths IS NOT NULL AND p.expiredDate IS NULL AND p.overrideDate IS NULL
+  WHERE p.overrideSpanMonths > 0 AND p.expiredDate IS NULL AND p.overrideDate IS NULL
     AND p.alertDate <= IFNULL(p_runtime, NOW(3)) AND p.expirationDate > IFNULL(p_runtime, NOW(3))
   ORDER BY p.user_id, p.expirationDate;
   DROP TEMPORARY TABLE userItemPasses;
