@@ -53,8 +53,9 @@ BEGIN
   SELECT COUNT(*) INTO recordsInDatabase FROM documentList;
   SELECT * FROM documentList l
   ORDER BY
-    CASE IFNULL(p_sortOrder, 0) DIV 2 WHEN 0 THEN l.title WHEN 1 THEN l.folderName WHEN 2 THEN l.importedBy ELSE NULL END,
-    CASE IFNULL(p_sortOrder, 0) DIV 2 WHEN 3 THEN l.importedDate ELSE NULL END,
+    CASE WHEN IFNULL(p_sortOrder, 0) MOD 2 = 0 THEN
+      CASE IFNULL(p_sortOrder, 0) DIV 2 WHEN 0 THEN l.title WHEN 1 THEN l.folderName WHEN 2 THEN l.importedBy ELSE NULL END END,
+    CASE WHEN IFNULL(p_sortOrder, 0) = 6 THEN l.importedDate END,
     CASE WHEN IFNULL(p_sortOrder, 0) MOD 2 = 1 THEN
       CASE IFNULL(p_sortOrder, 0) DIV 2 WHEN 0 THEN l.title WHEN 1 THEN l.folderName WHEN 2 THEN l.importedBy ELSE NULL END END DESC,
     CASE WHEN IFNULL(p_sortOrder, 0) = 7 THEN l.importedDate END DESC

@@ -270,9 +270,9 @@ BEGIN
   SELECT COUNT(*) INTO recordsInDatabase FROM externalItemList;
   SELECT * FROM externalItemList l
   ORDER BY
-    CASE sortField WHEN 0 THEN l.title WHEN 2 THEN l.titleForLearners WHEN 4 THEN l.createdBy END,
-    CASE sortField WHEN 6 THEN l.itemType_id END,
-    CASE sortField WHEN 8 THEN l.startDate WHEN 10 THEN l.endDate WHEN 14 THEN l.lastModified END,
+    CASE WHEN p_sortOrder MOD 2 = 0 THEN CASE sortField WHEN 0 THEN l.title WHEN 2 THEN l.titleForLearners WHEN 4 THEN l.createdBy END END,
+    CASE WHEN p_sortOrder MOD 2 = 0 THEN CASE sortField WHEN 6 THEN l.itemType_id END END,
+    CASE WHEN p_sortOrder MOD 2 = 0 THEN CASE sortField WHEN 8 THEN l.startDate WHEN 10 THEN l.endDate WHEN 14 THEN l.lastModified END END,
     CASE WHEN p_sortOrder MOD 2 = 1 THEN CASE sortField WHEN 0 THEN l.title WHEN 2 THEN l.titleForLearners WHEN 4 THEN l.createdBy END END DESC,
     CASE WHEN p_sortOrder MOD 2 = 1 THEN CASE sortField WHEN 6 THEN l.itemType_id END END DESC,
     CASE WHEN p_sortOrder MOD 2 = 1 THEN CASE sortField WHEN 8 THEN l.startDate WHEN 10 THEN l.endDate WHEN 14 THEN l.lastModified END END DESC,
@@ -401,9 +401,9 @@ BEGIN
   SELECT COUNT(*) INTO recordsInDatabase FROM externalItemUserList;
   SELECT * FROM externalItemUserList l
   ORDER BY
-    CASE sortField WHEN 0 THEN l.lastname WHEN 2 THEN l.firstname WHEN 4 THEN l.logon WHEN 6 THEN l.division WHEN 10 THEN l.statusCode
-      WHEN 12 THEN l.office END,
-    CASE sortField WHEN 8 THEN l.statusDate WHEN 14 THEN l.startDate WHEN 16 THEN l.endDate END,
+    CASE WHEN p_sortOrder MOD 2 = 0 THEN CASE sortField WHEN 0 THEN l.lastname WHEN 2 THEN l.firstname WHEN 4 THEN l.logon WHEN 6 THEN l.division
+      WHEN 10 THEN l.statusCode WHEN 12 THEN l.office END END,
+    CASE WHEN p_sortOrder MOD 2 = 0 THEN CASE sortField WHEN 8 THEN l.statusDate WHEN 14 THEN l.startDate WHEN 16 THEN l.endDate END END,
     CASE WHEN p_sortOrder MOD 2 = 1 THEN CASE sortField WHEN 0 THEN l.lastname WHEN 2 THEN l.firstname WHEN 4 THEN l.logon WHEN 6 THEN l.division
       WHEN 10 THEN l.statusCode WHEN 12 THEN l.office END END DESC,
     CASE WHEN p_sortOrder MOD 2 = 1 THEN CASE sortField WHEN 8 THEN l.statusDate WHEN 14 THEN l.startDate WHEN 16 THEN l.endDate END END DESC,
