@@ -268,17 +268,20 @@ BEGIN
   VALUES (id, mandator_id, area_id, filename, name, description, mimetype, IFNULL(fileClass, 0), LENGTH(filedata), filedata, links, user_id);
 END //
 
--- The module in the given version, else its current one (viewMode: ModuleViewMode).
+-- The module in the given version, else (no version given, or none of that number: its item's version) its current one
+-- (viewMode: ModuleViewMode).
 CREATE PROCEDURE sp_GetModule(IN module_id CHAR(36), IN current_user_id INT, IN version INT)
 BEGIN
   SELECT m.id, m.version, m.mandator_id, IFNULL(i.title, m.title) AS title, IFNULL(i.titleForLearners, m.titleForLearners) AS titleForLearners,
     IFNULL(i.description, m.description) AS SeminarDescription, m.viewMode, m.target, m.participants, m.courseUnits, m.trainers,
     m.availableFrom, m.availableTo
   FROM tblModules m LEFT JOIN tblItems i ON i.id = m.id AND i.isTempVersion = 0
-  WHERE m.id = module_id AND (m.version = version OR (version IS NULL AND m.isTempVersion = 0));
+  WHERE m.id = module_id AND (m.version = version
+    OR (m.isTempVersion = 0 AND NOT EXISTS(SELECT 1 FROM tblModules x WHERE x.id = module_id AND x.version = version)));
 END //
 
--- A module in a version (its main version where version is NULL) as the Module class reads it.
+-- A module in a version (its main version where version is NULL or the module has no such version: the item's version
+-- goes on when only the item changed) as the Module class reads it.
 CREATE PROCEDURE sp_GetModuleVersion(IN id CHAR(36), IN current_user_id INT, IN version INT)
 BEGIN
   SELECT m.id AS Id, m.mandator_id AS MandatorId, m.version AS Version, m.sortOrder AS SortOrder, m.timeRestrictionType AS TimeRestrictionType,
@@ -289,7 +292,8 @@ BEGIN
     m.notificationEndWeeks AS NotificationEndWeeks, m.repeatNotificationInWeeks AS RepeatNotificationInWeeks,
     m.availabilityNotificationEnabled AS AvailabilityNotificationEnabled, m.countAllTrainingTitlesForStatus AS CountAllTrainingTitlesForStatus,
     m.viewMode AS ViewMode, m.learningPathBackgroundType AS LearningPathBackgroundType, m.chat_id AS ChatId
-  FROM tblModules m WHERE m.id = id AND ((version IS NULL AND m.isTempVersion = 0) OR m.version = version);
+  FROM tblModules m WHERE m.id = id AND (m.version = version
+    OR (m.isTempVersion = 0 AND NOT EXISTS(SELECT 1 FROM tblModules x WHERE x.id = id AND x.version = version)));
 END //
 
 -- Saves the module's temporary version (the version after its main version), whose number goes back in version.
@@ -314,8 +318,8 @@ BEGIN
   FROM (SELECT 1) one LEFT JOIN tblModules m ON m.id = id AND m.isTempVersion = 0;
 END //
 
--- Saves an item's place in the module's temporary version of its items, whose number goes back in version; the
--- module's other items come into that version the first time.
+-- Saves an item's place in the module's temporary version of its items, whose number goes back in version (the caller
+-- stages every item the module keeps).
 CREATE PROCEDURE sp_CreateModuleItemTempVersion(IN module_id CHAR(36), IN item_id CHAR(36), IN hidden INT, IN manualStart INT,
   IN availableFrom DATETIME(3), IN availableTo DATETIME(3), IN showInAppointments INT, IN sortOrder INT, IN isPrecondition INT,
   IN dependsOnPreconditions INT, IN isOptional INT, INOUT version INT)
@@ -323,13 +327,6 @@ BEGIN
   DECLARE mainVersion INT;
   SELECT MAX(mi.version) INTO mainVersion FROM tblModuleItems mi WHERE mi.module_id = module_id AND mi.isTempVersion = 0;
   SET version = IFNULL(mainVersion, 0) + 1;
-  IF NOT EXISTS(SELECT 1 FROM tblModuleItems mi WHERE mi.module_id = module_id AND mi.isTempVersion = 1) THEN
-    INSERT INTO tblModuleItems (module_id, item_id, version, isTempVersion, sortOrder, hidden, manualStart, availableFrom, availableTo,
-      showInAppointments, isPrecondition, dependsOnPreconditions, isOptional)
-    SELECT mi.module_id, mi.item_id, version, 1, mi.sortOrder, mi.hidden, mi.manualStart, mi.availableFrom, mi.availableTo,
-      mi.showInAppointments, mi.isPrecondition, mi.dependsOnPreconditions, mi.isOptional
-    FROM tblModuleItems mi WHERE mi.module_id = module_id AND mi.version = mainVersion;
-  END IF;
   INSERT INTO tblModuleItems (module_id, item_id, version, isTempVersion, sortOrder, hidden, manualStart, availableFrom, availableTo,
     showInAppointments, isPrecondition, dependsOnPreconditions, isOptional)
   VALUES (module_id, item_id, version, 1, IFNULL(sortOrder, 0), IFNULL(hidden, 0), IFNULL(manualStart, 0), availableFrom, availableTo,
