@@ -4,7 +4,8 @@ DELIMITER //
 
 -- One page (recordsPerPage from cursorPos, 0 first) of the statuses of the user (all users of the mandator without user_id) in items
 -- visible in the education card, of the types in typeFilter (0 or none: all), not pre-deleted with statusFilter 1
--- (Active), whose title matches pattern1; by title (sortOrder 0), else newest first. recordsInDatabase: all that match.
+-- (Active), whose title matches pattern1; by sortOrder (Sorting.EducationCard: title, title descending, date, newest first).
+-- recordsInDatabase: all that match.
 CREATE PROCEDURE sp_GetUserHistoryForEducationCard(IN p_current_user_id INT, IN p_mandator_id CHAR(36), IN p_pattern1 VARCHAR(400),
   IN p_pattern2 VARCHAR(400), IN p_user_id INT, IN p_optionMode INT, IN p_learnerMode INT, IN p_statusFilter INT, IN p_assignmentFilter INT,
   IN p_certificateFilter INT, IN p_childManagersOnly INT, IN p_isAuthorizedForAllTgsContent INT, IN p_sortOrder INT, IN p_cursorPos INT,
@@ -45,7 +46,8 @@ BEGIN
     DELETE c FROM educationCard c WHERE c.itemType_id NOT IN (SELECT t.value FROM typeFilter t);
   END IF;
   SELECT COUNT(*) INTO recordsInDatabase FROM educationCard;
-  SELECT * FROM educationCard c ORDER BY IF(IFNULL(p_sortOrder, 0) = 0, c.title, NULL), c.startDate DESC
+  SELECT * FROM educationCard c ORDER BY IF(IFNULL(p_sortOrder, 0) = 0, c.title, NULL), IF(p_sortOrder = 1, c.title, NULL) DESC,
+    IF(p_sortOrder = 2, c.startDate, NULL), c.startDate DESC
   LIMIT skipRows, takeRows;
   DROP TEMPORARY TABLE educationCard;
 END //
