@@ -65,6 +65,7 @@ namespace Veldabex.BizObjects.Tests
             var list = BODocuments.Select(user, BODocuments.SelectionMode.Edit, null, null, null, BOLibrary.SortSpec.TitleAsc, 0, 10, ref total);
             Assert.Equal(2, total);
             Assert.Equal(new[] { "Alarm plan", "Fire code" }, list.Rows.Cast<DataRow>().Select(r => (string)r["title"]));
+            Assert.Equal("Fire code", BODocuments.Select(user, BODocuments.SelectionMode.Edit, null, null, null, BOLibrary.SortSpec.TitleDesc, 0, 10, ref total).Rows[0]["title"]);
             Assert.Equal(plan, Assert.Single(BODocuments.Select(user, BODocuments.SelectionMode.Edit, "alarm*", null, null, BOLibrary.SortSpec.TitleAsc, 0, 10, ref total).Rows.Cast<DataRow>())["id"]);
 
             var status = BODocuments.GetDocumentStatusAndReadConfirmationData(learner, code);
@@ -137,6 +138,16 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal("Fire safety for all", blocking["moduleTitleForLearners"]);
             NewStatus(learner, basics, 4, DateTime.Now);
             Assert.Empty(BOModules.Instance.GetBlockingModuleItems(mandator.Id, null, learner, exam).Rows);
+
+            var loaded = new ModuleModel { Id = moduleId };
+            loaded.InitPageData(user);
+            loaded.Title = "Fire drill";
+            loaded.ItemsAssigned = loaded.ItemsAssigned.Where(i => i.ItemId == basics).ToList();
+            loaded.Save(user);
+            var again = new ModuleModel { Id = moduleId };
+            again.InitPageData(user);
+            Assert.Equal(basics, Assert.Single(again.ItemsAssigned).ItemId);
+            Assert.Equal("Fire drill", BOModules.Instance.GetModule(moduleId.ToString(), user, again.Version)["title"]);
         }
 
         [Fact]
@@ -261,6 +272,8 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal("80.00%", Assert.Single(tests.Rows.Cast<DataRow>())["Percentage"]);
             Assert.Equal(theme, Assert.Single(themes.Rows.Cast<DataRow>())["item_id"]);
             Assert.Equal("Fire code", Assert.Single(library.Rows.Cast<DataRow>())["Dokument"]);
+            Assert.Equal(new[] { "Fire code", "Exam", "Course" }, BOEducationCard.GetUserHistoryForEducationCardAdminUser(user.UserId, mandator.Id,
+                new Core.DTO.Filters.SearchOptions(user.UserId, false), null, Core.Enums.Sorting.EducationCard.ByTitleDesc).Rows.Cast<DataRow>().Select(r => (string)r["title"]));
 
             Guid status = (Guid)card.Rows.Cast<DataRow>().Single(r => (Guid)r["id"] == test)["status_id"];
             Assert.Equal(80, Convert.ToInt32(Assert.Single(BOEducationCard.GetValidationData(user.UserId, test, status).Rows.Cast<DataRow>())["score"]));
@@ -298,6 +311,7 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(file, BOExternalItems.GetUserExternalItemData(id, bob)["certificateFileId"]);
             var users = BOExternalItems.SelectUsers(id, null, true, 0, 0, null, ref total, admin);
             Assert.Equal(new[] { ada, bob }, users.Rows.Cast<DataRow>().Select(r => (int)r["user_id"]).OrderBy(u => u));
+            Assert.Equal(bob, BOExternalItems.SelectUsers(id, null, true, (int)BOExternalItems.AssignFields.lastname + 1, 0, null, ref total, admin).Rows[0]["user_id"]);
             Assert.False(BOExternalItems.UpdateExternalItemForUser(id, admin.UserId, new DateTime(2025, 5, 4)));
 
 #pragma warning disable CS0618
