@@ -148,7 +148,8 @@ BEGIN
 END //
 
 -- Makes the temporary version of the rows of a versioned table whose column tableIdentifier is id
--- their main version (a relation table's only when its entity staged rows, hasTempVersions). 1: the table has no such columns.
+-- their main version (a relation table's only when its entity staged rows, hasTempVersions; one staged without
+-- hasRelations is the empty set: its main rows go). 1: the table has no such columns.
 CREATE PROCEDURE sp_CommitVersion(IN id CHAR(36), IN tableName VARCHAR(128), IN tableIdentifier VARCHAR(128), IN isRelationTable BOOLEAN,
   IN hasRelations BOOLEAN, IN hasTempVersions BOOLEAN, OUT RETURN_VALUE INT)
 proc: BEGIN
@@ -166,7 +167,7 @@ proc: BEGIN
   SET @commitSql = CONCAT('SELECT COUNT(*) INTO @commitTempRows FROM ', @commitTable, ' WHERE ', @commitColumn, ' = ? AND isTempVersion = 1');
   PREPARE commitStatement FROM @commitSql;
   EXECUTE commitStatement USING @commitId;
-  IF @commitTempRows = 0 THEN
+  IF @commitTempRows = 0 AND NOT (IFNULL(isRelationTable, 0) AND NOT IFNULL(hasRelations, 0)) THEN
     DEALLOCATE PREPARE commitStatement;
     LEAVE proc;
   END IF;
