@@ -148,6 +148,9 @@ namespace Veldabex.BizObjects.Tests
             again.InitPageData(user);
             Assert.Equal(basics, Assert.Single(again.ItemsAssigned).ItemId);
             Assert.Equal("Fire drill", BOModules.Instance.GetModule(moduleId.ToString(), user, again.Version)["title"]);
+            again.ItemsAssigned = new List<ModuleItem>();
+            again.Save(user);
+            Assert.Empty(BOModules.Instance.SelectByModule(moduleId, ItemType.AllItemTypes, 1, 10, ref total, BOModules.ItemSortSpec.SortOrder_Asc, user).Rows);
         }
 
         [Fact]
