@@ -25,8 +25,9 @@ BEGIN
   WHERE tree.questionCategory_id = p_questionCategory_id;
 END //
 
--- The tests one of whose pools has the question assigned or draws on a category holding it; assignmentType: how a
--- pool has it assigned (QuestionPool.AssignmentMode; NULL where it is only drawn from a category).
+-- The tests one of whose pools has the question assigned or draws on a category holding it, unless the pool has it
+-- deleted (AssignmentMode.Deleted, 3: the question was removed from the test); assignmentType: how a pool has it
+-- assigned (QuestionPool.AssignmentMode; NULL where it is only drawn from a category).
 CREATE PROCEDURE sp_GetTasTestsByQuestion(IN p_question_id CHAR(36))
 BEGIN
   WITH RECURSIVE tree AS (
@@ -35,9 +36,10 @@ BEGIN
     SELECT c.id, tree.root, c.questionCategory_id FROM tblTasQuestionPools c JOIN tree ON c.parent_id = tree.id)
   SELECT i.id, i.title, MIN(pq.type) AS assignmentType FROM tree JOIN tblTasQuestionBlocks b ON b.basepool_id = tree.root
     JOIN tblTasTestParts tp ON tp.id = b.testpart_id JOIN tblItems i ON i.id = tp.test_id AND i.isTempVersion = 0
-    LEFT JOIN tblTasQuestionPoolQuestions pq ON pq.questionPool_id = tree.id AND pq.question_id = p_question_id
+    LEFT JOIN tblTasQuestionPoolQuestions pq ON pq.questionPool_id = tree.id AND pq.question_id = p_question_id AND pq.type <> 3
   WHERE pq.question_id IS NOT NULL
     OR EXISTS (SELECT 1 FROM tblTasQuestionCategoryQuestions cq WHERE cq.questionCategory_id = tree.questionCategory_id AND cq.question_id = p_question_id)
+      AND NOT EXISTS (SELECT 1 FROM tblTasQuestionPoolQuestions d WHERE d.questionPool_id = tree.id AND d.question_id = p_question_id AND d.type = 3)
   GROUP BY i.id, i.title;
 END //
 

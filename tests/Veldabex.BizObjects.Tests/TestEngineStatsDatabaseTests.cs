@@ -106,7 +106,8 @@ namespace Veldabex.BizObjects.Tests
             var author = AppUser.Get(NewUser(mandator, "author"), false);
             var dl = new DataLayerDb();
             Question question = SaveQuestion(dl, mandator, author.UserId, "Fire exits", out _);
-            Guid testId = SaveExam(dl, mandator, author, TasTest.TestMode.Exam, question).Id.Value;
+            TasTest exam = SaveExam(dl, mandator, author, TasTest.TestMode.Exam, question);
+            Guid testId = exam.Id.Value;
             foreach (string learner in new[] { "ada", "bob", "eve" })
                 Close(dl, Run(NewUser(mandator, learner), testId, 1, question));
             Close(dl, Run(NewUser(mandator, "max"), testId, 1));
@@ -116,6 +117,11 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("A = 75%", html.ToString());
             Assert.Contains("B = 25%", html.ToString());
             Assert.Contains("Safety exam (d)", html.ToString());
+
+            // Removed from the exam (its pool keeps the question as deleted), the question is in no test.
+            exam.TestParts[0].QuestionBlocks[0].BasePool.AddQuestionId(question.Id, Tas.Tests.QuestionPool.AssignmentMode.Deleted);
+            exam.Save(SerializeOptions.Default, author);
+            Assert.Empty(dl.GetTestTableByQuestion(question.Id).Rows);
         }
 
         [Fact]
