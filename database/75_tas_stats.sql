@@ -238,7 +238,8 @@ END //
 -- their names (pattern1 in the first or last name, pattern2 in the other), division and office, in the target groups
 -- and organisation units where given: their sessions, finished ones, first start, last end and last result.
 -- recordsInDatabase: all learners found. sortField: logon, firstname, lastname, division, office, sessionCount,
--- lastEndDate or pctQuestions (then, and else, by name).
+-- lastEndDate or pctQuestions (then, and else, by name). The counts are computed in the last SELECT, so that they go
+-- back as int as on SQL Server (not as the temporary table's bigint and decimal).
 CREATE PROCEDURE sp_GetUserTestActivity(IN p_current_user_id INT, IN p_test_id CHAR(36), IN p_pattern1 VARCHAR(400), IN p_pattern2 VARCHAR(400),
   IN p_cursorPos INT, IN p_recordsPerPage INT, INOUT recordsInDatabase INT, IN p_childManagersOnly BOOLEAN,
   IN p_isAuthorizedForAllTgsContent BOOLEAN, IN p_division VARCHAR(400), IN p_office VARCHAR(400), IN p_sortField VARCHAR(100),
@@ -264,7 +265,9 @@ BEGIN
         WHERE uo.user_id = u.user_id))
     GROUP BY u.user_id, u.descUserCn, u.firstname, u.lastname, u.division, u.office, st.passed, st.pctQuestions;
   SELECT COUNT(*) INTO recordsInDatabase FROM tasUserTestActivity;
-  SELECT a.* FROM tasUserTestActivity a
+  SELECT a.user_id, a.logon, a.firstname, a.lastname, a.division, a.office, a.sessionCount + 0 AS sessionCount, a.finishedCount + 0 AS finishedCount,
+    a.firstStartDate, a.lastEndDate, a.passed, a.pctQuestions
+  FROM tasUserTestActivity a
   ORDER BY
     CASE WHEN NOT IFNULL(p_isSortDescending, 0) THEN CASE p_sortField WHEN 'logon' THEN a.logon WHEN 'firstname' THEN a.firstname
       WHEN 'division' THEN a.division WHEN 'office' THEN a.office WHEN 'lastname' THEN a.lastname END END ASC,

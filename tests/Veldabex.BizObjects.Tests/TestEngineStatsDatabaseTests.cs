@@ -152,7 +152,7 @@ namespace Veldabex.BizObjects.Tests
             int found = 0;
             DataRow activity = dl.GetUserTestActivity(author.UserId, testId, "lovel", null, null, false, true, "safe", null, 10, 1, ref found, "lastname", false)
                 .Rows.Cast<DataRow>().Single();
-            Assert.Equal(new[] { ada, 2, 2 }, new[] { "user_id", "sessionCount", "finishedCount" }.Select(c => Convert.ToInt32(activity[c])));
+            Assert.Equal(new[] { ada, 2, 2 }, new[] { "user_id", "sessionCount", "finishedCount" }.Select(c => (int)activity[c]));
             Assert.Equal(1, found);
             dl.GetUserTestActivity(author.UserId, testId, null, null, null, false, true, null, null, 1, 2, ref found, "sessionCount", true);
             Assert.Equal(2, found);
