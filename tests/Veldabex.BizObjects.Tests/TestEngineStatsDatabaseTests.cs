@@ -106,7 +106,8 @@ namespace Veldabex.BizObjects.Tests
             var author = AppUser.Get(NewUser(mandator, "author"), false);
             var dl = new DataLayerDb();
             Question question = SaveQuestion(dl, mandator, author.UserId, "Fire exits", out _);
-            Guid testId = SaveExam(dl, mandator, author, TasTest.TestMode.Exam, question).Id.Value;
+            TasTest exam = SaveExam(dl, mandator, author, TasTest.TestMode.Exam, question);
+            Guid testId = exam.Id.Value;
             foreach (string learner in new[] { "ada", "bob", "eve" })
                 Close(dl, Run(NewUser(mandator, learner), testId, 1, question));
             Close(dl, Run(NewUser(mandator, "max"), testId, 1));
@@ -116,6 +117,11 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("A = 75%", html.ToString());
             Assert.Contains("B = 25%", html.ToString());
             Assert.Contains("Safety exam (d)", html.ToString());
+
+            // Removed from the exam (its pool keeps the question as deleted), the question is in no test.
+            exam.TestParts[0].QuestionBlocks[0].BasePool.AddQuestionId(question.Id, Tas.Tests.QuestionPool.AssignmentMode.Deleted);
+            exam.Save(SerializeOptions.Default, author);
+            Assert.Empty(dl.GetTestTableByQuestion(question.Id).Rows);
         }
 
         [Fact]
@@ -146,7 +152,7 @@ namespace Veldabex.BizObjects.Tests
             int found = 0;
             DataRow activity = dl.GetUserTestActivity(author.UserId, testId, "lovel", null, null, false, true, "safe", null, 10, 1, ref found, "lastname", false)
                 .Rows.Cast<DataRow>().Single();
-            Assert.Equal(new[] { ada, 2, 2 }, new[] { "user_id", "sessionCount", "finishedCount" }.Select(c => Convert.ToInt32(activity[c])));
+            Assert.Equal(new[] { ada, 2, 2 }, new[] { "user_id", "sessionCount", "finishedCount" }.Select(c => (int)activity[c]));
             Assert.Equal(1, found);
             dl.GetUserTestActivity(author.UserId, testId, null, null, null, false, true, null, null, 1, 2, ref found, "sessionCount", true);
             Assert.Equal(2, found);
