@@ -93,7 +93,7 @@ END //
 -- A user's closed sessions (the newest first, or the oldest with sortAscending), of visible statistics unless visible
 -- is VisibleState.All (0). With assigned only those of tests assigned to the user (through targetGroup_id or one of
 -- targetGroupIds where given); with test_id that test's. withoutExpired leaves out the sessions whose result has
--- expired (the test's certification span, overrideSpanMonths, has run out since).
+-- expired (the test's certification span, overrideSpanMonths above 0, has run out since).
 CREATE PROCEDURE sp_GetTasStatsTestSessionsAssignedToUser(IN p_user_id INT, IN p_assigned BOOLEAN, IN p_targetGroup_id INT,
   IN p_isAuthorizedForAllTgsContent BOOLEAN, IN p_test_id CHAR(36), IN p_sortAscending BOOLEAN, IN p_language_id INT,
   IN p_withoutExpired BOOLEAN, IN p_visible INT)
@@ -106,7 +106,7 @@ BEGIN
     LEFT JOIN tblTasTestSessions ts ON ts.id = s.testsession_id
   WHERE s.user_id = p_user_id AND s.committed = 1 AND (IFNULL(p_visible, 1) = 0 OR s.visible = 1)
     AND (p_test_id IS NULL OR s.test_id = p_test_id)
-    AND (NOT IFNULL(p_withoutExpired, 0) OR i.overrideSpanMonths IS NULL OR s.endDate + INTERVAL i.overrideSpanMonths MONTH >= NOW(3))
+    AND (NOT IFNULL(p_withoutExpired, 0) OR IFNULL(i.overrideSpanMonths, 0) = 0 OR s.endDate + INTERVAL i.overrideSpanMonths MONTH >= NOW(3))
     AND (NOT IFNULL(p_assigned, 0) OR EXISTS (SELECT 1 FROM vwTasUserAssignedTests a WHERE a.user_id = s.user_id AND a.test_id = s.test_id
       AND (p_targetGroup_id IS NULL OR a.targetGroup_id = p_targetGroup_id)
       AND (NOT hasList OR a.targetGroup_id IN (SELECT l.value FROM targetGroupIds l))))
