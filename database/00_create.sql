@@ -30,7 +30,7 @@
 --   whose result set is the table. Scalar functions (SELECT dbo.fn_X(@a), DbAccess.ExecuteScalarFunction and
 --   ExecuteNullableResult): a FUNCTION fn_X.
 -- * SQL text: [names] -> `names`, dbo. dropped, GETDATE() -> NOW(3), ISNULL( -> IFNULL(, SELECT TOP n ... -> ... LIMIT n,
---   N'text' -> 'text', CAST(x AS BIT) -> CAST(x AS UNSIGNED); @name parameters stay as they are, a table-valued @p
+--   N'text' -> 'text', CAST(x AS BIT) -> CAST(x AS UNSIGNED), LIKE @x -> LIKE fn_LikePattern(@x); @name parameters stay as they are, a table-valued @p
 --   reads from its temporary table p. EXEC [@rc =] sp_X @a = value, ... calls the procedure as an RPC would;
 --   DECLARE @x int and IF @x <> 0 RAISERROR('text %d', 16, 1, @x) run in the stand-in. The foreign keys of
 --   sys.foreign_keys are those of information_schema; ALTER TABLE t NOCHECK CONSTRAINT c switches MariaDB's foreign

@@ -350,6 +350,12 @@ BEGIN
   WHERE t.id = theme_id AND t.isTempVersion = 0;
 END //
 
+-- A LIKE pattern as SQL Server reads it ([%], [_] and [[] match the character itself) in MariaDB's form.
+CREATE FUNCTION fn_LikePattern(pattern VARCHAR(4000)) RETURNS VARCHAR(4000) DETERMINISTIC
+BEGIN
+  RETURN REPLACE(REPLACE(REPLACE(REPLACE(pattern, '\\', '\\\\'), '[%]', '\\%'), '[_]', '\\_'), '[[]', '[');
+END //
+
 -- The version of a theme's structure: the given one where it exists, else the main one.
 CREATE FUNCTION fn_ThemeStructureVersion(theme_id CHAR(36), version INT) RETURNS INT
 READS SQL DATA

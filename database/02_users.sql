@@ -157,14 +157,6 @@ BEGIN
   WHERE u.user_id = user_id;
 END //
 
--- The user's row in the user table's own columns; SecurityID is the user's highest role.
-CREATE PROCEDURE sp_SelectUser(IN user_id INT)
-BEGIN
-  SELECT u.user_id AS intUserCn, u.descUserCn, u.firstname AS Vorname, u.lastname AS Nachname, u.email, u.Language_ID, u.gender,
-    (SELECT MAX(ur.role_id) FROM tblUserRoles ur WHERE ur.user_id = u.user_id) AS SecurityID, u.mandator_id
-  FROM tblUsers u WHERE u.user_id = user_id;
-END //
-
 CREATE PROCEDURE sp_GetAutoScriptUser(IN mandator_id CHAR(36))
 BEGIN
   SELECT u.user_id FROM tblUsers u
@@ -497,7 +489,7 @@ BEGIN
       (SELECT c.phone FROM tblUsersContacts c WHERE c.user_id = u.user_id AND c.contactType_id = 1) AS telephoneNumber
     FROM tblUsers u
     WHERE u.mandator_id = mandator_id AND u.deleted IS NULL AND u.isArchiveUser = 0
-      AND (lastName IS NULL OR u.lastname LIKE lastName) AND (firstName IS NULL OR u.firstname LIKE firstName)
+      AND (lastName IS NULL OR u.lastname LIKE fn_LikePattern(lastName)) AND (firstName IS NULL OR u.firstname LIKE fn_LikePattern(firstName))
       AND (role_id IS NULL OR EXISTS(SELECT 1 FROM tblUserRoles ur WHERE ur.user_id = u.user_id AND ur.role_id = role_id))
       AND (targetGroup_id IS NULL OR EXISTS(SELECT 1 FROM tblTargetGroupUsers g WHERE g.user_id = u.user_id AND g.targetGroup_id = targetGroup_id));
   SELECT COUNT(*) INTO numRowsTotal FROM userList;
@@ -535,34 +527,6 @@ BEGIN
   WHERE uo.user_id = user_id AND (hasReportFunctions OR EXISTS(SELECT 1 FROM tblUserOrganisationUnits c
     WHERE c.user_id = currentUser_id AND c.organisationUnit_id = uo.organisationUnit_id))
   ORDER BY o.name;
-END //
-
--- A user's data as the administration's user model shows it, and its contact data.
-CREATE PROCEDURE sp_GetUserModel(IN user_id INT)
-BEGIN
-  SELECT u.user_id, u.mandator_id, u.descUserCn, u.firstname, u.lastname, u.gender, u.internalID, u.externalID, u.birthday
-  FROM tblUsers u WHERE u.user_id = user_id;
-  SELECT c.contactType_id AS contactType, c.streetname, c.streetnumber, c.zipcode, c.town, c.country, c.phone, c.mobile, c.email
-  FROM tblUsersContacts c WHERE c.user_id = user_id;
-END //
-
--- 1: no such user.
-CREATE PROCEDURE sp_SaveUserModel(IN user_id INT, IN firstname VARCHAR(200), IN lastname VARCHAR(200), IN gender INT, IN internalID VARCHAR(200),
-  IN externalID VARCHAR(200), IN birthday DATETIME(3), IN changedBy_user_id INT, OUT RETURN_VALUE INT)
-BEGIN
-  UPDATE tblUsers u SET u.firstname = firstname, u.lastname = lastname, u.gender = IFNULL(gender, 0), u.internalID = internalID,
-    u.externalID = externalID, u.birthday = birthday, u.modified = NOW(3)
-  WHERE u.user_id = user_id;
-  SET RETURN_VALUE = IF(EXISTS(SELECT 1 FROM tblUsers u WHERE u.user_id = user_id), 0, 1);
-END //
-
-CREATE PROCEDURE sp_SaveUserContactData(IN user_id INT, IN contactType INT, IN streetname VARCHAR(400), IN streetnumber VARCHAR(50),
-  IN zipcode VARCHAR(50), IN town VARCHAR(400), IN country VARCHAR(100), IN phone VARCHAR(100), IN mobile VARCHAR(100), IN email VARCHAR(400))
-BEGIN
-  INSERT INTO tblUsersContacts (user_id, contactType_id, streetname, streetnumber, zipcode, town, country, phone, mobile, email)
-  VALUES (user_id, contactType, streetname, streetnumber, zipcode, town, country, phone, mobile, email)
-  ON DUPLICATE KEY UPDATE streetname = VALUES(streetname), streetnumber = VALUES(streetnumber), zipcode = VALUES(zipcode),
-    town = VALUES(town), country = VALUES(country), phone = VALUES(phone), mobile = VALUES(mobile), email = VALUES(email);
 END //
 
 DELIMITER ;

@@ -219,8 +219,8 @@ BEGIN
   CALL sp_FillObjectList(3, mandatorId);
   DELETE l FROM objectList l
   WHERE l.deleted IS NOT NULL OR NOT EXISTS(SELECT 1 FROM tblProtocolTypes p WHERE p.id = l.id)
-    OR (globalSearch IS NOT NULL AND NOT (l.title LIKE globalSearch OR IFNULL(l.description, '') LIKE globalSearch))
-    OR (lastModifiedByFilter IS NOT NULL AND NOT IFNULL(l.modifiedBy, '') LIKE lastModifiedByFilter);
+    OR (globalSearch IS NOT NULL AND NOT (l.title LIKE fn_LikePattern(globalSearch) OR IFNULL(l.description, '') LIKE fn_LikePattern(globalSearch)))
+    OR (lastModifiedByFilter IS NOT NULL AND NOT IFNULL(l.modifiedBy, '') LIKE fn_LikePattern(lastModifiedByFilter));
   SELECT COUNT(*) INTO totalRecords FROM objectList;
   SELECT l.*, p.displayCompetencies, p.methodEntryRequired, p.mediaEntryRequired, p.manualAgendaPointScorable,
     p.mandatoryMainFocus, p.pattern, p.agendaRequired

@@ -164,9 +164,9 @@ BEGIN
     FROM tblStatusPreDeletionDetails d JOIN tblUserItemStatus s ON s.id = d.status_id JOIN tblItems i ON i.id = s.item_id
       JOIN tblUsers u ON u.user_id = IFNULL(s.originalUser_id, s.user_id)
     WHERE d.dailyLog_id = dailyLog_id AND s.preDeleted IS NOT NULL
-      AND (title IS NULL OR i.title LIKE title) AND (item_id IS NULL OR s.item_id = item_id)
+      AND (title IS NULL OR i.title LIKE fn_LikePattern(title)) AND (item_id IS NULL OR s.item_id = item_id)
       AND (itemType_id IS NULL OR i.itemType_id = itemType_id)
-      AND (userSearch IS NULL OR u.firstname LIKE userSearch OR u.lastname LIKE userSearch OR u.descUserCn LIKE userSearch);
+      AND (userSearch IS NULL OR u.firstname LIKE fn_LikePattern(userSearch) OR u.lastname LIKE fn_LikePattern(userSearch) OR u.descUserCn LIKE fn_LikePattern(userSearch));
   SELECT COUNT(*) INTO totalRecords FROM preDeletedList;
   SELECT l.* FROM preDeletedList l ORDER BY l.lastname, l.firstname, l.itemTitle LIMIT skipRows, takeRows;
   DROP TEMPORARY TABLE preDeletedList;
@@ -179,7 +179,7 @@ BEGIN
   DECLARE takeRows INT DEFAULT IFNULL(batchSize, 2147483647);
   SELECT DISTINCT i.id, i.title
   FROM tblUserItemStatus s JOIN tblItems i ON i.id = s.item_id
-  WHERE s.preDeleted IS NOT NULL AND (dailyLog_id IS NULL OR s.dailyLog_id = dailyLog_id) AND (title IS NULL OR i.title LIKE title)
+  WHERE s.preDeleted IS NOT NULL AND (dailyLog_id IS NULL OR s.dailyLog_id = dailyLog_id) AND (title IS NULL OR i.title LIKE fn_LikePattern(title))
   ORDER BY i.title
   LIMIT skipRows, takeRows;
 END //

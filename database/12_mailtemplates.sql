@@ -248,8 +248,8 @@ BEGIN
       AND (activatedFilter IS NULL OR t.activated = activatedFilter)
       AND NOT EXISTS(SELECT 1 FROM mailTemplateTexts x WHERE x.kind = 'excluded' AND x.`key` = CAST(t.category_id AS CHAR));
   DELETE l FROM mailTemplateList l
-  WHERE (subjectFilter IS NOT NULL AND NOT IFNULL(l.subject, '') LIKE subjectFilter)
-    OR (globalSearch IS NOT NULL AND NOT (IFNULL(l.subject, '') LIKE globalSearch OR l.displayName LIKE globalSearch OR l.codekey LIKE globalSearch));
+  WHERE (subjectFilter IS NOT NULL AND NOT IFNULL(l.subject, '') LIKE fn_LikePattern(subjectFilter))
+    OR (globalSearch IS NOT NULL AND NOT (IFNULL(l.subject, '') LIKE fn_LikePattern(globalSearch) OR l.displayName LIKE fn_LikePattern(globalSearch) OR l.codekey LIKE fn_LikePattern(globalSearch)));
   SELECT COUNT(*) INTO recordsInDatabase FROM mailTemplateList;
   SELECT l.* FROM mailTemplateList l
   ORDER BY

@@ -20,8 +20,8 @@ BEGIN
       JOIN tblMandators m ON m.id = u.mandator_id
       LEFT JOIN tblUsersContacts c ON c.user_id = u.user_id AND c.contactType_id = 1
     WHERE u.mandator_id = mandator_id AND u.deleted IS NULL AND u.isArchiveUser = 0
-      AND (loginName IS NULL OR u.descUserCn LIKE loginName)
-      AND (lastName IS NULL OR u.lastname LIKE lastName) AND (firstName IS NULL OR u.firstname LIKE firstName)
+      AND (loginName IS NULL OR u.descUserCn LIKE fn_LikePattern(loginName))
+      AND (lastName IS NULL OR u.lastname LIKE fn_LikePattern(lastName)) AND (firstName IS NULL OR u.firstname LIKE fn_LikePattern(firstName))
       AND (role_id IS NULL OR EXISTS(SELECT 1 FROM tblUserRoles ur WHERE ur.user_id = u.user_id AND ur.role_id = role_id))
       AND (targetGroup_id IS NULL OR EXISTS(SELECT 1 FROM tblTargetGroupUsers g WHERE g.user_id = u.user_id AND g.targetGroup_id = targetGroup_id));
   SELECT COUNT(*) INTO numRowsTotal FROM userData;

@@ -104,8 +104,8 @@ BEGIN
       AND (p_id IS NULL OR i.id = p_id) AND (p_version IS NULL OR v.version IS NOT NULL)
       AND (p_id IS NOT NULL OR i.mandator_id = (SELECT x.mandator_id FROM tblUsers x WHERE x.user_id = p_userId))
       AND (p_titleSearch IS NULL OR i.title LIKE CONCAT('%', p_titleSearch, '%'))
-      AND (p_modifiedByFirstnameSearch IS NULL OR u.firstname LIKE CONCAT('%', p_modifiedByFirstnameSearch, '%'))
-      AND (p_modifiedByLastnameSearch IS NULL OR u.lastname LIKE CONCAT('%', p_modifiedByLastnameSearch, '%'));
+      AND (p_modifiedByFirstnameSearch IS NULL OR u.firstname LIKE CONCAT('%', fn_LikePattern(p_modifiedByFirstnameSearch), '%'))
+      AND (p_modifiedByLastnameSearch IS NULL OR u.lastname LIKE CONCAT('%', fn_LikePattern(p_modifiedByLastnameSearch), '%'));
   SELECT COUNT(*) INTO RecordsInDatabase FROM linkList;
   SELECT * FROM linkList ORDER BY Title LIMIT skipRows, takeRows;
   DROP TEMPORARY TABLE linkList;

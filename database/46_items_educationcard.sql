@@ -41,7 +41,7 @@ BEGIN
     JOIN tblUsers u ON u.user_id = s.user_id
     WHERE u.mandator_id = p_mandator_id AND (p_user_id IS NULL OR s.user_id = p_user_id) AND i.isVisibleInEducationCard = 1
       AND (IFNULL(p_statusFilter, 0) <> 1 OR s.preDeleted IS NULL)
-      AND (p_pattern1 IS NULL OR p_pattern1 = '' OR i.title LIKE CONCAT('%', p_pattern1, '%'));
+      AND (p_pattern1 IS NULL OR p_pattern1 = '' OR i.title LIKE CONCAT('%', fn_LikePattern(p_pattern1), '%'));
   IF hasTypeFilter THEN
     DELETE c FROM educationCard c WHERE c.itemType_id NOT IN (SELECT t.value FROM typeFilter t);
   END IF;

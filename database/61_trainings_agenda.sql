@@ -32,12 +32,6 @@ CREATE TABLE tblTrainingAgendaLearningTargetSkills (
 
 DELIMITER //
 
--- A LIKE pattern as SQL Server reads it ([%], [_] and [[] match the character itself) in MariaDB's form.
-CREATE FUNCTION fn_LikePattern(pattern VARCHAR(4000)) RETURNS VARCHAR(4000) DETERMINISTIC
-BEGIN
-  RETURN REPLACE(REPLACE(REPLACE(REPLACE(pattern, '\\', '\\\\'), '[%]', '\\%'), '[_]', '\\_'), '[[]', '[');
-END //
-
 -- The main version of an object that is not deleted: its title, or NULL.
 CREATE FUNCTION fn_ObjectTitle(id CHAR(36)) RETURNS VARCHAR(1000) READS SQL DATA
 BEGIN

@@ -257,9 +257,9 @@ BEGIN
     FROM tblTasTestSessions s JOIN tblUsers u ON u.user_id = s.user_id
       LEFT JOIN tblTasUserTestStatus st ON st.user_id = s.user_id AND st.test_id = s.test_id
     WHERE s.test_id = p_test_id AND u.deleted IS NULL
-      AND (p_pattern1 IS NULL OR u.firstname LIKE p_pattern1 OR u.lastname LIKE p_pattern1 OR u.descUserCn LIKE p_pattern1)
-      AND (p_pattern2 IS NULL OR u.firstname LIKE p_pattern2 OR u.lastname LIKE p_pattern2)
-      AND (p_division IS NULL OR u.division LIKE p_division) AND (p_office IS NULL OR u.office LIKE p_office)
+      AND (p_pattern1 IS NULL OR u.firstname LIKE fn_LikePattern(p_pattern1) OR u.lastname LIKE fn_LikePattern(p_pattern1) OR u.descUserCn LIKE fn_LikePattern(p_pattern1))
+      AND (p_pattern2 IS NULL OR u.firstname LIKE fn_LikePattern(p_pattern2) OR u.lastname LIKE fn_LikePattern(p_pattern2))
+      AND (p_division IS NULL OR u.division LIKE fn_LikePattern(p_division)) AND (p_office IS NULL OR u.office LIKE fn_LikePattern(p_office))
       AND (NOT hasTargetGroups OR EXISTS (SELECT 1 FROM tblTargetGroupUsers g JOIN targetGroupIds l ON l.value = g.targetGroup_id WHERE g.user_id = u.user_id))
       AND (NOT hasOrgUnits OR EXISTS (SELECT 1 FROM tblUserOrganisationUnits uo JOIN orgUnitIds o ON o.value = uo.organisationUnit_id
         WHERE uo.user_id = u.user_id))

@@ -95,8 +95,8 @@ BEGIN
     WHERE i.isTempVersion = 0
       AND (i.mandator_id = p_mandator_id OR (IFNULL(p_trainingsMultiMandator, 0) AND i.itemType_id IN (3, 8)))
       AND (p_itemType_id IS NULL OR i.itemType_id = p_itemType_id)
-      AND (p_pattern1 IS NULL OR i.title LIKE p_pattern1 OR i.tag LIKE p_pattern1)
-      AND (p_pattern2 IS NULL OR i.title LIKE p_pattern2)
+      AND (p_pattern1 IS NULL OR i.title LIKE fn_LikePattern(p_pattern1) OR i.tag LIKE fn_LikePattern(p_pattern1))
+      AND (p_pattern2 IS NULL OR i.title LIKE fn_LikePattern(p_pattern2))
       AND (p_tagFilter IS NULL OR i.tag LIKE CONCAT('%', p_tagFilter, '%'))
       AND (p_isExternalItem IS NULL OR i.isExternal = p_isExternalItem)
       AND (p_isDeletedItem IS NULL OR (i.deleted IS NOT NULL) = p_isDeletedItem)

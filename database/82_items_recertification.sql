@@ -227,8 +227,8 @@ BEGIN
     JOIN tblTargetGroupUsers m ON m.user_id = u.user_id AND (m.validFrom IS NULL OR m.validFrom <= NOW(3)) AND (m.validTo IS NULL OR m.validTo > NOW(3))
     JOIN tblTargetGroups g ON g.id = m.targetGroup_id AND g.isTempVersion = 0
     WHERE u.mandator_id = v_mandator AND u.deleted IS NULL AND m.targetGroup_id IN (SELECT t.value FROM excludedTargetGroups t)
-      AND (p_pattern1 IS NULL OR u.firstname LIKE p_pattern1 OR u.lastname LIKE p_pattern1 OR u.descUserCn LIKE p_pattern1)
-      AND (p_pattern2 IS NULL OR u.firstname LIKE p_pattern2 OR u.lastname LIKE p_pattern2)
+      AND (p_pattern1 IS NULL OR u.firstname LIKE fn_LikePattern(p_pattern1) OR u.lastname LIKE fn_LikePattern(p_pattern1) OR u.descUserCn LIKE fn_LikePattern(p_pattern1))
+      AND (p_pattern2 IS NULL OR u.firstname LIKE fn_LikePattern(p_pattern2) OR u.lastname LIKE fn_LikePattern(p_pattern2))
     GROUP BY u.user_id, u.descUserCn, u.firstname, u.lastname;
   SELECT COUNT(*) INTO recordsInDatabase FROM excludedUsers;
   SELECT e.user_id, e.login, e.firstname, e.lastname, e.targetGroups,

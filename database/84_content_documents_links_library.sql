@@ -42,9 +42,9 @@ BEGIN
     JOIN tblDocuments d ON d.id = i.id AND d.isTempVersion = 0
     LEFT JOIN tblUsers u ON u.user_id = d.importedBy_user_id
     WHERE i.isTempVersion = 0 AND i.deleted IS NULL AND i.mandator_id = p_mandator_id
-      AND (p_filterGlobal IS NULL OR i.title LIKE p_filterGlobal OR d.folderName LIKE p_filterGlobal)
-      AND (p_importedByPattern1 IS NULL OR u.firstname LIKE p_importedByPattern1 OR u.lastname LIKE p_importedByPattern1)
-      AND (p_importedByPattern2 IS NULL OR u.firstname LIKE p_importedByPattern2 OR u.lastname LIKE p_importedByPattern2)
+      AND (p_filterGlobal IS NULL OR i.title LIKE fn_LikePattern(p_filterGlobal) OR d.folderName LIKE fn_LikePattern(p_filterGlobal))
+      AND (p_importedByPattern1 IS NULL OR u.firstname LIKE fn_LikePattern(p_importedByPattern1) OR u.lastname LIKE fn_LikePattern(p_importedByPattern1))
+      AND (p_importedByPattern2 IS NULL OR u.firstname LIKE fn_LikePattern(p_importedByPattern2) OR u.lastname LIKE fn_LikePattern(p_importedByPattern2))
       AND (p_filterImportedDate IS NULL OR DATE(d.importedDate) = DATE(p_filterImportedDate))
       AND (IFNULL(p_getCurrentUserOuPermission, 0) = 0 OR IFNULL(p_hasFullItemRight, 0) <> 0 OR IFNULL(i.globalRight, 0) > 0
         OR i.owner_id = p_currentUserId

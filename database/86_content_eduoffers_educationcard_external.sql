@@ -388,10 +388,10 @@ BEGIN
       AND x.preDeleted IS NULL ORDER BY x.startDate DESC LIMIT 1)
     WHERE u.mandator_id = p_requestingUserMandatorId
       AND (p_assignedUsersOnly IS NULL OR (p_assignedUsersOnly = 1) = (s.id IS NOT NULL))
-      AND (p_pattern1 IS NULL OR CASE IFNULL(p_searchField, -1) WHEN 0 THEN u.lastname LIKE p_pattern1 WHEN 2 THEN u.firstname LIKE p_pattern1
-        WHEN 4 THEN u.descUserCn LIKE p_pattern1 WHEN 6 THEN u.division LIKE p_pattern1 WHEN 12 THEN u.office LIKE p_pattern1
-        ELSE u.lastname LIKE p_pattern1 OR u.firstname LIKE p_pattern1 OR u.descUserCn LIKE p_pattern1 END)
-      AND (p_pattern2 IS NULL OR u.lastname LIKE p_pattern2 OR u.firstname LIKE p_pattern2)
+      AND (p_pattern1 IS NULL OR CASE IFNULL(p_searchField, -1) WHEN 0 THEN u.lastname LIKE fn_LikePattern(p_pattern1) WHEN 2 THEN u.firstname LIKE fn_LikePattern(p_pattern1)
+        WHEN 4 THEN u.descUserCn LIKE fn_LikePattern(p_pattern1) WHEN 6 THEN u.division LIKE fn_LikePattern(p_pattern1) WHEN 12 THEN u.office LIKE fn_LikePattern(p_pattern1)
+        ELSE u.lastname LIKE fn_LikePattern(p_pattern1) OR u.firstname LIKE fn_LikePattern(p_pattern1) OR u.descUserCn LIKE fn_LikePattern(p_pattern1) END)
+      AND (p_pattern2 IS NULL OR u.lastname LIKE fn_LikePattern(p_pattern2) OR u.firstname LIKE fn_LikePattern(p_pattern2))
       AND (p_logon IS NULL OR u.descUserCn LIKE p_logon) AND (p_division IS NULL OR u.division LIKE p_division)
       AND (CASE WHEN hasUnits THEN EXISTS(SELECT 1 FROM tblUserOrganisationUnits uo JOIN orgUnitIds l ON l.value = uo.organisationUnit_id
             WHERE uo.user_id = u.user_id)

@@ -69,8 +69,8 @@ CREATE PROCEDURE sp_PageAdministrationList(IN search_filter VARCHAR(64), IN sear
 BEGIN
   DELETE l FROM adminList l
   WHERE (IFNULL(search_text, '') <> '' AND NOT IFNULL(CASE search_filter WHEN 'titleForLearners' THEN l.titleForLearners WHEN 'createdBy' THEN l.createdBy
-      WHEN 'modifiedBy' THEN l.modifiedBy ELSE l.title END, '') LIKE search_text)
-    OR (IFNULL(globalSearch, '') <> '' AND NOT (IFNULL(l.title, '') LIKE globalSearch OR IFNULL(l.titleForLearners, '') LIKE globalSearch));
+      WHEN 'modifiedBy' THEN l.modifiedBy ELSE l.title END, '') LIKE fn_LikePattern(search_text))
+    OR (IFNULL(globalSearch, '') <> '' AND NOT (IFNULL(l.title, '') LIKE fn_LikePattern(globalSearch) OR IFNULL(l.titleForLearners, '') LIKE fn_LikePattern(globalSearch)));
   SELECT COUNT(*) INTO recordsInDatabase FROM adminList;
   SELECT * FROM adminList l
   ORDER BY
@@ -289,8 +289,8 @@ BEGIN
       AND fn_CommunicationManagedByTgm('message', m.id, tgm_user_id)
       AND (targetGroupId IS NULL OR EXISTS (SELECT 1 FROM tblMessageTargetGroups t WHERE t.message_id = m.id AND t.targetGroup_id = targetGroupId));
   DELETE l FROM messageList l
-  WHERE (IFNULL(titleFilter, '') <> '' AND NOT IFNULL(l.title, '') LIKE titleFilter)
-    OR (IFNULL(modifiedyBy, '') <> '' AND NOT IFNULL(l.lastModifiedBy, '') LIKE modifiedyBy);
+  WHERE (IFNULL(titleFilter, '') <> '' AND NOT IFNULL(l.title, '') LIKE fn_LikePattern(titleFilter))
+    OR (IFNULL(modifiedyBy, '') <> '' AND NOT IFNULL(l.lastModifiedBy, '') LIKE fn_LikePattern(modifiedyBy));
   SELECT COUNT(*) INTO v_total FROM messageList;
   SELECT l.*, v_total AS totalCount FROM messageList l
   ORDER BY

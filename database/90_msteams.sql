@@ -61,11 +61,7 @@ CREATE VIEW IF NOT EXISTS v_Users AS
   SELECT u.user_id AS intUserCn, u.mandator_id, u.descUserCn, u.firstname AS Vorname, u.lastname AS Nachname, u.email
   FROM tblUsers u WHERE u.deleted IS NULL;
 
-DROP PROCEDURE IF EXISTS sp_GetUserModel;
-DROP PROCEDURE IF EXISTS sp_SaveUserModel;
-DROP PROCEDURE IF EXISTS sp_SaveUserContactData;
 DROP PROCEDURE IF EXISTS sp_SaveUserOrganisationUnits;
-DROP PROCEDURE IF EXISTS sp_SelectUser;
 DROP PROCEDURE IF EXISTS sp_GetUserIdByExternalId;
 DROP PROCEDURE IF EXISTS sp_AssignUserRole;
 DROP PROCEDURE IF EXISTS sp_CreatePasswordResetCode;
@@ -113,12 +109,16 @@ BEGIN
   END IF;
 END //
 
+-- The business contact's (type 1) e-mail is the user's address, tblUsers.email.
 CREATE PROCEDURE sp_SaveUserContactData(IN user_id INT, IN contactType INT, IN streetname VARCHAR(200),
   IN streetnumber VARCHAR(50), IN zipcode VARCHAR(50), IN town VARCHAR(200), IN country VARCHAR(10),
   IN phone VARCHAR(100), IN mobile VARCHAR(100), IN email VARCHAR(400))
 BEGIN
   REPLACE INTO tblUsersContacts (user_id, contactType_id, streetname, streetnumber, zipcode, town, country, phone, mobile, email)
   VALUES (user_id, contactType, streetname, streetnumber, zipcode, town, country, phone, mobile, email);
+  IF contactType = 1 THEN
+    UPDATE tblUsers u SET u.email = email WHERE u.user_id = user_id;
+  END IF;
 END //
 
 -- The user's organisation units become those of @organisationUnits (temporary table organisationUnits);

@@ -33,6 +33,7 @@ namespace SqlServerStandIn
             (new Regex(@"\bGETDATE\s*\(\s*\)", RegexOptions.IgnoreCase), "NOW(3)"),
             (new Regex(@"\bGETUTCDATE\s*\(\s*\)", RegexOptions.IgnoreCase), "UTC_TIMESTAMP(3)"),
             (new Regex(@"\bISNULL\s*\(", RegexOptions.IgnoreCase), "IFNULL("),
+            (new Regex(@"\bLIKE\s+@(\w+)", RegexOptions.IgnoreCase), "LIKE fn_LikePattern(@$1)"),
             (new Regex(@"\bAS\s+BIT\s*\)", RegexOptions.IgnoreCase), "AS UNSIGNED)"),
             (new Regex(@"\bBEGIN\s+TRAN(SACTION)?\b", RegexOptions.IgnoreCase), "START TRANSACTION"),
             (new Regex(@"\b(COMMIT|ROLLBACK)\s+TRAN(SACTION)?\b", RegexOptions.IgnoreCase), "$1"),

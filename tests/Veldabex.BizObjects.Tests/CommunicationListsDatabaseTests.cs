@@ -284,6 +284,44 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Fact]
+        public void BusinessEMailSavedByTheModelAddressesTheUsersTemplateMail()
+        {
+            var mandator = NewMandator();
+            var admin = AppUser.Get(NewUser(mandator, "admin"), false);
+            var model = new UserModel { Mandator_Id = mandator.Id, Logon = "anna", FirstName = "Anna", LastName = "Berg" };
+            model.BusinessContact.EMail = "anna@vf.example";
+            model.PrivateContact.EMail = "anna@home.example";
+            model.Save(admin);
+            Assert.Equal("anna@vf.example", AppUser.Get(model.UserID, false).Email);
+
+            const string codekey = "AdminTool.Test.Welcome";
+            Sql("INSERT INTO tblMailTemplates (id, mandator_id, codekey, category_id, isMessageForAffectedUser) VALUES (@id, @m, @codekey, 1, 1)",
+                new { id = Guid.NewGuid(), m = mandator.Id, codekey });
+            Assert.Equal(0, BOMailTemplates.UpdateContents(mandator.Id, codekey, 1031, "Welcome", "<p>Hello {USER_FIRSTNAME}</p>", admin.UserId));
+            Assert.True(BOMailTemplates.DoesBaseTemplateOrOUVariantsContainsPlaceholder(mandator, codekey, "USER_FIRSTNAME"));
+            Assert.False(BOMailTemplates.DoesBaseTemplateOrOUVariantsContainsPlaceholder(mandator, codekey, "USERxFIRSTNAME"));
+            var generator = new StandardRecipientGenerator(BOMailTemplates.GetMailTemplate(mandator.Id, codekey), codekey, key => mandator.ResourceString(key),
+                mandator, new MailAddress("lms@acme.invalid"), affectedUserId: model.UserID);
+            var mail = Assert.Single(generator.GenerateAddressedMails());
+            Assert.Equal(new[] { "anna@vf.example" }, mail.To.Select(a => a.Address));
+        }
+
+        [Fact]
+        public void NewsTitleFilterTakesAnUnderscoreAsItself()
+        {
+            var mandator = NewMandator();
+            var author = AppUser.Get(NewUser(mandator, "author"), false);
+            foreach (var title in new[] { "50_off", "50xoff" })
+                BOMessages.New(BOMessages.MessageTypeId.News, BODependencies.DependencyTypeId.None, author.UserId, DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1),
+                    "Headline", title, "Text", 1031);
+
+            int total = 0;
+            var page = BOMessages.Select(mandator.Id, author, BOMessages.MessageTypeId.News, BODependencies.DependencyTypeId.None, "title", true, "50_off", null,
+                new List<int> { 1031 }, 0, 10, ref total);
+            Assert.Equal(new[] { "50_off" }, Column(page, BOMessages.Columns.Title));
+        }
+
+        [Fact]
         public void AdminFavouriteIsToggledOnAndOff()
         {
             var mandator = NewMandator();
