@@ -115,6 +115,7 @@ namespace Veldabex.BizObjects
         public void WriteHTML(string val)
         {
             _pdfDoc.Page = _pdfDoc.AddPage();
+            int firstPage = _pdfDoc.PageNumber;
             int theID = _pdfDoc.AddImageHtml(val);
             while (true)
             {
@@ -126,7 +127,8 @@ namespace Veldabex.BizObjects
             }
             _pdfDoc.Font = _pdfDoc.AddFont("Arial");
             _pdfDoc.FontSize = 9;
-            for (int i = 1; i <= _pdfDoc.PageCount; i++)
+            string contentRect = _pdfDoc.Rect.String;
+            for (int i = firstPage; i <= _pdfDoc.PageCount; i++)
             {
                 _pdfDoc.PageNumber = i;
                 // Flattening fixes the HTML content on the page before the footer text is added on
@@ -139,6 +141,7 @@ namespace Veldabex.BizObjects
                 _pdfDoc.HPos = 1.0;
                 _pdfDoc.AddText(i.ToString() + "/" + _pdfDoc.PageCount.ToString());
             }
+            _pdfDoc.Rect.String = contentRect;
             if (this._pdfDoc.PageCount > 0)
                 _pdfDoc.PageNumber = 1;
         }
