@@ -75,9 +75,17 @@ namespace Veldabex.BizObjects.Authenticator
             if (string.IsNullOrEmpty(code))
             {
                 var authorizationEndpoint =
-                    $"{authenticationSettings.AuthorizationEndpoint}?client_id={authenticationSettings.ClientId}&response_type=code&scope=openid&response_mode=form_post&state=ddabd4024&redirect_uri={authenticationSettings.RedirectUri}";
+                    $"{authenticationSettings.AuthorizationEndpoint}?client_id={authenticationSettings.ClientId}&response_type=code&scope=openid&response_mode=form_post&state={CreateState()}&redirect_uri={authenticationSettings.RedirectUri}";
                 log.DebugFormat("request for the code = {0}", authorizationEndpoint);
                 HttpContext.Current.Response.Redirect(authorizationEndpoint, true);
+                return false;
+            }
+
+            var stateCookie = HttpContext.Current.Request.Cookies["oidc_state"];
+            var returnedState = HttpContext.Current.Request.Form["state"];
+            if (stateCookie == null || string.IsNullOrEmpty(stateCookie.Value) || stateCookie.Value != returnedState)
+            {
+                log.Debug("state in form_post does not match");
                 return false;
             }
 
@@ -133,6 +141,14 @@ namespace Veldabex.BizObjects.Authenticator
             }
 
             return false;
+        }
+
+        private static string CreateState()
+        {
+            var state = Guid.NewGuid().ToString("N");
+            // SameSite=None lets the cookie come back with the identity provider's form_post.
+            HttpContext.Current.Response.AppendHeader("Set-Cookie", $"oidc_state={state}; path=/; secure; HttpOnly; SameSite=None");
+            return state;
         }
 
         public void LogOut()
