@@ -353,7 +353,7 @@ namespace Veldabex.BizObjects
 
             pList.Add(new SqlParameter("@id", id));
             // Always sent as 0 from this class.
-            pList.Add(new SqlParameter("@internalCall", 0));
+            pList.Add(new SqlParameter("@internalCall", SqlDbType.Int) { Value = 0 });
             pList.Add(new SqlParameter("@delLLTagRef", delRefs));
 
             DbAccess dbAccess = new DbAccess();

@@ -1294,7 +1294,7 @@ namespace Veldabex.BizObjects
             sqlParams.Add(!mandantId.Equals(Guid.Empty) ? new SqlParameter("@mandator_id", mandantId) : new SqlParameter("@mandator_id", SqlDbType.UniqueIdentifier));
             // Convert.ToInt32 throws on text that is not a number, so any non-empty group id
             // passed in must be a plain integer string.
-            sqlParams.Add(String.IsNullOrEmpty(sZielgruppeID) ? new SqlParameter("@intTargetGroup", 0) : new SqlParameter("@intTargetGroup", Convert.ToInt32(sZielgruppeID)));
+            sqlParams.Add(String.IsNullOrEmpty(sZielgruppeID) ? new SqlParameter("@intTargetGroup", SqlDbType.Int) { Value = 0 } : new SqlParameter("@intTargetGroup", Convert.ToInt32(sZielgruppeID)));
             sqlParams.Add(new SqlParameter("@filterRemindAppointment", SqlDbType.Bit, 1) { Value = filterRemindAppointment });
             sqlParams.Add(new SqlParameter("@filterRemindForumASAP", SqlDbType.Bit, 1) { Value = filterRemindForumASAP });
             sqlParams.Add(new SqlParameter("@filterRemindForumDaily", SqlDbType.Bit, 1) { Value = filterRemindForumDaily });

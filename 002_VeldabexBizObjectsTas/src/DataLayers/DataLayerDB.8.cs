@@ -574,7 +574,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
             }
             else
             {
-                param.Add(new SqlParameter("@excludePassedTests", 0));
+                param.Add(new SqlParameter("@excludePassedTests", SqlDbType.Int) { Value = 0 });
             }
 
             DataTable resultTable = null;
