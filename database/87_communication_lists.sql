@@ -230,11 +230,12 @@ BEGIN
 END //
 
 -- The entries of an area (of every area of the mandator where none is given) that the user may see, whose file name,
--- title or description contains search_string, newest first, a page from cursorPos.
+-- title or description contains search_string, newest first, at most recordsPerPage of them from cursorPos.
 CREATE PROCEDURE sp_SearchDataExchangeFile(IN mandator_id CHAR(36), IN user_id INT, IN search_string VARCHAR(512), IN cursorPos INT,
-  IN area_id CHAR(36), OUT recordsInDatabase INT)
+  IN area_id CHAR(36), IN recordsPerPage INT, OUT recordsInDatabase INT)
 BEGIN
   DECLARE skipRows INT DEFAULT GREATEST(IFNULL(cursorPos, 0), 0);
+  DECLARE takeRows INT DEFAULT IFNULL(recordsPerPage, 2147483647);
   DROP TEMPORARY TABLE IF EXISTS fileList;
   CREATE TEMPORARY TABLE fileList AS
     SELECT f.id, f.area_id, IFNULL(i.titleForLearners, i.title) AS areaTitle, f.filename, f.name, f.description, f.mimeType, f.filesize, f.links,
@@ -244,7 +245,7 @@ BEGIN
       AND fn_IsDataExchangeAreaOfUser(a.id, user_id)
       AND (IFNULL(search_string, '') = '' OR CONCAT_WS(' ', f.filename, f.name, f.description) LIKE CONCAT('%', search_string, '%'));
   SELECT COUNT(*) INTO recordsInDatabase FROM fileList;
-  SELECT * FROM fileList l ORDER BY l.created DESC LIMIT skipRows, 2147483647;
+  SELECT * FROM fileList l ORDER BY l.created DESC LIMIT skipRows, takeRows;
   DROP TEMPORARY TABLE fileList;
 END //
 

@@ -112,7 +112,7 @@ namespace Veldabex.BizObjects
                         OverrideSpanMonths = 0,
                         RequalificationPeriodType = 0,
                         RequalificationSpanMonths = 0,
-                        IsInfoLinkGenerated = isLinkGenerated
+                        IsLinkGenerated = isLinkGenerated
                     };
 
                     // The area row and its item record are written by two separate calls, so a
@@ -184,9 +184,11 @@ namespace Veldabex.BizObjects
             DbAccess db = new DbAccess();
             try
             {
-                // The procedure's return code is not checked, so the item record is saved even
-                // when the change did not succeed.
-                db.Execute("sp_ChangeDataExchangeArea", parameter);
+                // The item record is saved only when the procedure returns 0.
+                if (db.Execute("sp_ChangeDataExchangeArea", parameter) != 0)
+                {
+                    return false;
+                }
 
                 // Historize Update
 
@@ -730,6 +732,11 @@ namespace Veldabex.BizObjects
             if (area_id != Guid.Empty)
             {
                 parameter.Add(new SqlParameter("@area_id", SqlDbType.UniqueIdentifier) { Value = area_id });
+            }
+
+            if (page_size != null && page_size != -1)
+            {
+                parameter.Add(new SqlParameter("@recordsPerPage", SqlDbType.Int) { Value = page_size });
             }
 
             //need to get bach the # records in the database
