@@ -62,7 +62,7 @@ namespace Veldabex.BizObjects
         }
         public Favorites(AppUser user)
         {
-            _favorites = BOFavorites.LoadUserFavorites(user, VisitedRoom.Type.automatic);
+            _favorites = BOFavorites.LoadUserFavorites(user, VisitedRoom.Type.manual);
             if (_favorites != null)
             {
                 foreach (Favorite favorite in _favorites)
