@@ -53,9 +53,10 @@ namespace Veldabex.BizObjects
                 }
                 catch (Exception ex)
                 {
-                    // Errors are logged and not rethrown, so callers get no signal that the
-                    // permissions were not saved.
+                    // Errors are logged and rethrown, so callers learn that the permissions
+                    // were not saved.
                     log.Error(ex);
+                    throw;
                 }
             }
         }
