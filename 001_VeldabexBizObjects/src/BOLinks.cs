@@ -433,9 +433,11 @@ namespace Veldabex.BizObjects
 			int protocolIndex = baseUrl.IndexOf(ProtocolSeparator, StringComparison.Ordinal);
 			int virtualDirPos = baseUrl.IndexOf("/", (protocolIndex > -1) ? (protocolIndex + ProtocolSeparator.Length) : 0, StringComparison.Ordinal);
 			if (url.IndexOf("/") == 0) url = url.Substring(1);
-			// When the base has no path slash, virtualDirPos is -1 and this cuts the base to an
-			// empty string, leaving url alone.
-			if (virtualDirPos < baseUrl.Length - 1) baseUrl = baseUrl.Substring(0, virtualDirPos + 1);
+			// When the base has no path slash, a base with a scheme keeps its host and gains a
+			// slash; otherwise virtualDirPos is -1 and this cuts the base to an empty string,
+			// leaving url alone.
+			if (virtualDirPos < 0 && protocolIndex > -1) baseUrl += "/";
+			else if (virtualDirPos < baseUrl.Length - 1) baseUrl = baseUrl.Substring(0, virtualDirPos + 1);
 			return baseUrl + url;
 		}
 	}

@@ -149,6 +149,7 @@ namespace Veldabex.BizObjects.Tests
         [Theory]
         [InlineData("https://lms.example/app", null, "https://lms.example/app/")]
         [InlineData("https://lms.example/app", "http://other.example/inst/", "http://other.example/inst/")]
+        [InlineData("https://lms.example", "inst/", "https://lms.example/inst/")]
         public void ResetPasswordLinkOpensTheLoginPageWithTheCode(string baseExternalUrl, string instanceLink, string expectedBase)
         {
             var mandator = TestData.Mandator(new Dictionary<string, string> { ["BaseExternalUrl"] = baseExternalUrl });
