@@ -27,7 +27,7 @@ namespace Veldabex.BizObjects
 			doc.LoadXml(printTemplate["html"].ToString());
 
 			//loop through template and replace bindings with actual values
-			BindData(appUser, doc.FirstChild, dataObject, templateCodeName);
+			BindData(appUser, doc.DocumentElement, dataObject, templateCodeName);
 
 			//replace mandator css and print template css
 			return doc.OuterXml.Replace("MandatorCss", appUser.Mandator.BaseVeldabexUrl + "/Stylesheets/" + appUser.Mandator.CssStyle).Replace("PrintTemplateCss", appUser.Mandator.BaseVeldabexUrl + "/Stylesheets/_SysStylesheets/PrintTemplate.css");
@@ -135,6 +135,12 @@ namespace Veldabex.BizObjects
 							XmlNode forEachNode = node;
 
 							int iterationCounter = 0;
+
+							if (dataObject.GetType().GetProperty(bindingParameter) == null
+								|| dataObject.GetType().GetProperty(bindingParameter).GetValue(dataObject, null) == null)
+							{
+								return;
+							}
 
 							//loop through enumerator and bind data
 							foreach (object elem in (System.Collections.IEnumerable)dataObject.GetType().GetProperty(bindingParameter).GetValue(dataObject, null))
