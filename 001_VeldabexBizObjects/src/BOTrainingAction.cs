@@ -1647,6 +1647,7 @@ namespace Veldabex.BizObjects
                 "firstname",
                 "logon",
                 "mandator",
+                "mandatorName",
                 "companyAD",
                 "division",
                 "office",
@@ -1654,8 +1655,11 @@ namespace Veldabex.BizObjects
                 "dates",
                 "hotelTitle"
             };
-            // The list name "mandator" does not match the added column "mandatorName", so that
-            // column is dropped again here.
+            for (int i = 1; i <= appUser.Mandator.UseNonDataColumnsOvernight; i++)
+            {
+                names.Add($"customColumn{i}");
+            }
+            // Columns not named in the list, or removed by the mandator setting, are dropped here.
             for (int i = dtUsers.Columns.Count - 1; i >= 0; i--)
             {
                 if (!names.Contains(dtUsers.Columns[i].ColumnName)
@@ -2050,7 +2054,7 @@ namespace Veldabex.BizObjects
                     {
                         if (freeSeatsPerOu[parentOuWithSeatsPerOu[ouId]] < 1)
                         {
-                            if (freeReleasedSeatCount < 1)
+                            if (freeReleasedSeatCount >= 1)
                             {
                                 freeReleasedSeatCount--;
                             }
