@@ -404,12 +404,15 @@ namespace Veldabex.BizObjects
                     returnCode = dba.Execute(spName, parameters);
                 }
 
-                // A nonzero code does not throw; the scope is disposed without Complete and every
-                // save above is rolled back silently.
-                if (returnCode == 0)
+                // A nonzero code throws before Complete, so every save above is rolled back.
+                if (returnCode != 0)
                 {
-                    scope.Complete();
+                    var ex = new DatabaseException(spName, returnCode);
+                    Log.Error(string.Format("Call to '{0}' failed.", spName), ex);
+                    throw ex;
                 }
+
+                scope.Complete();
             }
         }
 
