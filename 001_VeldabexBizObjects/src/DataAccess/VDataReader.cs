@@ -10,7 +10,7 @@ namespace Veldabex.BizObjects.DataAccess {
 	/// </summary>
 	internal class VDataReader : IDataReader {
 		/// <summary>
-		/// Column name to ordinal, filled once in the constructor. The Hashtable compares keys
+		/// Column name to ordinal, filled in the constructor and again on NextResult. The Hashtable compares keys
 		/// case-sensitively, so lookups must use the exact column name the reader reports.
 		/// </summary>
 		protected IDictionary fields;
@@ -22,8 +22,8 @@ namespace Veldabex.BizObjects.DataAccess {
 		/// <param name="reader">The reader.</param>
 		public VDataReader(IDataReader reader) {
 			this.reader = reader;
-			// Names are captured from the current result set only. After NextResult the map still
-			// holds the first set's columns.
+			// Names are captured from the current result set only. NextResult refills the map
+			// with the next set's columns.
 			fields = new Hashtable(reader.FieldCount);
 			string fieldName;
 			for (int i = 0; i < reader.FieldCount; i++) {
@@ -187,7 +187,15 @@ namespace Veldabex.BizObjects.DataAccess {
 		/// </summary>
 		/// <returns></returns>
 		public bool NextResult() {
-			return reader.NextResult();
+			bool hasNext = reader.NextResult();
+			if (hasNext) {
+				fields.Clear();
+				for (int i = 0; i < reader.FieldCount; i++) {
+					string fieldName = reader.GetName(i);
+					fields[fieldName] = reader.GetOrdinal(fieldName);
+				}
+			}
+			return hasNext;
 		}
 
 		/// <summary>
