@@ -61,7 +61,7 @@ namespace Veldabex.BizObjects.ItemBooking.Actions
 
                     // A session passes if the user is already booked on it or can self-book it
                     // now.
-                    result &= (trainingContext.SelectedUsers.Where(u => u.BookingStatus == BOTraining.BookingStatus.S30_BOOKED).Count() == 1) || (userBookAction != null && userBookAction.CanExecute);
+                    result &= (trainingContext.SelectedUsers.Where(u => u.BookingStatus == BOTraining.BookingStatus.S30_BOOKED && u.UserId == BookingContext.UserId).Count() == 1) || (userBookAction != null && userBookAction.CanExecute);
                     // Each start must come after the previous session's end, so sessions must be
                     // in order. A session with no end date keeps the earlier bound.
                     result &= trainingContext.TrainingData.StartDate.HasValue && trainingContext.TrainingData.StartDate.Value > previousEndDate;

@@ -87,7 +87,7 @@ namespace Veldabex.BizObjects.ItemBooking.Actions
                     };
 
                     // can start a future session again if already booked
-                    var isUserBooked = trainingContext.SelectedUsers.Where(u => bookedStates.Contains(u.BookingStatus)).Count() == 1;
+                    var isUserBooked = trainingContext.SelectedUsers.Where(u => bookedStates.Contains(u.BookingStatus) && u.UserId == BookingContext.UserId).Count() == 1;
 
                     tixBooked &= isUserBooked ||
                                 (startFacilitatedSessionAction != null && startFacilitatedSessionAction.CanExecute);
