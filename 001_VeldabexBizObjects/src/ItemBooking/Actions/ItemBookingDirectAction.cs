@@ -74,15 +74,22 @@ namespace Veldabex.BizObjects.ItemBooking.Actions
                     var mailRecipient = BookingContext.MailRecipient;
                     if (mailRecipient != null)
                     {
-                        // send aktion mail to user
-                        userMailSender.SendEmail(mailRecipient, userId: mailRecipient.UserId);
+                        try
+                        {
+                            // send aktion mail to user
+                            userMailSender.SendEmail(mailRecipient, userId: mailRecipient.UserId);
 
-                        // send aktion mail to admin
-                        itemActionMailSender.SendEmail(mailRecipient, userId: mailRecipient.UserId);
+                            // send aktion mail to admin
+                            itemActionMailSender.SendEmail(mailRecipient, userId: mailRecipient.UserId);
+                        }
+                        catch (Exception mailEx)
+                        {
+                            _log.Error($"Error occured while trying to send an email to learner in ItemBookingDirectAction class.\n{mailEx.Message}");
+                        }
                     }
 
 
-                    //only save this booking action, if there was not catched an smtp exception.
+                    //save this booking action, even if sending the mails failed.
                     bool registered = Registrar.RegisterUserItemRequest(BookingContext, BookingState.Approved, BookingContext.UserId);
                     registered &= Registrar.RegisterUserItemBookingStatus(BookingContext, BookingState.Approved, BookingContext.UserId);
                     // A failed history write returns Fail even though the assignment has already
