@@ -76,8 +76,8 @@ namespace Veldabex.BizObjects.Linker.Generators
                     url = LinkBuilder.AddQueryParam(url, "itemStatus", docReadConfirmations.ItemStatus, true);
 
                     // The URL and title are placed inside single-quoted JavaScript strings, so
-                    // they must not contain an unescaped quote.
-                    return $"javascript:void(OpenDocument('{_documentId}', '{url}', '{_resourceResolver("LearnerDesktop.Navigation.DocumentsAndMedia.Popup.Title")}', {freeOverride.ToString().ToLowerInvariant()}))";
+                    // the URL must not contain an unescaped quote and the title is encoded.
+                    return $"javascript:void(OpenDocument('{_documentId}', '{url}', '{System.Web.HttpUtility.JavaScriptStringEncode(_resourceResolver("LearnerDesktop.Navigation.DocumentsAndMedia.Popup.Title"))}', {freeOverride.ToString().ToLowerInvariant()}))";
                 }
 
                 if (linkType is ItemLinkType.ExecuteNew)
@@ -91,7 +91,7 @@ namespace Veldabex.BizObjects.Linker.Generators
                     // viewer.
                     url = LinkBuilder.AddQueryParam(url, "newReactPage", "true", true);
 
-                    return $"javascript:void(OpenDocument('{_documentId}', '{url}', '{_resourceResolver("LearnerDesktop.Navigation.DocumentsAndMedia.Popup.Title")}', {freeOverride.ToString().ToLowerInvariant()}))";
+                    return $"javascript:void(OpenDocument('{_documentId}', '{url}', '{System.Web.HttpUtility.JavaScriptStringEncode(_resourceResolver("LearnerDesktop.Navigation.DocumentsAndMedia.Popup.Title"))}', {freeOverride.ToString().ToLowerInvariant()}))";
                 }
             }
 
