@@ -85,6 +85,7 @@ namespace Veldabex.BizObjects.Mail
         public void SetAffectedUserAsSoleMailRecipient(int userId)
         {
             _affectedUserId = userId;
+            _template.GroupMailboxReceive = MailRecipientType.Nothing;
 
             _template.AffectedUserReceive = MailRecipientType.To;
             _template.CurrentUserReceive = MailRecipientType.Nothing;
@@ -113,6 +114,7 @@ namespace Veldabex.BizObjects.Mail
         public void SetAffectedUserAsSoleMailRecipient(UserBasicDetails affectedUserDetails)
         {
             _affectedUserDetails = affectedUserDetails;
+            _template.GroupMailboxReceive = MailRecipientType.Nothing;
 
             _template.AffectedUserReceive = MailRecipientType.To;
             _template.CurrentUserReceive = MailRecipientType.Nothing;
