@@ -161,6 +161,8 @@ namespace Veldabex.BizObjects.Mapper.DTO
                 IsPermissionRequired = item.IsPermissionRequired,
                 MaximumParticipants = item.MaximumParticipants,
 
+                DeleteAfterYears = item.DeleteAfterYears,
+
                 RatingReminderWeeks = item.RatingReminderWeeks,
                 CertificationType = item.CertificationType,
                 CertYearlyInterval = item.CertYearlyInterval,
