@@ -53,13 +53,13 @@ namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement
             }
 
             /// <summary>
-            /// The hash is case-sensitive while Equals ignores case, so "Sales" and "SALES" can
-            /// hash apart and a hashed set may keep both.
+            /// The hash ignores case like Equals, so "Sales" and "SALES" hash alike and a hashed
+            /// set keeps only one of them.
             /// </summary>
             public int GetHashCode(MiniTargetGroupRecord obj)
             {
                 if (obj.TargetGroupTitle == null) return 0;
-                return obj.TargetGroupTitle.GetHashCode();
+                return StringComparer.CurrentCultureIgnoreCase.GetHashCode(obj.TargetGroupTitle);
             }
         }
     }
