@@ -36,6 +36,7 @@ namespace Veldabex.BizObjects.Tests
         [InlineData(FieldType.Number, "<", "-1.5", "([securityid] < -1.5)")]
         [InlineData(FieldType.Number, "=", "1e3", "([securityid] = '1e3')")]
         [InlineData(FieldType.String, "=", "12", "([securityid] = '12')")]
+        [InlineData(FieldType.Number, "like", "12", "([securityid] like '%12%')")]
         [InlineData(FieldType.String, "=", "O'Brien", "([securityid] = 'O''Brien')")]
         [InlineData(FieldType.String, "like", "x' or 1=1 --", "([securityid] like '%x'' or 1=1 --%')")]
         public void ValuesAreQuotedUnlessPlainNumbersOfNumericFields(FieldType type, string op, string value, string expected)
@@ -76,8 +77,10 @@ namespace Veldabex.BizObjects.Tests
         {
             Assert.Equal(string.Format("(dbo.fn_BelowOrgUnitCodekey(codekey,'A''1', '{0}')=1)", MandatorId),
                 Sql(LogicOperator.and, Condition("codekey", FieldType.String, "like", "A'1")));
-            Assert.Equal(string.Format("(organisationunit_id is null OR organisationunit_id = dbo.fn_GetOUnotAssigned('{0}'))", MandatorId),
+            Assert.Equal(string.Format("((organisationunit_id is null OR organisationunit_id = dbo.fn_GetOUnotAssigned('{0}')))", MandatorId),
                 Sql(LogicOperator.and, Condition("codekey", FieldType.String, "is empty", null)));
+            Assert.Equal(string.Format("((organisationunit_id is not null AND organisationunit_id <> dbo.fn_GetOUnotAssigned('{0}')))", MandatorId),
+                Sql(LogicOperator.and, Condition("codekey", FieldType.String, "is not empty", null)));
         }
 
         [Theory]

@@ -253,6 +253,7 @@ namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement
                 {
                     // Like matches anywhere in the value: "abc" becomes '%abc%'.
                     value = string.Format("%{0}%", EscapeSqlValue(condition.Value));
+                    quote = "'";
                 }
                 if (condition.FieldStart != null && condition.FieldEnd != null)
                 {
@@ -262,7 +263,7 @@ namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement
                 }
                 else if (condition.FieldStart != null)
                 {
-                    fieldName = string.Format("substring({0},{1})", fieldName, condition.FieldStart);
+                    fieldName = string.Format("substring({0},{1},datalength({0}))", fieldName, condition.FieldStart);
                 }
                 if (operatorLower.Contains("empty"))
                 {
@@ -278,9 +279,9 @@ namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement
 
                     if (condition.FieldName == "codekey")
                         if (condition.ConditionOperator.Trim().ToLower() == "is empty")
-                            query += string.Format("organisationunit_id is null OR organisationunit_id = {0}", empty);
+                            query += string.Format("(organisationunit_id is null OR organisationunit_id = {0})", empty);
                         else
-                            query += string.Format("organisationunit_id is not null OR organisationunit_id <> {0}", empty);
+                            query += string.Format("(organisationunit_id is not null AND organisationunit_id <> {0})", empty);
                     else if (condition.ConditionOperator.Trim().ToLower() == "is empty")
                         query += string.Format("({0} is null OR {0} = {1})", fieldName, empty);
                     else
