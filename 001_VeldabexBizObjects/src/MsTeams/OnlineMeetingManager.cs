@@ -456,11 +456,18 @@ public class OnlineMeetingManager
         {
             if (trainingEvent.Id.HasValue)
             {
-                // Participants is assigned only when the event has an Id. Without one, the next
-                // statement reads result.Participants while it is still unset.
+                // Booked attendees are loaded only when the event has an Id. Without one, the
+                // attendee list starts empty.
                 result.Participants = new MeetingParticipants
                 {
                     Attendees = GetAttendees(trainingEvent.Id.Value)
+                };
+            }
+            else
+            {
+                result.Participants = new MeetingParticipants
+                {
+                    Attendees = new List<MeetingParticipantInfo>()
                 };
             }
             
