@@ -653,9 +653,8 @@ namespace Veldabex.BizObjects.ThemeImport
                     // 2.5: status [language & string]
                     if (imsMetadata.record.lifecycle.status != null)
                     {
-                        // This loop is guarded by status but enumerates lifecycle.version, so the
-                        // status rows are written from the version strings.
-                        foreach (langstringType lifecycleStatus in imsMetadata.record.lifecycle.version)
+                        // Each non-null status language variant becomes its own row.
+                        foreach (langstringType lifecycleStatus in imsMetadata.record.lifecycle.status)
                         {
                             if (lifecycleStatus.Value != null)
                             {
