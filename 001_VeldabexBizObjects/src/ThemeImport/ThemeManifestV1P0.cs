@@ -688,11 +688,9 @@ namespace Veldabex.BizObjects.ThemeImport
                                 }
                                 // 2.6.2: contribute/centity/vcard [vCard] ([0..6])
                                 id = BOThemeManifest.GetImsMetaDatumID("centity");
-                                if (!id.Equals(Guid.Empty))
+                                if (!id.Equals(Guid.Empty) && contribute.centity != null)
                                 {
                                     var uidParentGuid02 = BOThemeManifest.FillMetaDataStructure(uidParentGuid01, uidNewCourseGuid, id, 0, "", sManifestIdentifier, uidManifestItem);
-                                    // The centity parent row is created even when the contribute
-                                    // element has no entities. A null centity collection throws.
                                     foreach (centityType entity in contribute.centity)
                                     {
                                         id = BOThemeManifest.GetImsMetaDatumID("vcard");
@@ -704,13 +702,12 @@ namespace Veldabex.BizObjects.ThemeImport
                                 }
                                 // 2.6.3: date [datetime & description]
                                 id = BOThemeManifest.GetImsMetaDatumID("date");
-                                if (!id.Equals(Guid.Empty))
+                                if (!id.Equals(Guid.Empty) && contribute.date != null)
                                 {
                                     var newParent = BOThemeManifest.FillMetaDataStructure(uidParentGuid01, uidNewCourseGuid, id, 0, "", sManifestIdentifier, uidManifestItem);
                                     id = BOThemeManifest.GetImsMetaDatumID("datetime");
                                     if (!id.Equals(Guid.Empty))
                                     {
-                                        // contribute.date is dereferenced without a null check.
                                         // ToString() stores whatever text form the datetime object
                                         // produces.
                                         BOThemeManifest.FillMetaDataStructure(newParent, uidNewCourseGuid, id, 0, contribute.date.datetime.ToString(), sManifestIdentifier, uidManifestItem);
@@ -802,7 +799,7 @@ namespace Veldabex.BizObjects.ThemeImport
                                 }
                                 // 3.3.2: contribute/centity/vcard [string] ([0..6])
                                 id = BOThemeManifest.GetImsMetaDatumID("centity");
-                                if (!id.Equals(Guid.Empty))
+                                if (!id.Equals(Guid.Empty) && contribute.centity != null)
                                 {
                                     var uidParentGuid02 = BOThemeManifest.FillMetaDataStructure(uidParentGuid01, uidNewCourseGuid, id, 0, "", sManifestIdentifier, uidManifestItem);
                                     foreach (centityType entity in contribute.centity)
@@ -816,7 +813,7 @@ namespace Veldabex.BizObjects.ThemeImport
                                 }
                                 // 3.3.3: date [datetime & description] ([0..1)
                                 id = BOThemeManifest.GetImsMetaDatumID("date");
-                                if (!id.Equals(Guid.Empty))
+                                if (!id.Equals(Guid.Empty) && contribute.date != null)
                                 {
                                     var parentID = BOThemeManifest.FillMetaDataStructure(uidParentGuid01, uidNewCourseGuid, id, 0, "", sManifestIdentifier, uidManifestItem);
                                     id = BOThemeManifest.GetImsMetaDatumID("datetime");

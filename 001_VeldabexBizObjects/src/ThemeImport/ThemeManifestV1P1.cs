@@ -980,7 +980,7 @@ namespace Veldabex.BizObjects.ThemeImport
                                         , nLangID, roleType.langstring.Value, sManifestIdentifier, uidManifestItem);
                                 }
                                 tmpContributeElement = BOThemeManifest.GetImsMetaDatumID("centity");
-                                if (tmpContributeElement.Equals(Guid.Empty) == false)
+                                if (tmpContributeElement.Equals(Guid.Empty) == false && contribute.centity != null)
                                 {
                                     Guid hCentity = BOThemeManifest.FillMetaDataStructure(uidContribute, uidNewCourseGuid, tmpContributeElement
                                         , 0, "", sManifestIdentifier, uidManifestItem);
@@ -995,7 +995,7 @@ namespace Veldabex.BizObjects.ThemeImport
                                     }
                                 }
                                 tmpContributeElement = BOThemeManifest.GetImsMetaDatumID("date");
-                                if (tmpContributeElement.Equals(Guid.Empty) == false)
+                                if (tmpContributeElement.Equals(Guid.Empty) == false && contribute.date != null)
                                 {
                                     Guid hMmMetaDate = BOThemeManifest.FillMetaDataStructure(uidContribute, uidNewCourseGuid, tmpContributeElement
                                         , 0, "", sManifestIdentifier, uidManifestItem);
