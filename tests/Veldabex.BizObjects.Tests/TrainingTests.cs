@@ -100,6 +100,33 @@ namespace Veldabex.BizObjects.Tests
             }
         }
 
+        /// <summary>Keeps the training actions instead of writing them to the database.</summary>
+        private class RecordingTrainingRegistrar : ITrainingActionRegistrar
+        {
+            public readonly List<BOTrainingAction.ActionType> Actions = new List<BOTrainingAction.ActionType>();
+
+            public Guid RegisterAction(int userId, int executingUserId, BOTrainingAction.ActionType actionType, Guid itemId, bool noCreditpoints,
+                string reason, string expectations, Dictionary<int, string> virtualClassroomSessionCodes = null, Guid? organisationUnitId = null,
+                BOTraining.HybridParticipation? hybridParticipation = null, int? educationTime = null)
+            {
+                Actions.Add(actionType);
+                return Guid.NewGuid();
+            }
+        }
+
+        [Fact]
+        public void ApprovalOfATrainingWithoutSeatLimitBooksTheLearner()
+        {
+            var trainings = new RecordingTrainingRegistrar();
+            var admin = new FixedExecutingUser(TestData.User(TestData.Mandator(), Gender.Female, Function.ProcessBookingConfirmPending));
+            var factory = new TrainingBookingActionFactory(TestData.User(TestData.Mandator()), admin, new RecordingBookingRegistrar(), trainings, new RecordingMailFactory<ITrainingActionContext>());
+            var data = new TrainingActionContextData { Title = "Balance sheets", StartDate = DateTime.Now.AddDays(3), EndDate = DateTime.Now.AddDays(4), OrganizerId = Guid.NewGuid() };
+            var context = factory.CreateBookingContext(12, 1031, Guid.NewGuid(), BookingState.Request, "", "", BOTraining.OvernightOption.NotSpecified, data, null);
+
+            Assert.True(factory.CreateAction(context, BOUserItemBookings.ActionType.APPROVE).Execute().Success);
+            Assert.Equal(BOTrainingAction.ActionType.BOOK, Assert.Single(trainings.Actions));
+        }
+
         private static ItemBookingContext BookingContext(BookingState state)
         {
             return new ItemBookingContext(12, 1031, Guid.NewGuid(), state, Guid.NewGuid(), 7, "acme\\ada");

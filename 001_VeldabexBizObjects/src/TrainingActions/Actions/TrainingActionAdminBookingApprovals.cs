@@ -68,15 +68,15 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
     private static readonly ILog log = LogManager.GetLogger(typeof(TrainingActionAdminBookingApprovals));
 
     /// <summary>
-    /// "is &gt; 0" is false for null, so unlimited seats (null) also choose the waiting-list
-    /// template.
+    /// Unlimited seats (null) and free seats choose the booking template; only a full course
+    /// chooses the waiting-list template.
     /// </summary>
-    private string AdminMailTemplateName => _freeSeats is > 0 ? "Learner.Trainings.Main.Command.BOOK" : "Learner.Trainings.Main.Command.WAIT";
+    private string AdminMailTemplateName => _freeSeats is null or > 0 ? "Learner.Trainings.Main.Command.BOOK" : "Learner.Trainings.Main.Command.WAIT";
 
-    private string UserMailTemplateName => _freeSeats is > 0 ? "Learner.Trainings.Main.User.Command.APPROVAL.LearnerNotification" : "Learner.EduCatalog.Main.Admin.Command.WAITLIST";
+    private string UserMailTemplateName => _freeSeats is null or > 0 ? "Learner.Trainings.Main.User.Command.APPROVAL.LearnerNotification" : "Learner.EduCatalog.Main.Admin.Command.WAITLIST";
 
     // ReSharper disable once InconsistentNaming
-    private BOTrainingAction.ActionType TrainingActionType => _freeSeats is > 0 ? BOTrainingAction.ActionType.BOOK : BOTrainingAction.ActionType.WAIT;
+    private BOTrainingAction.ActionType TrainingActionType => _freeSeats is null or > 0 ? BOTrainingAction.ActionType.BOOK : BOTrainingAction.ActionType.WAIT;
 
     #endregion
 
