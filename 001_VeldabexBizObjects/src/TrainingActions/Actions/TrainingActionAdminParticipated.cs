@@ -55,14 +55,15 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
 
 			Mandator sendingMandator = TrainingActionExecutingUser.ActionMandator(this.TrainingActionContext.MandatorId);
 
+			var allRegistered = true;
 			foreach (var user in this.TrainingActionContext.SelectedUsers)
 			{
 				// Sets the user's education time from whether the user can score the item; the
 				// action itself registers the context's education time.
 				user.EducationTime = BOCreditPoints.CanUserScoreItem(this.TrainingActionContext.ItemId, user.UserId);
-				// The returned id is not checked here, so a failed registration still sends the
-				// mails and the action reports success.
-				Registrar.RegisterAction(user.UserId,
+				// A failed registration (empty id) sends no mails for that user; the other users
+				// are still recorded and the failure is reported at the end.
+				var registeredActionId = Registrar.RegisterAction(user.UserId,
 				                         this.TrainingActionContext.ExecutingUserId,
 				                         BOTrainingAction.ActionType.PARTICIPATED,
 				                         this.TrainingActionContext.ItemId, 
@@ -74,6 +75,12 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
 				                         null,
 				                         this.TrainingActionContext.EducationTime);
 
+				if (registeredActionId == Guid.Empty)
+				{
+					allRegistered = false;
+					continue;
+				}
+
 				if (!this.TrainingActionContext.SkipNotification)
 				{
 					adminMessageSender.SendEmail(user, null, user.UserId);
@@ -81,6 +88,10 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
 				}
 			}
 
+			if (!allRegistered)
+			{
+				return Result.Fail<ItemBookingActionResult>("Participation could not be registered.");
+			}
 			return Result.Ok<ItemBookingActionResult>(new ItemBookingActionResult());
 		}
 	}

@@ -78,19 +78,19 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
 
 			Mandator sendingMandator = TrainingActionExecutingUser.ActionMandator(this.TrainingActionContext.MandatorId);
 
+			var allRegistered = true;
 			foreach (var user in this.TrainingActionContext.SelectedUsers)
 			{
 				var organisationUnitId = user.BookingOrganisationUnit_id;
-				// The registration result is not checked, so failures are silent and the action
-				// still succeeds.
-				Registrar.RegisterAction(user.UserId,
+				// A failed registration (empty id) is reported at the end.
+				allRegistered &= Registrar.RegisterAction(user.UserId,
 				                         this.TrainingActionContext.ExecutingUserId,
 				                         BOTrainingAction.ActionType.WAS_PRESENT,
 				                         this.TrainingActionContext.ItemId,
 				                         this.TrainingActionContext.NoCreditpoints,
 				                         this.TrainingActionContext.Reason,
 				                         this.TrainingActionContext.Expectations,
-				                         organisationUnitId: organisationUnitId, hybridParticipation: this.TrainingActionContext.HybridParticipation);
+				                         organisationUnitId: organisationUnitId, hybridParticipation: this.TrainingActionContext.HybridParticipation) != Guid.Empty;
 			}
 
 			if (!this.TrainingActionContext.SkipNotification)
@@ -111,6 +111,10 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
 				adminMessageSender.SendEmail(new MailRecipient() { LanguageId = person.LanguageId }, attachmentGenerator: trainingActionAttachmentGenerator);
 			}
 
+			if (!allRegistered)
+			{
+				return Result.Fail<ItemBookingActionResult>("Presence could not be registered.");
+			}
 			return Result.Ok<ItemBookingActionResult>(new ItemBookingActionResult());
 		}
 	}
