@@ -153,6 +153,7 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
                     // Break.
                     if (!allRegistrarActionsCompleted)
                     {
+                        ReAddRemovedAttendees(attendeesToRemove, untouchedAttendees);
                         return Result.Fail<ItemBooking.ItemBookingActionResult>("Can not register training action for {0}", TrainingActionContext.TrainingData.Title);
                     }
 
@@ -161,6 +162,7 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
                     // Break.
                     if (!allRegistrarActionsCompleted)
                     {
+                        ReAddRemovedAttendees(attendeesToRemove, untouchedAttendees);
                         return Result.Fail<ItemBooking.ItemBookingActionResult>("Can not unregister direct assignment for training {0}", TrainingActionContext.TrainingData.Title);
                     }
 
@@ -223,6 +225,30 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
                 Title = String.IsNullOrEmpty(warningAsDescription) ? "" : "Warning",
                 Description = warningAsDescription
             });
+        }
+
+        private void ReAddRemovedAttendees(Dictionary<int, MeetingParticipantInfo> attendeesToRemove, List<MeetingParticipantInfo> untouchedAttendees)
+        {
+            if (attendeesToRemove == null || attendeesToRemove.Count == 0)
+            {
+                return;
+            }
+
+            try
+            {
+                var sendingMandator = TrainingActionExecutingUser.ActionMandator(TrainingActionContext.MandatorId);
+                var participantsToAdd = attendeesToRemove.Values
+                    .Except(untouchedAttendees ?? new List<MeetingParticipantInfo>(), MsTeams.OnlineMeetingComparer.ParticipantUpnAzureIdComparer);
+
+                // Don't wait for the result
+                _ = Task.Run(() =>
+                    MsTeams.OnlineMeetingManager.AddMeetingParticipants(sendingMandator.VeldabexSettings.Features.MSTeams,
+                        TrainingActionContext.TrainingData.ExternalLink, participantsToAdd));
+            }
+            catch (Exception updateMistake)
+            {
+                _log.Error("MS Teams meeting update failed while trying to re-book user(s)", updateMistake);
+            }
         }
 
        
