@@ -112,9 +112,9 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
       {
         foreach (var recipient in this.TrainingActionContext.SelectedUsers)
         {
-          // The flag is overwritten on each pass, so only the last recipient's result decides
+          // The flag stays false once any recipient fails, so every recipient's result decides
           // whether the transaction commits.
-          registeredUserItemBookingStatus = (Registrar.RegisterAction(
+          registeredUserItemBookingStatus &= (Registrar.RegisterAction(
                                               recipient.UserId,
                                               TrainingActionContext.ExecutingUserId,
                                               ActionType.NoAction,
