@@ -77,9 +77,14 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
             foreach (MailRecipient recipient in TrainingActionContext.SelectedUsers)
             {
                 // Credit points are always passed as false here, and no session codes are passed.
-                Registrar.RegisterAction(recipient.UserId, TrainingActionContext.ExecutingUserId,
+                var actionId = Registrar.RegisterAction(recipient.UserId, TrainingActionContext.ExecutingUserId,
                     ActionType.USER_PUT_SELF_TO_WAITINGLIST, TrainingActionContext.ItemId, false,
                     TrainingActionContext.Reason, TrainingActionContext.Expectations, null, null, TrainingActionContext.HybridParticipation);
+
+                if (actionId == Guid.Empty)
+                {
+                    return Result.Fail<ItemBookingActionResult>("Waitlist action could not be registered.");
+                }
 
                 // Mails are always sent; this action has no SkipNotification check.
                 mailToTrainingOrganniser.SendEmail(recipient, null, recipient.UserId);
