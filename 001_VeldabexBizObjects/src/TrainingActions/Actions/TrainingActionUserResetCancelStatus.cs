@@ -47,8 +47,8 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
       {
         foreach (var recipient in TrainingActionContext.SelectedUsers)
         {
-          // Only the last recipient's result is kept, and that result alone decides the commit.
-          registeredUserItemBookingStatus = (Registrar.RegisterAction(
+          // A failure for any recipient is kept and prevents the commit.
+          registeredUserItemBookingStatus &= (Registrar.RegisterAction(
                                              recipient.UserId,
                                              TrainingActionContext.ExecutingUserId,
                                              ActionType.RESET,
