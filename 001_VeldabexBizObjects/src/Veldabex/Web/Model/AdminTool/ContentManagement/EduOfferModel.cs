@@ -363,9 +363,8 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
 
             if (hasSaved)
             {
-                // msg already contains the formatted title, so this Format call changes nothing
-                // unless the title itself contains format braces.
-                currentUser.LogAction(action, String.Format(msg, Title), 0, Id);
+                // msg already contains the formatted title.
+                currentUser.LogAction(action, msg, 0, Id);
             }
         }
 
