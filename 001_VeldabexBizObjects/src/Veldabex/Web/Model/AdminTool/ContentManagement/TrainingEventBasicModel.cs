@@ -667,8 +667,8 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
         public object Clone()
         {
             // This is a shallow copy, so the clone shares the seat dictionary and room list with
-            // the original. The cast throws unless the runtime type is TrainingEventModel.
-            return (TrainingEventModel)this.MemberwiseClone();
+            // the original. The clone has the same runtime type as this instance.
+            return this.MemberwiseClone();
         }
     }
 }
