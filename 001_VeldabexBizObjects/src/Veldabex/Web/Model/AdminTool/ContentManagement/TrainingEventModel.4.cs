@@ -424,7 +424,8 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
                             "AdminTool.Inhalt.Trainings.PublishTraining.MSTeams.TrainerNotAAD"));
 
                 // Returns the Graph text between "Message:" and the next period.
-                if (e.InnerException is Microsoft.Graph.ServiceException se3 && se3.Message.Contains("Message:"))
+                if (e.InnerException is Microsoft.Graph.ServiceException se3 && se3.Message.Contains("Message:") &&
+                    se3.Message.IndexOf(".", se3.Message.IndexOf("Message:")) >= 0)
                     return Result.Fail(se3.Message.Substring(se3.Message.IndexOf("Message:") + "Message:".Length,
                         se3.Message.IndexOf(".", se3.Message.IndexOf("Message:")) - se3.Message.IndexOf("Message:") -
                         "Message:".Length));
