@@ -85,13 +85,13 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
                     success = AddActivity2VirtualClassroom(user.Mandator, virtualClassRoomActivity, virtualClassRoomAPI).Success;
                 }
 
-                // A failed update on an event whose end has already passed is reported as success.
-                if (!success && virtualClassRoomActivity.End < DateTime.Now)
+                // A failed update is reported as an error.
+                if (!success)
                 {
                     var msg = string.Format("{0}\n{1}",
                             virtualClassRoomAPI.LastErrorCode == 501 ? user.Mandator.ResourceString("AdminTool.VirtualClassroom.Error.NoRoomSizeAvailable") : user.Mandator.ResourceString("AdminTool.Kommunikation.AdminNetucate.Error"),
                             virtualClassRoomAPI.LastErrorCode != 501 ? virtualClassRoomAPI.LastError : string.Empty);
-                    return Result.Ok();
+                    return Result.Fail(msg);
                 }
             }
 
