@@ -713,10 +713,12 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
             }
 
             /// <summary>
-            /// Both mail methods read the training and user from these static fields, so they must
-            /// be set before either method is called.
+            /// Both mail methods read the training and user from these thread-static fields, so they
+            /// must be set on the same thread before either method is called.
             /// </summary>
+            [ThreadStatic]
             private static TrainingEventModel _currentTraining;
+            [ThreadStatic]
             private static AppUser _user;
         }
     }

@@ -536,7 +536,7 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
             }
 
             /// <summary>
-            /// Entry point after a save. It stores the user and the training in static fields that
+            /// Entry point after a save. It stores the user and the training in thread-static fields that
             /// every sender below reads, so these two assignments must come before any send.
             /// Nothing is sent when sendMails is false. The lists must not be null, because their
             /// Count is read without a check.
