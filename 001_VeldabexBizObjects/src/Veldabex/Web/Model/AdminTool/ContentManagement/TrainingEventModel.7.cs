@@ -26,7 +26,7 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
         {
             /// <summary>
             /// Tells the venue that the booked rooms now have new dates. The calendar part uses the
-            /// CANCEL method. Any failure is logged and swallowed, so one failed venue mail does
+            /// PUBLISH method. Any failure is logged and swallowed, so one failed venue mail does
             /// not stop the other notices in Start.
             /// </summary>
             static void SendMailRoomDateChanged()
@@ -93,7 +93,7 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
                     string alternateViewMIME = null;
                     string alternateViewContents = null;
 
-                    var icsNotification = BOTrainingLocations.CreateICSNotificationStrings(_user, AppointmentMailsICS.Method.CANCEL, _currentTraining.TrainingLocationID.Value, trainingContextData);
+                    var icsNotification = BOTrainingLocations.CreateICSNotificationStrings(_user, AppointmentMailsICS.Method.PUBLISH, _currentTraining.TrainingLocationID.Value, trainingContextData);
                     alternateViewMIME = icsNotification.AlternateViewMIME;
                     alternateViewContents = icsNotification.AlternateViewContents;
 
