@@ -544,7 +544,7 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
 			if (_isCancelled)
 				return;
 
-			if (IsMsTeams && IsPublished && !string.IsNullOrEmpty(ExternalLink))
+			if (MSTeamsValidForManipulation)
 			{
 				try
 				{
