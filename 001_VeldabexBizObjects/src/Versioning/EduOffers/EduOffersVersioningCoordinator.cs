@@ -25,8 +25,8 @@ namespace Veldabex.BizObjects.Versioning.EduOffers
         private readonly VersionCommitManager _commitManager;
 
         /// <summary>
-        /// Lives for the instance's whole lifetime, so reusing an instance resends earlier commit
-        /// infos.
+        /// Holds the commit infos gathered by the current SaveVersion call; each call starts a new
+        /// list.
         /// </summary>
         private List<VersionCommitInfo> _commitInfo;
         private List<IVersionEntity> _versionEntities;
@@ -50,6 +50,8 @@ namespace Veldabex.BizObjects.Versioning.EduOffers
             }
 
             bool hasChanged = false;
+
+            _commitInfo = new List<VersionCommitInfo>();
 
             var versionEntities = new List<IVersionEntity>();
 
