@@ -26,8 +26,8 @@ namespace Veldabex.BizObjects.Versioning.ExternalItems
         private readonly VersionCommitManager _commitManager;
 
         /// <summary>
-        /// Created once per instance, so commit infos from earlier calls on the same instance are
-        /// sent again with later commits.
+        /// Created once per instance and cleared at the start of each save, so only the current
+        /// call's commit infos are committed.
         /// </summary>
         private List<VersionCommitInfo> _commitInfo;
         private List<IVersionEntity> _versionEntities;
@@ -61,6 +61,7 @@ namespace Veldabex.BizObjects.Versioning.ExternalItems
             versionEntities.Add(new ItemOUPermissionsVersionEntity(_itemOuPermissionsDal, _commitManager, modifiedModel.Id.Value, originalModel?.Authorization.OrganisationUnitsPermissions, modifiedModel.Authorization.OrganisationUnitsPermissions));
 
             bool hasChanged = false;
+            _commitInfo.Clear();
 
             // The first failing entity stops the loop; rollback of versions already saved is up to
             // the commit manager.
