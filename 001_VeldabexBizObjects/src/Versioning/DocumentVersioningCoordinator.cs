@@ -62,6 +62,7 @@ namespace Veldabex.BizObjects.Versioning
                 new ItemOUPermissionsVersionEntity(_itemOuPermissionsData, _commitManager, modifiedModel.Id.Value, originalModel?.Authorization.OrganisationUnitsPermissions, modifiedModel.Authorization.OrganisationUnitsPermissions)
             };
 
+            _commitInfo.Clear();
             var hasChangesToCommit = false;
             foreach (var versionEntity in versionEntities)
             {
@@ -77,8 +78,7 @@ namespace Veldabex.BizObjects.Versioning
                 // ones.
                 hasChangesToCommit |= saveResult.Value;
                 // Commit info is collected for all parts, changed or not. The list lives on the
-                // instance and is never cleared, so a second SaveVersion call on the same
-                // coordinator would commit earlier entries again.
+                // instance and is cleared at the start of each SaveVersion call.
                 _commitInfo.Add(versionEntity.CommitInfo);
             }
             

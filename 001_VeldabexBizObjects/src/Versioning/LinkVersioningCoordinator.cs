@@ -47,6 +47,7 @@ namespace Veldabex.BizObjects.Versioning
             // permissions are null for a new link.
             versionEntities.Add(new ItemOUPermissionsVersionEntity(_itemOuPermissionsDal, _commitManager, modifiedModel.Id.Value, originalModel?.Authorization.OrganisationUnitsPermissions, modifiedModel.Authorization.OrganisationUnitsPermissions));
 
+            _commitInfo.Clear();
             var hasChangesToCommit = false;
 
             foreach (var versionEntity in versionEntities)
@@ -60,7 +61,7 @@ namespace Veldabex.BizObjects.Versioning
                     return Result.Fail(false, $"Failed to save {versionEntity.CommitInfo.TableName} version");
                 }
                 // Info for unchanged parts is still collected and committed with the changed ones.
-                // The list is kept on the instance and never cleared between calls.
+                // The list is kept on the instance and cleared at the start of each call.
                 _commitInfo.Add(versionEntity.CommitInfo);
                 hasChangesToCommit |= saveResult.Value;
             }

@@ -57,6 +57,7 @@ public class VideoVersioningCoordinator : IVersioningCoordinator<VideoModel>
 		// originalModel?.Authorization is null-safe only for the model; a null Authorization on a
 		// present original throws.
 		list.Add(new ItemOUPermissionsVersionEntity(_itemOuPermissionsDal, _commitManager, modifiedModel.Id.Value, originalModel?.Authorization.OrganisationUnitsPermissions, modifiedModel.Authorization.OrganisationUnitsPermissions));
+		_commitInfo.Clear();
 		bool flag = false;
 		foreach (IVersionEntity item in list)
 		{

@@ -74,6 +74,7 @@ namespace Veldabex.BizObjects.Versioning.Modules
         /// </summary>
         private Result<bool> SaveVersionEntitiesAndCommitVersion(Guid modelId, List<IVersionEntity> versionEntities)
         {
+            _commitInfo.Clear();
             bool hasChanged = false;
 
             foreach (var entity in versionEntities)

@@ -58,6 +58,7 @@ namespace Veldabex.BizObjects.Versioning.Qualifications
             versionEntities.Add((IVersionEntity)new QualificationItemsVersionEntity(_qualificationDal, _commitManager, modifiedModel.Id.Value, originalModel != null ? originalModel.ItemsAssigned.Select<KeyValuePair<Guid, string>, Guid>((Func<KeyValuePair<Guid, string>, Guid>)(pair => pair.Key)).ToList<Guid>() : (List<Guid>)null, modifiedModel.ItemsAssigned.Select<KeyValuePair<Guid, string>, Guid>((Func<KeyValuePair<Guid, string>, Guid>)(pair => pair.Key)).ToList<Guid>()));
             // A null original target group list marks a new qualification.
             versionEntities.Add((IVersionEntity)new QualificationTargetGroupsVersionEntity(_qualificationDal, _commitManager, modifiedModel.Id.Value, originalModel != null ? originalModel.AssignedTargetGroups : null, modifiedModel.AssignedTargetGroups));
+            _commitInfo.Clear();
             bool isModified = false;
 
             // saveversionifmodified on each version entity

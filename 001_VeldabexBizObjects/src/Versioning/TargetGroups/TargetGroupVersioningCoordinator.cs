@@ -57,6 +57,7 @@ namespace Veldabex.BizObjects.Versioning.TargetGroups
             // OriginalModel may be null for a new group; the null propagates as "no original
             // permissions".
             versionEntities.Add(new TargetGroupOUPermissionsVersionEntity(_targetGroupDal, _commitManager, modifiedModel.VersioningId.Value, originalModel?.Authorization.OrganisationUnitsPermissions, modifiedModel.Authorization.OrganisationUnitsPermissions));
+            _commitInfo.Clear();
             var isModified = false;
 
             // saveversionifmodified on each version entity

@@ -70,6 +70,7 @@ public class ThemeVersioningCoordinator : IVersioningCoordinator<ThemeModel>
 		list.Add(new ThemeStructureVersionEntity(_themeStructureDal, _commitManager, themeStructure, themeStructure, mandatorId));
 		// Item content comes only from the modified model, with no original to compare against.
 		list.Add(new ItemContentVersionEntity(_itemContentDal, _commitManager, modifiedModel.PrepareItemContent(mandatorId, materialFolderName), themeFolderPath));
+		_commitInfo.Clear();
 		bool flag = false;
 		// On the first failing entity the loop returns; earlier entities' staged versions were
 		// already rolled back by that entity.
