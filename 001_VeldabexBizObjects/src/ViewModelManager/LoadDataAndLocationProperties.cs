@@ -108,6 +108,17 @@ namespace Veldabex.BizObjects.ViewModelManager
                             }
                         }
 
+                        // A timed day still open after the last row (when that row is inactive or
+                        // has no duration) is written here.
+                        if (startTime != null && endTime == null)
+                        {
+                            endTime = startTime.Value.AddMinutes(totalMinuteBeginnig);
+                            agendaString.Append(DateRangeFormatter.FormatDateRange(new DateTime(trainingStartDate.Value.Year, trainingStartDate.Value.Month, trainingStartDate.Value.Day, startTime.Value.Hour, startTime.Value.Minute, 0).AddDays((float)startedDatNummer),
+                                                                                   new DateTime(trainingStartDate.Value.Year, trainingStartDate.Value.Month, trainingStartDate.Value.Day, endTime.Value.Hour, endTime.Value.Minute, 0).AddDays((float)startedDatNummer),
+                                                                                   rangeOptions));
+                            agendaString.Append("<br/>");
+                        }
+
                         props.Date.SetValue(agendaString.ToString());
                     }
                     else
