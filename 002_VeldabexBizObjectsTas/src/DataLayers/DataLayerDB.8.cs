@@ -355,14 +355,14 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                             if (row["entryName"].ToString() == "")
                             {
                                 row["entryName"] = rowTheme["titleForLearners"].ToString(); ;
-                                row["themeHeight"] = rowTheme["themeWidth"];
-                                row["themeWidth"] = rowTheme["themeHeight"];
+                                row["themeHeight"] = rowTheme["themeHeight"];
+                                row["themeWidth"] = rowTheme["themeWidth"];
                                 row["wbtGuid"] = wbtId.ToString();
                             }
                             else
                             {
-                                row["themeHeight"] = rowTheme["themeWidth"];
-                                row["themeWidth"] = rowTheme["themeHeight"];
+                                row["themeHeight"] = rowTheme["themeHeight"];
+                                row["themeWidth"] = rowTheme["themeWidth"];
                                 row["wbtGuid"] = wbtId.ToString();
                                 row["identifier"] = scoId;
                             }
