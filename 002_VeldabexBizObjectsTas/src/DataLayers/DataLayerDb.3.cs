@@ -53,7 +53,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                // falls ein Test mit der selben CreationId existiert, muss dieser die ID bekommen
                if (oldId != null)
                {
-                  current = (currentUser == null) ? GetTest(t.Id.Value, SerializeOptions.NoContent) : GetTestByUser(t.Id.Value, SerializeOptions.NoContent, currentUser);
+                  current = (currentUser == null) ? GetTest(oldId.Value, SerializeOptions.NoContent) : GetTestByUser(oldId.Value, SerializeOptions.NoContent, currentUser);
                   t.Id = current.Id;
                }
                // falls kein Test mit der selben CreationId existiert, wird der Test neu erstellt
@@ -185,8 +185,12 @@ namespace Veldabex.BizObjects.Tas.DataLayers
             if (ex.Message.Contains("FK_tblTasTests_tblUsers_author"))
             {
                t.CreatedByUserId = null;
-               prms[2].Value = null;
+               prms.Find(p => p.ParameterName == "@current_user_id").Value = DBNull.Value;
                acc.Execute("sp_SaveTasTest", prms);
+            }
+            else
+            {
+               throw;
             }
          }
          finally
