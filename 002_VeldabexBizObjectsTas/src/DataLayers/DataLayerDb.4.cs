@@ -683,7 +683,10 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                         System.Data.DataRow dr_ts = GetTestSession(new System.Guid(dr["ID"].ToString()));
                         if (dr_ts != null)
                         {
-                            CompressTestSession(new System.Guid(dr_ts["ID"].ToString()), CompressField(dr_ts["testSessionXml"].ToString()));
+                            // Text that is not compressed stays in the plain XML column.
+                            byte[] zipped = CompressField(dr_ts["testSessionXml"].ToString());
+                            if (zipped != null)
+                                CompressTestSession(new System.Guid(dr_ts["ID"].ToString()), zipped);
                             log.Debug("Compressing testsession " + dr_ts["ID"].ToString());
                         }
                         else
@@ -740,16 +743,21 @@ namespace Veldabex.BizObjects.Tas.DataLayers
         /// <summary>
         /// Compresses the text at the best deflate level with a 131072-byte (128 KiB) buffer.
         /// Encoding.Default is the machine's ANSI code page. GetTestSession decodes with the same
-        /// encoding, so both sides must stay on one encoding or non-ASCII text will not round-trip.
+        /// encoding, so text that the code page cannot hold is not compressed and gives null.
         /// Failures are logged and give null.
         /// </summary>
         internal byte[] CompressField(string input)
         {
             try
             {
+                byte[] inputBytes = Encoding.Default.GetBytes(input);
+                if (Encoding.Default.GetString(inputBytes) != input)
+                {
+                    return null;
+                }
                 MemoryStream memoryStream = new MemoryStream();
                 var compressionStream = new DeflaterOutputStream(memoryStream, new Deflater((int)Deflater.BEST_COMPRESSION), 131072);
-                compressionStream.Write(Encoding.Default.GetBytes(input), 0, Encoding.Default.GetBytes(input).Length);
+                compressionStream.Write(inputBytes, 0, inputBytes.Length);
                 // Closing finishes the deflate stream. ToArray must come after it or the output is
                 // incomplete.
                 compressionStream.Close();
