@@ -137,7 +137,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 				categories.Add(c.Id, c);
                 // Per-row progress adds the row share to the current step with integer division.
                 // For row 5 of 10 this gives 100*1/3 + 100*5/10/3 = 33 + 16 = 49.
-                if (onProgress != null)
+                if (onProgress != null && recordCount > 0)
                     onProgress(this, false, 100 * currentSubGroupInQuestionLoad / totalSubGroupsInQuestionLoad + 100 * recordIndex / recordCount / totalSubGroupsInQuestionLoad, ":AdminQuestionsImport.LoadingQuestionTree2", null);
                     
 			}
@@ -290,6 +290,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 			catch (Exception ex)
 			{
 				log.Error("DataLayerDb.GetQuestionCategoryFromDatabase(" + category_id.ToString() + ") ", ex);
+				throw;
 			}
 			finally
 			{
