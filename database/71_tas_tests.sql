@@ -353,7 +353,7 @@ BEGIN
   DROP TEMPORARY TABLE tasPoolTree;
 END //
 
--- The pool tree (root first, each parent before its children), the questions of the pools' categories, and the
+-- The pool tree (root first, each parent before its children), the questions of the pools' categories (each once), and the
 -- questions assigned to the pools.
 CREATE PROCEDURE sp_GetTasQuestionPoolFull(IN p_questionPool_id CHAR(36))
 BEGIN
@@ -368,7 +368,8 @@ BEGIN
     p.questionCategory_id, p.sort
   FROM tasPoolTree t JOIN tblTasQuestionPools p ON p.id = t.id ORDER BY t.level, t.seq;
   SELECT cq.questionCategory_id AS category_id, cq.question_id, q.pollOnly, q.difficulty
-  FROM tasPoolTree t JOIN tblTasQuestionPools p ON p.id = t.id JOIN tblTasQuestionCategoryQuestions cq ON cq.questionCategory_id = p.questionCategory_id
+  FROM (SELECT DISTINCT p.questionCategory_id FROM tasPoolTree t JOIN tblTasQuestionPools p ON p.id = t.id) c
+    JOIN tblTasQuestionCategoryQuestions cq ON cq.questionCategory_id = c.questionCategory_id
     JOIN tblTasQuestions q ON q.id = cq.question_id AND q.deleted IS NULL
   ORDER BY cq.questionCategory_id, cq.sort;
   SELECT pq.questionPool_id, pq.question_id, pq.type FROM tasPoolTree t JOIN tblTasQuestionPoolQuestions pq ON pq.questionPool_id = t.id

@@ -20,8 +20,8 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
     /// <summary>
     /// Loads a pool tree from three result sets of one procedure call: pools, then category
-    /// questions, then explicit pool assignments. Returns null if no pool row is read, and whatever
-    /// was built so far if a step throws, since errors are only logged.
+    /// questions, then explicit pool assignments. Returns null if no pool row is read; errors are
+    /// logged and rethrown.
     /// </summary>
     public QuestionPool GetQuestionPool(Guid pool_id, bool poll, SerializeOptions options)
     {
@@ -156,9 +156,10 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
           allPools.Add(pool);
           pools.Add(pool.Id, pool);
-          // Add throws on a duplicate key, so two pools sharing a category (including two with no
-          // category, both Guid.Empty) abort loading at this point.
-          categoryPools.Add(pool.QuestionCategoryId, pool);
+          // Only the first pool with a given category (or with no category, Guid.Empty) is kept
+          // for matching questions.
+          if (!categoryPools.ContainsKey(pool.QuestionCategoryId))
+          { categoryPools.Add(pool.QuestionCategoryId, pool); }
         }
 
 
@@ -169,8 +170,8 @@ namespace Veldabex.BizObjects.Tas.DataLayers
           while (reader.Read())
           { 
             Guid qc_id = CommonHelper.GetGuid(reader["category_id"]);
-            // Questions are matched to pools through their category, so only a category owned by
-            // exactly one pool can feed questions into it.
+            // Questions are matched to pools through their category, so a category shared by
+            // several pools feeds only the first of them.
             if (qc_id != Guid.Empty && categoryPools.ContainsKey(qc_id))
             {
               QuestionPool qpool = (QuestionPool)categoryPools[qc_id];
@@ -316,6 +317,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
       catch (Exception ex)
       {
         log.Error(string.Format("GetQuestionPool failed pool_id={0}", pool_id.ToString()), ex);
+        throw;
       }
       finally
       {
@@ -591,6 +593,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
           if (t != null)
           {
             t.RemoveQuestionCategory(category_id);
+            List<TestPart> emptyParts = new List<TestPart>();
             foreach (TestPart part in t.TestParts)
             {
               foreach (QuestionBlock block in part.QuestionBlocks)
@@ -602,11 +605,16 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                 {
                   part.QuestionBlocks.Remove(block);
                   // The last part of a test is kept even when it has no blocks left.
-                  if (part.QuestionBlocks.Count == 0 && t.TestParts.Count > 1)
-                  { t.TestParts.Remove(part); }
+                  if (part.QuestionBlocks.Count == 0)
+                  { emptyParts.Add(part); }
                   break;//foreach
                 }
               }
+            }
+            foreach (TestPart emptyPart in emptyParts)
+            {
+              if (t.TestParts.Count > 1)
+              { t.TestParts.Remove(emptyPart); }
             }
             t.Save(SerializeOptions.Default, currentUserId);
           }
@@ -701,7 +709,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
     }
 
     /// <summary>
-    /// Returns Guid.Empty only when the lookup itself failed. If no category exists, the full set
+    /// Returns Guid.Empty when the lookup itself failed or for NP. If no category exists, the full set
     /// of special categories is created under a new root and the lookup is repeated.
     /// </summary>
     public override Guid GetSpecialQuestionCategoryId(Guid mandator_id, QuestionCategory.QuestionCategorySpecialPurpose specialPurpose, int userId)
@@ -777,12 +785,11 @@ namespace Veldabex.BizObjects.Tas.DataLayers
 
     private bool FindSpecialQuestionCategory(Guid mandator_id, QuestionCategory.QuestionCategorySpecialPurpose specialPurpose, out QuestionCategory cat)
     {
-      // NP counts as found with no category, which makes GetSpecialQuestionCategoryId go on to
-      // create the special categories.
+      // NP counts as not found, which makes GetSpecialQuestionCategoryId return Guid.Empty.
       if (specialPurpose == QuestionCategory.QuestionCategorySpecialPurpose.NP)
       {
         cat = null;
-        return true;
+        return false;
       }
       DbAccess db = new DbAccess();
       List<SqlParameter> prm;
