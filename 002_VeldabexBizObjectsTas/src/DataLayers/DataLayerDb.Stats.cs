@@ -439,9 +439,9 @@ namespace Veldabex.BizObjects.Tas.DataLayers {
         /// </summary>
         public void DeleteTestSessionsByUser(Int32 current_user_id, Int32 user_id, Guid test_id, Guid module_id) {
 
-            // module_id is passed unchanged, so Guid.Empty reaches the procedure as a filter value
-            // rather than being left out.
-            DataTable testSessions = GetTestSessionsByUser(current_user_id, user_id, test_id, module_id, false);
+            // An empty module_id picks the overload that sends no @module_id, instead of
+            // sending Guid.Empty as a filter value.
+            DataTable testSessions = module_id == Guid.Empty ? GetTestSessionsByUser(current_user_id, user_id, test_id, false) : GetTestSessionsByUser(current_user_id, user_id, test_id, module_id, false);
             if (testSessions == null) {
                 return;
             }
@@ -609,6 +609,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers {
                         // to Unknown.
                         ts.State = (TestSession.TestSessionState)rowMaster["testSessionState"];
                         if (ts.CurrentPartIndex != (Int32)rowMaster["testPartIndex"]) {
+                            ts.CurrentPartIndex = (Int32)rowMaster["testPartIndex"];
                             ts.CurrentPart.CurrentQuestionIndex = (Int32)rowMaster["questionIndex"];
                         }
                         ts.CurrentPartIndex = (Int32)rowMaster["testPartIndex"];
