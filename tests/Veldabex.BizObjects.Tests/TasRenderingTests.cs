@@ -109,6 +109,17 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(new[] { "Is the exit free?", rightCell, wrongCell }, CellTexts(1));
             Assert.Equal("question", table.Attributes["type"]);
         }
+
+        [Fact]
+        public void FeedbackQuestionWithoutAnyTextIsStillRendered()
+        {
+            Question reference = TestEngineTests.ChoiceQuestion(out _, out _);
+
+            var table = (System.Web.UI.WebControls.Table)new FeedbackEvaluation(TestData.User(TestData.Mandator()))
+                .RenderQuestionResult(reference, new List<Question> { (Question)reference.Clone() }, true, false, displayQuestionName: false);
+
+            Assert.Equal(3, table.Rows[0].Cells.Count);
+        }
     }
 
     /// <summary>

@@ -340,7 +340,7 @@ namespace Veldabex.BizObjects.Tas.Export
                 }
             }
 
-            if (displayQuestionText)
+            if (displayQuestionText && totalLength + questionText.Length > 0)
             {
                 // The question text column gets its share of the total text length as a
                 // percentage. For example, question text of 30 characters and answer headers
