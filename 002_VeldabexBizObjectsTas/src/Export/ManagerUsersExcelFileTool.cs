@@ -29,8 +29,8 @@ namespace Veldabex.BizObjects.Tas.Export
             var ycn = _parameters.notifications.Where(n => n.ItemId == _parameters.itemId).FirstOrDefault();
             var fileName = ycn.ItemTitle;
             // Keeps one user per UserId, in the order of first appearance in notifications; ids
-            // with no notification are left out.
-            var users = _parameters.notifications.Where(n => _parameters.userIds.Contains(n.User.UserId.Value)).GroupBy(n => n.User.UserId).Select(group => group.First().User).ToList();
+            // with no notification for itemId are left out.
+            var users = _parameters.notifications.Where(n => n.ItemId == _parameters.itemId && _parameters.userIds.Contains(n.User.UserId.Value)).GroupBy(n => n.User.UserId).Select(group => group.First().User).ToList();
 
 
             exporter.InitExportToXLS(fileName + ".xlsx");
@@ -52,7 +52,7 @@ namespace Veldabex.BizObjects.Tas.Export
             exporter.ExportValueToXls(iSheetRow++, 5, _parameters.mandator.ResourceString("AdminTool.AdminStatsTestStatisticsSP.ExpirationDate"));
             foreach (var user in users)
             {
-                // Throws if this user has no notification for itemId.
+                // Every listed user has a notification for itemId.
                 var notification = _parameters.notifications.Where(n => n.ItemId == _parameters.itemId && n.User.UserId == user.UserId).FirstOrDefault();
                 exporter.ExportValueToXls(iSheetRow, 1, user.LastName);
                 exporter.ExportValueToXls(iSheetRow, 2, user.FirstName);
