@@ -124,11 +124,11 @@ namespace Veldabex.BizObjects.Tas.Permissions
             Mandator mandator = BOMandator.GetMandator(mandatorId);
 
             DataRow[] userRoles = BORole.Select(userId, mandatorId).Select();
-            // Only the highest role id is checked against the grid; Max throws if the user has no
-            // role in the mandator.
-            int maxRoleId = userRoles.Max(x => (int)x["id"]);
+            // Only the highest role id is checked against the grid; a user with no role in the
+            // mandator falls through to the base check.
+            int maxRoleId = userRoles.Length > 0 ? userRoles.Max(x => (int)x["id"]) : 0;
 
-            if (mandator.RoleFunctionGrid.GetRightByRoleIDAndFunctionShortcut(maxRoleId, Veldabex.Core.Enums.Function.CanManageQuestionCategoryPermissionsAtQuestionPool.ToString()))
+            if (userRoles.Length > 0 && mandator.RoleFunctionGrid.GetRightByRoleIDAndFunctionShortcut(maxRoleId, Veldabex.Core.Enums.Function.CanManageQuestionCategoryPermissionsAtQuestionPool.ToString()))
                 return true;
 
             return base.IsUserPermitted(userId, mandatorId, checkUpToRoot, checkDown);
