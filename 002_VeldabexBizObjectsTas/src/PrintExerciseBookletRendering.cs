@@ -405,7 +405,7 @@ namespace Veldabex.BizObjects.Tas
 
             //162251
             if (subQ > 0)
-                tmpQuestion = (Question)parent.QuestionElements[subQ - 1];
+                tmpQuestion = (Question)GetQuestionElement(parent, q.Id);
 
             foreach (QuestionElement pt in q.QuestionElements)
             {

@@ -325,6 +325,20 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Fact]
+        public void SubQuestionIsPrintedWithItsOwnAnswers()
+        {
+            PrintDataLayer dl = PrintedTest();
+            Question choice = System.Linq.Enumerable.First(dl.Questions.Values, q => q.QuestionElements[0] is QuestionPartChoice);
+            Question sub = TestEngineTests.ChoiceQuestion(out AnswerPartChoice closed, out _);
+            closed.LayoutableElements.Add(Text("Closed"));
+            choice.AddElement(sub);
+
+            string html = Print(dl, dl.Test.Id + ",1");
+
+            Assert.Contains("<div>Closed</div>", html);
+        }
+
+        [Fact]
         public void SimpleModePrintsTheQuestionsAloneInOneColumnUnderTheTestsTitle()
         {
             PrintDataLayer dl = PrintedTest();
