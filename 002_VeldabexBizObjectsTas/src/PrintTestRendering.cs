@@ -179,7 +179,7 @@ namespace Veldabex.BizObjects.Tas
 			catch
 			{
 				// if the test is unprintable, the new session causes an exception
-				ts = t.FrozenTestSession;
+				ts = (_mode == MODE_TEST_RESULT_DETAILS) ? testSession : t.FrozenTestSession;
 			}
 
 			_exerciseBook.AppUser = AppUser;
