@@ -317,7 +317,7 @@ namespace Veldabex.BizObjects.Tas.Questions
         WriteProgress(progressLogger, string.Format("Synchronizing question-tree, {0} categories and {1} questions ...", _dataCategories.Count, _dataQuestions.Count));
 
         _maxProgressCount = _dataCategories.Count + _dataQuestions.Count;
-        if (OnProgress != null)
+        if (OnProgress != null && _maxProgressCount > 0)
           OnProgress(this, false, (100 * _progressCount) / _maxProgressCount, ":AdminQuestionsImport.SynchronizeQuestionTree", null);
 
         nAffectedQuestionCategories += ApplyCategory(dataLayer, _questionTree, OnProgress, progressLogger);
@@ -344,7 +344,8 @@ namespace Veldabex.BizObjects.Tas.Questions
         serialOpts.OnProgress = OnProgress;
 
         WriteProgress(progressLogger, "Saving modified question-tree...");
-        SaveQuestionCategoryWithProgress(dataLayer, _qcNewQuestionTree, _questionTree, serialOpts);
+        if (_questionTree != null)
+          SaveQuestionCategoryWithProgress(dataLayer, _qcNewQuestionTree, _questionTree, serialOpts);
 
 
         WriteProgress(progressLogger, "Saving existing deleted questions...");
@@ -1031,7 +1032,7 @@ namespace Veldabex.BizObjects.Tas.Questions
         p2 = FindCategoryByCreationId(_qcNewQuestionTree, qc.CreationId);
 
       if (p2 == null)
-        p2 = StoreCategory(dl, qc, CloneCategory(qc.Parent), null);
+        p2 = StoreCategory(dl, qc, CloneCategory(qc), null);
 
       if (p2 == null)
         return null;
