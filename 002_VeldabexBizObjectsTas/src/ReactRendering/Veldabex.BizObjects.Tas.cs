@@ -7,12 +7,12 @@ namespace Veldabex.BizObjects.Tas.ReactRendering {
         public static string StartText(Veldabex.BizObjects.Tas.TestExecution.TestSessionContext executionContext) {
             System.Text.StringBuilder text = new System.Text.StringBuilder();
             // No session exists yet, so the branch order decides the message: an empty test first,
-            // then loading, then test-part selection, then poll, feedback and the normal start
-            // page.
+            // then loading, then group test, then test-part selection, then poll, feedback and the
+            // normal start page.
             if (executionContext.TestSession == null) {
                 if ((object)executionContext.Test != null && executionContext.Test.GetQuestionCount() == 0) {
                     text.Append(executionContext.AppUser.ResourceString("TasWebPlayer.NoQuestionsErrorMessage"));
-                } else if (executionContext.CreateTestSessionNow || executionContext.IsGroupTest) {
+                } else if (executionContext.CreateTestSessionNow) {
                     text.Append(executionContext.AppUser.ResourceString("TasWebPlayer.LoadMessage"));
                 } else if (executionContext.IsGroupTest) {
                     text.Append(CreateGroupTestHtml(executionContext));
