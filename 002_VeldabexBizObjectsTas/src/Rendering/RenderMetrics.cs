@@ -69,8 +69,7 @@ namespace Veldabex.BizObjects.Tas.Rendering
                 if (_renderContextBitmap == null)
                 {
                     _renderContextBitmap = new Bitmap(RenderContextWidth, RenderContextHeight);
-                    // A new bitmap needs a new Graphics; the unit set through MeasureUnit then
-                    // falls back to the Graphics default, while _measureUnit keeps the old value.
+                    // A new bitmap needs a new Graphics; it takes the unit from _measureUnit again.
                     _renderContextGraphics = null;
                 }
                 return _renderContextBitmap;
@@ -95,6 +94,7 @@ namespace Veldabex.BizObjects.Tas.Rendering
                 if (_renderContextGraphics == null)
                 {
                     _renderContextGraphics = Graphics.FromImage(RenderContextBitmap);
+                    _renderContextGraphics.PageUnit = _measureUnit;
                 }
                 return _renderContextGraphics;
             }
@@ -188,7 +188,7 @@ namespace Veldabex.BizObjects.Tas.Rendering
                 {
                     // Empty entries are kept for plain text, so blank lines still count towards
                     // the height.
-                    lines = text.Split(new string[] { "\n", "\r" }, html ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
+                    lines = text.Split(new string[] { "\r\n", "\n", "\r" }, html ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
                 }
 
                 foreach (string s in lines)
