@@ -125,7 +125,7 @@ namespace Veldabex.BizObjects.Tas
         public bool AddRandomlyAssignedQuestionIds;
 
         /// <summary>
-        /// Not copied by the copy constructor and not compared in Equals.
+        /// Copied by the copy constructor but not compared in Equals.
         /// </summary>
         public LongTermOperationFeedbackDelegate OnProgress;
 
@@ -179,9 +179,7 @@ namespace Veldabex.BizObjects.Tas
         /// </summary>
         public SerializeOptions(SerializeOptions that)
         {
-            // LoadTestFromCache, StoreBinaryInXml and OnProgress are not copied, so a copy gets
-            // their defaults. Because Equals compares the first two, a copy of QuickTestInfo is
-            // not equal to its source.
+            // All fields are copied, so a copy equals its source.
             AddRandomlyAssignedQuestionIds = that.AddRandomlyAssignedQuestionIds;
             AllowEmptyName = that.AllowEmptyName;
             AnswerOnly = that.AnswerOnly;
@@ -192,6 +190,9 @@ namespace Veldabex.BizObjects.Tas
             WithoutContent = that.WithoutContent;
             WithoutQuestions = that.WithoutQuestions;
             WithoutCache = that.WithoutCache;
+            LoadTestFromCache = that.LoadTestFromCache;
+            StoreBinaryInXml = that.StoreBinaryInXml;
+            OnProgress = that.OnProgress;
         }
 
         /// <summary>
