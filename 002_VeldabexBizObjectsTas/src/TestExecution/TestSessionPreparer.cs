@@ -145,7 +145,7 @@ namespace Veldabex.BizObjects.Tas.TestExecution
 
 		/// <summary>
 		/// Returns null when the window is closed, the assignment is hidden or the test cannot be
-		/// loaded; exceptions are logged and the partly built session, possibly null, is returned.
+		/// loaded; exceptions are logged and null is returned.
 		/// </summary>
 		public static TestSession CreateTestSession(DataLayer dl, int user_id, Guid test_id, Guid module_id, Guid eduOfferId, Guid trainer_id, Guid training_id, out Test test, NameValueCollection mapTopicId2Amount)
         {
@@ -221,6 +221,7 @@ namespace Veldabex.BizObjects.Tas.TestExecution
 			catch (Exception ex)
             {
 				log.Error(string.Format("CreateTestSession failed! UserId='{0}' TestId:'{1}'", user_id, test_id), ex);
+				session = null;
             }
 
             return session;
