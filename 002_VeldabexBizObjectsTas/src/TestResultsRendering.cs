@@ -392,7 +392,7 @@ namespace Veldabex.BizObjects.Tas
             }
 
             // the headline
-            if (!skipHeadline && test != null && test.UseStandardResultPageText)
+            if (!skipHeadline && (test != null ? test.UseStandardResultPageText : !String.IsNullOrEmpty(resultHeadline)))
             {
                 XmlElement testHeader = CreateTable(xhtml, String.Empty, "100%", String.Empty);
                 mainDiv.AppendChild(testHeader);

@@ -210,7 +210,8 @@ namespace Veldabex.BizObjects.Tests
 
             string html = Results(dl, session, new PrintOptions { RenderForLearnerView = true });
 
-            Assert.Equal("<DIV class=\"TestResultContent\"" + (hidden ? "><BR /><BR /><BR /><BR /></DIV>" : " />"), html);
+            Assert.StartsWith("<DIV class=\"TestResultContent\"" + (hidden ? "><BR /><BR /><BR /><BR /><TABLE " : " />"), html);
+            Assert.Equal(hidden, html.Contains("Learner.Test.ResultsFinalMessage"));
         }
 
         private static MultilingualText Text(string text)
