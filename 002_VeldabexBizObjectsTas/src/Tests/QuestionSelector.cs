@@ -157,7 +157,9 @@ namespace Veldabex.BizObjects.Tas.Tests
                     if (objects[i] == skippedObj)
                     {
                         objects.RemoveAt(i);
-                        probabilities.Remove(i);
+                        List<int> keys = new List<int>(probabilities.Keys);
+                        keys.Sort();
+                        probabilities.Remove(keys[i]);
                         break;
                     }
                 }
