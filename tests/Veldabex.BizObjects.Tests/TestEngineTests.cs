@@ -126,6 +126,28 @@ namespace Veldabex.BizObjects.Tests
         }
 
         [Fact]
+        public void OrderedSelectorCountsEarlierPicksTowardsAPoolsMaximumAndSkipsExcludedQuestions()
+        {
+            var dl = new MemoryDataLayer();
+            var e1 = dl.Add(Question.QuestionDifficulty.Easy);
+            var e2 = dl.Add(Question.QuestionDifficulty.Easy);
+            var e3 = dl.Add(Question.QuestionDifficulty.Easy);
+            var m1 = dl.Add(Question.QuestionDifficulty.Middle);
+            var m2 = dl.Add(Question.QuestionDifficulty.Middle);
+            e1.ExcludingQuestions.Add(e2.Id);
+            var root = Pool(e1, e2, e3);
+            root.UserMax = 2;
+            root.AddChildPool(Pool(m1, m2));
+            var selector = new QuestionSelectorOrderedTest(root, dl, Guid.Empty, TasTest.MixQuestionsMode.OrderQuestions);
+
+            // e1 is picked as the easy quarter; the fill-up skips e2, which e1 excludes, and stops
+            // the root at its maximum of 2.
+            var selected = selector.SelectQuestions(4, Goal(25, 0, 75), new List<Guid>());
+
+            Assert.Equal(new List<Guid> { e1.Id, e3.Id, m1.Id, m2.Id }, selected);
+        }
+
+        [Fact]
         public void PollSelectorTakesPoolOrderSkippingLockedAndCollectsExclusions()
         {
             var dl = new MemoryDataLayer();

@@ -88,7 +88,7 @@ namespace Veldabex.BizObjects.Tas.Tests
             if (Pool.Locked)
                 return;
 
-            int localCount = 0;
+            int localCount = Pool.LocalQuestionIds.Count(id => selectedQuestionsIds.Contains(id));
             foreach (Guid questionId in Pool.LocalQuestionIds)
             {
                 // number is the shared total across all pools. Pool.Max caps only what this pool
@@ -102,6 +102,9 @@ namespace Veldabex.BizObjects.Tas.Tests
                 // Skips questions chosen earlier, which lets the fill pass reuse the same tree
                 // walk.
                 if (selectedQuestionsIds.Contains(questionId))
+                    continue;
+
+                if (excludedQuestions != null && excludedQuestions.Contains(questionId))
                     continue;
 
                 // The indexer throws if a local question id has no entry in
@@ -135,8 +138,8 @@ namespace Veldabex.BizObjects.Tas.Tests
 
                 localCount++;
 
-                // excludedQuestions is only collected here, not checked, so an excluded question
-                // can still be selected.
+                // excludedQuestions collects the exclusions of each selected question, so an
+                // excluded question is skipped when met later.
                 if (excludedQuestions != null)
                 {
                     foreach (var excludingQuestionId in question.ExcludingQuestions)
