@@ -736,9 +736,10 @@ namespace Veldabex.BizObjects.Tas.Tests
         /// <param name="questionCount">number of questions to remove</param>
         private void RemoveQuestions(int indexStart, int indexEnd, int questionCount)
         {
+            Random random = new Random();
             for (int i = 0; i < questionCount; i++)
             {
-                int removeAt = new Random().Next(indexStart, indexEnd);
+                int removeAt = random.Next(indexStart, indexEnd + 1);
 
                 this.SessionQuestions.RemoveAt(removeAt);
                 // Each removal shrinks the list, so the upper bound moves down by one to stay
