@@ -121,7 +121,6 @@ namespace Veldabex.BizObjects.Tas
                 PageNumber = 0;
                 FirstPageNr = 1;
                 PageColumn column = AddPage().AddColumn(1);
-                //WISDP-1008
                 column.AddParagraph("H2", _test.TitleForLearners).CssClass = "ExerciseBookletTitle";
                 //Title for the part
                 _partTitle = (partNr > 0) ? String.Format(ResourceString("PrintExerciseBooklet.PartTitle"), partNr) : RenderingTitle;
@@ -329,7 +328,6 @@ namespace Veldabex.BizObjects.Tas
 
             // This reserves one line for the question-number row, with padding above and below.
             height += ac.MeasureHtmlTextHeight("1 2", _renderWidth) + _renderCellPadding + _renderCellPadding;
-            //WISDP-1073
             height += MeasureLayoutableElements(q.LayoutableElements, LanguageId, _renderWidth);
 
             height += MeasureSubQuestion(q);
@@ -378,14 +376,11 @@ namespace Veldabex.BizObjects.Tas
 
             RowColumn rc1 = row.AddColumn("right", "50%");
             rc1.CssClass = "ExerciseBookletQuestionID";
-            rc1.AddParagraph("", q.NumberSuffix.ToString() + "&nbsp;");//WISDP-1195
+            rc1.AddParagraph("", q.NumberSuffix.ToString() + "&nbsp;");
 
-            //WISDP-1311
             Question tmpQuestion = null;
             if (_parent != null && _parent.Mode == ModeTestLearnerSolutions)
                 tmpQuestion = _dataLayer.GetQuestion(q.Id, new SerializeOptions());
-            //WISDP-1077
-            //WISDP-1073
             RenderLayoutableElements(tmpQuestion != null ? tmpQuestion.LayoutableElements : q.LayoutableElements, CurrentPage.CurrentColumn, LanguageId, "ExerciseBookletQuestionText");
 
             int subQN = 0;
@@ -403,7 +398,6 @@ namespace Veldabex.BizObjects.Tas
             if (_parent != null && _parent.Mode == ModeTestLearnerSolutions)
                 tmpQuestion = _dataLayer.GetQuestion(q.Id, new SerializeOptions());
 
-            //162251
             if (subQ > 0)
                 tmpQuestion = (Question)GetQuestionElement(parent, q.Id);
 
@@ -652,7 +646,6 @@ namespace Veldabex.BizObjects.Tas
             }
             else
             {
-                //WISDP-1222
                 ColumnParagraph para = CurrentPage.CurrentColumn.CurrentParagraph;
                 para.Text = para.Text + " " + appendix;
             }
