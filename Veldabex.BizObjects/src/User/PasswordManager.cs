@@ -1,121 +1,81 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Net.Mail;
+using Veldabex.BizObjects.Exceptions;
+using Veldabex.BizObjects.Mail;
+using Veldabex.BizObjects.Model.AdminTool;
 using Veldabex.Core.Enums;
-using Veldabex.Core.Interfaces;
+using Veldabex.DataAccess;
+using WELRODOR.Utils;
 
 namespace Veldabex.BizObjects.User
 {
     /// <summary>
-    /// Bundles a password check result with its resource key and localized message for the caller.
+    /// Turns the outcome of a password check into the resource key and the text shown to the user.
     /// </summary>
-    public class ChangePasswordResult
+    public class PasswordManager
     {
-        public PasswordCheck CheckResult { get; set; }
+        private const string ErrorResourcePrefix = "User.ChangePassword.Error.";
 
-        public string ErrorResourceKey { get; set; }
-
-        public string UserError { get; set; }
-
-        public static ChangePasswordResult GetResult(PasswordSettings passwordSettings, PasswordCheck checkResult, Func<string, string> resourceProvider)
+        /// <summary>
+        /// The resource key of a failed check; null for <see cref="PasswordCheck.Ok"/>.
+        /// </summary>
+        public static string GetPasswordErrorResourceKey(PasswordCheck checkResult)
         {
-            return new ChangePasswordResult
-            {
-                CheckResult = checkResult,
-                ErrorResourceKey = PasswordManager.GetPasswordErrorResourceKey(checkResult),
-                UserError = PasswordManager.GetPasswordErrorString(passwordSettings, checkResult, resourceProvider),
-            };
-        }
-    }
-
-    public class PasswordChecker
-    {
-        private readonly PasswordSettings _passwordSettings;
-
-        public PasswordChecker(PasswordSettings passwordSettings)
-        {
-            _passwordSettings = passwordSettings;
+            return checkResult == PasswordCheck.Ok ? null : ErrorResourcePrefix + checkResult;
         }
 
         /// <summary>
-        /// Verifies the current password first when one is given. A null currentPassword skips that
-        /// step, so only the policy checks run.
+        /// The text of a failed check, empty for <see cref="PasswordCheck.Ok"/>. The text may name
+        /// the minimum length as {0} and the number of former passwords that may not be used
+        /// again as {1}.
         /// </summary>
-        public PasswordCheck CheckPassword(IAppUser user, string currentPassword, string desiredPassword, string desiredPasswordConfirmation = null)
+        public static string GetPasswordErrorString(PasswordSettings passwordSettings, PasswordCheck checkResult, Func<string, string> resourceProvider)
         {
-            if (user == null)
+            if (checkResult == PasswordCheck.Ok)
             {
-                throw new ArgumentNullException(nameof(user));
+                return string.Empty;
             }
+            return string.Format(resourceProvider(GetPasswordErrorResourceKey(checkResult)), passwordSettings.PasswordMinLength, passwordSettings.PasswordHistoryLength);
+        }
 
-            if (desiredPassword == null)
+        /// <summary>
+        /// Mails the user a link to set a password: a new reset code is stored for the user and
+        /// the mandator's login page is linked with it. Subject and body are the mandator's texts
+        /// "{resourceKey}.Subject" and "{resourceKey}.Body" (the body names the link as {0}, first
+        /// and last name as {1} and {2}). False where the user has no business e-mail.
+        /// </summary>
+        public bool SendUserPasswordResetLink(UserModel user, Mandator mandator, string resourceKey)
+        {
+            if (string.IsNullOrEmpty(user.BusinessContact?.EMail))
             {
-                throw new ArgumentNullException(nameof(desiredPassword));
+                return false;
             }
-
-            if (currentPassword != null)
+            Guid resetCode = Guid.NewGuid();
+            DbAccess access = new DbAccess();
+            try
             {
-                if (!BOUser.DoesUserPasswordMatch(user.MandantId, user.UserName, currentPassword))
+                int res = access.Execute("sp_CreatePasswordResetCode", new List<SqlParameter>
                 {
-                    return PasswordCheck.WrongPassword;
-                }
+                    new SqlParameter("@user_id", user.UserID),
+                    new SqlParameter("@resetCode", resetCode)
+                });
+                if (res != (int)DbAccess.ReturnCode.Success)
+                    throw new DatabaseException("sp_CreatePasswordResetCode", res);
+            }
+            finally
+            {
+                access.CloseConnection();
             }
 
-            return CheckPassword(user.UserId, desiredPassword, desiredPasswordConfirmation);
-        }
-
-        /// <summary>
-        /// User id 0 skips the history check, so only the policy rules are applied.
-        /// </summary>
-        public PasswordCheck CheckPassword(string password, string passwordConfirmation = null)
-        {
-            return CheckPassword(0, password, passwordConfirmation);
-        }
-
-        /// <summary>
-        /// Rules are checked in a fixed order and the first failure is returned, e.g. a password
-        /// that is both short and digit-free gives TooShort.
-        /// </summary>
-        public PasswordCheck CheckPassword(int userId, string password, string passwordConfirmation = null)
-        {
-            // A null confirmation skips the match check, and the comparison is case-sensitive.
-            if (passwordConfirmation != null && !password.Equals(passwordConfirmation, StringComparison.InvariantCulture))
-            {
-                return PasswordCheck.NotEqual;
-            }
-
-            // A minimum length of zero or less turns the length rule off.
-            if (_passwordSettings.PasswordMinLength > 0 && password.Length < _passwordSettings.PasswordMinLength)
-            {
-                return PasswordCheck.TooShort;
-            }
-            
-            if (_passwordSettings.MustContainDigits && !PasswordSettings.OneOrMoreDigits.IsMatch(password))
-            {
-                return PasswordCheck.ContainNoDigits;
-            }
-            
-            if (_passwordSettings.MustContainLowercaseChar && !PasswordSettings.OneOrMoreLowercase.IsMatch(password))
-            {
-                return PasswordCheck.ContainNoLowercase;
-            }
-            
-            if (_passwordSettings.MustContainUppercaseChars && !PasswordSettings.OneOrMoreUppercase.IsMatch(password))
-            {
-                return PasswordCheck.ContainNoUppercase;
-            }
-            
-            if (_passwordSettings.MustContainSpecialCharacters && !PasswordSettings.ContainsSpecialCharacter(password))
-            {
-                return PasswordCheck.ContainsNoSpecialChar;
-            }
-            
-            // History is checked last and only for a positive user id with a history length above
-            // zero, so the database is hit only after every local rule passes.
-            if (_passwordSettings.PasswordHistoryLength > 0 && userId > 0 && BOUser.IsPasswordAlreadyUsed(userId, password))
-            {
-                return PasswordCheck.IsInHistory;
-            }
-
-            return PasswordCheck.Ok;
+            string link = (mandator.BaseVeldabexUrl ?? string.Empty) + "Login/Login.aspx"
+                .AddQueryParam(UrlParams.MandatorId, mandator.Id, true)
+                .AddQueryParam("resetCode", resetCode, true);
+            var mail = new AddressedMail();
+            mail.To.Add(new MailAddress(user.BusinessContact.EMail));
+            return Mailer.Send(mandator, mail, mandator.ResourceString(resourceKey + ".Subject"),
+                string.Format(mandator.ResourceString(resourceKey + ".Body"), link, user.FirstName, user.LastName));
         }
     }
 }
