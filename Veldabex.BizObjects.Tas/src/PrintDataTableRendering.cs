@@ -70,7 +70,7 @@ namespace Veldabex.BizObjects.Tas
                 caption.Attributes["valign"] = "top";
                 int n = dt.Columns.Count;
                 // The title spans all data columns, including those with no caption.
-                caption.ColSpan = n.ToString(); ;
+                caption.ColSpan = n.ToString();
                 caption.CssClass = "CategoryTextBold";
                 Paragraph textTitle = caption.AddParagraph("", title);
             }

@@ -59,7 +59,7 @@ namespace Veldabex.BizObjects.Tas
                 if (qc is Categories.QuestionCategorySeminar)
                 {
                     questionCategoryType = this.AppUser.ResourceString("AdminQuestionCategory.SeminarName");
-                    string temp_locked = ((Categories.QuestionCategorySeminar)qc).LockedForTests ? this.AppUser.ResourceString("txtJa") : this.AppUser.ResourceString("txtNein"); ;
+                    string temp_locked = ((Categories.QuestionCategorySeminar)qc).LockedForTests ? this.AppUser.ResourceString("txtJa") : this.AppUser.ResourceString("txtNein");
                     questionCategory_Locked = this.AppUser.ResourceString("AdminQuestionCategory.LockedforTest") + ": " + temp_locked;
                 }
                 else if (qc is Categories.QuestionCategoryTopic)

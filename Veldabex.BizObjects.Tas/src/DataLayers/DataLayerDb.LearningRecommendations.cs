@@ -354,7 +354,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                             // it links to the whole wbt rather than to a single entry.
                             if (row["entryName"].ToString() == "")
                             {
-                                row["entryName"] = rowTheme["titleForLearners"].ToString(); ;
+                                row["entryName"] = rowTheme["titleForLearners"].ToString();
                                 row["themeHeight"] = rowTheme["themeHeight"];
                                 row["themeWidth"] = rowTheme["themeWidth"];
                                 row["wbtGuid"] = wbtId.ToString();
@@ -371,7 +371,7 @@ namespace Veldabex.BizObjects.Tas.DataLayers
                         {
                             if (row["entryName"].ToString() == "")
                             {
-                                row["entryName"] = rowTheme["titleForLearners"].ToString(); ;
+                                row["entryName"] = rowTheme["titleForLearners"].ToString();
                             }
                         }
                         // greenMark carries the "passed" value read for this sco, which defaults

@@ -50,7 +50,7 @@ namespace Veldabex.BizObjects.Tas.ReactRendering
                         if (tM != null && tM.TestsystemTestergebnisLinkFalscheAntworten)
                         {
                             string linkPath = string.Format("javascript:void(window.open('{0}LearnerDesktop/WrongAnswersDetails.aspx?question_id={1}', 'popup', 'height=400,width=500,location=no,scrollbars=no,resizable=yes'));", appPathRoot, sq.Id);
-                            retLink.url = linkPath; ;
+                            retLink.url = linkPath;
                         }
                         retVal.Add(retLink);
                         numberOfWrongQuestions += 1;

@@ -105,7 +105,7 @@ namespace Veldabex.BizObjects.Versioning.Qualifications
             }
 
             // Reports saved on a new item or a difference, matching when a version was written.
-            return Result.Ok(isVersioningNewItem || isModfiedEqualToOriginal); ;
+            return Result.Ok(isVersioningNewItem || isModfiedEqualToOriginal);
         }
 
         #endregion
