@@ -454,22 +454,12 @@ public class OnlineMeetingManager
 
         if (includeAttendees)
         {
-            if (trainingEvent.Id.HasValue)
+            // Booked attendees are loaded only when the event has an Id. Without one, the
+            // attendee list starts empty.
+            result.Participants = new MeetingParticipants
             {
-                // Booked attendees are loaded only when the event has an Id. Without one, the
-                // attendee list starts empty.
-                result.Participants = new MeetingParticipants
-                {
-                    Attendees = GetAttendees(trainingEvent.Id.Value)
-                };
-            }
-            else
-            {
-                result.Participants = new MeetingParticipants
-                {
-                    Attendees = new List<MeetingParticipantInfo>()
-                };
-            }
+                Attendees = trainingEvent.Id.HasValue ? GetAttendees(trainingEvent.Id.Value) : new List<MeetingParticipantInfo>()
+            };
             
             var trainers = OnlineMeetingAttendee.ConvertTrainersToParticipants(trainingEvent.Trainers).Values;
             // Presenters from the booking database are dropped and replaced by the event's

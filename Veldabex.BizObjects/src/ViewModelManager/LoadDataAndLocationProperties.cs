@@ -85,17 +85,6 @@ namespace Veldabex.BizObjects.ViewModelManager
                                 }
 
                                 totalMinuteBeginnig += duration.Value;
-                                // The last row has no following day to trigger the flush, so its
-                                // day is written here; this only happens when that last row is
-                                // active and timed.
-                                if (agendaItem == dtAgenda.Rows[dtAgenda.Rows.Count - 1] && startTime != null)
-                                {
-                                    endTime = startTime.Value.AddMinutes(totalMinuteBeginnig);
-                                    agendaString.Append(DateRangeFormatter.FormatDateRange(new DateTime(trainingStartDate.Value.Year, trainingStartDate.Value.Month, trainingStartDate.Value.Day, startTime.Value.Hour, startTime.Value.Minute, 0).AddDays((float)startedDatNummer),
-                                                                                           new DateTime(trainingStartDate.Value.Year, trainingStartDate.Value.Month, trainingStartDate.Value.Day, endTime.Value.Hour, endTime.Value.Minute, 0).AddDays((float)startedDatNummer),
-                                                                                           rangeOptions));
-                                    agendaString.Append("<br/>");
-                                }
                             }
                             else
                             {
@@ -108,8 +97,8 @@ namespace Veldabex.BizObjects.ViewModelManager
                             }
                         }
 
-                        // A timed day still open after the last row (when that row is inactive or
-                        // has no duration) is written here.
+                        // The last timed day has no following day to trigger the flush, so it is
+                        // written here.
                         if (startTime != null && endTime == null)
                         {
                             endTime = startTime.Value.AddMinutes(totalMinuteBeginnig);
