@@ -58,6 +58,7 @@ namespace Veldabex.BizObjects.Tests
             Assert.True(api.DeleteActivity(activity.ActivityID), api.LastError);
             Assert.Null(api.GetActivity(activity.ActivityID));
             Assert.Equal(506, api.LastErrorCode);
+            Assert.Empty(api.GetRegisteredUsers(activity.ActivityID));
         }
 
         [Fact]
@@ -66,6 +67,25 @@ namespace Veldabex.BizObjects.Tests
             var api = Api();
             Assert.True(string.IsNullOrEmpty(api.AddUser(new ViteroUser(null, "ada", "Ada", "Lovelace", null), "acme")));
             Assert.Equal(303, api.LastErrorCode);
+
+            // A refused create-user request is logged without the user's password.
+            var memory = new log4net.Appender.MemoryAppender();
+            var logger = (log4net.Repository.Hierarchy.Logger)log4net.LogManager.GetLogger(typeof(ViteroAPI)).Logger;
+            bool configured = logger.Hierarchy.Configured;
+            logger.Hierarchy.Configured = true;
+            logger.AddAppender(memory);
+            try
+            {
+                Assert.False(string.IsNullOrEmpty(api.AddUser(new ViteroUser(null, "bob", "Bob", "Baker", "bob@example.org"), "acme")));
+                Assert.True(string.IsNullOrEmpty(api.AddUser(new ViteroUser(null, "bob", "Bob", "Baker", "bob@example.org") { Password = "Tr0ub4dor" }, "acme")));
+            }
+            finally
+            {
+                logger.RemoveAppender(memory);
+                logger.Hierarchy.Configured = configured;
+            }
+            Assert.Contains(memory.GetEvents(), e => e.RenderedMessage.Contains("createUserRequest"));
+            Assert.DoesNotContain(memory.GetEvents(), e => e.RenderedMessage.Contains("Tr0ub4dor"));
 
             Assert.False(api.UnregisterUser("4711", "1"));
             Assert.Equal(506, api.LastErrorCode);

@@ -199,8 +199,8 @@ namespace Veldabex.BizObjects.VirtualClassRoom {
         /// Posts the envelope and returns the parsed response, or null on any failure. It clears
         /// LastError first, so an earlier error does not carry over. With withMultipart the
         /// response body is read as text and only the SOAP envelope is cut out of it, which skips
-        /// the MIME parts around it. On failure it logs the request body with the registrar
-        /// password masked.
+        /// the MIME parts around it. On failure it logs the request body with the registrar and
+        /// user passwords masked.
         /// </summary>
         private XDocument DoRequest( string xmlRequest, bool withMultipart = false ) {
 
@@ -302,22 +302,23 @@ namespace Veldabex.BizObjects.VirtualClassRoom {
                 }
             }
             // Only failed requests reach this point, because every success returns earlier. The
-            // password is masked so the registrar secret never appears in the log.
+            // passwords are masked so neither the registrar secret nor a user's appears in the log.
             log.Error( "Last error code: " + _lastErrorCode.ToString() + " Last error: " + _lastError + MaskSecrets( tmp ) );
             log.Error( "Full request: " + MaskSecrets( xmlRequest ) );
             return null;
         }    
 
         /// <summary>
-        /// Replaces every occurrence of the registrar password with asterisks. With no password
-        /// configured, the text is returned unchanged.
+        /// Replaces every occurrence of the registrar password, and the user password that a
+        /// create-user request carries, with asterisks.
         /// </summary>
         private string MaskSecrets( string text ) {
             string password = _mandator.NetucateRegistrarPassword;
-            if ( string.IsNullOrEmpty( text ) || string.IsNullOrEmpty( password ) ) {
+            if ( string.IsNullOrEmpty( text ) ) {
                 return text;
             }
-            return text.Replace( password, "********" );
+            text = System.Text.RegularExpressions.Regex.Replace( text, "(<ns:password>).*?(</ns:password>)", "$1********$2", System.Text.RegularExpressions.RegexOptions.Singleline );
+            return string.IsNullOrEmpty( password ) ? text : text.Replace( password, "********" );
         }
 
         /// <summary>
@@ -1148,12 +1149,15 @@ namespace Veldabex.BizObjects.VirtualClassRoom {
         /// <summary>
         /// Lists group members along with their roles: 2 is trainer, 1 is assistant, anything else
         /// is a plain user. Fetches each member in a separate GetUser call. An unknown activity
-        /// gives a null activity, and reading its GroupID then throws.
+        /// gives an empty list.
         /// </summary>
         public List<IVirtualClassRoomUser> GetRegisteredUsers( string activityID ) {
             List<IVirtualClassRoomUser> users = new List<IVirtualClassRoomUser>();
 
             IVirtualClassRoomActivity virtualClassRoomActivity = GetActivity( activityID );
+            if ( virtualClassRoomActivity == null ) {
+                return users;
+            }
 
             StringBuilder xmlRequest = LoadRequestXml( "GetParticipantsGroupVitero.xml" );
             xmlRequest.Replace( "$groupid$", virtualClassRoomActivity.GroupID.ToString() );
