@@ -14,6 +14,8 @@ namespace Veldabex.BizObjects
     const int SALT_BYTE_SIZE = 16;
     const int HASH_BYTE_SIZE = 32;
     const int HASH_ITERATIONS_COUNT = 1000;
+    // hashes of version 1 (the first byte) are derived with this count; version 0 with the one above
+    const int HASH_ITERATIONS_COUNT_V1 = 100000;
 
 
     //Rijndael is a more secure successor to an older encoding algorithm DES
@@ -133,7 +135,7 @@ namespace Veldabex.BizObjects
       byte[] salt;
       byte[] buffer;
 
-      using (var deriveBytes = new Rfc2898DeriveBytes(password, SALT_BYTE_SIZE, HASH_ITERATIONS_COUNT))
+      using (var deriveBytes = new Rfc2898DeriveBytes(password, SALT_BYTE_SIZE, HASH_ITERATIONS_COUNT_V1))
       {
         salt = deriveBytes.Salt;
         buffer = deriveBytes.GetBytes(HASH_BYTE_SIZE);
@@ -142,6 +144,7 @@ namespace Veldabex.BizObjects
 
       // copy salt and hash to the final array
       byte[] dst = new byte[1 + SALT_BYTE_SIZE + HASH_BYTE_SIZE];
+      dst[0] = 1;
       Buffer.BlockCopy(salt, 0, dst, 1, SALT_BYTE_SIZE);
       Buffer.BlockCopy(buffer, 0, dst, 17, HASH_BYTE_SIZE);
 
@@ -169,7 +172,7 @@ namespace Veldabex.BizObjects
       byte[] src = Convert.FromBase64String(hashedPassword);
 
       // Wrong length or wwrong version
-      if (src.Length != 1 + SALT_BYTE_SIZE + HASH_BYTE_SIZE || src[0] != 0)
+      if (src.Length != 1 + SALT_BYTE_SIZE + HASH_BYTE_SIZE || src[0] > 1)
         return false;
 
       // extract hashedPassword
@@ -189,7 +192,7 @@ namespace Veldabex.BizObjects
       }
       else
       {
-        using (var deriveBytes = new Rfc2898DeriveBytes(passwordToCheck, salt, HASH_ITERATIONS_COUNT))
+        using (var deriveBytes = new Rfc2898DeriveBytes(passwordToCheck, salt, src[0] == 0 ? HASH_ITERATIONS_COUNT : HASH_ITERATIONS_COUNT_V1))
         {
           passwordToCheckHashed = deriveBytes.GetBytes(HASH_BYTE_SIZE);
         }

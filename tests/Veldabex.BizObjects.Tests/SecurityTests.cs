@@ -1,4 +1,5 @@
 using System.Data;
+using System.Linq;
 using Xunit;
 
 namespace Veldabex.BizObjects.Tests
@@ -26,6 +27,16 @@ namespace Veldabex.BizObjects.Tests
             Assert.False(Cryptor.VerifyPassword(hash, "pa55word!"));
             Assert.False(Cryptor.VerifyPassword(null, "Pa55word!"));
             Assert.True(Cryptor.VerifyPassword(hash, hash, isPasswordHashed: true));
+
+            // The hash is not one of 1000 iterations any more, and a stored hash of 1000 iterations (version 0) still verifies.
+            byte[] bytes = System.Convert.FromBase64String(hash), salt = new byte[16];
+            System.Array.Copy(bytes, 1, salt, 0, 16);
+            byte[] weak = new System.Security.Cryptography.Rfc2898DeriveBytes("Pa55word!", salt, 1000).GetBytes(32);
+            Assert.NotEqual(weak, bytes.Skip(17));
+            byte[] stored = new byte[49];
+            System.Array.Copy(salt, 0, stored, 1, 16);
+            System.Array.Copy(weak, 0, stored, 17, 32);
+            Assert.True(Cryptor.VerifyPassword(System.Convert.ToBase64String(stored), "Pa55word!"));
         }
 
         [Fact]
