@@ -56,6 +56,13 @@ namespace Microsoft.Graph
         public string Mail { get; set; }
     }
 
+    public class DirectoryRole : DirectoryObject
+    {
+        public DirectoryRole() { ODataType = "#microsoft.graph.directoryRole"; }
+
+        public string DisplayName { get; set; }
+    }
+
     public class Identity
     {
         [JsonPropertyName("id")]

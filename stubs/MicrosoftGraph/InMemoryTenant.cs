@@ -1,5 +1,5 @@
 // Stand-in for the Microsoft Graph service: one Microsoft 365 tenant held in memory (users, groups and
-// their members, chats and their members, online meetings and their attendance reports). A client whose
+// their members, users' directory roles, chats and their members, online meetings and their attendance reports). A client whose
 // base URL is the tenant's works on it; every request reads or changes it. No token is checked.
 using System;
 using System.Collections.Concurrent;
@@ -22,6 +22,7 @@ namespace Microsoft.Graph
         private readonly Dictionary<string, ChatRecord> _chats = new Dictionary<string, ChatRecord>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, MeetingRecord> _meetings = new Dictionary<string, MeetingRecord>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, List<string>> _applicationOwners = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, List<string>> _directoryRoles = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Serves this tenant at <paramref name="baseUrl"/> (for instance https://graph.test/v1.0).</summary>
         public InMemoryTenant(string baseUrl)
@@ -103,13 +104,28 @@ namespace Microsoft.Graph
             }
         }
 
+        /// <summary>Adds a user, or another group (by its id), to the group.</summary>
         public void AddGroupMember(string groupId, string userId)
         {
             lock (_lock)
             {
                 var group = FindGroup(groupId);
+                var memberId = _groups.ContainsKey(userId ?? "") ? userId : FindUser(userId).Item.Id;
+                group.Members[memberId] = new MemberChange(++_version, false);
+            }
+        }
+
+        /// <summary>Gives the user the directory role of that name (Global Reader, say); the user's memberships list it.</summary>
+        public void AddDirectoryRoleMember(string roleName, string userId)
+        {
+            lock (_lock)
+            {
                 var user = FindUser(userId);
-                group.Members[user.Item.Id] = new MemberChange(++_version, false);
+                if (!_directoryRoles.TryGetValue(roleName, out var members))
+                {
+                    _directoryRoles[roleName] = members = new List<string>();
+                }
+                members.Add(user.Item.Id);
             }
         }
 
@@ -158,7 +174,8 @@ namespace Microsoft.Graph
             {
                 var user = FindUser(userId);
                 return _groups.Values.Where(g => g.Members.TryGetValue(user.Item.Id, out var m) && !m.Removed)
-                    .Select(g => (DirectoryObject)Copy(g.Group, null)).ToList();
+                    .Select(g => (DirectoryObject)Copy(g.Group, null))
+                    .Concat(_directoryRoles.Where(r => r.Value.Contains(user.Item.Id)).Select(r => new DirectoryRole { Id = r.Key, DisplayName = r.Key })).ToList();
             }
         }
 
@@ -167,7 +184,7 @@ namespace Microsoft.Graph
             lock (_lock)
             {
                 return FindGroup(groupId).Members.Where(m => !m.Value.Removed)
-                    .Select(m => (DirectoryObject)Copy(_users[m.Key].Item, select)).ToList();
+                    .Select(m => _users.TryGetValue(m.Key, out var user) ? (DirectoryObject)Copy(user.Item, select) : Copy(_groups[m.Key].Group, null)).ToList();
             }
         }
 
@@ -228,7 +245,7 @@ namespace Microsoft.Graph
                         var members = new JArray();
                         foreach (var change in changes)
                         {
-                            var member = new JObject { ["@odata.type"] = "#microsoft.graph.user", ["id"] = change.Key };
+                            var member = new JObject { ["@odata.type"] = _groups.ContainsKey(change.Key) ? "#microsoft.graph.group" : "#microsoft.graph.user", ["id"] = change.Key };
                             if (change.Value.Removed)
                             {
                                 member["@removed"] = new JObject { ["reason"] = "deleted" };

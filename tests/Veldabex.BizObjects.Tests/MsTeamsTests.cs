@@ -260,8 +260,11 @@ namespace Veldabex.BizObjects.Tests
             var technical = tenant.AddUser(new User { DisplayName = "Sync", UserPrincipalName = "sync@acme.test" });
             var ada = tenant.AddUser(new User { GivenName = "Ada", Surname = "Lovelace", UserPrincipalName = "ada@acme.test", City = "Bonn", Country = "Germany", JobTitle = "Engineer" });
             var bob = tenant.AddUser(new User { GivenName = "Bob", Surname = "Baker", UserPrincipalName = "bob@acme.test" });
-            var trainers = tenant.AddGroup(new Group { DisplayName = "Trainers" }, ada.Id);
-            tenant.AddGroup(new Group { DisplayName = "Visitors" }, bob.Id);
+            var carol = tenant.AddUser(new User { GivenName = "Carol", Surname = "Clark", UserPrincipalName = "carol@acme.test" });
+            // A nested group is a member too, ahead of Ada; Ada also holds a directory role.
+            var visitors = tenant.AddGroup(new Group { DisplayName = "Visitors" }, bob.Id);
+            var trainers = tenant.AddGroup(new Group { DisplayName = "Trainers" }, visitors.Id, ada.Id);
+            tenant.AddDirectoryRoleMember("Global Reader", ada.Id);
 
             var mandatorId = Guid.NewGuid();
             var rootOu = Guid.NewGuid();
@@ -279,6 +282,10 @@ namespace Veldabex.BizObjects.Tests
             foreach (var setting in settings)
                 Sql("INSERT INTO tblMandatorSettings (mandator_id, codekey, value) VALUES (@mandatorId, @key, @value)", new { mandatorId, key = setting.Key, value = setting.Value });
             Sql("INSERT INTO tblUsers (mandator_id, descUserCn, Language_ID, isAutoScriptUser) VALUES (@mandatorId, 'script', 1031, 1)", new { mandatorId });
+            // Carol has an account by her logon already, with the names the tenant has: it is linked to her directory id.
+            Sql("INSERT INTO tblUsers (mandator_id, descUserCn, firstname, lastname, Language_ID) VALUES (@mandatorId, 'carol@acme.test', 'Carol', 'Clark', 1031)", new { mandatorId });
+            int carolId = Scalar<int>("SELECT user_id FROM tblUsers WHERE mandator_id = @mandatorId AND descUserCn = 'carol@acme.test'", new { mandatorId });
+            Sql("INSERT INTO tblUserOrganisationUnits (user_id, organisationUnit_id) VALUES (@carolId, @rootOu)", new { carolId, rootOu });
 
             AzureManager.SyncUsers(mandatorId, "veldabex-sync");
 
@@ -296,15 +303,27 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(3, Convert.ToInt32(BOUser.Select(adaId.Value)["SecurityID"]));
             int? bobId = BOUser.GetUserIdByExternalId(Guid.Parse(bob.Id));
             Assert.Equal(0, Convert.ToInt32(BOUser.Select(bobId.Value)["SecurityID"]));
+            Assert.Equal(carolId, BOUser.GetUserIdByExternalId(Guid.Parse(carol.Id)));
 
-            // The next run reads only what changed: Ada left her only mapped group.
+            // The next run reads only what changed: Ada left her only mapped group, then a group and Bob joined it.
             tenant.RemoveGroupMember(trainers.Id, ada.Id);
+            tenant.AddGroupMember(trainers.Id, tenant.AddGroup(new Group { DisplayName = "Auditors" }).Id);
+            tenant.AddGroupMember(trainers.Id, bob.Id);
             AzureManager.SyncUsers(mandatorId, "veldabex-sync");
 
             user = new UserModel { UserID = adaId.Value };
             user.InitPageData(BOMandator.GetMandator(mandatorId).ScriptUser, true);
             Assert.Equal(AppUser.UserStatus.resign, user.UserStatus);
             Assert.NotNull(user.UserStatusStart);
+            Assert.Equal(3, Convert.ToInt32(BOUser.Select(bobId.Value)["SecurityID"]));
+
+            // A stored users' token that the tenant no longer takes makes the run read all users again.
+            BOConfiguration.Instance.SetConfiguration("AzureUsersDeltaToken", "999999", mandatorId);
+            tenant.UpdateUser(bob.Id, u => u.City = "Cologne");
+            AzureManager.SyncUsers(mandatorId, "veldabex-sync");
+            user = new UserModel { UserID = bobId.Value };
+            user.InitPageData(BOMandator.GetMandator(mandatorId).ScriptUser, true);
+            Assert.Equal("Cologne", user.BusinessContact.Town);
         }
 
         [Fact]

@@ -100,7 +100,7 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
 
                 // add or remove group members to role
                 bool statefulDeltaImport = (LoadDeltaToken("AzureGroupsDeltaToken", mandator_id) != null);
-                var groups = GetGroups(graphClient, mandator_id);
+                var (groups, groupsDeltaLink) = GetGroups(graphClient, mandator_id);
                 Console.WriteLine($"Get groups count: {groups.Count}");
                 log.DebugFormat("Get groups count: {0}", groups.Count);
                 // Only groups whose display name appears in the role mapping take part, and they
@@ -144,9 +144,10 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
                                                 // to role ids, with 0 for unmapped groups, and the
                                                 // largest is taken. For example, memberships in
                                                 // groups mapped to 2 and 5 plus one unmapped group
-                                                // give 5. A result of 0 means no mapped group is
-                                                // left.
-                                                maxUserRoleId = userGroups.Max(userGroup => roleMapping.ContainsKey(((Group)userGroup).DisplayName) ? roleMapping[((Group)userGroup).DisplayName] : 0);
+                                                // give 5. Memberships that are no group (directory
+                                                // roles) count 0. A result of 0 means no mapped
+                                                // group is left.
+                                                maxUserRoleId = userGroups.Max(userGroup => userGroup is Group group && roleMapping.ContainsKey(group.DisplayName) ? roleMapping[group.DisplayName] : 0);
                                             }
                                             if (maxUserRoleId > 0)
                                             {
@@ -154,7 +155,7 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
                                                 BOUser.AssignRole(veldabexUserId.Value, maxUserRoleId);
                                                 log.DebugFormat("User '{0}' removed from role '{1}', keep in role {2}", veldabexUserId, dr["SecurityID"], maxUserRoleId);
                                             }
-                                            else
+                                            else if (userGroups != null)
                                             {
                                                 // set user to status 'Resign'
                                                 SetUserStatus(veldabexUserId.Value, AppUser.UserStatus.resign, mandator.ScriptUser);
@@ -195,7 +196,7 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
                     }
 
                     var groupMembers = GetGroupMembers(graphClient, g, azureUserPropertyList);
-                    foreach (var member in groupMembers)
+                    foreach (var member in groupMembers.OfType<User>())
                     {
                         var user = (User)member;
                         SaveAzureUser(mandator, user, claimsMapping, countryMapping);
@@ -211,11 +212,13 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
                         }
                     }
                 }
+                SaveDeltaToken("AzureGroupsDeltaToken", groupsDeltaLink, mandator_id);
             }
             catch (Exception e)
             {
-                // Any error ends the sync for this mandator without being rethrown. The delta
-                // tokens already saved in this run stay stored.
+                // Any error ends the sync for this mandator without being rethrown. The users'
+                // delta token already saved in this run stays stored; the groups' is saved only
+                // once all groups are processed.
                 log.Error(string.Format("Error in SyncUsers for mandatorId = {0}", mandator_id), e);
             }
         }
@@ -321,12 +324,13 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
                     var t = u.GetType();
                     var btype = u.BusinessContact.GetType();
 
-                    u.AzureId = new Guid(azureUser.Id);
-
-                    // The snapshot is taken after the account is loaded and AzureId is set, so the
-                    // comparison below sees only changes from mapped claims and the default
-                    // organisation unit. Nothing is saved when nothing changed.
+                    // The snapshot is taken after the account is loaded and before AzureId is set,
+                    // so the comparison below sees a new link to the directory id, changes from
+                    // mapped claims and the default organisation unit. Nothing is saved when
+                    // nothing changed.
                     var original = DeepCopy.Clone(u);
+
+                    u.AzureId = new Guid(azureUser.Id);
 
                     foreach (var veldabexProperty in claimsMapping.Keys)
                     {
@@ -397,7 +401,7 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
             }
             catch (Exception e)
             {
-                log.Error(string.Format("Error in ImportAzureUser for mandatorId = {0} and user {1}", mandator.Id, azureUser.UserPrincipalName), e);
+                log.Error(string.Format("Error in ImportAzureUser for mandatorId = {0} and user {1}", mandator.Id, azureUser?.UserPrincipalName), e);
             }
         }
 
@@ -471,8 +475,7 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
             {
                 log.Error("Failed to get user via id=" + id.ToString(), e);
             }
-            // Null on failure. The caller then treats the user as having no mapped groups and
-            // resigns them.
+            // Null on failure. The caller then leaves the user's role and status as they are.
             return res;
         }
 
@@ -488,12 +491,12 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
             catch (Exception e)
             {
                 log.Error("Failed to get users via deltatoken stored in db", e);
-                // When the stored token fails, the sync restarts from "latest". That request
-                // returns no past changes, only a fresh token, so changes made since the failed
-                // token are not seen. An error here is not caught and reaches the caller's catch.
+                // When the stored token fails, the sync reads all users again, as a first run
+                // does, so no change made since the failed token is lost. An error here is not
+                // caught and reaches the caller's catch.
                 return Task.Run(async () =>
                 {
-                    return await GetUsersAsync(graphClient, mandator_id, new QueryOption(DeltaTokenKey, DeltaTokenLatest), azureUserPropertyList);
+                    return await GetUsersAsync(graphClient, mandator_id, null, azureUserPropertyList);
                 }).Result;
             }
         }
@@ -515,7 +518,7 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
             return usersList;
         }
 
-        private static List<Group> GetGroups(GraphServiceClient graphClient, Guid mandator_id)
+        private static (List<Group>, Uri) GetGroups(GraphServiceClient graphClient, Guid mandator_id)
         {
             try
             {
@@ -527,14 +530,15 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
             catch (Exception e)
             {
                 log.Error("Failed to get groups via deltatoken stored in db", e);
+                // As for users, all groups and their members are read again.
                 return Task.Run(async () =>
                 {
-                    return await GetGroupsAsync(graphClient, mandator_id, new QueryOption(DeltaTokenKey, DeltaTokenLatest));
+                    return await GetGroupsAsync(graphClient, mandator_id, null);
                 }).Result;
             }
         }
 
-        private static async Task<List<Group>> GetGroupsAsync(GraphServiceClient graphClient, Guid mandator_id, QueryOption deltaToken)
+        private static async Task<(List<Group>, Uri)> GetGroupsAsync(GraphServiceClient graphClient, Guid mandator_id, QueryOption deltaToken)
         {
             var response = await graphClient.Groups.Delta().Request(new QueryOption[] { deltaToken }).GetAsync();
             List<Group> groupsList = response.CurrentPage.ToList();
@@ -543,9 +547,9 @@ namespace Veldabex.BizObjects.MsTeams.SyncUsers
                 response = await response.NextPageRequest.GetAsync();
                 groupsList.AddRange(response.CurrentPage.ToList());
             }
-            // Same ordering as for users. The groups token is saved as soon as paging ends.
-            SaveDeltaToken("AzureGroupsDeltaToken", new Uri(response.AdditionalData[DeltaLinkKey].ToString()), mandator_id);
-            return groupsList;
+            // The groups' delta link goes back to the caller, which saves its token once the
+            // groups are processed, so changes of an aborted run are read again.
+            return (groupsList, new Uri(response.AdditionalData[DeltaLinkKey].ToString()));
         }
 
         private static List<DirectoryObject> GetGroupMembers(GraphServiceClient graphClient, Group group, string azureUserPropertyList)
