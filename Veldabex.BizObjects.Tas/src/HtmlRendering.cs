@@ -1137,7 +1137,7 @@ namespace Veldabex.BizObjects.Tas
                                 {
                                     if (le is MultilingualText)
                                     {
-                                        span.InnerXml = ResourceString(langPrefs, "HtmlRendering.CorrectAnswerIs", options) + ": " + (le as MultilingualText).GetText(langPrefs);
+                                        span.InnerXml = ResourceString(langPrefs, "HtmlRendering.CorrectAnswerIs", options) + ": " + System.Security.SecurityElement.Escape((le as MultilingualText).GetText(langPrefs));
                                     }
                                 }
                                 if (apc.QuestionPart.Answers.Count > 0 && (apc.QuestionPart.Answers[0] as AnswerChoice).AnswerPartId == (specAnswer.Answer as AnswerChoice).AnswerPartId)
@@ -1384,7 +1384,7 @@ namespace Veldabex.BizObjects.Tas
                 else
                 {
                     xtextAreaClass.Value = "TasAnswerElementOpenInCorrect";
-                    span.InnerXml = ResourceString(langPrefs, "HtmlRendering.CorrectAnswerIs", options) + ": " + this_correctTextString;
+                    span.InnerXml = ResourceString(langPrefs, "HtmlRendering.CorrectAnswerIs", options) + ": " + System.Security.SecurityElement.Escape(this_correctTextString);
                 }
                 xtextAreaClass.Value += " TitleSpanParent";
 
@@ -1436,7 +1436,7 @@ namespace Veldabex.BizObjects.Tas
                 jScode += "tmp.write('<html><head><title>' + document.title + '</title>');";
                 jScode += "tmp.write('<link type=\"text/css\" rel=\"stylesheet\" href=\"' + document.styleSheets[0].href + '\">');";
                 jScode += "tmp.write('</head><body><p>" + ResourceString(langPrefs, "HtmlRendering.SolutionTitle", options) + ":</p>');";
-                jScode += "tmp.write('<p>" + this_correctTextString + "</p>');";
+                jScode += "tmp.write('<p>" + System.Web.HttpUtility.JavaScriptStringEncode(this_correctTextString) + "</p>');";
                 jScode += "tmp.write('</body></html>');";
                 jScode += "tmp.close();";
                 solutionButtonMidHref.Value = "javascript:" + jScode;
@@ -1752,7 +1752,7 @@ namespace Veldabex.BizObjects.Tas
                         xValueClass.Value = "TasDropDownValueInCorrect";
                     }
 
-                    xValueTitle.Value = ResourceString(langPrefs, "HtmlRendering.CorrectAnswerIs", options) + ": " + this_correctTextString;
+                    xValueTitle.Value = ResourceString(langPrefs, "HtmlRendering.CorrectAnswerIs", options) + ": " + System.Security.SecurityElement.Escape(this_correctTextString);
                 }
 
                 xValueClass.Value += " TitleSpanParent";
@@ -2122,7 +2122,7 @@ namespace Veldabex.BizObjects.Tas
                 XmlNode feedbackSpan = xhtml.CreateElement("span");
 
                 XmlAttribute titleSpanParentClassAttr = xhtml.CreateAttribute("class");
-                titleSpanParentClassAttr.Value = "TitleSpanParent";
+                titleSpanParentClassAttr.Value = answerDiv_class.Value + " TitleSpanParent";
                 innerNode.Attributes.Append(titleSpanParentClassAttr);
                 XmlAttribute titleSpanClassAttr = xhtml.CreateAttribute("class");
                 titleSpanClassAttr.Value = "TitleSpan";

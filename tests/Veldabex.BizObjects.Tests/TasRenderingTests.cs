@@ -179,18 +179,44 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("name=\"q1_" + part.Id + "\" value=\"q1_" + (chooseRight ? right.Id : wrong.Id) + "\" />", text);
             Assert.Contains("<span class=\"TitleSpan\">" + feedback + "</span>", text);
             Assert.True(text.IndexOf(">Yes<") < text.IndexOf(">No<"));
+            Assert.Contains("class=\"TasRadioButtonAnswerElementChoice TitleSpanParent\"", text);
+        }
+
+        [Fact]
+        public void ClozePulldownWithAWrongChoiceShowsTheRightChoicesText()
+        {
+            AppUser user = TestData.User(TestData.Mandator(resources: new Dictionary<string, string> { { "HtmlRendering.CorrectAnswerIs", "The correct answer is" } }));
+            Question q = Question.New(Question.QuestionType.ClozePulldown);
+            QuestionPartChoice part = QuestionPartChoice.New();
+            AnswerPartChoice right = Choice("Stairs & exit"), wrong = Choice("Lift");
+            part.LayoutableElements.Add(Text("Leave by the"));
+            part.LayoutableElements.Add(right);
+            part.LayoutableElements.Add(wrong);
+            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(right.Id), true));
+            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(wrong.Id), false));
+            part.Answers.Add(AnswerChoice.New(wrong.Id));
+            q.AddElement(part);
+            q.Evaluate();
+            var prefs = new LanguagePrefs();
+            prefs.AddPreferredLanguage(1031);
+            var html = new StringWriter();
+
+            HtmlRendering.RenderToWriter(q, prefs, new RenderOptions { OfflineMode = true, Feedback = true }, html, "q1", user);
+
+            Assert.Contains("The correct answer is: Stairs &amp; exit</span>", html.ToString());
         }
 
         [Theory]
-        [InlineData(" fire exit ", "TasAnswerElementValueTextAreaCorrect")]
-        [InlineData("door", "TasAnswerElementValueTextAreaInCorrect")]
-        public void ValueQuestionIsRenderedOfflineWithTheLearnersTextJudged(string given, string cssClass)
+        [InlineData(" fire exit ", "TasAnswerElementValueTextAreaCorrect", "Fire Exit")]
+        [InlineData("door", "TasAnswerElementValueTextAreaInCorrect", "Fire Exit")]
+        [InlineData("door", "TasAnswerElementValueTextAreaInCorrect", "Fire <exit> & stairs")]
+        public void ValueQuestionIsRenderedOfflineWithTheLearnersTextJudged(string given, string cssClass, string correct)
         {
             AppUser user = TestData.User(TestData.Mandator());
             Question q = Question.New(Question.QuestionType.Value);
             AnswerElementValue input = AnswerElementValue.New();
             QuestionPartValue part = QuestionPartValue.New(input);
-            part.AnswerSpecifications.Add(AnswerValueSpecification.New(AnswerValueText.New("Fire Exit", 1031)));
+            part.AnswerSpecifications.Add(AnswerValueSpecification.New(AnswerValueText.New(correct, 1031)));
             part.Answers.Add(AnswerValueText.New(given, 1033));
             q.AddElement(part);
             q.Evaluate();
@@ -208,8 +234,8 @@ namespace Veldabex.BizObjects.Tests
 
         [Theory]
         [InlineData("Close the door and leave by the fire exit", "TasAnswerElementOpenCorrect", "Correct answer")]
-        [InlineData("Leave by the fire exit", "TasAnswerElementOpenInCorrect", "The correct answer is: Close doors, use the exit")]
-        [InlineData("Close the window and run to the car park", "TasAnswerElementOpenInCorrect", "The correct answer is: Close doors, use the exit")]
+        [InlineData("Leave by the fire exit", "TasAnswerElementOpenInCorrect", "The correct answer is: Close doors &amp; use the exit's stairs")]
+        [InlineData("Close the window and run to the car park", "TasAnswerElementOpenInCorrect", "The correct answer is: Close doors &amp; use the exit's stairs")]
         public void OpenQuestionIsRenderedOfflineWithTheLearnersTextJudgedByWordCountAndKeyWords(string given, string cssClass, string feedback)
         {
             AppUser user = TestData.User(TestData.Mandator(resources: new Dictionary<string, string>
@@ -219,7 +245,7 @@ namespace Veldabex.BizObjects.Tests
             }));
             Question q = Question.New(Question.QuestionType.Open);
             QuestionPartOpen part = QuestionPartOpen.New(AnswerElementOpen.New());
-            part.AnswerSpecifications.Add(AnswerOpenSpecification.New(AnswerValueText.New("Close doors, use the exit", 1031),
+            part.AnswerSpecifications.Add(AnswerOpenSpecification.New(AnswerValueText.New("Close doors & use the exit's stairs", 1031),
                 PlainMultilingualText.New("door; EXIT", 1031), 5));
             part.Answers.Add(AnswerValueText.New(given, 1031));
             q.AddElement(part);
@@ -234,6 +260,7 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("id=\"q1_" + part.Id + "_answer\" class=\"" + cssClass + " TitleSpanParent\"", text);
             Assert.Contains(">" + given + "</textArea>", text);
             Assert.Contains("<span class=\"TitleSpan\">" + feedback + "</span>", text);
+            Assert.Contains("use the exit\\u0027s stairs&lt;/p&gt;');", text);
         }
     }
 
