@@ -620,10 +620,10 @@ namespace Veldabex.BizObjects.Tas
 						{
 							sbValue.Append("; ");
 						}
+						sbValue.Append(avd.LowerBound.ToString(Options.DateFormat));
 						if (av!=null)
 						{
 							strButton = ((AnswerValueDate)av).LowerBound.ToString(Options.DateFormat);
-							sbValue.Append(avd.LowerBound.ToString(Options.DateFormat));
 						}						
 					}
 				}
