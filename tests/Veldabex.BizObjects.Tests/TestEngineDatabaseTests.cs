@@ -400,6 +400,10 @@ namespace Veldabex.BizObjects.Tests
             Assert.Equal(TestSessionQuestion.QuestionState.Answered, answered.State);
             Assert.True(answered.IsCorrectlyAnswered);
             Assert.Equal(1, answered.Question.GetAnswerCount());
+            // Prepared as a long-running operation, the open session is taken up and named too.
+            var preparer = new TestSessionPreparer(testId, Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty, learner, true, null);
+            preparer.Run(null);
+            Assert.Equal(sessionId, preparer.TestSessionId);
 
             resumed = new TestSessionContext(new DataLayerDb(), sessionId);
             Assert.Equal(TestSessionState.EState.Executing, resumed.State.StateType);

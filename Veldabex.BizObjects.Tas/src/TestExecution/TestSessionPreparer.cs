@@ -65,6 +65,10 @@ namespace Veldabex.BizObjects.Tas.TestExecution
 				Guid ts_id = TestSessionPreparer.FindActiveTestSessionByUser(dl, _userId, _testId, _moduleId, _trainingId, _trainerId);
 
 				session = dl.GetTestSession(ts_id, SerializeOptions.NoQuestions);
+				if (session != null)
+				{
+					_testSessionId = session.Id;
+				}
 			}
 
 			if (feedback != null)
@@ -72,8 +76,7 @@ namespace Veldabex.BizObjects.Tas.TestExecution
 				feedback(this, false, 33, null, null);
 			}
 
-			// A resumed session is not saved again and leaves TestSessionId at Guid.Empty; only a
-			// new session sets it.
+			// A resumed session is not saved again; TestSessionId is the resumed or the new one.
 			if (session == null)
             {
 				Test test = null;
