@@ -65,9 +65,9 @@ public class ThemeVersioningCoordinator : IVersioningCoordinator<ThemeModel>
 		};
 		list.Add(new RecertificationExcludedTargetGroupsVersionEntity(_recertificationExcludedTargetGroupsDal, _commitManager, modifiedModel.Id.Value, originalModel?.RecertificationExcludedTargetGroups, modifiedModel.RecertificationExcludedTargetGroups));
 		list.Add(new ItemOUPermissionsVersionEntity(_itemOuPermissionsDal, _commitManager, modifiedModel.Id.Value, originalModel?.Authorization.OrganisationUnitsPermissions, modifiedModel.Authorization.OrganisationUnitsPermissions));
-		// Original and modified are the same instance, and mandatorId goes in the themeId slot;
-		// the entity's result depends on how the comparer treats equal references.
-		list.Add(new ThemeStructureVersionEntity(_themeStructureDal, _commitManager, themeStructure, themeStructure, mandatorId));
+		// Original and modified are the same instance: the models carry no structure, so the
+		// stored one is kept as it is.
+		list.Add(new ThemeStructureVersionEntity(_themeStructureDal, _commitManager, themeStructure, themeStructure, modifiedModel.Id.Value));
 		// Item content comes only from the modified model, with no original to compare against.
 		list.Add(new ItemContentVersionEntity(_itemContentDal, _commitManager, modifiedModel.PrepareItemContent(mandatorId, materialFolderName), themeFolderPath));
 		_commitInfo.Clear();
