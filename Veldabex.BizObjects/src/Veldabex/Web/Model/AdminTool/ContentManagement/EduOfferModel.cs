@@ -191,13 +191,12 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
             {
                 return false;
             }
-            // Passes the full current list; a nonzero result code is logged as a warning and the
-            // step reports nothing saved.
+            // Passes the full current list; a nonzero result code fails the save, as a failed
+            // version save does.
             var resultCode = BOEduOffer.Instance.ApplySeminarsToEduOffer(this.Id.ToString(), currentIds);
             if (resultCode != 0)
             {
-                Log.Warn($"ApplySeminarsToEduOffer failed with code {resultCode} for EduOffer {this.Id}");
-                return false;
+                throw new Exception($"ApplySeminarsToEduOffer failed with code {resultCode} for EduOffer {this.Id}");
             }
             var addedModules = string.Join(", ", this.ModulesAssigned.Where(kvp => !originalIds.Contains(kvp.Key)).Select(kvp => kvp.Value));
             var removedModules = string.Join(", ", (originalModel?.ModulesAssigned ?? new Dictionary<Guid, string>()).Where(kvp => !currentIds.Contains(kvp.Key)).Select(kvp => kvp.Value));
