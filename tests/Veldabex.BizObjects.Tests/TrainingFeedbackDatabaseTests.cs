@@ -244,10 +244,18 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("To: learner@acme.invalid", TakeMail(subject));
             Assert.Equal(BOTraining.BookingStatus.S30_BOOKED.ToString(), Status(events[1].Id.Value, learner.UserId));
 
-            // The curriculum's first training is cancelled for its learner through the user list's action on the same users table.
-            var cancel = Contexts()[0].TrainingActionByActionType(BOTrainingAction.ActionType.CANCEL).Execute();
+            // The curriculum's first training is cancelled for its learner through the user list's action on the same users table,
+            // with its mails, though the action's data has no start date.
+            string cancelled = "Cancelled " + Guid.NewGuid();
+            foreach (var codekey in new[] { "AdminTool.Inhalt.Trainings.UserList.CANCEL", "AdminTool.Inhalt.Trainings.UserList.CANCEL.Admin", "Process.Inhalt.Trainings.UserList.CANCEL.ICS.CANCEL" })
+                Template(mandator, codekey, cancelled + " " + codekey, "<p>Cancelled</p>", admin.UserId);
+            var context = Contexts()[0];
+            context.TrainingData.StartDate = null;
+            context.SkipNotification = false;
+            var cancel = context.TrainingActionByActionType(BOTrainingAction.ActionType.CANCEL).Execute();
             Assert.True(cancel.Success, cancel.Error);
             Assert.Equal(BOTraining.BookingStatus.S60_CANCELLED.ToString(), Status(events[0].Id.Value, learner.UserId));
+            Assert.Contains("To: learner@acme.invalid", TakeMail(cancelled + " Process.Inhalt.Trainings.UserList.CANCEL.ICS.CANCEL"));
         }
     }
 }

@@ -178,10 +178,10 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
 						{
 							adminMessageSender.SendEmail(user, null, user.UserId);
 							userMessageSender.SendEmail(user, null, user.UserId);
-							// StartDate is read with .Value, so a training without a start date
-							// throws here; the catch below then leaves this user skipped.
+							// A training without a start date is cancelled in the calendar by its
+							// id, dated now, as a training row without one is.
 							string ics = AppointmentMailsICS.BuildICSItemFromTraining(ItemId: this.TrainingActionContext.ItemId,
-								Start: this.TrainingActionContext.TrainingData.StartDate.Value,
+								Start: this.TrainingActionContext.TrainingData.StartDate ?? DateTime.Now,
 								End: this.TrainingActionContext.TrainingData.EndDate,
 								Title: this.TrainingActionContext.TrainingData.Title,
 								TitleForLearners: this.TrainingActionContext.TrainingData.TitleForLearners,

@@ -173,7 +173,7 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
                         mailCancelToUser.SendEmail(currentUser, null, currentUser.UserId);
 
                         var icsAppoint = AppointmentMailsICS.BuildICSItemFromTraining(TrainingActionContext.ItemId,
-                            TrainingActionContext.TrainingData.StartDate.Value, TrainingActionContext.TrainingData.EndDate,
+                            TrainingActionContext.TrainingData.StartDate ?? DateTime.Now, TrainingActionContext.TrainingData.EndDate,
                             TrainingActionContext.TrainingData.Title, TrainingActionContext.TrainingData.TitleForLearners,
                             TrainingActionContext.TrainingData.Location, TrainingActionContext.TrainingData.Description,
                             TrainingActionContext.TrainingData.ExternalLink, TrainingActionContext.TrainingData.IsMsTeams || TrainingActionContext.TrainingData.IsHybrid,

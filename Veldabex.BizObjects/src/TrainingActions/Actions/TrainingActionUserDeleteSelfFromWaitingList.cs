@@ -182,7 +182,7 @@ namespace Veldabex.BizObjects.TrainingActions.Actions
                         mailCancelCommandToAdmin.SendEmail(user, null, user.UserId);
 
                         var icsAppointmentText = AppointmentMailsICS.BuildICSItemFromTraining(TrainingActionContext.ItemId,
-                            TrainingActionContext.TrainingData.StartDate.Value,  TrainingActionContext.TrainingData.EndDate,
+                            TrainingActionContext.TrainingData.StartDate ?? DateTime.Now,  TrainingActionContext.TrainingData.EndDate,
                             TrainingActionContext.TrainingData.Title,  TrainingActionContext.TrainingData.TitleForLearners, TrainingActionContext.TrainingData.Location,
                             TrainingActionContext.TrainingData.Description,  TrainingActionContext.TrainingData.ExternalLink, TrainingActionContext.TrainingData.IsMsTeams || TrainingActionContext.TrainingData.IsHybrid,
                             AppointmentMailsICS.Method.CANCEL, user.Email, BOOrganisationUnits
