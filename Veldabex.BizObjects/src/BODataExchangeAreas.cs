@@ -554,9 +554,8 @@ namespace Veldabex.BizObjects
 
         public static DataTable GetFilesForMandator(Guid mandatorId, int cursor_position, int? page_size, ref int maxRecordsInDatabase, string order_expression)
         {
-            // The cursor and page size are passed on, while the order expression is not; two nulls
-            // are sent in its place.
-            return BOFiles.GetFilesForMandator(mandatorId, cursor_position, page_size, ref maxRecordsInDatabase, null, null);
+            // The cursor, page size and order expression are passed on, with no search text.
+            return BOFiles.GetFilesForMandator(mandatorId, cursor_position, page_size, ref maxRecordsInDatabase, null, order_expression);
         }
 
         public static DataTable GetFilesForUser(Guid mandator_id, int user_id, int? page_size, int cursor_position, ref int maxRecordsInDatabase, FilesSortOrderType sortType, bool fetch_historized)
