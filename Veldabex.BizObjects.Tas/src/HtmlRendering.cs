@@ -14,13 +14,15 @@ namespace Veldabex.BizObjects.Tas
 {
     public class HtmlRendering
     {
-        private static Guid _question_id = Guid.Empty;
+        [ThreadStatic]
+        private static Guid _question_id;
         private static string _binaryStreamPage = "/TasWebPlayers/TasWebPlayerBinary.aspx";
         public static string BinaryStreamPage
         {
             get { return HtmlRendering._binaryStreamPage; }
             set { HtmlRendering._binaryStreamPage = value; }
         }
+        [ThreadStatic]
         private static Veldabex.Core.Interfaces.IAppUser _appUser;
         public static void RenderToWriter(Question q, LanguagePrefs langPrefs, RenderOptions options, TextWriter w, string idPrefix, IAppUser appUser)
         {

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using ClosedXML.Excel;
 using Veldabex.BizObjects.CalendarYearlyCertification;
 using Veldabex.BizObjects.Tas;
@@ -11,6 +13,7 @@ using Veldabex.BizObjects.Tas.Export;
 using Veldabex.BizObjects.Tas.Questions;
 using Veldabex.Core.DTO;
 using Veldabex.Core.Enums;
+using Veldabex.Core.Interfaces;
 using Xunit;
 
 namespace Veldabex.BizObjects.Tests
@@ -180,6 +183,60 @@ namespace Veldabex.BizObjects.Tests
             Assert.Contains("<span class=\"TitleSpan\">" + feedback + "</span>", text);
             Assert.True(text.IndexOf(">Yes<") < text.IndexOf(">No<"));
             Assert.Contains("class=\"TasRadioButtonAnswerElementChoice TitleSpanParent\"", text);
+        }
+
+        /// <summary>A user whose first resource lookup lets another request render in between.</summary>
+        private class InterruptedUser : IAppUser
+        {
+            private readonly AppUser user;
+            private Action interruption;
+            public InterruptedUser(AppUser user, Action interruption) { this.user = user; this.interruption = interruption; }
+            public int UserId => user.UserId;
+            public Guid MandantId => user.MandantId;
+            public int LanguageId => user.LanguageId;
+            public string UserName => user.UserName;
+            public string LogonName => user.LogonName;
+            public string Name => user.Name;
+            public CultureInfo CultureInfo => user.CultureInfo;
+            public IReadOnlyCollection<Guid> OrganisationUnits => user.OrganisationUnits;
+            public bool HasFunction(Function function) => user.HasFunction(function);
+            public string ResourceString(string key)
+            {
+                Action run = interruption;
+                interruption = null;
+                run?.Invoke();
+                return user.ResourceString(key);
+            }
+        }
+
+        [Fact]
+        public void QuestionRenderedWhileAnotherRequestRendersKeepsItsOwnIdAndUser()
+        {
+            AppUser learner = TestData.User(TestData.Mandator(resources: new Dictionary<string, string> { { "HtmlRendering.Solution", "Solution" } }));
+            AppUser other = TestData.User(TestData.Mandator(resources: new Dictionary<string, string> { { "HtmlRendering.Solution", "Other" } }));
+            Question q = Question.New(Question.QuestionType.SingleChoice), otherQ = Question.New(Question.QuestionType.SingleChoice);
+            QuestionPartChoice part = QuestionPartChoice.New();
+            AnswerPartChoice right = Choice("Yes");
+            part.LayoutableElements.Add(right);
+            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(right.Id), true));
+            part.Answers.Add(AnswerChoice.New(right.Id));
+            q.AddElement(part);
+            q.Evaluate();
+            q.Solution = AnswerPartChoice.New();
+            q.Solution.LayoutableElements.Add(Text("Use the stairs"));
+            otherQ.Solution = q.Solution;
+            var prefs = new LanguagePrefs();
+            prefs.AddPreferredLanguage(1031);
+            var options = new RenderOptions { OfflineMode = true, Feedback = true, ShowSolution = true };
+            var otherRequest = new Thread(() => HtmlRendering.RenderToWriter(otherQ, prefs, options, new StringWriter(), "q2", other));
+            var user = new InterruptedUser(learner, () => { otherRequest.Start(); otherRequest.Join(); });
+            var html = new StringWriter();
+
+            HtmlRendering.RenderToWriter(q, prefs, options, html, "q1", user);
+
+            string text = html.ToString();
+            Assert.Contains("document.getElementById('q1_" + q.Id + "')", text);
+            Assert.Contains("<b>Solution:</b>", text);
         }
 
         [Fact]
