@@ -145,6 +145,19 @@ namespace Veldabex.BizObjects.Tests
             return part;
         }
 
+        /// <summary>A choice part under a text, whose first choice is right and second wrong.</summary>
+        private static QuestionPartChoice ChoicePart(string text, AnswerPartChoice right, AnswerPartChoice wrong, AnswerPartChoice chosen)
+        {
+            QuestionPartChoice part = QuestionPartChoice.New();
+            part.LayoutableElements.Add(Text(text));
+            part.LayoutableElements.Add(right);
+            part.LayoutableElements.Add(wrong);
+            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(right.Id), true));
+            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(wrong.Id), false));
+            part.Answers.Add(AnswerChoice.New(chosen.Id));
+            return part;
+        }
+
         [Theory]
         [InlineData(false, "value=\"1\"", "Wrong answer")]
         [InlineData(true, "value=\"0\"", "Correct answer")]
@@ -159,14 +172,8 @@ namespace Veldabex.BizObjects.Tests
             var image = new MultilingualBinary();
             image.Binaries[1031] = new Binary { FileName = "exit.png", MimeType = "image/png" };
             q.LayoutableElements.Add(image);
-            QuestionPartChoice part = QuestionPartChoice.New();
             AnswerPartChoice right = Choice("Yes"), wrong = Choice("No");
-            part.LayoutableElements.Add(Text("<p>Is the exit free?</p>"));
-            part.LayoutableElements.Add(right);
-            part.LayoutableElements.Add(wrong);
-            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(right.Id), true));
-            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(wrong.Id), false));
-            part.Answers.Add(AnswerChoice.New(chooseRight ? right.Id : wrong.Id));
+            QuestionPartChoice part = ChoicePart("<p>Is the exit free?</p>", right, wrong, chooseRight ? right : wrong);
             q.AddElement(part);
             q.Evaluate();
             var prefs = new LanguagePrefs();
@@ -215,12 +222,8 @@ namespace Veldabex.BizObjects.Tests
             AppUser learner = TestData.User(TestData.Mandator(resources: new Dictionary<string, string> { { "HtmlRendering.Solution", "Solution" } }));
             AppUser other = TestData.User(TestData.Mandator(resources: new Dictionary<string, string> { { "HtmlRendering.Solution", "Other" } }));
             Question q = Question.New(Question.QuestionType.SingleChoice), otherQ = Question.New(Question.QuestionType.SingleChoice);
-            QuestionPartChoice part = QuestionPartChoice.New();
             AnswerPartChoice right = Choice("Yes");
-            part.LayoutableElements.Add(right);
-            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(right.Id), true));
-            part.Answers.Add(AnswerChoice.New(right.Id));
-            q.AddElement(part);
+            q.AddElement(ChoicePart("Is the exit free?", right, Choice("No"), right));
             q.Evaluate();
             q.Solution = AnswerPartChoice.New();
             q.Solution.LayoutableElements.Add(Text("Use the stairs"));
@@ -244,15 +247,8 @@ namespace Veldabex.BizObjects.Tests
         {
             AppUser user = TestData.User(TestData.Mandator(resources: new Dictionary<string, string> { { "HtmlRendering.CorrectAnswerIs", "The correct answer is" } }));
             Question q = Question.New(Question.QuestionType.ClozePulldown);
-            QuestionPartChoice part = QuestionPartChoice.New();
-            AnswerPartChoice right = Choice("Stairs & exit"), wrong = Choice("Lift");
-            part.LayoutableElements.Add(Text("Leave by the"));
-            part.LayoutableElements.Add(right);
-            part.LayoutableElements.Add(wrong);
-            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(right.Id), true));
-            part.AnswerSpecifications.Add(AnswerChoiceSpecification.New(AnswerChoice.New(wrong.Id), false));
-            part.Answers.Add(AnswerChoice.New(wrong.Id));
-            q.AddElement(part);
+            AnswerPartChoice wrong = Choice("Lift");
+            q.AddElement(ChoicePart("Leave by the", Choice("Stairs & exit"), wrong, wrong));
             q.Evaluate();
             var prefs = new LanguagePrefs();
             prefs.AddPreferredLanguage(1031);
